@@ -1,0 +1,5 @@
+using JalriZa.Core;
+
+namespace JalriZa.Engine;
+
+public record TextPageView(string Location, string Text);

@@ -1,0 +1,15 @@
+namespace JalriZa.Core;
+
+/// <summary>A point of a drawn signature stroke.</summary>
+public record SignaturePoint(float X, float Y);
+
+/// <summary>A drawn or typed signature.</summary>
+public record SignatureInput(
+    string Mode, string? Text = null, SignaturePoint[][]? Strokes = null);
+
+/// <summary>One completed visual signature placement.</summary>
+public record SignaturePlacement(
+    string Fingerprint, int Page, Box Bounds, byte[] Png);
+
+/// <summary>A document's fingerprint and its page count.</summary>
+public record SignatureDocument(string Fingerprint, int Pages);

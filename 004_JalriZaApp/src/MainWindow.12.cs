@@ -1,0 +1,284 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using JalriZa.Core;
+using Windows.Foundation;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+
+namespace JalriZa.App;
+
+public sealed partial class MainWindow : Window
+{
+	private sealed partial class cu
+	{
+		internal async void bvs(object a, RoutedEventArgs b)
+		{
+			// Masks are edited only when idle, with a state loaded, and while this page is the one
+			// enlarged.
+			if (!(bvr.bus.closed | bvr.bus.working) && !(bvr.bus.state == null) && bvr.bus.previewing == bvr.page)
+			{
+				var enabled = box.IsChecked == true;
+				await bvr.bus.bsk((p) => { var f = p.Pages.Single((x) => x.SourcePage == bvr.page).Copied; return PageArrangementEditing.ReplaceCopied(p, bvr.page, f with { Masks = f.Masks.Select((m) => m.Id == mask.Id ? m with { Enabled = enabled } : m).ToArray() }); });
+			}
+		}
+	}
+
+	private sealed class cw
+	{
+		public PageArrangementState snapshot;
+		public cn bvx;
+		public cw()
+		{
+		}
+
+		internal async Task bvy(CancellationToken token, long seq)
+		{
+			bvx.previewing = null;
+			bvx.detailPanel.Visibility = Visibility.Collapsed;
+			bvx.grid.Visibility = Visibility.Visible;
+			bvx.detailHost.Clear();
+			bvx.grid.Children.Clear();
+			if (snapshot == null)
+			{
+				return;
+			}
+			// Clamps to the start of the last full group of ten; e.g. 23 pages give (22/10)*10 =
+			// 20, so an out-of-range first snaps to 20, and an empty plan gives 0.
+			bvx.first = Math.Clamp(bvx.first, 0, Math.Max(0, (snapshot.Plan.Pages.Length - 1) / 10 * 10));
+			var entries = new List<(PdfPageArrangementItem Page, Image Img)>();
+			foreach (var entry in snapshot.Plan.Pages.Skip(bvx.first).Take(10).Select((p, i) => (p, i)))
+			{
+				cx g = new cx();
+				g.bvz = this;
+				var p = entry.p;
+				g.page = p.SourcePage;
+				var stack = new StackPanel { Spacing = 5 };
+				cx v = g;
+				var w = new CheckBox();
+				w.Content = $"位置 {bvx.first + entry.i + 1}";
+				w.IsChecked = bvx.selected.Contains(g.page);
+				v.checkbox = w;
+				g.checkbox.Click += g.bwb;
+				stack.Children.Add(g.checkbox);
+				var img = new Image { Stretch = Microsoft.UI.Xaml.Media.Stretch.Fill, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, RenderTransformOrigin = new Point(.5, .5) };
+				var placeholder = new Grid();
+				placeholder.Height = 125;
+				placeholder.Background = Ink(255, 255, 255);
+				placeholder.CanDrag = true;
+				Grid l = placeholder;
+				l.Children.Add(img);
+				l.DragStarting += g.bwc;
+				stack.Children.Add(l);
+				stack.Children.Add(Copy(ajk(p), 12));
+				// An explicit Removed flag on the copied page takes precedence; only when there is
+				// no copy does the document's own page state decide.
+				bool m = p.Copied?.Removed ?? bvx.document.Pages.Any(g.bwd);
+				stack.Children.Add(Copy(m ? "已標記移除" : p.ClockwiseDegrees == 0 ? "原始方向" : $"順時針 +{p.ClockwiseDegrees}°", 12));
+				bvx.brq(stack, "放大", g.bwe, false);
+				g.border = new Border { Child = stack, Padding = new Thickness(6), BorderThickness = new Thickness(bvx.selected.Contains(g.page) ? 2 : 1), BorderBrush = bvx.selected.Contains(g.page) ? Ink(0, 120, 105) : Ink(210, 220, 216), Background = Ink(248, 250, 249), CornerRadius = new CornerRadius(5), AllowDrop = true };
+				g.checkbox.Click += g.bwf;
+				// One shared handler is created on first use and attached to every border, so
+				// drops are accepted only for data carrying the JalriZaPages marker and never
+				// while an edit is running.
+				g.border.DragOver += bvx.brc ??= (_, e) => { if (!bvx.working && e.DataView.Properties.ContainsKey("JalriZaPages")) { e.AcceptedOperation = Windows.ApplicationModel.DataTransfer.DataPackageOperation.Move; e.Handled = true; } };
+				g.border.Drop += g.bwg;
+				Grid.SetColumn(g.border, entry.i % 5);
+				Grid.SetRow(g.border, entry.i / 5);
+				bvx.grid.Children.Add(g.border);
+				entries.Add((p, img));
+			}
+			// Group count rounds up; e.g. 23 pages show as three groups.
+			bvx.statusLine.Text = $"第 {bvx.first / 10 + 1}／{(snapshot.Plan.Pages.Length + 9) / 10} 組 · 變更自動儲存，可跨日復原。";
+			foreach (var entry in entries)
+			{
+				// Previews load one at a time, after the whole grid is built, and carry the
+				// snapshot revision so a preview cannot be rendered against a different
+				// arrangement.
+				var raster = await bvx.bqz.worker.Request<Raster>(new WorkerRequest("arrangement-preview", bvx.document.Source, entry.Page.SourcePage, DocumentWork: 400, ExpectedArrangementRevision: snapshot.Revision), token);
+				// A newer redraw bumps generation; once it does, or the window closes, this loop
+				// must stop touching the images it no longer owns.
+				if (bvx.closed || seq != bvx.generation)
+				{
+					return;
+				}
+				// Five columns share the width less 40 for margins and 16 for each cell's padding
+				// and border; e.g. width 840 gives 144.
+				MainWindow.ajl(entry.Img, raster, entry.Page.ClockwiseDegrees, (bvx.width - 40) / 5 - 16, 125);
+			}
+		}
+	}
+
+	private sealed class cx
+	{
+		public CheckBox checkbox;
+		public int page;
+		public Border border;
+		public cw bvz;
+		public Func<PdfPageArrangement, PdfPageArrangement> bwa;
+		public cx()
+		{
+		}
+
+		internal void bwb(object a, RoutedEventArgs b)
+		{
+			if (bvz.bvx.working)
+			{
+				return;
+			}
+			if (checkbox.IsChecked == true)
+			{
+				bvz.bvx.selected.Add(page);
+			}
+			else
+			{
+				bvz.bvx.selected.Remove(page);
+			}
+			bvz.bvx.brr();
+		}
+
+		internal void bwc(UIElement a, DragStartingEventArgs e)
+		{
+			if (bvz.bvx.working || bvz.bvx.state == null)
+			{
+				return;
+			}
+			// Dragging an unselected page moves only that page, leaving the current selection
+			// alone.
+			HashSet<int> b = bvz.bvx.selected.Contains(page) ? bvz.bvx.selected : new HashSet<int> { page };
+			e.Data.SetText(PageArrangementEditing.Payload(bvz.bvx.state, b));
+			e.Data.Properties["JalriZaPages"] = true;
+			e.Data.RequestedOperation = Windows.ApplicationModel.DataTransfer.DataPackageOperation.Move;
+		}
+
+		internal bool bwd(PageState p)
+		{
+			return p.Number == page && p.Removed;
+		}
+
+		internal Task bwe()
+		{
+			return bvz.bvx.bse(page);
+		}
+
+		internal void bwf(object a, RoutedEventArgs b)
+		{
+			border.BorderThickness = new Thickness(bvz.bvx.selected.Contains(page) ? 2 : 1);
+			border.BorderBrush = bvz.bvx.selected.Contains(page) ? Ink(0, 120, 105) : Ink(210, 220, 216);
+		}
+
+		internal async void bwg(object a, DragEventArgs e)
+		{
+			try
+			{
+				if (bvz.bvx.working || bvz.bvx.state == null || !e.DataView.Properties.ContainsKey("JalriZaPages"))
+				{
+					return;
+				}
+				e.Handled = true;
+				var selector = await e.DataView.GetTextAsync();
+				// The text fetch yields, so the window may have closed or an edit started
+				// meanwhile; state is checked again before it is used.
+				if (bvz.bvx.closed | bvz.bvx.working || bvz.bvx.state == null)
+				{
+					return;
+				}
+				bvz.bvx.selected = PageArrangementEditing.Selection(selector, bvz.bvx.state);
+				// The move delegate is cached on first drop, but it reads selected at call time,
+				// so it always uses the selection just parsed.
+				await bvz.bvx.bsk(bwa ??= (p) => PageArrangementEditing.Move(p, bvz.bvx.selected, page));
+			}
+			catch (Exception x)
+			{
+				if (!bvz.bvx.closed)
+				{
+					bvz.bvx.error.Text = UiOperation.ErrorMessage(x);
+				}
+			}
+		}
+	}
+
+	private sealed class cy
+	{
+		public int? previous;
+		public int p;
+		public cn bwi;
+		public cy()
+		{
+		}
+
+		internal async Task bwj(CancellationToken token)
+		{
+			var s = await bwi.bqz.worker.Request<PageArrangementState>(new WorkerRequest("arrangement-show", bwi.document.Source, 0, DocumentWork: 1600), token);
+			if (bwi.closed)
+			{
+				return;
+			}
+			// A plan built for a different fingerprint belongs to a changed source file and is
+			// refused rather than shown.
+			if (s.Plan.Fingerprint != bwi.document.Fingerprint)
+			{
+				throw new IOException("來源已變更，請重新開啟文件。");
+			}
+			bwi.state = s;
+			// Drops selected pages that are no longer present in the plan.
+			bwi.selected.IntersectWith(bwi.state.Plan.Pages.Select((p) => p.SourcePage));
+			if (bwi.initialTarget != null)
+			{
+				var position = bwi.initialTarget.Position(bwi.state);
+				bwi.selected = [bwi.initialTarget.SourcePage];
+				// Opens on the group of ten that holds the target position; e.g. position 37
+				// starts at 30.
+				bwi.first = position / 10 * 10;
+				previous = bwi.initialTarget.SourcePage;
+				bwi.initialTarget = null;
+			}
+		}
+
+		internal bool bwk(PdfPageArrangementItem i)
+		{
+			return i.SourcePage == p;
+		}
+	}
+
+	private sealed class dd
+	{
+		public string[] incoming;
+		public PageArrangementState prior;
+		public cn bws;
+		public Func<PdfPageArrangementItem, bool> bwt;
+		public dd()
+		{
+		}
+
+		internal async Task bwu(CancellationToken token)
+		{
+			var s = await bws.bqz.worker.Request<PageArrangementState>(new WorkerRequest("workspace-append", bws.document.Source, 0, DocumentWork: 1600, Sources: incoming, Plan: prior.Plan, ExpectedArrangementRevision: prior.Revision), token, (p) => { if (!bws.closed) { bws.mergeProgress.Text = bws.statusLine.Text = $"正在準備加入頁面… {p.Completed * 100L / Math.Max(1L, p.Total)}%"; } });
+			if (bws.closed)
+			{
+				return;
+			}
+			bws.state = s;
+			// After appending, exactly the newly added source pages are selected.
+			bws.selected = bws.state.Plan.Pages.Where((p) => !prior.Plan.Pages.Any((old) => old.SourcePage == p.SourcePage)).Select((p) => p.SourcePage).ToHashSet();
+			// Jumps to the group where the appended pages begin; e.g. 25 prior pages start the
+			// view at 20.
+			bws.first = prior.Plan.Pages.Length / 10 * 10;
+		}
+	}
+
+	private sealed partial class dg
+	{
+		public PageArrangementState prior;
+		public PageTransferBundle bundle;
+		public int? before;
+		public cn bwz;
+		public Func<PdfPageArrangementItem, bool> bxa;
+		public dg()
+		{
+		}
+	}
+}

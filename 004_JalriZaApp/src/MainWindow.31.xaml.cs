@@ -1,0 +1,248 @@
+using Microsoft.UI.Windowing;
+using Microsoft.UI.Text;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Controls.Primitives;
+using Microsoft.UI.Xaml.Media;
+using Microsoft.UI.Xaml.Media.Animation;
+using Microsoft.UI.Xaml.Media.Imaging;
+using Microsoft.Windows.ApplicationModel.Resources;
+using JalriZa.Core;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+using System.Text.Json;
+using Windows.Foundation;
+using Windows.Storage.Pickers;
+using WinRT.Interop;
+
+namespace JalriZa.App;
+
+public sealed partial class MainWindow : Window
+{
+    private async Task Export(bool asOfficePdf = false, BatesNumbering? numbering = null, PdfPageMarkings? markings = null,
+        PdfCompression? compression = null, string? previewProof = null)
+    {
+        // A second request while busy, or with no job loaded, does nothing. It is neither queued
+        // nor reported.
+        if (job != null && !busy)
+        {
+            string? recoveryPassword = null;
+            string? containerPath = null;
+            // Existing projects already store the archive separately. New reversible output needs this protection choice.
+            if (!asOfficePdf && info?.Kind == "text" && job.UsesReversible && job.ProjectId == null)
+            {
+                var passwordBox = new PasswordBox { Header = "還原密碼（選填，至少 12 字元；留空不加密）" };
+                string recoveryFolder = Path.Combine(store.Root, "Recovery");
+                var destination = new TextBlock { Text = recoveryFolder, TextWrapping = TextWrapping.Wrap };
+                var choose = Button("選擇還原檔的私有儲存資料夾…", async () =>
+                {
+                    var choosed = new FolderPicker();
+                    InitializeWithWindow.Initialize(choosed, WindowNative.GetWindowHandle(this));
+                    choosed.SuggestedStartLocation = PickerLocationId.DocumentsLibrary;
+                    var selected = await choosed.PickSingleFolderAsync();
+                    if (selected != null) destination.Text = recoveryFolder = selected.Path;
+                });
+                StackPanel content = new() { Spacing = 12 };
+                content.Children.Add(destination);
+                content.Children.Add(choose);
+                content.Children.Add(new TextBlock { Text = "還原檔含完整原文，只保存在本機，不能交給 AI 或第三人。", TextWrapping = TextWrapping.Wrap });
+                content.Children.Add(passwordBox);
+                var dialog = new ContentDialog { XamlRoot = root.XamlRoot, Title = "另存還原檔", Content = content, PrimaryButtonText = "儲存", CloseButtonText = "取消" };
+                if ((await dialog.ShowAsync()) != ContentDialogResult.Primary) return;
+                // A fresh GUID name per export means repeated exports into the same folder never
+                // overwrite an earlier recovery file.
+                containerPath = Path.Combine(recoveryFolder, "JalriZa-" + Guid.NewGuid().ToString("N") + ".lrrestore");
+                recoveryPassword = string.IsNullOrEmpty(passwordBox.Password) ? null : passwordBox.Password;
+                // The check runs after the dialog closes, so a short password ends the export with
+                // an exception. The user has to start again. An empty box means no encryption
+                // rather than a too-short password.
+                if (recoveryPassword != null && recoveryPassword.Length < 12)
+                    throw new InvalidOperationException("密碼至少 12 字元。");
+            }
+            // Set before any awaited work so a second export cannot start. The finally block below
+            // always clears it, even when the worker throws or the token is cancelled.
+            busy = true; processing = new CancellationTokenSource(); Refresh();
+            var timer = Stopwatch.StartNew();
+            try
+            {
+                status.Text = "正在產生去識別化副本…"; progress.IsIndeterminate = true;
+                // A document package is private and can be large. Publish it only after the worker proves the copy.
+                using var work = store.BeginWork(job.Fingerprint);
+                // A cached receipt is not an identity test: changed bytes can keep the same path and timestamp.
+                work.Store.RequireCurrent(job);
+                ExportReply output = await worker.Request<ExportReply>(new WorkerRequest(asOfficePdf ? "office-to-pdf" : "export", job.Source,
+                    0, null, null, job, 1600, null, null, recoveryPassword, containerPath)
+                {
+                    Numbering = numbering,
+                    PageMarkings = markings,
+                    Compression = compression,
+                    PreviewProofPath = previewProof
+                }, processing.Token);
+                var proof = output.Proof;
+                // The copy kind is picked by precedence: Office PDF, then compression, then
+                // markings, then numbering. When several options are given, only the first one
+                // present is recorded.
+                ExportArchiveCompletion archive = await workflow.RecordExport(job, output.Path, processing.Token,
+                    work.Lease, proof, null, asOfficePdf ? ExportCopyKind.OfficePdf : compression != null ? ExportCopyKind.Compressed :
+                    markings != null ? ExportCopyKind.Marked : numbering != null ? ExportCopyKind.Bates : ExportCopyKind.RedactedCopy);
+                Reveal(output.Path);
+                // The byte count is shown only for compressed output, where size is the result the
+                // user asked for.
+                status.Text = $"已匯出：{Path.GetFileName(output.Path)}（{timer.Elapsed.TotalSeconds:F1} 秒）"
+                    + (compression != null ? $" · {new FileInfo(output.Path).Length:N0} 位元組" : "")
+                    + (job.Pages.Any(page => !page.Removed && (!page.Reviewed || Review.Pending(page))) ? " · 未檢查項目已保留，可稍後繼續補遮。" : "")
+                    + (archive.Warning != null ? $" · {archive.Warning}" : "");
+            }
+            finally
+            {
+                busy = false;
+                processing.Dispose();
+                processing = null;
+                Refresh();
+            }
+        }
+    }
+    // Lets a non-technical user choose a visual region without reading PDF line data.
+    private async Task FormFields()
+    {
+        string? source = info?.Kind == "pdf" ? job?.Source : await Choose(".pdf");
+        if (source == null) return;
+        var form = await worker.Request<PdfFormInfo>(new WorkerRequest("pdf-form-read", source, 0, null, null, null, 1600));
+        var fields = form.Fields.Where(f => f.Editable).ToArray();
+        // Edits are keyed by page and field index, so a later edit to the same field replaces the
+        // earlier one. Only the last value of each field is written.
+        var changes = new Dictionary<(int, int), PdfFormEdit>();
+        var selector = new ComboBox { Header = "欄位", HorizontalAlignment = HorizontalAlignment.Stretch };
+        foreach (var f in fields) selector.Items.Add($"第 {f.Page + 1} 頁 · {f.Name}{(f.Button is { Radio: true } button ? " · " + button.Option : "")}");
+        var checkbox = new CheckBox { Content = "勾選此項", Visibility = Visibility.Collapsed };
+        var choices = new StackPanel { Spacing = 6 };
+        var radio = new Button { Visibility = Visibility.Collapsed };
+        var buttonEdits = new Dictionary<(int, int), PdfFormField>();
+        var value = new TextBox { Header = "欄位內容", AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MaxHeight = 96 };
+        var preview = new Image { Stretch = Stretch.Uniform };
+        var highlight = new Border
+        {
+            BorderBrush = new SolidColorBrush(Microsoft.UI.Colors.Teal),
+            BorderThickness = new Thickness(2),
+            HorizontalAlignment = HorizontalAlignment.Left,
+            VerticalAlignment = VerticalAlignment.Top,
+            IsHitTestVisible = false
+        };
+        var sheet = new Grid { Height = 260 };
+        sheet.Children.Add(preview); sheet.Children.Add(highlight);
+        int? displayed = null;
+        sheet.SizeChanged += (_, _) => { if (displayed is int index && preview.Source != null) Place(fields[index].Rect, fields[index].PageWidth, fields[index].PageHeight); };
+        // Clicks belong on the page itself; regions live in the engine's top-left PDF coordinates.
+        sheet.Tapped += (_, e) =>
+        {
+            if (displayed is not int index || preview.ActualWidth <= 0 || preview.ActualHeight <= 0) return;
+            var shown = fields[index];
+            // Uniform stretch fits the whole page inside the preview, so one scale serves both
+            // axes. Example: a 200x260 preview of a 612x792 page gives min(0.327, 0.328) = 0.327.
+            double scale = Math.Min(preview.ActualWidth / shown.PageWidth, preview.ActualHeight / shown.PageHeight);
+            var point = e.GetPosition(preview);
+            // Subtracts the letterbox gap left by the uniform fit before dividing by the scale.
+            // Without it, taps on a page narrower than the preview would land to the right of the
+            // intended field.
+            var onPage = new Point((point.X - (preview.ActualWidth - shown.PageWidth * scale) / 2) / scale,
+                (point.Y - (preview.ActualHeight - shown.PageHeight * scale) / 2) / scale);
+            // Only fields on the page being shown can match. The first containing rectangle wins,
+            // so overlapping fields resolve to the lower index.
+            for (int i = 0; i < fields.Length; i++)
+                if (fields[i].Page == shown.Page && fields[i].Rect.Contains(onPage)) { selector.SelectedIndex = i; return; }
+        };
+        var note = Copy("另存後會開啟含個資的本機原文副本，供你辨識與遮蔽。", 12);
+        var body = WindowLayout.Scroll(new StackPanel { Spacing = 10, Children =
+        {
+            sheet, selector, value, checkbox, radio, choices, note
+        }});
+        var dialog = new ContentDialog { Title = "填寫 PDF 表單", Content = body,
+            XamlRoot = root.XamlRoot, PrimaryButtonText = "另存原文並開啟檢查", CloseButtonText = "取消",
+            IsPrimaryButtonEnabled = false };
+        using var lifetime = new CancellationTokenSource();
+        var syncing = false;
+        checkbox.Checked += (_, _) => { if (!syncing && selector.SelectedIndex >= 0 && fields[selector.SelectedIndex].Button is { Checkbox: true } box) { buttonEdits[(fields[selector.SelectedIndex].Page, fields[selector.SelectedIndex].Index)] = fields[selector.SelectedIndex]; changes[(fields[selector.SelectedIndex].Page, fields[selector.SelectedIndex].Index)] = new(box.OnState); dialog.IsPrimaryButtonEnabled = true; } };
+        // Unchecking is recorded as an empty value, not as removing the entry. This way the write
+        // still clears a box that was checked in the file.
+        checkbox.Unchecked += (_, _) => { if (!syncing && selector.SelectedIndex >= 0 && fields[selector.SelectedIndex].Button is { Checkbox: true }) { buttonEdits[(fields[selector.SelectedIndex].Page, fields[selector.SelectedIndex].Index)] = fields[selector.SelectedIndex]; changes[(fields[selector.SelectedIndex].Page, fields[selector.SelectedIndex].Index)] = new(""); dialog.IsPrimaryButtonEnabled = true; } };
+        radio.Click += (_, _) => { if (!syncing && selector.SelectedIndex >= 0 && fields[selector.SelectedIndex].Button is { Radio: true } option) { buttonEdits[(fields[selector.SelectedIndex].Page, fields[selector.SelectedIndex].Index)] = fields[selector.SelectedIndex]; changes[(fields[selector.SelectedIndex].Page, fields[selector.SelectedIndex].Index)] = new(option.Option); dialog.IsPrimaryButtonEnabled = true; } };
+        // Async replies can race with fast field changes; keep only the latest selection's image and rectangle.
+        int requestedPage = -1;
+        selector.SelectionChanged += async (_, _) =>
+        {
+            if (selector.SelectedIndex < 0) return;
+            int index = selector.SelectedIndex;
+            var field = fields[index];
+            requestedPage = field.Page;
+            // Setting the controls below raises their change events. The flag keeps those
+            // programmatic updates from being recorded as user edits or enabling Save.
+            syncing = true;
+            // A checkbox the user already toggled shows its pending value. Otherwise it shows the
+            // state read from the file.
+            if (field.Button is { Checkbox: true } validBox) { value.Text = ""; value.IsEnabled = false; value.Visibility = Visibility.Collapsed; checkbox.Visibility = Visibility.Visible; radio.Visibility = Visibility.Collapsed; checkbox.IsChecked = buttonEdits.ContainsKey((field.Page, field.Index)) ? changes[(field.Page, field.Index)].Value == validBox.OnState : validBox.Selected; }
+            else if (field.Button is { Radio: true } validRadio) { value.Text = ""; value.IsEnabled = false; value.Visibility = Visibility.Collapsed; checkbox.Visibility = Visibility.Collapsed; radio.Content = validRadio.Option; radio.Visibility = Visibility.Visible; }
+            else { value.Text = changes.TryGetValue((field.Page, field.Index), out var typed) ? typed.Value : field.Text; value.IsEnabled = true; value.Visibility = Visibility.Visible; checkbox.Visibility = Visibility.Collapsed; radio.Visibility = Visibility.Collapsed; }
+            syncing = false;
+            var render = worker.Request<RenderReply>(new WorkerRequest("render", source, 0, null, null, null, 1024, null, [field.Page]) { Zoom = 1.4 }, lifetime.Token);
+            // Hides the old rectangle while the new page renders, so it never sits over an image
+            // of another page. Clearing displayed stops resizes and taps from using the stale
+            // field.
+            highlight.Width = 0; highlight.Height = 0; displayed = null;
+            try
+            {
+                var result = await render;
+                // Discards a reply that finished after the user moved on. The index check covers a
+                // different field on the same page, and the page check covers a later request that
+                // replaced requestedPage.
+                if (selector.SelectedIndex != index || requestedPage != field.Page) return;
+                preview.Source = new BitmapImage(new Uri(Path.Combine(store!.Root, "previews", result.Key + "-v" + result.Revision.Version + "-z140-p" + (field.Page + 1) + ".png")));
+                displayed = index;
+                Place(field.Rect, field.PageWidth, field.PageHeight);
+            }
+            catch { highlight.Width = 0; highlight.Height = 0; displayed = null; preview.Source = null; }
+        };
+        value.TextChanging += (_, _) =>
+        {
+            // Button fields take their values from the checkbox and radio handlers. Text typed
+            // while one is selected must not overwrite their recorded state.
+            if (syncing || selector.SelectedIndex < 0 || fields[selector.SelectedIndex].Button != null) return;
+            changes[(fields[selector.SelectedIndex].Page, fields[selector.SelectedIndex].Index)] = new(value.Text);
+            dialog.IsPrimaryButtonEnabled = true;
+        };
+        string? output = null;
+        dialog.PrimaryButtonClick += async (_, args) =>
+        {
+            // The deferral keeps the dialog open until the write returns. On failure, args.Cancel
+            // leaves it open and shows the message in place of the note.
+            var deferral = args.GetDeferral();
+            body.IsEnabled = false;
+            try
+            {
+                var saved = await worker.Request<ExportReply>(new WorkerRequest("pdf-form-write", source, 0, null, null, null, 1600)
+                    { FormChanges = new PdfFormChanges(changes) }, lifetime.Token);
+                output = saved.Path;
+            }
+            catch (Exception ex) { args.Cancel = true; note.Text = ex.Message; }
+            finally { body.IsEnabled = true; deferral.Complete(); }
+        };
+        // Selecting the first field triggers the first preview render. If the form has no editable
+        // fields, this index is out of range.
+        selector.SelectedIndex = 0;
+        // Cancels any render or write still in flight once the dialog closes, however it closed.
+        try { await dialog.ShowAsync(); } finally { lifetime.Cancel(); }
+        // The saved copy opens only after a successful write. A cancelled or failed dialog leaves
+        // output null.
+        if (output != null) await Open(output, null, null, true, null);
+
+        void Place(Rect rect, double width, double height)
+        {
+            if (preview.ActualWidth <= 0 || preview.ActualHeight <= 0) return;
+            double scale = Math.Min(preview.ActualWidth / width, preview.ActualHeight / height);
+            // Mirrors the tap mapping in reverse. The centering offset plus the scaled page
+            // coordinate gives the border's top-left, so the highlight and hit test stay aligned.
+            highlight.Margin = new Thickness((preview.ActualWidth - width * scale) / 2 + rect.X * scale, (preview.ActualHeight - height * scale) / 2 + rect.Y * scale, 0, 0);
+            highlight.Width = rect.Width * scale; highlight.Height = rect.Height * scale;
+        }
+    }
+}

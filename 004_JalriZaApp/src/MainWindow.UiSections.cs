@@ -1,0 +1,281 @@
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Documents;
+using Windows.Graphics;
+
+namespace JalriZa.App;
+
+public sealed partial class MainWindow : Window
+{
+    async System.Threading.Tasks.Task ShowRevisionAsync()
+    {
+        var dialog = new ContentDialog
+        {
+            Title = "本機改稿建議",
+            CloseButtonText = "關閉",
+            XamlRoot = Content.XamlRoot,
+            FullSizeDesired = true
+        };
+        var mode = Picker(dialog, "改稿模式", "校稿", "潤飾", "翻譯");
+        var language = Dialogs.Field(dialog, "翻譯目標語言", "繁體中文");
+        language.Visibility = Visibility.Collapsed;
+        // Changing mode or target language discards the current batch, because its suggestions
+        // were made for different settings.
+        mode.SelectionChanged += (_, _) => { language.Visibility = mode.SelectedIndex == 2 ? Visibility.Visible : Visibility.Collapsed; InvalidateBatch(); };
+        language.TextChanged += (_, _) => InvalidateBatch();
+        // A new selection invalidates a selection-scope proposal only. Whole-file batches do not
+        // depend on the selection.
+        original.SelectionChanged += (_, _) => { if (!UsesWholeFile()) ResetAction(); };
+        scope.SelectionChanged += async (_, _) =>
+        {
+            // Scope changes during a run are ignored so the in-flight result is not cleared
+            // underneath it.
+            if (running) return;
+            batch = null;
+            ResetAction();
+            ShowBatch(false);
+            await LoadAsync();
+        };
+        var generation = 0;
+        async System.Threading.Tasks.Task GenerateAsync()
+        {
+            if (running || snapshot is null) return;
+            var modeIndex = mode.SelectedIndex;
+            var selectedMode = new[] { "proofread", "polish", "translate" }[modeIndex];
+            var target = selectedMode == "translate" ? language.Text.Trim() : "";
+            // With no selection, the range is the whole text starting at 0.
+            var offset = original.SelectionLength > 0 ? original.SelectionStart : 0;
+            var length = original.SelectionLength > 0 ? original.SelectionLength : original.Text.Length;
+            // The 4800-character limit applies only in selection scope. Whole-file mode works on
+            // the saved batch instead.
+            if (!UsesWholeFile() && length > 4800)
+            {
+                message.Text = "請在原文反白選取最多4800字元，再產生建議。";
+                return;
+            }
+            var expectedHash = snapshot.Draft.Fingerprint;
+            // The exact passage is sent along with its offset and length, so the request is tied
+            // to this text and not just to a position.
+            var expectedText = original.Text[offset..(offset + length)];
+            Core.Settings? configured;
+            try { configured = store.LoadSettings(); }
+            catch (Exception error) { message.Text = UiOperation.ErrorMessage(error); return; }
+            proposal = null;
+            replacement.Text = reason.Text = changes.Text = "";
+            var attempt = generation + 1;
+            if (UsesWholeFile())
+            {
+                await RunAsync("準備本機全文改稿…", ct => GenerateWholeFileAsync(expectedHash, selectedMode, target, configured, ct), value =>
+                {
+                    batch = value;
+                    ShowBatch(true);
+                    message.Text = value.Changed.Length == 0 ? "全文處理完成；模型未提出修改。" : "全文建議已保存；尚未自動採用。";
+                }, ct => LoadWholeFileAsync(expectedHash, selectedMode, target, configured, ct, null));
+                return;
+            }
+            await RunAsync("準備本機改稿…", ct => {
+                progress.Value = 0; progress.Visibility = Visibility.Visible;
+                // Progress is integer arithmetic. For example, 3 of 8 done shows 37.
+                return worker.Request<RevisionResult>(new() { Kind = "document-revise", SourcePath = source, Position = position, Settings = configured, StructuredOutput = UsesStructured, RevisionMode = selectedMode, TargetLanguage = target, RevisionSourceFingerprint = expectedHash, RevisionOffset = offset, RevisionLength = length, RevisionExpectedText = expectedText, RevisionAttempt = attempt }, ct, value => progress.Value = 100 * value.Completed / value.Total, cancellationTimeout: TimeSpan.FromMinutes(5));
+            }, value => { proposal = value; replacement.Text = value.Proposal.Replacement; reason.Text = value.Proposal.Reason; var item = value.Proposal; changes.Text = item.Changed ? $"變動範圍：{item.Original[item.Before.Offset..(item.Before.Offset + item.Before.Length)]} → {item.Replacement[item.After.Offset..(item.After.Offset + item.After.Length)]}" : "模型未提出修改。"; message.Text = "請比較原意、金額與日期，再決定是否採用。"; });
+        }
+        async System.Threading.Tasks.Task<RevisionBatchOutput> GenerateWholeFileAsync(string expectedHash, string selectedMode, string target, Core.Settings? configured, System.Threading.CancellationToken ct)
+        {
+            progress.Value = 0; progress.Visibility = Visibility.Visible;
+            // The whole-file job answers with a receipt only. The suggestions themselves are read
+            // back from the saved batch in the next step.
+            var receipt = await worker.Request<RevisionBatchReceipt>(new() { Kind = "document-revise-all", SourcePath = source, Position = 0, Settings = configured, RevisionBatchWork = new(expectedHash, selectedMode, target, null) }, ct, value => progress.Value = 100 * value.Completed / value.Total, TimeSpan.FromHours(6), TimeSpan.FromMinutes(5));
+            // A receipt for a different source fingerprint means the file changed while the job
+            // ran. The result is rejected before anything is loaded.
+            if (receipt.Fingerprint != expectedHash) throw new InvalidDataException("全文改稿回應來源不符。");
+            var result = await LoadWholeFileAsync(expectedHash, selectedMode, target, configured, ct, receipt.ModelIdentity);
+            // The reloaded batch must match the receipt exactly (identity, totals, change count)
+            // and be fully completed. Otherwise it throws rather than showing a partial or stale
+            // batch.
+            if (result.Identity != receipt.Identity || result.Total != receipt.Total || result.Completed != receipt.Completed || result.Changed.Length != receipt.Changed || result.Completed != result.Total) throw new InvalidDataException("全文改稿紀錄與回應不符，請重新接續。");
+            return result;
+        }
+        var mainPanel = new StackPanel { Spacing = 10 };
+        var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
+        var suggestions = new ListView { Height = 170 };
+        void ResetAction()
+        {
+            if (running) return;
+            proposal = null;
+            replacement.Text = "";
+            reason.Text = "";
+            changes.Text = "";
+            UpdateActionButtons();
+        }
+        // Nothing is cleared while a run is active. The pending result still owns the batch.
+        void InvalidateBatch() { if (!running) { batch = null; ResetAction(); ShowBatch(false); } }
+        var generateButton = Button("生成改稿", async (_, _) => await GenerateAsync());
+        var refreshButton = Button("重新載入", async (_, _) => await LoadAsync());
+        var confirmButton = Button("採用目前項目", async (_, _) => await ActAsync("accept"));
+        var rejectButton = Button("這項不採用", (_, _) => {
+            // A single suggestion has nowhere to move to, so skipping leaves it as it is.
+            if (UsesWholeFile() && batch?.Changed.Length == 1 && proposal is not null) { message.Text = "只有這一項建議；可採用或保留未採用狀態。"; return; }
+            // Skipping in whole-file mode moves on to the next suggestion and wraps from last to
+            // first, for example index 2 of 3 to 0. Skipped items remain in the batch.
+            if (UsesWholeFile() && batch?.Changed.Length > 1 && proposal is not null) { var index = Array.FindIndex(batch.Changed, x => x.Source == proposal.Source); suggestions.SelectedIndex = (index + 1) % batch.Changed.Length; message.Text = "先看下一項；尚未採用的建議仍保留。"; return; }
+            // In selection scope, skipping only clears the on-screen proposal. The saved draft is
+            // not sent anything.
+            proposal = null;
+            replacement.Text = reason.Text = changes.Text = "";
+            message.Text = "未採用這次建議，已保存的草稿不變。";
+            UpdateActionButtons();
+        });
+        actions.Children.Add(rejectButton);
+        actions.Children.Add(confirmButton);
+        var removeButton = Button("移除已採用", async (_, _) => await ActAsync("remove"));
+        var undoButton = Button("恢復前版本", async (_, _) => await ActAsync("undo"));
+        var redoButton = Button("還原撤銷", async (_, _) => await ActAsync("redo"));
+        var exportButton = Button("另存整份改稿原文…", async (_, _) => await ActAsync("export"));
+        actions.Children.Add(generateButton);
+        actions.Children.Add(refreshButton);
+        mainPanel.Children.Add(actions);
+
+        var bulkConfirmation = new StackPanel { Visibility = Visibility.Collapsed, Spacing = 8 };
+        // The panel is hidden before the request goes out, so a second click cannot queue another
+        // bulk accept.
+        var confirmAllButton = Button("確認採用 0 處", async (_, _) => {
+            bulkConfirmation.Visibility = Visibility.Collapsed;
+            await ActAsync("accept-many");
+        });
+        // Selection changes are ignored while the list is being rebuilt or while a request is
+        // running.
+        suggestions.SelectionChanged += (_, _) => { if (!updatingSuggestions && !running && batch?.Changed.ElementAtOrDefault(suggestions.SelectedIndex) is { } item) { ShowProposal(item); UpdateActionButtons(); } };
+        bulkConfirmation.Children.Add(new TextBlock { TextWrapping = TextWrapping.Wrap, Text = "這會一次把所有目前建議採用到草稿，尚未寫回原檔。" });
+        bulkConfirmation.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, Children = { confirmAllButton, Button("取消", (_, _) => bulkConfirmation.Visibility = Visibility.Collapsed) } });
+        actions.Children.Add(Button("採用目前建議", (_, _) => {
+            bulkConfirmation.Visibility = Visibility.Visible;
+            // The count is read when the panel opens, so the confirmation shows how many items
+            // will be sent.
+            confirmAllButton.Content = $"確認採用 {BatchAliases().Length} 處";
+        }));
+        mainPanel.Children.Add(bulkConfirmation);
+        mainPanel.Children.Add(suggestions);
+        var accepted = new ListView { Height = 170 };
+        accepted.SelectionChanged += (_, _) => {
+            var item = snapshot?.Draft.Accepted.ElementAtOrDefault(accepted.SelectedIndex);
+            acceptedText.Visibility = item is null ? Visibility.Collapsed : Visibility.Visible;
+            acceptedText.Text = item is null ? "" : $"原文\n{item.Proposal.Original}\n\n採用文字\n{item.Proposal.Replacement}";
+            UpdateActionButtons();
+        };
+        acceptedText.MinHeight = 0;
+        acceptedText.MaxHeight = 130;
+        acceptedText.Visibility = Visibility.Collapsed;
+        mainPanel.Children.Add(new TextBlock { Text = "所有已採用建議", FontWeight = Microsoft.UI.Text.FontWeights.SemiBold });
+        mainPanel.Children.Add(accepted);
+        mainPanel.Children.Add(acceptedText);
+        var acceptedActions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
+        acceptedActions.Children.Add(removeButton);
+        acceptedActions.Children.Add(undoButton);
+        acceptedActions.Children.Add(redoButton);
+        acceptedActions.Children.Add(exportButton);
+        mainPanel.Children.Add(acceptedActions);
+        void UpdateActionButtons()
+        {
+            confirmButton.IsEnabled = !running && proposal is not null;
+            var acceptedItem = snapshot?.Draft.Accepted.ElementAtOrDefault(accepted.SelectedIndex);
+            removeButton.IsEnabled = !running && acceptedItem is not null;
+            undoButton.IsEnabled = !running && snapshot?.Draft.Undo.Length > 0;
+            redoButton.IsEnabled = !running && snapshot?.Draft.Redo.Length > 0;
+            // Export stays available whenever any history exists, including when everything
+            // accepted has since been undone or removed.
+            exportButton.IsEnabled = !running && (snapshot?.Draft.Accepted.Length ?? 0) + (snapshot?.Draft.Undo.Length ?? 0) + (snapshot?.Draft.Redo.Length ?? 0) > 0;
+            // The status line is taken to be the last TextBlock directly in the dialog's Grid. The
+            // checks run in order: conflict, then unparsed draft, then nothing accepted, then the
+            // count.
+            if (dialog.Content is Grid grid && grid.Children.OfType<TextBlock>().LastOrDefault() is { } status)
+                status.Text = "● " + (snapshot?.Draft.Conflict == true ? "檔案已更新；請重新接續草稿" : snapshot?.Draft.Parsed == false ? "本機文字草稿" : (snapshot?.Draft.Accepted.Length ?? 0) == 0 ? "尚未採用修改" : $"待確認修改 {snapshot?.Draft.Accepted.Length}");
+        }
+        async System.Threading.Tasks.Task LoadAsync()
+        {
+            if (running) return;
+            var whole = UsesWholeFile();
+            var selectedMode = new[] { "proofread", "polish", "translate" }[mode.SelectedIndex];
+            var target = selectedMode == "translate" ? language.Text.Trim() : "";
+            Core.Settings? configured = null;
+            if (whole)
+            {
+                try { configured = store.LoadSettings(); }
+                catch (Exception error) { message.Text = UiOperation.ErrorMessage(error); return; }
+            }
+            await RunAsync("正在載入保存的改稿草稿…", async ct =>
+            {
+                // The initial hit fingerprint is sent only on the first load. Later reloads just
+                // show the draft.
+                var value = await worker.Request<RevisionDraftReply>(new() { Kind = "document-revision-draft", SourcePath = source, Position = position, RevisionDraft = new("show", firstLoad ? initialHit?.Fingerprint : null) }, ct, null, TimeSpan.FromMinutes(5));
+                // The first load checks that the hit the dialog was opened with still matches the
+                // current draft fingerprint, position and text.
+                if (firstLoad && initialHit is not null) JalriZa.Core.OfficeRevisionSelection.ValidateHit(initialHit, value.Draft.Fingerprint, value.Position, value.Original);
+                RevisionBatchOutput? saved = null; string? warning = null;
+                if (whole)
+                {
+                    try { saved = await LoadWholeFileAsync(value.Draft.Fingerprint, selectedMode, target, configured, ct, null); }
+                    catch (OperationCanceledException) { throw; }
+                    catch (Exception error) { warning = "已載入草稿；讀取已保存建議未完成：" + UiOperation.ErrorMessage(error) + "。可按開始全文處理準備模型或接續。"; }
+                }
+                return (Value: value, Saved: saved, Warning: warning);
+            }, result => {
+                // This flag keeps the suggestions list's SelectionChanged from opening a proposal
+                // while ApplyDraft repopulates the list.
+                updatingSuggestions = true;
+                batch = result.Saved;
+                ApplyDraft(result.Value, true);
+                // The flag is cleared only after ApplyDraft has finished rebuilding the lists.
+                updatingSuggestions = false;
+                if (result.Warning is not null) message.Text = result.Warning;
+                ResetAction();
+            });
+        }
+        async System.Threading.Tasks.Task ActAsync(string action)
+        {
+            if (snapshot is null) return;
+            var state = snapshot.Draft;
+            var expected = accepted.SelectedIndex;
+            var selected = state.Accepted.ElementAtOrDefault(expected);
+            // The command carries the draft fingerprint and revision so stale decisions can be
+            // detected. Only the payload for the chosen action is filled in, and the others stay
+            // null.
+            var command = new RevisionDraftCommand(action, state.Fingerprint, state.Revision, action == "accept" ? proposal : null, action == "remove" && selected is not null ? RevisionDraftKey.From(selected) : null, action == "accept-many" ? BatchAliases() : null);
+            await RunAsync(action == "export" ? "另存整份改稿原文…" : "保存改稿決定…", ct => worker.Request<RevisionDraftReply>(new() { Kind = "document-revision-draft", SourcePath = source, Position = position, RevisionDraft = command }, ct, null, TimeSpan.FromMinutes(5)), value => ApplyDraft(value, false));
+        }
+        var content = new Grid { RowDefinitions = { new RowDefinition { Height = new GridLength(1, GridUnitType.Star) }, new RowDefinition { Height = new GridLength(1, GridUnitType.Star) }, new RowDefinition { Height = new GridLength(1, GridUnitType.Star) }, new RowDefinition { Height = GridLength.Auto } }, ColumnDefinitions = { new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) }, new ColumnDefinition { Width = new GridLength(2, GridUnitType.Star) } }, Width = 920, Height = 680 };
+        original.Visibility = Visibility.Visible;
+        edited.Visibility = Visibility.Visible;
+        edited.TextWrapping = TextWrapping.Wrap;
+        // Every action starts disabled until the first load reports a draft.
+        rejectButton.IsEnabled = confirmButton.IsEnabled = removeButton.IsEnabled = undoButton.IsEnabled = redoButton.IsEnabled = exportButton.IsEnabled = false;
+        Grid.SetColumnSpan(original, 2);
+        Grid.SetRowSpan(original, 2);
+        Grid.SetColumnSpan(edited, 2);
+        Grid.SetRow(edited, 2);
+        Grid.SetRowSpan(edited, 2);
+        Grid.SetColumnSpan(mainPanel, 2);
+        Grid.SetRow(mainPanel, 4);
+        content.Children.Add(original);
+        content.Children.Add(edited);
+        content.Children.Add(mainPanel);
+        void Select(Windows.System.VirtualKey key, bool forward)
+        {
+            var accelerator = new Microsoft.UI.Xaml.Input.KeyboardAccelerator { Key = key, Modifiers = Windows.System.VirtualKeyModifiers.Control };
+            // With a batch, navigation moves through batch items and wraps around. For example,
+            // Position 3 and Total 5 going forward gives (3+1+5)%5-1 = 3. Without a batch it moves
+            // through accepted items, and with nothing selected (-1) forward lands on 0. A count
+            // of zero does nothing.
+            accelerator.Invoked += (_, invokeArgs) => { invokeArgs.Handled = true; var count = batch?.Changed.Length ?? snapshot?.Draft.Accepted.Length ?? 0; if (count == 0) return; var index = forward ? ((batch?.Position ?? accepted.SelectedIndex + 1) % count) : (((batch?.Position ?? accepted.SelectedIndex + 1) - 1 + count) % count); if (batch is not null) suggestions.SelectedIndex = ((batch.Position + (forward ? 1 : -1) + batch.Total) % batch.Total) - 1; else accepted.SelectedIndex = index; }; dialog.KeyboardAccelerators.Add(accelerator);
+        }
+        Select(Windows.System.VirtualKey.Left, false);
+        Select(Windows.System.VirtualKey.Right, true);
+        // Closing cancels any pending request and marks the dialog closed, so late results can be
+        // ignored.
+        dialog.Closed += (_, _) => { closed = true; pending?.Cancel(); };
+        dialog.Content = content;
+        // Loading waits for Opened, so XamlRoot and the content tree exist before results are
+        // applied.
+        dialog.Opened += async (_, _) => await LoadAsync();
+        await dialog.ShowAsync();
+    }
+}
