@@ -113,10 +113,10 @@ public sealed class CaseReferenceStore(LocalStore store)
             project, hit.Fingerprint, hit.Position, token);
         // Kinds other than "pdf" and "image" are compared as "text".
         var kind = hit.Kind is "pdf" or "image" ? hit.Kind : "text";
-        // Hits from DarkKana plain-text extraction skip the page digest comparison. All other hits
+        // Hits from Legacy plain-text extraction skip the page digest comparison. All other hits
         // must carry the digest of the current unit text.
         if (unit.ExtractionVersion != hit.ExtractionVersion || unit.Kind != kind
-            || ((kind != "text" || hit.ExtractionVersion != TextExtractionVersion.DarkKana)
+            || ((kind != "text" || hit.ExtractionVersion != TextExtractionVersion.Legacy)
                 && hit.PageTextDigest != Digest(unit.Text)))
             throw new InvalidDataException("引用的辨識文字已改變，請重新選取。");
         var anchor = new CaseReferenceAnchor(hit.Fingerprint, unit.Kind,
@@ -162,13 +162,13 @@ public sealed class CaseReferenceStore(LocalStore store)
             // Re-putting an identical reference returns the same journal, which Update treats as a
             // no-op.
             if (previous == reference) return journal;
-            // The journal version becomes 3 if either anchor uses a non-DarkKana extraction.
+            // The journal version becomes 3 if either anchor uses a non-Legacy extraction.
             // Otherwise it becomes at least 2 when a PDF table is involved, and is unchanged in
             // the remaining cases.
             return journal with
             {
-                Version = reference.From.ExtractionVersion != TextExtractionVersion.DarkKana
-                    || reference.To.ExtractionVersion != TextExtractionVersion.DarkKana ? 3
+                Version = reference.From.ExtractionVersion != TextExtractionVersion.Legacy
+                    || reference.To.ExtractionVersion != TextExtractionVersion.Legacy ? 3
                     : reference.From.PdfTable != null || reference.To.PdfTable != null
                         ? Math.Max(2, journal.Version) : journal.Version,
                 Edits = journal.Edits.Take(journal.Cursor)
@@ -297,7 +297,7 @@ public sealed class CaseReferenceStore(LocalStore store)
             anchor = new CaseReferenceAnchor(unit.Fingerprint, unit.Kind,
                 Path.GetFileName(unit.Source), unit.Location, unit.Position,
                 hit.Offset, hit.Length, hit.Context, Digest(unit.Text),
-                null, reference, TextExtractionVersion.DarkKana);
+                null, reference, TextExtractionVersion.Legacy);
             anchor.Validate();
         }
         else anchor = await Capture(project, hit, token);

@@ -29,7 +29,7 @@ public static class Documents
         // Any hash difference rejects the file rather than applying stale offsets.
         if (coordinates is not null && Recovery.Hash(bytes) != coordinates.Fingerprint)
             throw new InvalidDataException("文字來源已變更，未套用舊遮蔽位置。");
-        var document = new TextDocument(bytes, Path.GetExtension(path), coordinates?.Version ?? TextExtractionVersion.Default);
+        var document = new TextDocument(bytes, Path.GetExtension(path), coordinates?.Version ?? TextExtractionVersion.Legacy);
         // A unit count that differs from the saved job means the extraction split the text
         // differently, so the stored positions would point at the wrong units.
         if (coordinates is not null && coordinates.Units is {} expected && document.Units.Count != expected)
@@ -351,7 +351,7 @@ public static class Documents
             ? throw new InvalidDataException("文字與 Office 文件上限 32 MB，請拆分或轉 PDF。")
             : new TextDocument(input, Path.GetExtension(source),
                 Path.GetExtension(source).Equals(".docx", StringComparison.OrdinalIgnoreCase)
-                    ? TextExtractionVersion.WordBodyChain : TextExtractionVersion.Default).ForRecovery();
+                    ? TextExtractionVersion.WordControlsV1 : TextExtractionVersion.Legacy).ForRecovery();
     private static async Task<ExportResult> CommitRestored(LocalStore store, bool enabled, string source,
         string sourceHash, string output, byte[] bytes, string? projectId, string? projectName, CancellationToken token)
     {

@@ -63,7 +63,7 @@ internal static class OfficeDocumentRenderer
         string? executable = null,
         Action<int, int>? progress = null,
         bool rebuild = false,
-        TextExtractionVersion version = TextExtractionVersion.Visual,
+        TextExtractionVersion version = TextExtractionVersion.Legacy,
         bool visualOnly = false)
     {
         token.ThrowIfCancellationRequested();
@@ -75,7 +75,7 @@ internal static class OfficeDocumentRenderer
         if (visualOnly) root = Path.Combine(root, "visual-only");
         if (!TextExtractionVersions.Supports(version, extension))
             throw new InvalidDataException("文字版本與預覽格式不符。");
-        if (version == TextExtractionVersion.VisualField)
+        if (version == TextExtractionVersion.PowerPointFieldsV1)
         {
             var prepared = PowerPointFieldPreparation.Create(source, token);
             var result = await RenderPrepared(

@@ -351,7 +351,7 @@ internal sealed class OfficeNativeSourceMap
         // only be reused against the same source that was verified.
         if (SourceFingerprint != Recovery.Hash(prepared.Data)) throw Invalid();
         var original = new TextDocument(source, "pptx",
-                TextExtractionVersion.FieldRevisionsOfficeNativeV2).Units
+                TextExtractionVersion.PowerPointFieldsV1).Units
             .Where(unit => unit.SourceKey != null).ToArray();
         // The newer extraction must yield the same keys, IDs and texts as the bound units; if any
         // differ, the stored geometry no longer fits.

@@ -7,4 +7,4 @@ namespace JalriZa.Engine;
 /// <summary>
 /// ExtractionVersion defaults to None when the caller does not give one.
 /// </summary>
-internal sealed record OfficeRenderedLayout(string Path,int Pages,string Fingerprint,OfficeNativeSourceMap SourceMap,TextExtractionVersion ExtractionVersion=TextExtractionVersion.None);
+internal sealed record OfficeRenderedLayout(string Path,int Pages,string Fingerprint,OfficeNativeSourceMap SourceMap,TextExtractionVersion ExtractionVersion=TextExtractionVersion.Legacy);

@@ -16,7 +16,7 @@ public static class OfficeRenderer
         var matches = JalriZa.Core.OfficeTextMatches.Locate(Pdfium.Text(path, page), marks);
         return new(bytes, matches);
     }
-    internal static TextDocument LoadForLayout(byte[] bytes, string source) => new(bytes, Path.GetExtension(source), TextExtractionVersion.UnicodeSurrogateCells);
+    internal static TextDocument LoadForLayout(byte[] bytes, string source) => new(bytes, Path.GetExtension(source), TextExtractionVersion.Legacy);
     public static bool Supports(string source) => BatchConversionFormat.SupportsOffice(source);
     public static string Executable => OfficeEngine.Executable;
     public static void ValidatePackage(byte[] bytes)

@@ -138,10 +138,10 @@ public static class OfficeReviewImport
         /// way Remember writes them.
         /// </summary>
         internal bool ValidVersion(string ext)
-            => Version == 1 && ExtractionVersion is null or TextExtractionVersion.PdfiumUserUnitV1
+            => Version == 1 && ExtractionVersion is null or TextExtractionVersion.Legacy
                 || (Version == 2
                     && ExtractionVersion is { } version
-                    && version != TextExtractionVersion.PdfiumUserUnitV1
+                    && version != TextExtractionVersion.Legacy
                     && TextExtractionVersions.Supports(version, ext));
     }
 
@@ -187,15 +187,15 @@ public static class OfficeReviewImport
             {
                 throw new InvalidDataException("工作副本與文字版本不符。");
             }
-            // PdfiumUserUnitV1 is stored as version 1 with a null extraction version. Any other
+            // Legacy is stored as version 1 with a null extraction version. Any other
             // version is stored as version 2 with the version written out.
             int receiptVersion = result.ExtractionVersion
-                == TextExtractionVersion.PdfiumUserUnitV1 ? 1 : 2;
+                == TextExtractionVersion.Legacy ? 1 : 2;
             LocalStore.Write(file, new Receipt(
                 receiptVersion,
                 result.SourceFingerprint, result.Fingerprint, result.Output,
                 result.Pages, source, result.ExtractionVersion
-                    != TextExtractionVersion.PdfiumUserUnitV1
+                    != TextExtractionVersion.Legacy
                     ? result.ExtractionVersion : null));
             return true;
         });
@@ -269,7 +269,7 @@ public static class OfficeReviewImport
             }
             var result = new OfficeReviewImportResult(candidate, hash, receipt.Fingerprint,
                 receipt.Pages, true, false, true, true,
-                receipt.ExtractionVersion ?? TextExtractionVersion.PdfiumUserUnitV1);
+                receipt.ExtractionVersion ?? TextExtractionVersion.Legacy);
             token.ThrowIfCancellationRequested();
             if (beforeRelink is not null)
             {

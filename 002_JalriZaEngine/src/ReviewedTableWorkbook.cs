@@ -66,7 +66,7 @@ public static class ReviewedTableWorkbook
         }
         var data = ExtractedTableWorkbook.ReviewedData(
             [.. selected.Select(i => tables[i - 1])], token);
-        var reviewed = new TextDocument(data, "xlsx", TextExtractionVersion.V1);
+        var reviewed = new TextDocument(data, "xlsx", TextExtractionVersion.Legacy);
         // Only recovery entries whose tokens occur in the exported tables are kept, e.g. 10
         // planned tokens with 3 present yields 3 entries.
         var pattern = RecoveryTokens.MatchingPattern(plan.Entries.Select(e => e.Token));

@@ -40,7 +40,7 @@ public sealed class RevisionBatchSession
         // The digest covers fingerprint, model identity, extraction version and every batch
         // prompt, so a change in any of them yields a different identity and a separate record
         // folder.
-        string fingerprintDigest = DocumentAssistanceProtocol.Digest(document.ExtractionVersion == TextExtractionVersion.LegacyV1
+        string fingerprintDigest = DocumentAssistanceProtocol.Digest(document.ExtractionVersion == TextExtractionVersion.Legacy
             ? Json.Encode(new { documentVersion = 1, fingerprint, model = modelIdentity,
                 batches = plan.Batches.Select(RevisionBatches.Prompt).ToArray() })
             : Json.Encode(new {

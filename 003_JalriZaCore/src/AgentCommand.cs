@@ -1,4 +1,3 @@
-using JalriZa.Core.Redaction;
 
 namespace JalriZa.Core;
 

@@ -161,8 +161,7 @@ public sealed class BatchProcessing
                 await flow.Analyze(job, pages, (done, total) => OnProgress((imageOffice ? 0.15 : 0) + (imageOffice ? 0.80 : 1) * done / Math.Max(1, total),
                     $"辨識進度 {done}／{total}"), stop.Token, false, page => OnProgress((imageOffice ? 0.15 : 0)
                     + (imageOffice ? 0.80 : 1) * Array.IndexOf(pages, page) / Math.Max(1, pages.Length),
-                    $"正在辨識 {Array.IndexOf(pages, page) + 1}／{pages.Length}"),
-                    convert: item.Conversion != null);
+                    $"正在辨識 {Array.IndexOf(pages, page) + 1}／{pages.Length}"));
             }
             stop.Token.ThrowIfCancellationRequested();
             var retry = job.Pages.Any(p => !p.Removed && AnalysisSelection.NeedsRetry(p));
@@ -189,7 +188,7 @@ public sealed class BatchProcessing
                         queue.BeginPublishing(ticket, item.Fingerprint, format.Key);
                         var exported = await worker.Request<BatchExportReply>(new("export", job.Source, Job: job), CancellationToken.None)
                             ?? throw new InvalidDataException("圖片工作副本匯出失敗。"); path = exported.Path; publishedPath = path;
-                        archive = await flow.RecordExport(job, path, CancellationToken.None, work.Lease, exported.Proof, kind: ExportCopyKind.Standard);
+                        archive = await flow.RecordExport(job, path, CancellationToken.None, work.Lease, exported.Proof, copyKind: ExportCopyKind.Standard);
                     }
                     else if (format.Transcript is { } transcriptType)
                     {
@@ -200,9 +199,9 @@ public sealed class BatchProcessing
                     }
                     else
                     {
-                        var exported = await worker.Request<BatchExportReply>(new("office-to-pdf", job.Source, Job: job, RequestedBatchPublication: ticket), stop.Token)
+                        var exported = await worker.Request<BatchExportReply>(new("office-to-pdf", job.Source, Job: job, BatchPublication: ticket), stop.Token)
                             ?? throw new InvalidDataException("Office 副本匯出失敗。"); path = exported.Path; publishedPath = path;
-                        archive = await flow.RecordExport(job, path, CancellationToken.None, work.Lease, exported.Proof, kind: ExportCopyKind.OfficePdf);
+                        archive = await flow.RecordExport(job, path, CancellationToken.None, work.Lease, exported.Proof, copyKind: ExportCopyKind.OfficePdf);
                     }
                     return new(retry, $"已另存{format.Title}，人工檢查狀態保留。" + archive.Warning, path);
                 }

@@ -9,8 +9,8 @@ namespace JalriZa.Core;
 
 /// <summary>A changed character range given as start and length.</summary>
 public record ComparisonInlineRange(int Location, int Length);
-/// <summary>Changed character ranges for both sides; Partial=true indicates the complete-range fallback was used.</summary>
-public record ComparisonInlineResult(ComparisonInlineRange[] Before, ComparisonInlineRange[] After, bool Partial, bool BreakChanged);
+/// <summary>Changed character ranges for both sides; Coarse=true indicates the complete-range fallback was used.</summary>
+public record ComparisonInlineResult(ComparisonInlineRange[] Before, ComparisonInlineRange[] After, bool Coarse, bool LineBreakChanged);
 /// <summary>Text joined from the units of one page and its mapped ranges; Truncated=true indicates the character limit was reached.</summary>
 public record ComparisonInlinePage(string Text, ComparisonInlineRange[] Ranges, bool Truncated);
 

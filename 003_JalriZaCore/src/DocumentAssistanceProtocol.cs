@@ -88,6 +88,34 @@ public static class DocumentAssistanceProtocol
     public const string ReviewNotice = "疑慮僅為本機模型提出的待核對候選；每批最多五項，未列出不代表沒有風險。引用已核對原文，但理由及法律效果仍須人工判斷，未驗證法條或裁判。";
     public static string Digest(string text) =>
         Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(text)));
+    /// <summary>
+    /// Accepts at most five points whose quote is a verbatim 4 to 180 character run of the named
+    /// passage; each becomes a hit on that passage's unit.
+    /// </summary>
+    public static AssistancePoint[] Validate(string result, AssistancePassage[] passages, AssistanceSnapshot snapshot)
+    {
+        static Exception Invalid() => new InvalidDataException("本機模型回應格式或引用無效。");
+        JsonElement[] items;
+        try
+        {
+            using var document = JsonDocument.Parse(result);
+            items = [.. document.RootElement.GetProperty("points").EnumerateArray().Select(e => e.Clone())];
+        }
+        catch (Exception e) when (e is JsonException or KeyNotFoundException or InvalidOperationException) { throw Invalid(); }
+        if (items.Length > 5) throw Invalid();
+        return [.. items.Select(item =>
+        {
+            string Field(string name) => item.ValueKind == JsonValueKind.Object && item.TryGetProperty(name, out var v)
+                && v.ValueKind == JsonValueKind.String ? v.GetString()! : throw Invalid();
+            var (quote, source, text) = (Field("quote"), Field("source"), Field("text"));
+            var passage = passages.FirstOrDefault(p => p.Id == source) ?? throw Invalid();
+            var index = passage.Text.IndexOf(quote, StringComparison.Ordinal);
+            if (index < 0 || new StringInfo(quote).LengthInTextElements is < 4 or > 180) throw Invalid();
+            return new AssistancePoint(text, quote, new CaseSearchHit(snapshot.Fingerprint, snapshot.Source, snapshot.Kind,
+                passage.Location, passage.Text, passage.Position, passage.Offset + index, quote.Length, passage.Digest, index,
+                null, null, snapshot.ExtractionVersion));
+        })];
+    }
     public static AssistanceSnapshot Create(string source, string fingerprint, string kind,
         AssistanceUnit[] units, int[] missing, CancellationToken token = default,
         TextExtractionVersion extractionVersion = TextExtractionVersion.Legacy)

@@ -259,7 +259,7 @@ public sealed class LocalStore
       return job;
     }
     // Formats without text extraction get version 0.
-    var extractionVersion = FolderDiscovery.SupportsText(source) ? TextCoordinateOwnership.Resolve(this, source, hash) : 0;
+    var extractionVersion = FolderDiscovery.SupportsText(source) ? TextCoordinateOwnership.Resolve(this, source, hash, null) : 0;
     if (expectedVersion.HasValue && expectedVersion != extractionVersion)
       throw new IOException("讀取期間文字版本已變更，未建立新工作。");
     var fresh = new Job

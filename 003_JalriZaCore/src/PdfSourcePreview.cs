@@ -42,9 +42,9 @@ public sealed class PdfSourcePreview : IDisposable
         try
         {
             var preview = await render(new WorkerRequest("pdf-markup-preview", source, 0,
-                OutputFile: path, RenderDpi: 1_600) with
+                Output: path, MaxEdge: 1_600) with
             {
-                Marking = new PdfMarkupRequest(draft.Fingerprint, [], null, draft.SourceEdits)
+                Markup = new PdfMarkupRequest(draft.Fingerprint, [], null, draft.SourceEdits)
             }, token);
             // The report must match the draft: same output path and page count, no added markup,
             // one change per non-deleted edit, and at least as many removals as deletions.

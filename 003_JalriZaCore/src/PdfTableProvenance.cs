@@ -35,6 +35,17 @@ public static class PdfTableProvenance
         return table?.Cells?.Count(cell => cell.Source == null) ?? 0;
     }
 
+    /// <summary>
+    /// True when the table's cells came from OCR rather than from the PDF's own text.
+    /// </summary>
+    public static bool Validate(ExtractedTable table, PdfTableCellSource[] sources)
+    {
+        if (table?.Cells is null || sources is null || sources.Length != table.Cells.Length || sources.Any(s => s?.FragmentIDs is null))
+            throw new InvalidDataException("PDF表格來源不符。");
+        // The callers then require every fragment ID to carry the prefix this answer implies.
+        return sources.Any(IsOcr);
+    }
+
     public static bool IsOcr(PdfTableCellSource source)
     {
         return source?.FragmentIDs?.Any(id => id?.StartsWith("ocr:", StringComparison.Ordinal) == true) == true;

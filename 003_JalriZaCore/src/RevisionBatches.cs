@@ -246,7 +246,7 @@ public sealed record RevisionBatchManifest(int Version, string Identity, string 
                 manifest.Count < 1)
                 throw new InvalidDataException("分批改稿清單與來源不符，未建立不同版本的工作。");
             versions.Add(manifest.Version == 1 ? TextExtractionVersion.Legacy
-                : manifest.Version == 2 ? TextExtractionVersion.Searchable : TextExtractionVersion.SearchableV2);
+                : manifest.Version == 2 ? TextExtractionVersion.WordControlsV1 : TextExtractionVersion.PowerPointFieldsV1);
         }
         return versions;
     }

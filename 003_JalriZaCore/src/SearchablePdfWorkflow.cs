@@ -84,7 +84,7 @@ public sealed class SearchablePdfWorkflow {
             // gives 10 × 90 + 120 = 1020 seconds.
             var fullPageTimeout = TimeSpan.FromSeconds(outputPageCount * (double)(settings.PageTimeoutSeconds + 30) + 120d);
             var worker = await this.worker.Request<SearchablePdfResult>(new(
-                "searchable-pdf", source, Settings: settings, OutputPath: result, Job: job, RenderDpi: 1600), token, progress,
+                "searchable-pdf", source, Settings: settings, Output: result, Job: job, MaxEdge: 1600), token, progress,
                 fullPageTimeout, TimeSpan.FromSeconds(Math.Max(120, settings.PageTimeoutSeconds + 30)));
             // The worker's reply is checked before anything is saved: same output path, page count
             // matching the selection, file present, no negative omitted count, unchanged proof for

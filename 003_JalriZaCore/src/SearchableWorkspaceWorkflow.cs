@@ -86,8 +86,8 @@ public sealed class SearchableWorkspaceWorkflow(LocalStore store, WorkerClient w
         new Licensing(store).Require(new(count, 0, 0, "pdf"));
         var response = await worker.Request<PDFWorkspaceExportResult>(new(split
             ? "workspace-searchable-split" : "workspace-searchable-extract", source, Settings: settings,
-            Output: destination, Job: job, EndPage: 1600, PageIDs: [.. selection.PageIDs],
-            PageArrangement: arrangement.Plan, ExpectedArrangementRevision: selection.Revision), token, progress,
+            Output: destination, Job: job, MaxEdge: 1600, Pages: [.. selection.PageIDs],
+            Arrangement: arrangement.Plan, ArrangementRevision: selection.Revision), token, progress,
             TimeSpan.FromSeconds(3600.0 + (double)count * (settings.PageTimeoutSeconds + 30)),
             TimeSpan.FromSeconds((long)Math.Max(120, settings.PageTimeoutSeconds + 30)));
         // Expected file names are checked in order, with the selected pages first.

@@ -60,15 +60,14 @@ public sealed record TableSessionExtraction(
             SelectedCell = SelectedCell,
             Zoom = Zoom,
             OutputMode = OutputMode,
+            // Set in the with-expression, so these fields are assigned on the copy, not the state
+            // passed in.
+            ChangedTables = ChangedTables?.ToArray(),
+            UnmatchedIncluded = UnmatchedIncluded,
+            // Clearing the history keeps a restored state from carrying entries of other restore
+            // points.
+            ExtractionHistory = null,
         };
-
-        // Set after the with-expression, so these fields are assigned on the copy, not the state
-        // passed in.
-        result.ChangedTables = ChangedTables?.ToArray();
-        result.UnmatchedIncluded = UnmatchedIncluded;
-        // Clearing the history keeps a restored state from carrying entries of other restore
-        // points.
-        result.ExtractionHistory = null;
         return result;
     }
 

@@ -59,7 +59,7 @@ internal static class TextCoordinateConfiguration
     /// Accepts only a bare string or a format-1 object with a known version name and a string
     /// value; anything else throws rather than guessing.
     /// </summary>
-    internal static (string, TextExtractionVersion) Decode(JsonElement item)
+    internal static (string Kind, TextExtractionVersion Version) Decode(JsonElement item)
     {
         if (item.ValueKind == JsonValueKind.String)
             return (item.GetString() ?? "", TextExtractionVersion.Legacy);

@@ -7,5 +7,7 @@ public enum TextExtractionVersion
 {
     Legacy,
     WordControlsV1,
-    PowerPointFieldsV1
+    PowerPointFieldsV1,
+    // No saved text coordinates: a draft made before coordinates were recorded.
+    Unknown
 }

@@ -106,7 +106,7 @@ public sealed class PdfTranscriptWorkflow(LocalStore store, WorkerClient worker)
                 try
                 {
                     ExportArchiveCompletion archive = await new Workflow(store, worker).RecordExport(
-                        job, destination, token, work.Lease, proof, kind: kind);
+                        job, destination, token, work.Lease, proof, copyKind: kind);
                     return new(destination, pages, archive);
                 }
                 catch { File.Delete(destination); throw; }
