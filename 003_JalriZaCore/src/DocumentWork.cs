@@ -72,8 +72,11 @@ public sealed class DocumentWorkScope : IDisposable
     private readonly bool owns;
     public DocumentWorkLease Lease { get; }
     public LocalStore Store { get; }
+    /// <summary>The fingerprint the work was begun for.</summary>
+    public string Hash { get; }
     internal DocumentWorkScope(LocalStore store, string fingerprint, DocumentWorkLease lease)
     {
+        Hash = fingerprint;
         // A lease is disposed here only if this scope created it. A lease passed in stays with its
         // caller.
         owns = lease is null; Lease = lease ?? new DocumentWorkLease(store.Root, fingerprint);

@@ -6,6 +6,8 @@ namespace JalriZa.Core;
 public record PdfPageArrangement(string Fingerprint, int PageCount, PdfPageArrangementItem[] Pages,
                                   int Version = 1)
 {
+    /// <summary>The page identity (SourcePage) at a zero-based plan position.</summary>
+    public int PageNumber(int index) => Pages[index].SourcePage;
     /// <summary>保留原頁可套用 90 度旋轉；插入頁使用明講的頁面大小。</summary>
     public void Validate()
     {

@@ -65,7 +65,7 @@ public static class OfficeRevisionSelection
         return(results.ToArray(),false);
     }
     public static string PageText(IReadOnlyList<TextLine>lines)=>string.Join('\n',lines.Select(l=>l.Text));
-    public static (OfficeRevisionSpan,Box[])Pick(IReadOnlyList<TextLine>lines,int page,Box area)
+    public static (OfficeRevisionSpan Span,Box[] Selected)Pick(IReadOnlyList<TextLine>lines,int page,Box area)
     {
         static bool Touches(Box s,Box t)=>s.X<t.X+t.Width&&t.X<s.X+s.Width&&s.Y<t.Y+t.Height&&t.Y<s.Y+s.Height;
         if(page<0||!area.Valid)throw new InvalidDataException("選取頁面或範圍無效。");

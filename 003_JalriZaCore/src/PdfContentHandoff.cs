@@ -141,4 +141,11 @@ public static class PdfContentHandoff {
     }
 }
 /// <summary>Stable object identity for one selectable browser text run.</summary>
-public sealed record PdfContentTextTarget(string Fingerprint, int Page, int Object, string Text);
+public sealed record PdfContentTextTarget(string Fingerprint, int Page, int Object, string Text) {
+    /// <summary>A text object with no characters; it keeps its slot but cannot be edited.</summary>
+    [JsonIgnore] public bool Empty => string.IsNullOrEmpty(Text);
+    public bool Hidden { get; init; }
+    public bool Invisible { get; init; }
+    public bool OffPage { get; init; }
+    public bool Uncertain { get; init; }
+}

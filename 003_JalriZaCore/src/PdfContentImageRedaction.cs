@@ -21,6 +21,13 @@ public sealed record PdfImageTransform(float A, float B, float C, float D, float
 
 public sealed record PdfContentImageTarget(
     string Fingerprint, int Page, int Object, uint PixelWidth, uint PixelHeight, PdfImageTransform Transform,
-    Box Bounds, string MoveIssue, string ReplaceIssue);
+    Box Bounds, string MoveIssue, string ReplaceIssue) {
+    /// <summary>SHA-256 of the raw (still encoded) image stream.</summary>
+    public string? ContentFingerprint { get; init; }
+    /// <summary>Names this placement by content and its order among same-content images on the page.</summary>
+    public string? OccurrenceFingerprint { get; init; }
+    public string? ColorspaceKind { get; init; }
+    public int RawBitsPerComponent { get; init; }
+}
 
 public sealed record PdfContentImageInventory(int Pages, PdfContentImageTarget[] Images, int OtherObjects);

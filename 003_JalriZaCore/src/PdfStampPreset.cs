@@ -41,4 +41,18 @@ public sealed record PdfStampPreset(
             (!partial && names.Length != Members.Length))
             throw Invalid();
     }
+
+    /// <summary>Decodes one preset; a partial object may leave out members, and one without an id gets a new one.</summary>
+    public static PdfStampPreset Decode(string text, bool partial)
+    {
+        using (var document = JsonDocument.Parse(text)) CheckObject(document.RootElement, partial);
+        var preset = Json.Decode<PdfStampPreset>(text);
+        if (preset.Id is null && partial) preset = preset with { Id = Guid.NewGuid().ToString() };
+        preset.Validate();
+        return preset;
+    }
+
+    /// <summary>A stamp annotation from this preset centred on the page point, kept inside the page bounds.</summary>
+    public PdfMarkupItem Place(int page, double[] point, double[] bounds) =>
+        PdfReviewInteraction.Place("stamp", page, point, bounds, Color, Opacity, Width, null, "", Stamp, StampText, Size);
 }
