@@ -36,9 +36,9 @@ public static class AssembledDocumentWorkflow
         // it was requested and is not empty, so a split yields one or two parts.
         if(selection!=null){var partition=selection.PartitionForWork(state);selections=new(){partition.Selected};if(includeRemainder&&partition.Remaining.Length>0)selections.Add(partition.Remaining);}
         var chosen=selections.SelectMany(p=>p).Select(p=>p.SourcePage).ToHashSet(); var priorJob=work.Store.Load(hash); string priorText=Json.Encode(priorJob);
-        var context=CopiedPageAssets.TargetContext(work.Store,hash);var project=context.ProjectID==null?null:new Projects(work.Store).Snapshot().Single(p=>p.Id==context.ProjectID);
+        var context=CopiedPageAssets.TargetContext(work.Store,hash);var project=context.ProjectId==null?null:new Projects(work.Store).Snapshot().Single(p=>p.Id==context.ProjectId);
         var archiveEnabled=(store.LoadSettings().ArchiveExports??true);
-        var settings=priorJob?.AnalysisSettings??store.LoadSettings(),outlines=new DocumentOutlineStore(Path.Combine(store.Root,"Outlines")); string outlineBefore=Json.Encode(outlines.Load(hash,count));
+        var settings=priorJob?.AnalysisSettings??store.LoadSettings();var outlines=new DocumentOutlineStore(Path.Combine(store.Root,"Outlines")); string outlineBefore=Json.Encode(outlines.Load(hash,count));
         var assets=new PageTransferStore(store.Root);
         // Bundle pages come back in arrangement order, so zipping them with the arranged pages
         // that were chosen pairs each page with its snapshot. The count check that follows
@@ -87,7 +87,7 @@ public static class AssembledDocumentWorkflow
         // That covers the source fingerprint, page arrangement, prior job, case context revision
         // and outline. Any change means the decisions no longer match what was staged, so nothing
         // is committed.
-        if(await LocalStore.Fingerprint(source,token)!=hash||Json.Encode(plans.Load(hash,count))!=Json.Encode(state)||Json.Encode(work.Store.Load(hash))!=priorText||CopiedPageAssets.TargetContext(work.Store,hash).Revision!=context.Revision||Json.Encode(outlines.Load(hash,count))!=outlineBefore)throw new IOException("來源文件、人工決定、案件或目錄已變更，未建立新工作。");
+        if(await LocalStore.Fingerprint(source,token)!=hash||Json.Encode(plans.Load(hash,count))!=Json.Encode(state)||Json.Encode(work.Store.Load(hash))!=priorText||CopiedPageAssets.TargetContext(work.Store,hash).Context!=context.Context||Json.Encode(outlines.Load(hash,count))!=outlineBefore)throw new IOException("來源文件、人工決定、案件或目錄已變更，未建立新工作。");
         progress?.Invoke("保存可接續工作",0,1);
         // The source fingerprint is checked once more inside the commit callback. This catches a
         // source change that happens between the check above and the actual write.

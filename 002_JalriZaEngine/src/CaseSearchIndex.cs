@@ -373,7 +373,7 @@ public sealed class CaseSearchIndex
         if (TextDocument.Supports(source))
         {
             kind = Path.GetExtension(source).TrimStart('.').ToLowerInvariant();
-            foreach (var unit in Documents.LoadText(source, job != null ? TextCoordinateContext.For(job) : new(hash, version ?? 0)).Units)
+            foreach (var unit in Documents.LoadText(source, job != null ? TextCoordinateContext.For(job) : new(hash, version ?? 0, null)).Units)
                 Add(unit.Id, unit.Location + (unit.VisibilityHint == null ? "" : " · " + unit.VisibilityHint),
                     unit.Text, unit.SourceKey);
         }

@@ -192,7 +192,7 @@ public static class Documents
                         List<BatesStamp>? markers = markings is null
                             ? stamp is null ? null : [stamp]
                             : PageMarkingRenderer.Paint(page, item.ClockwiseDegrees, markings, number, arrangement.Pages.Length);
-                        raster.Add(page, clockwise: item.ClockwiseDegrees, overlays: markers);
+                        raster.Add(page, clockwiseDegrees: item.ClockwiseDegrees, bands: markers);
                     }
                 }
                 raster.Finish();
@@ -241,7 +241,7 @@ public static class Documents
             // proof, so a later bundle cannot treat them as the job's export.
             var committedProof = selection is null ? arrangement?.Proof ?? ExportProof.Capture(job, store) : null;
             var committedNumberLabel = numbering?.Label(0);
-            return new ExportResult(committedOutput, committedRecovery, ExportProof: committedProof, NumberLabel: committedNumberLabel);
+            return new ExportResult(committedOutput, committedRecovery, Proof: committedProof, FirstLabel: committedNumberLabel);
         }
         finally
         { if (File.Exists(tmp)) File.Delete(tmp); }
@@ -365,7 +365,7 @@ public static class Documents
             DateTimeOffset.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture),
             Path.GetFullPath(source), sourceHash, projectId, projectName, Path.GetFullPath(output), Recovery.Hash(bytes), bytes.LongLength,
             "restored", "notApplicable", null)));
-        return new ExportResult(output, ArchiveRecord: archive);
+        return new ExportResult(output, Archive: archive);
     }
 
     public static async Task<string> Markdown(Job job, string? output, CancellationToken token,
@@ -689,7 +689,7 @@ public static class Documents
                 if (folder) Directory.Move(stage, output); else File.Move(stage, output);
                 published = true;
                 return true;
-            }, ref changed);
+            }, out changed);
             return output;
         }
         catch { if (published) { if (folder) Directory.Delete(output, true); else File.Delete(output); } throw; }

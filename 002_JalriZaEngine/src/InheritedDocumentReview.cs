@@ -115,10 +115,10 @@ public static class InheritedDocumentReview
             // 手動標記沒有人物群組，保留時不得自動套用既有單一群組角色。
             if (role.Length > 0 && m.Kind != "manual") result.GroupRoles[group] = role;
             replayed.Add(new Mask(m.Id, new Box(m.Bounds.X, m.Bounds.Y, m.Bounds.Width, m.Bounds.Height),
-                m.Kind, m.OriginalText ?? "", "inherited", m.Enabled, ProjectPersonId: personId,
-                Replacement: m.Replacement, OriginalTextValue: original,
-                GroupKey: m.Kind == "manual" ? null : group, RejectedState: rejected,
-                InheritedData: new InheritedMaskData(m.Padding, m.Reason, m.Context)));
+                m.Kind, m.OriginalText ?? "", "inherited", m.Enabled, Identity: personId,
+                Replacement: m.Replacement, Canonical: original,
+                GroupKey: m.Kind == "manual" ? null : group, IdentityState: rejected,
+                Inherited: new InheritedMaskData(m.Padding, m.Reason, m.Context)));
             }
             foreach (var issue in copied.Issues)
                 if (!Guid.TryParseExact(issue.Id, "D", out _) || !issues.Add(issue.Id))
@@ -134,7 +134,7 @@ public static class InheritedDocumentReview
             new Box(i.Bounds.X, i.Bounds.Y, i.Bounds.Width, i.Bounds.Height), i.Text,
             i.Reason, i.Resolution, i.Kind)).ToList();
             result.Pages.Add(new PageState(copied.SourcePage, replayed, copied.Analyzed,
-                copied.Reviewed, copied.Removed, null, null, TextLines: importedLines, null,
+                copied.Reviewed, copied.Removed, null, null, Lines: importedLines, null,
                 // 未分析或仍有待處理失敗提醒的頁面保留失敗狀態。
                 !copied.Analyzed ||
                 replayedIssues.Any(i => i.Kind == "processingFailure" && i.Resolution == "pending"),

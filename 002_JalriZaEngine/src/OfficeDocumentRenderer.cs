@@ -302,7 +302,7 @@ internal static class OfficeDocumentRenderer
             var info = Pdfium.Info(pdf);
             if (info.Pages > 2000) throw new InvalidDataException("Office 預覽超過 2000 頁。");
             var fingerprint = await OfficeRevisionWorker.Hash(pdf, token);
-            return new OfficeRenderedLayout(pdf, info.Pages, fingerprint);
+            return new OfficeRenderedLayout(pdf, info.Pages, fingerprint, null);
         }
         var hash = Recovery.Hash(source);
         Directory.CreateDirectory(root);

@@ -105,7 +105,7 @@ internal static class OfficeMeasuredTablePreview
         var geometry = PowerPointTableGeometry.Read(layer, token);
         var authored = baseline.AuthoredGeometry.Tables.Single();
         var normalized = geometry.Tables.Single();
-        var plan = PowerPointIsolatedLayer.Plan(new PowerPointPreparedPreview(layer.Data,layer.SourceFingerprint,layer.PreparedFingerprint,layer.Paragraphs),0,token,[]);
+        var plan = PowerPointIsolatedLayer.Plan(new PowerPointPreparedPreview(layer.Data,layer.SourceFingerprint,layer.PreparedFingerprint,layer.Paragraphs),0,token,new HashSet<uint>());
         var width = plan.Width; var height = plan.Height;
         var matrix = TableOrientation(authored, normalized, height);
         // Re-renders each PDF through one identity layer at the slide size, so all three share the

@@ -5,6 +5,6 @@ using SkiaSharp;
 namespace JalriZa.Engine;
 
 /// <summary>
-/// ExtractionVersion defaults to None when the caller does not give one.
+/// ExtractionVersion defaults to Legacy when the caller does not give one.
 /// </summary>
-internal sealed record OfficeRenderedLayout(string Path,int Pages,string Fingerprint,OfficeNativeSourceMap SourceMap,TextExtractionVersion ExtractionVersion=TextExtractionVersion.Legacy);
+internal sealed record OfficeRenderedLayout(string Path,int Pages,string Fingerprint,OfficeNativeSourceMap? SourceMap,TextExtractionVersion ExtractionVersion=TextExtractionVersion.Legacy);

@@ -4,6 +4,7 @@ using System.Security.Cryptography;
 using System.IO.Compression;
 using System.Text.RegularExpressions;
 using System.Xml;
+using System.Security;
 
 namespace JalriZa.Engine;
 
@@ -42,6 +43,47 @@ public static class OfficeRenderer
             }
         }
     }
+    /// <summary>
+    /// Converts one Office copy to PDF with LibreOffice and returns the PDF, kept in directory as
+    /// "hash-extension-vN.pdf" beside the font-cache the run fills. Layout version 2 renders a
+    /// PowerPoint copy with its list numbers and table styles prepared as PowerPoint shows them;
+    /// version 1 renders the bytes as given. Cached-only callers never start a render.
+    /// </summary>
+    internal static async Task<string> Render(byte[] bytes, string extension, string directory, CancellationToken token, string? executable = null, int layoutVersion = OfficePreviewCache.CurrentLayoutVersion, bool cachedOnly = false)
+    {
+        token.ThrowIfCancellationRequested();
+        bytes = (byte[])bytes.Clone();
+        extension = extension.TrimStart('.').ToLowerInvariant();
+        ValidatePackage(bytes);
+        Directory.CreateDirectory(directory);
+        var pdf = Path.Combine(directory, Recovery.Hash(bytes) + "-" + extension + "-v" + layoutVersion + ".pdf");
+        if (File.Exists(pdf)) return pdf;
+        if (cachedOnly) throw new InvalidDataException("Office 預覽暫存不完整，請重新建立預覽。");
+        var program = executable ?? Executable ?? throw new InvalidOperationException("找不到 Office 排版引擎，請先完成 Office 引擎設定。");
+        if (extension == "pptx" && layoutVersion >= 2) bytes = PowerPointTextFlow.PrepareNumberedPreview(bytes, token);
+        var work = Path.Combine(directory, ".render-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(work);
+        if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(work, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        try
+        {
+            var input = Path.Combine(work, "document." + extension);
+            await File.WriteAllBytesAsync(input, bytes, token);
+            // The private profile keeps runs apart; fontconfig writes its cache next to the PDF.
+            var fonts = Path.Combine(work, "fonts.conf");
+            await File.WriteAllTextAsync(fonts, "<?xml version=\"1.0\"?><fontconfig><cachedir>" + SecurityElement.Escape(Path.Combine(Path.GetFullPath(directory), "font-cache")) +
+                "</cachedir><include ignore_missing=\"yes\">/etc/fonts/fonts.conf</include></fontconfig>", token);
+            List<string> arguments = ["-env:UserInstallation=" + new Uri(Path.Combine(Path.GetFullPath(work), "profile") + Path.DirectorySeparatorChar).AbsoluteUri,
+                "--headless", "--norestore", "--convert-to", "pdf", "--outdir", work, input];
+            if (OperatingSystem.IsMacOS()) { arguments.InsertRange(0, ["-p", MacSandboxProfile, program]); program = "/usr/bin/sandbox-exec"; }
+            await ChildProcess.Run(program, arguments, "", TimeSpan.FromSeconds(180), token, environment: new Dictionary<string, string> { ["FONTCONFIG_FILE"] = fonts });
+            var output = Path.Combine(work, "document.pdf");
+            if (!File.Exists(output)) throw new InvalidDataException("Office 排版引擎沒有產生 PDF。");
+            // A concurrent render of the same bytes may have published first; its PDF is kept.
+            try { File.Move(output, pdf); } catch (IOException) when (File.Exists(pdf)) { }
+            return pdf;
+        }
+        finally { Directory.Delete(work, true); }
+    }
     public static async Task<OfficeLayout> Preview(string source, Job? job, CancellationToken token, Action<WorkerProgress>? progress = null, bool rebuild = false)
     {
         static WorkerProgress C(string s, int d, int t, long q) => new(s, d, t, q);
@@ -53,7 +95,7 @@ public static class OfficeRenderer
         var extractionVersion=job?.ExtractionVersion??TextCoordinateOwnership.Resolve(store,source,current,store.Load(current));
         if(job!=null){if(Convert.ToHexStringLower(SHA256.HashData(bytes))!=job.Fingerprint)throw new InvalidDataException("原件已變更，請重新開啟文件後預覽。");var document=Documents.ReadText(bytes,source,TextCoordinateContext.For(job));var plan=new ReplacementPlan(job,new LocalStore());var changes=OutputPreview.OfficeChanges(document,job,plan);bytes=document.Write(changes,false);modifierWork=plan.Entries.Select(e=>e.Token).Concat(changes.Values.SelectMany(v=>v).Select(e=>e.Replacement)).Distinct().ToArray();}
         Progress(job==null?"準備原始文件預覽":"準備遮蔽結果預覽",0,0);
-        var rendered=await OfficeDocumentRenderer.Render(bytes,Path.GetExtension(source),Path.Combine(store.Root,"office-layouts"),token,progress:(d,t)=>Progress("排版與校對文件",d,t+1),refresh:rebuild&&(job==null||Recovery.Hash(bytes)!=current),coordinateVersion:extractionVersion);
+        var rendered=await OfficeDocumentRenderer.Render(bytes,Path.GetExtension(source),Path.Combine(store.Root,"office-layouts"),token,progress:(d,t)=>Progress("排版與校對文件",d,t+1),rebuild:rebuild&&(job==null||Recovery.Hash(bytes)!=current),version:extractionVersion);
         Progress("",1,1);return new(rendered.Path,rendered.Pages,modifierWork,current,rendered.Fingerprint);
     }
 }

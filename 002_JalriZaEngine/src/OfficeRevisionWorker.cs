@@ -114,14 +114,14 @@ public static class OfficeRevisionWorker
                 var candidates = OfficePageText.EdgeCandidates(lines, token);
                 hidden = document.PageMargins.Observed(
                     page, info.Pages, destinations,
-                    candidates.Header, candidates.Footer, token);
+                    candidates.Top, candidates.Bottom, token);
             }
             if (indexed > 2_000_000)
                 throw new InvalidDataException("文件文字量超過定位上限。");
             pages.Add(text);
             var classified = OfficePageText.BodyLines(lines,
-                [.. headerEdges, .. margins.Header, .. hidden.Header],
-                [.. footerEdges, .. margins.Footer, .. hidden.Footer], token);
+                [.. headerEdges, .. margins.Headers, .. hidden.Header],
+                [.. footerEdges, .. margins.Footers, .. hidden.Footer], token);
             bodyLines.Add(classified);
             body.Add(OfficeRevisionSelection.PageText(classified));
             // The selection uses the unclassified lines, so offsets into the page text line up

@@ -69,7 +69,7 @@ public static class PDFPageTransfer
                 // masks are grouped by a digest of their review key, so equal keys land in one
                 // group across pages.
                 string group = m.GroupKey is null && m.Identity is not null ? m.Identity : "group:" + PageTransferStore.Digest(Encoding.UTF8.GetBytes(Review.Key(m)));
-                return new PageTransferMask(m.Id, PageTransferBounds.From(m.Bounds), m.Kind, m.Inherited?.Reason ?? m.Origin, m.Enabled, RasterPdf.Margin(m), replacement?.For(m), m.Text, m.Inherited?.Context, role, group, copiedIdentity?.Id); })];
+                return new PageTransferMask(m.Id, PageTransferBounds.From(m.Bounds), m.Kind, m.Inherited?.Reason ?? m.Origin, m.Enabled, RasterPdf.Margin(m), replacement?.For(m, false), m.Text, m.Inherited?.Context, role, group, copiedIdentity?.Id); })];
             using LimitedPdfStream stream = new(); Pdfium.CopyPages(new[] { (source, new[] { page }) }, stream, token, layers);
             byte[] pdf = stream.ToArray();
             DocumentOutline groupOutline = copyOutline.Remapped([page], fingerprint); OutlineItem[] outlineEntries = groupOutline.Entries;

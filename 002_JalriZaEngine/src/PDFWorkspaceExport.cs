@@ -76,7 +76,7 @@ public static class PDFWorkspaceExport {
                     var searchable = await SearchablePdf.Convert(source, hash, job, recognize, Path.Combine(stage,part.NameValue),(done,_)=>pageProgress?.Invoke(offset + done, selectedPages), null, token, selected); if (searchable.Proof is not null) throw new InvalidDataException("選頁輸出不能冒充完整文件交付。"); partPath = searchable.Output; reports.Add(searchable with { Output = Path.Combine(destination, part.NameValue) });
                 }
                 else {
-                    var exported=await Documents.Export(job,Path.Combine(stage,part.NameValue),null,token, selected:selected); if (exported.Proof is not null || exported.RecoveryPath is not null) throw new InvalidDataException("選頁輸出不能冒充完整文件交付。"); partPath = exported.Path; pageProgress?.Invoke(offset + part.Pages.Length, selectedPages);
+                    var exported=await Documents.Export(job,Path.Combine(stage,part.NameValue),null,token, selection:selected); if (exported.Proof is not null || exported.RecoveryPath is not null) throw new InvalidDataException("選頁輸出不能冒充完整文件交付。"); partPath = exported.Path; pageProgress?.Invoke(offset + part.Pages.Length, selectedPages);
                 }
                 completedPages += part.Pages.Length;
                 outputs.Add(new(part.NameValue, await LocalStore.Fingerprint(partPath, token), part.Pages.Select(p => new WorkspaceExportPage(p.SourcePage, p.ClockwiseDegrees, p.Copied?.Occurrence, p.Copied?.Snapshot)).ToArray()));

@@ -44,7 +44,7 @@ public static class PageArrangementPreview
          if (job != null && !rawPreview) {
             var plan = new ReplacementPlan(job, work.Store);
             Imaging.Paint(raster, job.Pages[page],
-               m => plan.For(m, false), scale: 1);
+               m => plan.For(m, false), marginScale: 1);
          }
       }
       token.ThrowIfCancellationRequested(); copies?.ValidateCurrent(token);

@@ -40,7 +40,7 @@ public static class PageArrangementSession
             "save" => await pageStore.Save(source, plan ?? throw new InvalidDataException("缺少頁面安排。"), revision.Value, token, use.Lease),
             "undo" or "redo" => await pageStore.Step(source, full, pages, revision.Value, action == "redo", token, use.Lease),
             "create-work" => await AssembledDocumentWorkflow.Create(source, state.Revision, Documents.OutputName(source, "_接續工作",
-                null, Path.GetDirectoryName(Path.GetFullPath(source))), use.Store, token, use.Lease, directorySource: null,
+                null, Path.GetDirectoryName(Path.GetFullPath(source))), use.Store, token, use.Lease,
                 progress: (stage, done, total) => progress?.Invoke(new(stage, done, total, done))),
             "export" => await ExportOriginal(source, state.Plan, use.Store, use.Lease, token),
             _ => state
@@ -81,7 +81,7 @@ public static class PageArrangementSession
                 DateTimeOffset.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture),
                 Path.GetFullPath(source), plan.Fingerprint, current?.Id, current?.Name, Path.GetFullPath(output),
                 await LocalStore.Fingerprint(output), new FileInfo(output).Length, "original", "notApplicable",
-                lineage: lineage);
+                null, PageLineage: lineage);
         });
         // The result states that no masking or removal marks were applied, because the export
         // copies original pages.

@@ -118,7 +118,7 @@ public static class PdfOfficeTranscript
                     aliases.Add((b, expanded, labels[mask.Id]));
                 }
             }
-            if (format == TranscriptFormat.PowerPoint)
+            if (format == TranscriptFormat.SlidePages)
             {
                 // Slides take the painted image as-is, turned by whole 90° steps, and run no OCR,
                 // so the line list stays empty.
@@ -128,7 +128,7 @@ public static class PdfOfficeTranscript
                 return new TranscriptPage(new List<TextLine>(), image.PageWidth, image.PageHeight, image);
             }
             Raster? sourceImage = null;
-            if (format is TranscriptFormat.Epub or TranscriptFormat.HtmlReadingCopy)
+            if (format is TranscriptFormat.Epub or TranscriptFormat.Html)
             {
                 sourceImage = image;
                 // The page copy gets its own pixel buffer because the whitening below writes into
@@ -178,7 +178,7 @@ public static class PdfOfficeTranscript
             return new TranscriptPage(combined, image.PageWidth, image.PageHeight, sourceImage);
         }
 
-        if (format == TranscriptFormat.HtmlReadingCopy)
+        if (format == TranscriptFormat.Html)
             await PdfReadingCopy.WriteHtml(stream, count, readPage, token);
         else
         {
@@ -188,7 +188,7 @@ public static class PdfOfficeTranscript
                 case TranscriptFormat.Epub:
                     await PdfReadingCopy.WriteEpub(zip, count, readPage, token);
                     break;
-                case TranscriptFormat.PowerPoint or TranscriptFormat.Keynote:
+                case TranscriptFormat.SlidePages or TranscriptFormat.SlideText:
                     await PdfSlideDeck.Write(zip, count, readPage, token);
                     break;
                 case TranscriptFormat.Excel:

@@ -72,7 +72,7 @@ public static class PdfTableCandidates
         // alone.
         try { native = Pdfium.NativeTableCandidates(source, page, token).Candidates; } catch (InvalidDataException) { }
         var (image, count) = Pdfium.ScannedTablePage(source, page, token);
-        var rule = RasterPdfTableRules.Detect(image, token); var candidates = Merging(native, Regions(rule.Horizontal, rule.Vertical, token), token);
+        (PdfTableRule[] Horizontal, PdfTableRule[] Vertical) rule = RasterPdfTableRules.Detect(image, token); var candidates = Merging(native, Regions(rule.Horizontal, rule.Vertical, token), token);
         var output = new PdfTableCandidatePage(Recovery.Hash(File.ReadAllBytes(source)), page, count, candidates);
         output.Validate(new NativePdfTableSelection(output.Fingerprint, page));
         return output;

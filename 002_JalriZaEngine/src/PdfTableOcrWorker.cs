@@ -28,8 +28,8 @@ public static class PdfTableOcrWorker
         }
         progress("準備掃描表格影像…", .05);
         var (image, dpi) = Pdfium.ScannedTablePage(request.Source, selection.Page, token);
-        var rules = RasterPdfTableRules.Detect(image, token);
-        var selected = PdfTableGrid.SelectRules(rules.Rows, rules.Columns, selection.Region, token);
+        (PdfTableRule[] Rows, PdfTableRule[] Columns) rules = RasterPdfTableRules.Detect(image, token);
+        (PdfTableRule[] Rows, PdfTableRule[] Columns) selected = PdfTableGrid.SelectRules(rules.Rows, rules.Columns, selection.Region, token);
         var limited = PdfTableGrid.Extract(
             selection.Fingerprint, selection.Page, selected.Rows, selected.Columns,
             Array.Empty<PdfTableFragment>(), selection.TableIndex, .0005, token);

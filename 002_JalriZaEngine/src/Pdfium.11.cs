@@ -15,6 +15,8 @@ public static partial class Pdfium
         /// file name for it.
         /// </summary>
         private const string D = "pdfium";
+        /// <summary>FPDF_GetDocPermissions bits (PDF permission flags).</summary>
+        [Flags] internal enum FPdfPermissions : uint { ExtractText = 0x10 }
         [DllImport(D, CallingConvention = CallingConvention.Cdecl)] internal static extern nint FPDF_CreateNewDocument();
         [DllImport(D, CallingConvention = CallingConvention.Cdecl)] internal static extern int FPDF_ImportPages(nint destination, nint source, [MarshalAs(UnmanagedType.LPUTF8Str)] string range, int index);
         [DllImport(D, CallingConvention = CallingConvention.Cdecl)] internal static extern int FPDF_SaveAsCopy(nint document, ref FileWrite writer, uint flags);
@@ -87,6 +89,11 @@ public static partial class Pdfium
         /// </summary>
         [DllImport(D, CallingConvention = CallingConvention.Cdecl)] internal static extern int FPDFImageObj_SetBitmap(nint pages, int count, nint obj, nint bitmap);
         [DllImport(D, CallingConvention = CallingConvention.Cdecl)] internal static extern int FPDFImageObj_GetImagePixelSize(nint obj, out uint width, out uint height);
+        /// <summary>
+        /// Returns the byte length of the still-encoded image stream; a null buffer asks for it.
+        /// </summary>
+        [DllImport(D, CallingConvention = CallingConvention.Cdecl)] internal static extern CULong FPDFImageObj_GetImageDataRaw(nint obj, [Out] byte[]? buffer, CULong length);
+        [DllImport(D, CallingConvention = CallingConvention.Cdecl)] internal static extern int FPDFImageObj_GetImageMetadata(nint obj, nint page, out ImageMetadata metadata);
         /// <summary>
         /// Inverse of FPDF_PageToDevice. It needs the same render rectangle and rotation to
         /// round-trip.

@@ -144,7 +144,7 @@ public static partial class Pdfium
         {
             // Pages above 20000 objects are refused to bound the scan.
             var count = Native.FPDFPage_CountObjects(page); if (count < 0 || count > 20000) throw new InvalidDataException("PDF頁面物件過多或無效。");
-            var other = 0; var list = new List<PdfContentImageTarget>();
+            var other = 0; var list = new List<PdfContentImageTarget>(); var identities = new Dictionary<string, int>();
             for (var i = 0; i < count; i++)
             {
                 token.ThrowIfCancellationRequested();
@@ -162,7 +162,7 @@ public static partial class Pdfium
                 // only replacing.
                 var replaceReason = reason;
                 if (Native.FPDFPageObj_CountMarks(obj) != 0 || Native.FPDFPageObj_HasTransparency(obj) != 0) replaceReason = "圖片有圖層標記或特殊混色效果，尚不能替換。";
-                list.Add(new(hash, pageIndex, i, width, height, new(matrix.A, matrix.B, matrix.C, matrix.D, matrix.E, matrix.F), bounds, reason, replaceReason));
+                list.Add(ContentImageIdentity(new(hash, pageIndex, i, width, height, new(matrix.A, matrix.B, matrix.C, matrix.D, matrix.E, matrix.F), bounds, reason, replaceReason), page, obj, identities));
             }
             return new(pages, list.ToArray(), other);
         }

@@ -14,7 +14,7 @@ public static partial class Pdfium
         if (snapshots.Length > 1000 || snapshots.Length == 0 || selections.Length > 1000 || selections.Length == 0 || !double.IsFinite(width + height) || width < 1 || height < 1 || width > 14400 || height > 14400 || snapshots.Any(x => x.Data.Length == 0 || x.Pages < 1 || x.Pages > 1000) || snapshots.Sum(x => x.Data.LongLength) > 16777216) throw OfficePreviewComposition.Invalid();
         // Copies the data so that later changes by the caller cannot affect what was validated.
         // The checks are repeated on the copies.
-        snapshots = snapshots.Select(x => new OfficeDocumentPDF((byte[])x.Data.Clone(), x.Pages)).ToArray();
+        snapshots = snapshots.Select(x => new OfficeDocumentPDF((byte[])x.Data.Clone(), x.Fingerprint, x.Pages)).ToArray();
         selections = selections.ToArray();
         if (snapshots.Any(x => x.Data.Length == 0 || x.Pages < 1 || x.Pages > 1000) || selections.Any(x => x.Snapshot >= snapshots.Length)) throw OfficePreviewComposition.Invalid();
         // When the selection is exactly every page of a single snapshot in order, the pages are
@@ -70,10 +70,10 @@ public static partial class Pdfium
         {
             // Follows at most 33 levels of indirect references. A chain that is still a reference
             // after that resolves to null and is not followed further.
-            for (var i = 0; i <= 32 && item is global::PdfSharp.Pdf.PdfReference r; i++) {
+            for (var i = 0; i <= 32 && item is global::PdfSharp.Pdf.Advanced.PdfReference r; i++) {
                 item = r.Value;
             }
-            return item is global::PdfSharp.Pdf.PdfReference ? null : item;
+            return item is global::PdfSharp.Pdf.Advanced.PdfReference ? null : item;
         }
         void Visit(global::PdfSharp.Pdf.PdfDictionary resources, int depth)
         {
@@ -195,7 +195,7 @@ public static partial class Pdfium
     /// </summary>
     internal static async Task<byte[]> ComposeOfficePageLayers(double width, double height, int layerCount, Func<int, CancellationToken, Task<OfficePreviewLayer>> load, CancellationToken token = default)
     {
-        OfficePreviewComposition Composition(OfficePreviewLayer[] layers) => new(width, height, layers);
+        OfficePreviewComposition Composition(OfficePreviewLayer[] layers) => new(OfficePreviewComposition.VersionFor(layers), width, height, layers);
         if (layerCount < 1 || layerCount > 10000) throw OfficePreviewComposition.Invalid();
         var pending = new List<OfficePreviewLayer>(); long bytes = 0;
         for (var index = 0; index < layerCount; index++)

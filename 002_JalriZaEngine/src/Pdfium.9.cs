@@ -327,6 +327,7 @@ public static partial class Pdfium
             catch { return 0; }
         }
         public static implicit operator nint(LoadedDocument value) => value.document;
+        public nint Handle => document;
         public void Dispose()
         {
             // The document is closed first because it may still read through the access block and

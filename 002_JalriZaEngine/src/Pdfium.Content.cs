@@ -296,7 +296,7 @@ public static partial class Pdfium
                     Math.Abs(box.Right - width) > 0.01 || Math.Abs(box.Top - height) > 0.01)
                     throw PowerPointTableGeometry.Invalid();
                 var result = new List<OfficePaintQuad>();
-                var state = new TableWalk { result = result, budget = 200_000 };
+                var state = new TableWalk { result = result, budget = 200_000, colors = colors };
                 int total = Native.FPDFPage_CountObjects(page);
                 // The object count is checked against the walk's budget before the loop starts.
                 if (total < 0 || total > state.budget) throw PowerPointTableGeometry.Invalid();

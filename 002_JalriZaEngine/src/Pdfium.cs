@@ -134,9 +134,9 @@ public static partial class Pdfium
         var loaded = page;
         (double X, double Y) ToDevice(double x, double y)
         {
-            // Points are mapped with a 1×1 device and rounded to 6 decimals, so tiny float noise
-            // does not reach the matrix.
-            if (Native.FPDF_PageToDevice(loaded, 0, 0, 1, 1, 0, (float)x, (float)y, out var dx, out var dy) == 0) throw new InvalidDataException("無法定位圖片位置。");
+            // Display fractions are mapped back to page space through a 1,000,000-unit device and
+            // rounded to 6 decimals, so tiny float noise does not reach the matrix.
+            if (Native.FPDF_DeviceToPage(loaded, 0, 0, 1_000_000, 1_000_000, 0, (int)Math.Round(x * 1_000_000), (int)Math.Round(y * 1_000_000), out var dx, out var dy) == 0) throw new InvalidDataException("無法定位圖片位置。");
             return (Math.Round(dx, 6), Math.Round(dy, 6));
         }
         // The origin is the box's top-left corner. A and B follow the width edge, and C and D
@@ -180,7 +180,7 @@ public static partial class Pdfium
             int total = 0; var visible = false;
             for (var i = 0; i < count; i++)
             {
-                var child = Native.FPDFFormObj_GetObject(obj, (nuint)i);
+                var child = Native.FPDFFormObj_GetObject(obj, new CULong((uint)i));
                 if (child == IntPtr.Zero) throw new InvalidDataException("表單物件無效。");
                 var value = Inspect(child, depth + 1);
                 total += value.TextCount; visible |= value.FormVisible;

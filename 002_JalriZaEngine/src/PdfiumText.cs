@@ -29,7 +29,7 @@ public static partial class Pdfium
             || name.Contains("JalriZaOCR", StringComparison.OrdinalIgnoreCase);
     }
 
-    public static List<TextLine> Text(string path, int index) =>
+    public static List<TextLine> Text(string path, int index = 0) =>
         ReadText(path, index, false);
 
     internal static List<TextLine> PrintedText(string path, int index) =>
@@ -73,7 +73,7 @@ public static partial class Pdfium
                     if (builder.Length > 0)
                     {
                         var box = Box.Union(glyphs.Select(x => x.Bounds));
-                        lines.Add(new TextLine(glyphs, new Box(0, box.Y, 1, box.Height), index, box.Y, builder.ToString(), approximate));
+                        lines.Add(new TextLine($"p{index}-l{lines.Count}", builder.ToString(), new Box(0, box.Y, 1, box.Height), [.. glyphs], approximate));
                     }
                     builder.Clear(); glyphs.Clear(); previous = null;
                 }
@@ -125,7 +125,7 @@ public static partial class Pdfium
                         var size = Native.FPDFText_GetFontSize(text, nativeIndex);
                         if (size > 0) { bottom = baseline - size * .18; top = bottom + size; }
                     }
-                    var corners = new[] { (left,bottom),(left,top),(right,bottom),(right,top) }.Select(p => p).ToArray();
+                    var corners = new[] { (left,bottom),(left,top),(right,bottom),(right,top) }.Select(p => Transform(page, p.Item1, p.Item2)).Select(p => (left: p.X, bottom: p.Y)).ToArray();
                     var box = new Box(corners.Min(p => p.left), corners.Min(p => p.bottom), corners.Max(p => p.left) - corners.Min(p => p.left), corners.Max(p => p.bottom) - corners.Min(p => p.bottom));
                     // Whitespace without a valid box still goes into the text, but it gets no
                     // glyph.

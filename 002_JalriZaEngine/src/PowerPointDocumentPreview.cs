@@ -127,7 +127,7 @@ internal static class PowerPointDocumentPreview
         paragraphs.Capture(slides, token);
         var hash = Recovery.Hash(source);
         var prepared = new PowerPointPreparedPreview(source, hash, hash, paragraphs.Finish(slides, token));
-        return PowerPointIsolatedLayer.Plan(prepared, index, token, []).Layer(0, token).Data;
+        return PowerPointIsolatedLayer.Plan(prepared, index, token, new HashSet<uint>()).Layer(0, token).Data;
     }
 
     internal static async Task<OfficeDocumentPreviewResult> Render(

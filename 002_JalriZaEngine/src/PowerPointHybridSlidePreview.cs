@@ -62,7 +62,7 @@ internal static class PowerPointHybridSlidePreview
         {
             var measured=OfficeMeasuredTablePreview.Compose(
                 plan.Source.Data,plan.SlideIndex,tableID,originalPDF,cellPDF,
-                paragraphPDF,token,requireCellBinding:true);
+                paragraphPDF,token,bindFinal:true);
             data=measured.Preview.Data;
             marked=measured.MarkedData!;
         }

@@ -27,7 +27,7 @@ internal static class PowerPointParagraphProof
         if (Core.Recovery.Hash(data) != layer.LayerFingerprint) throw Invalid();
         var parts = OfficeTablePackage.Read(data, "ppt/presentation.xml", token);
         var document = OfficeTablePackage.Xml(parts, layer.Part);
-        var keys = PowerPointPreviewParagraphs.Keys(layer.Part, document).ToDictionary(v => v.Key, v => v.Element, StringComparer.Ordinal);
+        var keys = PowerPointPreviewParagraphs.Keys(layer.Part, document).ToDictionary(v => v.Key, v => v.Node, StringComparer.Ordinal);
         // Source keys must be unique and capped at 20000 so each colour maps back to exactly one
         // paragraph.
         if (layer.Paragraphs.Length > 20000 || layer.Paragraphs.Select(v => v.SourceKey).Distinct(StringComparer.Ordinal).Count() != layer.Paragraphs.Length) throw Invalid();

@@ -246,7 +246,7 @@ internal sealed partial class PowerPointTextFlow
         // combination returns false untouched.
         if (!(firstRow || lastRow) || !(firstColumn || lastColumn)) return false;
         var tableStylesPart = Related("ppt/presentation.xml", "tableStyles") ?? "ppt/tableStyles.xml";
-        var tableStyles = bmb.GetValueOrDefault(tableStylesPart)?.Root;
+        var tableStyles = documents.GetValueOrDefault(tableStylesPart)?.Root;
         var id = tblPr.Element(A + "tableStyleId")?.Value ?? Attr(tableStyles, "def");
         // A style embedded in tblPr takes precedence over a lookup by id.
         var match = tblPr.Element(A + "tableStyle") ?? tableStyles?.Elements(A + "tblStyle").FirstOrDefault(n => Attr(n, "styleId") == id);

@@ -137,12 +137,12 @@ internal sealed partial class PowerPointTextFlow
                 out int value) ? value : 0;
             // lstStyle levels are numbered from 1, so lvl="2" reads lvl3pPr. The order is the
             // paragraph's own defaults, then the level, then defPPr.
-            XElement[] defaults = [paragraphProperties.Element(A + "defRPr"),
+            XElement[] defaults = new[] { paragraphProperties.Element(A + "defRPr"),
                 body.Element(A + "lstStyle")?.Element(A
-                    + "lvl" + (level + 1)
-                    + "pPr")?.Element(A + "defRPr"),
+                    + ("lvl" + (level + 1)
+                    + "pPr"))?.Element(A + "defRPr"),
                 body.Element(A + "lstStyle")?.Element(A + "defPPr")
-                    ?.Element(A + "defRPr")]
+                    ?.Element(A + "defRPr") }
                 .OfType<XElement>().ToArray();
             XElement merged = new(basis);
             // Bold and italic already set by any existing default take precedence over the table
@@ -196,7 +196,7 @@ internal sealed partial class PowerPointTextFlow
             columnCount, part, force: true);
         string styles = Related("ppt/presentation.xml",
             "tableStyles") ?? "ppt/tableStyles.xml";
-        XElement? styleList = bmb.GetValueOrDefault(styles)?.Root;
+        XElement? styleList = documents.GetValueOrDefault(styles)?.Root;
         // Without an explicit id, the style list's default applies.
         string id = properties.Element(A + "tableStyleId")?.Value
             ?? Attr(styleList, "def");
@@ -235,7 +235,7 @@ internal sealed partial class PowerPointTextFlow
             + "tableStyle") != null) return false;
         string styles = Related("ppt/presentation.xml", "tableStyles")
             ?? "ppt/tableStyles.xml";
-        XElement? list = bmb.GetValueOrDefault(styles)?.Root;
+        XElement? list = documents.GetValueOrDefault(styles)?.Root;
         XElement? reference = properties.Element(A + "tableStyleId");
         string id = reference?.Value ?? Attr(list, "def");
         // Style ids are compared case-insensitively. A style present in the package needs no
@@ -363,10 +363,10 @@ internal sealed partial class PowerPointTextFlow
         if (references.Length == 0) return;
         // The source part is found by document identity, so the original element must belong to a
         // loaded part.
-        string? source = bmb.FirstOrDefault(p => p.Value == original.Document).Key;
+        string? source = documents.FirstOrDefault(p => p.Value == original.Document).Key;
         if (source == null)
             throw Unsupported("表格圖片來源不明");
-        XElement[] old = bmb.GetValueOrDefault(RelPath(source))?.Root
+        XElement[] old = documents.GetValueOrDefault(RelPath(source))?.Root
             ?.Elements(Rel + "Relationship").ToArray()
             ?? Array.Empty<XElement>();
         foreach (XAttribute reference in references)
@@ -389,9 +389,9 @@ internal sealed partial class PowerPointTextFlow
             if (!previewPartNames.Contains(image))
                 throw Unsupported("表格內嵌圖片遺失");
             string rels = RelPath(part);
-            if (!bmb.ContainsKey(rels)) bmb[rels] = new(
+            if (!documents.ContainsKey(rels)) documents[rels] = new(
                 new XElement(Rel + "Relationships"));
-            XElement root = bmb[rels].Root!;
+            XElement root = documents[rels].Root!;
             XElement[] existing = root.Elements(Rel
                 + "Relationship").ToArray();
             // An existing unique image relationship that resolves to the same image is reused

@@ -23,7 +23,7 @@ internal sealed partial class PowerPointTextFlow
         // The slide's theme override is checked first, then the layout's override, then the
         // master's theme.
         var theme = Related(part, "themeOverride") ?? (layout is null ? null : Related(layout, "themeOverride")) ?? (master is null ? null : Related(master, "theme"));
-        XElement[] styles = theme is null || bmb.GetValueOrDefault(theme)?.Descendants(A + "fmtScheme").FirstOrDefault() is not { } scheme
+        XElement[] styles = theme is null || documents.GetValueOrDefault(theme)?.Descendants(A + "fmtScheme").FirstOrDefault() is not { } scheme
             ? null : scheme.Element(A + (line ? "lnStyleLst" : idx >= 1001 ? "bgFillStyleLst" : "fillStyleLst"))?.Elements().ToArray();
         styles ??= [];
         // Indices are 1-based. Values from 1001 up select the background fill list, so 1001 is its
@@ -200,8 +200,8 @@ internal sealed partial class PowerPointTextFlow
                     var cell = cells[a.Row][a.Column]; var margins = Insets(cell.Element(A + "txBody"), cell);
                     var size = flows[i].Heights(Enumerable.Sum(widths.Skip(a.Column).Take(a.Columns)) - margins.Left - margins.Right);
                     var offset = a.Row - band.First;
-                    var inset = Math.Max(0, size.Lower + margins.Top + margins.Bottom - Enumerable.Sum(lower.Skip(offset).Take(a.Rows))) / a.Rows;
-                    var upperInset = Math.Max(0, size.Upper + margins.Top + margins.Bottom - Enumerable.Sum(upper.Skip(offset).Take(a.Rows))) / a.Rows;
+                    var inset = Math.Max(0, size.Minimum + margins.Top + margins.Bottom - Enumerable.Sum(lower.Skip(offset).Take(a.Rows))) / a.Rows;
+                    var upperInset = Math.Max(0, size.Complete + margins.Top + margins.Bottom - Enumerable.Sum(upper.Skip(offset).Take(a.Rows))) / a.Rows;
                     for (var rowIndex = offset; rowIndex < offset + a.Rows; rowIndex++)
                     {
                         lower[rowIndex] += inset; upper[rowIndex] += upperInset;
@@ -257,5 +257,19 @@ internal sealed partial class PowerPointTextFlow
         }
         NewTable();
         return result;
+        void NewTable()
+        {
+            // Same as ShapePages.Flush: an empty page emits nothing, so the final call is harmless.
+            if (pageRows.Count == 0) return;
+            var copy = new XElement(shape);
+            var output = copy.Descendants(A + "tbl").Single();
+            output.Elements(A + "tr").Remove();
+            output.Add(pageRows);
+            Geometry(copy, new Box(box.X, page == 0 ? box.Y : 36, box.W, used));
+            result.Add(copy);
+            pageRows = [];
+            used = 0;
+            if (++page > 128) throw Unsupported("單一表格續頁超過 128 張");
+        }
     }
 }

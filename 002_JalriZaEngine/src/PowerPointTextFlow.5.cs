@@ -3,6 +3,7 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Xml;
+using System.Xml.Linq;
 using PdfSharp.Pdf.IO;
 using JalriZa.Core;
 using SkiaSharp;

@@ -82,18 +82,18 @@ sealed partial class PowerPointTextFlow
     {
         // With nothing changed, no part is read or modified.
         if (changedBodies.Count == 0) return;
-        var presentation = bmb.GetValueOrDefault("ppt/presentation.xml")?.Root ?? throw Unsupported("缺少簡報資料");
+        var presentation = documents.GetValueOrDefault("ppt/presentation.xml")?.Root ?? throw Unsupported("缺少簡報資料");
         var size = presentation.Element(P + "sldSz");
         double height = Points(size, "cy"), width = Points(size, "cx");
         // Slides of 72 points or less are rejected.
         if (height <= 72 || width <= 0) throw Unsupported("缺少投影片尺寸");
         var ids = presentation.Element(P + "sldIdLst") ?? throw Unsupported("缺少投影片順序");
-        var relations = bmb.GetValueOrDefault("ppt/_rels/presentation.xml.rels")?.Root ?? throw Unsupported("缺少簡報關聯");
-        var types = bmb.GetValueOrDefault("[Content_Types].xml")?.Root ?? throw Unsupported("缺少檔案類型");
+        var relations = documents.GetValueOrDefault("ppt/_rels/presentation.xml.rels")?.Root ?? throw Unsupported("缺少簡報關聯");
+        var types = documents.GetValueOrDefault("[Content_Types].xml")?.Root ?? throw Unsupported("缺少檔案類型");
         var remaining = new HashSet<XElement>(changedBodies);
         // New ids continue from the highest existing id, or from 255 when the list is empty.
         // Unparsable ids count as 0.
-        uint id = ids.Elements(P + "sldId").Select(n => uint.TryParse(Attr(n, "id"), out var v) ? v : 0).DefaultIfEmpty(255).Max();
+        uint id = ids.Elements(P + "sldId").Select(n => uint.TryParse(Attr(n, "id"), out var v) ? v : 0).DefaultIfEmpty(255u).Max();
         int serial = 0;
 
         // The count of 512 covers the whole presentation, not a single slide.
@@ -105,7 +105,7 @@ sealed partial class PowerPointTextFlow
             string rid = (string?)item.Attribute(R + "id") ?? "";
             var relation = relations.Elements(Rel + "Relationship").SingleOrDefault(r => Attr(r, "Id") == rid) ?? throw Unsupported("投影片關聯不存在");
             string part = Target("ppt/presentation.xml", Attr(relation, "Target") ?? "");
-            var slide = bmb.GetValueOrDefault(part)?.Root ?? throw Unsupported("投影片不存在");
+            var slide = documents.GetValueOrDefault(part)?.Root ?? throw Unsupported("投影片不存在");
             var tree = slide.Element(P + "cSld")?.Element(P + "spTree") ?? throw Unsupported("缺少投影片物件");
             var extra = new List<XElement>();
             foreach (var shape in tree.Descendants(P + "graphicFrame").Where(s => s.Descendants(A + "tbl").Any() && s.Descendants().Any(remaining.Contains)).ToArray())
@@ -174,7 +174,7 @@ sealed partial class PowerPointTextFlow
                 if (++continuations > 512 || id >= int.MaxValue) throw Unsupported("簡報續頁數量超過上限");
                 string next;
                 // The serial skips part names that already exist.
-                do next = "ppt/slides/slide" + (++serial) + ".xml"; while (bmb.ContainsKey(next));
+                do next = "ppt/slides/slide" + (++serial) + ".xml"; while (documents.ContainsKey(next));
                 var copy = new XElement(slide);
                 copy.Element(P + "cSld")?.Attribute("name")?.Remove();
                 var copyTree = copy.Element(P + "cSld")!.Element(P + "spTree")!;
@@ -182,13 +182,13 @@ sealed partial class PowerPointTextFlow
                 copyTree.Elements().Where(n => n.Name != P + "nvGrpSpPr" && n.Name != P + "grpSpPr").Remove();
                 copyTree.Add(clone);
                 copy.Element(P + "transition")?.Remove();
-                bmb[next] = new(copy);
-                var originalRelations = bmb.GetValueOrDefault(RelPath(part))?.Root;
+                documents[next] = new(copy);
+                var originalRelations = documents.GetValueOrDefault(RelPath(part))?.Root;
                 // Only layout and theme override relationships are carried over to the copy.
                 var layoutAndTheme = originalRelations?.Elements(Rel + "Relationship")
                     .Where(r => Attr(r, "Type") is { } type && (type == R.NamespaceName + "/slideLayout" || type == R.NamespaceName + "/themeOverride"))
                     .Select(r => new XElement(r)).ToArray() ?? [];
-                bmb[RelPath(next)] = new(new XElement(Rel + "Relationships", layoutAndTheme));
+                documents[RelPath(next)] = new(new XElement(Rel + "Relationships", layoutAndTheme));
                 string relationId = "jalrizaFlow" + serial;
                 while (relations.Elements().Any(r => Attr(r, "Id") == relationId)) relationId += "x";
                 relations.Add(new XElement(Rel + "Relationship", new XAttribute("Id", relationId),

@@ -152,7 +152,7 @@ internal sealed partial class PowerPointTextFlow
     {
         internal readonly XElement Xml;
         internal readonly string Text;
-        internal readonly List<(int Start, int End, string Char)> Atoms;
+        internal readonly List<(int Start, int End, string Value)> Atoms;
         private readonly Face[] fonts;
         private readonly List<(int Start, int End, Face Font)> runs;
         internal readonly XElement[] Styles;

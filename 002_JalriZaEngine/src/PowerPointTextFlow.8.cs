@@ -178,7 +178,7 @@ namespace JalriZa.Engine
                 // narrows it by its size in either direction.
                 width -= Math.Max(0, Property("marL", 0) / Emu) + Math.Max(0, Property("marR", 0) / Emu) + Math.Abs(Property("indent", 0) / Emu);
                 if (Numbering is { } list && markerFont != null)
-                    width -= Math.Max(markerFont.Size, markerFont.Width(MarkerText(Attr(list.Style, "type") ?? "", list.Level))) + 4;
+                    width -= Math.Max(markerFont.Size, markerFont.Width(MarkerText(Attr(list.Style, "type") ?? "", list.Value))) + 4;
                 else if (Element("buChar") != null) width -= fonts.Max(f => f.Size);
                 // This throws rather than trying to wrap into a width with no room.
                 if (width < 1) throw Unsupported("文字可用寬度不足");
@@ -382,10 +382,10 @@ namespace JalriZa.Engine
                     // first at that depth.
                     if (offset == 0 && paragraph.Numbering is { } list)
                     {
-                        if (!contactNumbers.TryGetValue(list.Depth, out var candidate))
+                        if (!contactNumbers.TryGetValue(list.SerialId, out var candidate))
                         {
-                            candidate = list.Level;
-                            contactNumbers[list.Depth] = candidate;
+                            candidate = list.Value;
+                            contactNumbers[list.SerialId] = candidate;
                         }
                         contactNumber = candidate;
                     }

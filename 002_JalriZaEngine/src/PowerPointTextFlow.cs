@@ -110,7 +110,7 @@ internal sealed partial class PowerPointTextFlow
                     var number=run.Next(paragraph,styles);if(number==null)continue;
                     var properties=paragraph.Element(A+"pPr");if(properties==null)paragraph.AddFirst(properties=new(A+"pPr"));
                     XElement marker;
-                    string? label=LocalizedNumberLabel(Attr(number.Value.kind,"type")??"",number.Value.value);
+                    string? label=LocalizedNumberLabel(Attr(number.Value.Style,"type")??"",number.Value.Value);
                     if(label!=null)
                     {
                         string before=PowerPointPreviewParagraphs.Text(paragraph);InsertPreviewLabel(label,paragraph,properties,styles);
@@ -122,7 +122,7 @@ internal sealed partial class PowerPointTextFlow
                         // computed value.
                         marker=new(A+"buNone");
                     }
-                    else{marker=new(number.Value.kind);marker.SetAttributeValue("startAt",number.Value.value);}
+                    else{marker=new(number.Value.Style);marker.SetAttributeValue("startAt",number.Value.Value);}
                     // Any earlier bullet choice is removed so only one marker remains.
                     properties.Elements().Where(e=>e.Name.Namespace==A&&e.Name.LocalName is "buNone" or "buChar" or "buBlip" or "buAutoNum").Remove();
                     // Bullet elements must come before tabLst, defRPr and extLst in a:pPr to
@@ -213,34 +213,10 @@ internal sealed partial class PowerPointTextFlow
     }
     static List<Placement> Placements(XElement tree,HashSet<XElement> changed)
     {
-        var result=new List<Placement>();
-        Visit(tree,Array.Empty<XElement>(),1,1,0,0);
-        return result;
-        void Visit(XElement parent,XElement[] inherited,double sx,double sy,double ox,double oy)
-        {
-            var children=new List<XElement>();Raw(parent,children);
-            foreach(var child in children)
-            {
-                XElement[] styles=WithStyles(child,inherited);
-                switch(child.Name.LocalName)
-                {
-                case "grpSp":
-                    var t=child.Element(P+"grpSpPr")?.Element(A+"xfrm");
-                    var off=t?.Element(A+"off");var ext=t?.Element(A+"ext");
-                    var co=t?.Element(A+"chOff");var cext=t?.Element(A+"chExt");
-                    // Child space maps to the group by scaling with ext/chExt and moving chOff
-                    // onto off. A missing transform or a zero chExt keeps the parent scale instead
-                    // of dividing by zero.
-                    double nsx=off==null||ext==null||cext==null||N(cext,"cx")==0?sx:sx*N(ext,"cx")/N(cext,"cx");
-                    double nsy=off==null||ext==null||cext==null||N(cext,"cy")==0?sy:sy*N(ext,"cy")/N(cext,"cy");
-                    Visit(child,styles,nsx,nsy,ox+sx*N(off,"x")-sx*N(co,"x"),oy+sy*N(off,"y")-sy*N(co,"y"));
-                    break;
-                default:
-                    var raw=Shape(child);if(raw==null)break;
-                    result.Add(new(child,new(raw.X*sx+ox,raw.Y*sy+oy,raw.W*sx,raw.H*sy),styles,changed.Contains(child)));break;
-                }
-            }
-        }
+        // CollectPlacements walks the tree with the group transforms in points, flips included.
+        var state=(result:new List<Placement>(),changed);
+        CollectPlacements(tree,Array.Empty<XElement>(),1,1,0,0,ref state);
+        return state.result;
     }
     static void Geometry(XElement shape,Box box)
     {
@@ -260,6 +236,11 @@ internal sealed partial class PowerPointTextFlow
         return shapes.FirstOrDefault(s=>Attr(Placeholder(s),"idx")==Attr(ph,"idx")&&Attr(Placeholder(s),"type")==Attr(ph,"type"))??
                shapes.FirstOrDefault(s=>Attr(Placeholder(s),"type")==Attr(ph,"type"));
     }
+    /// <summary>The bullet or numbering choice written directly in a:pPr, if any.</summary>
+    static XElement? NormalNumberMarker(XElement properties)=>
+        properties.Elements().FirstOrDefault(e=>e.Name.Namespace==A&&e.Name.LocalName is "buNone" or "buChar" or "buBlip" or "buAutoNum");
+    /// <summary>The marker set in the element's own a:pPr, if any.</summary>
+    static XElement? LocalNumberMarker(XElement? node)=>node?.Element(A+"pPr") is {} properties?NormalNumberMarker(properties):null;
     IEnumerable<XElement> ParagraphStyles(XElement paragraph,XElement body,string part,XElement shape)
     {
         var properties=paragraph.Element(A+"pPr");

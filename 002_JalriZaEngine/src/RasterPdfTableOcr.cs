@@ -28,7 +28,7 @@ public static class RasterPdfTableOcr
             if (clock.Elapsed.TotalSeconds >= budgetSeconds) throw new TimeoutException("掃描表格OCR超過處理時間，請縮小範圍後重試；未採用不完整結果。");
         }
         var (verticals, horizontals) = RasterPdfTableRules.Detect(image, token);
-        var rules = PdfTableGrid.SelectRules(verticals, horizontals, region, token);
+        (PdfTableRule[] verticals, PdfTableRule[] horizontals) rules = PdfTableGrid.SelectRules(verticals, horizontals, region, token);
         // First pass with no fragments yields only the cell geometry; the same rules and tolerance
         // are reused for the final pass so the cell order matches.
         var geometry = PdfTableGrid.Extract(fingerprint, page, rules.verticals, rules.horizontals, Array.Empty<PdfTableFragment>(),

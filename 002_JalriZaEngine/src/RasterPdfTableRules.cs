@@ -57,7 +57,7 @@ public static class RasterPdfTableRules
         var closed = new List<(PdfTableRule[] Verticals, PdfTableRule[] Horizontals, Box Bounds)>();
         // The probe uses a fixed all-zero fingerprint only to test whether the candidate yields
         // complete cells.
-        foreach (var candidate in PdfTableCandidates.ConnectedRules(verticals, horizontals, token))
+        foreach ((PdfTableRule[] Verticals, PdfTableRule[] Horizontals) candidate in PdfTableCandidates.ConnectedRules(verticals, horizontals, token))
         {
             token.ThrowIfCancellationRequested();
             try

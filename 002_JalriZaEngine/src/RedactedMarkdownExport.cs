@@ -29,6 +29,6 @@ public static class RedactedMarkdownExport
         // A restore path is reported only for reversible text exports whose .lrrestore file was
         // actually written next to the output.
         var restore=reversible && File.Exists(output+".lrrestore") ? output+".lrrestore" : null;
-        return new ExportResult(output,restore,null,null,completion,ArchivePrivacy:false);
+        return new ExportResult(output,restore,null,null,completion,ContainsPersonalData:false);
     }
 }

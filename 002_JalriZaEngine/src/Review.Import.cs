@@ -42,7 +42,7 @@ public static class OfficeReviewImport
             {
                 var intermediate = await OfficeDocumentRenderer.Render(
                     bytes, Path.GetExtension(source), scratch, token,
-                    version: version, extractText: true);
+                    version: version, visualOnly: false);
                 var result = await Rasterize(
                     source, hash, intermediate.Path, destination, token, progress) with
                 {

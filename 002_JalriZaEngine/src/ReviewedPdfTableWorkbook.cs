@@ -12,7 +12,7 @@ public static class ReviewedPdfTableWorkbook
     public static ReviewedTableWorkbookResult Prepare(TableExtractionInput input, Job job, LocalStore store,
         bool reversible, int[] selected, CancellationToken token = default)
     {
-        token.ThrowIfCancellationRequested(); input.ValidatePdfMetadata(requireTextGeometry: true);
+        token.ThrowIfCancellationRequested(); input.ValidatePdfMetadata(snapshot: true);
         // Page numbers must be exactly 0 to count-1, and selected table indexes are 1-based,
         // distinct and non-empty.
         if (input.Format != "pdf" || input.Fingerprint != job.Fingerprint || input.PdfPageCount is not int count ||

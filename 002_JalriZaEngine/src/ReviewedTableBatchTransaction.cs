@@ -82,23 +82,69 @@ if(selected.Length!=0){var selectedPrepared=ReviewedPdfTableWorkbook.Prepare(sna
  public static Task<ReviewedTableExportCompletion> Export(LocalStore local,string id,int revision,bool reversible,string expectedProof,string output,CancellationToken token=default,Action<string>? beforePublish=null,WorkerClient? pdfWorker=null)
  =>WithWork(local,id,revision,reversible,async(resumed,inputs,proof,caseSignature)=>{
   if(proof!=expectedProof)throw new IOException("預覽後內容已變更，未匯出。");
-  var first=inputs[0];ExportArchiveRecord? receipt=null;
+  var first=inputs[0];Func<int,int> rank=index=>index;
   if(inputs.Length>1&&first.Job.ProjectId!=null){
    var project=new Projects(local).Snapshot().Single(p=>p.Id==first.Job.ProjectId);
    var ordered=project.Documents.Select((fingerprint,index)=>(fingerprint,index)).ToDictionary(p=>p.fingerprint,p=>p.index,StringComparer.Ordinal);
    // Inputs are renumbered by their position in the case's document list, so the export origins
    // use dense indexes 0..n-1 in case order. For example, case positions 2, 5 and 7 become 0, 1
    // and 2.
-   var remap=inputs.Select((input,index)=>(Old:ordered[input.Job.Fingerprint],Index:index)).OrderBy(p=>p.Old).Select((p,i)=>(p.Old,New:i)).ToDictionary(p=>p.Old,p=>p.New);
-   // Source is temporarily replaced with the output path for the evidence, then restored in
-   // finally, so the shared job object keeps its real source.
-   receipt=await new ExportArchiveService(local).ExportArchive(project,caseSignature,o=>new ExportArchiveInput(Path.GetFullPath(inputs[o].Job.Source),inputs[o].Job.Fingerprint,inputs[o].Info.Kind=="pdf"?inputs[o].Info.Pages:0),(options,token)=>inputs.Select(input=>input.Prepared.Tables.Select(t=>(t,ordered[input.Job.Fingerprint]))).SelectMany(x=>x).Select(p=>new ExportTableOrigin(remap[p.Item2],p.t.Part,p.t.TableIndex,p.t.SourceIndex)),async path=>new PdfSnapshot(await new TableSessionStore(local,pdfWorker).PrepareExport(resumed.Id,token,path)),options=>inputs.Select(i=>new DocumentExportRecovery(i.Job,i.Store,ExportProof.Capture(i.Job,i.Store),options)).ToArray(),options=>{var source=first.Job.Source;first.Job.Source=output;try{return TableExportEvidence.CreateSplit(first.Job,first.Store,inputs.Select(i=>new TableExtractionInput(i.Prepared.Tables,1,options.Reversible?"reversible":"permanent",i.Info)).ToArray(),options.Snapshot,options.ExpectedProject!);}finally{first.Job.Source=source;}},(options,events,token)=>Task.FromResult(receipt!),beforePublish,token);
-   // The project bundle hash recorded in the receipt must still equal the current project's hash
-   // after the archive is written.
-   if(new Projects(local).Snapshot().Single(p=>p.Id==project.Id).ProjectBundleHash!=receipt.Identity.ProjectBundleHash)throw new IOException("案件憑證與匯出封存不同。");
-  }else new SplitExportService(local).ExportSplit(inputs.Select(i=>new TableExtractionInput(i.Prepared.Tables,1,reversible?"reversible":"permanent",i.Info)).ToArray(),output,first.Store,first.Job,async path=>new PdfSnapshot(await new TableSessionStore(local,pdfWorker).PrepareExport(resumed.Id,token,path)),_=>inputs.Select(i=>new DocumentExportRecovery(i.Job,i.Store,ExportProof.Capture(i.Job,i.Store))).ToArray(),()=>inputs.Select(i=>new ReviewedTableBatchSource(i.Prepared,i.Job.ProjectId)).ToArray(),beforePublish,token);
+   rank=index=>ordered[inputs[index].Job.Fingerprint];
+  }
+  var completion=await Publish(local,inputs,TableSessionStore.Selection(resumed.Session),reversible,proof,caseSignature,output,rank,beforePublish,token);
   // A second validation after writing catches changes made while the export was running.
   await Validate(local,inputs,caseSignature,token);
-  return new ReviewedTableExportCompletion(inputs.Length,proof,receipt);
+  return completion;
  },token,pdfWorker);
+ static async Task<ReviewedTableExportCompletion> Publish(LocalStore local,Input[] inputs,int[] selected,bool reversible,string proof,string caseSignature,string output,Func<int,int> rank,Action<string>? beforePublish,CancellationToken token)
+ {
+  var paths=new TableExtractionWorkflow(local);paths.ValidatePath(local.Root);paths.ValidatePath(output);
+  if(!Directory.Exists(local.Root)||Path.GetExtension(output).ToLowerInvariant()!=".xlsx"||Path.Exists(output))throw new IOException("請指定尚未存在的XLSX檔名。");
+  var status=paths.LicenseStatus();foreach(var input in inputs)status.Require(input.Info);
+  var mode=reversible?"reversible":"permanent";
+  var combined=ReviewedTableBatch.Combine([.. inputs.Select(i=>new ReviewedTableBatchSource(i.Prepared,i.Job.ProjectId))],selected,reversible,token);
+  // Only documents owning a selected table are listed in the receipt, ordered by rank; each table
+  // origin points at its document's position in that list.
+  var owners=combined.InputIndices.Distinct().OrderBy(rank).ToArray();var hash=Recovery.Hash(combined.Data);
+  var project=inputs[0].Job.ProjectId is{}projectId?new Projects(local).Snapshot().Single(p=>p.Id==projectId):null;
+  var receipt=new ExportArchiveRecord(5,Guid.NewGuid().ToString("D"),DateTimeOffset.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'",System.Globalization.CultureInfo.InvariantCulture),
+   Path.GetFullPath(inputs[owners[0]].Job.Source),inputs[owners[0]].Job.Fingerprint,project?.Id,project?.Name,Path.GetFullPath(output),hash,combined.Data.Length,mode,
+   inputs.All(i=>ExportArchiver.ReviewStatus(i.Job,i.Store)=="reviewed")?"reviewed":"pending",proof,
+   [.. owners.Select(o=>new ExportArchiveInput(Path.GetFullPath(inputs[o].Job.Source),inputs[o].Job.Fingerprint,inputs[o].Info.Kind=="pdf"?inputs[o].Info.Pages:0))],null,
+   [.. combined.Origins.Select((t,i)=>new ExportTableOrigin(Array.IndexOf(owners,combined.InputIndices[i]),t.Part,t.TableIndex,t.SourceIndex))]);
+  receipt.Validate();
+  var stage=Path.Combine(Path.GetDirectoryName(Path.GetFullPath(output))!,".jalriza-reviewed-tables-"+Guid.NewGuid());var temporary=Path.Combine(stage,"tables.xlsx");paths.ValidatePath(stage);Directory.CreateDirectory(stage);
+  string? recovery=null,recoveryHash=null;RecoveryPayload? payload=null;var committed=false;
+  try
+  {
+   await using(var file=new FileStream(temporary,FileMode.CreateNew,FileAccess.Write,FileShare.None)){await file.WriteAsync(combined.Data,token);file.Flush(true);}
+   // The recovery file restores the original tables workbook; it is written only when a code
+   // appears in the selected tables.
+   if(reversible&&combined.Entries.Length>0)
+   {
+    var directory=Path.Combine(local.Root,"Recovery");paths.ValidatePath(directory);Directory.CreateDirectory(directory);recovery=Path.Combine(directory,"JalriZa-tables-"+Guid.NewGuid()+".lrrestore");paths.ValidatePath(recovery);
+    payload=new RecoveryPayload(1,"xlsx",combined.Original,Recovery.Hash(combined.Original),hash,[.. combined.Entries]);
+    var sealed_=Recovery.Seal(payload);recoveryHash=Recovery.Hash(sealed_);
+    await using var file=new FileStream(recovery,FileMode.CreateNew,FileAccess.Write,FileShare.None);await file.WriteAsync(sealed_,token);file.Flush(true);
+   }
+   beforePublish?.Invoke(temporary);token.ThrowIfCancellationRequested();
+   await Validate(local,inputs,caseSignature,token);paths.ValidatePath(output);paths.ValidatePath(temporary);
+   if(await LocalStore.Fingerprint(temporary,token)!=hash)throw new IOException("表格暫存已變更，未匯出。");
+   if(recovery is not null){paths.ValidatePath(recovery);if(await LocalStore.Fingerprint(recovery,token)!=recoveryHash)throw new IOException("還原檔已變更，未匯出。");}
+   token.ThrowIfCancellationRequested();File.Move(temporary,output);committed=true;
+   string recoveryStatus="notRequired";string? warning=null;
+   if(recovery is not null&&payload is not null)
+   {
+    try{new RecoveryIndex(local).Register(recovery,payload,Path.GetFileName(output),project?.Id);recoveryStatus="registered";}
+    catch{recoveryStatus="registrationPending";warning="表格與還原檔已保存；還原清單登記未完成，可手動選擇還原檔。";}
+   }
+   var archive=await new ExportArchiver(local.Root).FinishConfigured(local,()=>Task.FromResult(receipt));
+   return new(Path.GetFullPath(output),recovery,recoveryStatus,mode,combined.Tables.Length,true,false,archive,warning);
+  }
+  finally
+  {
+   if(!committed&&recovery is not null){try{if(Recovery.Hash(File.ReadAllBytes(recovery))==recoveryHash)File.Delete(recovery);}catch(IOException){}catch(UnauthorizedAccessException){}}
+   try{Directory.Delete(stage,true);}catch(IOException){}catch(UnauthorizedAccessException){}
+  }
+ }
 }

@@ -60,7 +60,7 @@ public static class ReviewedTableExport
                 ExportArchiver.ReviewStatus(job, store),
                 "reviewed-tables-v1:" + Recovery.Hash(System.Text.Encoding.UTF8.GetBytes(
                     proof + "\n" + reversible + "\n" + string.Join(',', selected))),
-                [new ExportArchiveInput(Path.GetFullPath(job.Source), job.Fingerprint)],
+                [new ExportArchiveInput(Path.GetFullPath(job.Source), job.Fingerprint, 0)],
                 null,
                 prepared.Origins.Select(t => new ExportTableOrigin(0, t.Part, t.TableIndex, t.SourceIndex)).ToArray());
             receipt.Validate();

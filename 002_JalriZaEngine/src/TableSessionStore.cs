@@ -72,6 +72,8 @@ public sealed class TableSessionStore(LocalStore local, WorkerClient? pdfWorker 
         policies.RequireCurrent(policy);
         return new(reference, hit, preview, validated);
     }
+    /// <summary>1-based numbers of the included tables, in the session's table order.</summary>
+    internal static int[] Selection(TableSession state) => [.. state.Order.Where(state.Included.Contains).Select(i => i + 1)];
     private static string Hash(byte[] data) => Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(data));
     /// <summary>
     /// The store root is validated and must already exist before the target path is checked; a
@@ -222,25 +224,11 @@ public sealed class TableSessionStore(LocalStore local, WorkerClient? pdfWorker 
         return WriteNext(value, token);
     }
     public async Task<TableExtractionCompletion> ExportOriginal(string id, int expectedRevision, string output, CancellationToken token = default, string? stagingRoot = null) {
-        const string reference = "外部文件原檔";
         Folder(id); using var held = Lease(id); var resumed = await Resume(id, token); var state = resumed.Session;
         if (state.Revision != expectedRevision) throw new IOException("表格工作已更新，請重新開啟。");
-        // Maps the global table index to its source; an out-of-range index yields null, which
-        // falls back to the first source's export.
-        var selectedInput = state.SelectedTable is { } selectedIndex
-            ? resumed.Batch.Sources.SelectMany((input, sourceIndex) => input.Tables.Select((_, _) => (input, sourceIndex)))
-                .ElementAtOrDefault(selectedIndex).input
-            : null;
-        if (selectedInput?.Format == "pdf") return await PdfTableReviewService.Export(store, pdfClient, state, selectedInput, output, token);
-        TableExtractionCompletion completion;
-        completion = await workflow.ExportOriginal(state.Sources[0].Path, output, token, stagingRoot, result => {
-            // Location text shows Start + 1 through End, presenting a zero-based start as
-            // one-based.
-            var origins = result.Tables.SelectMany(t => t.Cells).SelectMany(c => c.Origins).Select(o => new DocumentAssistanceReference($"表格原檔第{o.Page}{ReviewDisplay.WorksheetSuffix(o.Location)}段 {o.Start + 1}-{o.End}", o.Text, DocumentAssistanceProtocol.Sha256(o.Text))).ToArray();
-            var copied = result.ProvenanceCopyComplete is null;
-            return [new DocumentAssistanceCitation($"{reference}：{result.Path}", (long)new FileInfo(result.Path).Length, result.Tables.Length, [.. origins], copied, active: null)];
-        });
-        return completion;
+        // Exports the included tables, in the session's order, from the saved snapshot of every
+        // source; the workflow re-hashes each source before publishing.
+        return await new TableExtractionWorkflow(store, stagingRoot, pdfClient).ExportOriginalSnapshot(resumed.Batch, Selection(state), output, token);
     }
     public async Task<CaseSearchHit[]> SourceLocations(string id, int revision, CancellationToken token = default) {
         Folder(id); using var held = Lease(id); var resumed = await Resume(id, token); var session = resumed.Session;
@@ -303,29 +291,9 @@ public sealed class TableSessionStore(LocalStore local, WorkerClient? pdfWorker 
         return await WithReviewed(id, revision, async (resumed, job, documentStore) => {
             if (resumed.Session.EffectiveOutputMode != (reversible ? "reversible" : "permanent"))
                 throw new IOException("輸出模式與保存的工作不符，請重新載入。");
-            var bytes = Documents.ReadTextBytes(job.Source); var format = Path.GetExtension(job.Source).TrimStart('.').ToLowerInvariant();
-            var worker = await WorkerClient.Start(TableExtractionWorker.Run);
-            try {
-                // Export runs in two steps on a separate worker: begin, then re-check the source
-                // and proof, then confirm; the finally always asks the worker to discard pending
-                // output.
-                var started = await worker.RequestAsync(new("begin-reviewed-table-export", bytes, null, format, job, reversible, resumed.Batch, Proof: proof), token);
-                try {
-                    await LocalStore.ValidateSource(job, token); documentStore.RequireCurrent(job);
-                    var openedProof = (reversible ? "reversible:" : "permanent:") + ExportProof.Capture(job, documentStore);
-                    // Both the proof recomputed now and the one echoed by the worker must equal
-                    // the caller's preview proof.
-                    if (openedProof != proof || started.Proof != proof) throw new IOException("輸出模式與保護窗正式來源已不同，未輸出缺少遮蔽的表格版本。");
-                    var phases = new Progress<TableReviewPhase>(_ => { });
-                    var confirmed = await worker.RequestAsync(new("confirm-reviewed-table-export", Bytes: null, Format: format, Phases: phases, RequestId: started.RequestId, Job: job, DocumentStore: documentStore, Reversible: reversible, Batch: resumed.Batch), token);
-                    int? completewin = ReviewedTableWorkbook.CompleteProof(resumed.Batch);
-                    int completecolumns = confirmed.Tables.Tables.CompleteProof() ? confirmed.Tables.Tables.Max(t => t.Cells.Max(c => c.ColumnSpan)) : 0;
-                    string? protectedName = reversible && File.Exists(confirmed.Protected) ? Path.GetFileName(confirmed.Protected) : null;
-                    var citations = confirmed.Tables.Tables.SelectMany(t => t.Cells).SelectMany(c => c.Origins).Select(o => new DocumentAssistanceCitation(o.Display + " → " + output, (long)new FileInfo(output).Length, confirmed.Tables.Tables.Length, DocumentAssistanceProtocol.References(o.Text), active: null)).ToArray();
-                    var completion = new ReviewedTableExportCompletion(confirmed.Protected, confirmed.Tables, new(citations, completecolumns, completewin), protectedName, reversible);
-                    return completion;
-                } finally { worker.Request(new("discard-reviewed-table-export")); }
-            } finally { await worker.DisposeAsync(); }
+            // The preview proof carries the output mode prefix; the export re-checks it, the source
+            // and the store before publishing.
+            return await ReviewedTableExport.Run(job, documentStore, reversible, Selection(resumed.Session), output, token, null, proof);
         }, token);
     }
     /// <summary>
