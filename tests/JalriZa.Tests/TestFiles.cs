@@ -1,3 +1,6 @@
+using System.Runtime.CompilerServices;
+using System.Text;
+
 namespace JalriZa.Tests;
 
 /// <summary>A temporary folder for one test, deleted afterwards.</summary>
@@ -6,4 +9,33 @@ public sealed class TestFiles : IDisposable
     public string Root { get; } = Directory.CreateTempSubdirectory("jalriza-test-").FullName;
     public string Path(string name) => System.IO.Path.Combine(Root, name);
     public void Dispose() { try { Directory.Delete(Root, true); } catch (IOException) { } }
+
+    /// <summary>The store of code that makes its own LocalStore() is a fresh folder for the test run.</summary>
+    [ModuleInitializer]
+    internal static void UseTemporaryStore() =>
+        Environment.SetEnvironmentVariable("JALRIZA_DATA_DIR", Directory.CreateTempSubdirectory("jalriza-store-").FullName);
+
+    /// <summary>Writes a PDF with one A4 page per text, each drawn in 24-point Helvetica near the top.</summary>
+    public string Pdf(string name, params string[] pages)
+    {
+        var objects = new List<string> { "<< /Type /Catalog /Pages 2 0 R >>", "", "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>" };
+        var kids = new List<string>();
+        foreach (var text in pages)
+        {
+            var content = $"BT /F1 24 Tf 72 720 Td ({text}) Tj ET";
+            objects.Add($"<< /Length {content.Length} >>\nstream\n{content}\nendstream");
+            objects.Add($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Resources << /Font << /F1 3 0 R >> >> /Contents {objects.Count} 0 R >>");
+            kids.Add($"{objects.Count} 0 R");
+        }
+        objects[1] = $"<< /Type /Pages /Kids [{string.Join(' ', kids)}] /Count {pages.Length} >>";
+        var pdf = new StringBuilder("%PDF-1.4\n");
+        var offsets = new List<int>();
+        for (int i = 0; i < objects.Count; i++) { offsets.Add(pdf.Length); pdf.Append($"{i + 1} 0 obj\n{objects[i]}\nendobj\n"); }
+        int xref = pdf.Length;
+        pdf.Append($"xref\n0 {objects.Count + 1}\n0000000000 65535 f \n");
+        foreach (var offset in offsets) pdf.Append($"{offset:D10} 00000 n \n");
+        pdf.Append($"trailer\n<< /Size {objects.Count + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
+        File.WriteAllBytes(Path(name), Encoding.ASCII.GetBytes(pdf.ToString()));
+        return Path(name);
+    }
 }
