@@ -18,7 +18,7 @@ public sealed class OdtTextPackage
     internal readonly Dictionary<string, XDocument> Documents = new(StringComparer.Ordinal);
 
     /// <summary>
-    /// A package opened for review must have every element of its document body pass
+    /// A package opened for review must have every element of content.xml and styles.xml pass
     /// OdtTextPolicy; callers prepare the bytes with OdtSavedFields first.
     /// </summary>
     public OdtTextPackage(byte[] bytes, bool review)
@@ -27,7 +27,7 @@ public sealed class OdtTextPackage
         foreach (var part in new[] { "content.xml", "styles.xml" })
             if (parts.TryGetValue(part, out var data)) Documents[part] = OdtArchive.Xml(data);
         if (review)
-            foreach (var element in Documents["content.xml"].Root!.Elements(Office + "body").Descendants()) OdtTextPolicy.Validate(element);
+            foreach (var element in Documents.Values.SelectMany(d => d.Root!.DescendantsAndSelf())) OdtTextPolicy.Validate(element);
     }
 
     private static InvalidDataException Invalid() => new("ODT 表格結構不完整，未猜測儲存格位置。");

@@ -152,9 +152,9 @@ internal sealed partial class PowerPointTextFlow
     {
         internal readonly XElement Xml;
         internal readonly string Text;
-        internal readonly List<(int Start, int End, string Value)> Atoms;
+        internal readonly List<(int Start, int End, string Value)> Atoms = [];
         private readonly Face[] fonts;
-        private readonly List<(int Start, int End, Face Font)> runs;
+        private readonly List<(int Start, int End, Face Font)> runs = [];
         internal readonly XElement[] Styles;
         private readonly Face markerFont;
         internal (XElement Style, int Value, int SerialId)? Numbering;
