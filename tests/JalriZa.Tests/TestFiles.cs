@@ -16,13 +16,16 @@ public sealed class TestFiles : IDisposable
         Environment.SetEnvironmentVariable("JALRIZA_DATA_DIR", Directory.CreateTempSubdirectory("jalriza-store-").FullName);
 
     /// <summary>Writes a PDF with one A4 page per text, each drawn in 24-point Helvetica near the top.</summary>
-    public string Pdf(string name, params string[] pages)
+    public string Pdf(string name, params string[] pages) => PdfWith(name, "", pages);
+
+    /// <summary>As Pdf, with the overlay's content operators painted after each page's text.</summary>
+    public string PdfWith(string name, string overlay, params string[] pages)
     {
         var objects = new List<string> { "<< /Type /Catalog /Pages 2 0 R >>", "", "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>" };
         var kids = new List<string>();
         foreach (var text in pages)
         {
-            var content = $"BT /F1 24 Tf 72 720 Td ({text}) Tj ET";
+            var content = $"BT /F1 24 Tf 72 720 Td ({text}) Tj ET {overlay}";
             objects.Add($"<< /Length {content.Length} >>\nstream\n{content}\nendstream");
             objects.Add($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Resources << /Font << /F1 3 0 R >> >> /Contents {objects.Count} 0 R >>");
             kids.Add($"{objects.Count} 0 R");
