@@ -103,7 +103,7 @@ public static class Program
         {
             // Sets a dispatcher-based context so awaits in UI code resume on the UI thread.
             SynchronizationContext.SetSynchronizationContext(new DispatcherQueueSynchronizationContext(DispatcherQueue.GetForCurrentThread()));
-            _ = new JalriZaApplication();
+            new JalriZaApplication();
         });
     }
 }
