@@ -54,5 +54,5 @@ public sealed record PdfStampPreset(
 
     /// <summary>A stamp annotation from this preset centred on the page point, kept inside the page bounds.</summary>
     public PdfMarkupItem Place(int page, double[] point, double[] bounds) =>
-        PdfReviewInteraction.Place("stamp", page, point, bounds, Color, Opacity, Width, null, "", Stamp, StampText, Size);
+        PdfReviewInteraction.Place("stamp", page, point, bounds, Color, Opacity, Width, null, null!, Stamp, StampText, Size);
 }

@@ -19,4 +19,16 @@ public class RuntimeTests
         Assert.Contains("INVOICE", text.ToUpperInvariant());
         Assert.Contains("2026", text);
     }
+
+    [Fact]
+    public async Task WordDocumentConvertsToPdfThroughLibreOffice()
+    {
+        using var files = new TestFiles();
+        var docx = OfficeTests.Docx("Hello Office");
+        var pdf = await OfficeRenderer.Render(docx, ".docx", files.Path("render"), CancellationToken.None);
+        Assert.Equal(1, Pdfium.Info(pdf).Pages);
+        Assert.Contains("Hello Office", string.Concat(Pdfium.Text(pdf, 0).Select(l => l.Text)));
+        // The same bytes are served from the cache without another conversion.
+        Assert.Equal(pdf, await OfficeRenderer.Render(docx, "docx", files.Path("render"), CancellationToken.None, cachedOnly: true));
+    }
 }

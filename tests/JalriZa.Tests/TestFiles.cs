@@ -12,8 +12,13 @@ public sealed class TestFiles : IDisposable
 
     /// <summary>The store of code that makes its own LocalStore() is a fresh folder for the test run.</summary>
     [ModuleInitializer]
-    internal static void UseTemporaryStore() =>
+    internal static void UseTemporaryStore()
+    {
         Environment.SetEnvironmentVariable("JALRIZA_DATA_DIR", Directory.CreateTempSubdirectory("jalriza-store-").FullName);
+        // LibreOffice as setup.sh installs it, unless the environment names another.
+        if (Environment.GetEnvironmentVariable("JALRIZA_OFFICE_RENDERER") is null)
+            Environment.SetEnvironmentVariable("JALRIZA_OFFICE_RENDERER", "/usr/lib/libreoffice/program/soffice");
+    }
 
     /// <summary>Writes a PDF with one A4 page per text, each drawn in 24-point Helvetica near the top.</summary>
     public string Pdf(string name, params string[] pages) => PdfWith(name, "", pages);
