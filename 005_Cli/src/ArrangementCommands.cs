@@ -213,7 +213,7 @@ static class ArrangementCommands
             // seconds gives 195.
             var completion = await worker.Request<CopiedAnalysisCompletion>(
                 new("arrangement-analyze", path, current.Plan.Pages[position - 1].SourcePage,
-                    settings, PageArrangement: current.Plan, PageRevision: expected, PageSizeBytes: 1600),
+                    settings, Arrangement: current.Plan, ArrangementRevision: expected, MaxEdge: 1600),
                 token, update => Console.Error.WriteLine($"{update.Stage} ({update.Completed}/{update.Total})"),
                 TimeSpan.FromSeconds(settings.PageTimeoutSeconds + 75));
             await Console.Error.WriteLineAsync($"貼入頁辨識完成 · 耗時 {completion.ElapsedSeconds:0.0} 秒。");

@@ -39,13 +39,13 @@ internal static class CaseSearchCommands {
             // Semantic search reports progress stages on stderr so stdout stays pure JSON; it gets
             // a much longer overall timeout than the other requests.
             semantic = await worker.Request<CaseSemanticSearch.Result>(new WorkerRequest(
-                "semantic-search-case", projectId, Text: values["--query"]),
+                "semantic-search-case", projectId, Query: values["--query"]),
                 token,
                 update => Console.Error.WriteLine(update.Stage),
                 TimeSpan.FromHours(6),
                 TimeSpan.FromMinutes(5));
             reply = semantic.SearchResult();
-        } else reply = await worker.Request<CaseSearchReply>(new WorkerRequest(indexCommand ? "index-case" : "search-case", projectId, Rebuild: rebuild, Text: values.GetValueOrDefault("--query")), token, null, TimeSpan.FromHours(1));
+        } else reply = await worker.Request<CaseSearchReply>(new WorkerRequest(indexCommand ? "index-case" : "search-case", projectId, RebuildIndex: rebuild, Query: values.GetValueOrDefault("--query")), token, null, TimeSpan.FromHours(1));
         var hits = reply.Hits.Select(hit => {
             Dictionary<string, object?> item = new() {
                 ["fingerprint"] = hit.Fingerprint,

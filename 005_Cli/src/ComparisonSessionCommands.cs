@@ -58,8 +58,8 @@ static class ComparisonSessionCommands
         if (operation == "list")
         {
             var history = await worker.Request<ComparisonHistory>(
-                new("comparison-session-list", workspace: "", revision: 0, verifyComparisonSources: true),
-                timeout: TimeSpan.FromMinutes(10), cancellationToken: token);
+                new("comparison-session-list", Source: "", Page: 0, ComparisonBefore: true),
+                timeout: TimeSpan.FromMinutes(10), token: token);
             Console.WriteLine(Json.Encode(new
             {
                 entries = history.Entries.Select(e =>
@@ -104,7 +104,7 @@ static class ComparisonSessionCommands
             return number;
         }
         async Task<T> ExplicitWork<T>(WorkerRequest request) =>
-            await worker.Request<T>(request, timeout: TimeSpan.FromMinutes(10), cancellationToken: token);
+            await worker.Request<T>(request, timeout: TimeSpan.FromMinutes(10), token: token);
         void Write(ComparisonSession value, bool verified)
         {
             var result = new Dictionary<string, object>
@@ -119,8 +119,8 @@ static class ComparisonSessionCommands
         if (operation == "show")
         {
             Write(await ExplicitWork<ComparisonSession>(new(
-                "comparison-session-read", workspace: "", revision: 0, privateId: id,
-                verifyComparisonSources: true)), false);
+                "comparison-session-read", Source: "", Page: 0, ComparisonSessionId: id,
+                ComparisonBefore: true)), false);
             return;
         }
         if (operation == "relocate")
@@ -128,10 +128,10 @@ static class ComparisonSessionCommands
             var side = Required("--side");
             if (side is not ("before" or "after")) throw new ArgumentException("--side 為 before 或 after。");
             Write(await ExplicitWork<ComparisonSession>(new(
-                "comparison-session-relocate", workspace: "", revision: 0,
-                privateId: id,
-                privateSource: Path.GetFullPath(Required("--file")), verifyComparisonSources: side == "before",
-                expectedRevision: Index("--revision", zero: true))), false);
+                "comparison-session-relocate", Source: "", Page: 0,
+                ComparisonSessionId: id,
+                LocatedSource: Path.GetFullPath(Required("--file")), ComparisonBefore: side == "before",
+                ComparisonRevision: Index("--revision", zero: true))), false);
             return;
         }
 
@@ -139,8 +139,8 @@ static class ComparisonSessionCommands
         // worker. Resume alone sends no revision and saves nothing.
         var expected = operation == "resume" ? (int?)null : Index("--revision", zero: true);
         var resumed = await ExplicitWork<ResumedComparison>(new(
-            "comparison-session-resume", workspace: "", revision: 0,
-            privateId: id, verifyComparisonSources: true));
+            "comparison-session-resume", Source: "", Page: 0,
+            ComparisonSessionId: id, ComparisonBefore: true));
         var session = resumed.Session;
         if (operation == "resume")
         {
@@ -222,11 +222,11 @@ static class ComparisonSessionCommands
                 // whether navigation changed while the pair was being compared.
                 var revision = navigation.Revision;
                 var comparison = await worker.Request<VisualPairComparison>(new(
-                    "comparison-pair", workspace: resumed.Before.Original, revision: 0,
-                    privateIds: [resumed.After.Original], verifyComparisonSources: true,
-                    comparisonSources: [resumed.Before, resumed.After],
-                    visualPair: request), timeout: TimeSpan.FromMinutes(10),
-                    cancellationToken: token);
+                    "comparison-pair", Source: resumed.Before.Original, Page: 0,
+                    Sources: [resumed.After.Original], ComparisonBefore: true,
+                    ComparisonInputs: [resumed.Before, resumed.After],
+                    VisualPair: request), timeout: TimeSpan.FromMinutes(10),
+                    token: token);
                 navigation.Apply(comparison, revision);
             }
             session = session with
@@ -241,9 +241,9 @@ static class ComparisonSessionCommands
         // request.
         session.Validate(token);
         Write(await ExplicitWork<ComparisonSession>(new(
-            "comparison-session-save", workspace: "", revision: 0,
-            comparisonSession: session, expectedRevision: expected,
-            verifyComparisonSources: true)), true);
+            "comparison-session-save", Source: "", Page: 0,
+            ComparisonSession: session, ComparisonRevision: expected,
+            ComparisonBefore: true)), true);
     }
     /// <summary>
     /// Indexes are stored from 0 and shown from 1. Differences count text differences when present,

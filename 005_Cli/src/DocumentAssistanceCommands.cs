@@ -25,9 +25,9 @@ internal static class DocumentAssistanceCommands {
         if (!includePrivate) throw new ArgumentException("此功能回傳可能含個資的摘要與原文引用，僅供本機人工閱讀。請明確使用 --include-private；AI Agent 請使用已確認副本。");
         // A null question counts as length 0, so omitting it passes the limit.
         if (file == null || (question?.Length ?? 0) > 1000) throw new ArgumentException("請指定文件，問題最多 1000 字元。");
-        // Only review-terms sets provider true; summary and no mode both send false.
-        var request = new WorkerRequest("document-assist", Path.GetFullPath(file), 0, store.LoadSettings(), question: question ?? "", provider: mode == "review-terms", isPreview: false,
-            allocationDpi: 1600);
+        // Only review-terms sets ReviewTerms true; summary and no mode both send false.
+        var request = new WorkerRequest("document-assist", Path.GetFullPath(file), 0, store.LoadSettings(), Query: question ?? "", ReviewTerms: mode == "review-terms",
+            MaxEdge: 1600);
         // Progress stages go to stderr so stdout holds only the JSON result.
         var result = await worker.Request<AssistanceResult>(request, token, update => Console.Error.WriteLine(update.Stage), TimeSpan.FromHours(6), TimeSpan.FromMinutes(5));
         Console.WriteLine(Json.Encode(result));

@@ -43,14 +43,14 @@ internal static class DocumentComparisonCommands {
             Task<T> execute<T>(WorkerRequest request, Action<WorkerProgress>? progress = null) =>
                 workspace.Run(() => worker.Request<T>(request, token, progress, TimeSpan.FromMinutes(30)));
             Console.Error.WriteLine("正在準備完整文件頁面…");
-            var before = await execute<ComparisonSource>(new WorkerRequest("comparison-prepare", source, workingDirectory: workspace.Root));
-            var after = await execute<ComparisonSource>(new WorkerRequest("comparison-prepare", against, workingDirectory: workspace.Root));
+            var before = await execute<ComparisonSource>(new WorkerRequest("comparison-prepare", source, Output: workspace.Root));
+            var after = await execute<ComparisonSource>(new WorkerRequest("comparison-prepare", against, Output: workspace.Root));
             output = new Dictionary<string, object?> {
                 ["mode"] = mode, ["beforeFormat"] = before.Format, ["afterFormat"] = after.Format,
                 ["visibleLayoutOnly"] = true, ["redacted"] = false
             };
-            var request = new WorkerRequest(mode == "visual" ? "comparison-visual" : "comparison-text", source, against: [against],
-                allocationDpi: 1600, isPreview: false, comparisonSources: [before, after]);
+            var request = new WorkerRequest(mode == "visual" ? "comparison-visual" : "comparison-text", source, Sources: [against],
+                MaxEdge: 1600, ComparisonInputs: [before, after]);
             ComparisonSession result;
             if (mode == "visual") {
                 var visual = await execute<VisualComparisonResult>(request, p => Console.Error.WriteLine($"{p.Stage}：{p.Completed}/{p.Total}"));
@@ -68,7 +68,7 @@ internal static class DocumentComparisonCommands {
                 result = ComparisonSession.Create(before, after, navigation);
             }
             if (save) {
-                var session = await execute<ComparisonSession>(new WorkerRequest("comparison-session-create", "", comparisonSources: [before, after], comparisonSession: result));
+                var session = await execute<ComparisonSession>(new WorkerRequest("comparison-session-create", "", ComparisonInputs: [before, after], ComparisonSession: result));
                 // Set right after the save succeeds, so a later cancellation cannot hide output
                 // for a session that already exists.
                 committed = true;

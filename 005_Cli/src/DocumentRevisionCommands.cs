@@ -53,8 +53,8 @@ internal static class DocumentRevisionCommands
                 source, mode, language, new string('0', 64), token);
             var receipt = await worker.Request<RevisionBatchReceipt>(new WorkerRequest(
                 "document-revise-all", source) {
-                    Settings = store.LoadSettings(), Chars = 1600,
-                    RevisionBatch = new RevisionBatchWork(
+                    Settings = store.LoadSettings(), MaxEdge = 1600,
+                    WritingBatch = new RevisionBatchWork(
                         initial.Fingerprint, mode, language)
                 }, token, progress: progress => Console.Error.WriteLine(progress.Stage),
                 timeout: TimeSpan.FromHours(6));
@@ -91,7 +91,7 @@ internal static class DocumentRevisionCommands
             options.GetValueOrDefault("--language", ""), token);
         var result = await worker.Request<RevisionResult>(new WorkerRequest(
             "document-revise", source) {
-                Settings = store.LoadSettings(), Chars = 1600, Source = selection.Source,
+                Settings = store.LoadSettings(), MaxEdge = 1600, CaseHit = selection.Source,
                 Revision = selection.Request
             }, token, progress: progress => Console.Error.WriteLine(progress.Stage),
             timeout: TimeSpan.FromMinutes(30));

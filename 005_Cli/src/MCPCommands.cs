@@ -14,8 +14,8 @@ internal static class MCPCommands
         var prefix = Path.GetFileNameWithoutExtension(executable).Equals("dotnet", StringComparison.OrdinalIgnoreCase)
             ? (IEnumerable<string>)[System.Reflection.Assembly.GetExecutingAssembly().Location] : [];
         var server = new JalriZa.Core.MCPServer(scope, JalriZa.Core.UpdateTarget.Current.Version,
-            (arguments, cancel) => JalriZa.Core.ChildProcess.Run(executable, prefix.Concat(arguments), timeout: TimeSpan.FromHours(6),
-                cancellation: cancel), Console.Write);
+            (arguments, cancel) => JalriZa.Core.ChildProcess.Run(executable, prefix.Concat(arguments), "", TimeSpan.FromHours(6),
+                cancel), Console.Write);
         using var input = Console.OpenStandardInput();
         var frame = new List<byte>();
         var buffer = new byte[4096];

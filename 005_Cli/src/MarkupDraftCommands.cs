@@ -35,7 +35,7 @@ internal static class MarkupDraftCommands
             if (action == "export")
             {
                 var exported = await worker.Request<JalriZa.Core.PdfMarkupResult>(new("pdf-markup", args[1],
-                    PdfMarkup: new(hash, state.Items, SourceEdits: state.SourceEdits)), token, null, TimeSpan.FromMinutes(2));
+                    Markup: new(hash, state.Items, SourceEdits: state.SourceEdits)), token, null, TimeSpan.FromMinutes(2));
                 Console.WriteLine(JalriZa.Core.Json.Encode(new { exported.Path, state.Revision, exported.Report.Added,
                     SourceChanged = exported.Report.SourceChanged ?? 0, SourceRemoved = exported.Report.SourceRemoved ?? 0, promptsStored = false }));
                 return;

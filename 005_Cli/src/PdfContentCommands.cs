@@ -78,7 +78,7 @@ internal static class PdfContentCommands
         if (action == "edit")
         {
             string path = Path.GetFullPath(Need("--input"));
-            store.Workspace?.RequirePath(path, copy: false);
+            store.Workspace?.RequirePath(path, false);
             using (var input = new FileStream(path, FileMode.Open, FileAccess.Read,
                 FileShare.Read))
             {
@@ -109,10 +109,10 @@ internal static class PdfContentCommands
         string source = Path.GetFullPath(args[1]);
         string? destination = action == "export"
             ? Path.GetFullPath(Need("--output")) : null;
-        // The request revision is 0 here; the user's revision travels inside PdfContentCommand.
-        var request = new WorkerRequest("pdf-content", source, Revision: 0, null, destination,
+        // The request page is 0 here; the user's page and revision travel inside PdfContentCommand.
+        var request = new WorkerRequest("pdf-content", source, Page: 0, null, destination,
             null, 1600, null, null, null, null, null, null, null, null, null, false,
-            PdfContent: new PdfContentCommand(action, fingerprint, revision, current, page, change));
+            Content: new PdfContentCommand(action, fingerprint, revision, current, page, change));
         if (action == "export")
         {
             var result = await worker.Request<PdfContentExportResult>(request, token,

@@ -63,7 +63,7 @@ internal static class RevisionDraftCommands
             string language = options.GetValueOrDefault("--language", "");
             new RevisionRequest("檢查參數", mode, language).Validate();
             var batch = await worker.Request<RevisionBatchOutput>(new WorkerRequest("document-revision-batches", source, 0, store.LoadSettings(),
-                Work: new RevisionBatchWork(hash, mode, language, options.GetValueOrDefault("--model-identity"))), token, timeout:TimeSpan.FromMinutes(5));
+                WritingBatch: new RevisionBatchWork(hash, mode, language, options.GetValueOrDefault("--model-identity"))), token, timeout:TimeSpan.FromMinutes(5));
             if (batch.Fingerprint != hash) throw new InvalidDataException("來源文件已變更。");
             // The full batch carries suggested text, so it is printed only on explicit request;
             // otherwise only counts and spans appear.
@@ -124,7 +124,7 @@ internal static class RevisionDraftCommands
             // position 2.
             key = new RevisionDraftKey(unit - 1, offset, length);
         }
-        var reply = await worker.Request<RevisionDraftReply>(new WorkerRequest("document-revision-draft", source, Command:
+        var reply = await worker.Request<RevisionDraftReply>(new WorkerRequest("document-revision-draft", source, WritingDraft:
             new RevisionDraftCommand(action == "accept-all" ? "accept-many" : action, hash, revision, accepted, key, batchChanged)), token,
             timeout:TimeSpan.FromMinutes(5));
         RevisionDraft draft = reply.Draft;

@@ -45,14 +45,14 @@ internal static class StampLibraryCommands
             if (hash != text("--fingerprint") || page < 0 || !double.TryParse(text("--x"), System.Globalization.NumberStyles.Float,
                     System.Globalization.CultureInfo.InvariantCulture, out var x) || !double.TryParse(text("--y"), System.Globalization.NumberStyles.Float,
                     System.Globalization.CultureInfo.InvariantCulture, out var y) || !double.IsFinite(x) || !double.IsFinite(y)) throw new ArgumentException("請提供正確來源指紋、頁碼與PDF座標。");
-            var layout = await worker.Request<JalriZa.Core.PdfMarkupDocument>(new("pdf-markup-layout", source, 0, null, null, null, 1600, Fingerprint: hash), token);
+            var layout = await worker.Request<JalriZa.Core.PdfMarkupDocument>(new("pdf-markup-layout", source, 0, null, null, null, 1600, PreviewProof: hash), token);
             // The page count comes from the layout request, so the upper bound is checked only
             // after the fingerprint has matched.
             if (page >= layout.Sizes.Length) throw new ArgumentException("頁碼超出文件範圍。");
-            var rendered = await worker.Request<JalriZa.Core.PdfMarkupPage>(new("pdf-markup-page", source, page, null, null, null, 100, Fingerprint: hash), token);
+            var rendered = await worker.Request<JalriZa.Core.PdfMarkupPage>(new("pdf-markup-page", source, page, null, null, null, 100, PreviewProof: hash), token);
             var mark = preset.Place(page, [x, y], JalriZa.Core.PdfReviewInteraction.Bounds(rendered.Transform));
-            await worker.Request<JalriZa.Core.PdfMarkupPage>(new("pdf-markup-page", source, page, null, null, null, 100, Fingerprint: hash,
-                MarkupRequest: new(hash, [mark])), token);
+            await worker.Request<JalriZa.Core.PdfMarkupPage>(new("pdf-markup-page", source, page, null, null, null, 100, PreviewProof: hash,
+                Markup: new(hash, [mark])), token);
             // The source is fingerprinted again after the worker round-trips; if the file changed
             // meanwhile, no draft is written, so the draft always matches the hash that was
             // checked.

@@ -95,8 +95,8 @@ internal static class TableExtractionCommands {
 					"pdf-table-preview",
 					source,
 					0,
-					PreviewWidth: 1600,
-					TableSelection: selection
+					MaxEdge: 1600,
+					NativeTable: selection
 				), token, null, TimeSpan.FromSeconds(60), TimeSpan.FromSeconds(45));
 			preview.Validate(selection);
 			var excluded = Array.Empty<int>();
@@ -116,7 +116,7 @@ internal static class TableExtractionCommands {
 					.Distinct()
 					.ToArray();
 			}
-			var result = await PdfTableSearch.Run(
+			var summary = await PdfTableSearch.Run(
 				source,
 				hash,
 				preview.PageCount,
@@ -126,8 +126,8 @@ internal static class TableExtractionCommands {
 						"pdf-table-candidates",
 						source,
 						request.Page,
-						PreviewWidth: 1600,
-						TableSelection: request
+						MaxEdge: 1600,
+						NativeTable: request
 					),
 					ct,
 					null,
@@ -145,11 +145,11 @@ internal static class TableExtractionCommands {
 				token
 			);
 			Console.WriteLine(Json.Encode(new {
-				result.Fingerprint,
-				result.PageCount,
-				result.Entries,
-				result.ExcludedPages,
-				FailedPages = result.Entries.Where(entry => entry.Failed)
+				summary.Fingerprint,
+				summary.PageCount,
+				summary.Entries,
+				summary.ExcludedPages,
+				FailedPages = summary.Entries.Where(entry => entry.Failed)
 					.Select(entry => entry.Page)
 					.ToArray(),
 				redacted = false,
@@ -195,8 +195,8 @@ internal static class TableExtractionCommands {
 					"pdf-table-preview",
 					source,
 					suggestedPage - 1,
-					PreviewWidth: 1600,
-					TableSelection: selection
+					MaxEdge: 1600,
+					NativeTable: selection
 				),
 				token,
 				null,
@@ -214,8 +214,8 @@ internal static class TableExtractionCommands {
 						"pdf-table-candidates",
 						source,
 						suggestedPage - 1,
-						PreviewWidth: 1600,
-						TableSelection: selection
+						MaxEdge: 1600,
+						NativeTable: selection
 					),
 					token,
 					null,
@@ -362,16 +362,16 @@ internal static class TableExtractionCommands {
 			var output = Path.GetFullPath(Required("--output", options));
 			store.Workspace?.RequirePath(output, false);
 			// The first source doubles as the request's main path; the full list goes in
-			// SourcePaths.
+			// Sources.
 			var request = new WorkerRequest(
 				"tables-export-original",
 				sources[0],
 				0,
-				OutputPath: output,
-				SourcePaths: sources,
+				Output: output,
+				Sources: sources,
 				PdfPicks: pdfPicks,
-				Signature: Required("--signature", options),
-				TableChoices: choices
+				TableSignature: Required("--signature", options),
+				TableSelection: choices
 			);
 			Console.WriteLine(Json.Encode(await worker.Request<
 				TableExtractionCompletion
@@ -384,7 +384,7 @@ internal static class TableExtractionCommands {
 				"table-session-open",
 				"",
 				0,
-				SourcePaths: sources,
+				Sources: sources,
 				PdfPicks: pdfPicks
 			), token, progress, TimeSpan.FromMinutes(10));
 		}
@@ -396,7 +396,7 @@ internal static class TableExtractionCommands {
 			"tables-inspect",
 			sources[0],
 			0,
-			SourcePaths: sources,
+			Sources: sources,
 			PdfPicks: pdfPicks
 		), token, progress, TimeSpan.FromMinutes(10));
 		var tableRows = new List<object>();

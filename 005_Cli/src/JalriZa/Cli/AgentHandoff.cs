@@ -20,14 +20,14 @@ internal static class AgentCommands
         Emit(new
         {
             status = handoff.RequiresHumanReview ? "awaiting_review" : "ready",
-            handoff = handoff.RequiresHumanReview,
-            review_required = false,
-            pages = handoff.Units,
-            retained_units = handoff.RetainedUnits,
-            reviewed_units = handoff.ReviewedUnits,
-            not_sensitive_units = handoff.BlankUnits,
-            pending_issues = handoff.PendingIssues,
-            pending_identity_searches = handoff.PendingIdentities
+            requiresHumanReview = handoff.RequiresHumanReview,
+            readable = false,
+            units = handoff.Units,
+            retainedUnits = handoff.RetainedUnits,
+            reviewedUnits = handoff.ReviewedUnits,
+            blankUnits = handoff.BlankUnits,
+            pendingIssues = handoff.PendingIssues,
+            pendingIdentities = handoff.PendingIdentities
         });
     }
     public static async Task Run(string[] args, JalriZa.Core.LocalStore store,
@@ -40,7 +40,7 @@ internal static class AgentCommands
         {
             var recommended = new JalriZa.Engine.RecoveryIndex(store).Candidates(source);
             Emit(new { status = "candidates",
-                automatic = new JalriZa.Engine.RecoveryIndex(store).AutomaticCandidate(source),
+                recommendedId = new JalriZa.Engine.RecoveryIndex(store).AutomaticCandidate(source),
                 candidates = recommended.Select(c => new { id = c.Id, matched = c.Matched,
                     total = c.Total, complete = c.Complete, available = c.Available,
                     encrypted = c.Record.Encrypted }) });
@@ -56,11 +56,11 @@ internal static class AgentCommands
             if (output.Attributes.HasFlag(FileAttributes.ReparsePoint))
                 throw new IOException("還原目錄無法使用。");
             var path = JalriZa.Engine.Documents.OutputName(source, "_已還原含個資",
-                outputDirectory: output.FullName);
+                folder: output.FullName);
             var restored = await new JalriZa.Engine.RecoveryIndex(store)
-                .RestoreDetailed(source, args[3], token: token, output: path);
-            Emit(new { status = "restored", output = restored.Path, ready = false,
-                restorable = true, archive = restored.Archive });
+                .RestoreDetailed(source, args[3], null, token: token, destination: path);
+            Emit(new { status = "restored", output = restored.Path, readable = false,
+                containsPersonalData = true, restorable = true, archive = restored.Archive });
             return;
         }
         // The remaining commands take only the document path.
@@ -89,12 +89,12 @@ internal static class AgentCommands
             // is reported as changed.
             if (receipt.Hash != await JalriZa.Core.LocalStore.Fingerprint(source, token)) throw new InvalidOperationException("changed");
             verificationProof.ValidateCurrent(token);
-            Emit(new { status = "verified", verified = true,
-                restorable = receipt.Restorable, output = source, hash });
+            Emit(new { status = "verified", verified = true, readable = true,
+                restorable = receipt.Restorable, path = source, sha256 = hash });
         }
         else
         {
-            var job = await workflow.Open(source, ct: token);
+            var job = await workflow.Open(source, token: token);
             using var documentWork = store.BeginWork(job.Fingerprint);
             documentWork.Store.RequireCurrent(job);
             if (command == "agent-analyze")
@@ -103,7 +103,7 @@ internal static class AgentCommands
                     .Prepare(null, token, job.AnalysisSettings);
                 // Analyses every page, for example pages 0 to 9 of a ten-page document; progress
                 // is ignored.
-                await workflow.Analyze(job, Enumerable.Range(0, job.Pages.Count), (_,_) => { }, token, work: documentWork.Lease);
+                await workflow.Analyze(job, Enumerable.Range(0, job.Pages.Count), (_,_) => { }, token, lease: documentWork.Lease);
                 Status(job, store); return;
             }
             if (command == "agent-status") { Status(job, store); return; }
@@ -116,7 +116,7 @@ internal static class AgentCommands
             var folder = Path.Combine(root, id);
             Directory.CreateDirectory(folder);
             var path = Path.Combine(folder, "document" + Path.GetExtension(source));
-            var exported = await JalriZa.Engine.Documents.Export(job, path, token: token);
+            var exported = await JalriZa.Engine.Documents.Export(job, path, null, token);
             await workflow.RecordExport(job, exported.Path, token, documentWork.Lease, exported.Proof);
             // Only supported text documents with reversible replacement are reported as
             // restorable.
@@ -133,8 +133,8 @@ internal static class AgentCommands
                 source, exported.Path, reversible);
             Directory.CreateDirectory(Path.Combine(root, "receipts"));
             JalriZa.Core.LocalStore.Write(Path.Combine(root, "receipts", $"{id}.json"), receipt);
-            Emit(new { status = "exported", receipt = id, output = exported.Path, hash = digest,
-                ready = true, restorable = reversible });
+            Emit(new { status = "exported", artifactId = id, path = exported.Path, sha256 = digest,
+                readable = true, restorable = reversible });
         }
     }
 }
