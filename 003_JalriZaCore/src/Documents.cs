@@ -55,6 +55,9 @@ public sealed record PdfPageMarkings(string Header = "", string Footer = "", str
     string HeaderAlign = "left", string FooterAlign = "center", string Font = "sans", int Size = 12,
     string Placement = "diagonal", int WatermarkSize = 36, int Opacity = 25)
 {
+    /// <summary>True when header, footer and watermark are all blank, so there is nothing to stamp.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public bool IsEmpty => string.IsNullOrWhiteSpace(Header) && string.IsNullOrWhiteSpace(Footer) && string.IsNullOrWhiteSpace(Watermark);
     public PdfPageMarkings Validated()
     {
         // Each text must be a single line: control characters, line and paragraph separators and

@@ -206,6 +206,42 @@ public static class OfficePreviewCache
         }
         return present;
     }
+    /// <summary>
+    /// Removes superseded preview generations under root, at most limit folders per pass; a limited
+    /// pass records where it stopped so the next one continues after it. Nothing is removed while a
+    /// reader holds the cache, and a folder that fails verification is kept and counted as retained.
+    /// </summary>
+    public static OfficePreviewRecovery Recover(string root, int limit)
+    {
+        if (limit < 1 || !Directory.Exists(root)) return new(0, 0, 0);
+        using (Gate(root, true))
+        {
+            string cursorPath = Path.Combine(root, CursorName);
+            string after = File.Exists(cursorPath) && Read<ScanCursor>(cursorPath, 4096) is { Version: 1, Purpose: Purpose } cursor ? cursor.After : "";
+            var pending = Directory.EnumerateDirectories(root).Select(Path.GetFileName).OfType<string>()
+                .Where(name => name.Contains("-generation-", StringComparison.Ordinal) && string.CompareOrdinal(name, after) > 0)
+                .Order(StringComparer.Ordinal).ToList();
+            var batch = pending.Take(limit).ToList();
+            bool limited = pending.Count > limit;
+            FileStream exclusive;
+            // Readers keep a shared handle on the readers file, so an exclusive open fails while any is active.
+            try { exclusive = new(ReaderFile(root), FileMode.Open, FileAccess.Read, FileShare.None); }
+            catch (IOException) { return new(0, batch.Count, 0, limited); }
+            using (exclusive)
+            {
+                int removed = 0, retained = 0;
+                HashSet<string> verified = [];
+                foreach (string name in batch)
+                {
+                    try { if (RemoveObsolete(root, Path.Combine(root, name), verified)) removed++; }
+                    catch (Exception) { retained++; }
+                }
+                LocalStore.Write(cursorPath, new ScanCursor(1, Purpose, limited ? batch[^1] : ""));
+                return new(removed, 0, retained, limited);
+            }
+        }
+    }
+    private const string CursorName = ".office-preview-scan-v1.json";
     private static bool RemoveObsolete(string root, string folder,
         HashSet<string> verifiedCurrent)
     {

@@ -45,6 +45,10 @@ public sealed class PdfTableStateStore(LocalStore store)
             throw new IOException("文件已重新開始，PDF表格草稿已失效，請重新開啟。");
     }
 
+    /// <summary>RequireUnlocked under the lock.</summary>
+    public void RequireCurrent(string fingerprint, string? generation) =>
+        Access(fingerprint, () => { RequireUnlocked(fingerprint, generation); return true; });
+
     /// <summary>Starts a new generation, then runs the reset, both under the lock.</summary>
     public void Resetting(string fingerprint, Action reset) => Access(fingerprint, () =>
     {

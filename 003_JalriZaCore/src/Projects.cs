@@ -199,6 +199,20 @@ public sealed class Projects(LocalStore store)
         }
     }
 
+    /// <summary>Removes a document from a case; its source file and review record stay.</summary>
+    public void Detach(string projectId, string hash)
+    {
+        store.Catalog<CaseCatalog, bool>("projects", c =>
+        {
+            var project = c.Projects.Single(p => p.Id == projectId);
+            project.SourcePaths.Remove(hash);
+            project.WorkingSelection?.Remove(hash);
+            return project.Documents.Remove(hash);
+        }, out _, false, false);
+        using var blocker = store.BeginWork(hash);
+        if (blocker.Store.Load(hash) is { } job && job.ProjectId == projectId) { job.ProjectId = null; blocker.Store.Save(job); }
+    }
+
     public async Task<FolderImportReport> ImportFolder(
         string projectId, string folder, int limit = 10000,
         Action<int>? progress = null, CancellationToken token = default)

@@ -13,6 +13,12 @@ public sealed class ReadingSpeechController:IDisposable{
  public double Rate{get;set;}=1.0;
  public ReadingVoice[] Voices{get;}
  public bool Active=>Phase!=ReadingPhase.Idle;
+ public bool IsIdle=>Phase==ReadingPhase.Idle;
+ public bool IsPaused=>Phase==ReadingPhase.Paused;
+ public bool IsPlaying=>Phase==ReadingPhase.Speaking;
+ public bool CanPause=>Phase is ReadingPhase.Speaking or ReadingPhase.Paused;
+ /// <summary>The chunk being prepared, spoken or paused; null when idle.</summary>
+ public ReadingSpeechText? Current=>Active&&index<chunks.Length?chunks[index]:null;
  public ReadingSpeechController(IReadingSpeechDriver driver){this.driver=driver;Voices=driver.Voices;VoiceId=Voices.FirstOrDefault(v=>v.Language.Equals("zh-TW",StringComparison.OrdinalIgnoreCase))?.Id??Voices.FirstOrDefault()?.Id??"";}
  public async Task Start(IEnumerable<ReadingSpeechText>texts,Func<CancellationToken,Task>validate){
   // Stop bumps the generation, so any earlier start or callback that is still pending sees a stale

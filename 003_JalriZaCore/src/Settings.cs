@@ -39,6 +39,14 @@ public record Settings
     /// <summary>OCR recognition language; only "en" is accepted, absent means the default.</summary>
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? OcrLanguage { get; init; }
+    /// <summary>Export preferences chosen in the settings dialog; unset values are not written.</summary>
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)] public bool AutomaticExportMode { get; init; }
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)] public bool AutomaticGenericRedactionExport { get; init; }
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)] public bool AutomaticOriginalCopies { get; init; }
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)] public bool GenerateEncodedCopy { get; init; }
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)] public CasePdfScope CasePdfScope { get; init; }
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public bool? ExportAllAsSeries { get; init; }
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public bool? MergeAtCompletion { get; init; }
     /// <summary>
     /// Parameter defaults are the application defaults. Call Validate separately, because
     /// constructing an instance never validates it.

@@ -27,7 +27,7 @@ public sealed class AnalysisOptionsWindow : Window {
     scope.Items.Add("重新辨識指定頁碼");scope.Items.Add("重新辨識整份文件");
     // With no incomplete pages, default to the current page (index 2) rather than resuming (index
     // 0).
-    scope.SelectedIndex=AnalysisSelection.Pages(document,AnalysisScope.Incomplete,0,1,1).Length==0?2:0;
+    scope.SelectedIndex=AnalysisSelection.Pages(document,AnalysisScope.Resume,0,1,1).Length==0?2:0;
     // The current index is zero-based and shown one-based, so 0 displays as "1".
     var range=new TextBox(){Header="原檔頁碼，例如 2-4,7",Text=(current+1).ToString(CultureInfo.InvariantCulture),
       HorizontalAlignment=HorizontalAlignment.Stretch,Visibility=Visibility.Collapsed};
@@ -37,7 +37,7 @@ public sealed class AnalysisOptionsWindow : Window {
       foreach(string text in new[]{"接續未完成的文字區段","重試失敗的文字區段","重新辨識目前區段","重新辨識指定區段編號","重新辨識整份文件"})
         scope.Items.Add(text);
       // Clearing the items drops the selection, so the default is chosen again.
-      scope.SelectedIndex=AnalysisSelection.Pages(document,AnalysisScope.Incomplete,0,1,1).Length==0?2:0;
+      scope.SelectedIndex=AnalysisSelection.Pages(document,AnalysisScope.Resume,0,1,1).Length==0?2:0;
       range.Header="區段編號，例如 2-4,7";timeout.Header="每區段時間上限（10～600 秒）";}
     var error=new TextBlock(){TextWrapping=TextWrapping.Wrap,Foreground=new Microsoft.UI.Xaml.Media.SolidColorBrush(Microsoft.UI.Colors.Firebrick),IsTextSelectionEnabled=true};
     panel.Children.Add(scope);panel.Children.Add(range);panel.Children.Add(timeout);

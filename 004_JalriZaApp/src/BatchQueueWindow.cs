@@ -189,7 +189,7 @@ public sealed class BatchQueueWindow : Window
                 "優先處理",
                 () =>
                 {
-                    service.Move(project, Selected(), BatchMove.Top);
+                    service.Move(project, Selected(), BatchMove.First);
                     return Task.CompletedTask;
                 }
             )
@@ -199,7 +199,7 @@ public sealed class BatchQueueWindow : Window
                 "上移",
                 () =>
                 {
-                    service.Move(project, Selected(), BatchMove.Earlier);
+                    service.Move(project, Selected(), BatchMove.Up);
                     return Task.CompletedTask;
                 }
             )
@@ -209,7 +209,7 @@ public sealed class BatchQueueWindow : Window
                 "下移",
                 () =>
                 {
-                    service.Move(project, Selected(), BatchMove.Later);
+                    service.Move(project, Selected(), BatchMove.Down);
                     return Task.CompletedTask;
                 }
             )
@@ -732,7 +732,7 @@ public sealed class BatchQueueWindow : Window
             // The token goes both to Task.Run and to service.Run; if cancellation comes before the
             // task starts, an OperationCanceledException is raised, handled the same as a pause.
             await Task.Run(
-                () => service.Run(project, cancellation: current.Token),
+                () => service.Run(project, token: current.Token),
                 current.Token
             );
             if (!closed)

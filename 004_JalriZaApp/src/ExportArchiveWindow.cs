@@ -115,7 +115,7 @@ public sealed class ExportArchiveWindow : Window
             // picker was open is the one used; a multi-input record with nothing chosen throws and
             // shows the message instead of guessing input 0.
             int? input = record.Inputs is null ? null : sourceChoice.SelectedIndex >= 0 ? sourceChoice.SelectedIndex : throw new InvalidOperationException("請先選擇要重新指定哪份文件。");
-            await new ExportArchiveLocations(store.Root).RelocateSource(record, input, file.Path);
+            await new ExportArchiveSources(store.Root).Relocate(record, file.Path, index: input);
             await Refresh();
             if (!closed) message.Text = "已核對文件內容並記住新來源位置；原始匯出紀錄保留。";
         });
@@ -123,7 +123,7 @@ public sealed class ExportArchiveWindow : Window
         {
             var record = Selected?.Record ?? throw new InvalidOperationException("請先選擇一份紀錄。");
             int? input = record.Inputs is null ? null : sourceChoice.SelectedIndex >= 0 ? sourceChoice.SelectedIndex : throw new InvalidOperationException("請先選擇要從哪份文件開始。");
-            var (path, availability) = await new ExportArchiveLocations(store.Root).InspectSource(record, input);
+            var (path, availability) = await new ExportArchiveSources(store.Root).Inspect(record, index: input);
             // The original is opened only when its content still matches; "replaced" and other
             // states point the user to the relocate-source action.
             if (availability != "available") throw new IOException(availability == "replaced" ? "原檔已被替換；請使用「原檔搬家了…」。" : "原檔已搬移或無法讀取；請使用「原檔搬家了…」。");

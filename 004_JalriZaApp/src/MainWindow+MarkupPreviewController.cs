@@ -41,8 +41,8 @@ public sealed partial class MainWindow
             // Only this page's draft items are sent; an empty set sends no markup request at all.
             var items = draft!.Items.Where(i => i.Page == p).ToArray();
             var result = await owner!.worker.Request<PdfMarkupPage>(new(
-                "pdf-markup-page", path, p, Edge: edge,
-                Fingerprint: fingerprint,
+                "pdf-markup-page", path, p, MaxEdge: edge,
+                PreviewProof: fingerprint,
                 Markup: items.Length == 0 ? null : new PdfMarkupRequest(fingerprint, items)), ct);
             // The source is fingerprinted again after rendering, so a page drawn while the file
             // changed on disk is rejected instead of shown under the old hash.

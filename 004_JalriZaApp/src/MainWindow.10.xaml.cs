@@ -27,9 +27,9 @@ public sealed partial class MainWindow : Window
             CaseReferenceUnit[] next = table == null
                 ? new[]
                 {
-                    await ReferenceRequest<CaseReferenceUnit>(project!, new CaseReferenceCommand("workspace-source", target: target), lifetime.Token)
+                    await ReferenceRequest<CaseReferenceUnit>(project!, new CaseReferenceCommand("workspace-source", WorkspaceTarget: target), lifetime.Token)
                 }
-                : await ReferenceRequest<CaseReferenceUnit[]>(project!, new CaseReferenceCommand("table-sources", selection: table), lifetime.Token);
+                : await ReferenceRequest<CaseReferenceUnit[]>(project!, new CaseReferenceCommand("table-sources", TableSelection: table), lifetime.Token);
             units = next;
             // The window may have closed during the await. No controls are touched after that.
             if (closed) return;

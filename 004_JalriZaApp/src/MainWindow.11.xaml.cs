@@ -51,7 +51,7 @@ public sealed partial class MainWindow : Window
         var prior = state; var ids = selected.ToArray();
         var copySucceeded = await Modal(async token =>
         {
-            var copied = await worker.Request<PageTransferBundle>(new("arrangement-copy", document.Source, LocalMetadataRevision: prior.Revision, Ranges: ids), token);
+            var copied = await worker.Request<PageTransferBundle>(new("arrangement-copy", document.Source, ArrangementRevision: prior.Revision, Pages: ids), token);
             // The bundle is validated before it replaces the clipboard, so a bundle that fails
             // validation leaves the earlier clipboard in place. If the window closed meanwhile,
             // the result is discarded.
@@ -72,9 +72,9 @@ public sealed partial class MainWindow : Window
         // The paste runs inside Resume, and the paste request uses the arrangement and revision of
         // the state Resume hands back rather than prior, so it applies to whatever Resume
         // produced.
-        var pasted = await Modal(token => Resume(new("arrangement-resume", document.Source, Bundle: bundle, PageArrangement: new PdfPageArrangement(prior.Plan.Pages), LocalMetadataRevision: prior.Revision), async saved =>
+        var pasted = await Modal(token => Resume(new("arrangement-resume", document.Source, TransferBundle: bundle, Arrangement: prior.Plan, ArrangementRevision: prior.Revision), async saved =>
         {
-            var pastedIds = await worker.Request<int[]>(new("arrangement-paste", document.Source, Before: before, Bundle: bundle, PageArrangement: new PdfPageArrangement(saved.Plan.Pages), LocalMetadataRevision: saved.Revision), token);
+            var pastedIds = await worker.Request<int[]>(new("arrangement-paste", document.Source, ArrangementBefore: before, TransferBundle: bundle, Arrangement: saved.Plan, ArrangementRevision: saved.Revision), token);
             state = await worker.Request<PageArrangementState>(new("pages", document.Source, Hangul: hangul), token);
             // Positions come from the freshly reloaded state, not the one captured before the
             // paste. Transfer ids that match no copied page are dropped, so the selection may hold
@@ -146,7 +146,7 @@ public sealed partial class MainWindow : Window
         var folder = Path.Combine(Path.GetDirectoryName(document.Source)!, Path.GetFileNameWithoutExtension(document.Source) + "_拆分_" + Guid.NewGuid().ToString("N")[..8]);
         var saved = await Modal(async token =>
         {
-            await worker.Request<ExportSet>(split ? new WorkerRequest("arrangement-export-split", document.Source, LocalMetadataRevision: prior.Revision, Ranges: ids, Filename: folder, SearchableOutput: searchable) : new("arrangement-export", document.Source, LocalMetadataRevision: prior.Revision, Ranges: ids, Filename: folder), token, p =>
+            await worker.Request<ExportSet>(split ? new WorkerRequest("arrangement-export-split", document.Source, ArrangementRevision: prior.Revision, Pages: ids, Output: folder, SearchableOutput: searchable) : new("arrangement-export", document.Source, ArrangementRevision: prior.Revision, Pages: ids, Output: folder), token, p =>
             {
                 if (!closed)
                 {
@@ -173,7 +173,7 @@ public sealed partial class MainWindow : Window
         var prior = state;
         var succeeded = await Modal(async token =>
         {
-            var result = await worker.Request<AssembledDocumentResult>(new("arrangement-create-work", document.Source, LocalMetadataRevision: prior.Revision, PageArrangement: prior.Plan), token, p =>
+            var result = await worker.Request<AssembledDocumentResult>(new("arrangement-create-work", document.Source, ArrangementRevision: prior.Revision, Arrangement: prior.Plan), token, p =>
             {
                 if (!closed) statusLine.Text = $"{p.Stage} · {p.Completed}/{p.Total}";
             }, timeout: TimeSpan.FromMinutes(2));
@@ -218,7 +218,7 @@ public sealed partial class MainWindow : Window
         var prior = state;
         var succeeded = await Modal(async token =>
         {
-            var result = await worker.Request<ArrangementExport>(new("arrangement-export", document.Source, PageArrangement: prior.Plan, LocalMetadataRevision: prior.Revision), token);
+            var result = await worker.Request<ArrangementExport>(new("arrangement-export", document.Source, Arrangement: prior.Plan, ArrangementRevision: prior.Revision), token);
             if (!closed)
             {
                 statusLine.Text = result.Message + (result.Archive?.Warning is { } warning ? "\n" + warning : "");

@@ -98,7 +98,7 @@ public sealed partial class MainWindow : Window
 				// Previews load one at a time, after the whole grid is built, and carry the
 				// snapshot revision so a preview cannot be rendered against a different
 				// arrangement.
-				var raster = await bvx.bqz.worker.Request<Raster>(new WorkerRequest("arrangement-preview", bvx.document.Source, entry.Page.SourcePage, DocumentWork: 400, ExpectedArrangementRevision: snapshot.Revision), token);
+				var raster = await bvx.bqz.worker.Request<Raster>(new WorkerRequest("arrangement-preview", bvx.document.Source, entry.Page.SourcePage, MaxEdge: 400, ArrangementRevision: snapshot.Revision), token);
 				// A newer redraw bumps generation; once it does, or the window closes, this loop
 				// must stop touching the images it no longer owns.
 				if (bvx.closed || seq != bvx.generation)
@@ -212,7 +212,7 @@ public sealed partial class MainWindow : Window
 
 		internal async Task bwj(CancellationToken token)
 		{
-			var s = await bwi.bqz.worker.Request<PageArrangementState>(new WorkerRequest("arrangement-show", bwi.document.Source, 0, DocumentWork: 1600), token);
+			var s = await bwi.bqz.worker.Request<PageArrangementState>(new WorkerRequest("arrangement-show", bwi.document.Source, 0, MaxEdge: 1600), token);
 			if (bwi.closed)
 			{
 				return;
@@ -256,7 +256,7 @@ public sealed partial class MainWindow : Window
 
 		internal async Task bwu(CancellationToken token)
 		{
-			var s = await bws.bqz.worker.Request<PageArrangementState>(new WorkerRequest("workspace-append", bws.document.Source, 0, DocumentWork: 1600, Sources: incoming, Plan: prior.Plan, ExpectedArrangementRevision: prior.Revision), token, (p) => { if (!bws.closed) { bws.mergeProgress.Text = bws.statusLine.Text = $"正在準備加入頁面… {p.Completed * 100L / Math.Max(1L, p.Total)}%"; } });
+			var s = await bws.bqz.worker.Request<PageArrangementState>(new WorkerRequest("workspace-append", bws.document.Source, 0, MaxEdge: 1600, Sources: incoming, Arrangement: prior.Plan, ArrangementRevision: prior.Revision), token, (p) => { if (!bws.closed) { bws.mergeProgress.Text = bws.statusLine.Text = $"正在準備加入頁面… {p.Completed * 100L / Math.Max(1L, p.Total)}%"; } });
 			if (bws.closed)
 			{
 				return;

@@ -19,7 +19,6 @@ using Windows.Storage.Pickers;
 using Windows.Storage.Streams;
 using WinRT.Interop;
 using MediaBrush = Microsoft.UI.Xaml.Media.Brush;
-using MediaBrushes = Microsoft.UI.Xaml.Media.Brushes;
 using MediaColor = Windows.UI.Color;
 using WPoint = Windows.Foundation.Point;
 using WRect = Windows.Foundation.Rect;
@@ -170,7 +169,7 @@ public sealed partial class MainWindow
             else masksPanel.Children.Add(Copy(item.Blank is not null ? "插入的空白頁沒有辨識內容。" : "原頁的遮蔽請在主畫面調整。", 12));
             var raster = await owner.worker.Request<Raster>(
                 new WorkerRequest("arrangement-preview", document.Source, page, null, null, null, 1600, null, null, null, null, null, null, null, null, null, false,
-                    Revision: snapshot.Revision, RawPreview: requestedRaw),
+                    ArrangementRevision: snapshot.Revision, ArrangementRawPreview: requestedRaw),
                 token);
             // A newer detail load may have started while the raster was being rendered; the
             // sequence check drops this result so an older page never overwrites the current view.
@@ -182,7 +181,7 @@ public sealed partial class MainWindow
             {
                 var identity = await owner.worker.Request<CopiedIdentityOptions>(
                     new WorkerRequest("arrangement-identity-options", document.Source, page, null, null, null, 1600, null, null, null, null, null, null, null, null, null, false,
-                        Revision: snapshot.Revision, RawPreview: false),
+                        ArrangementRevision: snapshot.Revision, ArrangementRawPreview: false),
                     token);
                 // Checked again after the second worker call, since the window can close or
                 // another page can be opened between the two awaits.

@@ -131,7 +131,7 @@ public sealed partial class MainWindow
             {
                 var status = await worker.Request<PdfContentStatus>(
                     new WorkerRequest("pdf-content", source,
-                        Command: new PdfContentCommand("show", null, null, null, 0, null)), cts.Token);
+                        Content: new PdfContentCommand("show", null, null, null, 0, null)), cts.Token);
                 cts.Token.ThrowIfCancellationRequested();
                 // The generation ticket discards results from a load that a newer load or a
                 // command has superseded, so stale pages never overwrite the current view.
@@ -147,10 +147,10 @@ public sealed partial class MainWindow
             var expectedPage = contentNumber;
             UpdateContentAvailability();
             var objects = await worker.Request<PdfContentInspection>(
-                new WorkerRequest("pdf-content", source, Command: ContentCommand("inspect")), cts.Token);
+                new WorkerRequest("pdf-content", source, Content: ContentCommand("inspect")), cts.Token);
             var rendered = await worker.Request<PdfContentPreview>(
                 new WorkerRequest("pdf-content", source, 0, null, null, null, 2000,
-                    Command: ContentCommand("preview")), cts.Token);
+                    Content: ContentCommand("preview")), cts.Token);
             // Snapshots of state and page number are taken before awaiting, so this check rejects
             // an inspection or preview that no longer matches the draft revision or page.
             PdfContentSelection.RequireCurrent(expectedState, expectedPage, rendered, objects);
@@ -210,7 +210,7 @@ public sealed partial class MainWindow
                     + "_編輯副本_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + "_"
                     + Guid.NewGuid().ToString("N")[..6] + ".pdf");
                 var result = await worker.Request<PdfContentExportResult>(new WorkerRequest(
-                    "pdf-content", source, Command: ContentCommand(action), OutputPath: output), cts.Token);
+                    "pdf-content", source, Content: ContentCommand(action), Output: output), cts.Token);
                 resultMessage = "已另存編輯副本；原件未變動。請重新開啟副本辨識及檢查遮蔽。"
                     + (result.Archive.Warning is null ? "" : " " + result.Archive.Warning);
                 exportedContentCopy = result;
@@ -219,7 +219,7 @@ public sealed partial class MainWindow
             else
             {
                 contentState = await worker.Request<PdfContentStatus>(new WorkerRequest("pdf-content", source,
-                    Command: ContentCommand(action, change)), cts.Token);
+                    Content: ContentCommand(action, change)), cts.Token);
                 resultMessage = "草稿已保存，可跨日復原。";
             }
         }

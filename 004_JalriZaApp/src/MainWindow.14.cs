@@ -53,14 +53,14 @@ public sealed partial class MainWindow : Window
             try
             {
                 count.Text = "正在準備原版本完整頁面…";
-                var sourceTask = RunWorkerAsync<ComparisonSource>(new WorkerRequest("comparison-prepare", before, inputRoot: workspace.Root, dpi: 1600), cts.Token, timeout: TimeSpan.FromMinutes(3));
+                var sourceTask = RunWorkerAsync<ComparisonSource>(new WorkerRequest("comparison-prepare", before, Output: workspace.Root, MaxEdge: 1600), cts.Token, timeout: TimeSpan.FromMinutes(3));
                 ComparisonSource oldSource = await sourceTask;
                 cts.Token.ThrowIfCancellationRequested();
                 // Cancellation alone is not enough: Browse bumps the generation, and this check
                 // stops the run from carrying on with files that are no longer selected.
                 if (closing || generation != request) return;
                 count.Text = "正在準備新版本完整頁面…";
-                var afterTask = RunWorkerAsync<ComparisonSource>(new WorkerRequest("comparison-prepare", after, inputRoot: workspace.Root, dpi: 1600), cts.Token, timeout: TimeSpan.FromMinutes(3));
+                var afterTask = RunWorkerAsync<ComparisonSource>(new WorkerRequest("comparison-prepare", after, Output: workspace.Root, MaxEdge: 1600), cts.Token, timeout: TimeSpan.FromMinutes(3));
                 ComparisonSource newSource = await afterTask;
                 cts.Token.ThrowIfCancellationRequested();
                 if (closing || generation != request) return;
@@ -71,7 +71,7 @@ public sealed partial class MainWindow : Window
                 if (oldSource.IsOffice || newSource.IsOffice) note.Text = CrossOriginNote() + " Office 使用本機排版頁面；隱藏內容或備忘稿未必出現在預覽中。";
                 if (useVisual)
                 {
-                    var pageTask = RunWorkerAsync<VisualComparisonResult>(new WorkerRequest("comparison-visual", before, dpi: 1600, comparisonPair: new[] { after }, comparisonSources: new[] { oldSource, newSource }), cts.Token, Progress, TimeSpan.FromMinutes(30));
+                    var pageTask = RunWorkerAsync<VisualComparisonResult>(new WorkerRequest("comparison-visual", before, MaxEdge: 1600, Sources: new[] { after }, ComparisonInputs: new[] { oldSource, newSource }), cts.Token, Progress, TimeSpan.FromMinutes(30));
                     var result = await pageTask;
                     // The result is dropped if the run was superseded or cancelled while the
                     // worker finished.
@@ -83,7 +83,7 @@ public sealed partial class MainWindow : Window
                 }
                 else
                 {
-                    var diff = RunWorkerAsync<DocumentComparisonResult>(new WorkerRequest("comparison-text", before, dpi: 1600, comparisonPair: new[] { after }, comparisonSources: new[] { oldSource, newSource }), cts.Token, timeout: TimeSpan.FromMinutes(30));
+                    var diff = RunWorkerAsync<DocumentComparisonResult>(new WorkerRequest("comparison-text", before, MaxEdge: 1600, Sources: new[] { after }, ComparisonInputs: new[] { oldSource, newSource }), cts.Token, timeout: TimeSpan.FromMinutes(30));
                     var result = await diff;
                     if (!closing && generation == request && !cts.IsCancellationRequested)
                     {

@@ -374,7 +374,7 @@ public sealed partial class MainWindow : Window
                 note.Text = "正在固定外觀並核對副本…";
                 // Waits at most two minutes. The progress callback is created once and reused on
                 // later runs.
-                output = await cdz.worker.Request<PdfFlattenResult>(new WorkerRequest("pdf-flatten", source, Inputs: new PdfFlattenOptions(forms.IsChecked == true, annotations.IsChecked == true)),
+                output = await cdz.worker.Request<PdfFlattenResult>(new WorkerRequest("pdf-flatten", source, Flatten: new PdfFlattenOptions(forms.IsChecked == true, annotations.IsChecked == true)),
                          cancellation.Token, cea ??= cek, null, TimeSpan.FromMinutes(2)).ConfigureAwait(true);
             }
             catch (OperationCanceledException) { note.Text = "已取消，原檔未變更。"; }

@@ -64,6 +64,13 @@ public sealed partial class MainWindow : Window
         var done = new TaskCompletionSource();
         CancellationTokenSource cancel = new();
         ComparisonHistoryEntry[] entries = [];
+        // A selected entry can be resumed or relocated; nothing runs twice.
+        void SetEnabled()
+        {
+            refresh.IsEnabled = rows.IsEnabled = !working;
+            resume.IsEnabled = relocateBefore.IsEnabled = relocateAfter.IsEnabled = !working && rows.SelectedIndex >= 0;
+        }
+        rows.SelectionChanged += (_, _) => SetEnabled();
         refresh.Click += async (_, _) => await RefreshAsync();
         relocateBefore.Click += async (_, _) => await RelocateAndResumeAsync(true);
         relocateAfter.Click += async (_, _) => await RelocateAndResumeAsync(false);
@@ -136,7 +143,7 @@ public sealed partial class MainWindow : Window
             SetEnabled();
             try
             {
-                var startPath = await picker.Choose([.. ComparisonSource.Extensions.Select(e => "." + e)]);
+                var startPath = await Choose([.. ComparisonSource.Extensions.Select(e => "." + e)]);
                 if (ended || startPath is null) return;
                 // The session is read just before relocating so its current Revision can go with
                 // the relocate request. That ties the change to the state the user picked.

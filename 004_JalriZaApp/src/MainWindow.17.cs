@@ -26,14 +26,14 @@ public sealed partial class MainWindow : Window
             {
                 // Colors are normalized per markup type before the bounds check, so every page in
                 // the batch is validated with the same values that are later stored.
-                var items = selected.Select(item => item with { Color = PdfMarkupColors.Normalize(item.Type, item.Color) }).ToArray();
+                var items = selected.Select(item => item with { Color = PdfMarkupColors.Normalize(item.Kind, item.Color) }).ToArray();
                 var groups = items.GroupBy(item => item.Page);
                 foreach (var group in groups)
                 {
                     // A cached page is used when present; otherwise the worker renders it, keyed
                     // by the source hash, so the bounds come from the same file version.
                     var page = reader.CachedPage(group.Key)
-                               ?? await cgw.cgp.worker.Request<PdfMarkupPage>(new WorkerRequest("pdf-markup-page", cgw.source, group.Key, RenderQuality: 100, SourceHash: cgw.hash), cgw.token);
+                               ?? await cgw.cgp.worker.Request<PdfMarkupPage>(new WorkerRequest("pdf-markup-page", cgw.source, group.Key, MaxEdge: 100, PreviewProof: cgw.hash), cgw.token);
                     var bounds = PdfReviewInteraction.Bounds(page.Transform);
                     // The tolerance of 0.00001 keeps floating-point rounding at the exact page
                     // edge from rejecting a rectangle that touches the border.
@@ -158,7 +158,7 @@ public sealed partial class MainWindow : Window
             var snapshot = cgw.draft;
             try
             {
-                var result = await cgw.cgp.worker.Request<PdfMarkupResult>(new WorkerRequest("pdf-markup", cgw.source, Model: new(cgw.hash, snapshot.Items, SaveOptions(), snapshot.SourceEdits)), cgw.token);
+                var result = await cgw.cgp.worker.Request<PdfMarkupResult>(new WorkerRequest("pdf-markup", cgw.source, Markup: new(cgw.hash, snapshot.Items, SaveOptions(), snapshot.SourceEdits)), cgw.token);
                 if (!closed)
                 {
                     output = result.Path;

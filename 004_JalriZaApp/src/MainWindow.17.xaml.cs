@@ -35,7 +35,7 @@ public sealed partial class MainWindow : Window
                 throw new IOException("原件已變更，請關閉後重新開啟批註。");
             }
             var replacement = await Task.Run(
-                () => drafts.Load(hash, document.Pages), token);
+                () => drafts.Load(hash, document.Pages.Count), token);
             var next = await PdfSourcePreview.Prepare(
                 source, replacement, store,
                 delegate(WorkerRequest request, CancellationToken token)
@@ -128,7 +128,7 @@ public sealed partial class MainWindow : Window
         }
         token.ThrowIfCancellationRequested();
         return drafts.Change(
-            hash, document.Pages, revision, action, upserts, removing);
+            hash, document.Pages.Count, revision, action, upserts, removing);
     }
     private async void ProtectPdf(object sender, RoutedEventArgs eventArgs)
     {
@@ -513,11 +513,11 @@ public sealed partial class MainWindow : Window
             // saved first and restored afterwards.
             int currentIndex = current.SelectedIndex;
             int presetIndex = preset.SelectedIndex;
-            list.Items[selected] = OptionEntry(options[selected]);
+            list.Items[selected] = RadioPageLabel(options[selected]);
             // The size boxes hold their placeholder at index 0, so option n sits at n + 1 in each;
             // adds and removes below keep this offset.
-            current.Items[selected + 1] = OptionLabel(options[selected]);
-            preset.Items[selected + 1] = OptionLabel(options[selected]);
+            current.Items[selected + 1] = RadioLabel(options[selected]);
+            preset.Items[selected + 1] = RadioLabel(options[selected]);
             current.SelectedIndex = currentIndex;
             preset.SelectedIndex = presetIndex;
             list.SelectedIndex = selected;
@@ -623,9 +623,9 @@ public sealed partial class MainWindow : Window
             // after removals this label can match an existing one.
             options.Add(new PdfRadioPlacement(page, box,
                 $"選項 {options.Count + 1}", hidden.IsChecked == true));
-            list.Items.Add(OptionEntry(options[^1]));
-            current.Items.Add(OptionLabel(options[^1]));
-            preset.Items.Add(OptionLabel(options[^1]));
+            list.Items.Add(RadioPageLabel(options[^1]));
+            current.Items.Add(RadioLabel(options[^1]));
+            preset.Items.Add(RadioLabel(options[^1]));
             list.SelectedIndex = options.Count - 1;
             Refresh();
             await Move(page);

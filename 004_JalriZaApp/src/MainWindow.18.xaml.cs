@@ -70,7 +70,7 @@ public sealed partial class MainWindow : Window
             pdfSignatureLabel.Text = $"{pdfSignaturePage + 1} / {pdfSignatureState!.Pages}";
             try
             {
-                var page = await worker.Request<Raster>(new("render", pdfSignatureSource!, index, Width: 1200), token.Token);
+                var page = await worker.Request<Raster>(new("render", pdfSignatureSource!, index, MaxEdge: 1200), token.Token);
                 // A render that finishes after a newer request still counts as cancelled and is
                 // discarded.
                 token.Token.ThrowIfCancellationRequested();
@@ -278,7 +278,7 @@ public sealed partial class MainWindow : Window
             // The record is replaced with a copy rather than edited, so the list entry must be
             // rebuilt from the new copy.
             pdfDesignOptions[index] = pdfDesignOptions[index] with { Page = pdfDesignPage, Bounds = box! };
-            pdfDesignOptionList.Items[index] = PdfDesignOptionText(pdfDesignOptions[index]);
+            pdfDesignOptionList.Items[index] = RadioPageLabel(pdfDesignOptions[index]);
             pdfDesignOptionList.SelectedIndex = index;
             ReadPdfDesignChanges();
             await ShowPdfDesignPageAsync(pdfDesignPage);
@@ -314,7 +314,7 @@ public sealed partial class MainWindow : Window
         try
         {
             PdfNewRadioGroup changes = CompletePdfDesignChanges();
-            pdfDesignOutput = await worker.Request<string>(new("pdf-design-save", pdfDesignSource!, Design: new(pdfDesignState!.Fingerprint, Array.Empty<PdfDesignField>(), changes)), pdfDesignLifetime.Token);
+            pdfDesignOutput = await worker.Request<string>(new("pdf-design-save", pdfDesignSource!, FormDesign: new(pdfDesignState!.Fingerprint, Array.Empty<PdfDesignField>(), changes)), pdfDesignLifetime.Token);
         }
         catch (Exception exception) { args.Cancel = true; pdfDesignNote.Text = ProcessingErrors.Describe(exception); }
         finally { pdfDesignBody.IsEnabled = true; wait.Complete(); }

@@ -152,7 +152,7 @@ public sealed partial class MainWindow : Window
             // stored findings leave the job unchanged.
             foreach (var page in AnalysisSelection.Pages(job, AnalysisScope.All))
             {
-                var (findings, _) = await Task.Run(() => new ReviewSidecar(store.ReviewDataDirectory).LoadFor(page, job.SourceFingerprint));
+                var (findings, _) = await Task.Run(() => new ReviewSidecar(store.ReviewDataDirectory).LoadFor(page, job.Fingerprint));
                 if (findings.Count == 0) continue;
                 var decisions = Review.Merge(job.Decisions, findings);
                 // Each automatic finding is created against the merged decisions plus all
@@ -202,10 +202,10 @@ public sealed partial class MainWindow : Window
                 // A single target keeps the source file's extension as the only save choice;
                 // several targets are always offered as one PDF. For example, "report.docx" gives
                 // the choice "DOCX" with ".docx".
-                if (output.Targets.Length <= 1) save.FileTypeChoices.Add(Path.GetExtension(info!.Path)[1..].ToUpperInvariant(), [Path.GetExtension(info.Path)]);
+                if (output.Targets.Length <= 1) save.FileTypeChoices.Add(Path.GetExtension(job.Source)[1..].ToUpperInvariant(), [Path.GetExtension(job.Source)]);
                 else save.FileTypeChoices.Add("遮蔽紙本", [".pdf"]);
                 save.SuggestedStartLocation = PickerLocationId.DocumentsLibrary;
-                save.SuggestedFileName = Path.GetFileNameWithoutExtension(info!.Path);
+                save.SuggestedFileName = Path.GetFileNameWithoutExtension(job.Source);
                 var destination = (await save.PickSaveFileAsync())?.Path;
                 // Cancelling the save dialog ends the export here. Nothing is published or
                 // audited, but the finally block still resets the busy state.
@@ -225,25 +225,25 @@ public sealed partial class MainWindow : Window
                 store.AppendAudit(AuditEvent.Create("export.created",
                     machine: UserProfile.Configured.AllowAuditStorage,
                     sessionDirectory: job.PreferredSessionDirectory,
-                    documentFingerprint: job.SourceFingerprint,
+                    documentFingerprint: job.Fingerprint,
                     job: job, checkpoint: workspace.Checkpoint,
                     files: [AuditFile.From("source", job.Source), AuditFile.From("published", deliveredPath)],
                     emitAt: job.EmitAt));
                 // The evidence file name joins the source fingerprint, the source file's SHA-256
                 // and the published file's SHA-256. Each distinct source and output pair therefore
                 // gets its own report.
-                Security.WriteLocalEvidence("export-report", $"{job.SourceFingerprint}-{Security.StreamSha256(job.Source)}-{published.Sha256}.json",
+                Security.WriteLocalEvidence("export-report", $"{job.Fingerprint}-{Security.StreamSha256(job.Source)}-{published.Sha256}.json",
                     new
                     {
                         script = job.Fingerprint,
-                        rules = job.ConfigurationFingerprint,
-                        source = job.SourceFingerprint,
+                        rules = job.Configuration,
+                        source = job.Fingerprint,
                         sourceAlgorithm = job.LegacyFingerprint,
                         sourceSha256 = Security.StreamSha256(job.Source),
                         redactions = OutputPageSelection.RedactCount(job, store),
                         model = PdfImageRedactor.DetectionModelSha256,
                         parser = store.ParserVersion,
-                        getContent = job.ExtractionFingerprint,
+                        getContent = job.ExtractionVersion,
                         revision = job.CurrentVersion.Id,
                         createdAt = job.CreatedAt,
                         emitAt = job.EmitAt
@@ -251,7 +251,7 @@ public sealed partial class MainWindow : Window
                 store.AppendAudit(AuditEvent.Create("export.completed",
                     machine: UserProfile.Configured.AllowAuditStorage,
                     sessionDirectory: job.PreferredSessionDirectory,
-                    documentFingerprint: job.SourceFingerprint,
+                    documentFingerprint: job.Fingerprint,
                     job: job, files: [AuditFile.From("published", deliveredPath, published.Sha256)], emitAt: job.EmitAt));
             });
             // With exactly one target its name is shown. Otherwise the first target whose path

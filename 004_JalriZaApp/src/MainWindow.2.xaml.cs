@@ -59,7 +59,7 @@ public sealed partial class MainWindow : Window
         : UiOperation.Run(action, () => { if (!windowClosed) status.Text = "已取消；已完成的處理紀錄已保存。"; },
         async error =>
         {
-            await StartupDiagnostics.HandleAsync(error, this, OperationFailureDialog);
+            await StartupDiagnostics.HandleAsync(error, this, ShowOperationError);
         }, () => { if (!windowClosed) Refresh(); }, StartupDiagnostics.OperationFailure);
 
     private async Task Navigate(int delta)

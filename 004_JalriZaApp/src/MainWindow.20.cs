@@ -200,7 +200,7 @@ public sealed partial class MainWindow : Window
     {
         if(reflowSpeechClosed)return;
         startReflowButton.IsEnabled=!reflowSpeech!.Active&&reflowSpeech.Voices.Length>0&&reflowBody.SelectedItem is ReflowBlock;
-        bool pausePlay=reflowSpeech.Phase is ReadingSpeechController.ReadingPhase.Playing or ReadingSpeechController.ReadingPhase.Paused;
+        bool pausePlay=reflowSpeech.Phase is ReadingSpeechController.ReadingPhase.Speaking or ReadingSpeechController.ReadingPhase.Paused;
         pauseReflowButton.IsEnabled=pausePlay;
         pauseReflowButton.Content=reflowSpeech.Phase==ReadingSpeechController.ReadingPhase.Paused?"繼續":"暫停";
         stopReflowButton.IsEnabled=reflowSpeech.Active;

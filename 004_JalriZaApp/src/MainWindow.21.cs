@@ -20,7 +20,7 @@ public sealed partial class MainWindow
         var working = false; var lifetime = CancellationTokenSource.CreateLinkedTokenSource(token);
         try
         {
-        var rows = new ListView{SelectionMode=ListViewSelectionMode.Single}; foreach(var session in history.Entries){var text=Copy($"{string.Join("、",session.Sources.Select(entry=>entry.DisplayName))}\n{session.CellCounts.Length} 份表格・已選 {session.Included.Length} 份・{session.UpdatedAt}",12);text.MaxLines=3;rows.Items.Add(new ListViewItem{Content=text,Tag=session.Id});}
+        var rows = new ListView{SelectionMode=ListViewSelectionMode.Single}; foreach(var session in history.Entries){var text=Copy($"{string.Join("、",session.Sources.Select(entry=>Path.GetFileName(entry.Path)))}\n{session.CellCounts.Length} 份表格・已選 {session.Included.Length} 份・{session.UpdatedAt}",12);text.MaxLines=3;rows.Items.Add(new ListViewItem{Content=text,Tag=session.Id});}
         var message=Copy(history.Entries.Length==0?"尚無可讀取的表格工作。":"選擇原文件繼續。若原件已搬移，請回主工具選擇相同文件與順序。",12);
         if(history.Unreadable>0)message.Text+=$" {history.Unreadable} 筆紀錄無法讀取，原紀錄已保留。";
         if(history.HasMore)message.Text+=" 僅顯示最近200筆。";
@@ -88,7 +88,7 @@ public sealed partial class MainWindow
             try
             {WorkerClient local=new();
                 TableSession result=await local.Request<TableSession>(new("table-session-restore","")
-                    {SessionId=draft.Value.Id,ExpectedRevision=draft.Value.Revision,HistoryEntryId=id},lifetime.Token);
+                    {TableSessionId=draft.Value.Id,TableRevision=draft.Value.Revision,TableExtractionId=id},lifetime.Token);
                 if(lifetime.Token.IsCancellationRequested)throw new TaskCanceledException();
                 // The old draft is disposed only after the restored session arrives, so a failed
                 // restore leaves the current draft in place.

@@ -36,7 +36,7 @@ public sealed partial class MainWindow : Window
             var dialog = await owner.Choose(Extensions.Where(e => !new[] { ".pdf", ".jpg", ".jpeg", ".png" }.Contains(e)).ToArray());
             if (dialog is null) return;
             var reply = await owner.worker.Request<ExportReply>(new WorkerRequest(
-                "restore-project", dialog, ProjectIds: [selectedId]));
+                "restore-project", dialog, Sources: [selectedId]));
             Reveal(reply.Path);
             // The restored copy holds personal data again, so the note warns it must not be passed
             // on as an anonymous copy.

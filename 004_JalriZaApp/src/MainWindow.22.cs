@@ -154,7 +154,7 @@ public sealed partial class MainWindow:Window
             {
                 // The row Tag holds the table session id; lifetime ties the request to the dialog,
                 // and ten minutes bounds a stalled worker.
-                ResumedTableSession value=await owner.tableWorker.Request<ResumedTableSession>(new WorkerRequest("table-session-resume","",0,tableId:(string)row.Tag!),lifetime.Token,timeout:TimeSpan.FromMinutes(10));
+                ResumedTableSession value=await owner.tableWorker.Request<ResumedTableSession>(new WorkerRequest("table-session-resume","",0,TableSessionId:(string)row.Tag!),lifetime.Token,timeout:TimeSpan.FromMinutes(10));
                 // The dialog may have closed, or the main window begun closing, while the worker
                 // ran; applying a session then would touch a torn-down UI, so the result is
                 // dropped.
@@ -245,7 +245,7 @@ public sealed partial class MainWindow:Window
             {
                 // Restore needs the current session id and revision plus the chosen row's import
                 // run to select the version.
-                ResumedTableSession value=await owner.tableWorker.Request<ResumedTableSession>(new WorkerRequest("table-session-restore-version","",0,tableId:state.Id,tableRevision:state.Revision,importRun:(string)row.Tag!),lifetime.Token,timeout:TimeSpan.FromMinutes(10));
+                ResumedTableSession value=await owner.tableWorker.Request<ResumedTableSession>(new WorkerRequest("table-session-restore-version","",0,TableSessionId:state.Id,TableRevision:state.Revision,TableExtractionId:(string)row.Tag!),lifetime.Token,timeout:TimeSpan.FromMinutes(10));
                 // The dialog or main window may have closed during the worker call; the restored
                 // session is discarded rather than applied to a closing UI.
                 if (ended||owner.closed||owner.closing)

@@ -197,7 +197,7 @@ public sealed partial class MainWindow : Window
             return dko.worker.Request<RevisionBatchOutput>(new WorkerRequest(
                 "document-revision-batches", source, 0, configured, null, null, 1600,
                 null, null, null, null, null, null, null, null, null, false,
-                RevisionBatch: new RevisionBatchWork(hash, selectedMode, target, modelIdentity)), ct,
+                WritingBatch: new RevisionBatchWork(hash, selectedMode, target, modelIdentity)), ct,
                 null, TimeSpan.FromMinutes(5));
         }
 

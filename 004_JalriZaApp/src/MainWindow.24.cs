@@ -28,7 +28,7 @@ public sealed partial class MainWindow : Window {
             try
             {
                 var reply = await dnm.worker.Request<DocumentSearchReply>(
-                    new WorkerRequest("search-document", document.Source, Document: document, MaxWidth: 1600, SearchText: query.Text),
+                    new WorkerRequest("search-document", document.Source, Job: document, MaxEdge: 1600, Query: query.Text),
                     token);
                 // The worker may return after the dialog closed; this turns that late reply into
                 // the silent cancellation path instead of filling the list.
@@ -101,7 +101,7 @@ public sealed partial class MainWindow : Window {
             try
             {
                 var raster = await dnq.worker.Request<Raster>(
-                    new WorkerRequest("render", document.Source, index, MaxWidth: 1400), token);
+                    new WorkerRequest("render", document.Source, index, MaxEdge: 1400), token);
                 // A cancelled token that still gets a reply leaves the preview blank rather than
                 // showing a superseded page.
                 if (!token.IsCancellationRequested) large.Source = Bitmap(raster);
@@ -157,7 +157,7 @@ public sealed partial class MainWindow : Window {
                 foreach (var (index, image) in shown)
                 {
                     var raster = await dnq.worker.Request<Raster>(
-                        new WorkerRequest("render", document.Source, index, MaxWidth: 220), token);
+                        new WorkerRequest("render", document.Source, index, MaxEdge: 220), token);
                     // Each Show call bumps generation, so a newer pass that has already cleared
                     // and rebuilt the tiles makes this older one stop before writing a thumbnail
                     // into an image that is no longer shown.

@@ -144,7 +144,7 @@ public sealed partial class MainWindow
             var c = draft!.Value;
             // The expected id and revision let the worker refuse to re-extract if the draft
             // changed after this one was read.
-            var resumed = await tableWorker.Request<ResumedTableSession>(new WorkerRequest("table-session-reextract", ExpectedRevisionId: c.Id, ExpectedRevision: c.Revision), token,
+            var resumed = await tableWorker.Request<ResumedTableSession>(new WorkerRequest("table-session-reextract", "", TableSessionId: c.Id, TableRevision: c.Revision), token,
                 progress: p =>
                 {
                     // Progress can arrive off the UI thread, so status updates are queued to the
@@ -169,7 +169,7 @@ public sealed partial class MainWindow
             };
             if (await confirm.ShowAsync() != ContentDialogResult.Primary) return;
             token.ThrowIfCancellationRequested();
-            var resumed = await tableWorker.Request<ResumedTableSession>(new WorkerRequest("table-session-resume", ExpectedRevisionId: draft!.Value.Id), token, timeout: TimeSpan.FromMinutes(10));
+            var resumed = await tableWorker.Request<ResumedTableSession>(new WorkerRequest("table-session-resume", "", TableSessionId: draft!.Value.Id), token, timeout: TimeSpan.FromMinutes(10));
             await ApplyResumedAsync(resumed);
         }
 

@@ -23,11 +23,11 @@ namespace JalriZa.App;
 
 public sealed partial class MainWindow : Window
 {
-    async void OnOpenWorkspace(object sender, RoutedEventArgs e) => await Guard(() => OpenWorkspace());
+    async void OnOpenWorkspace(object sender, RoutedEventArgs e) => await Guard(() => Projects());
 
-    async void OnOpenWorkQueue(object sender, RoutedEventArgs e) => await Guard(() => OpenWorkQueue(false));
+    async void OnOpenWorkQueue(object sender, RoutedEventArgs e) => await Guard(() => AddFilesToProjectAsync(null, false));
 
-    async void OnPick(object sender, RoutedEventArgs e) => await Guard(Pick);
+    async void OnPick(object sender, RoutedEventArgs e) => await Guard(Open);
 
     async void OnExportWorkspace(object sender, RoutedEventArgs e) => await Guard(Analyze);
     async void OnChooseAnalysis(object sender, RoutedEventArgs e) => await Guard(ChooseAnalysis);
@@ -43,7 +43,7 @@ public sealed partial class MainWindow : Window
     async void OnSettings(object sender, RoutedEventArgs e) => await Guard(Settings);
     async void OnUndo(object sender, RoutedEventArgs e) => await Change(() => workflow.Undo(job!));
     async void OnRedo(object sender, RoutedEventArgs e) => await Change(() => workflow.Redo(job!));
-    async void OnGallery(object sender, RoutedEventArgs e) => await Guard(Gallery);
+    async void OnGallery(object sender, RoutedEventArgs e) => await Guard(Multi);
 
     void OnViewportSizeChanged(object sender, SizeChangedEventArgs e)
     {
@@ -86,7 +86,7 @@ public sealed partial class MainWindow : Window
 
     async void OnKeywords(object sender, RoutedEventArgs e) => await Guard(OpenKeywords);
 
-    async void OnIdentityList(object sender, RoutedEventArgs e) => await Guard(ShowIdentityList);
+    async void OnIdentityList(object sender, RoutedEventArgs e) => await Guard(ChooseReview);
 
     async void OnReversible(object sender, RoutedEventArgs e) => await Guard(Reversible);
 
@@ -113,7 +113,7 @@ public sealed partial class MainWindow : Window
     /// </summary>
     async void OnToggle(object sender, RoutedEventArgs e) => await Change(() => workflow.Edit(job!, current, p => p with { Removed = !p.Removed, Reviewed = false }));
 
-    async void OnPickPage(object sender, RoutedEventArgs e) => await Guard(Pick);
+    async void OnPickPage(object sender, RoutedEventArgs e) => await Guard(Open);
 
     async void OnCancel(object sender, RoutedEventArgs e) { processing?.Cancel(); await Task.CompletedTask; }
     async void OpenIdentityList(object sender, RoutedEventArgs e) => await Guard(() => Show(current));

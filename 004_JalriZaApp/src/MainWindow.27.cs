@@ -21,7 +21,7 @@ public sealed partial class MainWindow : Window
         string? source = info?.Kind == "pdf" ? job?.Source : await Choose(".pdf");
         if (source == null) return;
         var state = await worker.Request<PdfDesignInfo>(
-            new WorkerRequest("pdf-design-read", source, 0, MaxPixels: 1600));
+            new WorkerRequest("pdf-design-read", source, 0, MaxEdge: 1600));
         PdfNewRadioGroup? original = null;
         // The group picker only appears when the document already has radio groups. The last
         // entry, "new group", falls outside the array, so it leaves original as null.
@@ -101,9 +101,9 @@ public sealed partial class MainWindow : Window
         List<PdfRadioPlacement> options = original?.Options.ToList() ?? [];
         foreach (PdfRadioPlacement item in options)
         {
-            list.Items.Add(ObtainName(item));
-            current.Items.Add(OptionName(item));
-            preset.Items.Add(OptionName(item));
+            list.Items.Add(RadioPageLabel(item));
+            current.Items.Add(RadioLabel(item));
+            preset.Items.Add(RadioLabel(item));
         }
         // Combo index 0 is "not selected", so option i sits at i + 1. A null selection becomes -1
         // and maps to 0.
@@ -133,7 +133,7 @@ public sealed partial class MainWindow : Window
                 view.Image = image;
                 view.Active = active;
                 view.SetBoxes(name.Text.Trim(),
-                    options.Select((item, index) => new PdfDesignBox(Draw(item.Box), index == moving)).ToArray());
+                    options.Select((item, index) => new PdfDesignBox(Draw(item.Bounds), index == moving)).ToArray());
                 pageLabel.Text = $"第 {page + 1} / {state.Pages} 頁";
             });
         };
@@ -148,7 +148,7 @@ public sealed partial class MainWindow : Window
                 view.Image = image;
                 view.Active = active;
                 view.SetBoxes(name.Text.Trim(),
-                    options.Select((item, index) => new PdfDesignBox(Draw(item.Box), index == moving)).ToArray());
+                    options.Select((item, index) => new PdfDesignBox(Draw(item.Bounds), index == moving)).ToArray());
                 pageLabel.Text = $"第 {page + 1} / {state.Pages} 頁";
             });
         };
@@ -173,33 +173,33 @@ public sealed partial class MainWindow : Window
             int moved = moving >= 0 ? moving : -1;
             // Only new options are renamed through Reserve, so a moved option keeps its label.
             if (moved < 0) optionName = Reserve(field, optionName, used);
-            PdfRadioPlacement option = new PdfRadioPlacement(page, box, field, optionName,
-                hidden.IsChecked is true);
-            if (moved < 0) { options.Add(option); list.Items.Add(ObtainName(option)); current.Items.Add(OptionName(option));
-                preset.Items.Add(OptionName(option));
+            PdfRadioPlacement option = new PdfRadioPlacement(optionName, page, box, null,
+                hidden.IsChecked is true, field);
+            if (moved < 0) { options.Add(option); list.Items.Add(RadioPageLabel(option)); current.Items.Add(RadioLabel(option));
+                preset.Items.Add(RadioLabel(option));
                 // Selecting the first option enables the per-option buttons through
                 // SelectionChanged.
                 if (options.Count == 1) list.SelectedIndex = 0; }
-            else { options[moved] = option; list.Items[moved] = ObtainName(option); current.Items[moved + 1] = OptionName(option);
-                preset.Items[moved + 1] = OptionName(option); moving = -1; move.Content = "重新框選位置"; }
-            view.SetBoxes(name.Text.Trim(), options.Select((item,i) => new PdfDesignBox(Draw(item.Box), i==moving)).ToArray());
+            else { options[moved] = option; list.Items[moved] = RadioPageLabel(option); current.Items[moved + 1] = RadioLabel(option);
+                preset.Items[moved + 1] = RadioLabel(option); moving = -1; move.Content = "重新框選位置"; }
+            view.SetBoxes(name.Text.Trim(), options.Select((item,i) => new PdfDesignBox(Draw(item.Bounds), i==moving)).ToArray());
         };
         move.Click += (_, _) => { if (list.SelectedIndex >= 0) { moving = list.SelectedIndex; move.Content = "取消重框"; var item = options[moving];
             // Move mode loads the option's values into the editors and points both combos at it.
             // The next drawn box replaces it.
             name.Text = item.Field; label.Text = item.Label; rename.Text = item.Label; hidden.IsChecked = item.Hidden; current.SelectedIndex = moving + 1; preset.SelectedIndex = moving + 1; } };
         hidden.Click += (_, _) => { if (list.SelectedIndex >= 0) { var item = options[list.SelectedIndex]; options[list.SelectedIndex] = item with { Hidden = hidden.IsChecked is true };
-                view.SetBoxes(name.Text.Trim(), options.Select((item,i) => new PdfDesignBox(Draw(item.Box), i==moving)).ToArray()); } };
+                view.SetBoxes(name.Text.Trim(), options.Select((item,i) => new PdfDesignBox(Draw(item.Bounds), i==moving)).ToArray()); } };
         apply.Click += (_, _) => { if (list.SelectedIndex >= 0 && Identifier(rename.Text.Trim()))
             { var old = options[list.SelectedIndex]; options[list.SelectedIndex] = old with { Label = rename.Text.Trim(), Hidden = hidden.IsChecked is true };
-                list.Items[list.SelectedIndex] = ObtainName(options[list.SelectedIndex]); current.Items[list.SelectedIndex + 1] = OptionName(options[list.SelectedIndex]);
-                preset.Items[list.SelectedIndex + 1] = OptionName(options[list.SelectedIndex]); view.SetBoxes(name.Text.Trim(), options.Select((item,i) => new PdfDesignBox(Draw(item.Box), i==moving)).ToArray()); } };
+                list.Items[list.SelectedIndex] = RadioPageLabel(options[list.SelectedIndex]); current.Items[list.SelectedIndex + 1] = RadioLabel(options[list.SelectedIndex]);
+                preset.Items[list.SelectedIndex + 1] = RadioLabel(options[list.SelectedIndex]); view.SetBoxes(name.Text.Trim(), options.Select((item,i) => new PdfDesignBox(Draw(item.Bounds), i==moving)).ToArray()); } };
         // Removal shifts later indices, so both combos go back to "not selected" and move mode
         // ends.
         remove.Click += (_, _) => { if (list.SelectedIndex >= 0) { int index = list.SelectedIndex; options.RemoveAt(index); list.Items.RemoveAt(index);
                 current.Items.RemoveAt(index + 1); preset.Items.RemoveAt(index + 1);
                 current.SelectedIndex = 0; preset.SelectedIndex = 0; if (options.Count == 0) rename.IsEnabled = apply.IsEnabled = move.IsEnabled = hidden.IsEnabled = remove.IsEnabled = false;
-                moving = -1; move.Content = "重新框選位置"; view.SetBoxes(name.Text.Trim(), options.Select((item,i) => new PdfDesignBox(Draw(item.Box), i==moving)).ToArray()); } };
+                moving = -1; move.Content = "重新框選位置"; view.SetBoxes(name.Text.Trim(), options.Select((item,i) => new PdfDesignBox(Draw(item.Bounds), i==moving)).ToArray()); } };
         list.SelectionChanged += (_, _) => { bool enabled = list.SelectedIndex >= 0; remove.IsEnabled = rename.IsEnabled = apply.IsEnabled = move.IsEnabled = hidden.IsEnabled = enabled;
             // Selecting an option jumps the view to that option's page.
             if (enabled) { var item = options[list.SelectedIndex]; page = item.Page; rename.Text = item.Label; hidden.IsChecked = item.Hidden; _ = view.Draw(item.Page); } else hidden.IsChecked = false; };
@@ -209,8 +209,8 @@ public sealed partial class MainWindow : Window
         ShowPage();
         // Index 0 clears the highlight. Other entries highlight that option and show its page.
         current.SelectionChanged += (_, _) => { if (current.SelectedIndex == 0) view.Active = null; else if (current.SelectedIndex <= options.Count)
-            { view.Active = options[current.SelectedIndex - 1].Box; page = options[current.SelectedIndex - 1].Page; _ = view.Draw(page); } };
-        name.TextChanged += (_, _) => { view.Label = name.Text.Trim(); view.SetBoxes(name.Text.Trim(), options.Select((item,i)=>new PdfDesignBox(Draw(item.Box),i==moving)).ToArray()); };
+            { view.Active = options[current.SelectedIndex - 1].Bounds; page = options[current.SelectedIndex - 1].Page; _ = view.Draw(page); } };
+        name.TextChanged += (_, _) => { view.Label = name.Text.Trim(); view.SetBoxes(name.Text.Trim(), options.Select((item,i)=>new PdfDesignBox(Draw(item.Bounds),i==moving)).ToArray()); };
         string? output = null;
         dialog.PrimaryButtonClick += async (_, args) => {
             // Clears both combos and the highlight before validating. The saved selection is taken
@@ -236,13 +236,13 @@ public sealed partial class MainWindow : Window
             output = await Choose(suggested);
             if (output == null) return;
             PdfDesignOption[] payload = options.Select(item => new PdfDesignOption(item.Page, item.Field,
-                item.Label, Stored(item.Box), item.Hidden)).ToArray();
+                item.Label, Stored(item.Bounds), item.Hidden)).ToArray();
             // The replacement group is only built when editing an existing group. It carries the
             // original options, and a selected index only when exactly one option of this field
             // has the chosen label.
             PdfNewRadioGroup? group = original != null ? new PdfNewRadioGroup(source!, 0, Array.Empty<PdfNewRadioOption>(),
                 field, original.Options.Select((item,index) => new PdfNewRadioOption(item.Page, item.Field, item.Label,
-                Stored(item.Box), item.Hidden)).ToArray(), options.Count(value => value.Field == field && value.Label == selectedName) == 1
+                Stored(item.Bounds), item.Hidden)).ToArray(), options.Count(value => value.Field == field && value.Label == selectedName) == 1
                 ? options.FindIndex(value => value.Field == field && value.Label == selectedName) : null,
                 string.IsNullOrEmpty(selectedName) ? null : selectedName) : null;
             // The write is not awaited. Its continuation may run off the UI thread, which is why
@@ -282,6 +282,22 @@ public sealed partial class MainWindow : Window
             // before the cap.
             view.Height = Math.Max(80, Math.Min((view.Width * view.ActualHeight / view.ActualWidth), Math.Max(220, shell.ActualHeight - fixedHeight)));
         }
+        // A message, or a code and message from the worker, goes to the note. The worker's failure
+        // arrives off the UI thread, so the note is written on the dispatcher.
+        void Error(params object[] parts) { var message = string.Join("：", parts); DispatcherQueue.TryEnqueue(() => note.Text = message); }
+        async Task<string?> Render(int number, int width, int height) =>
+            (await worker.Request<PdfDesignRender>(new WorkerRequest("pdf-design-render", source!, number, MaxEdge: Math.Max(width, height) > 0 ? Math.Max(width, height) : 1600), lifetime.Token)).PngB64;
+        async Task Rendered(PdfDesignPage target, Task<string?> render, Action<PdfDesignPage, Microsoft.UI.Xaml.Media.ImageSource?, string?> done)
+        {
+            try
+            {
+                var png = await render;
+                if (lifetime.IsCancellationRequested) return;
+                done(target, png is null ? null : await PngImage(Convert.FromBase64String(png)), png);
+            }
+            catch (OperationCanceledException) { }
+            catch (Exception exception) { if (!lifetime.IsCancellationRequested) note.Text = ProcessingErrors.Describe(exception); }
+        }
         void ShowPage()
         {
             Task<string?> renderTask = page == 0
@@ -293,7 +309,7 @@ public sealed partial class MainWindow : Window
                 view.Image = image;
                 view.Active = active;
                 view.SetBoxes(name.Text.Trim(),
-                    options.Select((item, index) => new PdfDesignBox(Draw(item.Box), index == moving)).ToArray());
+                    options.Select((item, index) => new PdfDesignBox(Draw(item.Bounds), index == moving)).ToArray());
                 pageLabel.Text = $"第 {page + 1} / {state.Pages} 頁";
             });
         }

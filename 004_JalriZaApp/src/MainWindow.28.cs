@@ -67,6 +67,8 @@ namespace JalriZa.App
 					panel.Children.Add(pick);
 				}
 				void UpdateReferenceDialogBusy() => dialog.IsPrimaryButtonEnabled = !saving && nameBox.Text.Trim().Length > 0;
+				// The write answers with the saved journal; a stale revision fails in the worker.
+				async Task WriteReferenceAsync(CaseReferenceCommand command) => await ReferenceRequest<CaseReferenceJournal>(project, command, lifetime.Token);
 				AddEndpoint("from", "引用起點", from);
 				AddEndpoint("to", "引用終點", to);
 				panel.Children.Add(nameBox);
@@ -86,7 +88,7 @@ namespace JalriZa.App
 					UpdateReferenceDialogBusy();
 					try
 					{
-						await WriteReferenceAsync(new CaseReferenceCommand("update", revision, new CaseReference(id, from, to, nameBox.Text, noteBox.Text), null, null, workspaceTarget, tableSelection));
+						await WriteReferenceAsync(new CaseReferenceCommand("update", revision, new CaseReference(id, nameBox.Text, noteBox.Text, from, to), null, null, workspaceTarget, tableSelection));
 						saved = true;
 						dialog.Hide();
 					}
@@ -108,7 +110,7 @@ namespace JalriZa.App
 				if (choice is null) return null;
 				try
 				{
-					var selected = await PickCaseSearch(project, choice == "from" ? "選擇引用起點" : "選擇引用終點");
+					var selected = await OpenCaseSearch(project, choice == "from" ? "選擇引用起點" : "選擇引用終點");
 					if (selected is not null)
 					{
 						// The capture request uses the token of this pass only. The source is

@@ -3,7 +3,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using JalriZa.Core;
 using WinRT.Interop;
-using AppUiState = JalriZa.Core.AppState;
 using File = System.IO.File;
 using Path = System.IO.Path;
 namespace JalriZa.App;
@@ -66,7 +65,7 @@ public sealed partial class MainWindow : Window
             var others = Review.Groups(job).Where(g => g.Key != group.Key).ToArray();
             if (others.Length == 0) throw new InvalidOperationException("沒有其他可合併的人物。");
             var choice = new ComboBox { Header = "確認是同一人後，選擇要沿用的姓名與代號",
-                ItemsSource = others.Select(g => $"{g.PseudoIdentity} ({g.Occurrences.Count} 處)").ToArray(),
+                ItemsSource = others.Select(g => $"{g.Canonical} ({g.Occurrences.Count} 處)").ToArray(),
                 HorizontalAlignment = HorizontalAlignment.Stretch };
             var dialog = new ContentDialog { XamlRoot = root.XamlRoot, Title = "合併為同一人", Content = choice,
                 PrimaryButtonText = "合併", CloseButtonText = "取消" };
@@ -120,6 +119,9 @@ public sealed partial class MainWindow : Window
                 HorizontalAlignment = HorizontalAlignment.Stretch };
             return choice;
         }
+        // The pickers list their choices in the order of the values the markings record.
+        static string GetAlign(ComboBox pick) => new[] { "left", "center", "right" }[Math.Max(0, pick.SelectedIndex)];
+        static string GetPlacement(ComboBox pick) => new[] { "diagonal", "center", "upper", "lower" }[Math.Max(0, pick.SelectedIndex)];
         void ChangeMarkings()
         {
             try

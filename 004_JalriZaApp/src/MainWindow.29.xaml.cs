@@ -146,6 +146,40 @@ public sealed partial class MainWindow : Window
         CompressionPreview? preview = null;
         PdfCompression? settings = null;
         Task? pending = null;
+        CancellationTokenSource? previewRequest = null;
+        // The newest preview replaces any older one; the button acts only on the settings shown.
+        async Task PreviewCompressionAsync(bool immediate)
+        {
+            previewRequest?.Cancel();
+            using var cancellation = new CancellationTokenSource();
+            previewRequest = cancellation;
+            try
+            {
+                dialog.IsPrimaryButtonEnabled = false; preview = null; image.Source = null;
+                if (!int.TryParse(page.Text, out var pageNumber) || pageNumber < 1 || pageNumber > count) { message.Text = $"請輸入 1 到 {count} 的輸出頁次。"; return; }
+                var chosen = new PdfCompression((int)dpi.SelectedItem, (int)quality.SelectedItem);
+                message.Text = "正在預覽遮蔽結果並估算大小…";
+                // Keystrokes and picker changes come in bursts; a short pause lets the last one win.
+                if (!immediate) await Task.Delay(250, cancellation.Token);
+                var value = await worker.Request<CompressionPreview>(new WorkerRequest("compression-preview", source.Source, pageNumber - 1, null, null, source, 1600, Compression: chosen), cancellation.Token);
+                var bitmap = await PngImage(value.Jpeg);
+                cancellation.Token.ThrowIfCancellationRequested();
+                preview = value; settings = chosen; image.Source = bitmap; FitCompressionPreview();
+                message.Text = $"原檔 {value.OriginalBytes:N0} 位元組 · 預估 {value.EstimatedBytes:N0} 位元組（取樣 {value.SampleCount}/{value.Total} 頁）\n此頁約 {value.EffectiveDpi:F0} DPI。";
+                dialog.IsPrimaryButtonEnabled = true;
+            }
+            catch (OperationCanceledException) when (cancellation.IsCancellationRequested) { }
+            catch (Exception reason) { if (!cancellation.IsCancellationRequested) message.Text = ProcessingErrors.Describe(reason); }
+            finally { if (ReferenceEquals(previewRequest, cancellation)) previewRequest = null; }
+        }
+        void Compress(bool immediate) => pending = PreviewCompressionAsync(immediate);
+        void CompressionChanged(object sender, SelectionChangedEventArgs args) => Compress(false);
+        // Unzoomed the page fits the viewer; zoomed it is shown at its own pixel size.
+        void FitCompressionPreview()
+        {
+            image.Width = zoom.IsChecked == true && preview != null ? preview.Width : Math.Max(120, viewer.ActualWidth - 20);
+            image.Height = zoom.IsChecked == true && preview != null ? preview.Height : 220;
+        }
         dpi.SelectionChanged += (sender, args) => CompressionChanged(sender, args);
         quality.SelectionChanged += (sender, args) => CompressionChanged(sender, args);
         page.TextChanged += (_, _) => { if (preview is null) Compress(false); };

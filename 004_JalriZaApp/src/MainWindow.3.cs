@@ -62,7 +62,7 @@ public sealed partial class MainWindow : Window
         {
             // The token is checked again after the await because a cancel that lands as the reply
             // arrives would otherwise still paint a stale result.
-            var reply = await worker.Request<OfficeRevisionReply>(new("office-revision-select", document.Source, OfficeRevision: new OfficeRevisionPick(document.Fingerprint, layout.Path, layout.PreviewFingerprint, page, box)), cancellation.Token, timeout: TimeSpan.FromMinutes(3)); cancellation.Token.ThrowIfCancellationRequested();
+            var reply = await worker.Request<OfficeRevisionReply>(new("office-revision-select", document.Source, OfficeSelection: new OfficeRevisionPick(document.Fingerprint, layout.Path, layout.PreviewFingerprint, page, box)), cancellation.Token, timeout: TimeSpan.FromMinutes(3)); cancellation.Token.ThrowIfCancellationRequested();
             // Any newer drag, document swap, layout change or page turn while the request ran
             // makes this reply stale; it is dropped without touching the panel.
             if (windowClosed || generation != officeRevisionGeneration || !ReferenceEquals(document, job) || officeOriginal != layout || officePage != page || !CanPickOfficeRevision) return;
@@ -110,7 +110,7 @@ public sealed partial class MainWindow : Window
         busy = true; processing = new(); ClearOfficeRevisionSelection(); Refresh();
         try
         {
-            var result = await worker.Request<KeywordRedactionApplied>(new(enabled ? "office-selection-redact" : "office-selection-unredact", document.Source, Source: document, Query: hit, Text: tag), processing.Token);
+            var result = await worker.Request<KeywordRedactionApplied>(new(enabled ? "office-selection-redact" : "office-selection-unredact", document.Source, Job: document, CaseHit: hit, KeywordKind: tag), processing.Token);
             // If another job was opened meanwhile, this result is discarded rather than
             // overwriting it.
             if (windowClosed || !ReferenceEquals(document, job)) return;
@@ -156,7 +156,7 @@ public sealed partial class MainWindow : Window
         try
         {
             await RetainOfficePreview(cancellation.Token);
-            var result = await worker.Request<OfficeFocusReply>(new("office-locate", document.Source, hit.Position, Source: document, Offset: hit.Offset, Length: hit.Length, Query: hit), cancellation.Token, timeout: TimeSpan.FromMinutes(3));
+            var result = await worker.Request<OfficeFocusReply>(new("office-locate", document.Source, hit.Position, Job: document, TextOffset: hit.Offset, TextLength: hit.Length, CaseHit: hit), cancellation.Token, timeout: TimeSpan.FromMinutes(3));
             cancellation.Token.ThrowIfCancellationRequested();
             // Results are dropped if the window closed, the job changed or the user moved to
             // another position while locating.

@@ -34,7 +34,7 @@ public sealed partial class MainWindow : Window
             if (store.Workspace is null && searchHit is null && expectedFingerprint is null && contentCopy is null && new[] { ".docx", ".xlsx", ".pptx" }.Contains(Path.GetExtension(path).ToLowerInvariant()))
             {
                 status.Text = "正在查找 Office 工作副本…";
-                var existing = await worker.Request<OfficeReviewImportLookup>(new("office-import-existing", path, MaxRenderPixels: 1600), CancellationToken.None);
+                var existing = await worker.Request<OfficeReviewImportLookup>(new("office-import-existing", path, MaxEdge: 1600), CancellationToken.None);
                 if (existing.Copy is not null)
                 {
                     activeProject = await new Projects(store).LinkOfficeWorkingCopy(path, existing.Copy, attachToActiveProject ? activeProject : null);
@@ -47,8 +47,8 @@ public sealed partial class MainWindow : Window
             PdfContentOpenedCopy? contentOpen = contentCopy is null ? null : await PdfContentHandoff.Open(store, workflow, contentCopy);
             // A search hit's fingerprint is used when no explicit fingerprint was given, so the
             // document is opened against the revision the hit came from.
-            var job = contentOpen?.Job ?? await workflow.Open(path, settings: null, expectedFingerprint: expectedFingerprint ?? searchHit?.Fingerprint);
-            var info = await worker.Request<DocumentInfo>(TextCoordinateRequests.WithCoordinates(new("info", path, MaxRenderPixels: 1600), job));
+            var job = contentOpen?.Job ?? await workflow.Open(path, initialSettings: null, expectedFingerprint: expectedFingerprint ?? searchHit?.Fingerprint);
+            var info = await worker.Request<DocumentInfo>(TextCoordinateRequests.WithCoordinates(new("info", path, MaxEdge: 1600), job));
             startAnalysis = contentOpen?.StartAnalysis == true;
             this.info = info; this.job = job;
             if (attachToActiveProject && activeProject is not null && this.job.ProjectId is null) new Projects(store).Attach(this.job, activeProject);
@@ -70,7 +70,7 @@ public sealed partial class MainWindow : Window
                     {
                         try
                         {
-                            var located = await worker.Request<DocumentSearchReply>(new("locate-case-hit", path, MaxRenderPixels: 1600, CaseHit: searchHit));
+                            var located = await worker.Request<DocumentSearchReply>(new("locate-case-hit", path, MaxEdge: 1600, CaseHit: searchHit));
                             searchHits = located.Hits;
                             selectedSearchHit = searchHits.FirstOrDefault();
                             status.Text = selectedSearchHit is null

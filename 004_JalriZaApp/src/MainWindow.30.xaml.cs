@@ -18,7 +18,7 @@ public sealed partial class MainWindow : Window
     {
         var source = info?.Kind == "pdf" ? job?.Source : await Choose([".pdf"]);
         if (source == null) return;
-        var state = await worker.Request<PdfDesignInfo>(new WorkerRequest("pdf-design-read", source, ResponseMax: 1600));
+        var state = await worker.Request<PdfDesignInfo>(new WorkerRequest("pdf-design-read", source, MaxEdge: 1600));
         var fields = state.Fields.ToList();
         var originals = state.Fields.ToDictionary(f => f.Name);
         // A document with no fields opens straight into placing mode, so the first drag creates a
@@ -83,7 +83,7 @@ public sealed partial class MainWindow : Window
         // Returns a box only for fields on the page being previewed. Callers treat null as "not
         // visible here".
         Box? Current(PdfDesignField field) => field.Page == view.Page
-            ? new Box(field.X, field.Y, field.Width, field.Height) : null;
+            ? field.Bounds : null;
         dropdown.Changed = (options, selected, editable, unknown) =>
         {
             if (selector.SelectedIndex < 0) return;
@@ -101,7 +101,7 @@ public sealed partial class MainWindow : Window
                 : $"編輯後發送「{(string.IsNullOrEmpty(field.AppearanceFontName) ? "文件原本字型" : field.AppearanceFontName)}」字型的外觀。";
         };
         foreach (var field in fields)
-            selector.Items.Add(new ComboBoxItem { Content = FieldLabel(field) });
+            selector.Items.Add(new ComboBoxItem { Content = DesignFieldLabel(field) });
         selector.SelectionChanged += (_, _) =>
         {
             // syncing suppresses this handler while the selection is being changed by code.
@@ -125,9 +125,9 @@ public sealed partial class MainWindow : Window
             currentCheck.IsChecked = field.Value == "true";
             defaultCheck.IsChecked = field.DefaultValue == "true";
             hidden.IsChecked = field.Hidden == true;
-            pageLabel.Text = $"第 {field.Page + 1} 頁，共 {state.PageCount} 頁 ・ {field.Kind}";
+            pageLabel.Text = $"第 {field.Page + 1} 頁，共 {state.Pages} 頁 ・ {field.Kind}";
             previous.IsEnabled = field.Page > 0;
-            next.IsEnabled = field.Page + 1 < state.PageCount;
+            next.IsEnabled = field.Page + 1 < state.Pages;
             add.Content = field.New ? "重發新增欄位的外觀" : "重發「" + name.Text.Trim() + "」的外觀";
             // A field is editable here only when it has a name, is not calculated, and is a
             // dropdown, a standalone checkbox, a new field, or a text field with a length limit.
@@ -273,8 +273,7 @@ public sealed partial class MainWindow : Window
                                             != fontName)),
                                 PdfFieldUpdates: [new PdfFieldUpdate(originals[at.Name].Name, trimmed,
                                         oldValue, preset.Text == oldDefault ? null : preset.Text,
-                                        Box: at.Page == page ? new Box(at.X, at.Y, at.Width,
-                                            at.Height) : null, Hidden: hidden.IsChecked == true,
+                                        Box: at.Page == page ? at.Bounds : null, Hidden: hidden.IsChecked == true,
                                         Options: resultOptions,
                                         Editable: at.Editable == true && editable.IsChecked == true,
                                         FontName: fontName == "文件原本字型" ? "" : fontName,
@@ -290,7 +289,7 @@ public sealed partial class MainWindow : Window
                                             ?? "文件原本字型")
                                         || (at.Editable == true && editable.IsChecked == true
                                         != fields[selector.SelectedIndex].Editable == true)
-                                        ? new Box(at.X, at.Y, at.Width, at.Height)
+                                        ? at.Bounds
                                         : null)],
                                 PdfRadioGroups: radioGroups)),
                         lifetime.Token, progress: _ => { });
@@ -349,7 +348,7 @@ public sealed partial class MainWindow : Window
             }
             catch (Exception e)
             {
-                diagnostics.Note("表單 native 重新整理", e);
+                StartupDiagnostics.Note("表單 native 重新整理", e);
                 // This return still runs the outer finally, which re-enables the buttons. The
                 // field list and pending changes are left as they were before the click.
                 return;
@@ -402,7 +401,7 @@ public sealed partial class MainWindow : Window
                             && resultOptions.Any() ? "Off" : at.Value),
                         Appearance: at.Kind == "text"
                             && (at is not { Geometry.Sent: true }
-                                || Current(at) != new Box(at.X, at.Y, at.Width, at.Height)
+                                || Current(at) != at.Bounds
                                 || fontName != (fields[selector.SelectedIndex].AppearanceFontName
                                     ?? "文件原本字型")
                                 || radioGroups.Length > 0
@@ -412,7 +411,7 @@ public sealed partial class MainWindow : Window
                                 || trimmed != oldValue || preset.Text != oldDefault
                                 || (at.Editable == true && editable.IsChecked == true
                                     != fields[selector.SelectedIndex].Editable == true))
-                                ? new Box(at.X, at.Y, at.Width, at.Height) : null))
+                                ? at.Bounds : null))
                     .Where(c => radioGroups.All(field => field.Options.All(
                         option => option.Name != c.Name)))
                     .ToList();
@@ -552,7 +551,7 @@ public sealed partial class MainWindow : Window
                         : new[] { 0.78, 0.92, 1.0 }, Hidden: false, Calculated: false);
                 fields.Add(field);
                 selector.Items.Add(new ComboBoxItem
-                    { Content = FieldLabel(field), Tag = field.Name });
+                    { Content = DesignFieldLabel(field), Tag = field.Name });
             }
             name.IsEnabled = true;
             if (button) name.Focus(FocusState.Programmatic);
@@ -576,7 +575,7 @@ public sealed partial class MainWindow : Window
                 state.Path, Output: scratchOutput, RenderWidth: 620, ResponseMax: 620,
                 Name: fieldName,
                 Design: new PdfDesignChanges(PdfFieldUpdates: [new PdfFieldUpdate(fieldName, "", "", null,
-                    Appearance: new Box(selected.X, selected.Y, selected.Width, selected.Height))]))
+                    Appearance: selected.Bounds)]))
             ).ContinueWith(task =>
             {
                 // The continuation runs off the UI thread, so the preview update is sent back
@@ -598,7 +597,7 @@ public sealed partial class MainWindow : Window
             }
             catch (Exception e)
             {
-                diagnostics.Note("表單 native 重新整理", e);
+                StartupDiagnostics.Note("表單 native 重新整理", e);
                 return;
             }
             // The originals entry is removed only when it is this exact field object. A duplicate
@@ -660,8 +659,8 @@ public sealed partial class MainWindow : Window
                 // group requests are applied on top of.
                 if (pendingFormChanges?.Count > 0) await worker.Request<PdfDesignInfo>(
                     new WorkerRequest("pdf-design-edit", state.Path, Output: scratchOutput,
-                        RenderWidth: 620,
-                        Design: new PdfDesignChanges(PdfFieldUpdates: pendingFormChanges)), lifetime.Token, progress: _ => { });
+                        MaxEdge: 620,
+                        FormDesign: new PdfDesignChanges(PdfFieldUpdates: pendingFormChanges)), lifetime.Token, progress: _ => { });
                 // Radio group edits are grouped by group name, one request per group. Groups keep
                 // the order of their first entry in radioGroupEdits, so the edits reach the worker
                 // in the order they were made.
@@ -670,8 +669,8 @@ public sealed partial class MainWindow : Window
                     .OrderBy(changes => Array.FindIndex(radioGroupEdits!,
                         field => field.Name == changes.Key)))
                     await worker.Request<PdfDesignInfo>(new WorkerRequest(
-                            "pdf-design-edit", state.Path, Output: scratchOutput, RenderWidth: 620,
-                            Design: new PdfDesignChanges(PdfRadioGroups: batch.ToArray())),
+                            "pdf-design-edit", state.Path, Output: scratchOutput, MaxEdge: 620,
+                            FormDesign: new PdfDesignChanges(PdfRadioGroups: batch.ToArray())),
                         lifetime.Token, progress: _ => { });
                 // A GUID file name keeps each save from overwriting earlier ones in the scratch
                 // directory.
@@ -701,13 +700,16 @@ public sealed partial class MainWindow : Window
                 dialog.IsPrimaryButtonEnabled = true;
                 if (failure != null)
                 {
-                    diagnostics.Note("儲存表單", failure, details: state.Path);
+                    StartupDiagnostics.Note("儲存表單", failure, details: state.Path);
                     await header("發生錯誤。", true);
-                    await disclose(WorkerClient.UserMessage(failure));
+                    await disclose(ProcessingErrors.Describe(failure));
                 }
                 else dialog.Hide();
             }
         };
+        // A failed save keeps the dialog open: the title says what happened and the note why.
+        Task header(string text, bool failed) { dialog.Title = failed ? "設計 PDF 表單 · " + text : "設計 PDF 表單"; return Task.CompletedTask; }
+        Task disclose(string detail) { note.Text = detail; return Task.CompletedTask; }
         dialog.Opened += (_, _) => selector.Focus(FocusState.Programmatic);
         try
         {

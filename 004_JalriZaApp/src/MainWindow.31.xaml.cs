@@ -75,9 +75,9 @@ public sealed partial class MainWindow : Window
                     0, null, null, job, 1600, null, null, recoveryPassword, containerPath)
                 {
                     Numbering = numbering,
-                    PageMarkings = markings,
+                    Markings = markings,
                     Compression = compression,
-                    PreviewProofPath = previewProof
+                    PreviewProof = previewProof
                 }, processing.Token);
                 var proof = output.Proof;
                 // The copy kind is picked by precedence: Office PDF, then compression, then
@@ -85,7 +85,7 @@ public sealed partial class MainWindow : Window
                 // present is recorded.
                 ExportArchiveCompletion archive = await workflow.RecordExport(job, output.Path, processing.Token,
                     work.Lease, proof, null, asOfficePdf ? ExportCopyKind.OfficePdf : compression != null ? ExportCopyKind.Compressed :
-                    markings != null ? ExportCopyKind.Marked : numbering != null ? ExportCopyKind.Bates : ExportCopyKind.RedactedCopy);
+                    markings != null ? ExportCopyKind.Marked : numbering != null ? ExportCopyKind.Numbered : ExportCopyKind.Standard);
                 Reveal(output.Path);
                 // The byte count is shown only for compressed output, where size is the result the
                 // user asked for.
@@ -162,11 +162,11 @@ public sealed partial class MainWindow : Window
             IsPrimaryButtonEnabled = false };
         using var lifetime = new CancellationTokenSource();
         var syncing = false;
-        checkbox.Checked += (_, _) => { if (!syncing && selector.SelectedIndex >= 0 && fields[selector.SelectedIndex].Button is { Checkbox: true } box) { buttonEdits[(fields[selector.SelectedIndex].Page, fields[selector.SelectedIndex].Index)] = fields[selector.SelectedIndex]; changes[(fields[selector.SelectedIndex].Page, fields[selector.SelectedIndex].Index)] = new(box.OnState); dialog.IsPrimaryButtonEnabled = true; } };
+        checkbox.Checked += (_, _) => { if (!syncing && selector.SelectedIndex >= 0 && fields[selector.SelectedIndex].Button is { Checkbox: true } box) { buttonEdits[(fields[selector.SelectedIndex].Page, fields[selector.SelectedIndex].Annotation)] = fields[selector.SelectedIndex]; changes[(fields[selector.SelectedIndex].Page, fields[selector.SelectedIndex].Annotation)] = new(box.OnState); dialog.IsPrimaryButtonEnabled = true; } };
         // Unchecking is recorded as an empty value, not as removing the entry. This way the write
         // still clears a box that was checked in the file.
-        checkbox.Unchecked += (_, _) => { if (!syncing && selector.SelectedIndex >= 0 && fields[selector.SelectedIndex].Button is { Checkbox: true }) { buttonEdits[(fields[selector.SelectedIndex].Page, fields[selector.SelectedIndex].Index)] = fields[selector.SelectedIndex]; changes[(fields[selector.SelectedIndex].Page, fields[selector.SelectedIndex].Index)] = new(""); dialog.IsPrimaryButtonEnabled = true; } };
-        radio.Click += (_, _) => { if (!syncing && selector.SelectedIndex >= 0 && fields[selector.SelectedIndex].Button is { Radio: true } option) { buttonEdits[(fields[selector.SelectedIndex].Page, fields[selector.SelectedIndex].Index)] = fields[selector.SelectedIndex]; changes[(fields[selector.SelectedIndex].Page, fields[selector.SelectedIndex].Index)] = new(option.Option); dialog.IsPrimaryButtonEnabled = true; } };
+        checkbox.Unchecked += (_, _) => { if (!syncing && selector.SelectedIndex >= 0 && fields[selector.SelectedIndex].Button is { Checkbox: true }) { buttonEdits[(fields[selector.SelectedIndex].Page, fields[selector.SelectedIndex].Annotation)] = fields[selector.SelectedIndex]; changes[(fields[selector.SelectedIndex].Page, fields[selector.SelectedIndex].Annotation)] = new(""); dialog.IsPrimaryButtonEnabled = true; } };
+        radio.Click += (_, _) => { if (!syncing && selector.SelectedIndex >= 0 && fields[selector.SelectedIndex].Button is { Radio: true } option) { buttonEdits[(fields[selector.SelectedIndex].Page, fields[selector.SelectedIndex].Annotation)] = fields[selector.SelectedIndex]; changes[(fields[selector.SelectedIndex].Page, fields[selector.SelectedIndex].Annotation)] = new(option.Option); dialog.IsPrimaryButtonEnabled = true; } };
         // Async replies can race with fast field changes; keep only the latest selection's image and rectangle.
         int requestedPage = -1;
         selector.SelectionChanged += async (_, _) =>
@@ -180,9 +180,9 @@ public sealed partial class MainWindow : Window
             syncing = true;
             // A checkbox the user already toggled shows its pending value. Otherwise it shows the
             // state read from the file.
-            if (field.Button is { Checkbox: true } validBox) { value.Text = ""; value.IsEnabled = false; value.Visibility = Visibility.Collapsed; checkbox.Visibility = Visibility.Visible; radio.Visibility = Visibility.Collapsed; checkbox.IsChecked = buttonEdits.ContainsKey((field.Page, field.Index)) ? changes[(field.Page, field.Index)].Value == validBox.OnState : validBox.Selected; }
+            if (field.Button is { Checkbox: true } validBox) { value.Text = ""; value.IsEnabled = false; value.Visibility = Visibility.Collapsed; checkbox.Visibility = Visibility.Visible; radio.Visibility = Visibility.Collapsed; checkbox.IsChecked = buttonEdits.ContainsKey((field.Page, field.Annotation)) ? changes[(field.Page, field.Annotation)].Value == validBox.OnState : validBox.Selected; }
             else if (field.Button is { Radio: true } validRadio) { value.Text = ""; value.IsEnabled = false; value.Visibility = Visibility.Collapsed; checkbox.Visibility = Visibility.Collapsed; radio.Content = validRadio.Option; radio.Visibility = Visibility.Visible; }
-            else { value.Text = changes.TryGetValue((field.Page, field.Index), out var typed) ? typed.Value : field.Text; value.IsEnabled = true; value.Visibility = Visibility.Visible; checkbox.Visibility = Visibility.Collapsed; radio.Visibility = Visibility.Collapsed; }
+            else { value.Text = changes.TryGetValue((field.Page, field.Annotation), out var typed) ? typed.Value : field.Value; value.IsEnabled = true; value.Visibility = Visibility.Visible; checkbox.Visibility = Visibility.Collapsed; radio.Visibility = Visibility.Collapsed; }
             syncing = false;
             var render = worker.Request<RenderReply>(new WorkerRequest("render", source, 0, null, null, null, 1024, null, [field.Page]) { Zoom = 1.4 }, lifetime.Token);
             // Hides the old rectangle while the new page renders, so it never sits over an image
@@ -207,7 +207,7 @@ public sealed partial class MainWindow : Window
             // Button fields take their values from the checkbox and radio handlers. Text typed
             // while one is selected must not overwrite their recorded state.
             if (syncing || selector.SelectedIndex < 0 || fields[selector.SelectedIndex].Button != null) return;
-            changes[(fields[selector.SelectedIndex].Page, fields[selector.SelectedIndex].Index)] = new(value.Text);
+            changes[(fields[selector.SelectedIndex].Page, fields[selector.SelectedIndex].Annotation)] = new(value.Text);
             dialog.IsPrimaryButtonEnabled = true;
         };
         string? output = null;

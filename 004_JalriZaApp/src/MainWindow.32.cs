@@ -59,6 +59,13 @@ public sealed partial class MainWindow : Window
         var download = new CheckBox { Content = "自動下載所需模型（文件不會上傳）", IsChecked = s.AutoDownload }; panel.Children.Add(download);
         var ocr = new CheckBox { Content = "啟用本機 OCR", IsChecked = s.UseOcr };
         var qwen = new CheckBox { Content = "啟用本機 AI 加強偵測", IsChecked = s.UseQwen };
+        // Text-layer reading needs no OCR, and the OCR language matters only while OCR is on.
+        void UpdateEngineControls()
+        {
+            var textOnly = read.SelectedIndex == 2;
+            ocr.IsEnabled = !textOnly;
+            language.IsEnabled = !textOnly && ocr.IsChecked == true;
+        }
         ocr.Click += (_, _) => UpdateEngineControls();
         read.SelectionChanged += (_, _) => UpdateEngineControls();
         // Called once here so engine controls reflect the loaded settings before any Click or
@@ -79,6 +86,21 @@ public sealed partial class MainWindow : Window
         var advanced = new StackPanel { Spacing = 8 };
         advanced.Children.Add(model); advanced.Children.Add(gguf); advanced.Children.Add(llama);
         panel.Children.Add(new Expander { Header = "引擎進階設定", Content = advanced });
+        // Defaults come from a new Settings; folders and model paths stay as typed.
+        void RestoreDefaults()
+        {
+            var d = new Settings();
+            selection.SelectedIndex = Array.IndexOf(new[] { "low", "medium", "high" }, d.Tier);
+            auto.IsChecked = d.AutoTier; selection.IsEnabled = d.AutoTier != true;
+            audit.SelectedIndex = Array.IndexOf(new[] { "standard", "enhanced", "rules" }, d.AuditMode);
+            read.SelectedIndex = Array.IndexOf(new[] { "paddle", "auto", "text" }, d.OcrMode);
+            language.SelectedIndex = d.OcrLanguage == "en" ? 1 : 0;
+            archiveExports.IsChecked = d.ArchiveExports != false; recovery.IsChecked = d.RecoveryDefault; nameStyle.IsChecked = d.RetainNameEnding != false;
+            download.IsChecked = d.AutoDownload; ocr.IsChecked = d.UseOcr; qwen.IsChecked = d.UseQwen;
+            foreach (var (kind, box) in categories) box.IsChecked = d.SelectedKinds.Contains(kind);
+            UpdateEngineControls();
+        }
+        void Toast(string text) => description.Text = text;
         panel.Children.Add(Button("恢復預設", async () => { if (await Ask("恢復建議預設？", "等級、檢查方式、讀取方式、匯出方式與類別都會回到建議設定；不會刪除模型或歸檔。", "恢復")) { RestoreDefaults(); Toast("已恢復建議預設。"); } }));
         // The scroll height never drops below 120, even when the window is shorter than 240 plus
         // that amount.
@@ -97,8 +119,8 @@ public sealed partial class MainWindow : Window
             ArchiveExports = archiveExports.IsChecked == true, OcrLanguage = language.SelectedIndex == 1 ? "en" : null,
             UseOcr = ocr.IsChecked == true, UseQwen = qwen.IsChecked == true, AutoDownload = download.IsChecked == true,
             Kinds = categories.Where(p => p.Value.IsChecked == true).Select(p => p.Key).ToArray(),
-            OutputDirectory = Clean(folder.Text), AllowedOrganizations = null, PageTimeoutSeconds = double.IsFinite(timeout.Value) ? (int)timeout.Value : 120,
-            ModelDirectory = changed ? null : Clean(model.Text), QwenModel = changed ? null : Clean(gguf.Text), LlamaExecutable = Clean(llama.Text)
+            OutputDirectory = Trimmed(folder.Text), AllowedOrganizations = null, PageTimeoutSeconds = double.IsFinite(timeout.Value) ? (int)timeout.Value : 120,
+            ModelDirectory = changed ? null : Trimmed(model.Text), QwenModel = changed ? null : Trimmed(gguf.Text), LlamaExecutable = Trimmed(llama.Text)
         });
         status.Text = "新文件預設已儲存，GUI 與 CLI 共用。舊文件沿用自己的設定；重新處理才套用新預設。";
     }

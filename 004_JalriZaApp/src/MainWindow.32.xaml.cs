@@ -6,7 +6,6 @@ using Microsoft.UI;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media.Imaging;
-using JalriZa.Content;
 using JalriZa.Core;
 using BitmapDecoder = Windows.Graphics.Imaging.BitmapDecoder;
 using BitmapPixelFormat = Windows.Graphics.Imaging.BitmapPixelFormat;

@@ -7,7 +7,7 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using Microsoft.UI;
 using Microsoft.UI.Windowing;
-using Microsoft.UI.Markup;
+using Microsoft.UI.Xaml.Markup;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
@@ -97,7 +97,7 @@ public sealed partial class MainWindow : Window
             // only when exactly one review group is selected.
             if (filtering || list.SelectedItems.Count != 1 || list.SelectedItem is not JalriZa.Core.ReviewGroup group) return;
             details.Children.Clear();
-            var chip = Copy(group.OwnerEntityId is null ? group.Label : $"角色：{group.Label}", 13);
+            var chip = Copy(group.OwnerEntityId is null ? group.Canonical : $"角色：{group.Canonical}", 13);
             details.Children.Add(chip);
             if (group.Category == IdentityCategory.Unknown)
             {
@@ -107,7 +107,7 @@ public sealed partial class MainWindow : Window
                     .FirstOrDefault(i => (string)i.Tag! == group.Key.Split('#')[0]) ?? kind.Items[^1];
                 details.Children.Add(kind);
             }
-            var values = new TextBox { Header = "遮蔽文字", Text = string.Join(" 或 ", group.OccurrenceValues), MinHeight = 64, TextWrapping = TextWrapping.Wrap, AcceptsReturn = true };
+            var values = new TextBox { Header = "遮蔽文字", Text = string.Join(" 或 ", group.Values), MinHeight = 64, TextWrapping = TextWrapping.Wrap, AcceptsReturn = true };
             details.Children.Add(values);
             var show = Button(group.Category == IdentityCategory.Unknown ? "選取類型後遮蔽項目" : "遮蔽第一個可標示項目", async () =>
             {
@@ -143,21 +143,21 @@ public sealed partial class MainWindow : Window
                 if (ActiveRevisionSession is not null)
                 { Notify("請先儲存目前修訂，再建立雛形單位。", null); return; }
                 string form = group.OwnerEntityId is null
-                    ? group.Label
+                    ? group.Canonical
                     : string.Join(" || ", (group.EntityForms ?? [])[1..]);
                 // The template is used only when the form matches the label exactly. Differing
                 // spellings have to be masked one by one.
-                if (!EntityTransfer.PlaceholderMatchesExact(form, group.Label))
+                if (!EntityTransfer.PlaceholderMatchesExact(form, group.Canonical))
                 {
                     Notify("此單位的其他寫法不同；請逐一遮蔽，不能作為同一雛形單位套用。", null);
                     return;
                 }
-                var approvals = CompanyApprovals(group.Label, settings);
+                var approvals = CompanyApprovals(group.Canonical, settings);
                 // A null result means no approvals were obtained, so nothing is changed.
                 if (approvals is null) return;
                 // For an Unknown group, only the part of the key before '#' is stored.
                 string unsaved = group.Category == IdentityCategory.Unknown ? group.Key.Split('#')[0] : group.Key;
-                if (!EntityTransfer.OldEntityAllowed(form, displaySettings.EntityClassifications, group.Label))
+                if (!EntityTransfer.OldEntityAllowed(form, displaySettings.EntityClassifications, group.Canonical))
                 { Notify("此單位名稱已被排除在雛形套用之外，請逐一確認。", null); return; }
                 // Any earlier classification for this assignment key is dropped before the new one
                 // is appended, so each key keeps a single entry.

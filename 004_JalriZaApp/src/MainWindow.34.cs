@@ -65,13 +65,13 @@ public sealed partial class MainWindow : Window
         pages.Children.Add(previous);
         pages.Children.Add(next);
         var startSpeech = Button("開始朗讀", async () => await SpeechCommand(async () => await speech.StartAsync(speechSelection ? body.SelectedItem as ReflowBlock : null, default, readingSpeechOptions())));
-        var pauseSpeech = Button("暫停", async () => await speech.PauseAsync());
-        var stopSpeech = Button("停止", async () => await speech.StopAsync());
+        var pauseSpeech = Button("暫停", async () => await speech.PauseOrResume());
+        var stopSpeech = Button("停止", async () => speech.Stop());
         var playback = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
         foreach (var button in new Button[] { startSpeech, pauseSpeech, stopSpeech }) playback.Children.Add(button);
-        var voiceChoice = new ComboBox { Header = "語音", ItemsSource = speech.Voices, DisplayMemberPath = nameof(ReadingVoice.Name), SelectedItem = speech.Voices.FirstOrDefault(item => string.Equals(item.ProviderId, preferences.ReadingVoiceId, StringComparison.OrdinalIgnoreCase)) };
+        var voiceChoice = new ComboBox { Header = "語音", ItemsSource = speech.Voices, DisplayMemberPath = nameof(ReadingVoice.Name), SelectedItem = speech.Voices.FirstOrDefault(item => string.Equals(item.Id, preferences.ReadingVoiceId, StringComparison.OrdinalIgnoreCase)) };
         var speed = new ComboBox { Header = "語速", ItemsSource = new[] { "慢", "正常", "快", "更快" }, SelectedIndex = 1 };
-        voiceChoice.SelectionChanged += (_, _) => { if (voiceChoice.SelectedItem is ReadingVoice selected) { preferences.ReadingVoiceId = ReadingSpeechController.SaveVoice(selected); SaveReadingPreferences(); } };
+        voiceChoice.SelectionChanged += (_, _) => { if (voiceChoice.SelectedItem is ReadingVoice selected) { preferences.ReadingVoiceId = selected.Id; SaveReadingPreferences(); } };
         // Indexes 0, 2 and 3 map to explicit speeds. Any other index, including 1 or -1 for no
         // selection, saves Normal.
         speed.SelectionChanged += (_, _) => { preferences.ReadingSpeed = speed.SelectedIndex switch { 0 => ReadingSpeed.Slow, 2 => ReadingSpeed.Fast, 3 => ReadingSpeed.Faster, _ => ReadingSpeed.Normal }; SaveReadingPreferences(); };

@@ -61,6 +61,112 @@ public sealed partial class MainWindow : Window
             // 792-high page gives Bottom = 0.9*792 = 712.8 in the flipped coordinates used here.
             if(obligation!=null) { box=new Box{Left=obligation.Box.Left*pages[page].Width,Right=obligation.Box.Right*pages[page].Width,Bottom=(1-obligation.Box.Top)*pages[page].Height,Top=(1-obligation.Box.Bottom)*pages[page].Height}; view.Protected=obligation.State is SignatureObligationState.Signed or SignatureObligationState.Invalid; placedPage = view.Protected?page:-1; } else { view.Protected=false; view.EndField(); }
         }
+        // The art, its box and the page state decide what the page shows and whether the signed
+        // copy can be saved; the box must sit on the page being shown.
+        void Redraw()
+        {
+            example.Source = picture; sample.Visibility = picture == null ? Visibility.Collapsed : Visibility.Visible; saveArt.IsEnabled = png != null;
+            view.Signature = picture != null && box != null ? (placedPage, box, picture) : null; view.Draw();
+            placement.Text = box == null ? "" : $"簽名位置在第 {placedPage + 1} 頁。";
+            returnToMark.Visibility = box != null && page != placedPage ? Visibility.Visible : Visibility.Collapsed;
+        }
+        // Saving checks the box itself, so the button follows the art alone.
+        void UpdateSave() => dialog.IsPrimaryButtonEnabled = pageReady && png != null && !view.Protected;
+        void PlaceArt(Box placed)
+        {
+            if (!pageReady || view.Protected) return;
+            if (!view.FitsField(placed)) { placement.Text = "簽名範圍太小，請重新框選。"; return; }
+            box = placed; placedPage = page; Redraw();
+        }
+        void ShowPreviousPage() { if (page > 0) { page--; Show(); } }
+        void ShowNextPage() { if (page + 1 < (state.Pages?.Count ?? 1)) { page++; Show(); } }
+        void ChangeMode()
+        {
+            name.Visibility = modes.SelectedIndex == 0 ? Visibility.Visible : Visibility.Collapsed;
+            hand.Visibility = modes.SelectedIndex == 1 ? Visibility.Visible : Visibility.Collapsed;
+            choose.Visibility = modes.SelectedIndex == 2 ? Visibility.Visible : Visibility.Collapsed;
+            _ = RefreshArt();
+        }
+        void UpdateTypedName() { if (modes.SelectedIndex == 0) _ = RefreshArt(); }
+        async void ChooseImage()
+        {
+            var path = await Choose(new[] { ".png", ".jpeg", ".jpg" });
+            if (path == null) return;
+            imagePath = path; await RefreshArt();
+        }
+        // Art is rendered by the worker; a newer request makes an older result stale.
+        var artRequest = 0;
+        async Task RefreshArt()
+        {
+            var ticket = ++artRequest; png = null; picture = null; Redraw(); UpdateSave();
+            var mode = modes.SelectedIndex;
+            if (mode == 0 && string.IsNullOrWhiteSpace(name.Text) || mode == 1 && strokes.Count == 0 || mode == 2 && imagePath == null) return;
+            try
+            {
+                if (mode == 0) await Task.Delay(250, lifetime.Token);
+                if (ticket != artRequest) return;
+                var spec = mode switch { 0 => new SignatureInput("typed", name.Text, null), 1 => new SignatureInput("ink", null, strokes.Select(s => s.ToArray()).ToArray()), _ => new SignatureInput("image", null, null) };
+                var bytes = await worker.Request<byte[]>(new("signature-art", mode == 2 ? imagePath! : source!, MaxEdge: 1600, Artwork: spec), lifetime.Token);
+                var image = new Microsoft.UI.Xaml.Media.Imaging.BitmapImage();
+                using (var memory = new MemoryStream(bytes)) await image.SetSourceAsync(memory.AsRandomAccessStream());
+                if (ticket != artRequest) return;
+                png = bytes; picture = image; note.Text = ""; Redraw(); UpdateSave();
+            }
+            catch (OperationCanceledException) { }
+            catch (Exception error) { if (ticket == artRequest) note.Text = ProcessingErrors.Describe(error); }
+        }
+        void StartStroke(PointerRoutedEventArgs e)
+        {
+            if (pointer != null || !e.GetCurrentPoint(pad).Properties.IsLeftButtonPressed || points >= 100000) return;
+            pointer = e.Pointer.PointerId; pad.CapturePointer(e.Pointer);
+            strokes.Add(new List<SignaturePoint>());
+            stroke = new Polyline { Stroke = new SolidColorBrush(Colors.Black), StrokeThickness = 2, IsHitTestVisible = false };
+            pad.Children.Add(stroke);
+            ExtendStroke(e); e.Handled = true;
+        }
+        void ExtendStroke(PointerRoutedEventArgs e)
+        {
+            if (pointer != e.Pointer.PointerId || stroke == null || points >= 100000) return;
+            var point = e.GetCurrentPoint(pad).Position;
+            float x = (float)Math.Clamp(point.X, 0d, pad.ActualWidth), y = (float)Math.Clamp(point.Y, 0d, pad.ActualHeight);
+            strokes[^1].Add(new SignaturePoint(x, y)); stroke.Points.Add(new Windows.Foundation.Point(x, y)); points++;
+        }
+        void FinishStroke(PointerRoutedEventArgs e)
+        {
+            if (pointer != e.Pointer.PointerId) return;
+            pointer = null; stroke = null; pad.ReleasePointerCapture(e.Pointer);
+            _ = RefreshArt();
+        }
+        void DropStroke(PointerRoutedEventArgs e) { if (pointer == e.Pointer.PointerId) { pointer = null; stroke = null; _ = RefreshArt(); } }
+        void ClearStrokes() { pointer = null; stroke = null; points = 0; strokes.Clear(); pad.Children.Clear(); _ = RefreshArt(); }
+        async void SaveArtAsPng()
+        {
+            if (png is not { } bytes) return;
+            try
+            {
+                var picker = new FileSavePicker { SuggestedFileName = "簽名圖樣" };
+                picker.FileTypeChoices.Add("PNG 圖檔", new List<string> { ".png" });
+                InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(this));
+                if (await picker.PickSaveFileAsync() is not { } file) return;
+                await File.WriteAllBytesAsync(file.Path, bytes);
+                note.Text = "簽名圖樣已儲存。";
+            }
+            catch (Exception error) { note.Text = ProcessingErrors.Describe(error); }
+        }
+        // The deferral keeps the dialog open while the signed copy is written; a failure keeps it
+        // open with the reason.
+        async void SaveSigned(ContentDialogButtonClickEventArgs args)
+        {
+            var wait = args.GetDeferral(); body.IsEnabled = false;
+            try
+            {
+                if (box == null || png == null) throw new InvalidOperationException("請建立簽名並確認位置。");
+                output = await worker.Request<string>(new("pdf-signature-save", source!, Signature: new(state.Fingerprint, placedPage, box, png)), lifetime.Token);
+            }
+            catch (Exception error) { args.Cancel = true; note.Text = ProcessingErrors.Describe(error); }
+            finally { body.IsEnabled = true; wait.Complete(); }
+        }
+        void OnOpened() => ChangeMode();
         prev.Click += (_,_)=>ShowPreviousPage();
         next.Click += (_,_)=>ShowNextPage();
         modes.SelectionChanged += (_,_)=>ChangeMode();

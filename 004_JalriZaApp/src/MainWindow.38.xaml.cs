@@ -71,7 +71,7 @@ public sealed partial class MainWindow : Window
                     preview = "準備預覽…";
                     // The 170 ms delay debounces selection changes. The worker is asked for a
                     // preview only if the selection holds still that long.
-                    try { await Task.Delay(170, replacement.Token); preview = await worker.Request<string>(new("text-unit-redaction-preview", document!.Source, job: document, unitNumber: row.Unit.Number), cancellationToken: replacement.Token); }
+                    try { await Task.Delay(170, replacement.Token); preview = await worker.Request<string>(new("text-unit-redaction-preview", document!.Source, Job: document, unitNumber: row.Unit.Number), token: replacement.Token); }
                     catch (OperationCanceledException) { return; }
                 }
                 // Both checks are needed: the revision catches newer selections, and the reference

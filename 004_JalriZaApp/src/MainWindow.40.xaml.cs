@@ -18,7 +18,6 @@ using System.Runtime.InteropServices.WindowsRuntime;
 using Windows.Storage;
 using Windows.Storage.Pickers;
 using WinRT.Interop;
-using RenderAlgorithm = JalriZa.Core.ImageRedactionAlgorithm;
 
 namespace JalriZa.App;
 
@@ -169,7 +168,7 @@ public sealed class SearchablePdfWindow : Window
         {
             // The token only stops Task.Run from starting; once the worker call is running it is
             // not passed in, so cancelling only takes effect if the worker ends on its own.
-            SearchablePdfCompletion result = await Task.Run(() => worker.CreateSearchablePdf(input, mode, report), current.Token);
+            SearchablePdfCompletion result = await Task.Run(() => new SearchablePdfWorkflow(store, worker).Run(input, mode, progress: report), current.Token);
             // completed runs even when the window is already closed, so the owner still learns a
             // file was written.
             completed(result);

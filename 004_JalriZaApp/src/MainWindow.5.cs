@@ -21,7 +21,7 @@ public sealed partial class MainWindow : Window
 async Task ShowPdfSourceAnnotations(string source, string? selectedID = null) {
         using var lifetime = new CancellationTokenSource();
         var token = lifetime.Token;
-        var original = await worker.Request<PdfAnnotationIndex>(new WorkerRequest("pdf-annotations", source, Width: 1600), token);
+        var original = await worker.Request<PdfAnnotationIndex>(new WorkerRequest("pdf-annotations", source, MaxEdge: 1600), token);
         var hash = original.Fingerprint;
         var drafts = new PdfMarkupDraftStore(store);
         var draft = await Task.Run(() => drafts.Load(hash), token);
@@ -172,7 +172,7 @@ async Task ShowPdfSourceAnnotations(string source, string? selectedID = null) {
                 message="批註已儲存；原檔未改寫，且保留作者身分的副本需另存個別確認";
                 return true;
             }
-            catch (Exception e) { message=WorkerClient.Friendly(e); return false; }
+            catch (Exception e) { message=ProcessingErrors.Describe(e); return false; }
             finally { busy=false; }
         }
         // Returns null when nothing is selected, or when the selected item's key is no longer
@@ -232,7 +232,7 @@ async Task ShowPdfSourceAnnotations(string source, string? selectedID = null) {
             if (await Replace(t=>Task.FromResult<PdfMarkupDraft?>(restore),CurrentAnnotation()?.Key)) await store.MoveMarkupRedo(step.Id,0,token); };
         // Fetches the annotations again and takes the new fingerprint, so the draft loaded next
         // matches the current file contents.
-        reload.Click += async(_,_)=> { await Task.Run(()=>{original=worker.Request<PdfAnnotationIndex>(new WorkerRequest("pdf-annotations",source,Width:1600),token).Result;hash=original.Fingerprint;});
+        reload.Click += async(_,_)=> { await Task.Run(()=>{original=worker.Request<PdfAnnotationIndex>(new WorkerRequest("pdf-annotations",source,MaxEdge:1600),token).Result;hash=original.Fingerprint;});
             await Task.Run(()=>{draft=new PdfMarkupDraftStore(store).Load(hash);index=draft.ReviewIndex(original);});
             Rebuild(CurrentAnnotation()?.Key); message="已以較新的原文重新讀取；尚未儲存的輸入已捨棄。";
         };

@@ -96,33 +96,33 @@ public sealed partial class MainWindow : Window
             ("編輯 PDF 文字與圖片…", ShowPdfContent),
             ("PDF 批註／便箋／手寫…", ShowPdfMarkup),
             ("註釋總覽…", ShowPdfAnnotations),
-            ("比較文件版本…", ShowPdfComparison), ("萃取表格…", ShowTableExtraction), ("固定 PDF 表單與批註…", FlattenPdf), ("另存受保護 PDF…", ProtectPdf), ("送簽與回件…", ShowSigningRequests), ("加入簽名圖樣…", SignPdf), ("設計 PDF 表單…", DesignPdfForm), ("設計 PDF 單選群組…", DesignPdfRadioGroup), ("填寫 PDF 表單…", FillPdfForm), ("卷證目錄…", EditOutline), ("搜尋文件文字…", SearchDocument), ("本機校稿與翻譯…", async () => await LocalContentIntelligence()), ("文字重排閱讀…", ShowReflowReading), ("全螢幕／簡報閱讀…", ShowPresentationReading),
-            ("本機摘要與用語檢查…", ShowDocumentAssistance),
+            ("比較文件版本…", ShowPdfComparison), ("萃取表格…", ShowTableExtraction), ("固定 PDF 表單與批註…", Flatten), ("另存受保護 PDF…", ProtectPdf), ("送簽與回件…", ShowSigningRequests), ("加入簽名圖樣…", SignPdf), ("設計 PDF 表單…", DesignPdfForm), ("設計 PDF 單選群組…", DesignPdfRadioGroup), ("填寫 PDF 表單…", FormFields), ("卷證目錄…", EditOutline), ("搜尋文件文字…", SearchDocument), ("本機校稿與翻譯…", async () => await ShowRevisionAsync()), ("文字重排閱讀…", ReflowFile), ("全螢幕／簡報閱讀…", ShowPresentationReading),
+            ("本機摘要與用語檢查…", ShowDocumentReadingAsync),
             ("處理歷程", History),
             ("匯出歸檔…", ShowExportArchive),
-            ("另存待檢查草稿 PDF", Draft), ("查看上次輸出", () => { OpenPrevious(ExportKind.Normal); return Task.CompletedTask; }), ("查看待檢查草稿", () => { OpenPrevious(ExportKind.Draft); return Task.CompletedTask; }), ("匯出 Markdown", () => { OpenPrevious(ExportKind.Markdown); return Task.CompletedTask; }), ("拆分／合併 PDF…", Split), ("圖片合成 PDF…", ImageCombine),
+            ("另存待檢查草稿 PDF", Draft), ("查看上次輸出", () => { OpenPrevious(ExportKind.Normal); return Task.CompletedTask; }), ("查看待檢查草稿", () => { OpenPrevious(ExportKind.Draft); return Task.CompletedTask; }), ("匯出 Markdown", () => { OpenPrevious(ExportKind.Markdown); return Task.CompletedTask; }), ("拆分／合併 PDF…", Split), ("圖片合成 PDF…", () => Tools(4)),
             ("返回拆分前的工作…", ShowWorkspaceOrigins),
-            ("排列／旋轉頁面…", ArrangePages), ("另存可搜尋 PDF…", ShowSearchablePdf), ("另存卷證編號副本…", NumberedExport), ("頁首、頁尾與浮水印…", MarkedExport), ("壓縮遮蔽 PDF…", CompressedExport), ("原始 PDF 轉 Markdown…", RawMarkdown), ("文字 PDF 轉文字後編碼…", ExportPlaintextDocument), ("還原文件", Restore), ("重新開始這份文件", Restart));
+            ("排列／旋轉頁面…", ArrangePages), ("另存可搜尋 PDF…", ShowSearchablePdf), ("另存卷證編號副本…", SaveBatesCopy), ("頁首、頁尾與浮水印…", EditHeaderFooter), ("壓縮遮蔽 PDF…", ExportCompressedAsync), ("原始 PDF 轉 Markdown…", () => Tools(2)), ("文字 PDF 轉文字後編碼…", () => Tools(3)), ("還原文件", Restore), ("重新開始這份文件", Restart));
         var addFile = new MenuFlyoutItem { Text = "加入檔案到佇列…" };
         addFile.Click += async (_, _) => await Run(() => Open());
         // Inserted first so adding files heads the document menu above the built items.
         file.Items.Insert(0, addFile);
         D("案件",
-            ("轉換清單", ShowIdentityList), ("案件與跨文件對應", ProjectManager),
+            ("轉換清單", ChooseReview), ("案件與跨文件對應", ProjectManager),
             ("輸出方式：編碼／永久遮蔽", Reversible), ("匯出 AI 資料夾", Bundle));
         D("編輯",
-            ("一次檢查 10 頁", Gallery),
+            ("一次檢查 10 頁", Multi),
             ("修正整份零碎補標", DocumentOcrCleanup),
             ("修正本頁零碎補標", CurrentPageOcrCleanup),
             ("全文件啟用已偵測遮蔽", EnableAll),
             ("全部待確認範圍加黑框", RedactAllIssues),
             ("貼上文字補標", ManualText), ("同原文批次遮蔽／取消", BulkText),
-            ("復原", () => EditHistory(undo: true)), ("重做", () => EditHistory(undo: false)));
+            ("復原", Undo), ("重做", Redo));
         D("設定與說明",
             ("檢查中斷工作…", ShowInitializationRecovery),
             ("準備完整 Office 預覽", ShowOfficeSetup),
             ("檢查新版", ShowUpdates),
-            ("設定", Settings), ("本文件的公開機構保留名單", PublicOrganizations),
+            ("設定", Settings), ("本文件的公開機構保留名單", EditPublicOrganizations),
             ("安裝 Microsoft 運算元件", () => { Process.Start(new ProcessStartInfo(RuntimeRequirements.DownloadUrl) { UseShellExecute = true }); return Task.CompletedTask; }),
             ("試用與註冊", License), ("問題回報", Report), ("關於 JalriZa", About));
         return menu;
@@ -296,6 +296,6 @@ public sealed partial class MainWindow : Window
 		int[] indices = ParsePages(pages, job.Pages.Count);
 		if (!await Ask("拆分原始 PDF", "此功能只拆分原始頁面，尚未套用遮蔽。若要匯出去識別化文件，請使用主畫面的匯出新檔。", "拆分原始頁面")) return;
 		// Splitting works on the original source, so the output holds unredacted pages.
-		await RunOperation(new("split", job.Source, 0, PagePdfIndices: indices, Output: NewPath(job.Source, "_拆分原始頁面", ".pdf")));
+		await RunOperation(new("split", job.Source, 0, Pages: indices, Output: NewPath(job.Source, "_拆分原始頁面", ".pdf")));
     }
 }

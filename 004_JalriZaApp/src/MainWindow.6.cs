@@ -449,7 +449,7 @@ public sealed partial class MainWindow : Window
                 await ShowProgress(4);
                 // Renders at most the first four non-removed pages, with the longest edge capped
                 // at 720 pixels.
-                var render = await worker.Request<RenderedPageResult>(new WorkerRequest("render-set", job.Source, 0, Pages: job.Pages.Where(p => !p.Removed).Take(4).Select(p => p.Number).ToArray(), MaximumEdge: 720), token);
+                var render = await worker.Request<RenderedPageResult>(new WorkerRequest("render-set", job.Source, 0, Pages: job.Pages.Where(p => !p.Removed).Take(4).Select(p => p.Number).ToArray(), MaxEdge: 720), token);
                 string[] files = render.Pages.Select(p => p.File).ToArray(); recoveryToken = PdfToolboxPage.RecoveryToken(render.Fingerprint);
                 PdfToolboxPage.SetRecoveryViews(files, recoveryToken); recovery = PdfToolboxPage.RecoveryPageTokens(files, recoveryToken); token.ThrowIfCancellationRequested();
             }
@@ -489,7 +489,7 @@ public sealed partial class MainWindow : Window
                 await ShowProgress(4, "正在準備目前表單可見區域…");
                 var formRender = await worker.Request<RenderedPageResult>(new(
                     "render-set", job.Source, 0,
-                    Pages: Enumerable.Range(0, Math.Min(info.Pages, 6)).ToArray(), MaximumEdge: 720), token);
+                    Pages: Enumerable.Range(0, Math.Min(info.Pages, 6)).ToArray(), MaxEdge: 720), token);
                 token.ThrowIfCancellationRequested();
                 await ReclaimMemory();
                 PdfFormPage.SetRecoveryViews(formRender.Pages.Select(page => page.File).ToArray(), documentToken);
@@ -568,7 +568,7 @@ public sealed partial class MainWindow : Window
                         ComparisonSources: inputs, TableCertificates: certificates), cancellation, "正在核對相同的文字座標、字形選擇器與表格列清單…");
                 }, (page, region, file, left, right) => worker.Request<TextCoordinateContext>(new WorkerRequest(
                     left ? "compare-text-context-left" : "compare-text-context-right", job.Source, page,
-                    MaximumEdge: 1300, Region: region, TextCoordinatePreviewPath: file), operation.Token), operation.Token);
+                    MaxEdge: 1300, Region: region, TextCoordinatePreviewPath: file), operation.Token), operation.Token);
                 // The record title depends on whether the source segments were identical. The
                 // detail depends on equality and on whether the check was local only.
                 await job.Record(identity.SourceSegmentsIdentical ? "PDF 結構核對與位置證明" : "PDF 結構差異檢查", identity.Equal ? (identity.LocalOnly ? "兩份來源已在本機核對同一段文字座標" : "兩邊均為修復後 PDF") : "比較結果已以保守結果保存",
@@ -829,7 +829,7 @@ public sealed partial class MainWindow : Window
                     // original. With no output yet, a masked request throws.
                     var package = masked ? output : original;
                     if (package is null) throw new InvalidOperationException("尚無遮蔽預覽。");
-                    return await worker.Request<Raster>(new WorkerRequest("render", package.Path, page, MaximumEdge: 2400), token);
+                    return await worker.Request<Raster>(new WorkerRequest("render", package.Path, page, MaxEdge: 2400), token);
                 });
         }
         else
@@ -846,7 +846,7 @@ public sealed partial class MainWindow : Window
                     if (await LocalStore.Fingerprint(snapshot.Source, token) != snapshot.Fingerprint)
                         throw new InvalidDataException("原件已變更，請離開並重新開啟文件。");
                     return await worker.Request<Raster>(new WorkerRequest(masked ? "preview-image" : "render",
-                        snapshot.Source, page, MaximumEdge: 2400, Job: masked ? snapshot : null), token);
+                        snapshot.Source, page, MaxEdge: 2400, Job: masked ? snapshot : null), token);
                 });
         }
         return Task.CompletedTask;
@@ -861,16 +861,16 @@ public sealed partial class MainWindow : Window
         try
         {
             // Shows the eight most recent saved jobs whose source file still exists.
-            var recent = (await store.Load()).OrderByDescending(j => j.SavedAt).Where(j => File.Exists(j.Source)).Take(8).ToArray();
+            var recent = store.History().OrderByDescending(j => j.UpdatedAt).Where(j => File.Exists(j.Source)).Take(8).ToArray();
             var statuses = await ReadHandoffStatuses(recent, operation.Token);
             // The worker is closed and a full collection with finalizers is forced before the
             // dashboard opens.
             worker.Close(); GC.Collect(); GC.WaitForPendingFinalizers(); GC.Collect();
             // A job with a recoverable branch opens that branch instead of the source. The
             // ordering puts those entries first.
-            var entries = recent.Select(j => (gesture: j.RestoreRecovery is not null && statuses.First(s => s.Source == j.Source).Recoverable ? j.RestoreRecovery : j.Source,
-                detail: j.RestoreRecovery is not null && statuses.First(s => s.Source == j.Source).Recoverable ? "上次離開時的暫存分支" : Path.GetFileName(j.Source),
-                state: State(j, statuses.First(s => s.Source == j.Source)))).OrderBy(j => j.detail.StartsWith("上次離開", StringComparison.Ordinal) ? 0 : 1).ToArray();
+            var entries = recent.Select(j => (gesture: j.RestoreRecovery is not null && statuses.First(s => s.Fingerprint == j.Fingerprint).Recoverable ? j.RestoreRecovery : j.Source,
+                detail: j.RestoreRecovery is not null && statuses.First(s => s.Fingerprint == j.Fingerprint).Recoverable ? "上次離開時的暫存分支" : Path.GetFileName(j.Source),
+                state: State(j, statuses.First(s => s.Fingerprint == j.Fingerprint)))).OrderBy(j => j.detail.StartsWith("上次離開", StringComparison.Ordinal) ? 0 : 1).ToArray();
             var dash = new HomeDashboardWindow(entries.Select(e => (e.gesture, e.detail, e.state)).ToArray());
             dash.Choice.SelectionChanged += async (_, _) => { if (dash.Choice.SelectedValue is string value && json is null) await ResumeAsync(value); };
             ShowStartPage(false);
@@ -885,7 +885,7 @@ public sealed partial class MainWindow : Window
 
     private Task<AgentHandoffStatusItem[]> ReadHandoffStatuses(IEnumerable<Job> jobs, CancellationToken token)
         => worker.Request<AgentHandoffStatusItem[]>(new("agent-handoff-statuses", "", 0,
-            SearchTexts: jobs.Select(j => j.Fingerprint).Distinct(StringComparer.Ordinal).ToArray()), token);
+            Sources: jobs.Select(j => j.Fingerprint).Distinct(StringComparer.Ordinal).ToArray()), token);
 
     private static string State(Job j, AgentHandoffStatusItem? status)
     {
@@ -903,7 +903,7 @@ public sealed partial class MainWindow : Window
         busy = true; ShowBusy(new WorkerProgress("working", 4, 6, "正在讀取最近文件…"), false);
         try
         {
-            var recent = (await store.Load()).OrderByDescending(j => j.SavedAt).Where(j => File.Exists(j.Source)).Take(8).ToArray();
+            var recent = store.History().OrderByDescending(j => j.UpdatedAt).Where(j => File.Exists(j.Source)).Take(8).ToArray();
             var statuses = await ReadHandoffStatuses(recent, operation.Token);
             string State(Job j, AgentHandoffStatusItem status)
             {
@@ -912,9 +912,9 @@ public sealed partial class MainWindow : Window
                 return summary.PendingIssues > 0 ? "有待確認範圍" : summary.PendingIdentities > 0 ? "人物待指定"
                     : summary.RequiresHumanReview ? "待人工檢查" : status.CurrentExport ? "已另存去識別化副本" : "待另存最新副本";
             };
-            var rows = recent.Select(j => (gesture: j.RestoreRecovery is not null && statuses.First(s => s.Source == j.Source).Recoverable ? j.RestoreRecovery : j.Source,
-                detail: j.RestoreRecovery is not null && statuses.First(s => s.Source == j.Source).Recoverable ? "上次離開時的暫存分支" : Path.GetFileName(j.Source),
-                state: State(j, statuses.First(s => s.Source == j.Source)))).OrderBy(j => j.detail.StartsWith("上次離開", StringComparison.Ordinal) ? 0 : 1).ToArray();
+            var rows = recent.Select(j => (gesture: j.RestoreRecovery is not null && statuses.First(s => s.Fingerprint == j.Fingerprint).Recoverable ? j.RestoreRecovery : j.Source,
+                detail: j.RestoreRecovery is not null && statuses.First(s => s.Fingerprint == j.Fingerprint).Recoverable ? "上次離開時的暫存分支" : Path.GetFileName(j.Source),
+                state: State(j, statuses.First(s => s.Fingerprint == j.Fingerprint)))).OrderBy(j => j.detail.StartsWith("上次離開", StringComparison.Ordinal) ? 0 : 1).ToArray();
             var history = new HomeDashboardWindow(rows.Select(j => (j.gesture, j.detail, j.state)).ToArray());
             // Empty selections are ignored, so clearing the list does not try to resume.
             history.Choice.SelectionChanged += async (_, _) => { if (history.Choice.SelectedValue is string selected && !string.IsNullOrEmpty(selected)) await ResumeAsync(selected); };
@@ -930,9 +930,9 @@ public sealed partial class MainWindow : Window
     /// <summary>
     /// Retry covers the failed current page, and analysis starts from page 0.
     /// </summary>
-    private Task Retry() => job is null || busy ? Task.CompletedTask : Analyze(AnalysisSelection.Pages(job, AnalysisScope.FailedCurrentPage, current), true);
+    private Task Retry() => job is null || busy ? Task.CompletedTask : Analyze(AnalysisSelection.Pages(job, AnalysisScope.Failed, current), true);
     private Task Analyze() => job is null || busy ? Task.CompletedTask
-        : Analyze(AnalysisSelection.Pages(job, AnalysisScope.CurrentPage, 0));
+        : Analyze(AnalysisSelection.Pages(job, AnalysisScope.Current, 0));
 
     private async Task ChooseAnalysis()
     {
@@ -961,6 +961,6 @@ public sealed partial class MainWindow : Window
         // The chosen timeout is saved with the document before analysis, so a later run uses it.
         document.AnalysisSettings = settings with { PageTimeoutSeconds = plan.TimeoutSeconds };
         store.Save(document);
-        await Analyze(plan.Pages, plan.Force, plan.Scope == AnalysisScope.RestOfDocument);
+        await Analyze(plan.Pages, plan.Force, plan.Scope == AnalysisScope.Resume);
     }
 }

@@ -315,7 +315,7 @@ public sealed partial class MainWindow : Window
             // Capture the value, not the loop variable; the click may run later.
             item.Click += async (_, _) =>
             {
-                try { await ExportTranscriptAsync(choice.Format); }
+                try { await ExportTranscript(choice.Format); }
                 catch (Exception e) when (e is not OperationCanceledException) { Alert("輸出失敗", e.Message); }
             };
             flyout.Items.Add(item);
@@ -333,7 +333,7 @@ public sealed partial class MainWindow : Window
     private Button AddFilesToQueueButton()
     {
         var button = Command("加入檔案到佇列…", "點選或把一份以上的檔案拖到這裡，再確認所屬案件。",
-            () => Guard(() => OpenWorkQueue(pickFiles: true)));
+            () => Guard(() => AddFilesToProjectAsync(null, addFiles: true)));
         button.AllowDrop = true;
         button.DragOver += (_, e) =>
         {
@@ -350,7 +350,7 @@ public sealed partial class MainWindow : Window
             await Guard(async () =>
             {
                 var paths = await QueueDrop.ReadPaths(e);
-                await OpenWorkQueue(false, paths);
+                await AddFilesToProjectAsync(paths, false);
             });
         };
         return button;

@@ -150,7 +150,7 @@ public sealed partial class MainWindow : Window
         try
         {
             return (await worker.Request<WorkspaceOriginResolution>(new(
-                "workspace-origin-resolve", output, 0, OutputPath: id, Text: source, ExpectedPages: outputPage))).Origin;
+                "workspace-origin-resolve", output, 0, WorkspaceRecordID: id, LocatedSource: source, WorkspaceOutputPage: outputPage))).Origin;
         }
         finally
         {
@@ -170,7 +170,7 @@ public sealed partial class MainWindow : Window
             // Several files, or any work already running, go to the queue. Only a single drop onto
             // an idle window opens directly.
             if (paths.Length > 1 || busy || batchWindows.Values.Any(window => window.IsRunning))
-                await OpenWorkQueue(false, paths);
+                await AddFilesToProjectAsync(paths, false);
             else await Open(paths[0]);
         });
     }

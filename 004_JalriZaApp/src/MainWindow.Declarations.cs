@@ -224,7 +224,7 @@ public sealed partial class MainWindow
     ReaderSection? CurrentReader => IsReader ? readerSections.FirstOrDefault(s => s.Units.Contains(current)) : null;
     int[] ReaderIDs => CurrentReader?.Units ?? [];
     OfficeLayoutReply? CurrentOffice => officeDisplay.SelectedIndex == 1 ? officeOutput : officeOriginal;
-    string? SelectedQuote => job?.Pages.SelectMany(Review.Issues).FirstOrDefault(i => i.Id == selectedIssueId) is { } issue ? Normal(issue.Quote) : null;
+    string? SelectedQuote => job?.Pages.SelectMany(Review.Issues).FirstOrDefault(i => i.Id == selectedIssueId) is { } issue ? Normal(issue.Text) : null;
 
     void BuildWorkspace()
     {

@@ -95,6 +95,92 @@ public sealed partial class MainWindow
             content.Children.Add(edits);
             content.Children.Add(Copy("操作自動保存，可跨日復原。移除只影響連結，不刪除文件或遮蔽決定。檔名為建立時的名稱，跳轉會核對案件中的目前原件。", 12));
             content.Children.Add(message);
+            // The journal on screen, and the references the filter leaves in the list.
+            CaseReference[] references = [], shown = [];
+            CaseReference? Selected() => list.SelectedIndex >= 0 && list.SelectedIndex < shown.Length ? shown[list.SelectedIndex] : null;
+            void RefreshCaseReferenceControls()
+            {
+                var selected = Selected();
+                title.Text = selected?.Label ?? "選取引用查看兩端內容";
+                note.Text = selected?.Note ?? "";
+                from.Text = selected is null ? "" : $"起點：{selected.From.SourceName} · {selected.From.Location}\n{selected.From.Quote}";
+                to.Text = selected is null ? "" : $"終點：{selected.To.SourceName} · {selected.To.Location}\n{selected.To.Quote}";
+                reload.IsEnabled = !running;
+                add.IsEnabled = !running && snapshot != null;
+                undo.IsEnabled = !running && snapshot is { Cursor: > 0 };
+                redo.IsEnabled = !running && snapshot != null && snapshot.Cursor < snapshot.Edits.Length;
+                start.IsEnabled = end.IsEnabled = change.IsEnabled = remove.IsEnabled = !running && selected != null;
+            }
+            void ShowCaseReferenceList()
+            {
+                // The list is rebuilt under this flag so its selection events do not move selectedId.
+                rebuilding = true;
+                var term = query.Text.Trim();
+                bool Has(string? text) => text?.Contains(term, StringComparison.OrdinalIgnoreCase) == true;
+                shown = references.Where(r => term.Length == 0 || Has(r.Label) || Has(r.Note) || Has(r.From.SourceName) || Has(r.To.SourceName) || Has(r.From.Quote) || Has(r.To.Quote)).ToArray();
+                list.ItemsSource = shown.Select(r => $"{r.Label} · {r.From.SourceName} → {r.To.SourceName}").ToArray();
+                list.SelectedIndex = Array.FindIndex(shown, r => r.Id == selectedId);
+                summary.Text = term.Length == 0 ? $"共 {references.Length} 則引用" : $"共 {references.Length} 則引用，符合 {shown.Length} 則";
+                rebuilding = false;
+                RefreshCaseReferenceControls();
+            }
+            // One request at a time; the buttons stay off while it runs.
+            async Task RunCaseReference(string label, Func<Task> work)
+            {
+                if (running || closed) return;
+                running = true; message.Text = label; RefreshCaseReferenceControls();
+                try { await work(); if (!closed) message.Text = ""; }
+                catch (OperationCanceledException) { }
+                catch (Exception error) { if (!closed) message.Text = UiOperation.ErrorMessage(error); }
+                finally { running = false; if (!closed) RefreshCaseReferenceControls(); }
+            }
+            // Every edit answers with the journal as saved, which replaces the one on screen.
+            async Task ApplyCaseReference(CaseReferenceCommand command)
+            {
+                var journal = await ReferenceRequest<CaseReferenceJournal>(project, command, token);
+                if (closed) return;
+                snapshot = journal; references = journal.References();
+                ShowCaseReferenceList();
+            }
+            void LoadCaseReferences() => loading = RunCaseReference("正在讀取引用…", () => ApplyCaseReference(new("list")));
+            void ReloadCaseReferences(object sender, RoutedEventArgs e) => LoadCaseReferences();
+            void UndoCaseReference(object sender, RoutedEventArgs e) { if (snapshot is { } current) loading = RunCaseReference("正在復原…", () => ApplyCaseReference(new("undo", current.Revision))); }
+            void RedoCaseReference(object sender, RoutedEventArgs e) { if (snapshot is { } current) loading = RunCaseReference("正在重做…", () => ApplyCaseReference(new("redo", current.Revision))); }
+            void RemoveCaseReference(object sender, RoutedEventArgs e) { if (snapshot is { } current && Selected() is { } reference) loading = RunCaseReference("正在移除引用…", () => ApplyCaseReference(new("remove", current.Revision, Id: reference.Id))); }
+            // The worker checks the cited passage against the case's current original before the
+            // dialog closes and the passage opens.
+            void JumpToCaseReference(string side)
+            {
+                if (Selected() is not { } reference) return;
+                loading = RunCaseReference("正在核對原文位置…", async () =>
+                {
+                    var hit = await ReferenceRequest<CaseSearchHit>(project, new("resolve", snapshot?.Revision, Id: reference.Id, Side: side), token);
+                    if (closed) return;
+                    jump = hit; next = "jump"; dialog.Hide();
+                });
+            }
+            void JumpToCaseReferenceStart(object sender, RoutedEventArgs e) => JumpToCaseReference("from");
+            void JumpToCaseReferenceEnd(object sender, RoutedEventArgs e) => JumpToCaseReference("to");
+            void AddCaseReference(object sender, RoutedEventArgs e) { if (running || snapshot == null) return; edit = null; next = "new"; dialog.Hide(); }
+            void ChangeCaseReference(object sender, RoutedEventArgs e) { if (running || Selected() is not { } reference) return; edit = reference; next = "edit"; dialog.Hide(); }
+            void CaseReferenceSelected(object sender, SelectionChangedEventArgs e) { if (rebuilding) return; selectedId = Selected()?.Id; RefreshCaseReferenceControls(); }
+            void CaseReferenceFilterChanged(object sender, TextChangedEventArgs e) { filter = query.Text; ShowCaseReferenceList(); }
+            void AddCaseReferenceShortcut(VirtualKey key, string action)
+            {
+                var accelerator = new Microsoft.UI.Xaml.Input.KeyboardAccelerator { Key = key, Modifiers = VirtualKeyModifiers.Control };
+                accelerator.Invoked += (_, args) =>
+                {
+                    // A focused text box keeps its own undo.
+                    if (Microsoft.UI.Xaml.Input.FocusManager.GetFocusedElement(dialog.XamlRoot) is TextBox) return;
+                    args.Handled = true;
+                    if (action == "undo") UndoCaseReference(dialog, new RoutedEventArgs()); else RedoCaseReference(dialog, new RoutedEventArgs());
+                };
+                content.KeyboardAccelerators.Add(accelerator);
+            }
+            // Closing without a follow-up stops the request still running.
+            void CaseReferencesClosing(ContentDialog sender, ContentDialogClosingEventArgs args) { if (next is null) lifetime.Cancel(); }
+            void CaseReferencesClosed(ContentDialog sender, ContentDialogClosedEventArgs args) => closed = true;
+            void CaseReferencesOpened(ContentDialog sender, ContentDialogOpenedEventArgs args) => query.Focus(FocusState.Programmatic);
             reload.Click += ReloadCaseReferences;
             undo.Click += UndoCaseReference;
             redo.Click += RedoCaseReference;
@@ -168,6 +254,7 @@ public sealed partial class MainWindow
         // current one.
         var generation = 0;
         CancellationTokenSource? pending = null;
+        Task StopDocumentReadingAsync() { pending?.Cancel(); return Task.CompletedTask; }
         var submit = Button("整理重點", () => Task.CompletedTask);
         var stop = Button("停止", StopDocumentReadingAsync);
         // Off until a run starts, since there is nothing to stop yet.
@@ -189,6 +276,71 @@ public sealed partial class MainWindow
             MaxWidth = Math.Max(320, Math.Min(800, root.ActualWidth - 40)),
             Content = new ScrollViewer { Content = content, MaxHeight = Math.Max(160, root.ActualHeight - 180) }
         };
+        // Reading runs in the worker on the local text; a newer run makes an older one stale.
+        async void SubmitDocumentReading(object sender, RoutedEventArgs e)
+        {
+            if (running || closed) return;
+            using var cancellation = new CancellationTokenSource();
+            pending = cancellation;
+            var attempt = ++generation;
+            running = true;
+            submit.IsEnabled = question.IsEnabled = mode.IsEnabled = dialog.IsPrimaryButtonEnabled = false;
+            stop.IsEnabled = true;
+            points.ItemsSource = null; quote.Text = ""; location.Text = "";
+            progress.Value = 0; progress.Visibility = Visibility.Visible;
+            message.Text = "準備本機摘要…";
+            try
+            {
+                var result = await worker.Request<AssistanceResult>(
+                    new WorkerRequest("document-assist", source, 0, store.LoadSettings(), null, null, 1600, null, null, null, null, null, null, question.Text.Trim(), ReviewTerms: mode.SelectedIndex == 1),
+                    cancellation.Token,
+                    update => DispatcherQueue.TryEnqueue(() =>
+                    {
+                        if (closed || !running || generation != attempt || cancellation.IsCancellationRequested) return;
+                        progress.Maximum = Math.Max(1L, update.Total); progress.Value = update.Completed; message.Text = update.Stage;
+                    }),
+                    TimeSpan.FromHours(6), TimeSpan.FromMinutes(5));
+                cancellation.Token.ThrowIfCancellationRequested();
+                if (closed) return;
+                points.ItemsSource = result.Points;
+                message.Text = result.Points.Length == 0
+                    ? result.ReviewTerms ? "本次未提出候選；不代表已排除所有風險。" : "這份可讀取內容中沒有找到可引用的答案。"
+                    : result.ReviewTerms ? $"已列出 {result.Points.Length} 個待核對候選；選取後查看原文與理由。" : $"已整理 {result.Points.Length} 個重點；選取後查看來源引用。";
+                if (result.CoverageWarnings.Length != 0) message.Text += "\n" + string.Join("\n", result.CoverageWarnings);
+                if (result.Points.Length != 0) points.SelectedIndex = 0;
+            }
+            catch (OperationCanceledException) { if (!closed) message.Text = "已停止整理；原文件與遮蔽進度未變更。"; }
+            catch (Exception failure) { if (!closed) message.Text = UiOperation.ErrorMessage(failure); }
+            finally
+            {
+                running = false; pending = null;
+                if (!closed)
+                {
+                    submit.IsEnabled = question.IsEnabled = mode.IsEnabled = true;
+                    stop.IsEnabled = false; progress.Visibility = Visibility.Collapsed;
+                    dialog.IsPrimaryButtonEnabled = points.SelectedItem is AssistancePoint;
+                }
+            }
+        }
+        void DocumentReadingModeChanged(object sender, SelectionChangedEventArgs e) =>
+            submit.Content = mode.SelectedIndex == 1 ? "檢查用語" : "整理重點";
+        void DocumentReadingQuestionChanged(object sender, TextChangedEventArgs e) =>
+            submit.Content = mode.SelectedIndex == 1 ? "檢查用語" : question.Text.Trim().Length == 0 ? "整理重點" : "詢問";
+        // Enter in the question box starts the run.
+        void DocumentReadingQuestionKeyDown(object sender, Microsoft.UI.Xaml.Input.KeyRoutedEventArgs e)
+        {
+            if (e.Key != VirtualKey.Enter || running) return;
+            e.Handled = true;
+            SubmitDocumentReading(sender, new RoutedEventArgs());
+        }
+        void DocumentReadingPointSelected(object sender, SelectionChangedEventArgs e)
+        {
+            var point = points.SelectedItem as AssistancePoint;
+            quote.Text = point?.Quote ?? "";
+            location.Text = point is null ? "" : $"{Path.GetFileName(point.Source.Source)} · {point.Source.Location}";
+            dialog.IsPrimaryButtonEnabled = !running && point is not null;
+        }
+        void DocumentReadingClosed(ContentDialog sender, ContentDialogClosedEventArgs args) { closed = true; pending?.Cancel(); }
         submit.Click += SubmitDocumentReading;
         mode.SelectionChanged += DocumentReadingModeChanged;
         question.TextChanged += DocumentReadingQuestionChanged;

@@ -32,7 +32,7 @@ public sealed partial class MainWindow
             {
                 string page = lease?.Path ?? source; string fingerprint = lease?.Fingerprint ?? hash!;
                 PdfMarkupPage result = await owner!.worker!.Request<PdfMarkupPage>(new("pdf-markup-page", page, p, null, null, null, edge,
-                    Value: fingerprint, ChangesJson: items.Length == 0 ? null : new PdfMarkupRequest(fingerprint, items)), cancel);
+                    PreviewProof: fingerprint, Markup: items.Length == 0 ? null : new PdfMarkupRequest(fingerprint, items)), cancel);
                 // The source is fingerprinted again after rendering; a mismatch means the file
                 // changed on disk, so the result is rejected.
                 if (await LocalStore.Fingerprint(source, cancel) != hash) throw new IOException("原件已變更，請重新開啟。");

@@ -91,7 +91,7 @@ public sealed partial class MainWindow : Window
         { if (working || closed || state is null) return;
           int? previous=previewing; PageArrangementState prior=state;
           bool applied=await brx(async delegate(System.Threading.CancellationToken token)
-          { PageArrangementState next=await bqz.worker.Request<PageArrangementState>(new WorkerRequest("arrangement-"+action, document.Source, Arrangement:plan ?? prior.Plan, Revision:prior.Revision), token);
+          { PageArrangementState next=await bqz.worker.Request<PageArrangementState>(new WorkerRequest("arrangement-"+action, document.Source, Arrangement:plan ?? prior.Plan, ArrangementRevision:prior.Revision), token);
             // Selection is trimmed to pages that still exist in the new plan, so removed or
             // merged-away pages cannot stay selected and feed later edits.
             if (!closed) { state=next; selected.IntersectWith(state.Plan.Pages.Select(p=>p.SourcePage)); } });

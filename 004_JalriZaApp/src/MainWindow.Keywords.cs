@@ -106,7 +106,7 @@ public sealed partial class MainWindow
         {
             keywordWork = request; keywordBusy = true; ResetKeywordResults(); keywordMessage.Text = "搜尋中…";
             string kind = (string)((ComboBoxItem)keywordKind.SelectedItem).Tag;
-            var workerRequest = new WorkerRequest("keyword-search", document.Source, Job: document, Limit: 1600, Query: keywordQuery.Text, Kind: kind);
+            var workerRequest = new WorkerRequest("keyword-search", document.Source, Job: document, MaxEdge: 1600, Query: keywordQuery.Text, KeywordKind: kind);
             KeywordRedactionPlan result = await worker.Request<KeywordRedactionPlan>(workerRequest, request.Token);
             request.Token.ThrowIfCancellationRequested();
             // A search started earlier may finish after the document changed, the panel closed, or
@@ -162,7 +162,7 @@ public sealed partial class MainWindow
         {
             // Query, kind and signature come from the stored plan rather than the live inputs, so
             // the worker applies exactly the search whose hits the user selected.
-            var request = new WorkerRequest("keyword-apply", document.Source, Job: document, Limit: 1600, Query: plan.Query, Kind: plan.Kind, Signature: plan.Signature, Ids: selected);
+            var request = new WorkerRequest("keyword-apply", document.Source, Job: document, MaxEdge: 1600, Query: plan.Query, KeywordKind: plan.Kind, KeywordSignature: plan.Signature, SelectedHits: selected);
             KeywordRedactionApplied result = await worker.Request<KeywordRedactionApplied>(request, processing.Token);
             // The returned job replaces the current one and the old results are cleared, since
             // their ids and offsets describe the document before redaction.

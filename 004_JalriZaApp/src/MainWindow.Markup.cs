@@ -54,8 +54,8 @@ public sealed partial class MainWindow
             // before it is sent.
             if (mode == 0) await Task.Delay(250, cancel.Token);
             var bytes = await worker.Request<byte[]>(new(
-                "signature-art", mode == 2 ? imagePath! : source!, Edge: 1600,
-                Signature: spec), cancel.Token);
+                "signature-art", mode == 2 ? imagePath! : source!, MaxEdge: 1600,
+                Artwork: spec), cancel.Token);
             using var memory = new MemoryStream(bytes);
             using var stream = memory.AsRandomAccessStream();
             var image = new Microsoft.UI.Xaml.Media.Imaging.BitmapImage();

@@ -33,7 +33,7 @@ public sealed partial class MainWindow
         // previous one.
         officePage = Math.Clamp(officePage, 0, layout.Pages - 1);
         var rendered = await worker.Request<OfficePageReply>(new(
-            "office-page", layout.Path, officePage, Marks: layout.Marks),
+            "office-page", layout.Path, officePage, Markers: layout.Marks),
             token);
         token.ThrowIfCancellationRequested();
         var raster = rendered.Raster;

@@ -254,11 +254,11 @@ public sealed partial class MainWindow
         error.Text = "";
         // The long timeout covers preparing the local model; the progress timeout fails the
         // request if no progress arrives for ten minutes.
-        var levels = await worker.Request<int[]>(new WorkerRequest("outline-hierarchy", document.Source, 0, store.LoadSettings(), outline: value), operation.Token, progress: p =>
+        var levels = await worker.Request<int[]>(new WorkerRequest("outline-hierarchy", document.Source, 0, store.LoadSettings(), Outline: value), operation.Token, progress: p =>
         {
           if (!closed)
-            note.Text = p.Message;
-        }, timeout: TimeSpan.FromHours(6), progressTimeout: TimeSpan.FromMinutes(10));
+            note.Text = p.Stage;
+        }, timeout: TimeSpan.FromHours(6), inactivityTimeout: TimeSpan.FromMinutes(10));
         operation.Token.ThrowIfCancellationRequested();
         // The reply must hold exactly one level per item, in the same order, because levels are
         // matched by index.
@@ -320,7 +320,7 @@ public sealed partial class MainWindow
         draft = await Task.Run(() => value with { Items = SelectOutlineEditor.Original(items, document) }, token);
         token.ThrowIfCancellationRequested();
         // Only pages not marked Removed are sent. The copy gets the outline but not the redaction.
-        var archive = await worker.Request<ExportReply>(new WorkerRequest("outline-export", document.Source, 0, null, NewPath(document.Source, "_原文含目錄", ".pdf"), numbers: [.. document.Pages.Where(p => !p.Removed).Select(p => p.Number)], outline: draft), token);
+        var archive = await worker.Request<ExportReply>(new WorkerRequest("outline-export", document.Source, 0, null, NewPath(document.Source, "_原文含目錄", ".pdf"), Pages: [.. document.Pages.Where(p => !p.Removed).Select(p => p.Number)], Outline: draft), token);
         if (!closed)
         {
           note.Text = "已另存原文含目錄副本，未套用遮蔽。" + (archive.Archive?.Warning is { } warning ? "\n" + warning : "");
@@ -427,7 +427,7 @@ public sealed partial class MainWindow
         var value = draft with { Items = items };
         await Task.Run(() => value.Validate(), token);
         token.ThrowIfCancellationRequested();
-        var created = await worker.Request<OutlineReply>(new WorkerRequest("outline-exchange-export", document.Source, outline: value), token);
+        var created = await worker.Request<OutlineReply>(new WorkerRequest("outline-exchange-export", document.Source, Outline: value), token);
         if (!closed)
         {
           Reveal(created.Path);
@@ -455,7 +455,7 @@ public sealed partial class MainWindow
       note.Text = "尋找卷證起點…";
       try
       {
-        var reply = await worker.Request<OutlineScanResult>(new WorkerRequest("outline-scan", document.Source, job: document), token);
+        var reply = await worker.Request<OutlineScanResult>(new WorkerRequest("outline-scan", document.Source, Job: document), token);
         token.ThrowIfCancellationRequested();
         // Candidates are refused when they come from a file other than the one the draft was made
         // for.

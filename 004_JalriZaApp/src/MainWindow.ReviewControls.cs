@@ -44,7 +44,7 @@ public sealed partial class MainWindow
             // The chosen runtime is written onto the job and saved before page work starts, so
             // progress saved during the run refers to those settings.
             job.AnalysisSettings = await Task.Run(
-                () => workflow.PrepareAnalysisRuntime(job.Settings, foreground: true),
+                () => new Models(store).Prepare(requested: job.AnalysisSettings),
                 cancel);
             localWork.Store.Save(job);
             preparingModels = false;
@@ -140,7 +140,7 @@ public sealed partial class MainWindow
         try
         {
             lastDraft = (await worker.Request<ExportReply>(new(
-                "draft", job.Source, 0, Draft: job), processing.Token)).Path;
+                "draft", job.Source, 0, Job: job), processing.Token)).Path;
             status.Text = "已另存待檢查草稿；請勿對外提供。";
             Reveal(lastDraft);
         }
@@ -188,7 +188,7 @@ public sealed partial class MainWindow
             issueList.Children.Add(list);
             // The open issue is found by comparing the normalized quote with SelectedQuote, so
             // issues with equal quotes pick the first match.
-            var selected = issues.FirstOrDefault(x => Normal(x.Issue.Quote) == SelectedQuote);
+            var selected = issues.FirstOrDefault(x => Normal(x.Issue.Text) == SelectedQuote);
             if (selected.Issue is not null)
             {
                 var issue = selected.Issue;
@@ -207,7 +207,7 @@ public sealed partial class MainWindow
                     {
                         issueList.Children.Add(Button(label, async () =>
                         {
-                            document.SetReviewIssue(selected.Page, issue, resolution);
+                            workflow.Edit(document, selected.Page, p => Review.Resolve(p, issue.Id, resolution));
                             status.Text = resolution switch
                             {
                                 "manuallyRedacted" => "已記錄：已另以黑色方塊遮蔽。",
@@ -218,7 +218,7 @@ public sealed partial class MainWindow
                             // The next issue is picked before saving and redrawing so the
                             // refreshed panel opens on it.
                             SelectNextReviewIssue(issue);
-                            workflow.Save(document); Refresh(); await Draw();
+                            store.Save(document); Refresh(); await Draw();
                         }));
                     }
                     issueList.Children.Add(Button("手動補框", AddManual));

@@ -45,7 +45,7 @@ public sealed partial class MainWindow : Window
         {
             if (job?.ProjectId == null)
                 throw new InvalidOperationException("請先開啟該案件的一份文件。");
-            await RunOperation(new WorkerRequest("restore-project", input, 0, InputFiles: [job.ProjectId]));
+            await RunOperation(new WorkerRequest("restore-project", input, 0, Sources: [job.ProjectId]));
             return;
         }
         var candidates = await worker.Request<List<RecoveryCandidate>>(
@@ -146,7 +146,7 @@ public sealed partial class MainWindow : Window
                     try
                     {
                         nested = await worker.Request<RecoveryCandidate[]>(
-                            new WorkerRequest("recovery-list", input) { InputFiles = [file.FullName] });
+                            new WorkerRequest("recovery-list", input) { Sources = [file.FullName] });
                     }
                     catch (Exception error) when (error is ArgumentException or InvalidOperationException
                         or JsonException or UnauthorizedAccessException or System.Security.SecurityException
@@ -168,7 +168,7 @@ public sealed partial class MainWindow : Window
                         if (depth >= maximumNestedDepth)
                             throw new InvalidOperationException("這個還原檔包含過多層巢狀壓縮檔。");
                         nested = await worker.Request<RecoveryCandidate[]>(
-                            new WorkerRequest("recovery-list", input) { InputFiles = [nestedContainers[0].Record.Archive] });
+                            new WorkerRequest("recovery-list", input) { Sources = [nestedContainers[0].Record.Archive] });
                         if (nested.Length == 0)
                             throw new InvalidOperationException("這個巢狀還原檔的解析結果無效。");
                     }
@@ -214,7 +214,7 @@ public sealed partial class MainWindow : Window
                     throw new InvalidOperationException("請先選擇要撤回確認的還原來源。");
                 var selected = candidates[sourceChoice.SelectedIndex];
                 await worker.Request<bool>(new WorkerRequest("recovery-approval-revoke",
-                    input, InputFiles: [selected.Id]));
+                    input, Sources: [selected.Id]));
                 status.Text = "已撤回這份文件對該來源的 Agent 還原確認。";
             }));
         if (choice.SelectedIndex == 0)
@@ -277,14 +277,14 @@ public sealed partial class MainWindow : Window
             // The snapshot is taken before the user is asked and sent back with the confirmation,
             // tying the approval to the document and source seen at that moment.
             var snapshot = await worker.Request<RestoreApproval>(
-                new WorkerRequest("recovery-approval-snapshot", input, InputFiles: [chosen.Id]));
+                new WorkerRequest("recovery-approval-snapshot", input, Sources: [chosen.Id]));
             var ok = await Ask("允許 Agent 接續還原？",
                 Path.GetFileName(input) + "\n來源：" + chosen.Record.Label +
                 "\n\n文件或對照變更時會停止。還原結果重新含個資，只留在本機。",
                 "確認文件與來源");
             if (!ok) return;
             await worker.Request<bool>(new WorkerRequest("recovery-approval-confirm",
-                input, InputFiles: [chosen.Id]) { ApprovalSnapshot = snapshot });
+                input, Sources: [chosen.Id]) { RestoreSelection = snapshot });
             status.Text = "已確認來源，可讓 Agent 重試還原。還原文件只留在本機。";
             return;
         }
@@ -292,15 +292,15 @@ public sealed partial class MainWindow : Window
         // to the archive-path restore below.
         if (chosen != null && choice.SelectedIndex == 0)
         {
-            await RunOperation(new WorkerRequest("recovery-restore", input, InputFiles: [chosen.Id])
-            { RestorePassword = password.Password });
+            await RunOperation(new WorkerRequest("recovery-restore", input, Sources: [chosen.Id])
+            { Password = password.Password });
             return;
         }
         var archive = manual ?? chosen?.Record.Archive
             ?? throw new InvalidOperationException("完整原檔還原需選擇還原檔。");
         // Modes 0 and 2 both send 0 here; mode 2 already returned, so only mode 1 requests the
         // full original restore. An empty password is sent as null.
-        await RunOperation(new WorkerRequest("restore", input, choice.SelectedIndex == 1 ? 1 : 0, InputFiles: [archive])
-        { RestorePassword = string.IsNullOrEmpty(password.Password) ? null : password.Password });
+        await RunOperation(new WorkerRequest("restore", input, choice.SelectedIndex == 1 ? 1 : 0, Sources: [archive])
+        { Password = string.IsNullOrEmpty(password.Password) ? null : password.Password });
     }
 }

@@ -84,7 +84,7 @@ public sealed partial class MainWindow : Window
             progress.Value = 0; progress.Visibility = Visibility.Visible;
             // The whole-file job answers with a receipt only. The suggestions themselves are read
             // back from the saved batch in the next step.
-            var receipt = await worker.Request<RevisionBatchReceipt>(new() { Kind = "document-revise-all", SourcePath = source, Position = 0, Settings = configured, RevisionBatchWork = new(expectedHash, selectedMode, target, null) }, ct, value => progress.Value = 100 * value.Completed / value.Total, TimeSpan.FromHours(6), TimeSpan.FromMinutes(5));
+            var receipt = await worker.Request<RevisionBatchReceipt>(new("document-revise-all", source, 0) { Settings = configured, WritingBatch = new(expectedHash, selectedMode, target, null) }, ct, value => progress.Value = 100 * value.Completed / value.Total, TimeSpan.FromHours(6), TimeSpan.FromMinutes(5));
             // A receipt for a different source fingerprint means the file changed while the job
             // ran. The result is rejected before anything is loaded.
             if (receipt.Fingerprint != expectedHash) throw new InvalidDataException("全文改稿回應來源不符。");
@@ -206,7 +206,7 @@ public sealed partial class MainWindow : Window
             {
                 // The initial hit fingerprint is sent only on the first load. Later reloads just
                 // show the draft.
-                var value = await worker.Request<RevisionDraftReply>(new() { Kind = "document-revision-draft", SourcePath = source, Position = position, RevisionDraft = new("show", firstLoad ? initialHit?.Fingerprint : null) }, ct, null, TimeSpan.FromMinutes(5));
+                var value = await worker.Request<RevisionDraftReply>(new("document-revision-draft", source, position) { WritingDraft = new("show", firstLoad ? initialHit?.Fingerprint : null) }, ct, null, TimeSpan.FromMinutes(5));
                 // The first load checks that the hit the dialog was opened with still matches the
                 // current draft fingerprint, position and text.
                 if (firstLoad && initialHit is not null) JalriZa.Core.OfficeRevisionSelection.ValidateHit(initialHit, value.Draft.Fingerprint, value.Position, value.Original);
@@ -240,7 +240,7 @@ public sealed partial class MainWindow : Window
             // detected. Only the payload for the chosen action is filled in, and the others stay
             // null.
             var command = new RevisionDraftCommand(action, state.Fingerprint, state.Revision, action == "accept" ? proposal : null, action == "remove" && selected is not null ? RevisionDraftKey.From(selected) : null, action == "accept-many" ? BatchAliases() : null);
-            await RunAsync(action == "export" ? "另存整份改稿原文…" : "保存改稿決定…", ct => worker.Request<RevisionDraftReply>(new() { Kind = "document-revision-draft", SourcePath = source, Position = position, RevisionDraft = command }, ct, null, TimeSpan.FromMinutes(5)), value => ApplyDraft(value, false));
+            await RunAsync(action == "export" ? "另存整份改稿原文…" : "保存改稿決定…", ct => worker.Request<RevisionDraftReply>(new("document-revision-draft", source, position) { WritingDraft = command }, ct, null, TimeSpan.FromMinutes(5)), value => ApplyDraft(value, false));
         }
         var content = new Grid { RowDefinitions = { new RowDefinition { Height = new GridLength(1, GridUnitType.Star) }, new RowDefinition { Height = new GridLength(1, GridUnitType.Star) }, new RowDefinition { Height = new GridLength(1, GridUnitType.Star) }, new RowDefinition { Height = GridLength.Auto } }, ColumnDefinitions = { new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) }, new ColumnDefinition { Width = new GridLength(2, GridUnitType.Star) } }, Width = 920, Height = 680 };
         original.Visibility = Visibility.Visible;

@@ -29,7 +29,7 @@ public sealed partial class MainWindow
             foreach (var row in checks) row.Value.IsChecked = selected.Contains(row.Key);
             UpdateScopeSummary();
         }
-        string? selectedId = activeProject; var updating = true; List<CaseProject> projects = []; JalriZa.Core.Projects service = new(store.Root);
+        string? selectedId = activeProject; var updating = true; List<CaseProject> projects = []; JalriZa.Core.Projects service = new(store);
         List<(string hash, string path, Job? job)> docs = [];
         List<FolderImportEntry> visibleEntries = [], reportEntries = [];
         var reportQuery = new TextBox { PlaceholderText = "搜尋匯入報告" }; var reportList = new ListView { Height = 120 }; var reportDetail = Copy("", 12);
@@ -101,7 +101,7 @@ public sealed partial class MainWindow
             }
             // A document with no stored source path shows its fingerprint as its path and never
             // gets a job. Rows are ordered by path, ignoring case.
-            docs = project == null ? [] : project.Documents.Select(h => { string? p = store.SourcePath(h); return (hash: h, path: p ?? h, job: p != null && history.TryGetValue(h, out var value) ? value : null); }).OrderBy(d => d.path, StringComparer.OrdinalIgnoreCase).ToList();
+            docs = project == null ? [] : project.Documents.Select(h => { string? p = project.SourcePaths.GetValueOrDefault(h) ?? store.Load(h)?.Source; return (hash: h, path: p ?? h, job: p != null && history.TryGetValue(h, out var value) ? value : null); }).OrderBy(d => d.path, StringComparer.OrdinalIgnoreCase).ToList();
             // Each refresh resets the checkbox selection to the saved scope, so unsaved ticks are
             // replaced by what was stored.
             scopeRows.Children.Clear(); checks.Clear(); selection = new HashSet<string>(project?.SelectedWorkingFingerprints ?? []);
@@ -124,12 +124,12 @@ public sealed partial class MainWindow
                 try
                 {
                 if (project == null) return;
-                var settings = store.Settings();
+                var settings = store.LoadSettings();
                 var handoffs = await new AgentHandoffs(store, worker).Status(project.Id, cancellation.Token);
                 foreach (var hash in project.Documents)
                 {
                     // Fingerprints with no known source path get no status row update.
-                    var path = store.SourcePath(hash); if (path == null) continue;
+                    var path = project.SourcePaths.GetValueOrDefault(hash) ?? store.Load(hash)?.Source; if (path == null) continue;
                     var handoff = handoffs.FirstOrDefault(item => item.Fingerprint == hash);
                     Job? job = history.TryGetValue(hash, out var saved) ? saved : null;
                     // The review queue item is computed only for documents that have a handoff

@@ -81,7 +81,7 @@ public sealed partial class MainWindow : Window
 		outputReader.Content = Copy(previewable.Length == 0 ? "辨識完成後，這裡會顯示實際輸出的文字。" : "正在更新輸出預覽…", 12);
 		if (previewable.Length == 0) return;
 		try {
-			var replies = await worker.Request<List<TextReply>>(new WorkerRequest("preview-texts", document.Source, Job: document, Units: previewable), default);
+			var replies = await worker.Request<List<TextReply>>(new WorkerRequest("preview-texts", document.Source, Job: document, Pages: previewable), default);
 			// A newer refresh or a job switch while the request was pending makes this reply
 			// stale. Dropping it keeps older text from overwriting newer text.
 			if (generation != textPreviewGeneration || !ReferenceEquals(document, job)) return;
@@ -206,6 +206,12 @@ public sealed partial class MainWindow : Window
 		};
 		// Bumping the generation on close cancels any enumeration or source walk still running.
 		flyout.Closed += (_, _) => { generation++; available.Clear(); };
+		// A walk step selects the visited source; it stops once the user has picked another one.
+		void Choose(int local, Windows.Devices.Scanners.ImageScannerScanSource option, bool walking) {
+			if (local != generation || walking && current is { } chosen && sources.SelectedItem is ScanSourceChoice picked && picked.Source != chosen) return;
+			current = option;
+			for (var i = 0; i < sources.Items.Count; i++) if (((ScanSourceChoice)sources.Items[i]).Source == option) sources.SelectedIndex = i;
+		}
 		return flyout;
 	}
 

@@ -22,13 +22,13 @@ public sealed partial class MainWindow : Window
         return await ReferenceRequest<CaseSearchHit>(
             project,
             new CaseReferenceCommand(
-                command: "resolve",
-                revision: snapshot?.Revision,
-                reference: null,
-                referenceId: reference.Id,
-                side: searchJumpSide,
-                target: null,
-                selection: null),
+                Action: "resolve",
+                Revision: snapshot?.Revision,
+                Reference: null,
+                Id: reference.Id,
+                Side: searchJumpSide,
+                WorkspaceTarget: null,
+                TableSelection: null),
             searchCts.Token,
             null);
     }

@@ -216,7 +216,7 @@ public sealed partial class MainWindow : Window
                 // directly.
                 if (paths.Length > 1 || busy || batchWindows.Values.Any(window => window.IsRunning))
                 {
-                    await OpenWorkQueue(false, paths);
+                    await AddFilesToProjectAsync(paths, false);
                     return;
                 }
                 await Open(paths[0], quickResetReview: true);
@@ -238,7 +238,7 @@ public sealed partial class MainWindow : Window
 
         Shortcut(VirtualKey.Left, 0, () => Navigate(-1));
         Shortcut(VirtualKey.Right, 0, () => Navigate(1));
-        Shortcut(VirtualKey.O, VirtualKeyModifiers.Control, Pick);
+        Shortcut(VirtualKey.O, VirtualKeyModifiers.Control, Open);
         Shortcut(VirtualKey.F, VirtualKeyModifiers.Control, SearchDocument);
         Shortcut(VirtualKey.G, VirtualKeyModifiers.Control, () => NavigateSearch(1));
         // Adding Shift to Ctrl+G reverses the direction, stepping to the previous search hit

@@ -11,7 +11,6 @@ using Microsoft.UI.Xaml.Media;
 using JalriZa.Core;
 using WinRT.Interop;
 using WinRT;
-using Windows.Diagnostics;
 using Windows.Media;
 using Windows.Media.Capture;
 using Windows.Security.Authorization.AppCapabilityAccess;
@@ -96,7 +95,7 @@ public sealed partial class MainWindow : Window
         try
         {
             var output = await worker.Request<TextReply>(
-                new("preview-text", job.Source, PageIndex: current, Job: job));
+                new("preview-text", job.Source, Page: current, Job: job));
             if (generation == textPreviewGeneration) outputText.Text = output.Text;
         }
         catch (Exception error)

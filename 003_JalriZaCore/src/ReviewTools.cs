@@ -1,0 +1,28 @@
+namespace JalriZa.Core;
+
+/// <summary>A failure the person can act on; its message is shown as it is.</summary>
+public sealed class ExpectedException(string message, Exception? inner = null) : Exception(message, inner);
+
+/// <summary>An output file bound to the output epoch and the source it was made from.</summary>
+public sealed record PdfOutputPairSnapshot(string FilePath, int OutputEpoch, string SourceFingerprint);
+
+public static class ReviewTools
+{
+    /// <summary>
+    /// Adds a manual mask of <paramref name="kind"/> on the page for every occurrence of the literal
+    /// text that has reliable character positions and is not masked the same way already; returns
+    /// how many were added.
+    /// </summary>
+    public static int ApplyLiteral(PageState page, string text, string kind)
+    {
+        var plan = KeywordRedaction.Search([page], text, kind);
+        var added = 0;
+        foreach (var mask in plan.Hits.Where(hit => hit.Problem is null).SelectMany(hit => hit.Masks))
+        {
+            if (page.Masks.Any(old => old.Kind == mask.Kind && old.Start == mask.Start && old.Bounds == mask.Bounds)) continue;
+            page.Masks.Add(mask);
+            added++;
+        }
+        return added;
+    }
+}
