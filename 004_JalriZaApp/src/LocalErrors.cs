@@ -59,11 +59,11 @@ internal static class Redaction
 
 internal static class FileCheck
 {
-    /// <summary>The notice for a file refused by an action, keyed by the action's prefix.</summary>
+    /// <summary>The short prompt of a file check, keyed by the action's prefix; it names what the picked file must be.</summary>
     public static string LocalizedError(string key) => key switch
     {
-        "merge." => "合併只接受可開啟的 PDF；請選擇未加密、未損壞的 PDF 檔。",
-        _ => "無法使用所選檔案。",
+        "merge." => "選擇要合併的 PDF",
+        _ => "選擇檔案",
     };
 }
 

@@ -14,9 +14,9 @@ namespace JalriZa.App;
 
 public sealed partial class MainWindow : Window
 {
-    sealed partial class fc
+    sealed partial class MarkupCommandSheet
     {
-        internal void chi()
+        internal void Controls()
         {
             // Runs after every state change, so all enabling and visibility rules live here; while
             // saving, every edit control is disabled so nothing changes the draft mid-save.
@@ -29,19 +29,19 @@ public sealed partial class MainWindow : Window
             redo.IsEnabled = !saving && cgw.draft.CanRedo;
             // Adding waits until a drag has finished, because the selection is still changing
             // while Selecting is true.
-            add.IsEnabled = !saving && che() == "text" && reader.Selection is not null && !reader.Selecting;
-            add.Visibility = che() == "text" ? Visibility.Visible : Visibility.Collapsed;
-            var referenced = chg();
+            add.IsEnabled = !saving && Mode() == "text" && reader.Selection is not null && !reader.Selecting;
+            add.Visibility = Mode() == "text" ? Visibility.Visible : Visibility.Collapsed;
+            var referenced = SelectedItem();
             var single = list.SelectedItems.Count <= 1;
             // The style picker stays visible in the text tool even with nothing selected, and
             // hides only when the referenced item is a review shape.
-            kind.Visibility = che() == "text" || referenced?.IsReviewShape == false ? Visibility.Visible
+            kind.Visibility = Mode() == "text" || referenced?.IsReviewShape == false ? Visibility.Visible
                 : Visibility.Collapsed;
-            stamp.Visibility = che() == "stamp" || referenced?.Kind == "stamp"
+            stamp.Visibility = Mode() == "stamp" || referenced?.Kind == "stamp"
                               ? Visibility.Visible : Visibility.Collapsed;
             contents.Visibility = author.Visibility = single ? Visibility.Visible : Visibility.Collapsed;
             multipleHint.Visibility = single ? Visibility.Collapsed : Visibility.Visible;
-            contents.Header = referenced?.Kind == "note" || che() == "note"
+            contents.Header = referenced?.Kind == "note" || Mode() == "note"
                 ? "便箋內容" : "評論（選填）";
             // The free-text field applies only to stamp choice 4, and only while the stamp picker
             // itself is visible.
@@ -112,7 +112,7 @@ public sealed partial class MainWindow : Window
                     // label shows as 61.
                     if (title.Length > 60) { title = title[..60] + "…"; }
                     return new MarkupRow(
-                        item, $"第 {item.Page + 1} 頁 · {ajs(item.Kind)}" +
+                        item, $"第 {item.Page + 1} 頁 · {ReviewTitle(item.Kind)}" +
                         (title.Length == 0 ? "" : "\n" + title));
                 }).ToArray();
                 list.ItemsSource = rows;
@@ -125,12 +125,12 @@ public sealed partial class MainWindow : Window
             // The reader gets the same items after the list is rebuilt, so both views show one
             // draft.
             reader.SetItems(cgw.draft.Items);
-            if (loadInspector) { chh(); }
-            chi();
+            if (loadInspector) { LoadSelected(); }
+            Controls();
             chl();
         }
 
-        internal Task cho(int requested, bool resetZoom = true)
+        internal Task LoadMarkup(int requested, bool resetZoom = true)
         {
             if (!closed)
             {
@@ -138,14 +138,14 @@ public sealed partial class MainWindow : Window
                 // The page number is read back from the reader rather than taken from the request,
                 // because the reader may adjust the requested page.
                 number = reader.CurrentPage;
-                chi();
+                Controls();
             }
             return Task.CompletedTask;
         }
 
         internal void chq(int page)
         {
-            number = page; chi();
+            number = page; Controls();
         }
 
         internal void chr(PdfMarkupPage a)
@@ -188,8 +188,8 @@ public sealed partial class MainWindow : Window
                     selectionLabel.Text += " OCR 估計位置，請對照原圖。";
                 }
             }
-            else { selectionLabel.Text = chf(); }
-            chi();
+            else { selectionLabel.Text = AnnotationSummary(); }
+            Controls();
         }
 
         internal PdfStampPreset chv(
@@ -201,7 +201,7 @@ public sealed partial class MainWindow : Window
                 id ?? Guid.NewGuid().ToString(), name,
                 stampKeys[Math.Max(0, stamp.SelectedIndex)],
                 stampKeys[Math.Max(0, stamp.SelectedIndex)] == "custom" ? stampText.Text : null,
-                chc(), opacity.Value / 100, width.Value, stampSize.ToArray());
+                Selected(), opacity.Value / 100, width.Value, stampSize.ToArray());
             preset.Validate();
             return preset;
         }
@@ -249,14 +249,14 @@ public sealed partial class MainWindow : Window
             chk();
             chl();
             reader.SetMode("stamp");
-            selectionLabel.Text = chf();
-            chi();
+            selectionLabel.Text = AnnotationSummary();
+            Controls();
             status.Text = "已選用「" + preset.Name + "」，點擊頁面放置；既有批註不變。";
         }
 
         internal void chx(object a, SelectionChangedEventArgs b)
         {
-            chi();
+            Controls();
         }
 
         internal void chy(object a, SelectionChangedEventArgs b)
@@ -267,7 +267,7 @@ public sealed partial class MainWindow : Window
             }
             // Leaving the select tool drops the list selection and its highlights, so later style
             // edits cannot hit items that are no longer shown as selected.
-            if (che() != "select")
+            if (Mode() != "select")
             {
                 refreshing = true;
                 try { list.SelectedItems.Clear(); }
@@ -276,9 +276,9 @@ public sealed partial class MainWindow : Window
                 author.Text = "";
                 reader.Highlight(Array.Empty<PdfMarkupItem>());
             }
-            reader.SetMode(che());
-            selectionLabel.Text = chf();
-            chi();
+            reader.SetMode(Mode());
+            selectionLabel.Text = AnnotationSummary();
+            Controls();
         }
 
         internal async void chz(object a, SelectionChangedEventArgs b)
@@ -294,14 +294,14 @@ public sealed partial class MainWindow : Window
                     tool.SelectedIndex = 1;
                     reader.SetMode("select");
                 }
-                chh();
+                LoadSelected();
                 chl();
-                chi();
-                var reference = chg();
+                Controls();
+                var reference = SelectedItem();
                 // The view moves to the selected item's page without resetting zoom.
                 if (reference is not null && reference.Page != number)
                 {
-                    await cho(reference.Page, false);
+                    await LoadMarkup(reference.Page, false);
                 }
             }
             catch (Exception error)
@@ -324,11 +324,11 @@ public sealed partial class MainWindow : Window
             }
             finally { refreshing = false; }
             reader.SetMode("select");
-            chh();
+            LoadSelected();
             chl();
-            chi();
-            selectionLabel.Text = chf();
-            if (focusContents && chg() is not null) { contents.Focus(FocusState.Programmatic); }
+            Controls();
+            selectionLabel.Text = AnnotationSummary();
+            if (focusContents && SelectedItem() is not null) { contents.Focus(FocusState.Programmatic); }
         }
 
         internal void cib(string id)
@@ -338,7 +338,7 @@ public sealed partial class MainWindow : Window
 
         internal PdfReviewGesture cic(int page, double[] points, double[] bounds)
         {
-            return new(che(), page, points[0], points[1], bounds, chc(),
+            return new(Mode(), page, points[0], points[1], bounds, Selected(),
                 opacity.Value / 100, width.Value,
                 PdfReviewInteraction.OptionalText(contents.Text),
                 PdfReviewInteraction.OptionalText(author.Text),
@@ -347,7 +347,7 @@ public sealed partial class MainWindow : Window
 
         internal async void cid(PdfMarkupItem item)
         {
-            try { if (!saving && !closed) { await chp("edit", new[] { item }, Array.Empty<string>()); } }
+            try { if (!saving && !closed) { await ApplyDraft("edit", new[] { item }, Array.Empty<string>()); } }
             catch (Exception error) { if (!closed) { status.Text = ProcessingErrors.Describe(error); } }
         }
 
@@ -356,7 +356,7 @@ public sealed partial class MainWindow : Window
             try
             {
                 if (saving || closed) { return; }
-                await chp("edit", new[] { item }, Array.Empty<string>());
+                await ApplyDraft("edit", new[] { item }, Array.Empty<string>());
                 // The edit may remove the item, so focus moves to the note only if its Id still
                 // exists in the draft.
                 if (!closed && cgw.draft.Items.Any(i => i.Id == item.Id) && item.Kind == "note")
@@ -374,7 +374,7 @@ public sealed partial class MainWindow : Window
             // Saving is set before the first await so a second click or other edits cannot start
             // during the cross-page collection.
             saving = true;
-            chi();
+            Controls();
             PdfMarkupItem[]? items = null;
             try
             {
@@ -383,12 +383,12 @@ public sealed partial class MainWindow : Window
                 items = await selection.Items(
                     cgw.hash, cgw.document.Pages,
                     async (p, cancel) =>
-                        reader.CachedPage(p) ?? await cgw.cgp.worker.Request<PdfMarkupPage>(
+                        reader.CachedPage(p) ?? await cgw.owner!.worker.Request<PdfMarkupPage>(
                             new WorkerRequest("pdf-markup-page", cgw.source, p, null, null, null, 100,
                                 null, null, null, null, null, null, null, null, null, false,
                                 null, null, null, null, null, null, null, null, null, false,
                                 null, null, null, null, null, null, null, null, cgw.hash), cancel),
-                    kinds[kind.SelectedIndex], chc(), opacity.Value / 100, width.Value,
+                    kinds[kind.SelectedIndex], Selected(), opacity.Value / 100, width.Value,
                     cgw.token,
                     new Progress<int>(done =>
                     {
@@ -407,7 +407,7 @@ public sealed partial class MainWindow : Window
                 // The saving flag is cleared before the edit below, which is expected to manage
                 // its own saving state.
                 saving = false;
-                if (!closed) { chi(); }
+                if (!closed) { Controls(); }
             }
             if (items is not null && !closed)
             {
@@ -418,7 +418,7 @@ public sealed partial class MainWindow : Window
                     Contents = PdfReviewInteraction.OptionalText(contents.Text),
                     Author = PdfReviewInteraction.OptionalText(author.Text)
                 }).ToArray();
-                await chp("edit", items, Array.Empty<string>());
+                await ApplyDraft("edit", items, Array.Empty<string>());
             }
         }
     }

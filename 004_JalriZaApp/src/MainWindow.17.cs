@@ -12,7 +12,7 @@ namespace JalriZa.App;
 
 public sealed partial class MainWindow : Window
 {
-    private sealed partial class MarkupSession
+    private sealed partial class MarkupCommandSheet
     {
         internal async void MarkupEdit(object _, RoutedEventArgs __)
         {
@@ -33,7 +33,7 @@ public sealed partial class MainWindow : Window
                     // A cached page is used when present; otherwise the worker renders it, keyed
                     // by the source hash, so the bounds come from the same file version.
                     var page = reader.CachedPage(group.Key)
-                               ?? await cgw.cgp.worker.Request<PdfMarkupPage>(new WorkerRequest("pdf-markup-page", cgw.source, group.Key, MaxEdge: 100, PreviewProof: cgw.hash), cgw.token);
+                               ?? await cgw.owner!.worker.Request<PdfMarkupPage>(new WorkerRequest("pdf-markup-page", cgw.source, group.Key, MaxEdge: 100, PreviewProof: cgw.hash), cgw.token);
                     var bounds = PdfReviewInteraction.Bounds(page.Transform);
                     // The tolerance of 0.00001 keeps floating-point rounding at the exact page
                     // edge from rejecting a rectangle that touches the border.
@@ -90,7 +90,7 @@ public sealed partial class MainWindow : Window
             Controls();
             try
             {
-                await cgw.cgp.ShowPdfSourceAnnotations(cgw.source, null);
+                await cgw.owner!.ShowPdfSourceAnnotations(cgw.source, null);
             }
             catch (Exception error) { if (!closed) status.Text = ProcessingErrors.Describe(error); }
             finally
@@ -107,13 +107,13 @@ public sealed partial class MainWindow : Window
             if (saving || closed) return;
             try
             {
-                await cgw.cgp.ShowStampLibrary(window,
+                await cgw.owner!.ShowStampLibrary(window,
                     (name, id) => {
                         // Math.Max guards against SelectedIndex being -1 when no stamp is
                         // selected.
                         var key = stampKeys[Math.Max(0, stamp.SelectedIndex)];
                         var preset = new PdfStampPreset(id ?? Guid.NewGuid().ToString(), name, key, key == "custom" ? stampText.Text : null,
-                            StampColor(), opacity.Value / 100, width.Value, stampSize.ToArray());
+                            Selected(), opacity.Value / 100, width.Value, stampSize.ToArray());
                         preset.Validate();
                         return preset;
                     },
@@ -158,7 +158,7 @@ public sealed partial class MainWindow : Window
             var snapshot = cgw.draft;
             try
             {
-                var result = await cgw.cgp.worker.Request<PdfMarkupResult>(new WorkerRequest("pdf-markup", cgw.source, Markup: new(cgw.hash, snapshot.Items, SaveOptions(), snapshot.SourceEdits)), cgw.token);
+                var result = await cgw.owner!.worker.Request<PdfMarkupResult>(new WorkerRequest("pdf-markup", cgw.source, Markup: new(cgw.hash, snapshot.Items, ExportPolicy(), snapshot.SourceEdits)), cgw.token);
                 if (!closed)
                 {
                     output = result.Path;

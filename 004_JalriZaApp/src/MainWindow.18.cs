@@ -14,7 +14,7 @@ namespace JalriZa.App;
 
 public sealed partial class MainWindow : Window
 {
-    private sealed partial class MarkupEditor
+    private sealed partial class MarkupReaderController
     {
         // Outline the selected annotations on their pages, clipped to the page bounds.
         void Render()
@@ -45,7 +45,7 @@ public sealed partial class MainWindow : Window
 
         void Detail()
         {
-            PdfAnnotationItem item = Selected();
+            PdfAnnotationItem item = SelectedItem();
             PdfAnnotationItem parent = cmb.index.Items.FirstOrDefault(i => i.Id == item?.ReplyTo);
             // The summary is cut at 80 runes, not chars, so surrogate pairs are never split; the
             // length test counts UTF-16 units, so a short text of astral characters can still pass
@@ -59,14 +59,14 @@ public sealed partial class MainWindow : Window
             author.Text = item?.Author ?? "";
             subject.Text = item?.Subject ?? "";
             Render();
-            Sync();
+            UpdateCommands();
         }
 
         void Filter(string[] choose = null, bool reloadFields = false)
         {
             // Ids are captured before ItemsSource is replaced, since replacing it clears the
             // current selection.
-            HashSet<string> ids = (choose ?? Usable()).ToHashSet(StringComparer.Ordinal);
+            HashSet<string> ids = (choose ?? SelectedIDs()).ToHashSet(StringComparer.Ordinal);
             // While the list is rebuilt and reselected, each SelectedItems.Add raises
             // SelectionChanged; the flag stops Picked from reloading fields and jumping pages for
             // every row.
@@ -83,43 +83,43 @@ public sealed partial class MainWindow : Window
             }
             finally { filtering = false; }
             if (reloadFields) Detail();
-            else Sync();
+            else UpdateCommands();
         }
 
         void Picked(object s, SelectionChangedEventArgs e)
         {
             if (filtering) return;
             Detail();
-            PdfAnnotationItem item = Selected();
+            PdfAnnotationItem item = SelectedItem();
             if (item != null) reader.Jump(item.Page, false);
         }
         void Search(object s, TextChangedEventArgs e)
         {
-            string[] old = Usable();
+            string[] old = SelectedIDs();
             Filter();
             // Fields are reloaded only when the filter changed the selection, so typing in the
             // search box does not overwrite unsaved edits.
-            if (!Usable().SequenceEqual(old)) Detail();
+            if (!SelectedIDs().SequenceEqual(old)) Detail();
         }
         void ToggleHidden(object s, RoutedEventArgs e) { Filter(); Detail(); }
         void Reload(object s, RoutedEventArgs e) { Filter(); Detail(); }
         void ShowRoot(object s, RoutedEventArgs e)
         {
-            PdfAnnotationItem item = Selected();
+            PdfAnnotationItem item = SelectedItem();
             if (item?.ReplyTo is not { } id) return;
             // The search is cleared and hidden items are shown so the parent cannot be filtered
             // out before it is selected.
             search.Text = "";
             hidden.IsChecked = true;
             Filter([id], true);
-            PdfAnnotationItem parent = Selected();
+            PdfAnnotationItem parent = SelectedItem();
             if (parent != null) reader.Jump(parent.Page, false);
         }
         void Select(object sender, RoutedEventArgs e)
             => Filter(rows.Select(r => r.Item.Id).ToArray(), true);
         void SelectConversation(object sender, RoutedEventArgs e)
         {
-            PdfAnnotationItem item = Selected();
+            PdfAnnotationItem item = SelectedItem();
             if (item == null) return;
             PdfAnnotationConversation conversation = cmb.index.Conversations?.FirstOrDefault(v =>
                 v.ItemIDs.Contains(item.Id));
@@ -133,7 +133,7 @@ public sealed partial class MainWindow : Window
         }
         async void Apply(object sender, RoutedEventArgs e)
         {
-            PdfAnnotationItem parent = Selected();
+            PdfAnnotationItem parent = SelectedItem();
             if (parent == null) return;
             // A non-null id marks a reply authored in this session; such items live only in the
             // draft, so they take the upsert path and never reach the source-edit lookup below.
@@ -153,7 +153,7 @@ public sealed partial class MainWindow : Window
             PdfAnnotationItem prior = cmb.original.Items.Single(i => i.Id == parent.Id);
             // When EditsText is false the text box is not authoritative, so the parent's current
             // text is compared against the source rather than whatever the box holds.
-            string text = EditsText(parent) ? contents.Text : parent.Text;
+            string text = IsWritableComment(parent) ? contents.Text : parent.Text;
             PdfSourceAnnotationEdit edit = new(parent.Id, parent.Kind, false,
                 text == prior.Text ? null : text,
                 author.Text == prior.Author ? null : author.Text,
@@ -174,14 +174,14 @@ public sealed partial class MainWindow : Window
         }
         async void RestoreOriginalText(object sender, RoutedEventArgs e)
         {
-            PdfAnnotationItem item = Selected();
+            PdfAnnotationItem item = SelectedItem();
             if (item != null) await Commit("edit", reverting: [item.Id]);
         }
         // Delete every selected annotation: original ones through a deleting
         // source edit, locally-added replies by removing them from the draft.
         async void DeleteSelected(object sender, RoutedEventArgs e)
         {
-            HashSet<string> ids = Usable().ToHashSet();
+            HashSet<string> ids = SelectedIDs().ToHashSet();
             if (ids.Count == 0) return;
             // Ids are split two ways: source annotations (NewID null) become deleting edits, and
             // draft replies are removed by their NewID, so one commit covers a mixed selection.
@@ -191,19 +191,19 @@ public sealed partial class MainWindow : Window
                     .Select(i => new PdfSourceAnnotationEdit(i.Id, i.Kind, true, null, null, null)).ToArray(),
                 removing: ids.Select(PdfMarkupReplies.NewID).OfType<string>().ToArray());
         }
-        void Edited(object sender, TextChangedEventArgs e) => Sync();
+        void Edited(object sender, TextChangedEventArgs e) => UpdateCommands();
         // Add a reply note beside the selected annotation on its page.
         async void Reply(object sender, RoutedEventArgs e)
         {
             // Reply and Save share the busy flag so only one worker request runs at a time.
             if (busy) return;
-            PdfAnnotationItem parent = Selected();
+            PdfAnnotationItem parent = SelectedItem();
             if (parent == null) return;
-            busy = true; Sync();
+            busy = true; UpdateCommands();
             PdfMarkupItem staged = null;
             try
             {
-                PdfMarkupPage page = reader.CachedPage(parent.Page) ?? await cmb.clr.worker.Request<PdfMarkupPage>(
+                PdfMarkupPage page = reader.CachedPage(parent.Page) ?? await cmb.owner!.worker.Request<PdfMarkupPage>(
                     new WorkerRequest("pdf-markup-page", cmb.source, parent.Page, null, null, null, 100,
                         null, null, null, null, null, null, null, null, null, false,
                         null, null, null, null, null, null, null, null, null, false,
@@ -235,7 +235,7 @@ public sealed partial class MainWindow : Window
             }
             catch (OperationCanceledException) { }
             catch (Exception ex) { if (!closed) { note.Text = ProcessingErrors.Describe(ex); } }
-            finally { busy = false; if (!closed) Sync(); }
+            finally { busy = false; if (!closed) UpdateCommands(); }
             // The commit runs after busy is cleared, and only when staging succeeded and the
             // window is still open.
             if (staged != null && !closed)
@@ -248,14 +248,14 @@ public sealed partial class MainWindow : Window
         {
             if (busy) return;
             busy = true;
-            Sync();
+            UpdateCommands();
             // The draft is captured once so items and source edits in the request come from the
             // same snapshot.
             PdfMarkupDraft saved = cmb.draft;
             try
             {
                 PdfMarkupRequest request = new(cmb.hash, saved.Items, null, saved.SourceEdits);
-                PdfMarkupResult result = await cmb.clr.worker.Request<PdfMarkupResult>(
+                PdfMarkupResult result = await cmb.owner!.worker.Request<PdfMarkupResult>(
                     new WorkerRequest("pdf-markup", cmb.source, 0, null, null, null, 1600,
                         null, null, null, null, null, null, null, null, null, false,
                         null, null, null, null, null, null, null, null, null, false,
@@ -268,7 +268,7 @@ public sealed partial class MainWindow : Window
             }
             catch (OperationCanceledException) { }
             catch (Exception ex) { if (!closed) note.Text = ProcessingErrors.Describe(ex); }
-            finally { busy = false; if (!closed) Sync(); }
+            finally { busy = false; if (!closed) UpdateCommands(); }
         }
 
         void Prev(object s, RoutedEventArgs e) => reader.Jump(number - 1, false);
@@ -284,7 +284,7 @@ public sealed partial class MainWindow : Window
         void In(object s, RoutedEventArgs e) => reader.Zoom(1.25);
         void Fit(object s, RoutedEventArgs e) => reader.Fit();
         void Drew(PdfMarkupPage page) { if (!closed) Render(); }
-        void PageChanged(int number) { this.number = number; Sync(); }
+        void PageChanged(int number) { this.number = number; UpdateCommands(); }
         /// <summary>
         /// While a request is running, status messages are suppressed so they do not overwrite its
         /// progress or result.

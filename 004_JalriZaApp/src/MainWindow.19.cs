@@ -13,7 +13,7 @@ using Windows.Foundation;
 
 namespace JalriZa.App {
     public sealed partial class MainWindow : Window {
-        private sealed partial class ft {
+        private sealed partial class MarkupReaderController {
             internal async void ReloadDraft() {
                 // Re-entry guard: a second reload or change while one is in flight is dropped
                 // rather than queued.
@@ -21,14 +21,14 @@ namespace JalriZa.App {
                     return;
                 }
                 busy = true;
-                cme();
+                UpdateCommands();
                 PdfSourcePreview prepared = null;
                 try {
                     // Runs off the UI thread; the loaded draft is applied only if the window has
                     // not closed by the time both awaits finish.
                     PdfMarkupDraft loaded = await Task.Run(() => cmb.drafts.Load(cmb.hash, cmb.original.Pages), cmb.token);
                     PdfAnnotationIndex index = loaded.ReviewIndex(cmb.original);
-                    prepared = await PdfSourcePreview.Prepare(cmb.source, loaded, cmb.clr.store, (request, cancel) => cmb.clr.worker.Request<PdfMarkupResult>(request, cancel, null, null, null), cmb.token);
+                    prepared = await PdfSourcePreview.Prepare(cmb.source, loaded, cmb.owner!.store, (request, cancel) => cmb.owner!.worker.Request<PdfMarkupResult>(request, cancel, null, null, null), cmb.token);
                     // A close during either await abandons the result; prepared is still disposed
                     // in finally because it was never installed.
                     if (closed) {
@@ -43,7 +43,7 @@ namespace JalriZa.App {
                     cmb.draft = loaded;
                     cmb.index = index;
                     previous?.Dispose();
-                    cmh(null, true);
+                    Filter(null, true);
                     reader.Invalidate();
                     note.Text = "已讀取最新草稿。";
                 } catch (OperationCanceledException) {
@@ -59,7 +59,7 @@ namespace JalriZa.App {
                     // Control state is refreshed only while the window is open; after close the
                     // controls are not touched.
                     if (!closed) {
-                        cme();
+                        UpdateCommands();
                     }
                 }
             }
@@ -78,7 +78,7 @@ namespace JalriZa.App {
                     return;
                 }
                 busy = true;
-                cme();
+                UpdateCommands();
                 note.Text = "正在核對並更新草稿預覽…";
                 PdfSourcePreview prepared = null;
                 try {
@@ -90,7 +90,7 @@ namespace JalriZa.App {
                     // of markup-only changes skips the costly Prepare call.
                     bool sourceChanged = !next.SourceEdits.AsSpan().SequenceEqual(cmb.draft.SourceEdits);
                     if (sourceChanged) {
-                        prepared = await PdfSourcePreview.Prepare(cmb.source, next, cmb.clr.store, (request, cancel) => cmb.clr.worker.Request<PdfMarkupResult>(request, cancel, null, null, null), cmb.token);
+                        prepared = await PdfSourcePreview.Prepare(cmb.source, next, cmb.owner!.store, (request, cancel) => cmb.owner!.worker.Request<PdfMarkupResult>(request, cancel, null, null, null), cmb.token);
                     }
                     // Revision is captured from the draft the change was computed against, so the
                     // store can reject the save if another writer moved past it.
@@ -116,13 +116,13 @@ namespace JalriZa.App {
                     if (focus != null) {
                         search.Text = "";
                         hidden.IsChecked = true;
-                        cmh(new string[] {
+                        Filter(new string[] {
                             focus
                         }, true);
                         replyText.Text = "";
                         replyAuthor.Text = "";
                     } else {
-                        cmh(null, true);
+                        Filter(null, true);
                     }
                     reader.Invalidate();
                     note.Text = "草稿已保存，可跨日復原；原檔未變更。";
@@ -135,7 +135,7 @@ namespace JalriZa.App {
                     prepared?.Dispose();
                     busy = false;
                     if (!closed) {
-                        cme();
+                        UpdateCommands();
                     }
                 }
             }
@@ -143,7 +143,7 @@ namespace JalriZa.App {
 
         private sealed class fu {
             public string action;
-            public MainWindow.ft cnk;
+            public MainWindow.MarkupReaderController cnk;
 
             public fu() {
             }
@@ -181,7 +181,7 @@ namespace JalriZa.App {
 
             public int revision;
 
-            public MainWindow.ft cnr;
+            public MainWindow.MarkupReaderController cnr;
 
             public fz() {
             }
@@ -407,7 +407,7 @@ namespace JalriZa.App {
             }
         }
 
-        private sealed partial class gg {
+        private sealed partial class TablePicker {
             public int pageCount;
 
             public string fingerprint;
@@ -536,7 +536,7 @@ namespace JalriZa.App {
 
             public DispatcherQueueHandler coy;
 
-            public gg() {
+            public TablePicker() {
             }
 
             internal bool coz() {
@@ -578,13 +578,13 @@ namespace JalriZa.App {
                 this.coz();
             }
 
-            internal PdfTablePick[] cpc() {
+            internal PdfTablePick[] UsablePicks() {
                 // Only picks on pages the policy retains are returned; with no policy loaded, none
                 // are.
                 return this.pagePolicy?.Retaining(this.picks) ?? Array.Empty<PdfTablePick>();
             }
 
-            internal PdfTablePagePolicy cpd() {
+            internal PdfTablePagePolicy CurrentPolicy() {
                 this.draftStore.State.RequireCurrent(this.fingerprint, this.draftGeneration);
                 PdfTablePagePolicy pdfTablePagePolicy = this.policies.Read(this.fingerprint, this.pageCount);
                 PdfTablePagePolicy oldPolicy = this.pagePolicy;
@@ -595,14 +595,14 @@ namespace JalriZa.App {
                 if (flag) {
                     this.suggestions = null;
                 }
-                this.cpe();
+                this.UpdateLedger();
                 // Only a change from an already loaded policy counts; the first read never throws.
                 // On change, the UI is refreshed and the IOException stops the caller's action so
                 // the user can review the picks.
                 bool flag2 = oldPolicy != null && !oldPolicy.RemovedPages.AsSpan<int>().SequenceEqual(pdfTablePagePolicy.RemovedPages);
                 if (flag2) {
-                    this.cpk();
-                    this.cpf();
+                    this.DrawOverlay();
+                    this.UpdateControls();
                     throw new IOException("移除頁決定已更新；原框選保留，請確認可使用的表格後再操作。");
                 }
                 return pdfTablePagePolicy;

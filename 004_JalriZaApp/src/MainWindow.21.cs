@@ -7,7 +7,7 @@ using ListView = Microsoft.UI.Xaml.Controls.ListView;
 namespace JalriZa.App;
 public sealed partial class MainWindow
 {
-    private sealed partial class TableTool
+    private sealed partial class TableReview
     {
     async Task TableSessionHistoryAsync(CancellationToken token)
     {
@@ -48,19 +48,19 @@ public sealed partial class MainWindow
         await done.Task;historyWindow=null;
         }finally{lifetime?.Dispose();}
     }
-    async void ApplyClick(object sender,RoutedEventArgs event_)=>await Busy(ApplyAsync,false);
+    async void ApplyClick(object sender,RoutedEventArgs event_)=>await RunAsync(ApplyAsync,false);
     /// <summary>
     /// Retry uses the sources kept from the failed attempt when there are any, otherwise the
     /// current sources.
     /// </summary>
-    async void RetryClick(object sender,RoutedEventArgs event_)=>await Busy(token=>AttemptApplyAsync(retrySources.Length>0?retrySources:sources,token),false);
-    async void ReExtractClick(object sender,RoutedEventArgs event_)=>await Busy(ReExtractAsync,false);
+    async void RetryClick(object sender,RoutedEventArgs event_)=>await RunAsync(token=>OpenSessionAsync(retrySources.Length>0?retrySources:sources,token),false);
+    async void ReExtractClick(object sender,RoutedEventArgs event_)=>await RunAsync(ReviewAllAsync,false);
     /// <summary>
     /// Progress arrives off the UI thread; it is marshalled to the dispatcher and dropped once the
     /// tool is closed.
     /// </summary>
     void ReExtractProgress(WorkerProgress p)=>root.DispatcherQueue.TryEnqueue(()=>{if(!closed)statusText.Text=$"重新辨識表格：{p.Completed}/{p.Total}";});
-    async void RestoreExtractionClick(object sender,RoutedEventArgs event_)=>await Busy(RestoreExtractionAsync,false);
+    async void RestoreExtractionClick(object sender,RoutedEventArgs event_)=>await RunAsync(RestoreExtractionAsync,false);
     async Task RestoreExtractionAsync(CancellationToken token)
     {
         var state=draft.Value;
@@ -102,8 +102,8 @@ public sealed partial class MainWindow
         panel.Closed+=(_,_)=>{if(!ended){ended=true;done.TrySetResult();}};panel.Activate();
         await done.Task;historyWindow=null;}finally{lifetime?.Dispose();}
     }
-    async void TableHistoryClick(object sender,RoutedEventArgs event_)=>await Busy(TableSessionHistoryAsync,false);
-    async void DiscoverTablesClick(object sender,RoutedEventArgs event_)=>await Busy(token=>TablesAsync(sources,token,null),false);
+    async void TableHistoryClick(object sender,RoutedEventArgs event_)=>await RunAsync(TableSessionHistoryAsync,false);
+    async void DiscoverTablesClick(object sender,RoutedEventArgs event_)=>await RunAsync(token=>OpenSessionAsync(sources,token,null),false);
     async Task RefreshOutputAsync(CancellationToken token)
     {
         // Capture the output generation at entry so a later mode change or refresh, which bumps
@@ -112,14 +112,14 @@ public sealed partial class MainWindow
         // Clear the old preview and layout, cancel in-flight preview work and bump the generation
         // before awaiting, so nothing from the previous mode is shown during the request.
         reviewedPreview=null;previewWork?.Cancel();generation++;layout=null;
-        pane.Set(null,null);RefreshSummary();
+        pane.Set(null,null);ShowCellDetails();
         saved=null;reveal.Visibility=Visibility.Collapsed;
         note.Text=mode.SelectedIndex==0?"目前顯示原文，另存不會去識別化。":"輸出預覽只包含已設定的遮蔽，未自動確認人工檢查。還原檔留在本機。";
         if(mode.SelectedIndex!=0)
         {
             TableSession state=draft.Value;
             statusText.Text="正在套用已保存的遮蔽…";
-            ReviewedTablePreview preview=await tableWorker.Request<ReviewedTablePreview>(new("table-session-preview-"+OutputModeKey(),"")
+            ReviewedTablePreview preview=await tableWorker.Request<ReviewedTablePreview>(new("table-session-preview-"+MaskMode(),"")
                 {SessionId=state.Id,ExpectedRevision=state.Revision},token,null,TimeSpan.FromMinutes(10));
             token.ThrowIfCancellationRequested();
             // Drop the result if the window closed, a newer refresh began, or the draft moved to
@@ -136,20 +136,20 @@ public sealed partial class MainWindow
             statusText.Text="已載入遮蔽預覽。若修改人工決定，請更新預覽。";
         }
         // Redraw the selected table, if any, in the new mode.
-        if(selected is int index)await ShowTableAsync(index);
+        if(selected is int index)await PreviewTable(index);
     }
-    async void ModeChanged(object sender,SelectionChangedEventArgs event_)
+    async void OutputModeChanged(object sender,SelectionChangedEventArgs event_)
     {
         // Ignore selection changes while applying, running or closing, so a mode switch never
         // starts a refresh in the middle of other work or teardown.
         if(applying||running||closing||closed||applicationClosing)return;
         outputGeneration++;
         reviewedPreview=null;previewWork?.Cancel();generation++;layout=null;
-        pane.Set(null,null);RefreshSummary();
+        pane.Set(null,null);ShowCellDetails();
         fileName.Text="萃取表格_"+SourceStem()+".xlsx";
-        UpdateActions();
-        await Busy(RefreshOutputAsync,false);
+        UpdateControls();
+        await RunAsync(RefreshOutputAsync,false);
     }
-    async void RefreshPreviewClick(object sender,RoutedEventArgs event_)=>await Busy(RefreshOutputAsync,false);
+    async void RefreshPreviewClick(object sender,RoutedEventArgs event_)=>await RunAsync(RefreshOutputAsync,false);
     }
 }

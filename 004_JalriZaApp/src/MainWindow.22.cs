@@ -13,7 +13,7 @@ namespace JalriZa.App;
 
 public sealed partial class MainWindow:Window
 {
-    sealed partial class ij
+    sealed partial class TableReview
     {
         internal async Task PickTablesAndImport(string[] input,CancellationToken token)
         {
@@ -36,13 +36,13 @@ public sealed partial class MainWindow:Window
                 // under two paths, is refused rather than letting the second pick overwrite the
                 // first.
                 if(chosen.ContainsKey(source))throw new InvalidDataException("同一份 PDF 請只選一次；可在原頁加入多個表格。");
-                PdfTablePick[]? picks=await dao.PickPdfTables(window,tableWorker,tableStore,item,source,existing.GetValueOrDefault(source)??Array.Empty<PdfTablePick>(),token);
+                PdfTablePick[]? picks=await owner.PickPdfTables(window,tableWorker,tableStore,item,source,existing.GetValueOrDefault(source)??Array.Empty<PdfTablePick>(),token);
                 // A null result means the picker was dismissed; the whole import stops and picks
                 // already made for earlier PDFs are discarded.
                 if(picks is null)return;
                 chosen[source]=picks;
             }
-            await dbt(input,token,chosen);
+            await OpenSessionAsync(input,token,chosen);
         }
     }
 
@@ -50,7 +50,7 @@ public sealed partial class MainWindow:Window
     {
         public int id;
 
-        public ij owner;
+        public TableReview owner;
 
         public TableToggleScope() {}
 
@@ -64,7 +64,7 @@ public sealed partial class MainWindow:Window
             }
 
             owner.included.Add(id);
-            owner.dbd();
+            owner.RecordChange();
         }
 
         internal void OnUnchecked(object a,RoutedEventArgs b)
@@ -77,7 +77,7 @@ public sealed partial class MainWindow:Window
             }
 
             owner.included.Remove(id);
-            owner.dbd();
+            owner.RecordChange();
         }
     }
 
@@ -129,7 +129,7 @@ public sealed partial class MainWindow:Window
 
         public TaskCompletionSource done;
 
-        public ij owner;
+        public TableReview owner;
 
         public ResumeDialogScope() {}
 
@@ -163,7 +163,7 @@ public sealed partial class MainWindow:Window
                     return;
                 }
 
-                await owner.dbk(value);
+                await owner.ApplySessionAsync(value);
                 panel.Close();
             }
             catch (OperationCanceledException)
@@ -223,7 +223,7 @@ public sealed partial class MainWindow:Window
 
         public TaskCompletionSource done;
 
-        public ij owner;
+        public TableReview owner;
 
         public RestoreDialogScope() {}
 
@@ -253,7 +253,7 @@ public sealed partial class MainWindow:Window
                     return;
                 }
 
-                await owner.dbk(value);
+                await owner.ApplySessionAsync(value);
                 panel.Close();
             }
             catch (OperationCanceledException)

@@ -294,7 +294,7 @@ public sealed partial class MainWindow
         internal void SelectCell(int? cell)
         {
             selectedCell = cell;
-            ShowSelectedCell();
+            ShowCellDetails();
             RefreshPreview();
         }
     }

@@ -11,7 +11,7 @@ using System.Threading.Tasks;
 namespace JalriZa.App
 {
     public sealed partial class MainWindow {
-        private sealed partial class TableToolState {
+        private sealed partial class TableReview {
             internal async void SaveAsClick(object a, Microsoft.UI.Xaml.RoutedEventArgs b) {
                 // The export delegate is built once and cached in dav, so every later click passes
                 // the same instance to Busy. It reads the file name, mode and draft only when it
@@ -45,26 +45,26 @@ namespace JalriZa.App
                         // with the request. Without one it throws here, before the worker is
                         // asked.
                         var preview = this.reviewedPreview ?? throw new System.IO.InvalidDataException("請先載入遮蔽預覽。");
-                        JalriZa.Core.ReviewedTableExportCompletion exported = await this.tableWorker.Request<JalriZa.Core.ReviewedTableExportCompletion>(new JalriZa.Core.WorkerRequest("table-session-export-" + this.ExportKind(), "", 0, null/*[Settings]*/, path, null/*[Job]*/, 1600, null/*[string[]]*/, null/*[int[]]*/, null/*[string]*/, null/*[string]*/, null/*[string[]]*/, null/*[PageViewport]*/, null/*[string]*/, null/*[DocumentOutline]*/, null/*[string]*/, false, null/*[int?]*/, null/*[int?]*/, null/*[string]*/, null/*[string]*/, null/*[string[]]*/, null/*[PdfPageArrangement]*/, null/*[int?]*/, null/*[PageTransferBundle]*/, null/*[int?]*/, false, null/*[CopiedIdentityChange]*/, null/*[string]*/, null/*[string]*/, null/*[int?]*/, null/*[CaseSearchHit]*/, null/*[BatesNumbering]*/, null/*[PdfPageMarkings]*/, null/*[PdfCompression]*/, preview.Proof, null/*[BatchPublication]*/, null/*[PdfFormChanges]*/, null/*[PdfDesignChanges]*/, null/*[SignatureInput]*/, null/*[SignaturePlacement]*/, null/*[PdfProtectionOptions]*/, null/*[RevisionRequest]*/, null/*[RevisionDraftCommand]*/, null/*[RevisionBatchWork]*/, null/*[OfficeRevisionPick]*/, false, null/*[RestoreApproval]*/, null/*[PdfFlattenOptions]*/, null/*[double[]]*/, null/*[PdfMarkupRequest]*/, null/*[VisualPairRequest]*/, null/*[ComparisonSource[]]*/, null/*[ComparisonSession]*/, null/*[string]*/, null/*[int?]*/, true, null/*[string]*/, null/*[int[]]*/, null/*[TableSession]*/, session.Id, session.Revision, null/*[NativePdfTableSelection]*/, null/*[System.Collections.Generic.Dictionary<System.String,JalriZa.Core.PdfTablePick[]>]*/, null/*[string]*/, null/*[WorkspacePageTarget]*/, null/*[CaseReferenceCommand]*/, null/*[PdfContentCommand]*/, null/*[TextCoordinateContext]*/, false), token, null/*[Action<JalriZa.Core.WorkerProgress>]*/, System.TimeSpan.FromMinutes(10), null/*[TimeSpan?]*/);
+                        JalriZa.Core.ReviewedTableExportCompletion exported = await this.tableWorker.Request<JalriZa.Core.ReviewedTableExportCompletion>(new JalriZa.Core.WorkerRequest("table-session-export-" + this.MaskMode(), "", 0, null/*[Settings]*/, path, null/*[Job]*/, 1600, null/*[string[]]*/, null/*[int[]]*/, null/*[string]*/, null/*[string]*/, null/*[string[]]*/, null/*[PageViewport]*/, null/*[string]*/, null/*[DocumentOutline]*/, null/*[string]*/, false, null/*[int?]*/, null/*[int?]*/, null/*[string]*/, null/*[string]*/, null/*[string[]]*/, null/*[PdfPageArrangement]*/, null/*[int?]*/, null/*[PageTransferBundle]*/, null/*[int?]*/, false, null/*[CopiedIdentityChange]*/, null/*[string]*/, null/*[string]*/, null/*[int?]*/, null/*[CaseSearchHit]*/, null/*[BatesNumbering]*/, null/*[PdfPageMarkings]*/, null/*[PdfCompression]*/, preview.Proof, null/*[BatchPublication]*/, null/*[PdfFormChanges]*/, null/*[PdfDesignChanges]*/, null/*[SignatureInput]*/, null/*[SignaturePlacement]*/, null/*[PdfProtectionOptions]*/, null/*[RevisionRequest]*/, null/*[RevisionDraftCommand]*/, null/*[RevisionBatchWork]*/, null/*[OfficeRevisionPick]*/, false, null/*[RestoreApproval]*/, null/*[PdfFlattenOptions]*/, null/*[double[]]*/, null/*[PdfMarkupRequest]*/, null/*[VisualPairRequest]*/, null/*[ComparisonSource[]]*/, null/*[ComparisonSession]*/, null/*[string]*/, null/*[int?]*/, true, null/*[string]*/, null/*[int[]]*/, null/*[TableSession]*/, session.Id, session.Revision, null/*[NativePdfTableSelection]*/, null/*[System.Collections.Generic.Dictionary<System.String,JalriZa.Core.PdfTablePick[]>]*/, null/*[string]*/, null/*[WorkspacePageTarget]*/, null/*[CaseReferenceCommand]*/, null/*[PdfContentCommand]*/, null/*[TextCoordinateContext]*/, false), token, null/*[Action<JalriZa.Core.WorkerProgress>]*/, System.TimeSpan.FromMinutes(10), null/*[TimeSpan?]*/);
                         this.saved = exported.Output;
-                        this.statusText.Text = $"已另存 {exported.Tables} 份{this.ExportLabel()}表格。{(exported.RecoveryPath == null ? "" : "還原檔已留存本機，可由智慧還原選擇。")}{exported.Warning}{exported.Archive?.Warning}";
+                        this.statusText.Text = $"已另存 {exported.Tables} 份{this.MaskModeLabel()}表格。{(exported.RecoveryPath == null ? "" : "還原檔已留存本機，可由智慧還原選擇。")}{exported.Warning}{exported.Archive?.Warning}";
                     }
                     // This line runs only after an export completes, so the reveal button appears
                     // only when this.saved holds a fresh output. An exception skips it.
                     this.reveal.Visibility = Microsoft.UI.Xaml.Visibility.Visible;
                 });
                 // Saving passes false, like the other actions here. Only closing passes true.
-                await this.Busy(f, false);
+                await this.RunAsync(f, false);
             }
             internal void CancelClick(object a, Microsoft.UI.Xaml.RoutedEventArgs b) { operation?.Cancel(); historyWindow?.Close(); }
-            internal async void RunClick(object a, Microsoft.UI.Xaml.RoutedEventArgs b) { await Busy(daw ?? (daw = this.Run), false); }
-            internal void DismissErrorClick(object a, Microsoft.UI.Xaml.RoutedEventArgs b) { this.saveError = null; this.UpdateStatus(); this.UpdateCommands(); }
-            internal async void CloseClick(object a, Microsoft.UI.Xaml.RoutedEventArgs b) { await Busy(dax ?? (dax = this.ConfirmClose), true); }
+            internal async void RunClick(object a, Microsoft.UI.Xaml.RoutedEventArgs b) { await RunAsync(daw ?? (daw = this.Run), false); }
+            internal void DismissErrorClick(object a, Microsoft.UI.Xaml.RoutedEventArgs b) { this.saveError = null; this.UpdateStatus(); this.UpdateControls(); }
+            internal async void CloseClick(object a, Microsoft.UI.Xaml.RoutedEventArgs b) { await RunAsync(dax ?? (dax = this.ConfirmClose), true); }
             internal async void LocateSourceClick(object a, Microsoft.UI.Xaml.RoutedEventArgs b) {
                 // The target is captured inside the busy work but opened only after Busy has
                 // returned. That keeps OpenSource out of the busy wrapper.
                 CaseSearchHit target = null;
-                await Busy(new System.Func<System.Threading.CancellationToken, System.Threading.Tasks.Task>(async (System.Threading.CancellationToken token) => {
+                await RunAsync(new System.Func<System.Threading.CancellationToken, System.Threading.Tasks.Task>(async (System.Threading.CancellationToken token) => {
                     if ((object)this.draft == null) { return; }
                     var session = this.draft.Value;
                     this.statusText.Text = "正在核對原文位置…";
@@ -99,7 +99,7 @@ namespace JalriZa.App
             }
             internal async void CreateReferenceClick(object a, Microsoft.UI.Xaml.RoutedEventArgs b) {
                 MainWindow.TableReferenceRequest request = null;
-                await Busy(new System.Func<System.Threading.CancellationToken, System.Threading.Tasks.Task>((System.Threading.CancellationToken token) => {
+                await RunAsync(new System.Func<System.Threading.CancellationToken, System.Threading.Tasks.Task>((System.Threading.CancellationToken token) => {
                     if ((object)this.draft != null && this.selected.HasValue) {
                         int index = this.selected.GetValueOrDefault();
                         if (this.batch != null) {
@@ -115,7 +115,7 @@ namespace JalriZa.App
                 // after Busy returns, and only while the window is still open.
                 if (request != null && !this.closed && !this.applicationClosing) { referenceToCreate = request; await OpenSource(); }
             }
-            internal void ModeChanged(object a, Microsoft.UI.Xaml.Controls.SelectionChangedEventArgs b) { UpdateCommands(); }
+            internal void ModeChanged(object a, Microsoft.UI.Xaml.Controls.SelectionChangedEventArgs b) { UpdateControls(); }
             /// <summary>
             /// Nothing opens while work runs, during close or quit, or when the selection is out of
             /// range for sourceHits. SelectedIndex is -1 until the user picks.
@@ -129,7 +129,7 @@ namespace JalriZa.App
             /// allowClose. The second Close then passes straight through.
             /// </summary>
             internal async void AppWindowClosing(Microsoft.UI.Windowing.AppWindow a, Microsoft.UI.Windowing.AppWindowClosingEventArgs e) { if (this.allowClose) { return; } e.Cancel = true; await OpenSource(); }
-            internal void ApplicationQuitting() { applicationClosing = true; UpdateCommands(); }
+            internal void ApplicationQuitting() { applicationClosing = true; UpdateControls(); }
             /// <summary>
             /// This cancels running work and then waits for operationDone, so StopTool never
             /// overlaps an operation that is still ending. The save error is cleared first so it
@@ -140,19 +140,19 @@ namespace JalriZa.App
             /// A refusal clears both closing flags so commands re-enable. An approval clears
             /// sourceToOpen before closing, so the close does not reopen a source.
             /// </summary>
-            internal void QuitDecided(bool approved) { if (!approved) { applicationClosing = closing = false; UpdateCommands(); return; } sourceToOpen = null; allowClose = true; window.Close(); }
+            internal void QuitDecided(bool approved) { if (!approved) { applicationClosing = closing = false; UpdateControls(); return; } sourceToOpen = null; allowClose = true; window.Close(); }
             /// <summary>
             /// TrySetResult keeps a second Closed event from throwing. Cancelling previewWork and
             /// bumping generation happen after closed is set.
             /// </summary>
-            internal void WindowClosed(object a, Microsoft.UI.Xaml.WindowEventArgs b) { dao.pendingToolShutdown.Unregister(quitRegistration); closed = true; generation++; previewWork?.Cancel(); historyWindow?.Close(); pane.Set(null, default(int?)); finished.TrySetResult(); }
+            internal void WindowClosed(object a, Microsoft.UI.Xaml.WindowEventArgs b) { owner.pendingToolShutdown.Unregister(quitRegistration); closed = true; generation++; previewWork?.Cancel(); historyWindow?.Close(); pane.Set(null, default(int?)); finished.TrySetResult(); }
             /// <summary>
             /// Resume asks by session id alone, passing no revision, and loads the result before
             /// restoring the folder and file name. A null folder shows the placeholder text.
             /// </summary>
-            internal async System.Threading.Tasks.Task ResumeSession(System.Threading.CancellationToken token) { JalriZa.Core.ResumedTableSession resumed = await tableWorker.Request<JalriZa.Core.ResumedTableSession>(new JalriZa.Core.WorkerRequest("table-session-resume", "", 0, null/*[Settings]*/, null/*[string]*/, null/*[Job]*/, 1600, null/*[string[]]*/, null/*[int[]]*/, null/*[string]*/, null/*[string]*/, null/*[string[]]*/, null/*[PageViewport]*/, null/*[string]*/, null/*[DocumentOutline]*/, null/*[string]*/, false, null/*[int?]*/, null/*[int?]*/, null/*[string]*/, null/*[string]*/, null/*[string[]]*/, null/*[PdfPageArrangement]*/, null/*[int?]*/, null/*[PageTransferBundle]*/, null/*[int?]*/, false, null/*[CopiedIdentityChange]*/, null/*[string]*/, null/*[string]*/, null/*[int?]*/, null/*[CaseSearchHit]*/, null/*[BatesNumbering]*/, null/*[PdfPageMarkings]*/, null/*[PdfCompression]*/, null/*[string]*/, null/*[BatchPublication]*/, null/*[PdfFormChanges]*/, null/*[PdfDesignChanges]*/, null/*[SignatureInput]*/, null/*[SignaturePlacement]*/, null/*[PdfProtectionOptions]*/, null/*[RevisionRequest]*/, null/*[RevisionDraftCommand]*/, null/*[RevisionBatchWork]*/, null/*[OfficeRevisionPick]*/, false, null/*[RestoreApproval]*/, null/*[PdfFlattenOptions]*/, null/*[double[]]*/, null/*[PdfMarkupRequest]*/, null/*[VisualPairRequest]*/, null/*[ComparisonSource[]]*/, null/*[ComparisonSession]*/, null/*[string]*/, null/*[int?]*/, true, null/*[string]*/, null/*[int[]]*/, null/*[TableSession]*/, this.resume.Selection.Session, null/*[int?]*/, null/*[NativePdfTableSelection]*/, null/*[System.Collections.Generic.Dictionary<System.String,JalriZa.Core.PdfTablePick[]>]*/, null/*[string]*/, null/*[WorkspacePageTarget]*/, null/*[CaseReferenceCommand]*/, null/*[PdfContentCommand]*/, null/*[TextCoordinateContext]*/, false), token, null/*[Action<JalriZa.Core.WorkerProgress>]*/, System.TimeSpan.FromMinutes(10), null/*[TimeSpan?]*/); await Load(resumed); this.folder = resume.Folder; folderName.Text = folder ?? "尚未選擇儲存位置"; fileName.Text = resume.FileName; }
+            internal async System.Threading.Tasks.Task ResumeSession(System.Threading.CancellationToken token) { JalriZa.Core.ResumedTableSession resumed = await tableWorker.Request<JalriZa.Core.ResumedTableSession>(new JalriZa.Core.WorkerRequest("table-session-resume", "", 0, null/*[Settings]*/, null/*[string]*/, null/*[Job]*/, 1600, null/*[string[]]*/, null/*[int[]]*/, null/*[string]*/, null/*[string]*/, null/*[string[]]*/, null/*[PageViewport]*/, null/*[string]*/, null/*[DocumentOutline]*/, null/*[string]*/, false, null/*[int?]*/, null/*[int?]*/, null/*[string]*/, null/*[string]*/, null/*[string[]]*/, null/*[PdfPageArrangement]*/, null/*[int?]*/, null/*[PageTransferBundle]*/, null/*[int?]*/, false, null/*[CopiedIdentityChange]*/, null/*[string]*/, null/*[string]*/, null/*[int?]*/, null/*[CaseSearchHit]*/, null/*[BatesNumbering]*/, null/*[PdfPageMarkings]*/, null/*[PdfCompression]*/, null/*[string]*/, null/*[BatchPublication]*/, null/*[PdfFormChanges]*/, null/*[PdfDesignChanges]*/, null/*[SignatureInput]*/, null/*[SignaturePlacement]*/, null/*[PdfProtectionOptions]*/, null/*[RevisionRequest]*/, null/*[RevisionDraftCommand]*/, null/*[RevisionBatchWork]*/, null/*[OfficeRevisionPick]*/, false, null/*[RestoreApproval]*/, null/*[PdfFlattenOptions]*/, null/*[double[]]*/, null/*[PdfMarkupRequest]*/, null/*[VisualPairRequest]*/, null/*[ComparisonSource[]]*/, null/*[ComparisonSession]*/, null/*[string]*/, null/*[int?]*/, true, null/*[string]*/, null/*[int[]]*/, null/*[TableSession]*/, this.resume.Selection.Session, null/*[int?]*/, null/*[NativePdfTableSelection]*/, null/*[System.Collections.Generic.Dictionary<System.String,JalriZa.Core.PdfTablePick[]>]*/, null/*[string]*/, null/*[WorkspacePageTarget]*/, null/*[CaseReferenceCommand]*/, null/*[PdfContentCommand]*/, null/*[TextCoordinateContext]*/, false), token, null/*[Action<JalriZa.Core.WorkerProgress>]*/, System.TimeSpan.FromMinutes(10), null/*[TimeSpan?]*/); await ApplySessionAsync(resumed); this.folder = resume.Folder; folderName.Text = folder ?? "尚未選擇儲存位置"; fileName.Text = resume.FileName; }
             internal System.Threading.Tasks.Task OpenInitial(System.Threading.CancellationToken token) {
-                return Go(new string[] { initial }, token);
+                return OpenSessionAsync(new string[] { initial }, token);
             }
         }
     }

@@ -25,7 +25,7 @@ namespace JalriZa.App;
 
 public sealed partial class MainWindow
 {
-    private sealed partial class TableWindow
+    private sealed partial class TableReview
     {
         private async Task PreviewTable(int id)
         {
@@ -41,7 +41,7 @@ public sealed partial class MainWindow
             // table under the new title while the build runs.
             layout = null;
             pane.Set(null);
-            RenderGrid();
+            RefreshPreview();
             tableTitle.Text = entries[id].Title;
             // Every mode other than index 0 needs a reviewed preview. Without one, the message is
             // shown and no build is started.
@@ -91,14 +91,14 @@ public sealed partial class MainWindow
                 // Prefer the reviewed table when one exists, otherwise fall back to the raw
                 // extracted table.
                 var table = reviewedPreview?.Tables[id] ?? entries[id].Table;
-                var layoutResult = await Task.Run(() => TablePreviewLayoutBuilder.Build(table), cts.Token);
+                var layoutResult = await Task.Run(() => new TablePreviewLayout(table, cts.Token), cts.Token);
                 // The builder runs on a worker thread and cancellation may arrive after it
                 // returns, so the window state and generation are checked again before touching
                 // the pane.
                 if (closed || generation != this.generation || cts.IsCancellationRequested) return;
                 layout = layoutResult;
                 pane.Set(layoutResult, selectedCell);
-                RenderGrid();
+                RefreshPreview();
             }
             catch (OperationCanceledException) { }
             catch (Exception error) { if (!closed && generation == this.generation) statusText.Text = ProcessingErrors.Describe(error); }
@@ -154,7 +154,7 @@ public sealed partial class MainWindow
                         if (!closed) statusText.Text = $"重新辨識表格：{p.Completed}/{p.Total}";
                     });
                 }, timeout: TimeSpan.FromMinutes(10));
-            if (!closed) await ApplyResumedAsync(resumed);
+            if (!closed) await ApplySessionAsync(resumed);
         }
 
         private async Task ResumeAsync(CancellationToken token)
@@ -170,12 +170,12 @@ public sealed partial class MainWindow
             if (await confirm.ShowAsync() != ContentDialogResult.Primary) return;
             token.ThrowIfCancellationRequested();
             var resumed = await tableWorker.Request<ResumedTableSession>(new WorkerRequest("table-session-resume", "", TableSessionId: draft!.Value.Id), token, timeout: TimeSpan.FromMinutes(10));
-            await ApplyResumedAsync(resumed);
+            await ApplySessionAsync(resumed);
         }
 
         private async Task<bool> FinishSaveForCloseAsync()
         {
-            FlushPendingDraftSave();
+            ScheduleSave();
             // Loop until no save is pending, because finishing one save can start another.
             while (saveTask != null)
             {

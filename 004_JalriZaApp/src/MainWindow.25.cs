@@ -149,7 +149,7 @@ public sealed partial class MainWindow : Window
         internal bool dph(ReviewGroup g) => g.Key == assignmentKey;
     }
 
-    private sealed partial class kv
+    private sealed partial class RecoveryPanel
     {
         public InitializationRecoveryStatus current;
         public TextBlock detail;
@@ -169,9 +169,9 @@ public sealed partial class MainWindow : Window
             restore.Content = value.CanRestoreBackup ? "保留損壞紀錄，從本機副本恢復" : "重試恢復";
         }
 
-        internal async void dqi(object sender, RoutedEventArgs e) => await dqh(true);
+        internal async void dqi(object sender, RoutedEventArgs e) => await RecoverAsync(true);
 
-        internal async void dqj(object sender, RoutedEventArgs e) => await dqh(false);
+        internal async void dqj(object sender, RoutedEventArgs e) => await RecoverAsync(false);
 
         internal void dqk(object sender, RoutedEventArgs e) => Reveal(dqf.store.Root);
 
@@ -181,6 +181,6 @@ public sealed partial class MainWindow : Window
             if (working) args.Cancel = true;
         }
 
-        internal async void dqm(object sender, RoutedEventArgs e) => await dqh(false);
+        internal async void dqm(object sender, RoutedEventArgs e) => await RecoverAsync(false);
     }
 }

@@ -137,7 +137,7 @@ public sealed partial class MainWindow : Window
         if (job is null) return;
         // Text documents go through their own review, and only paged documents reach the thumbnail
         // grid.
-        if (info?.Kind == "text") { await TextReview(); return; }
+        if (info?.Kind == "text") { await ReviewSegments(); return; }
         // The job is captured once, so later edits and double-tap opens act on the document the
         // dialog was opened for.
         var document = job;
@@ -168,6 +168,66 @@ public sealed partial class MainWindow : Window
         Grid.SetColumn(panel, 1);
         grid.Children.Add(panel);
         var range = new TextBlock();
+        // Thumbnails already rendered, by page number; the filter reload clears them.
+        var thumbs = new Dictionary<int, Microsoft.UI.Xaml.Media.ImageSource>();
+        // Every page, or only those with open reminders or marked for removal.
+        int[] Listed() => document.Pages.Where(p => suggestionsOnly.IsChecked != true || p.Removed || Review.Pending(p)).Select(p => p.Number).ToArray();
+        // Renders the thumbnails of ten pages from start plus the prefetch beyond them; a newer
+        // batch cancels this one.
+        async Task Page(int start, bool reload = false)
+        {
+            batch?.Cancel();
+            var cancel = CancellationTokenSource.CreateLinkedTokenSource(closed.Token);
+            batch = cancel;
+            var pages = Listed();
+            foreach (var number in pages.Skip(Math.Clamp(start, 0, Math.Max(0, pages.Length - 1))).Take(10 + PrefetchPages))
+            {
+                if (cancel.IsCancellationRequested) return;
+                if (!reload && thumbs.ContainsKey(number)) continue;
+                try { thumbs[number] = Bitmap(await worker.Request<Raster>(new("preview-image", document.Source, number, MaxEdge: 360, Job: document), cancel.Token)); }
+                catch (OperationCanceledException) { return; }
+                catch (Exception error) { label.Text = ProcessingErrors.Describe(error); }
+            }
+        }
+        // The large view shows one page at a readable size; double-tapping it opens the page.
+        async Task Detail(int number)
+        {
+            detail?.Cancel();
+            var cancel = CancellationTokenSource.CreateLinkedTokenSource(closed.Token);
+            detail = cancel;
+            current = number;
+            label.Text = $"第 {number + 1} 頁" + (document.Pages[number].Removed ? " · 已標記移除" : "");
+            try { large.Source = Bitmap(await worker.Request<Raster>(new("preview-image", document.Source, number, MaxEdge: 1600, Job: document), cancel.Token)); }
+            catch (OperationCanceledException) { }
+            catch (Exception error) { if (!cancel.IsCancellationRequested) label.Text = ProcessingErrors.Describe(error); }
+        }
+        // Lays out the block of ten pages that starts at first, five rows of two.
+        async Task Next()
+        {
+            var pages = Listed();
+            first = Math.Clamp(first, 0, Math.Max(0, (pages.Length - 1) / 10 * 10));
+            range.Text = pages.Length == 0 ? "沒有符合的頁面" : $"第 {first + 1}–{Math.Min(first + 10, pages.Length)}／{pages.Length} 頁";
+            var ticket = ++generation;
+            var shown = pages.Skip(first).Take(10).ToArray();
+            await Page(first);
+            if (ticket != generation || closed.IsCancellationRequested) return;
+            tiles.Children.Clear();
+            for (var index = 0; index < shown.Length; index++)
+            {
+                var number = shown[index];
+                var check = new CheckBox { Content = $"第 {number + 1} 頁" + (document.Pages[number].Removed ? " · 移除" : ""), IsChecked = selected.Contains(number) };
+                check.Click += (_, _) => { if (check.IsChecked == true) selected.Add(number); else selected.Remove(number); };
+                var image = new Image { Source = thumbs.GetValueOrDefault(number), Height = 150, Stretch = Microsoft.UI.Xaml.Media.Stretch.Uniform };
+                image.Tapped += async (_, _) => await Detail(number);
+                var tile = new StackPanel { Spacing = 4 };
+                tile.Children.Add(image); tile.Children.Add(check);
+                Grid.SetRow(tile, index / 2); Grid.SetColumn(tile, index % 2);
+                tiles.Children.Add(tile);
+            }
+        }
+        Task Switch(int start) { first = start; return Next(); }
+        Task Select() { selected.UnionWith(Listed().Skip(first).Take(10)); return Next(); }
+        Task Clear() { selected.Clear(); return Next(); }
         var all = new StackPanel { Spacing = 8 };
         var controls = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         all.Children.Add(controls);

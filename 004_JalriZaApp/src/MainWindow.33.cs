@@ -81,6 +81,80 @@ public sealed partial class MainWindow : Window
         var redact = new Button { Content = "遮蔽選取項目" };
         var keep = new Button { Content = "保留選取項目" };
         var selectedCount = Copy("", 12);
+        var settings = document.AnalysisSettings ?? store.LoadSettings();
+        var displaySettings = settings;
+        // The type picked in the detail panel, read when the item is applied.
+        IEnumerable<object?> ReviewSelections = details.Children.OfType<ComboBox>().Select(picker => picker.SelectedItem);
+        // Rows are filtered by the search text, the category and, when ticked, the waiting
+        // people; the selection of rows that stay visible is kept.
+        void Filter()
+        {
+            var kept = list.SelectedItems.OfType<IdentityListRow>().Select(r => r.Key).ToHashSet();
+            var term = query.Text.Trim();
+            var waiting = rows.Count(r => r.IdentityReviewReason is not null);
+            attention.Content = $"只看待確認人物（{waiting}）";
+            visible = rows.Where(r => (attention.IsChecked != true || r.IdentityReviewReason is not null) && MatchesReviewKind(category, r.Kind) && r.Matches(term, KindLabel(r.Kind))).ToArray();
+            filtering = true;
+            try
+            {
+                list.SelectedItems.Clear();
+                list.ItemsSource = visible;
+                foreach (var row in visible.Where(r => kept.Contains(r.Key))) list.SelectedItems.Add(row);
+            }
+            finally { filtering = false; }
+            selectedCount.Text = $"已選 {list.SelectedItems.Count}／{visible.Length} 項";
+        }
+        void Select() => Filter();
+        Task SelectVisible(ListView target) { target.SelectAll(); return Task.CompletedTask; }
+        void Notify(string text, Exception? error) => info.Text = error is null ? text : text + " " + ProcessingErrors.Describe(error);
+        void Status(string text) { status.Text = text; info.Text = text; }
+        void Reset() { details.Children.Clear(); list.SelectedItems.Clear(); }
+        // After an edit the rows are read again, so the list shows the saved mask states.
+        async Task UpdateReview()
+        {
+            rows = await worker.Request<IdentityListRow[]>(new("identity-list", document.Source, 0, null, null, document, 1600));
+            if (document == job && !windowClosed) Filter();
+        }
+        void ApplyCard() { Refresh(); _ = Guard(UpdateReview); }
+        // The selected rows are masked or kept in every place they occur.
+        async void ApplySelectedReview(ListView target, StackPanel panel, ContentDialog owner, bool enabled)
+        {
+            var keys = IdentityListRow.SelectedKeys(visible, target.SelectedItems.OfType<IdentityListRow>());
+            if (keys.Count == 0 || changing || document != job) return;
+            changing = true;
+            try
+            {
+                workflow.EditPages(document, document.Pages.Where(p => !p.Removed && p.Masks.Any(m => keys.Contains(Review.Key(m)))).Select(p => p.Number),
+                    p => p with { Masks = p.Masks.Select(m => !keys.Contains(Review.Key(m)) ? m : m with { Enabled = enabled, Origin = "manual" }).ToList(), Reviewed = false });
+                await UpdateReview();
+                panel.Children.Clear();
+                Refresh();
+                info.Text = enabled ? "已遮蔽選取項目；仍需核對文件預覽。" : "已保留選取項目；仍需核對文件預覽。";
+            }
+            catch (Exception error) { Notify("未完成：", error); }
+            finally { changing = false; }
+        }
+        async Task OpenReference(CaseSearchHit reference)
+        {
+            dialog.Hide();
+            await Open(reference.Source, reference);
+        }
+        // The approved card takes effect in the preview while the list stays open.
+        async Task ImportAndPreview(string? key, bool approved, ContentDialog owner)
+        {
+            if (key is null || !approved) return;
+            await UpdateReview();
+            await UpdateTextPreview();
+        }
+        UIElement InlineGroup(string note, Button action) { var group = new StackPanel { Spacing = 4 }; group.Children.Add(Copy(note, 12)); group.Children.Add(action); return group; }
+        // Organizations the settings already allow under this label approve the template.
+        string[]? CompanyApprovals(string label, Settings current) =>
+            current.AllowedOrganizations?.Where(name => name.Contains(label, StringComparison.Ordinal)).ToArray() is { Length: > 0 } approved ? approved : null;
+        Task<bool> SaveSettings()
+        {
+            try { store.SaveSettings(settings); displaySettings = settings; return Task.FromResult(true); }
+            catch (Exception error) { Notify("設定未保存：", error); return Task.FromResult(false); }
+        }
         redact.Click += (_, _) => ApplySelectedReview(list, details, dialog, true);
         keep.Click += (_, _) => ApplySelectedReview(list, details, dialog, false);
         actionRow.Children.Add(selectAll);
@@ -241,6 +315,15 @@ public sealed partial class MainWindow : Window
             restore.IsEnabled = work?.CanResume is true && !work.Dirty;
             // Revealing the folder is enabled only for grouped work records.
             reveal.IsEnabled = work?.IsGroup is true;
+        }
+        // One step at a time; its label shows while it runs and a failure stays under it.
+        async Task RunWithStatus(string label, Func<Task> step)
+        {
+            if (working) return;
+            working = true; inspect.IsEnabled = false; detail.Text = label;
+            try { await step(); }
+            catch (Exception failure) { error.Text = UiOperation.ErrorMessage(failure); }
+            finally { working = false; inspect.IsEnabled = true; }
         }
         inspect.Click += async (_, _) => await RunWithStatus("正在檢查中斷的保存記錄…", Show);
         restore.Click += async (_, _) => await RunWithStatus("正在恢復中斷的保存記錄…", async () =>

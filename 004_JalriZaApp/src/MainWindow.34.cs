@@ -71,6 +71,27 @@ public sealed partial class MainWindow : Window
         foreach (var button in new Button[] { startSpeech, pauseSpeech, stopSpeech }) playback.Children.Add(button);
         var voiceChoice = new ComboBox { Header = "語音", ItemsSource = speech.Voices, DisplayMemberPath = nameof(ReadingVoice.Name), SelectedItem = speech.Voices.FirstOrDefault(item => string.Equals(item.Id, preferences.ReadingVoiceId, StringComparison.OrdinalIgnoreCase)) };
         var speed = new ComboBox { Header = "語速", ItemsSource = new[] { "慢", "正常", "快", "更快" }, SelectedIndex = 1 };
+        // The previous or next part starts at its first paragraph.
+        Task Adjacent(int delta)
+        {
+            var index = Math.Clamp(sections.SelectedIndex + delta, 0, Math.Max(0, sections.Items.Count - 1));
+            if (index == sections.SelectedIndex || sections.Items.Count == 0) return Task.CompletedTask;
+            sections.SelectedIndex = index;
+            if (sections.SelectedItem is ReflowSection section && section.Blocks.FirstOrDefault() is { } block) { body.SelectedItem = block; body.ScrollIntoView(block); }
+            return Task.CompletedTask;
+        }
+        // A speech command that fails leaves its reason in the status line.
+        async Task SpeechCommand(Func<Task> command)
+        {
+            try { await command(); }
+            catch (Exception error) { message.Text = UiOperation.ErrorMessage(error); }
+        }
+        // The chosen voice and speed take effect on the next sentence read.
+        void SaveReadingPreferences()
+        {
+            if (voiceChoice.SelectedItem is ReadingVoice voice) speech.VoiceId = voice.Id;
+            speech.Rate = speed.SelectedIndex switch { 0 => 0.75, 2 => 1.25, 3 => 1.5, _ => 1.0 };
+        }
         voiceChoice.SelectionChanged += (_, _) => { if (voiceChoice.SelectedItem is ReadingVoice selected) { preferences.ReadingVoiceId = selected.Id; SaveReadingPreferences(); } };
         // Indexes 0, 2 and 3 map to explicit speeds. Any other index, including 1 or -1 for no
         // selection, saves Normal.

@@ -44,8 +44,42 @@ public sealed partial class MainWindow:Window{
         body.MaxHeight=Math.Max(140,root.ActualHeight-240);
         var dialog=new ContentDialog{XamlRoot=root.XamlRoot,Title="PDF 工具",Content=body,CloseButtonText="取消"};
         string? captureFolder=null;CancellationTokenSource? scanning=null;var capturing=false;
+        async Task<string?> Files(string[] types,string label){var picker=new Windows.Storage.Pickers.FileOpenPicker{CommitButtonText="選擇 "+label};WinRT.Interop.InitializeWithWindow.Initialize(picker,handle);foreach(var type in types)picker.FileTypeFilter.Add(type);return(await picker.PickSingleFileAsync())?.Path;}
+        static string Full(string path)=>Path.GetFullPath(path);
+        // Moves the selected file one place up or down in the merge order.
+        Task Move(int delta){var index=list.SelectedIndex;if(index<0||index+delta<0||index+delta>=sources.Count)return Task.CompletedTask;(sources[index],sources[index+delta])=(sources[index+delta],sources[index]);list.ItemsSource=null;list.ItemsSource=sources.Select(Path.GetFileName);list.SelectedIndex=index+delta;return Task.CompletedTask;}
+        async Task ChooseCaptureFolder(){captureFolder=await PickCaptureFolder()??captureFolder;if(captureFolder is not null)note.Text="拍攝原文會存到："+captureFolder;}
+        // One photo per capture; it is copied into the capture folder and the camera's temporary
+        // file is always removed.
+        async Task CaptureCamera(){
+            if(capturing)return;if(photos.Count>=2000){note.Text="合成清單已達 2000 頁，請先合成或移除部分圖片。";return;}
+            capturing=true;body.IsEnabled=dialog.IsPrimaryButtonEnabled=false;
+            try{
+                captureFolder??=await PickCaptureFolder();if(captureFolder is null)return;
+                var photo=await new Microsoft.Windows.Media.Capture.CameraCaptureUI(AppWindow.Id){PhotoSettings={Format=Microsoft.Windows.Media.Capture.CameraCaptureUIPhotoFormat.Jpeg,AllowCropping=false}}.CaptureFileAsync(Microsoft.Windows.Media.Capture.CameraCaptureUIMode.Photo);
+                if(photo is null){note.Text="未取得照片，可再拍一次或加入既有圖片。";return;}
+                try{var saved=await worker.Request<string>(new("save-camera-photo",photo.Path,0,null,Path.Combine(captureFolder,"拍攝原文.jpg")));photos.Add(saved);list.ItemsSource=photos.Select(Path.GetFileName).ToArray();list.SelectedIndex=photos.Count-1;note.Text="已加入 "+Path.GetFileName(saved)+"，可繼續拍攝下一頁。";}
+                catch(Exception error){note.Text=ProcessingErrors.Describe(error);}
+                finally{try{await photo.DeleteAsync(Windows.Storage.StorageDeleteOption.PermanentDelete);}catch{note.Text+=" · 相機暫存檔清理失敗，請在本機確認："+photo.Path;}}
+            }
+            catch(UnauthorizedAccessException){note.Text="請在 Windows 設定的「隱私權與安全性 → 相機」允許相機存取。";}
+            catch(Exception error){note.Text="無法使用相機，請確認裝置已連接，也可改用「加入圖片…」。 "+ProcessingErrors.Describe(error);}
+            finally{capturing=false;body.IsEnabled=dialog.IsPrimaryButtonEnabled=true;}
+        }
+        // Scanned pages are added one by one; stopping keeps the pages already added.
+        async Task ScanCandidates(Windows.Devices.Scanners.ImageScanner device,Windows.Devices.Scanners.ImageScannerScanSource from){
+            if(capturing||scanning is not null)return;var room=2000-photos.Count;if(room<=0){note.Text="合成清單已達 2000 頁，請先合成或移除部分圖片。";return;}
+            using var run=new CancellationTokenSource();scanning=run;var before=photos.Count;
+            try{var folder=await PickCaptureFolder("將掃描原文儲存到此資料夾");if(folder is null)return;await ScanIntoFolder(device,from,folder,room,photos.Add,text=>note.Text=text,run.Token);note.Text=$"已加入 {photos.Count-before} 頁掃描原文。";}
+            catch(OperationCanceledException){note.Text=$"已停止，保留這次已加入的 {photos.Count-before} 頁。";}
+            catch(Exception error){note.Text=$"掃描未完成，已加入 {photos.Count-before} 頁。 "+ProcessingErrors.Describe(error);}
+            finally{scanning=null;if(photos.Count>before){list.ItemsSource=photos.Select(Path.GetFileName).ToArray();list.SelectedIndex=before;}}
+        }
+        void CloseCapture(){scanning?.Cancel();}
         var captureActions=new StackPanel{Orientation=Orientation.Horizontal,Spacing=8};var changeFolder=Button("更換拍攝資料夾…",ChooseCaptureFolder);var camera=Button("相機拍攝…",CaptureCamera);changeFolder.Visibility=Visibility.Collapsed;captureActions.Children.Add(camera);captureActions.Children.Add(changeFolder);
         var scanner=new Button{Content="掃描器…"};captureActions.Children.Add(scanner);scanner.Flyout=ScannerFlyout(ScanCandidates);c.Children.Insert(c.Children.IndexOf(choose)+1,captureActions);
+        // Image mode offers the camera; the folder can be changed once one was chosen.
+        void Capture(WindowsCapture kind){camera.IsEnabled=kind==WindowsCapture.CameraCaptureUI;changeFolder.Visibility=captureFolder is null?Visibility.Collapsed:Visibility.Visible;}
         dialog.Closing+=(_,_)=>CloseCapture();
         // Modes 2 to 4 ignore the page range, the remainder option and the add-PDF button.
         // Switching mode always closes any open capture.

@@ -85,4 +85,29 @@ public sealed partial class MainWindow
         var kept = page.Masks.Where(m => !(m.Enabled && m.Origin == "manual" && m.Kind == "manual")).ToList();
         return page with { Masks = [.. kept, .. runs.Select(run => Mask.Manual(Box.Union(run)))], Reviewed = false };
     }
+
+    // Documents whose creation was interrupted are inspected on opening; repairing retries from
+    // the saved snapshot or a local backup.
+    async Task ShowInitializationRecovery()
+    {
+        if (busy) return;
+        var recovery = new RecoveryPanel
+        {
+            dqf = this, detail = Copy("正在檢查…", 12), files = Copy("", 12), error = Copy("", 12),
+            restore = new Button { Content = "重試恢復", IsEnabled = false }, inspect = new Button { Content = "重新檢查" }, reveal = new Button { Content = "顯示本機紀錄資料夾" }
+        };
+        recovery.error.Foreground = Ink(170, 30, 30);
+        recovery.restore.Click += recovery.dqi;
+        recovery.inspect.Click += recovery.dqj;
+        recovery.reveal.Click += recovery.dqk;
+        var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
+        foreach (var button in new[] { recovery.restore, recovery.inspect, recovery.reveal }) actions.Children.Add(button);
+        var panel = new StackPanel { Spacing = 12 };
+        foreach (var element in new UIElement[] { Copy("檢查建立新文件時中斷的工作。恢復沿用已保存的處理紀錄；損壞的原檔保存在本機 InitializationRecovery 資料夾。", 12), recovery.detail, recovery.files, actions, recovery.error })
+            panel.Children.Add(element);
+        panel.Loaded += recovery.dqm;
+        var dialog = new ContentDialog { XamlRoot = root.XamlRoot, Title = "檢查中斷工作", Content = WindowLayout.Scroll(panel), CloseButtonText = "關閉" };
+        dialog.Closing += recovery.dql;
+        await dialog.ShowAsync();
+    }
 }

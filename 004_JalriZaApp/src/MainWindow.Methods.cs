@@ -291,4 +291,7 @@ public sealed partial class MainWindow
         page with { Masks = [.. page.Masks.Select(m => m with { Enabled = true, Origin = "manual" })], Reviewed = false };
 
     void UnitSelected(int index) { candidates.SelectedIndex = index; message.Text = ""; }
+
+    // A page the user confirmed counts as reviewed by the user; others still await review.
+    static string ReviewedLevel(PageState page) => page.Reviewed ? "user-reviewed" : "pending";
 }

@@ -12,7 +12,7 @@ namespace JalriZa.App;
 
 public sealed partial class MainWindow : Window
 {
-    private sealed partial class TableExtractionPage
+    private sealed partial class TableReview
     {
         private void UpdateControls()
         {
@@ -24,7 +24,7 @@ public sealed partial class MainWindow : Window
             operations.IsEnabled = !work && draft is not null; reextract.IsEnabled = !work && draft is not null; versions.IsEnabled = !work && draft?.Value.ExtractionHistory?.Length > 0;
             list.IsEnabled = all.IsEnabled = none.IsEnabled = !work; chooseFolder.IsEnabled = fileName.IsEnabled = !work;
             pane.View.IsEnabled = zoom.IsEnabled = !work; mode.IsEnabled = !work && draft is not null; updatePreview.IsEnabled = !work; updatePreview.Visibility = mode.SelectedIndex == 0 ? Visibility.Collapsed : Visibility.Visible;
-            save.Content = "另存" + daz() + " XLSX"; cancel.Visibility = progressBar.Visibility = running ? Visibility.Visible : Visibility.Collapsed;
+            save.Content = "另存" + MaskModeLabel() + " XLSX"; cancel.Visibility = progressBar.Visibility = running ? Visibility.Visible : Visibility.Collapsed;
             sourceOpen.IsEnabled = locateSource.IsEnabled = !work && selected.HasValue; createReference.IsEnabled = !work && selected.HasValue && draft is not null; createReference.Visibility = selected.HasValue ? Visibility.Visible : Visibility.Collapsed;
             createReference.Content = selectedCell.HasValue ? "從此格建立引用…" : "從此表格建立引用…";
             // Saving in a masking mode requires a reviewed preview, so the file written always
@@ -58,7 +58,7 @@ public sealed partial class MainWindow : Window
             sourceHits = []; sourceChoicePanel.Visibility = Visibility.Collapsed; sourceChoices.ItemsSource = null;
             try
             {
-                draft.Replace(order.ToArray(), included.Order().ToArray(), selected, selectedCell, zoom.Value / 100, mode.SelectedIndex == 0 ? "original" : day());
+                draft.Replace(order.ToArray(), included.Order().ToArray(), selected, selectedCell, zoom.Value / 100, mode.SelectedIndex == 0 ? "original" : MaskMode());
                 ScheduleSave();
             }
             catch (Exception error) { saveError = ProcessingErrors.Describe(error); }
@@ -145,7 +145,7 @@ public sealed partial class MainWindow : Window
             mode.SelectedIndex = value.Session.EffectiveOutputMode == "original" ? 0 : value.Session.EffectiveOutputMode == "reversible" ? 1 : 2;
             applying = false; reviewedPreview = null;
             note.Text = mode.SelectedIndex == 0 ? "目前顯示原文，另存不會去識別化。" : "正在重新核對已保存的遮蔽模式…";
-            fileName.Text = "萃取表格_" + daz() + ".xlsx";
+            fileName.Text = "萃取表格_" + MaskModeLabel() + ".xlsx";
             extractionNotice.Text = "上次切換結果：" + (value.Session.ChangedTables?.Length ?? 0) + " 份表格內容或結構改變；" + (value.Session.UnmatchedIncluded ?? 0) + " 份原勾選無法對應。請核對內容，新表格不會自動勾選。";
             extractionNotice.Visibility = value.Session.ExtractionHistory?.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
             batch = value.Batch;
@@ -163,12 +163,12 @@ public sealed partial class MainWindow : Window
             RebuildList(); layout = null; pane.Set(null); ShowCellDetails(); warningBox.Visibility = Visibility.Collapsed;
             // A table preview is shown directly only in original mode; in masking modes it waits
             // for the masked preview to be checked again below.
-            if (selected is int selectedId && mode.SelectedIndex == 0) await dbj(selectedId);
+            if (selected is int selectedId && mode.SelectedIndex == 0) await PreviewTable(selectedId);
             else tableTitle.Text = "選取左側表格以預覽。";
             statusText.Text = entries.Count == 0 ? "未找到支援的結構化表格；請調整PDF框選範圍，或核對文件中的表格結構。" : value.Reused ? "已接續上次的模式、勾選、排序及閱讀位置。" : "表格工作已儲存，操作會自動保存。";
-            if (mode.SelectedIndex != 0) await dcj(operation?.Token ?? CancellationToken.None);
+            if (mode.SelectedIndex != 0) await RefreshOutputAsync(operation?.Token ?? CancellationToken.None);
         }
-        private async void OnListSelectionChanged(object sender, SelectionChangedEventArgs e) { if (applying || running || closing || applicationClosing || list.SelectedItem is not ListViewItem item) return; selected = (int)item.Tag; selectedCell = null; RecordChange(); await dbj(selected.Value); }
+        private async void OnListSelectionChanged(object sender, SelectionChangedEventArgs e) { if (applying || running || closing || applicationClosing || list.SelectedItem is not ListViewItem item) return; selected = (int)item.Tag; selectedCell = null; RecordChange(); await PreviewTable(selected.Value); }
         private void MoveSelected(int delta)
         {
             if (selected is null) return;
@@ -190,7 +190,7 @@ public sealed partial class MainWindow : Window
             closing = true; UpdateControls();
             // The window closes only if the pending-work check succeeds; otherwise close-time
             // requests are cleared so they do not run later.
-            if (await dbg()) { allowClose = true; window.Close(); }
+            if (await FinishSaveForCloseAsync()) { allowClose = true; window.Close(); }
             else { closing = false; sourceToOpen = null; referenceToCreate = null; UpdateControls(); }
         }
         private async Task RunAsync(Func<CancellationToken, Task> action, bool discard = false)
@@ -201,7 +201,7 @@ public sealed partial class MainWindow : Window
             running = true; CancellationTokenSource cts = new(); operation = cts; TaskCompletionSource completion = new(); operationDone = completion; UpdateControls();
             // When discard is false the pending-work check must succeed first, and a cancel that
             // arrives during that check stops the action before it starts.
-            try { if (!discard && !await dbg()) return; cts.Token.ThrowIfCancellationRequested(); await action(cts.Token); }
+            try { if (!discard && !await FinishSaveForCloseAsync()) return; cts.Token.ThrowIfCancellationRequested(); await action(cts.Token); }
             catch (OperationCanceledException) { statusText.Text = "已取消；原件未修改。若保存或另存已完成，請先查看工作歷程或指定檔案。"; }
             catch (Exception error) { statusText.Text = ProcessingErrors.Describe(error); }
             finally { operation = null; cts.Dispose(); running = false; operationDone = null; completion.TrySetResult(); UpdateControls(); if (closing && !applicationClosing) { closing = false; await RequestCloseAsync(); } }

@@ -168,3 +168,6 @@ internal static class DiffRender
         return folder;
     }
 }
+
+/// <summary>Reading speed of the read-aloud voice.</summary>
+internal enum ReadingSpeed { Slow, Normal, Fast, Faster }
