@@ -381,6 +381,10 @@ public static partial class Pdfium
                     // A clip path count of -1 or 0 is treated as no clipping.
                     var clip = Native.FPDFPageObj_GetClipPath(obj); if (clip != IntPtr.Zero) { var paths = Native.FPDFClipPath_CountPaths(clip); if (paths is not (-1 or 0)) reason = "文字有裁切範圍，尚不能修改。"; }
                     locations.Add(new(i, bounds, reason));
+                    // The same rules flag the target itself, so a selection sent back is refused as a whole.
+                    texts[^1] = texts[^1] with { OffPage = bounds is null || !bounds.Valid, Hidden = active == 0,
+                        Invisible = mode < 0 || (int)mode >= 3 || ContentTransparentText(obj, (int)mode),
+                        Uncertain = clip != IntPtr.Zero && Native.FPDFClipPath_CountPaths(clip) is not (-1 or 0) };
                 }
                 return new(count, texts.ToArray(), unsupported) { Locations = locations.ToArray() };
             }

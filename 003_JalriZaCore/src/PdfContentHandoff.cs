@@ -144,6 +144,7 @@ public static class PdfContentHandoff {
 public sealed record PdfContentTextTarget(string Fingerprint, int Page, int Object, string Text) {
     /// <summary>A text object with no characters; it keeps its slot but cannot be edited.</summary>
     [JsonIgnore] public bool Empty => string.IsNullOrEmpty(Text);
+    /// <summary>Set by the inventory: not active, drawn invisibly, without a box on the page, clipped.</summary>
     public bool Hidden { get; init; }
     public bool Invisible { get; init; }
     public bool OffPage { get; init; }
