@@ -128,6 +128,29 @@ public static class OfficeReviewImport
         }
     }
 
+    /// <summary>
+    /// The Office originals a working-copy PDF was converted from, read from at most limit
+    /// receipts; an original counts as available only while its bytes still match the receipt.
+    /// </summary>
+    public static async Task<OfficeWorkingCopyOrigin[]> Origins(LocalStore store, string copy, int limit, CancellationToken token = default)
+    {
+        var fingerprint = await LocalStore.Fingerprint(copy, token);
+        var directory = Path.Combine(store.Root, "OfficeImports");
+        List<OfficeWorkingCopyOrigin> origins = [];
+        foreach (var file in Directory.Exists(directory) ? Directory.EnumerateFiles(directory, "*.json").Take(limit) : [])
+        {
+            Receipt receipt;
+            try { receipt = Json.Decode<Receipt>(File.ReadAllText(file)); }
+            catch (Exception error) when (error is IOException or JsonException) { continue; }
+            if (receipt.Fingerprint != fingerprint || receipt.Source is not { } source) continue;
+            bool available;
+            try { available = Recovery.Hash(Documents.ReadTextBytes(source)) == receipt.SourceFingerprint; }
+            catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidDataException) { available = false; }
+            origins.Add(new(source, receipt.SourceFingerprint, available));
+        }
+        return [.. origins];
+    }
+
     sealed record Receipt(
         int Version, string SourceFingerprint, string Fingerprint, string Output,
         int Pages, string? Source = null, TextExtractionVersion? ExtractionVersion = null)

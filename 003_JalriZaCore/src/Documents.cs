@@ -79,6 +79,11 @@ public sealed record PdfPageMarkings(string Header = "", string Footer = "", str
         // Returns a trimmed copy; the record itself is left unchanged.
         return this with { Header = Header.Trim(), Footer = Footer.Trim(), Watermark = Watermark.Trim() };
     }
+    /// <summary>Markings from a style per part; header and footer share the header's font and size.</summary>
+    public static PdfPageMarkings From(string header, string footer, string watermark,
+        PageMarkingStyle headerStyle, PageMarkingStyle footerStyle, PageMarkingStyle watermarkStyle) =>
+        new(header, footer, watermark, headerStyle.Position, footerStyle.Position, headerStyle.Font, (int)headerStyle.Size,
+            watermarkStyle.Position, (int)watermarkStyle.Size, (int)(watermarkStyle.Opacity ?? 25));
     /// <summary>{page}、{pages} → 目前補齊後的頁碼，例如「第 1 / 4 頁」。</summary>
     public static string Expand(string text, int page, int total) =>
         text.Replace("{page}", page.ToString(CultureInfo.InvariantCulture))

@@ -144,6 +144,13 @@ public sealed class LocalStore
     Write(Path.Combine(Root, "settings.json"), settings);
   }
 
+  /// <summary>Records the licence's annual batch period and the pages used in it.</summary>
+  public void SaveBatchAccount(BatchAccount account)
+  {
+    using var lockHandle = ShortLock(Path.Combine(Root, "batch-account.lock"));
+    Write(Path.Combine(Root, "batch-account.json"), account);
+  }
+
   private string JobPath(string hash)
   {
     // The same 64-hex rule as locks; the job path is then checked to lie inside the isolated

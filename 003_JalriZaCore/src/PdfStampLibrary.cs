@@ -16,6 +16,17 @@ public sealed record PdfStampLibrary(
 {
     public static PdfStampLibrary Empty() => new(1, 0, []);
 
+    /// <summary>The most presets Validate accepts.</summary>
+    public const int MaximumEntries = 200;
+
+    /// <summary>The presets as listed: id, name and preset.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public IReadOnlyList<PdfStampLibraryEntry> Entries => [.. Items.Select(i => new PdfStampLibraryEntry(i.Id, i.Name, i))];
+
+    /// <summary>Set when the stored file could not be read and an empty library stands in for it.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public bool Recovered { get; init; }
+
     public void Validate()
     {
         // Revision stays below int.MaxValue so a later increment cannot overflow; at most 200
@@ -88,7 +99,7 @@ public sealed record PdfStampLibrary(
     }
 }
 
-public sealed class PdfStampLibraryStore(LocalStore store)
+public sealed class PdfStampLibraryStore(LocalStore store) : IDisposable
 {
     private string Location()
     {
@@ -111,6 +122,36 @@ public sealed class PdfStampLibraryStore(LocalStore store)
         if (new FileInfo(path).Length > 1024 * 1024) throw PdfStampPreset.Invalid();
         return PdfStampLibrary.Decode(File.ReadAllText(path));
     }
+
+    /// <summary>
+    /// Loads off the calling thread. A stored file that cannot be read is copied aside as
+    /// presets.json.bad-TIME and an empty library marked Recovered stands in; the file itself stays.
+    /// </summary>
+    public Task<PdfStampLibrary> Load(CancellationToken token) => Task.Run(() =>
+    {
+        try { return Load(); }
+        catch (Exception error) when (error is InvalidDataException or System.Text.Json.JsonException)
+        {
+            var path = Location();
+            File.Copy(path, path + ".bad-" + DateTime.UtcNow.ToString("yyyyMMddHHmmss"), false);
+            return PdfStampLibrary.Empty() with { Recovered = true };
+        }
+    }, token);
+
+    /// <summary>
+    /// Stores a library changed from the one last loaded, so one Revision ahead of it; refused like
+    /// Change when another window saved in between. Presets equal to the stored ones write nothing.
+    /// </summary>
+    public Task<PdfStampLibrary> Save(PdfStampLibrary next, CancellationToken token) => Task.Run(() =>
+    {
+        var current = Load();
+        if (current.Items.Length == next.Items.Length && current.Items.Zip(next.Items).All(p => p.First.Same(p.Second))) return current;
+        var removing = current.Items.Select(i => i.Id).Except(next.Items.Select(i => i.Id)).ToArray();
+        return Change(next.Revision - 1, next.Items, removing);
+    }, token);
+
+    /// <summary>The store keeps no handle between calls; the lock is taken and released in each change.</summary>
+    public void Dispose() { }
 
     /// <summary>
     /// Optimistic concurrency: the caller passes the revision it last loaded, and the change is

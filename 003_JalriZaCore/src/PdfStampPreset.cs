@@ -11,6 +11,10 @@ public sealed record PdfStampPreset(
 
     public static Exception Invalid() => new InvalidDataException("印章收藏資料無效。");
 
+    /// <summary>What the stamp shows: its custom text, or the title of the stamp kind.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public string Content => StampText ?? PdfReviewInteraction.StampTitle(Stamp);
+
     public PdfStampPreset Copy() => this with { Color = [.. Color], Size = [.. Size] };
 
     public bool Same(PdfStampPreset other) => other is not null && Id == other.Id && Name == other.Name &&

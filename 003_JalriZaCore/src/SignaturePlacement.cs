@@ -12,4 +12,13 @@ public record SignaturePlacement(
     string Fingerprint, int Page, Box Bounds, byte[] Png);
 
 /// <summary>A document's fingerprint and its page count.</summary>
-public record SignatureDocument(string Fingerprint, int Pages);
+public record SignatureDocument(string Fingerprint, int Pages)
+{
+    /// <summary>Each page's size, when the reader measured them.</summary>
+    public IReadOnlyList<SignaturePage>? Sizes { get; init; }
+    /// <summary>Signatures the document's own fields ask for, their boxes as page fractions.</summary>
+    public SignatureObligation[] Obligations { get; init; } = [];
+}
+
+/// <summary>A signature a page asks for: where, as page fractions, and whether it is done.</summary>
+public record SignatureObligation(int Page, Box Box, SignatureObligationState State);

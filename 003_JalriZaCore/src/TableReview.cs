@@ -1,6 +1,6 @@
 namespace JalriZa.Core;
 
-public sealed class TableReviewDraft
+public sealed class TableReviewDraft : IDisposable
 {
     private TableSession persisted;
     private Guid? active;
@@ -70,6 +70,8 @@ public sealed class TableReviewDraft
     /// </summary>
     public void Reject(Request request)
     { if (active == request.Id) active = null; }
+    /// <summary>Drops the outstanding save, so a reply that arrives after the draft was replaced is refused.</summary>
+    public void Dispose() => active = null;
     public sealed record Request(Guid Id, TableSession Value);
 }
 public record TableSessionSource(string Path, string Fingerprint, string Format,

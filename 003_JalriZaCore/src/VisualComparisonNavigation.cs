@@ -74,6 +74,14 @@ public sealed class VisualComparisonNavigation
     public int? BeforePage { get; private set; }
     public int? AfterPage { get; private set; }
 
+    /// <summary>The selected difference's regions, on a side that has a page in its pair.</summary>
+    public double[][] Regions(bool before) =>
+        Selected is { } selected && (before ? selected.Pair.Before : selected.Pair.After) is not null ? selected.Regions : [];
+
+    /// <summary>The pages of one side that hold a changed difference, in list order.</summary>
+    public int[] ChangedPages(bool before) =>
+        [.. Pages.Where(p => p.Kind == "changed").Select(p => before ? p.Pair.Before : p.Pair.After).OfType<int>()];
+
     public bool Select(int index)
     {
         if (index < 0 || index >= Pages.Length) return false;

@@ -61,6 +61,20 @@ internal static class StartupDiagnostics
 
     public static void Error(string stage, Exception error) => Stage($"{stage}\n{error}");
 
+    public static void Write(string message) => Stage(message);
+
+    public static void Note(string stage, Exception error, string? details = null) =>
+        Stage(details is null ? $"{stage}\n{error}" : $"{stage}（{details}）\n{error}");
+
+    // The window shows the failure itself. A window with no content left cannot host the
+    // dialog, and a dialog that fails to show is reported by the native message box instead.
+    public static async Task HandleAsync(Exception error, Microsoft.UI.Xaml.Window owner, Func<Exception, Task> show)
+    {
+        if (owner.Content is null) { OperationFailure(error); return; }
+        try { await show(error); }
+        catch (Exception failure) { OperationFailure(new AggregateException("操作失敗，且錯誤提示無法顯示。", error, failure)); }
+    }
+
     public static void OperationFailure(Exception error) => OperationFailure(error, fatal: false);
 
     public static void OperationFailure(Exception error, bool fatal)

@@ -170,7 +170,7 @@ public sealed partial class MainWindow : Window
         public async void Opened(ContentDialog sender, ContentDialogOpenedEventArgs e) => await UpdateCompressionPreview();
         public void Closed(ContentDialog sender, ContentDialogClosedEventArgs e) => pending?.Cancel();
     }
-    private sealed partial class AskState(MainWindow owner, string source, TextBlock notice)
+    private sealed partial class AssistDialog(MainWindow owner, string source, TextBlock notice)
     {
         public CancellationTokenSource? pending;
         public bool running, closed;

@@ -12,21 +12,21 @@ namespace JalriZa.App;
 
 public sealed partial class MainWindow : Window
 {
-    sealed partial class cf
+    sealed partial class OutlineDialog
     {
         internal async Task saveOutline(bool navigate)
         {
             if (working) return;
             try
             {
-                boz();
+                CommitEdit();
                 var value = draft with { Items = items };
                 value.Validate();
                 // The target page is read before saving, so a missing selection is reported before
                 // any work starts.
                 int? page = navigate ? items.FirstOrDefault(x => x.Id == selected)?.Page : null;
                 if (navigate && page is null) throw new InvalidDataException("請先選取目錄。");
-                bov(true);
+                SetWorking(true);
                 error.Text = "";
                 // The outline is saved only if the source file's fingerprint still matches the one
                 // taken when the draft was loaded; otherwise the page numbers could point into a
@@ -38,7 +38,7 @@ public sealed partial class MainWindow : Window
                 dialog.Hide();
                 // Navigation happens only if the viewer still shows this document; if it switched
                 // during the save, the page number would belong to another file.
-                if (page is int target && ReferenceEquals(document, bok.job)) await bok.Show(target);
+                if (page is int target && ReferenceEquals(document, owner.job)) await owner.Show(target);
             }
             catch (OperationCanceledException) { }
             catch (Exception ex)
@@ -49,7 +49,7 @@ public sealed partial class MainWindow : Window
             {
                 // After the window closes its controls are not touched again, so busy is reset
                 // only while it is open.
-                if (!closed) bov(false);
+                if (!closed) SetWorking(false);
             }
         }
     }
@@ -57,14 +57,14 @@ public sealed partial class MainWindow : Window
     sealed class OutlineProgress
     {
         public CancellationTokenSource operation = null!;
-        public cf owner = null!;
+        public OutlineDialog owner = null!;
 
         internal void report(WorkerProgress p)
         {
             // Progress arrives from a worker thread and is marshalled to the UI queue; it is shown
             // only if this operation is still the current inference, so reports from a replaced
             // run are dropped.
-            owner.bok.DispatcherQueue.TryEnqueue(() => { if (!owner.closed && ReferenceEquals(owner.inference, this.operation)) owner.note.Text = p.Stage; });
+            owner.owner.DispatcherQueue.TryEnqueue(() => { if (!owner.closed && ReferenceEquals(owner.inference, this.operation)) owner.note.Text = p.Stage; });
         }
     }
 
@@ -90,7 +90,7 @@ public sealed partial class MainWindow : Window
     sealed class OutlineSave
     {
         public DocumentOutline value = null!;
-        public cf owner = null!;
+        public OutlineDialog owner = null!;
 
         internal DocumentOutline save() => owner.outlineStore.Save(value);
     }
@@ -301,10 +301,10 @@ public sealed partial class MainWindow : Window
             // longer match what the worker holds.
             if (!completed)
             {
-                await bsi();
+                await Refresh();
                 return;
             }
-            await bse(page);
+            await PreviewPage(page);
         }
     }
 }

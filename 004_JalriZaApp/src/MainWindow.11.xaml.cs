@@ -99,7 +99,7 @@ public sealed partial class MainWindow : Window
     /// 20, so first never goes past 20.
     /// </summary>
     async Task NextTiles() { if (state != null) first = Math.Min((state.Plan.Pages.Length - 1) / 10 * 10, first + 10); await Pages(); }
-    Task MovePages() => ApplyArrangement(p => JalriZa.Core.PageArrangementEditing.Move(p, selected));
+    Task MovePages() => ApplyArrangement(p => JalriZa.Core.PageArrangementEditing.Move(p, selected, null));
     void Zoom(object _, RangeBaseValueChangedEventArgs _1)
     { detailHost.CancelGesture(); detailHost.Resize((width - 20) * zoom.Value, 340 * zoom.Value); }
 

@@ -22,7 +22,7 @@ public sealed partial class MainWindow : Window
 			if (!(bvr.bus.closed | bvr.bus.working) && !(bvr.bus.state == null) && bvr.bus.previewing == bvr.page)
 			{
 				var enabled = box.IsChecked == true;
-				await bvr.bus.bsk((p) => { var f = p.Pages.Single((x) => x.SourcePage == bvr.page).Copied; return PageArrangementEditing.ReplaceCopied(p, bvr.page, f with { Masks = f.Masks.Select((m) => m.Id == mask.Id ? m with { Enabled = enabled } : m).ToArray() }); });
+				await bvr.bus.Save((p) => { var f = p.Pages.Single((x) => x.SourcePage == bvr.page).Copied; return PageArrangementEditing.ReplaceCopied(p, bvr.page, f with { Masks = f.Masks.Select((m) => m.Id == mask.Id ? m with { Enabled = enabled } : m).ToArray() }); });
 			}
 		}
 	}
@@ -73,12 +73,12 @@ public sealed partial class MainWindow : Window
 				l.Children.Add(img);
 				l.DragStarting += g.bwc;
 				stack.Children.Add(l);
-				stack.Children.Add(Copy(ajk(p), 12));
+				stack.Children.Add(Copy(ArrangementLabel(p), 12));
 				// An explicit Removed flag on the copied page takes precedence; only when there is
 				// no copy does the document's own page state decide.
 				bool m = p.Copied?.Removed ?? bvx.document.Pages.Any(g.bwd);
 				stack.Children.Add(Copy(m ? "已標記移除" : p.ClockwiseDegrees == 0 ? "原始方向" : $"順時針 +{p.ClockwiseDegrees}°", 12));
-				bvx.brq(stack, "放大", g.bwe, false);
+				bvx.addButton(stack, "放大", g.bwe, false);
 				g.border = new Border { Child = stack, Padding = new Thickness(6), BorderThickness = new Thickness(bvx.selected.Contains(g.page) ? 2 : 1), BorderBrush = bvx.selected.Contains(g.page) ? Ink(0, 120, 105) : Ink(210, 220, 216), Background = Ink(248, 250, 249), CornerRadius = new CornerRadius(5), AllowDrop = true };
 				g.checkbox.Click += g.bwf;
 				// One shared handler is created on first use and attached to every border, so
@@ -98,7 +98,7 @@ public sealed partial class MainWindow : Window
 				// Previews load one at a time, after the whole grid is built, and carry the
 				// snapshot revision so a preview cannot be rendered against a different
 				// arrangement.
-				var raster = await bvx.bqz.worker.Request<Raster>(new WorkerRequest("arrangement-preview", bvx.document.Source, entry.Page.SourcePage, MaxEdge: 400, ArrangementRevision: snapshot.Revision), token);
+				var raster = await bvx.owner.worker.Request<Raster>(new WorkerRequest("arrangement-preview", bvx.document.Source, entry.Page.SourcePage, MaxEdge: 400, ArrangementRevision: snapshot.Revision), token);
 				// A newer redraw bumps generation; once it does, or the window closes, this loop
 				// must stop touching the images it no longer owns.
 				if (bvx.closed || seq != bvx.generation)
@@ -107,7 +107,7 @@ public sealed partial class MainWindow : Window
 				}
 				// Five columns share the width less 40 for margins and 16 for each cell's padding
 				// and border; e.g. width 840 gives 144.
-				MainWindow.ajl(entry.Img, raster, entry.Page.ClockwiseDegrees, (bvx.width - 40) / 5 - 16, 125);
+				MainWindow.FitRotated(entry.Img, raster, entry.Page.ClockwiseDegrees, (bvx.width - 40) / 5 - 16, 125);
 			}
 		}
 	}
@@ -137,7 +137,7 @@ public sealed partial class MainWindow : Window
 			{
 				bvz.bvx.selected.Remove(page);
 			}
-			bvz.bvx.brr();
+			bvz.bvx.refreshControls();
 		}
 
 		internal void bwc(UIElement a, DragStartingEventArgs e)
@@ -161,7 +161,7 @@ public sealed partial class MainWindow : Window
 
 		internal Task bwe()
 		{
-			return bvz.bvx.bse(page);
+			return bvz.bvx.PreviewPage(page);
 		}
 
 		internal void bwf(object a, RoutedEventArgs b)
@@ -189,7 +189,7 @@ public sealed partial class MainWindow : Window
 				bvz.bvx.selected = PageArrangementEditing.Selection(selector, bvz.bvx.state);
 				// The move delegate is cached on first drop, but it reads selected at call time,
 				// so it always uses the selection just parsed.
-				await bvz.bvx.bsk(bwa ??= (p) => PageArrangementEditing.Move(p, bvz.bvx.selected, page));
+				await bvz.bvx.Save(bwa ??= (p) => PageArrangementEditing.Move(p, bvz.bvx.selected, page));
 			}
 			catch (Exception x)
 			{
@@ -212,7 +212,7 @@ public sealed partial class MainWindow : Window
 
 		internal async Task bwj(CancellationToken token)
 		{
-			var s = await bwi.bqz.worker.Request<PageArrangementState>(new WorkerRequest("arrangement-show", bwi.document.Source, 0, MaxEdge: 1600), token);
+			var s = await bwi.owner.worker.Request<PageArrangementState>(new WorkerRequest("arrangement-show", bwi.document.Source, 0, MaxEdge: 1600), token);
 			if (bwi.closed)
 			{
 				return;
@@ -256,7 +256,7 @@ public sealed partial class MainWindow : Window
 
 		internal async Task bwu(CancellationToken token)
 		{
-			var s = await bws.bqz.worker.Request<PageArrangementState>(new WorkerRequest("workspace-append", bws.document.Source, 0, MaxEdge: 1600, Sources: incoming, Arrangement: prior.Plan, ArrangementRevision: prior.Revision), token, (p) => { if (!bws.closed) { bws.mergeProgress.Text = bws.statusLine.Text = $"正在準備加入頁面… {p.Completed * 100L / Math.Max(1L, p.Total)}%"; } });
+			var s = await bws.owner.worker.Request<PageArrangementState>(new WorkerRequest("workspace-append", bws.document.Source, 0, MaxEdge: 1600, Sources: incoming, Arrangement: prior.Plan, ArrangementRevision: prior.Revision), token, (p) => { if (!bws.closed) { bws.mergeProgress.Text = bws.statusLine.Text = $"正在準備加入頁面… {p.Completed * 100L / Math.Max(1L, p.Total)}%"; } });
 			if (bws.closed)
 			{
 				return;

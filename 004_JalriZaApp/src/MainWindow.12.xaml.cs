@@ -29,7 +29,7 @@ namespace JalriZa.App;
 
 public sealed partial class MainWindow
 {
-    private sealed partial class ArrangementEditor
+    private sealed partial class cn
     {
         private async Task Analyze(int page)
         {
@@ -38,16 +38,16 @@ public sealed partial class MainWindow
             CopiedAnalysisCompletion? completion = null;
             // The state is captured before the run so the analysis works on the snapshot that was
             // current when it started.
-            var succeeded = await Run(async token => completion = await AnalyzeCopied(prior, page, token));
+            var succeeded = await run(async token => completion = await AnalyzeCopied(prior, page, token));
             if (closed) return;
             // On failure the state is reloaded instead of reused, since the analysis may have
             // changed it partly.
             if (!succeeded)
             {
-                await Reload();
+                await Refresh();
                 return;
             }
-            await ShowDetail(page);
+            await PreviewPage(page);
             // The completion is null when the run did not produce one, and the window may have
             // closed during ShowDetail.
             if (!closed && completion is not null)
@@ -58,20 +58,20 @@ public sealed partial class MainWindow
         {
             if (working || closed) return;
             var previous = previewing;
-            var succeeded = await Run(token => LoadState(previous, token));
+            var succeeded = await run(token => LoadState(previous, token));
             if (closed) return;
             // A failed load clears the state so the controls and the grid do not show stale data.
             if (!succeeded) state = null;
-            UpdateControls();
+            refreshControls();
             // The detail view is reopened only if the previously previewed source page still
             // exists in the reloaded plan; otherwise the grid is shown.
             if (previous is int p && state?.Plan.Pages.Any(item => item.SourcePage == p) == true)
-                await ShowDetail(p);
+                await PreviewPage(p);
             else
-                await ShowGrid();
+                await RefreshSelectedPreview();
         }
 
-        private async Task LoadDetail(int page, double magnification, PdfPageArrangementItem item, PageArrangementState snapshot, CancellationToken token, long seq)
+        internal async Task LoadDetail(int page, double magnification, PdfPageArrangementItem item, PageArrangementState snapshot, CancellationToken token, long seq)
         {
             previewing = page;
             grid.Visibility = Microsoft.UI.Xaml.Visibility.Collapsed;
@@ -84,12 +84,12 @@ public sealed partial class MainWindow
             // magnification 1.5 gives (620 - 20) × 1.5 = 900.
             detailHost.Width = (width - 20) * magnification;
             detailHost.Height = 340 * magnification;
-            detailLabel.Text = Label(item) + " · 正在載入預覽…";
+            detailLabel.Text = ArrangementLabel(item) + " · 正在載入預覽…";
             masksPanel.Children.Clear();
             detailControls.Clear();
             detailAvailability.Clear();
             reviewedButton = null;
-            UpdateControls();
+            refreshControls();
             // The raw flag is captured before any await so the request, the host display and the
             // label all describe the same mode even if the toggle changes mid-load.
             var requestedRaw = rawPreview;
@@ -99,17 +99,17 @@ public sealed partial class MainWindow
             if (item.Copied is { } copied)
             {
                 masksPanel.Children.Add(Copy(copied.Removed ? "已標記移除，遮蔽副本將不包含此頁；仍可查看與調整。" : "勾選要遮蔽的項目；取消勾選保留原文。所有變更可跨日復原。", 12));
-                var unresolved = copied.Issues.Count(issue => issue.Gap && issue.Resolution == "pending");
+                var unresolved = copied.Issues.Count(issue => issue.Resolution == "pending");
                 masksPanel.Children.Add(Copy(copied.Reviewed ? "✓ 此貼入頁已檢查。再改遮蔽或提醒會取消確認。" : $"此貼入頁尚未確認 · {unresolved} 個待處理提醒", 12));
                 var reviewActions = new StackPanel { Orientation = Microsoft.UI.Xaml.Controls.Orientation.Horizontal, Spacing = 8 };
                 // The new reviewed value is read from the mutated state, not the captured copy, so
                 // repeated clicks toggle from the current value.
-                reviewedButton = Action(reviewActions, copied.Reviewed ? "取消已檢查" : "標記已檢查", () => Mutate(p =>
+                reviewedButton = addButton(reviewActions, copied.Reviewed ? "取消已檢查" : "標記已檢查", () => Save(p =>
                     CopiedPageEditing.SetReviewed(p, page, !p.Pages.Single(i => i.SourcePage == page).Copied!.Reviewed)), false);
                 // Marking reviewed stays disabled while any gap issue is still pending, so a page
                 // cannot be confirmed with open reminders.
                 reviewedButton.IsEnabled = !working && unresolved == 0;
-                var analyze = Action(reviewActions, "辨識此貼入頁", () => Analyze(page), false);
+                var analyze = addButton(reviewActions, "辨識此貼入頁", () => Analyze(page), false);
                 detailControls.Add(analyze);
                 masksPanel.Children.Add(reviewActions);
                 if (unresolved > 0)
@@ -119,14 +119,14 @@ public sealed partial class MainWindow
                     {
                         // The pending ids are collected inside the mutation so issues resolved
                         // since this panel was built are not sent again.
-                        var button = Action(issueActions, apply ? "遮蔽全部提醒範圍" : "保留全部提醒原文", () => Mutate(p =>
+                        var button = addButton(issueActions, apply ? "遮蔽全部提醒範圍" : "保留全部提醒原文", () => Save(p =>
                             CopiedPageEditing.ResolveIssues(p, page,
                                 p.Pages.Single(i => i.SourcePage == page).Copied!.Issues.Where(i => i.Resolution == "pending").Select(i => i.Id).ToHashSet(),
                                 apply)), false);
                         detailControls.Add(button);
                     }
                     masksPanel.Children.Add(issueActions);
-                    foreach (var issue in copied.Issues.Where(issue => issue.Gap))
+                    foreach (var issue in copied.Issues)
                     {
                         var panel = new StackPanel { Spacing = 4 };
                         var preview = string.IsNullOrWhiteSpace(issue.Text) ? issue.Reason : issue.Text;
@@ -134,7 +134,7 @@ public sealed partial class MainWindow
                         // whitespace text falls back to the issue reason.
                         panel.Children.Add(Copy("待檢查：" + (preview.Length > 120 ? preview[..120] + "…" : preview), 12));
                         var issueRow = new StackPanel { Orientation = Microsoft.UI.Xaml.Controls.Orientation.Horizontal, Spacing = 8 };
-                        var highlight = Action(issueRow, "顯示範圍", () =>
+                        var highlight = addButton(issueRow, "顯示範圍", () =>
                         {
                             detailHost.HighlightedIssue = issue.Id;
                             detailHost.Draw();
@@ -143,7 +143,7 @@ public sealed partial class MainWindow
                         detailControls.Add(highlight);
                         foreach (var apply in new[] { true, false })
                         {
-                            var button = Action(issueRow, apply ? "遮蔽此範圍" : "保留原文", () => Mutate(p =>
+                            var button = addButton(issueRow, apply ? "遮蔽此範圍" : "保留原文", () => Save(p =>
                                 CopiedPageEditing.ResolveIssues(p, page, new HashSet<string> { issue.Id }, apply)), false);
                             detailControls.Add(button);
                         }
@@ -162,7 +162,7 @@ public sealed partial class MainWindow
                     detailControls.Add(box);
                     // The mask record is captured per iteration; the checkbox state after the
                     // click decides whether that single mask is enabled.
-                    box.Click += async (_, _) => await Mutate(p => OneMask(p, page, mask, box.IsChecked == true));
+                    box.Click += async (_, _) => await Save(p => OneMask(p, page, mask, box.IsChecked == true));
                 }
                 masksPanel.Children.Add(new Expander { Header = $"個別遮蔽（{copied.Masks.Length}）", Content = maskRows, HorizontalAlignment = HorizontalAlignment.Stretch });
             }
@@ -175,8 +175,8 @@ public sealed partial class MainWindow
             // sequence check drops this result so an older page never overwrites the current view.
             if (closed || seq != generation) return;
             detailHost.Show(item, raster, Bitmap(raster), requestedRaw, (width - 20) * magnification, 340 * magnification);
-            detailLabel.Text = Label(item) + (requestedRaw ? " · 原文與遮蔽範圍（僅本機人工檢查）" : " · 實色遮蔽預覽");
-            UpdateControls();
+            detailLabel.Text = ArrangementLabel(item) + (requestedRaw ? " · 原文與遮蔽範圍（僅本機人工檢查）" : " · 實色遮蔽預覽");
+            refreshControls();
             if (item.Copied is not null)
             {
                 var identity = await owner.worker.Request<CopiedIdentityOptions>(
@@ -186,7 +186,7 @@ public sealed partial class MainWindow
                 // Checked again after the second worker call, since the window can close or
                 // another page can be opened between the two awaits.
                 if (closed || seq != generation) return;
-                BuildIdentity(identityPanel, item, snapshot.Revision, identity);
+                AddIdentityOptions(identityPanel, item, snapshot.Revision, identity);
             }
         }
     }

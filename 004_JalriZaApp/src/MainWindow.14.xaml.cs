@@ -390,7 +390,7 @@ public sealed partial class MainWindow : Window
         {
             // Progress comes from a worker thread, so it is marshalled to the UI at low priority.
             // It is ignored once the run has ended.
-            cdz.DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low, () =>
+            cdz.DispatcherQueue.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.Low, () =>
             {
                 if (running) note.Text = p.Total > 0 ? $"{p.Stage}：{p.Completed} / {p.Total} 頁" : p.Stage;
             });
@@ -462,7 +462,7 @@ public sealed partial class MainWindow : Window
             ces.cen([.. list.SelectedItems.Cast<FormOption>().Select(r => r.Index).Order()]);
         }
     }
-    sealed partial class es
+    sealed partial class Designer
     {
         public List<PdfDesignField> fields { get; set; }
         public Dictionary<string, PdfDesignField> originals { get; set; }
@@ -497,14 +497,14 @@ public sealed partial class MainWindow : Window
         public ScrollViewer body { get; set; }
         public string output { get; set; }
 
-        internal PdfDesignField[] cev()
+        internal PdfDesignField[] Changes()
         {
             // Returns new fields plus changed originals. Every Original value must be a key in
             // originals.
             return fields.Where(f => f.Original is null || !f.SameSettings(originals[f.Original])).ToArray();
         }
 
-        internal void cex()
+        internal void Sync()
         {
             add.Content = view.Placing ? "取消框選" : "新增文字欄位";
             note.Text = refitting

@@ -63,7 +63,7 @@ public sealed partial class MainWindow : Window
                 // preview is checked against the document fingerprint.
                 var raster = await ceu.worker.Request<Raster>(edits.Length == 0
                     ? new("render", source, target)
-                    : new("pdf-design-preview", source, target, PdfDesignChanges: new PdfDesignChanges(state.Fingerprint, edits)),
+                    : new("pdf-design-preview", source, target, FormDesign: new PdfDesignChanges(state.Fingerprint, edits)),
                     render.Token);
                 if (request == revision && !lifetime.IsCancellationRequested)
                     view.Show(raster, Bitmap(raster));
@@ -141,7 +141,7 @@ public sealed partial class MainWindow : Window
                 Preset = f.Options is not null ? f.Preset : f.OnName is null ? preset.Text : defaultCheck.IsChecked == true ? f.OnName! : f.Preset!,
                 Hidden = hidden.IsChecked == true
             };
-            ((ComboBoxItem)selector.Items[index]).Content = DesignLabel(fields[index]);
+            ((ComboBoxItem)selector.Items[index]).Content = DesignFieldLabel(fields[index]);
             dialog.IsPrimaryButtonEnabled = Changes().Length != 0;
         }
 
@@ -214,7 +214,7 @@ public sealed partial class MainWindow : Window
             var field = new PdfDesignField(page, null, box, prefix + number, addingCheck ? "Off" : "", addingCheck ? "Off" : "", false, addingCheck ? "Yes" : null,
                 addingDropdown ? [new("選項1", "選項1"), new("選項2", "選項2")] : null);
             fields.Add(field);
-            selector.Items.Add(new ComboBoxItem { Content = DesignLabel(field) });
+            selector.Items.Add(new ComboBoxItem { Content = DesignFieldLabel(field) });
             Select(fields.Count - 1);
             // A new field is always a change, so saving is enabled without recomputing Changes().
             dialog.IsPrimaryButtonEnabled = true;
@@ -243,7 +243,7 @@ public sealed partial class MainWindow : Window
             try
             {
                 output = await ceu.worker.Request<string>(new("pdf-design-save", source, 0, null, null, null, 1600,
-                    PdfDesignChanges: new PdfDesignChanges(state.Fingerprint, Changes())), lifetime.Token);
+                    FormDesign: new PdfDesignChanges(state.Fingerprint, Changes())), lifetime.Token);
             }
             catch (Exception e)
             {

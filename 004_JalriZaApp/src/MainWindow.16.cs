@@ -72,14 +72,14 @@ public sealed partial class MainWindow : Window
             // kept.
             if (requestedPage == field.Page)
             {
-                ConfirmForm();
+                SizeHighlight();
                 return;
             }
             requestedPage = field.Page;
             // Clearing the displayed raster before the await keeps ConfirmForm from pairing the
             // new field with the previous page's image.
             displayed = null;
-            ConfirmForm();
+            SizeHighlight();
             preview.Source = null;
             try
             {
@@ -89,7 +89,7 @@ public sealed partial class MainWindow : Window
                 if (requestedPage != field.Page || lifetime.IsCancellationRequested) return;
                 displayed = image;
                 preview.Source = Bitmap(image);
-                ConfirmForm();
+                SizeHighlight();
             }
             catch (Exception error)
             {
@@ -119,7 +119,7 @@ public sealed partial class MainWindow : Window
             try
             {
                 output = await cfx.worker!.Request<string>(new("pdf-form-save", source,
-                    Json: new PdfFormChanges(form.Fingerprint, [.. changes.Values])));
+                    FormChanges: new PdfFormChanges(form.Fingerprint, [.. changes.Values])));
             }
             catch (Exception error)
             {

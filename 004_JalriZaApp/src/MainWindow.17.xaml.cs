@@ -621,8 +621,8 @@ public sealed partial class MainWindow : Window
             }
             // New options are labelled by their position, for example the third becomes "選項 3";
             // after removals this label can match an existing one.
-            options.Add(new PdfRadioPlacement(page, box,
-                $"選項 {options.Count + 1}", hidden.IsChecked == true));
+            options.Add(new PdfRadioPlacement($"選項 {options.Count + 1}", page, box,
+                Hidden: hidden.IsChecked == true));
             list.Items.Add(RadioPageLabel(options[^1]));
             current.Items.Add(RadioLabel(options[^1]));
             preset.Items.Add(RadioLabel(options[^1]));

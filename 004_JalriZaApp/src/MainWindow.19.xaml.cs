@@ -15,7 +15,7 @@ namespace JalriZa.App;
 
 public sealed partial class MainWindow : Window
 {
-    sealed partial class OpenPdfTablesWindow
+    sealed partial class TablePicker
     {
         internal async Task Search(bool retryFailures = false)
         {
@@ -24,11 +24,11 @@ public sealed partial class MainWindow : Window
             if(ended || scanning || finding || pageCount == 0)return;
             // A policy that cannot be read stops the search before any state changes, so scanning
             // stays false.
-            try { ReadPolicy(); } catch(Exception b){searchStatus.Text=ProcessingErrors.Describe(b);return;}
+            try { CurrentPolicy(); } catch(Exception b){searchStatus.Text=ProcessingErrors.Describe(b);return;}
             // Each search takes a fresh ticket and a token linked to the window's token, so either
             // closing the window or pressing stop cancels it, and later callbacks can tell whether
             // they still belong to the live search.
-            CancellationTokenSource scanToken=CancellationTokenSource.CreateLinkedTokenSource(token);scanWork=scanToken;var ticket=Guid.NewGuid();scanID=ticket;scanning=true;scanDone=0;scanRefresh=0;searchStatus.Text="正在尋找整份文件的表格…";Redraw();
+            CancellationTokenSource scanToken=CancellationTokenSource.CreateLinkedTokenSource(token);scanWork=scanToken;var ticket=Guid.NewGuid();scanID=ticket;scanning=true;scanDone=0;scanRefresh=0;searchStatus.Text="正在尋找整份文件的表格…";UpdateControls();
             try{
                 // The worker call gets a 60-second and a 45-second TimeSpan; each page request
                 // carries 1600 and the page's own request object, and progress arrives through the
@@ -45,10 +45,10 @@ public sealed partial class MainWindow : Window
                         // still retained by the policy; a page marked for removal keeps no
                         // suggestions.
                         if(entry!=null){scanEntries[entry.Page]=entry;if(page==entry.Page){var current=pagePolicy?.Retains(page)==true;if(current)suggestions=entry.Result;}}
-                        if(entry!=null && entry.Page==page){OrderList();Overlay();}
+                        if(entry!=null && entry.Page==page){UpdateLedger();DrawOverlay();}
                         // Status text and redraw are throttled to once per 200 ms, except the
                         // final page, so the last count always shows.
-                        if(Environment.TickCount64-scanRefresh>=200||done==total){scanRefresh=Environment.TickCount64;searchStatus.Text=$"已搜尋 {done}／{total} 頁；結果逐頁儲存。";Redraw();}
+                        if(Environment.TickCount64-scanRefresh>=200||done==total){scanRefresh=Environment.TickCount64;searchStatus.Text=$"已搜尋 {done}／{total} 頁；結果逐頁儲存。";UpdateControls();}
                     },null,retryFailures,scanToken.Token);
                 // The summary replaces the incremental entries, so entries kept from a resumed run
                 // and pages finished in this run end up in one dictionary keyed by page.
@@ -61,7 +61,7 @@ public sealed partial class MainWindow : Window
                 searchStatus.Text=$"搜尋完成：{summary.Entries.Count(e=>!e.Failed)} 頁成功、{summary.Entries.Count(e=>e.Failed)} 頁待重試。建議尚未加入。";
             } catch(OperationCanceledException){ if(!ended&&scanID==ticket)searchStatus.Text="已停止；已完成頁面已儲存，下次可接續。";}
             catch(Exception error){ if(!ended&&scanID==ticket)searchStatus.Text="搜尋未完成："+ProcessingErrors.Describe(error);}
-            finally{ if(scanWork==scanToken)scanWork=null; scanToken.Dispose(); if(!ended&&scanID==ticket){ scanning=false; OrderList(); Overlay();Redraw(); }}
+            finally{ if(scanWork==scanToken)scanWork=null; scanToken.Dispose(); if(!ended&&scanID==ticket){ scanning=false; UpdateLedger(); DrawOverlay();UpdateControls(); }}
         }
         /// <summary>
         /// Completed tasks are pruned before adding, so the list holds only searches and renders
@@ -71,20 +71,20 @@ public sealed partial class MainWindow : Window
         internal void SearchClicked(object sender, RoutedEventArgs e)=>RunSearch(false);
         internal void RetryClicked(object sender, RoutedEventArgs e)=>RunSearch(true);
         internal void StopSearchClicked(object sender, RoutedEventArgs e)=>scanWork?.Cancel();
-        internal void SearchPageClicked(object sender, RoutedEventArgs e){renders.RemoveAll(t=>t.IsCompleted);renders.Add(SearchPage());}
+        internal void SearchPageClicked(object sender, RoutedEventArgs e){renders.RemoveAll(t=>t.IsCompleted);renders.Add(FindTablesAsync());}
         /// <summary>
         /// Points are stored as fractions of the canvas, clamped to 0–1, so a drag that leaves the
         /// page still gives a region inside it.
         /// </summary>
         internal Point Normalize(Point p)=>new Point(Math.Clamp(p.X/canvas.Width,0,1),Math.Clamp(p.Y/canvas.Height,0,1));
-        internal void OverlayPressed(object sender, PointerRoutedEventArgs e){ if(raster==null || loading || !e.GetCurrentPoint(overlay).Properties.IsLeftButtonPressed)return; start=Normalize(e.GetCurrentPoint(overlay).Position); overlay.CapturePointer(e.Pointer); pending=null; e.Handled=true; Redraw(); }
+        internal void OverlayPressed(object sender, PointerRoutedEventArgs e){ if(raster==null || loading || !e.GetCurrentPoint(overlay).Properties.IsLeftButtonPressed)return; start=Normalize(e.GetCurrentPoint(overlay).Position); overlay.CapturePointer(e.Pointer); pending=null; e.Handled=true; UpdateControls(); }
         internal void Move(Point point){
             if(start is not {} a)return;
             var b=Normalize(point);
             // The region is stored as {x, y, width, height} from the top-left corner, whichever
             // way the user drags; dragging from (0.6,0.5) to (0.2,0.1) gives {0.2,0.1,0.4,0.4}.
             pending=new[]{Math.Min(a.X,b.X),Math.Min(a.Y,b.Y),Math.Abs(a.X-b.X),Math.Abs(a.Y-b.Y)};
-            Overlay(); Redraw();
+            DrawOverlay(); UpdateControls();
         }
         internal void OverlayMoved(object sender, PointerRoutedEventArgs e){if(start!=null)Move(e.GetCurrentPoint(overlay).Position);}
         internal void OverlayReleased(object sender, PointerRoutedEventArgs e){
@@ -93,7 +93,7 @@ public sealed partial class MainWindow : Window
             // A box 0.003 wide or high or smaller, e.g. from a click without a drag, is dropped
             // instead of kept as a region.
             if(pending is{} finished && (finished[2]<=.003 || finished[3]<=.003))pending=null;
-            Overlay(); OrderList(); Redraw(); SaveWorking(); e.Handled=true;
+            DrawOverlay(); UpdateLedger(); UpdateControls(); coz(); e.Handled=true;
         }
         /// <summary>
         /// Lost capture only ends the drag; the partial box stays pending.
@@ -110,30 +110,30 @@ public sealed partial class MainWindow : Window
         }
         internal void GoClicked(object sender, RoutedEventArgs e)=>GoToPage();
         internal void PageInputKeyDown(object sender, KeyRoutedEventArgs e){if(e.Key==VirtualKey.Enter){e.Handled=true;GoToPage();}}
-        internal void ZoomChanged(object sender, RangeBaseValueChangedEventArgs e){LayoutPreview(); SaveWorking();}
-        internal void PreviewSizeChanged(object sender, SizeChangedEventArgs e)=>LayoutPreview();
+        internal void ZoomChanged(object sender, RangeBaseValueChangedEventArgs e){FitCanvas(); coz();}
+        internal void PreviewSizeChanged(object sender, SizeChangedEventArgs e)=>FitCanvas();
         internal void ResetZoomClicked(object sender, RoutedEventArgs e)=>zoom.Value=100;
-        internal void WholePageClicked(object sender, RoutedEventArgs e){pending=new double[]{0,0,1,1};Overlay();OrderList();Redraw();SaveWorking();}
-        internal void ClearClicked(object sender, RoutedEventArgs e){pending=null;Overlay();OrderList();Redraw();SaveWorking();}
+        internal void WholePageClicked(object sender, RoutedEventArgs e){pending=new double[]{0,0,1,1};DrawOverlay();UpdateLedger();UpdateControls();coz();}
+        internal void ClearClicked(object sender, RoutedEventArgs e){pending=null;DrawOverlay();UpdateLedger();UpdateControls();coz();}
         internal void AddClicked(object sender, RoutedEventArgs e){
             try{
-                if(!ReadPolicy().Retains(page))throw new IOException("此頁已標記移除，請先回主畫面取消移除。");
+                if(!CurrentPolicy().Retains(page))throw new IOException("此頁已標記移除，請先回主畫面取消移除。");
                 // This uses the same 0.003 minimum as release, so Add also rejects a region set by
                 // other means that is too thin.
                 if(pending==null || pending[2]<=.003 || pending[3]<=.003)throw new InvalidDataException("請拖曳框出完整表格範圍。");
                 picks=PdfTablePick.Adding(pending,page,picks);
-                pending=null; message.Text=""; OrderList(); Overlay(); SaveWorking();
+                pending=null; message.Text=""; UpdateLedger(); DrawOverlay(); coz();
             } catch(Exception error){message.Text=ProcessingErrors.Describe(error);}
-            Redraw();
+            UpdateControls();
         }
         internal void SaveClicked(object sender, RoutedEventArgs e){
             try{
-                var policy=ReadPolicy();
+                var policy=CurrentPolicy();
                 var kept=policy.Retaining(picks);
                 // Save does nothing while a page is loading, a search is running, or a drawn box
                 // on a retained page has not been added; it also needs at least one retained pick
                 // and a working save that succeeds.
-                if(loading || finding || scanning || pending!=null && policy.Retains(page) || kept.Length==0 || !SaveWorking())return;
+                if(loading || finding || scanning || pending!=null && policy.Retains(page) || kept.Length==0 || !coz())return;
                 done.TrySetResult(kept);
                 panel.Close();
             } catch(Exception error){message.Text=ProcessingErrors.Describe(error);}
@@ -142,7 +142,7 @@ public sealed partial class MainWindow : Window
         /// <summary>
         /// Closing is blocked when saving working state fails, unless the user chose to discard.
         /// </summary>
-        internal void WindowClosing(AppWindow sender, AppWindowClosingEventArgs e){if(!discardUnsaved && !SaveWorking())e.Cancel=true;}
+        internal void WindowClosing(AppWindow sender, AppWindowClosingEventArgs e){if(!discardUnsaved && !coz())e.Cancel=true;}
         /// <summary>
         /// The generation bump and new scanID invalidate every callback still running, and done
         /// completes with null so a caller awaiting the result sees no selection.
@@ -168,13 +168,13 @@ public sealed partial class MainWindow : Window
     sealed class SuggestionActions
     {
         public PdfTableCandidatePage suggested;
-        public OpenPdfTablesWindow owner;
+        public TablePicker owner;
         internal void AddClicked(object sender, RoutedEventArgs e){
             try{
-                if(!owner.ReadPolicy().Retains(suggested.Page))throw new IOException("此頁已標記移除。");
+                if(!owner.CurrentPolicy().Retains(suggested.Page))throw new IOException("此頁已標記移除。");
                 owner.picks=suggested.Adding(owner.picks);
                 owner.message.Text="";
-                owner.OrderList(); owner.Overlay(); owner.Redraw(); owner.SaveWorking();
+                owner.UpdateLedger(); owner.DrawOverlay(); owner.UpdateControls(); owner.coz();
             } catch(Exception error){owner.message.Text=ProcessingErrors.Describe(error);}
         }
     }
@@ -193,7 +193,7 @@ public sealed partial class MainWindow : Window
         internal void PreviewClicked(object sender, RoutedEventArgs e){
             var owner=outer.owner;
             owner.pending=candidate.Region;
-            owner.Overlay(); owner.OrderList(); owner.Redraw(); owner.SaveWorking();
+            owner.DrawOverlay(); owner.UpdateLedger(); owner.UpdateControls(); owner.coz();
         }
     }
 
@@ -212,11 +212,11 @@ public sealed partial class MainWindow : Window
             // Removal is by position, and each PickActions keeps its own index, so the list is
             // rebuilt right after to renumber them.
             owner.picks=owner.picks.Where((_,n)=>n!=index).ToArray();
-            owner.OrderList(); owner.Overlay(); owner.Redraw(); owner.SaveWorking();
+            owner.UpdateLedger(); owner.DrawOverlay(); owner.UpdateControls(); owner.coz();
         }
     }
 
-    sealed partial class CombineDialog
+    sealed partial class PdfToolsDialog
     {
         public MainWindow owner;
         public ComboBox modeChoice;

@@ -29,7 +29,7 @@ public sealed partial class MainWindow : Window
             if (scanning != null)
             {
                 args.Cancel = true;
-                StopScanning();
+                StopScan();
                 return;
             }
             if (capturing) args.Cancel = true;

@@ -12,7 +12,7 @@ public sealed partial class MainWindow
     async Task TableSessionHistoryAsync(CancellationToken token)
     {
         TableSessionHistory history = await tableWorker.Request<TableSessionHistory>(
-            new("table-session-list", "") { Limit = 1600 }, token);
+            new("table-session-list", "") { MaxEdge = 1600 }, token);
         token.ThrowIfCancellationRequested();
         var panel = new Microsoft.UI.Xaml.Window { Title = "表格工作歷程 · JalriZa" };
         historyWindow = panel;
@@ -33,7 +33,7 @@ public sealed partial class MainWindow
         // re-enabled only on failure, since success closes the window.
         resume.Click+=async(_,_)=>{ if(rows.SelectedItem is not ListViewItem {Tag:string id} item || working)return;
             working=true;rows.IsEnabled=resume.IsEnabled=cancel.IsEnabled=false;item.Content=Copy("正在以技術鎖驗證原文件與加工結果…",12);
-            try{var opened=await tableWorker.Request<TableSession>(new("table-session-open","") { SessionId=id },lifetime.Token);
+            try{var opened=await tableWorker.Request<TableSession>(new("table-session-open","") { TableSessionId=id },lifetime.Token);
                 // The linked token also covers the history window's lifetime; a cancel after the
                 // reply arrives is treated as failure so the draft is not replaced.
                 if(lifetime.Token.IsCancellationRequested)throw new TaskCanceledException();draft.Dispose();draft=new(opened);panel.Close();}
@@ -86,7 +86,7 @@ public sealed partial class MainWindow
             working=true;rows.IsEnabled=restore.IsEnabled=cancel.IsEnabled=false;
             ((ListViewItem)rows.SelectedItem).Content=Copy("正在取回選取的表格結果…",12);
             try
-            {WorkerClient local=new();
+            {WorkerClient local=AppWorker.Client;
                 TableSession result=await local.Request<TableSession>(new("table-session-restore","")
                     {TableSessionId=draft.Value.Id,TableRevision=draft.Value.Revision,TableExtractionId=id},lifetime.Token);
                 if(lifetime.Token.IsCancellationRequested)throw new TaskCanceledException();
@@ -120,7 +120,7 @@ public sealed partial class MainWindow
             TableSession state=draft.Value;
             statusText.Text="正在套用已保存的遮蔽…";
             ReviewedTablePreview preview=await tableWorker.Request<ReviewedTablePreview>(new("table-session-preview-"+MaskMode(),"")
-                {SessionId=state.Id,ExpectedRevision=state.Revision},token,null,TimeSpan.FromMinutes(10));
+                {TableSessionId=state.Id,TableRevision=state.Revision},token,null,TimeSpan.FromMinutes(10));
             token.ThrowIfCancellationRequested();
             // Drop the result if the window closed, a newer refresh began, or the draft moved to
             // another session or revision while the worker ran; otherwise a stale preview would

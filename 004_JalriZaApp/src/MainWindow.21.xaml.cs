@@ -6,7 +6,7 @@ namespace JalriZa.App;
 
 public sealed partial class MainWindow : Window
 {
-    private sealed partial class CaseView
+    private sealed partial class CaseProjectsDialog
     {
         async Task ImportFiles()
         {

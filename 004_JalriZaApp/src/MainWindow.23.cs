@@ -405,7 +405,7 @@ public sealed partial class MainWindow : Window
             catch (Exception e) { message.Text = UiOperation.ErrorMessage(e); return; }
             // The current draft's content hash is used, and it is null when nothing has been
             // loaded yet.
-            await dlf("讀取最新的已保存全文建議…", token => dlc(snapshot?.Draft.Document.SourceContentHash, selectedMode, target, configured, token),
+            await dlf("讀取最新的已保存全文建議…", token => dlc(snapshot?.Draft.Fingerprint, selectedMode, target, configured, token),
                 value => dlj(value));
         }
 

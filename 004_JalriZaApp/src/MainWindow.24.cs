@@ -11,7 +11,7 @@ using JalriZa.Core;
 namespace JalriZa.App;
 
 public sealed partial class MainWindow : Window {
-    private sealed partial class kk
+    private sealed partial class SearchSession
     {
         public async void Search(object? a, RoutedEventArgs b)
         {
@@ -27,7 +27,7 @@ public sealed partial class MainWindow : Window {
             message.Text = "搜尋中…";
             try
             {
-                var reply = await dnm.worker.Request<DocumentSearchReply>(
+                var reply = await window.worker.Request<DocumentSearchReply>(
                     new WorkerRequest("search-document", document.Source, Job: document, MaxEdge: 1600, Query: query.Text),
                     token);
                 // The worker may return after the dialog closed; this turns that late reply into

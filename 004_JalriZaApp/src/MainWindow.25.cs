@@ -17,7 +17,7 @@ public sealed partial class MainWindow : Window
                 null, null, null, null, null, null, null, null, null, true,
                 null, null, null, null, null, null, null, null, null, null, null, null, false),
                 default, null, null, null);
-            dou();
+            ApplyFilter();
         }
 
         internal async Task dow(bool enabled)
@@ -39,17 +39,17 @@ public sealed partial class MainWindow : Window
         /// <summary>
         /// The action is created once and cached, so every click passes dot the same delegate.
         /// </summary>
-        internal async void dox(object sender, RoutedEventArgs e) => await dot(doo ??= () => dow(true));
+        internal async void dox(object sender, RoutedEventArgs e) => await Undoable(doo ??= () => dow(true));
 
-        internal async void doz(object sender, RoutedEventArgs e) => await dot(dop ??= () => dow(false));
+        internal async void doz(object sender, RoutedEventArgs e) => await Undoable(dop ??= () => dow(false));
 
-        internal void dpb(object sender, RoutedEventArgs e) => dou();
+        internal void dpb(object sender, RoutedEventArgs e) => ApplyFilter();
 
-        internal void dpc(object sender, RoutedEventArgs e) => dou();
+        internal void dpc(object sender, RoutedEventArgs e) => ApplyFilter();
 
-        internal void dpd(object sender, TextChangedEventArgs e) => dou();
+        internal void dpd(object sender, TextChangedEventArgs e) => ApplyFilter();
 
-        internal void dpe(object sender, SelectionChangedEventArgs e) => dou();
+        internal void dpe(object sender, SelectionChangedEventArgs e) => ApplyFilter();
 
         internal void dpf(object sender, SelectionChangedEventArgs e)
         {
@@ -61,7 +61,7 @@ public sealed partial class MainWindow : Window
         internal void dpg()
         {
             details.Children.Clear();
-            dos();
+            ShowCount();
             if (visible.Length == 0) { details.Children.Add(Copy("沒有符合的項目", 12)); return; }
             // Use the single selected row; with the attention filter on and exactly one visible
             // row, show that row without a selection.
@@ -86,7 +86,7 @@ public sealed partial class MainWindow : Window
                 // A role not found in Choices gives -1, so the box falls back to the first entry
                 // instead of showing nothing selected.
                 role.SelectedIndex = Math.Max(0, Array.IndexOf(IdentityRole.Choices, row.Role));
-                role.SelectionChanged += async (_, _) => await dot(async () =>
+                role.SelectionChanged += async (_, _) => await Undoable(async () =>
                 {
                     // The handler can run with no selected entry, which would index Choices with
                     // -1.
@@ -108,7 +108,7 @@ public sealed partial class MainWindow : Window
             }
             var places = new ComboBox { Header = "出現位置", ItemsSource = row.Locations.Select(l => l.Label).ToArray(), SelectedIndex = 0, HorizontalAlignment = HorizontalAlignment.Stretch };
             details.Children.Add(places);
-            details.Children.Add(Button("在文件查看", () => dot(async () =>
+            details.Children.Add(Button("在文件查看", () => Undoable(async () =>
             {
                 // Do nothing if no place is selected or the dialog's document is no longer the one
                 // open in the window.
@@ -143,7 +143,7 @@ public sealed partial class MainWindow : Window
                     editor.StartBringIntoView();
                 });
             })));
-            dos();
+            ShowCount();
         }
 
         internal bool dph(ReviewGroup g) => g.Key == assignmentKey;

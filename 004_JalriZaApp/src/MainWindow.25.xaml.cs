@@ -32,8 +32,8 @@ public sealed partial class MainWindow : Window
     async void OnExportWorkspace(object sender, RoutedEventArgs e) => await Guard(Analyze);
     async void OnChooseAnalysis(object sender, RoutedEventArgs e) => await Guard(ChooseAnalysis);
 
-    async void OnExportTranscript(object sender, RoutedEventArgs e) => await Guard(() => ExportTranscript(TranscriptFormat.Csv));
-    async void OnExportAllTranscriptWords(object sender, RoutedEventArgs e) => await Guard(() => ExportTranscript(TranscriptFormat.Json));
+    async void OnExportTranscript(object sender, RoutedEventArgs e) => await Guard(() => ExportTranscript(TranscriptFormat.Excel));
+    async void OnExportAllTranscriptWords(object sender, RoutedEventArgs e) => await Guard(() => ExportTranscript(TranscriptFormat.Word));
     async void OnExportOfficeCopy(object sender, RoutedEventArgs e) => await Guard(OpenOfficeSetupOrCopy);
     /// <summary>
     /// Without a configured office engine, the setup dialog is shown instead of exporting.

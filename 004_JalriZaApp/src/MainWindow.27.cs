@@ -229,7 +229,7 @@ public sealed partial class MainWindow : Window
                     PdfProtectionUse.FillForms, "full name date", "true", true, true);
                 if (!Ready(audit, "表單填寫", out string reason)) { args.Cancel = true; MutationQueue.Ready("表單填寫", reason); return; }
             }
-            string suggested = OriginalName(job?.Source ?? source!, Settings.Default.PdfOutputFolder, ".rl-radio.pdf");
+            string suggested = OriginalName(job?.Source ?? source!, store.LoadSettings().OutputDirectory, ".rl-radio.pdf");
             // This is set before the first await so that the dialog stays open while the save file
             // picker runs. Closing is left to the user.
             args.Cancel = true;

@@ -131,7 +131,7 @@ namespace JalriZa.App
 		async Task EditOutline()
 		{
 			if (busy || job is null) return;
-			var editor = new OutlineEditor { owner = this, document = job };
+			var editor = new OutlineDialog { owner = this, document = job };
 			// Only a .pdf source opens the editor, compared case-insensitively. Any other
 			// extension throws to the caller instead of showing the dialog.
 			if (!Path.GetExtension(editor.document.Source).Equals(".pdf", StringComparison.OrdinalIgnoreCase))
@@ -216,12 +216,12 @@ namespace JalriZa.App
 					CloseButtonText = "取消"
 				};
 				editor.controls = new List<Control> { editor.choice, editor.list, editor.candidateList, editor.title, editor.page };
-				editor.AddButton(actions, "新增", editor.AddEntry);
+				editor.AddButton(actions, "新增", editor.Add);
 				editor.AddButton(actions, "上移", editor.MoveUp);
 				editor.AddButton(actions, "下移", editor.MoveDown);
-				editor.AddButton(actions, "升一層", editor.Promote);
-				editor.AddButton(actions, "降一層", editor.Demote);
-				editor.AddButton(actions, "刪除含子項", editor.DeleteWithChildren);
+				editor.AddButton(actions, "升一層", editor.Outdent);
+				editor.AddButton(actions, "降一層", editor.Indent);
+				editor.AddButton(actions, "刪除含子項", editor.Delete);
 				editor.editPanel.Children.Add(editor.list);
 				editor.editPanel.Children.Add(actions);
 				editor.editPanel.Children.Add(editor.title);
@@ -238,11 +238,11 @@ namespace JalriZa.App
 				content.Children.Insert(2, editor.previewPanel);
 				editor.previewPanel.Children.Add(editor.previewList);
 				var previewActions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-				previewActions.Children.Add(Button("保留原層級", editor.KeepLevels));
-				previewActions.Children.Add(Button("套用到草稿", editor.ApplyProposal));
+				previewActions.Children.Add(Button("保留原層級", editor.RejectProposal));
+				previewActions.Children.Add(Button("套用到草稿", editor.AcceptProposal));
 				editor.previewPanel.Children.Add(previewActions);
 				editor.AddButton(editor.editPanel, "AI 整理層級…", editor.InferLevels);
-				editor.dialog.Closing += editor.OnClosing;
+				editor.dialog.Closing += editor.Dialog_Closing;
 				editor.AddButton(candidateActions, "尋找候選起點", editor.FindCandidates);
 				editor.AddButton(candidateActions, "全選", editor.SelectAllCandidates);
 				editor.AddButton(candidateActions, "清除選取", editor.ClearCandidates);
@@ -267,37 +267,6 @@ namespace JalriZa.App
 				// token for as long as the dialog is shown.
 				editor.cancellation.Dispose();
 			}
-		}
-
-		sealed partial class OutlineEditor
-		{
-			public MainWindow owner = null!;
-			public Job document = null!;
-			public DocumentOutlineStore outlineStore = null!;
-			public DocumentOutline draft = null!;
-			public OutlineItem[] items = Array.Empty<OutlineItem>();
-			public OutlineCandidate[] candidates = Array.Empty<OutlineCandidate>();
-			public bool updating;
-			public bool working;
-			public bool closed;
-			public CancellationTokenSource cancellation = null!;
-			public CancellationToken token;
-			public ComboBox choice = null!;
-			public ListView list = null!;
-			public ListView candidateList = null!;
-			public TextBox title = null!;
-			public TextBox page = null!;
-			public TextBlock level = null!;
-			public TextBlock note = null!;
-			public TextBlock error = null!;
-			public StackPanel editPanel = null!;
-			public StackPanel candidatePanel = null!;
-			public StackPanel footer = null!;
-			public StackPanel previewPanel = null!;
-			public ListView previewList = null!;
-			public Button cancelInference = null!;
-			public ContentDialog dialog = null!;
-			public List<Control> controls = null!;
 		}
 	}
 }

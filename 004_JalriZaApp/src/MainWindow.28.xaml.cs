@@ -61,7 +61,7 @@ public sealed partial class MainWindow : Window
             // The write lease is held for the rest of the method, so binding and assignment go
             // through one store. RequireCurrent rejects the document if the store holds a newer
             // copy.
-            using var writeLease=store.BeginWork(document.Fingerprint);writeLease.Store.RequireCurrent(document);var identity=new Projects(writeLease.Store).BindChoice(selectedProject.Id,mask.Kind,mask.Text,target?.Id,occurrences,Projects.BundleSignature(selectedProject),document.Fingerprint);var editing=new Workflow(writeLease.Store,worker);
+            using var writeLease=store.BeginWork(document.Fingerprint);writeLease.Store.RequireCurrent(document);var identity=new Projects(writeLease.Store).BindChoice(selectedProject.Id,mask.Kind,mask.Text,target?.Id,occurrences,JalriZa.Core.Projects.BundleSignature(selectedProject),document.Fingerprint);var editing=new Workflow(writeLease.Store,worker);
             if(groupKey==null)Review.AssignOccurrence(editing,document,returnPage,mask.Id,identity);else Review.AssignGroup(editing,document,groupKey,identity);
         }
     }
@@ -72,8 +72,8 @@ public sealed partial class MainWindow : Window
         var dialog=new ContentDialog{XamlRoot=root.XamlRoot,Title="批次決定",Content=action,PrimaryButtonText="套用",CloseButtonText="取消"};
         if(await dialog.ShowAsync()!=ContentDialogResult.Primary)return;
         // The match is exact and ordinal, so case or spacing differences are not touched. Index 1
-        // means keep as public, so those pages become excluded.
-        workflow.EditPages(job,job.Pages.Where(p=>string.Equals(p.OriginalText,value,StringComparison.Ordinal)).Select(p=>p.Number),p=>p with{Excluded=action.SelectedIndex==1});await Show(current);
+        // means keep as public, so those masks are turned off.
+        workflow.EditPages(job,job.Pages.Where(p=>p.Masks.Any(m=>string.Equals(m.Text,value,StringComparison.Ordinal))).Select(p=>p.Number),p=>p with{Masks=p.Masks.Select(m=>string.Equals(m.Text,value,StringComparison.Ordinal)?m with{Enabled=action.SelectedIndex!=1}:m).ToList()});await Show(current);
     }
     private async Task<string?> PickAsync(params string[] types)
     {

@@ -129,7 +129,7 @@ public sealed partial class MainWindow : Window
                 // Header and footer share one size, and all three parts share one font. A number
                 // that fails to parse lands in the catch, which disables saving and shows the
                 // parse message. The last valid markings stay assigned.
-                markings = new(header.Text, footer.Text, watermark.Text,
+                markings = PdfPageMarkings.From(header.Text, footer.Text, watermark.Text,
                     PageMarkingStyle.Horizontal(GetAlign(headerAlign), decimal.Parse(size.Text), PageMarkingFonts.Families[font.SelectedIndex]),
                     PageMarkingStyle.Horizontal(GetAlign(footerAlign), decimal.Parse(size.Text), PageMarkingFonts.Families[font.SelectedIndex]),
                     PageMarkingStyle.Watermark(GetPlacement(placement), decimal.Parse(markSize.Text), decimal.Parse(opacity.Text), PageMarkingFonts.Families[font.SelectedIndex]));

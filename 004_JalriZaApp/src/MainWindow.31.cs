@@ -213,11 +213,11 @@ public sealed partial class MainWindow : Window
             session.submit = Button("搜尋", () => Task.CompletedTask);
             // The button's own callback does nothing; the search runs in the session's click
             // handler.
-            session.submit.Click += session.OnSubmitClick;
+            session.submit.Click += session.Search;
             panel.Children.Add(session.submit);
             panel.Children.Add(session.list);
-            session.list.SelectionChanged += session.OnSelectionChanged;
-            session.dialog.Closed += session.OnDialogClosed;
+            session.list.SelectionChanged += session.SelectionChanged;
+            session.dialog.Closed += session.Closed;
             // The job may change while the dialog is open; a hit from the old document is dropped
             // instead of jumping to a page of a different job.
             if (await session.dialog.ShowAsync() != ContentDialogResult.Primary || !ReferenceEquals(session.document, job))

@@ -242,7 +242,7 @@ public sealed partial class MainWindow : Window
         // running thumbnail batch and clears the cache before reloading. The checkbox stays
         // disabled until the reload finishes, so it cannot start a second reload at the same time.
         suggestionsOnly.Click += async (_, _) => { suggestionsOnly.IsEnabled = false; selected.Clear(); batch?.Cancel(); thumbs.Clear(); await Page(first - PrefetchPages / 2, true); await Next(); suggestionsOnly.IsEnabled = true; };
-        large.DoubleTapped += (_, _) => Open(document.ReviewOrder[current]);
+        large.DoubleTapped += (_, _) => Open(current);
         var action = new ComboBox { Header = "一次套用到所有勾選頁面（可跨日復原）" };
         action.Items.Add("標記移除");
         action.Items.Add("取消移除");

@@ -49,17 +49,17 @@ public sealed partial class MainWindow : Window
         {
             // Changing page discards the drawn art, the placed box and any pending output, so art
             // never carries over to another page.
-            label.Text = $"第 {page+1} / {state.Pages?.Count ?? 1} 頁"; view.RenderPdf(source!); pageReady = false; png=null; box=null; picture=null; imagePath=null; output=null; strokes=new();
+            label.Text = $"第 {page+1} / {state.Pages} 頁"; view.RenderPdf(source!); pageReady = false; png=null; box=null; picture=null; imagePath=null; output=null; strokes=new();
             // A document with no page list falls back to a single Letter-size page (612x792
             // points), so the clamp always has at least one page.
-            var pages = state.Pages is {Count:>0} ? state.Pages : new[]{new SignaturePage(612,792,2167,2756,true)};page = Math.Clamp(page,0,pages.Count-1);
+            var pages = state.Sizes is {Count:>0} ? state.Sizes : new[]{new SignaturePage(612,792,2167,2756,true)};page = Math.Clamp(page,0,pages.Count-1);
             // pageReady is only set once the page index is clamped, so handlers that fire during
             // rendering can check it and skip work.
             pageReady=true;            Redraw();
             var obligation = state.Obligations.FirstOrDefault(o=>o.Page==page);
             // Obligation boxes are page fractions with a bottom-up Y axis; e.g. Top 0.1 on a
             // 792-high page gives Bottom = 0.9*792 = 712.8 in the flipped coordinates used here.
-            if(obligation!=null) { box=new Box{Left=obligation.Box.Left*pages[page].Width,Right=obligation.Box.Right*pages[page].Width,Bottom=(1-obligation.Box.Top)*pages[page].Height,Top=(1-obligation.Box.Bottom)*pages[page].Height}; view.Protected=obligation.State is SignatureObligationState.Signed or SignatureObligationState.Invalid; placedPage = view.Protected?page:-1; } else { view.Protected=false; view.EndField(); }
+            if(obligation!=null) { box=new Box(obligation.Box.X*pages[page].Width,(1-obligation.Box.Y-obligation.Box.Height)*pages[page].Height,obligation.Box.Width*pages[page].Width,obligation.Box.Height*pages[page].Height); view.Protected=obligation.State is SignatureObligationState.Signed or SignatureObligationState.Invalid; placedPage = view.Protected?page:-1; } else { view.Protected=false; view.EndField(); }
         }
         // The art, its box and the page state decide what the page shows and whether the signed
         // copy can be saved; the box must sit on the page being shown.
@@ -79,7 +79,7 @@ public sealed partial class MainWindow : Window
             box = placed; placedPage = page; Redraw();
         }
         void ShowPreviousPage() { if (page > 0) { page--; Show(); } }
-        void ShowNextPage() { if (page + 1 < (state.Pages?.Count ?? 1)) { page++; Show(); } }
+        void ShowNextPage() { if (page + 1 < state.Pages) { page++; Show(); } }
         void ChangeMode()
         {
             name.Visibility = modes.SelectedIndex == 0 ? Visibility.Visible : Visibility.Collapsed;

@@ -210,9 +210,9 @@ public sealed partial class MainWindow : Window
                     list.AccessKey = hits.Count.ToString(CultureInfo.InvariantCulture);
                     // A project missing from the store may be an interrupted import; when that
                     // import is not complete, the message warns that results may be partial.
-                    PdfTeam? team = store.Exists(projectId) ? null : new ProjectImports(store).LoadInterrupted().FirstOrDefault(item => item.Id == projectId);
+                    PdfTeam? team = new Projects(store).Snapshot().Any(item => item.Id == projectId) ? null : new ProjectImports(store).LoadInterrupted().FirstOrDefault(item => item.Id == projectId);
                     bool hasQuery = new Grapheme(query.Text).Trim().Length > 0;
-                    message.Text = Separated(" ", CaseSearch.Warning(hasQuery ? mode.SelectedIndex == 0 ? CaseSearchMode.WholeWord : CaseSemanticSearch.DocumentMode : CaseSearchMode.Document), "共 " + displayed.Count.ToString(CultureInfo.InvariantCulture) + " 筆相符" + (team != null && team.State != ImportState.Complete ? "；初始匯入未完成，這份文件結果可能不完整" : "") + (displayed.Count < hits.Count ? "；" + (hits.Count - displayed.Count).ToString(CultureInfo.InvariantCulture) + " 筆因原 PDF 已改名或遷移暫不提供開啟。" : ""));
+                    message.Text = Separated(" ", CaseSearch.Warning(hasQuery ? mode.SelectedIndex == 0 ? CaseSearchMode.WholeWord : CaseSearchMode.Document : CaseSearchMode.Document), "共 " + displayed.Count.ToString(CultureInfo.InvariantCulture) + " 筆相符" + (team != null && team.State != ImportState.Complete ? "；初始匯入未完成，這份文件結果可能不完整" : "") + (displayed.Count < hits.Count ? "；" + (hits.Count - displayed.Count).ToString(CultureInfo.InvariantCulture) + " 筆因原 PDF 已改名或遷移暫不提供開啟。" : ""));
                     coverage.Text = Separated(" ", "第 1 次（字元相符）與第 3 次（語意測試）目前只涵蓋此案件原始 PDF 文字層；OCR（本機 PDF 掃描圖轉文字）與圖片檔不在這兩次結果內。", TextPipeline.Notice(), ocrSettings.NoticeText(), mode.SelectedIndex == 1 ? "語意搜尋是第 3 次，目前仍在測試，只熟悉部分字元且使用本機模型的基本 IME；可能漏找或誤找。" : "", CaseSearch.WholeWordLimitation, CaseSearch.Limitation);
                     // These branches replace the summary built above, so an empty query or zero
                     // hits shows guidance instead of the count; only the success branch keeps the

@@ -71,7 +71,7 @@ public sealed partial class MainWindow : Window
                     preview = "準備預覽…";
                     // The 170 ms delay debounces selection changes. The worker is asked for a
                     // preview only if the selection holds still that long.
-                    try { await Task.Delay(170, replacement.Token); preview = await worker.Request<string>(new("text-unit-redaction-preview", document!.Source, Job: document, unitNumber: row.Unit.Number), token: replacement.Token); }
+                    try { await Task.Delay(170, replacement.Token); preview = await worker.Request<string>(new("text-unit-redaction-preview", document!.Source, Job: document, Page: row.Unit.Number), token: replacement.Token); }
                     catch (OperationCanceledException) { return; }
                 }
                 // Both checks are needed: the revision catches newer selections, and the reference
@@ -100,7 +100,7 @@ public sealed partial class MainWindow : Window
             _ = RefreshCaseSearchResultsAsync(list, count, "", token);
             // The refresh above is not awaited, so ItemsSource may not hold the new rows yet. In
             // that case no row is preselected. Identifier matching ignores case.
-            if (focus is not null && list.ItemsSource is SupplementalRow[] rows) list.SelectedItem = rows.FirstOrDefault(row => row.Unit.Number == focus.UnitNumber && row.Kind == focus.Kind && row.Source == focus.Source && string.Equals(row.Identifier, focus.Identifier, StringComparison.OrdinalIgnoreCase));
+            if (focus is not null && list.ItemsSource is SupplementalRow[] rows) list.SelectedItem = rows.FirstOrDefault(row => row.Unit.Number == focus.Position && row.Kind == focus.Kind && row.Source == focus.Source && string.Equals(row.Identifier, focus.Location, StringComparison.OrdinalIgnoreCase));
             // Closing the dialog cancels every pending search and refresh that uses the
             // dialog-wide token.
             dialog.Closed += (_, _) => cancellation.Cancel();
@@ -125,7 +125,7 @@ public sealed partial class MainWindow : Window
             OfficeWorkingCopyOrigin[] origins;
             // busy is set during the worker call so that other commands stay disabled. The finally
             // block clears it even when the request throws.
-            try { origins = await worker.Request<OfficeWorkingCopyOrigin[]>(new("office-import-origins", copy, limit: 16 * 100)); }
+            try { origins = await worker.Request<OfficeWorkingCopyOrigin[]>(new("office-import-origins", copy, MaxEdge: 16 * 100)); }
             finally { busy = false; Refresh(); }
             var body = new StackPanel { Spacing = 14 };
             body.Children.Add(Copy($"目前 PDF：{SystemIO.Path.GetFileName(copy)}"));

@@ -127,10 +127,6 @@ public sealed partial class MainWindow : Window
             ("試用與註冊", License), ("問題回報", Report), ("關於 JalriZa", About));
         return menu;
     }
-    private async Task<bool> Ask(string title, string message, string yes = "確認") {
-        var dialog = new ContentDialog { Title = title, Content = message, PrimaryButtonText = yes, CloseButtonText = "取消", XamlRoot = Content.XamlRoot };
-        return await dialog.ShowAsync() == ContentDialogResult.Primary;
-    }
     private async Task<string?> Input(string title, string label, string initial = "") {
         var box = new TextBox { Header = label, Text = initial };
         var panel = new StackPanel { Spacing = 8 };
@@ -201,7 +197,7 @@ public sealed partial class MainWindow : Window
     }
     private Task OutputOperation(string op) =>
         job is null ? Task.CompletedTask : RunOperation(new(op, job.Source, 0, null, null, job, 1600), false);
-    private async Task Settings() {
+    private async Task ExportSettings() {
         var settings = store.LoadSettings();
         bool automaticExport = settings.AutomaticExportMode;
         string fastExport = settings.AutomaticGenericRedactionExport
@@ -242,14 +238,14 @@ public sealed partial class MainWindow : Window
         await Analyze();
     }
     private async Task Reversible() {
-        var row = new Button { Content = job?.Mode == Mode.Reversible ? "目前是編碼模式：只更改此文件的輸出方式，已完成的匯出不會被改寫" : "改用編碼模式：檢視區仍遮蔽／縮小；編碼副本可無損還原" };
+        var row = new Button { Content = job?.UsesReversible == true ? "目前是編碼模式：只更改此文件的輸出方式，已完成的匯出不會被改寫" : "改用編碼模式：檢視區仍遮蔽／縮小；編碼副本可無損還原" };
         row.Click += async (_, _) => await Set(Mode.Reversible);
         var row2 = new Button { Content = "改回遮蔽模式：原本刪除的文字點陣化並塗黑" };
         row2.Click += async (_, _) => await Set(Mode.Auto);
         var panel = new StackPanel { Width = Math.Min(620, Content.ActualSize.X - 80), Spacing = 8 }; panel.Children.Add(row); panel.Children.Add(row2);
         // Changing mode rebuilds the document's workflow state before the view reloads, then
         // closes the dialog.
-        async Task Set(Mode mode) { if (job is null) return; job.Mode = mode; await workflow.Create(job.Source, mode); LoadView(current); Refresh(); _ = DialogSafety.CloseCurrent(); }
+        async Task Set(Mode mode) { if (job is null) return; job.ReversibleOutput = mode == Mode.Reversible; store.Save(job); LoadView(current); Refresh(); _ = DialogSafety.CloseCurrent(); }
         _ = await DialogSafety.ShowAsync(Content.XamlRoot, DefaultSize, "輸出方式", "逐一設定每份文件", panel, () => Task.FromResult(true), previewFirst: false, step: 150);
     }
     private Task ProjectManager() {
@@ -284,7 +280,7 @@ public sealed partial class MainWindow : Window
         string directory = Path.Combine(store.LoadSettings().OutputDirectory ?? Path.GetDirectoryName(job.Source)!, "JalriZa-AI-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + "-" + Guid.NewGuid().ToString("N")[..6]);
         return RunOperation(new("bundle-folder", job.ProjectId, 0, null, directory));
     }
-    private async Task Restore() {
+    private async Task RestoreCurrent() {
         if (job is not null) await ConfirmAndRestore(NewPath(job.Source, "_還原", ".pdf"));
     }
     private async Task Split() {

@@ -73,12 +73,11 @@ public sealed partial class MainWindow : Window
                 var pending = entry.Id == pendingDelete;
                 var secret = OtherWindowPrivacy.SensitiveCount(WorkspaceAiSafety.InspectText(entry.Preset.Content)) > 0;
                 var prefix = pending ? "【確認刪除】 " : secret ? "【含個資】 " : "";
-                var placement = entry.Preset.Kind == PdfStampPresetKind.Drawing && entry.Preset.Geometry?.HasFreeform == true ? "自由繪圖" : entry.Preset.PlacementMode == PdfPlacementMode.Center ? "中央位置" : "角落位置";
-                // Opacity and rotation are stored in steps and shown scaled. A stored 12 shows as
-                // 60%, and a stored 10 shows as 90°.
-                var opacity = entry.Preset.OpacityPercent * 5; var rotation = entry.Preset.RotationDegrees * 9;
-                var line = entry.Preset.Kind == PdfStampPresetKind.Image ? " · 線條 " + entry.Preset.WidthPercent + "%" : "";
-                return new { Id = entry.Id, Text = prefix + entry.Name + "\n" + placement + " · 不透明度 " + opacity + "% · 旋轉 " + rotation + "°" + line + " · " + entry.Preset.Content };
+                var placement = $"{entry.Preset.Size[0]:0.##} × {entry.Preset.Size[1]:0.##} 點";
+                // Opacity is stored as a fraction and shown in percent, so a stored 0.6 shows as 60%.
+                var opacity = Math.Round(entry.Preset.Opacity * 100);
+                var line = " · 線條 " + entry.Preset.Width.ToString("0.##");
+                return new { Id = entry.Id, Text = prefix + entry.Name + "\n" + placement + " · 不透明度 " + opacity + "%" + line + " · " + entry.Preset.Content };
             }).ToList();
             list.ItemsSource = rows;
             if (selected is not null) list.SelectedItem = rows.FirstOrDefault(row => row.Id == selected);
@@ -133,23 +132,22 @@ public sealed partial class MainWindow : Window
             // Adding needs a loaded library. Without one, the save would be based on an empty
             // library.
             if (busy || !ready) return;
-            try { var preset = capture(name.Text, library.Entries.Any(entry => !Equals(entry.Preset, library.Entries.FirstOrDefault(candidate => candidate.Name == name.Text)?.Preset)) ? "同樣樣式的新名稱收藏" : ""); Save(library.Add(PdfStampPreset.New(preset.Kind, preset.Content, preset.PlacementMode, preset.OpacityPercent, preset.RotationDegrees, preset.WidthPercent, preset.Geometry), DateTimeOffset.Now), "已新增收藏。請先確認下方允許保存文字預覽是否正確和無個資。"); }
+            try { var preset = capture(name.Text, null!); Save(library.Changing([preset], []), "已新增收藏。請先確認下方允許保存文字預覽是否正確和無個資。"); }
             catch (Exception error) { message.Text = LocalErrors.Explain(error); message.IsTextSelectionEnabled = false; message.IsTextSelectionEnabled = true; }
         };
         replace.Click += (_, _) => {
             if (busy || list.SelectedItem is not PdfStampLibraryEntry item) return;
-            // A drawing preset carries its description as the capture label, and other kinds carry
-            // their text content.
-            try { var preset = capture(item.Name, item.Preset.Kind == PdfStampPresetKind.Drawing ? item.Preset.Description! : item.Preset.Content); Save(library.Replace(item.Id, preset), "已以目前設定取代「" + item.Name + "」。保存範圍請重新檢查。"); }
+            // The capture gets the selected preset's id, so the change overwrites that entry.
+            try { var preset = capture(item.Name, item.Id); Save(library.Changing([preset], []), "已以目前設定取代「" + item.Name + "」。保存範圍請重新檢查。"); }
             catch (Exception error) { message.Text = LocalErrors.Explain(error); }
         };
-        rename.Click += (_, _) => { if (busy || list.SelectedItem is not PdfStampLibraryEntry item) return; try { Save(library.Rename(item.Id, name.Text), "已改名為「" + name.Text.Trim() + "」。"); } catch (Exception error) { message.Text = LocalErrors.Explain(error); } };
+        rename.Click += (_, _) => { if (busy || list.SelectedItem is not PdfStampLibraryEntry item) return; try { Save(library.Changing([item.Preset with { Name = name.Text.Trim() }], []), "已改名為「" + name.Text.Trim() + "」。"); } catch (Exception error) { message.Text = LocalErrors.Explain(error); } };
         remove.Click += (_, _) => {
             if (busy || list.SelectedItem is not PdfStampLibraryEntry item) return;
             // Deleting takes two presses. The first press only marks the entry and shows the
             // warning. The second press on the same entry saves the removal.
             if (pendingDelete != item.Id) { pendingDelete = item.Id; message.Text = "正在詢問第二次確認：「" + item.Name + "」。再次按刪除收藏才會保存；按其他按鈕會取消。"; State(); return; }
-            pendingDelete = null; Save(library.Remove(item.Id), "已移除收藏；正式文件狀態不受影響。");
+            pendingDelete = null; Save(library.Changing([], [item.Id]), "已移除收藏；正式文件狀態不受影響。");
         };
         use.Click += (_, _) => {
             var selected = (list.SelectedItem as PdfStampLibraryEntry)?.Preset;

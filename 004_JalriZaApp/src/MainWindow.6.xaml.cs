@@ -219,7 +219,7 @@ public sealed partial class MainWindow : Window
             string? hash = before ? state.Result.BeforeFingerprint : state.Result.AfterFingerprint;
             int count = before ? state.Result.BeforePages : state.Result.AfterPages;
             // A missing fingerprint becomes an empty string so the cache key can still be formed.
-            await ShowPage(source, page, hash ?? "", count, state.Regions(before), state.Result.ChangedPages,
+            await ShowPage(source, page, hash ?? "", count, state.Regions(before), state.ChangedPages(before),
                 state.Selected?.Id,
                 before ? "此頁沒有圖像差異。" : "此頁沒有圖像差異，或新版已無此頁。",
                 render, lifetime);

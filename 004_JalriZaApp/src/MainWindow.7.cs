@@ -178,8 +178,8 @@ public sealed partial class MainWindow : Window
         // This branch runs only for an expiring license, when the old license had no annual quota
         // and a license.json already exists in LocalStore.
         if (license.ExpiresAt is not null && existingLicense?.AnnualBatchQuota is null &&
-            await SecureResource.ReadAsync(LocalStore.Path("license.json")) is not null)
-            Transfer.ReplaceFile(LocalStore.Path("license.json"), data, isDirectory: false);
+            await SecureResource.ReadAsync(Path.Combine(store.Root, "license.json")) is not null)
+            Transfer.ReplaceFile(Path.Combine(store.Root, "license.json"), data, isDirectory: false);
         else
             await DocumentTools.WriteJsonAsync(Path.Combine(System.AppContext.BaseDirectory, "Commercial", "license.json"), data);
         // A license without an annual batch quota always throws here. An old quota with recorded

@@ -14,7 +14,6 @@ namespace JalriZa.App;
 [SupportedOSPlatform("windows10.0.19041.0")]
 public sealed partial class MainWindow : Window
 {
-    private sealed partial record TextReply(string Location, string Text);
     private record OfficeRevisionOption(CaseSearchHit Hit, string Label)
     {
         /// <summary>
@@ -27,8 +26,10 @@ public sealed partial class MainWindow : Window
     /// The fingerprints default to null, so a reply can be built without them.
     /// </summary>
     private record OfficeLayoutReply(string Path, int Pages, string[] Marks, string? SourceFingerprint = null, string? PreviewFingerprint = null);
-    private record SupplementalRow(TextUnitView Unit)
+    private record SupplementalRow(TextUnitView Unit, string Source = "", string Kind = "Text", string Preview = "")
     {
+        public string Original => Unit.Text;
+        public string Identifier => Unit.Location;
         /// <summary>
         /// Text over 70 characters is cut to its first 70 plus "…", so a 100-character unit shows
         /// 71 characters. Newlines become spaces so each row stays on one line. The location and

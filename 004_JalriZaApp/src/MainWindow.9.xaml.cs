@@ -222,7 +222,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private sealed partial class CaseSearchSession
+    private sealed partial class CaseSearchHandler
     {
         public bool searching;
         public bool closed;

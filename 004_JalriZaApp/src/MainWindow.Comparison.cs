@@ -27,15 +27,13 @@ public sealed partial class MainWindow
         start.Content = "開始比較";
     }
 
-    static string VisualDifferenceLabel(string kind) => kind switch { "changed" => "外觀不同", "inserted" => "新增頁", "deleted" => "刪除頁", "unpaired" => "未配對頁", _ => "相同" };
-
     // The visual result lists one entry per page pair; the selection survives the rebuild.
     void RefreshVisualList()
     {
         if (visual is null) return;
         var selectedIndex = visual.SelectedIndex ?? -1;
-        list.ItemsSource = visual.Entries.Select((difference, index) =>
-            $"{index + 1}. {VisualDifferenceLabel(difference.Kind)}\n原版頁 {(difference.Pair.Before is { } before ? (before + 1).ToString() : "無")} → 新版頁 {(difference.Pair.After is { } after ? (after + 1).ToString() : "無")}").ToArray();
+        list.ItemsSource = visual.Pages.Select((difference, index) =>
+            $"{index + 1}. {ComparisonKindLabel(difference.Kind)}\n原版頁 {(difference.Pair.Before is { } before ? (before + 1).ToString() : "無")} → 新版頁 {(difference.Pair.After is { } after ? (after + 1).ToString() : "無")}").ToArray();
         list.SelectedIndex = selectedIndex;
         RefreshState();
     }

@@ -228,6 +228,8 @@ public sealed partial class MainWindow
 
     void BuildWorkspace()
     {
+        // Design pages draw PDF pages through this window's worker.
+        PdfDesignPage.Renderer = async (path, page, token) => { var raster = await worker.Request<Raster>(new("render", path, page, MaxEdge: 1200), token); return (raster, Bitmap(raster)); };
         BuildKeywordPanel();
         BuildTextWorkspace();
         BuildOfficeRevisionPicker();

@@ -113,7 +113,7 @@ public sealed partial class MainWindow
                 _ => new SignatureInput("image", null, null),
             };
             if (mode == 0) await Task.Delay(250, cancel.Token);
-            var bytes = await worker.Request<byte[]>(new("signature-art", mode == 2 ? imagePath! : pdfSignatureSource!, Edge: 1600, Signature: spec), cancel.Token);
+            var bytes = await worker.Request<byte[]>(new("signature-art", mode == 2 ? imagePath! : pdfSignatureSource!, MaxEdge: 1600, Artwork: spec), cancel.Token);
             var image = await PngImage(bytes);
             cancel.Token.ThrowIfCancellationRequested();
             pdfSignaturePng = bytes; pdfSignaturePicture = image; pdfSignatureNote.Text = "";

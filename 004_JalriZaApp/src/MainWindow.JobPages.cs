@@ -45,18 +45,18 @@ public sealed partial class MainWindow : Window
             TrackDetail(controls.role);
             body.Children.Add(controls.role);
             StackPanel primary=new StackPanel{Orientation=Orientation.Horizontal, Spacing=6}, secondary=new StackPanel{Orientation=Orientation.Horizontal, Spacing=6};
-            TrackDetail(brq(primary, "指定選取人物", controls.byn, false), controls.byo);
-            TrackDetail(brq(primary, "只遮黑，不連結人物", controls.byp, false));
-            TrackDetail(brq(secondary, "新增同名另一人", controls.byq, false), identity.byg);
-            TrackDetail(brq(secondary, "套用局部角色", controls.byr, false));
+            TrackDetail(addButton(primary, "指定選取人物", controls.byn, false), controls.byo);
+            TrackDetail(addButton(primary, "只遮黑，不連結人物", controls.byp, false));
+            TrackDetail(addButton(secondary, "新增同名另一人", controls.byq, false), identity.byg);
+            TrackDetail(addButton(secondary, "套用局部角色", controls.byr, false));
             controls.people.SelectionChanged+=IdentitySelectionChanged;
             body.Children.Add(new ScrollViewer{Content=primary, HorizontalScrollBarVisibility=ScrollBarVisibility.Auto});
             body.Children.Add(new ScrollViewer{Content=secondary, HorizontalScrollBarVisibility=ScrollBarVisibility.Auto});
             host.Children.Add(new Expander{Header=string.Join("／", grouping.group.Values), Content=body, HorizontalAlignment=HorizontalAlignment.Stretch}); }
           host.Children.Add(Copy("新增人物會保留在案件清單；復原只撤回此頁連結，不會刪除案件人物或重用代號。", 12));
-          // Buttons were created disabled; brr re-evaluates their enabled state after all tracked
+          // Buttons were created disabled; refreshControls re-evaluates their enabled state after all tracked
           // controls exist.
-          brr(); }
+          refreshControls(); }
 
         /// <summary>
         /// Controls with an availability check are enabled only while it returns true; others
@@ -65,7 +65,7 @@ public sealed partial class MainWindow : Window
         internal void TrackDetail(Control control, Func<bool>? availability = null)
         { detailControls.Add(control); if (availability!=null) detailAvailability[control]=availability; }
 
-        internal void IdentitySelectionChanged(object sender, SelectionChangedEventArgs e) { brr(); }
+        internal void IdentitySelectionChanged(object sender, SelectionChangedEventArgs e) { refreshControls(); }
 
         internal async Task PreviewPage(int page)
         { cp preview=new cp(); preview.bus=this; preview.page=page;
@@ -75,29 +75,29 @@ public sealed partial class MainWindow : Window
           // Zoom carries over only when re-previewing the same page; a new page starts at 1 and
           // clears the highlighted issue.
           preview.magnification=previewing==page ? zoom.Value : 1; if (previewing!=page) detailHost.HighlightedIssue=null;
-          await brw(preview.bva); }
+          await render(preview.bva); }
 
         internal async Task RefreshSelectedPreview()
         { cw refresh=new cw(); refresh.bvx=this;
           if (closed || working) return;
           refresh.snapshot=state;
-          await brw(refresh.bvy); }
+          await render(refresh.bvy); }
 
         internal async Task ReloadAfterFailure()
-        { string message=error.Text; await bsh();
+        { string message=error.Text; await Refresh();
           if (!closed && error.Text.Length==0) error.Text=message.Replace("正在重新載入已儲存的狀態。", "已載入目前保存的狀態。"); }
 
         internal async Task ApplyArrangement(string action, PdfPageArrangement? plan = null)
         { if (working || closed || state is null) return;
           int? previous=previewing; PageArrangementState prior=state;
-          bool applied=await brx(async delegate(System.Threading.CancellationToken token)
-          { PageArrangementState next=await bqz.worker.Request<PageArrangementState>(new WorkerRequest("arrangement-"+action, document.Source, Arrangement:plan ?? prior.Plan, ArrangementRevision:prior.Revision), token);
+          bool applied=await run(async delegate(System.Threading.CancellationToken token)
+          { PageArrangementState next=await owner.worker.Request<PageArrangementState>(new WorkerRequest("arrangement-"+action, document.Source, Arrangement:plan ?? prior.Plan, ArrangementRevision:prior.Revision), token);
             // Selection is trimmed to pages that still exist in the new plan, so removed or
             // merged-away pages cannot stay selected and feed later edits.
             if (!closed) { state=next; selected.IntersectWith(state.Plan.Pages.Select(p=>p.SourcePage)); } });
           // A closed window must not touch controls; every later step updates UI.
           if (closed) return;
-          brr();
+          refreshControls();
           // On failure the on-screen plan may no longer match what was saved, so the stored state
           // is reloaded rather than kept.
           if (!applied) { await ReloadAfterFailure(); return; }
@@ -138,9 +138,9 @@ public sealed partial class MainWindow : Window
 
         internal async Task SelectVisible()
         { if (state is not null) selected.UnionWith(state.Plan.Pages.Skip(first).Take(10).Select(p=>p.SourcePage));
-          brr(); await RefreshSelectedPreview(); }
+          refreshControls(); await RefreshSelectedPreview(); }
 
-        internal async Task ClearSelection() { selected.Clear(); brr(); await RefreshSelectedPreview(); }
+        internal async Task ClearSelection() { selected.Clear(); refreshControls(); await RefreshSelectedPreview(); }
 
         internal Task UseSelectedAsReference()
         { if (!working && state is not null && (referenceButton?.IsEnabled ?? false))
@@ -182,9 +182,9 @@ public sealed partial class MainWindow : Window
           if (state is null || working || mergeSources.Count==0) return;
           merge.prior=state; merge.incoming=mergeSources.ToArray();
           mergeProgress.Text="正在準備加入文件…";
-          bool merged=await brx(merge.bwu);
+          bool merged=await run(merge.bwu);
           if (!closed)
-          { brr();
+          { refreshControls();
             // selected.Count is reported as the added page count, assuming the merge step selects
             // only the incoming pages.
             if (merged) { mergeSources.Clear(); RefreshMergeList(); await RefreshSelectedPreview(); statusLine.Text=$"已加入 {merge.incoming.Length} 份共 {selected.Count} 頁，可一次復原；未辨識頁面仍需處理，來源後續變更不會自動同步。"; }

@@ -294,4 +294,30 @@ public sealed partial class MainWindow
 
     // A page the user confirmed counts as reviewed by the user; others still await review.
     static string ReviewedLevel(PageState page) => page.Reviewed ? "user-reviewed" : "pending";
+
+    // The supplemental-text dialog lists the document's text units: by default only hidden and
+    // supplemental ones, or every unit when asked; the search text filters both.
+    async Task RefreshCaseSearchResultsAsync(ListView list, TextBlock count, string query, CancellationToken token) =>
+        ShowSupplementalRows(list, count, await SupplementalUnits(query, token, hiddenOnly: true));
+
+    async Task RefreshSupplementalTextAsync(ListView list, TextBox original, TextBox output, TextBlock count, string query, CancellationToken token)
+    {
+        var units = await SupplementalUnits(query, token, hiddenOnly: false);
+        original.Text = output.Text = "";
+        ShowSupplementalRows(list, count, units);
+    }
+
+    async Task<TextUnitView[]> SupplementalUnits(string query, CancellationToken token, bool hiddenOnly)
+    {
+        await LoadTextUnits();
+        token.ThrowIfCancellationRequested();
+        return textUnits.Where(unit => (!hiddenOnly || unit.VisibilityHint is not null)
+            && (query.Length == 0 || unit.Text.Contains(query, StringComparison.OrdinalIgnoreCase) || unit.Location.Contains(query, StringComparison.OrdinalIgnoreCase))).ToArray();
+    }
+
+    void ShowSupplementalRows(ListView list, TextBlock count, TextUnitView[] units)
+    {
+        list.ItemsSource = units.Select(unit => new SupplementalRow(unit, job?.Source ?? "")).ToArray();
+        count.Text = $"共 {units.Length} 筆";
+    }
 }

@@ -5,6 +5,7 @@ using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Xaml.Shapes;
 using JalriZa.Core;
 using Windows.UI;
+using Path = System.IO.Path;
 
 namespace JalriZa.App;
 

@@ -106,17 +106,6 @@ public sealed partial class MainWindow
       Rows();
       return Task.CompletedTask;
     }
-    // A null argument discards the proposal and keeps the items as they are. In both cases the
-    // normal edit controls come back.
-    void ClosePreview(OutlineItem[]? accepted)
-    {
-      if (accepted != null)
-        items = accepted;
-      proposal = null;
-      previewPanel.Visibility = Visibility.Collapsed;
-      choice.Visibility = footer.Visibility = Visibility.Visible;
-      editPanel.Visibility = choice.SelectedIndex == 0 ? Visibility.Visible : Visibility.Collapsed;
-    }
     var editPanel = new StackPanel { Spacing = 8, Children = { list } };
     var candidatePanel = new StackPanel
     {
@@ -163,6 +152,17 @@ public sealed partial class MainWindow
         items = previous.Items.ToArray();
         selected = previous.Root?.Id;
       })));
+    // A null argument discards the proposal and keeps the items as they are. In both cases the
+    // normal edit controls come back.
+    void ClosePreview(OutlineItem[]? accepted)
+    {
+      if (accepted != null)
+        items = accepted;
+      proposal = null;
+      previewPanel.Visibility = Visibility.Collapsed;
+      choice.Visibility = footer.Visibility = Visibility.Visible;
+      editPanel.Visibility = choice.SelectedIndex == 0 ? Visibility.Visible : Visibility.Collapsed;
+    }
     var cancelInference = Horizontal(new Button { Content = "取消整理" }.Run(() =>
     {
       inference?.Cancel();
@@ -494,20 +494,5 @@ public sealed partial class MainWindow
       return false;
     document.Bookmarks = draft;
     return true;
-  }
-
-  sealed class OutlineRow(OutlineItem item)
-  {
-    public OutlineItem Item { get; } = item;
-    /// <summary>
-    /// Each level below 1 adds one " · " marker, and the page is padded to 4 characters.
-    /// </summary>
-    public override string ToString() => $"{" · ".Times(Item.Level - 1)}{Item.Page,4}  {Item.Title}";
-  }
-
-  sealed class CandidateRow(OutlineCandidate candidate)
-  {
-    public OutlineCandidate Candidate { get; } = candidate;
-    public override string ToString() => $"{"  ".Times(Candidate.Item.Level - 1)}{Candidate.Item.Level}.{Candidate.Confidence}% p.{Candidate.Item.Page,4}  {Candidate.Item.Title}";
   }
 }

@@ -164,7 +164,7 @@ public sealed partial class MainWindow
             labelCache.Clear();
             foreach (var candidate in groupCache)
                 if (candidate.Kind == "name")
-                    labelCache[candidate.Key] = Projects.MaskedName(candidate.Canonical,
+                    labelCache[candidate.Key] = JalriZa.Core.Projects.MaskedName(candidate.Canonical,
                         Review.Ordinal(document, candidate.Occurrences[0].Mask));
         }
         var issues = document.Pages.Where(p => !p.Removed)
@@ -175,7 +175,7 @@ public sealed partial class MainWindow
             var list = new ListView { MaxHeight = 150, SelectionMode = ListViewSelectionMode.Single,
                 ItemsSource = issues.Select(x => x.Page == 0
                     ? $"第 1 頁 · 第 0.00% 至 0.00%"
-                    : $"第 {x.Page + 1} 頁 · " + string.Join("、", x.Issue.Pages.Select(x => x + 1))).ToArray() };
+                    : $"第 {x.Page + 1} 頁 · " + x.Issue.Text).ToArray() };
             list.SelectionChanged += (_, _) => {
                 var next = list.SelectedIndex;
                 // A selection outside the array gives a default tuple with a null Issue, which is
@@ -225,7 +225,7 @@ public sealed partial class MainWindow
                 }
             }
             masks.Children.Add(new Expander {
-                Header = $"需人工確認 {issues.Count(x => x.Issue.RequiresManualInspection)} 處",
+                Header = $"需人工確認 {issues.Count(x => x.Issue.Resolution == "pending")} 處",
                 IsExpanded = true, Content = issueList, HorizontalAlignment = HorizontalAlignment.Stretch });
         }
         var groups = groupCache.Where(Matches).ToArray();
@@ -250,7 +250,7 @@ public sealed partial class MainWindow
             void Fill()
             {
                 body.Children.Clear();
-                var grid = new VirtualKeyboardGrid { MaxWidth = 245, ItemWidth = double.NaN, ItemGap = 9, Columns = 2, ActionCount = group.Occurrences.Count, ActionProvider = group.OccurrenceAt, Activate = Jump };
+                var grid = new VirtualKeyboardGrid { MaxWidth = 245, ItemWidth = double.NaN, ItemGap = 9, Columns = 2, ActionCount = group.Occurrences.Count, ActionProvider = i => group.Occurrences[i], Activate = Jump };
                 body.Children.Add(Copy("如群組仍會辨識；只有個別區域需要改變時才折疊並略過。此檢視比主畫面輕量。"));
                 body.Children.Add(grid); body.Children.Add(Copy("辨識標記：紅"));
                 if (group.Occurrences.Count > visible)
@@ -299,7 +299,7 @@ public sealed partial class MainWindow
             if (people.Length > 1) return "同名人物待指定";
             if (people.Length == 1)
             {
-                var prefix = group.Kind == "name" ? Projects.IndexDisplay(project, people[0]) + " · " : "";
+                var prefix = group.Kind == "name" ? JalriZa.Core.Projects.IndexDisplay(project, people[0]) + " · " : "";
                 return prefix + people[0].Token;
             }
         }

@@ -76,9 +76,9 @@ public sealed partial class MainWindow : Window
             {
                 try
                 {
-                    TableSession saved = await tableWorker.Request<TableSession>(new()
+                    TableSession saved = await tableWorker.Request<TableSession>(new("table-session-save", "")
                     {
-                        Operation = "table-session-save", Revision = request.Value.Revision, Session = request.Value
+                        TableRevision = request.Value.Revision, TableSession = request.Value
                     }, timeout: TimeSpan.FromMinutes(2));
                     draft.Accept(request, saved);
                 }
@@ -213,9 +213,9 @@ public sealed partial class MainWindow : Window
             // arguments.
             retrySources = input; retryPlans = plans;
             statusText.Text = "正在讀取表格…";
-            ResumedTableSession value = await tableWorker.Request<ResumedTableSession>(new()
+            ResumedTableSession value = await tableWorker.Request<ResumedTableSession>(new("table-session-open", "")
             {
-                Operation = "table-session-open", Inputs = input, PdfPlans = plans
+                Sources = input, PdfPicks = plans
             }, token, x => root.DispatcherQueue.TryEnqueue(() => { if (!closed) statusText.Text = $"檢查表格：{x.Completed}/{x.Total}"; }), timeout: TimeSpan.FromMinutes(10));
             // The window may have closed while the worker was reading, in which case the result is
             // not applied.

@@ -11,6 +11,7 @@ using Windows.Storage.AccessCache;
 using Windows.Storage.Pickers;
 using Windows.System;
 using WinRT.Interop;
+using FileAttributes = System.IO.FileAttributes;
 
 namespace JalriZa.App;
 
@@ -119,9 +120,9 @@ public sealed partial class MainWindow : Window
             var unreadable = 0;
             while (folders.Count > 0)
             {
-                var (folder, depth) = folders.Dequeue();
+                var (directory, depth) = folders.Dequeue();
                 IEnumerable<FileInfo> files;
-                try { files = folder.EnumerateFiles(); }
+                try { files = directory.EnumerateFiles(); }
                 catch (Exception error) when (RestoreSearchBudget.IsExpectedAccessError(error)) { unreadable++; continue; }
                 foreach (var file in files)
                 {
@@ -176,7 +177,7 @@ public sealed partial class MainWindow : Window
                     // one entry to the list.
                     candidates.Add(nested[0]);
                 }
-                foreach (var child in folder.EnumerateDirectories())
+                foreach (var child in directory.EnumerateDirectories())
                 {
                     // Hidden, system, encrypted and reparse-point folders are never entered, which
                     // also keeps links from looping the walk.

@@ -19,6 +19,9 @@ public sealed partial class MainWindow : Window
         var mode = Picker(dialog, "改稿模式", "校稿", "潤飾", "翻譯");
         var language = Dialogs.Field(dialog, "翻譯目標語言", "繁體中文");
         language.Visibility = Visibility.Collapsed;
+        // The handlers below reach these controls through UpdateActionButtons before they are built.
+        Button confirmButton = null!, removeButton = null!, undoButton = null!, redoButton = null!, exportButton = null!;
+        ListView accepted = null!;
         // Changing mode or target language discards the current batch, because its suggestions
         // were made for different settings.
         mode.SelectionChanged += (_, _) => { language.Visibility = mode.SelectedIndex == 2 ? Visibility.Visible : Visibility.Collapsed; InvalidateBatch(); };
@@ -111,7 +114,7 @@ public sealed partial class MainWindow : Window
         void InvalidateBatch() { if (!running) { batch = null; ResetAction(); ShowBatch(false); } }
         var generateButton = Button("生成改稿", async (_, _) => await GenerateAsync());
         var refreshButton = Button("重新載入", async (_, _) => await LoadAsync());
-        var confirmButton = Button("採用目前項目", async (_, _) => await ActAsync("accept"));
+        confirmButton = Button("採用目前項目", async (_, _) => await ActAsync("accept"));
         var rejectButton = Button("這項不採用", (_, _) => {
             // A single suggestion has nowhere to move to, so skipping leaves it as it is.
             if (UsesWholeFile() && batch?.Changed.Length == 1 && proposal is not null) { message.Text = "只有這一項建議；可採用或保留未採用狀態。"; return; }
@@ -127,10 +130,10 @@ public sealed partial class MainWindow : Window
         });
         actions.Children.Add(rejectButton);
         actions.Children.Add(confirmButton);
-        var removeButton = Button("移除已採用", async (_, _) => await ActAsync("remove"));
-        var undoButton = Button("恢復前版本", async (_, _) => await ActAsync("undo"));
-        var redoButton = Button("還原撤銷", async (_, _) => await ActAsync("redo"));
-        var exportButton = Button("另存整份改稿原文…", async (_, _) => await ActAsync("export"));
+        removeButton = Button("移除已採用", async (_, _) => await ActAsync("remove"));
+        undoButton = Button("恢復前版本", async (_, _) => await ActAsync("undo"));
+        redoButton = Button("還原撤銷", async (_, _) => await ActAsync("redo"));
+        exportButton = Button("另存整份改稿原文…", async (_, _) => await ActAsync("export"));
         actions.Children.Add(generateButton);
         actions.Children.Add(refreshButton);
         mainPanel.Children.Add(actions);
@@ -155,7 +158,7 @@ public sealed partial class MainWindow : Window
         }));
         mainPanel.Children.Add(bulkConfirmation);
         mainPanel.Children.Add(suggestions);
-        var accepted = new ListView { Height = 170 };
+        accepted = new ListView { Height = 170 };
         accepted.SelectionChanged += (_, _) => {
             var item = snapshot?.Draft.Accepted.ElementAtOrDefault(accepted.SelectedIndex);
             acceptedText.Visibility = item is null ? Visibility.Collapsed : Visibility.Visible;
@@ -179,16 +182,16 @@ public sealed partial class MainWindow : Window
             confirmButton.IsEnabled = !running && proposal is not null;
             var acceptedItem = snapshot?.Draft.Accepted.ElementAtOrDefault(accepted.SelectedIndex);
             removeButton.IsEnabled = !running && acceptedItem is not null;
-            undoButton.IsEnabled = !running && snapshot?.Draft.Undo.Length > 0;
-            redoButton.IsEnabled = !running && snapshot?.Draft.Redo.Length > 0;
+            undoButton.IsEnabled = !running && snapshot?.Draft.CanUndo == true;
+            redoButton.IsEnabled = !running && snapshot?.Draft.CanRedo == true;
             // Export stays available whenever any history exists, including when everything
             // accepted has since been undone or removed.
-            exportButton.IsEnabled = !running && (snapshot?.Draft.Accepted.Length ?? 0) + (snapshot?.Draft.Undo.Length ?? 0) + (snapshot?.Draft.Redo.Length ?? 0) > 0;
+            exportButton.IsEnabled = !running && (snapshot?.Draft.Accepted.Length ?? 0) + (snapshot?.Draft.Decisions.Length ?? 0) > 0;
             // The status line is taken to be the last TextBlock directly in the dialog's Grid. The
             // checks run in order: conflict, then unparsed draft, then nothing accepted, then the
             // count.
             if (dialog.Content is Grid grid && grid.Children.OfType<TextBlock>().LastOrDefault() is { } status)
-                status.Text = "● " + (snapshot?.Draft.Conflict == true ? "檔案已更新；請重新接續草稿" : snapshot?.Draft.Parsed == false ? "本機文字草稿" : (snapshot?.Draft.Accepted.Length ?? 0) == 0 ? "尚未採用修改" : $"待確認修改 {snapshot?.Draft.Accepted.Length}");
+                status.Text = "● " + (snapshot?.Draft.Conflict == true ? "檔案已更新；請重新接續草稿" : snapshot is { Draft.TextCoordinates: null } ? "本機文字草稿" : (snapshot?.Draft.Accepted.Length ?? 0) == 0 ? "尚未採用修改" : $"待確認修改 {snapshot?.Draft.Accepted.Length}");
         }
         async System.Threading.Tasks.Task LoadAsync()
         {
@@ -265,7 +268,7 @@ public sealed partial class MainWindow : Window
             // Position 3 and Total 5 going forward gives (3+1+5)%5-1 = 3. Without a batch it moves
             // through accepted items, and with nothing selected (-1) forward lands on 0. A count
             // of zero does nothing.
-            accelerator.Invoked += (_, invokeArgs) => { invokeArgs.Handled = true; var count = batch?.Changed.Length ?? snapshot?.Draft.Accepted.Length ?? 0; if (count == 0) return; var index = forward ? ((batch?.Position ?? accepted.SelectedIndex + 1) % count) : (((batch?.Position ?? accepted.SelectedIndex + 1) - 1 + count) % count); if (batch is not null) suggestions.SelectedIndex = ((batch.Position + (forward ? 1 : -1) + batch.Total) % batch.Total) - 1; else accepted.SelectedIndex = index; }; dialog.KeyboardAccelerators.Add(accelerator);
+            accelerator.Invoked += (_, invokeArgs) => { invokeArgs.Handled = true; var count = batch?.Changed.Length ?? snapshot?.Draft.Accepted.Length ?? 0; if (count == 0) return; var index = forward ? ((batch?.Completed ?? accepted.SelectedIndex + 1) % count) : (((batch?.Completed ?? accepted.SelectedIndex + 1) - 1 + count) % count); if (batch is not null) suggestions.SelectedIndex = ((batch.Completed + (forward ? 1 : -1) + batch.Total) % batch.Total) - 1; else accepted.SelectedIndex = index; }; dialog.KeyboardAccelerators.Add(accelerator);
         }
         Select(Windows.System.VirtualKey.Left, false);
         Select(Windows.System.VirtualKey.Right, true);

@@ -155,7 +155,7 @@ public sealed partial class MainWindow
             try { var items = await e.DataView.GetStorageItemsAsync(); await Import(items.Select(i => i.Path)); Project(); }
             catch (Exception exception) { note.Text = "完成失敗：" + Redaction.PublicMessage(exception); }
         };
-        x.Children.Add(Copy("新增檔案或資料夾", 16)); x.Children.Add(Button("選擇檔案加入目前案件", async () => { var picker = new Windows.Storage.Pickers.FileOpenPicker { SuggestedStartLocation = Windows.Storage.Pickers.PickerLocationId.Documents }; InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(this)); picker.FileTypeFilter.Add("*"); foreach (var f in await picker.PickMultipleFilesAsync()) await Import([f.Path]); }));
+        x.Children.Add(Copy("新增檔案或資料夾", 16)); x.Children.Add(Button("選擇檔案加入目前案件", async () => { var picker = new Windows.Storage.Pickers.FileOpenPicker { SuggestedStartLocation = Windows.Storage.Pickers.PickerLocationId.DocumentsLibrary }; InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(this)); picker.FileTypeFilter.Add("*"); foreach (var f in await picker.PickMultipleFilesAsync()) await Import([f.Path]); }));
         async Task ImportFolder(string folder)
         {
             // The manifest is recorded before any file is opened, so a report exists even when the
@@ -192,7 +192,7 @@ public sealed partial class MainWindow
             // The note reports a stopped run when cancellation was requested.
             DispatcherQueue.TryEnqueue(() => { working = false; visibleEntries = reportEntries; reportList.ItemsSource = visibleEntries.Select(e => e.Label + " · " + e.RelativePath).ToArray(); reportDetail.Text = ""; cancelImport.Visibility = Visibility.Collapsed; Project(); note.Text = (cancellation.IsCancellationRequested ? "匯入已停止；" : "") + $"已加入文件 {selected} 份、保留原樣或略過 {source.Skipped} 項；下方報告可查詢，JalriZa 不會建立複本。"; });
         }
-        x.Children.Add(Button("選擇資料夾", async () => { var picker = new Windows.Storage.Pickers.FolderPicker { SuggestedStartLocation = Windows.Storage.Pickers.PickerLocationId.Documents }; InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(this)); picker.FileTypeFilter.Add("*"); var folder = await picker.PickSingleFolderAsync(); if (folder != null) await ImportFolder(folder.Path); }));
+        x.Children.Add(Button("選擇資料夾", async () => { var picker = new Windows.Storage.Pickers.FolderPicker { SuggestedStartLocation = Windows.Storage.Pickers.PickerLocationId.DocumentsLibrary }; InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(this)); picker.FileTypeFilter.Add("*"); var folder = await picker.PickSingleFolderAsync(); if (folder != null) await ImportFolder(folder.Path); }));
         x.Children.Add(cancelImport);
         x.Children.Add(foldersChoice);
         x.Children.Add(Button("讀取已登記資料夾的新、改名與刪除項目", async () => { string folder = foldersChoice.SelectedItem as string ?? throw new InvalidOperationException("請先選擇已加入的資料夾。"); await ImportFolder(folder); }));

@@ -174,7 +174,7 @@ public sealed partial class MainWindow : Window
 			try {
 				var failures = new List<string>();
 				var sameDevice = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-				var devices = (await Task.WhenAll((await Windows.Devices.Scanners.ImageScanner.FindAllAsync()).Select(async item => {
+				var devices = (await Task.WhenAll((await Windows.Devices.Enumeration.DeviceInformation.FindAllAsync(Windows.Devices.Scanners.ImageScanner.GetDeviceSelector())).Select(async item => {
 					// Only scanners that support the flatbed source are listed. A device that
 					// fails to open is recorded by name and skipped, so one bad device does not
 					// hide the rest.

@@ -13,7 +13,7 @@ namespace JalriZa.App;
 
 public sealed partial class MainWindow : Window
 {
-    sealed partial class Editor
+    sealed partial class FormEditSession
     {
         public Border highlight = null!;
         public Raster? displayed;

@@ -17,7 +17,7 @@ namespace JalriZa.App;
 /// gesture boxes are stored as fractions of the page, so every pixel position is the fraction times
 /// paper.Width or paper.Height.
 /// </summary>
-internal sealed class PdfDesignPage : Grid
+internal sealed partial class PdfDesignPage : Grid
 {
     private readonly Image image = new() { CanDrag = false, Stretch = Stretch.Uniform };
     private readonly Canvas overlay = new() { Background = new SolidColorBrush(Colors.Transparent) };
@@ -118,6 +118,7 @@ internal sealed class PdfDesignPage : Grid
                 overlay.Children.Add(check);
             }
         }
+        DrawBoxes();
     }
     private void Down(object sender, PointerRoutedEventArgs args)
     {
@@ -160,7 +161,7 @@ internal sealed class PdfDesignPage : Grid
         var box = Bounds(args.GetCurrentPoint(overlay).Position);
         Cancel(); overlay.ReleasePointerCapture(args.Pointer);
         // Drags under 3 screen pixels on either side are treated as clicks and add nothing.
-        if (box is not null && box.Width * paper.Width >= 3 && box.Height * paper.Height >= 3) { AddField?.Invoke(box); args.Handled = true; }
+        if (box is not null && box.Width * paper.Width >= 3 && box.Height * paper.Height >= 3) { AddField?.Invoke(box); Placed?.Invoke(box); args.Handled = true; }
     }
     private void Cancel()
     {

@@ -10,6 +10,7 @@ using JalriZa.Core;
 using Windows.Foundation;
 using Windows.Graphics.Imaging;
 using Windows.System;
+using DispatcherQueueTimer = Microsoft.UI.Dispatching.DispatcherQueueTimer;
 
 namespace JalriZa.App;
 
@@ -17,7 +18,7 @@ namespace JalriZa.App;
 internal sealed class PdfMarkupReader:Grid,IDisposable
 {
  sealed class PageSlot(Grid view,Image image,Canvas overlay,TextBlock label,CancellationTokenSource cancel){public Grid View=view;public Image Image=image;public Canvas Overlay=overlay;public TextBlock Label=label;public CancellationTokenSource Cancel=cancel;public PdfMarkupPage? Page;public bool Finished;}
- readonly PdfMarkupDocument document;readonly Func<int,int,CancellationToken,Task<PdfMarkupPage>> read;readonly Func<Raster,ImageSource> bitmap;readonly CancellationTokenSource lifetime=new();readonly SemaphoreSlim workers=new(8,8);readonly Dictionary<int,PageSlot> slots=new();readonly Canvas canvas=new();readonly ScrollViewer scroll;readonly DispatcherQueueTimer timer;PdfMarkupReadingLayout layout;PdfMarkupRange? selection;PdfMarkupItem[] highlighted=Array.Empty<PdfMarkupItem>();Point pointer;bool dragging,disposed,enabled,finishing;int selectionEpoch,current;
+ PdfMarkupDocument document;readonly Func<int,int,CancellationToken,Task<PdfMarkupPage>> read;readonly Func<Raster,ImageSource> bitmap;readonly CancellationTokenSource lifetime=new();readonly SemaphoreSlim workers=new(8,8);readonly Dictionary<int,PageSlot> slots=new();readonly Canvas canvas=new();readonly ScrollViewer scroll;readonly DispatcherQueueTimer timer;PdfMarkupReadingLayout layout;PdfMarkupRange? selection;PdfMarkupItem[] highlighted=Array.Empty<PdfMarkupItem>();Point pointer;bool dragging,disposed,enabled,finishing;int selectionEpoch,current;
  public event Action? SelectionChanged;public event Action<int>? CurrentChanged;public event Action<PdfMarkupPage>? PageLoaded;public event Action<string>? Message;
  PdfReviewGesture? reviewGesture;TransformGesture? transformGesture;PdfMarkupItem? transformPreview;bool transformMoved;uint? reviewPointer;PdfMarkupItem[] reviewItems=[];
  public PdfMarkupRange? Selection=>selection;public bool Selecting=>dragging||finishing;
@@ -27,12 +28,25 @@ internal sealed class PdfMarkupReader:Grid,IDisposable
  public void ClearSelection(){CancelReviewGesture();selectionEpoch++;dragging=finishing=false;timer.Stop();selection=null;canvas.ReleasePointerCaptures();Paint();SelectionChanged?.Invoke();}
  public void Highlight(PdfMarkupItem[] items){highlighted=items;Paint();}
  public void Invalidate(){ClearSelection();foreach(var p in slots.Keys.ToArray())Evict(p);UpdateVisible();}
+ public int Current=>current;public double ZoomFactor=>scroll.ZoomFactor;
+ /// <summary>
+ /// A rebuilt document replaces the pages shown; the reader lays it out again and opens the given
+ /// page at the current zoom.
+ /// </summary>
+ public void Reload(PdfMarkupDocument next,int page){if(disposed)return;ClearSelection();foreach(var p in slots.Keys.ToArray())Evict(p);document=next;layout=new(document.Sizes,Math.Max(64,ActualWidth-20));canvas.Width=layout.Width;canvas.Height=layout.Height;current=Math.Clamp(current,0,document.Sizes.Length-1);Jump(page,false);}
+ /// <summary>
+ /// Fits the current page to the width at zoom 1; the result says whether the view accepted the
+ /// change.
+ /// </summary>
+ public Task<bool> FitWidth()=>Task.FromResult(!disposed&&scroll.ChangeView(0,Math.Max(0,layout.Frames[current].Y-12),1,true));
+ public void FocusMarkup(IEnumerable<string> keys,bool editable){var wanted=keys.ToHashSet();Highlight(reviewItems.Where(i=>wanted.Contains(i.Id)).ToArray());SetEditingEnabled(editable);}
+ public void ClearMarkupEditing(){CancelReviewGesture();transformGesture=null;transformPreview=null;transformMoved=false;Paint();}
  /// <summary>
  /// The offset leaves 12 units above the page top and is scaled by the zoom that will apply after
  /// the change.
  /// </summary>
  public void Jump(int page,bool resetZoom=true){if(disposed)return;ClearSelection();page=Math.Clamp(page,0,document.Sizes.Length-1);var zoom=resetZoom?1f:scroll.ZoomFactor;scroll.ChangeView(resetZoom?0:null,Math.Max(0,layout.Frames[page].Y-12)*zoom,resetZoom?1:null,true);SetCurrent(page);UpdateVisible();}
- public void Zoom(double multiplier)=>scroll.ChangeView(null,null,(float)Math.Clamp(scroll.ZoomFactor*multiplier,.5,4));public void Fit()=>scroll.ChangeView(0,Math.Max(0,layout.Frames[current].Y-12),1,true);
+ public void Zoom(double multiplier=1)=>scroll.ChangeView(null,null,(float)Math.Clamp(scroll.ZoomFactor*multiplier,.5,4));public void Fit()=>scroll.ChangeView(0,Math.Max(0,layout.Frames[current].Y-12),1,true);
  void ResizePages()
  {
   // The offset within the current page is kept as a fraction of its height, so after relayout the
@@ -110,10 +124,10 @@ internal sealed class PdfMarkupReader:Grid,IDisposable
     {
      // Corners 0, 2, 6, 4 of the quad are taken in that order so the polygon goes around the
      // outline instead of crossing itself.
-     if(line.Quad is double[] q)regions.Add(new[]{0,2,6,4}.SelectMany(i=>{var v=PdfMarkupSelection.Map(slot.Page.Transform,q[i],q[i+1]);return new[]{v.x,v.y};}).ToArray());
+     if(line.Quad is double[] q)regions.Add(new[]{0,2,6,4}.SelectMany(i=>{var v=PdfMarkupSelection.Map(slot.Page.Transform,q[i],q[i+1]);return new[]{v.X,v.Y};}).ToArray());
      else regions.Add([line.Bounds.X,line.Bounds.Y,line.Bounds.X+line.Bounds.Width,line.Bounds.Y,line.Bounds.X+line.Bounds.Width,line.Bounds.Y+line.Bounds.Height,line.Bounds.X,line.Bounds.Y+line.Bounds.Height]);
     }
-    else foreach(var item in highlighted.Where(i=>i.Page==p)){var q=item.Points;var v=new[]{0,2,6,4}.Select(i=>PdfMarkupSelection.Map(slot.Page.Transform,q[i],q[i+1])).ToArray();regions.Add(v.SelectMany(v=>new[]{v.x,v.y}).ToArray());}
+    else foreach(var item in highlighted.Where(i=>i.Page==p)){var q=item.Points;var v=new[]{0,2,6,4}.Select(i=>PdfMarkupSelection.Map(slot.Page.Transform,q[i],q[i+1])).ToArray();regions.Add(v.SelectMany(v=>new[]{v.X,v.Y}).ToArray());}
    }catch(InvalidDataException){slot.Label.Text="選取含無法精確批註的文字，請縮小範圍。";slot.Label.Visibility=Visibility.Visible;}
    PaintReviewGesture(p,slot);
    foreach(var region in regions){var f=layout.Frames[p];var points=new PointCollection();for(var i=0;i<8;i+=2)points.Add(new(region[i]*f.Width,region[i+1]*f.Height));var shape=new Polygon{Points=points,Stroke=new SolidColorBrush(Colors.DodgerBlue),StrokeThickness=1.5/scroll.ZoomFactor,Fill=new SolidColorBrush(Windows.UI.Color.FromArgb(45,30,144,255)),IsHitTestVisible=false};slot.Overlay.Children.Add(shape);}
@@ -210,7 +224,7 @@ internal sealed class PdfMarkupReader:Grid,IDisposable
   var box=preview.Rect;
   var polygon=new Microsoft.UI.Xaml.Shapes.Polygon{Points=[Map(box[0],box[1]),Map(box[2],box[1]),Map(box[2],box[3]),Map(box[0],box[3])],Stroke=grip,StrokeThickness=1.5/scroll.ZoomFactor,IsHitTestVisible=false};
   slot.Overlay.Children.Add(polygon);
-  Point Map(double x,double y){var p=PdfMarkupSelection.Map(matrix,x,y);return new(p.x*f.Width,p.y*f.Height);}
+  Point Map(double x,double y){var p=PdfMarkupSelection.Map(matrix,x,y);return new(p.X*f.Width,p.Y*f.Height);}
  }
 
  /// <summary>

@@ -1,0 +1,99 @@
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using JalriZa.Core;
+
+namespace JalriZa.App;
+
+public sealed partial class MainWindow
+{
+    // The page arrangement window; the page clipboard is the main window's, so pages copied here
+    // can be pasted into another document.
+    sealed partial class cn
+    {
+        public DragEventHandler? brc;
+        PageTransferBundle? arrangementClipboard { get => owner.arrangementClipboard; set => owner.arrangementClipboard = value; }
+
+        Task LoadState(int? previous, CancellationToken token) => new cy { previous = previous, bwi = this }.bwj(token);
+
+        // The analysis of a pasted page answers with the arrangement as saved after it.
+        async Task<CopiedAnalysisCompletion> AnalyzeCopied(PageArrangementState prior, int page, CancellationToken token)
+        {
+            var completion = await owner.worker.Request<CopiedAnalysisCompletion>(new WorkerRequest("arrangement-analyze", document.Source, page, ArrangementRevision: prior.Revision), token);
+            if (!closed) state = completion.State;
+            return completion;
+        }
+
+        // One mask of a pasted page is switched on or off; the page stays otherwise as it is.
+        static PdfPageArrangement OneMask(PdfPageArrangement plan, int page, PageTransferMask mask, bool enabled)
+        {
+            var copied = plan.Pages.Single(item => item.SourcePage == page).Copied!;
+            return PageArrangementEditing.ReplaceCopied(plan, page, copied with { Masks = [.. copied.Masks.Select(m => m.Id == mask.Id ? m with { Enabled = enabled } : m)] });
+        }
+    }
+
+    // Display text of the pasted page's masks, people and roles.
+    sealed class ax
+    {
+        public static readonly ax ata = new();
+        internal string beh(PageTransferMask mask) => mask.Replacement ?? mask.OriginalText ?? KindLabel(mask.Kind);
+        internal string bei(CopiedIdentityPerson person) => string.IsNullOrEmpty(person.Role) ? person.Display : $"{person.Display} · {person.Role}";
+        internal string bej(string role) => role.Length == 0 ? "未指定" : role;
+    }
+
+    // The people section of one pasted page.
+    sealed class du
+    {
+        public cn byc = null!;
+        public CopiedIdentityOptions options = null!;
+        public PdfPageArrangementItem item = null!;
+        public int revision;
+        internal bool byf() => options.People.Length > 0;
+        // A second person of the same name is created in the case, so a case is needed.
+        internal bool byg() => options.ProjectId is not null;
+    }
+
+    // One group of the same name on the pasted page.
+    sealed class dv
+    {
+        public du byh = null!;
+        public CopiedIdentityOptionGroup group = null!;
+        internal bool byi(PageTransferMask mask) => group.MaskIDs.Contains(mask.Id);
+        internal bool byj(CopiedIdentityPerson person) => person.Id == (group.Decision?.PersonId ?? group.RecommendedPersonId);
+        internal bool byk(PageTransferMask mask) => group.MaskIDs.Contains(mask.Id);
+    }
+
+    // The controls of one group; every action is one identity change of this pasted page.
+    sealed class dw
+    {
+        public dv byl = null!;
+        public ComboBox people = null!, role = null!;
+        Task Change(string action, string? person = null, string? chosenRole = null) =>
+            byl.byh.byc.applyIdentity(byl.byh.item.SourcePage, byl.byh.revision, byl.byh.options, new CopiedIdentityChange(action, byl.group.GroupKey, person, chosenRole));
+        string SelectedRole() => IdentityRole.Choices[Math.Max(0, role.SelectedIndex)];
+        internal Task byn() => people.SelectedIndex < 0 ? Task.CompletedTask : Change("bind", byl.byh.options.People[people.SelectedIndex].Id, SelectedRole());
+        internal bool byo() => people.SelectedIndex >= 0;
+        internal Task byp() => Change("detach");
+        internal Task byq() => Change("create", chosenRole: SelectedRole());
+        internal Task byr() => Change("role", chosenRole: SelectedRole());
+    }
+
+    // The page shown enlarged and the snapshot it is drawn from.
+    sealed class cp
+    {
+        public cn bus = null!;
+        public int page;
+        public PageArrangementState snapshot = null!;
+        public PdfPageArrangementItem? item;
+        public double magnification;
+        internal bool buz(PdfPageArrangementItem entry) => entry.SourcePage == page;
+        internal Task bva(CancellationToken token, long seq) => bus.LoadDetail(page, magnification, item!, snapshot, token, seq);
+    }
+
+    // One mask check box of the enlarged page.
+    private sealed partial class cu
+    {
+        public cp bvr = null!;
+        public CheckBox box = null!;
+        public PageTransferMask mask = null!;
+    }
+}

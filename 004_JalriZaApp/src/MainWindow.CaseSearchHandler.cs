@@ -1,0 +1,9 @@
+namespace JalriZa.App;
+
+public sealed partial class MainWindow
+{
+    private sealed partial class CaseSearchHandler
+    {
+        MainWindow bkm => owner;
+    }
+}
