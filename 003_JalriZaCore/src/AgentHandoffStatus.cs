@@ -15,4 +15,5 @@ public record AgentHandoffSummary(
 public record AgentHandoffStatusItem(
     string Fingerprint,
     AgentHandoffSummary Summary,
-    bool CurrentExport);
+    bool CurrentExport,
+    bool Recoverable = false);

@@ -85,6 +85,8 @@ public sealed class WorkerClient {
     readonly string executable;
     readonly string[]? prefix;
     readonly LocalStore? store;
+    int active;
+    CancellationTokenSource stopping=new();
     public WorkerClient(string executable,string[]? prefix=null,LocalStore? store=null){
         this.executable=executable;this.prefix=prefix;this.store=store;
     }
@@ -128,7 +130,8 @@ public sealed class WorkerClient {
                 UnixFileMode.UserRead|UnixFileMode.UserWrite|UnixFileMode.UserExecute);
         }
         try {
-            using var deadline = CancellationTokenSource.CreateLinkedTokenSource(token);
+            Interlocked.Increment(ref active);
+            using var deadline = CancellationTokenSource.CreateLinkedTokenSource(token, stopping.Token);
         if(request.Operation == "pdf-flatten") {
             inactivityTimeout??=TimeSpan.FromMinutes(2);
         }
@@ -213,9 +216,20 @@ public sealed class WorkerClient {
             }
         }
         } finally {
+            Interlocked.Decrement(ref active);
             // The work folder is deleted recursively on every path, including failures and
             // timeouts.
             Directory.Delete(work,true);
         }
+    }
+
+    /// <summary>Whether a request's worker process is still running.</summary>
+    public bool HasActiveRequest=>Volatile.Read(ref active)>0;
+
+    /// <summary>Stops the worker processes still running; later requests start new ones.</summary>
+    public void Close() {
+        var old=Interlocked.Exchange(ref stopping,new());
+        old.Cancel();
+        old.Dispose();
     }
 }

@@ -34,6 +34,8 @@ public sealed record Job
     public bool UsesReversible => ReversibleOutput ?? (Reversible || ProjectId is not null);
     public bool Reversible { get; set; }
     public string? LastOutput { get; set; }
+    /// <summary>A temporary branch left when the work was last closed, opened instead of the source while it can be recovered.</summary>
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public string? RestoreRecovery { get; set; }
     public string? LastOutputHash { get; set; }
     public string? ExportSignature { get; set; }
     public double ProcessingSeconds { get; set; }

@@ -40,6 +40,9 @@ public record RecoveryCandidate(
     /// <summary>Record id.</summary>
     public string Id => Record.Id;
 
+    /// <summary>Set when the record's archive is a container held inside the archive searched, to be opened in turn.</summary>
+    public bool Nested { get; init; }
+
     /// <summary>Whether every identifiable token was found.</summary>
     public bool Complete => Available && Total > 0 && Matched == Total;
 

@@ -11,6 +11,10 @@ public record RevisionDraft(string Fingerprint, RevisionDecision[] Decisions, in
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public TextExtractionVersion? TextCoordinates { get; init; } = TextCoordinates;
 
+    /// <summary>Set when the source changed after the draft was saved, so the draft must be resumed again.</summary>
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
+    public bool Conflict { get; init; }
+
     [JsonIgnore]
     public TextExtractionVersion ExtractionVersion => TextCoordinates ?? TextExtractionVersion.Unknown;
 

@@ -19,8 +19,8 @@ public sealed partial class MainWindow : Window
             // The index is captured before ItemsSource is replaced, because replacing the source
             // clears the list selection.
             var selected = visual.SelectedIndex ?? -1;
-            list.ItemsSource = visual.Entries.Select((difference, index) =>
-                $"{index + 1}. {VisualPageKind(difference.Kind)}\n原版頁 {(difference.Pair.Before is { } before ? (before + 1).ToString() : "無")} → 新版頁 {(difference.Pair.After is { } after ? (after + 1).ToString() : "無")}"
+            list.ItemsSource = visual.Pages.Select((difference, index) =>
+                $"{index + 1}. {ComparisonKindLabel(difference.Kind)}\n原版頁 {(difference.Pair.Before is { } before ? (before + 1).ToString() : "無")} → 新版頁 {(difference.Pair.After is { } after ? (after + 1).ToString() : "無")}"
                 + (difference.Pair.Alignment == "ordered" ? "\n按頁序配對，請核對" : "")
                 + (difference.Pair.Alignment == "manual" ? "\n人工指定配對" : "")
                 + (difference.Kind == "unpaired" ? "\n未推測新增／刪除" : "")).ToArray();
@@ -100,9 +100,9 @@ public sealed partial class MainWindow : Window
             start.IsEnabled = beforeSource != null && afterSource != null; note.Text = AvailabilityText(); count.Text = "請開始比較所選版本。";
         }
 
-        internal async void PickBeforeClicked(object sender, RoutedEventArgs e) => await PickSourceAsync(true);
+        internal async void PickBeforeClicked(object sender, RoutedEventArgs e) => await Browse(true);
 
-        internal async void PickAfterClicked(object sender, RoutedEventArgs e) => await PickSourceAsync(false);
+        internal async void PickAfterClicked(object sender, RoutedEventArgs e) => await Browse(false);
 
         internal void ListSelectionChanged(object sender, SelectionChangedEventArgs e)
         {

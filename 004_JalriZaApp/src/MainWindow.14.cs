@@ -21,7 +21,7 @@ namespace JalriZa.App;
 
 public sealed partial class MainWindow : Window
 {
-    private sealed partial class ComparisonPanel
+    private sealed partial class ComparisonWindowContext
     {
         /// <summary>
         /// Acts as a toggle: while a comparison runs, the same button cancels it. Each run is
@@ -42,8 +42,8 @@ public sealed partial class MainWindow : Window
             var cts = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
             comparison = cts;
             bool useVisual = visualMode; running = true; state = null; visual = null; preparedBefore = null; preparedAfter = null;
-            note.Text = CrossOriginNote();
-            list.ItemsSource = null; UpdateSelectedComparison();
+            note.Text = AvailabilityText();
+            list.ItemsSource = null; ShowSelection();
             start.Content = "取消比較";
             progress.Visibility = Visibility.Visible;
             count.Text = "正在比較，可隨時取消…";
@@ -68,7 +68,7 @@ public sealed partial class MainWindow : Window
                 // exposed.
                 preparedBefore = oldSource; preparedAfter = newSource;
                 count.Text = "正在比較，可隨時取消…";
-                if (oldSource.IsOffice || newSource.IsOffice) note.Text = CrossOriginNote() + " Office 使用本機排版頁面；隱藏內容或備忘稿未必出現在預覽中。";
+                if (oldSource.IsOffice || newSource.IsOffice) note.Text = AvailabilityText() + " Office 使用本機排版頁面；隱藏內容或備忘稿未必出現在預覽中。";
                 if (useVisual)
                 {
                     var pageTask = RunWorkerAsync<VisualComparisonResult>(new WorkerRequest("comparison-visual", before, MaxEdge: 1600, Sources: new[] { after }, ComparisonInputs: new[] { oldSource, newSource }), cts.Token, Progress, TimeSpan.FromMinutes(30));
@@ -78,7 +78,7 @@ public sealed partial class MainWindow : Window
                     if (!closing && generation == request && !cts.IsCancellationRequested)
                     {
                         visual = new VisualComparisonNavigation(result);
-                        RefreshVisualList();
+                        RefreshList();
                     }
                 }
                 else
@@ -88,11 +88,11 @@ public sealed partial class MainWindow : Window
                     if (!closing && generation == request && !cts.IsCancellationRequested)
                     {
                         state = new ComparisonNavigation(result);
-                        list.ItemsSource = result.Differences.Select((d, i) => $"{i + 1}. {(d.Kind == "inserted" ? "新增" : d.Kind == "deleted" ? "刪除" : "修改")}\n原版頁 {Page(d.Before)} → 新版頁 {Page(d.After)}" + (d.Coarse ? "\n範圍較大，請逐頁查看" : "")).ToArray();
+                        list.ItemsSource = result.Differences.Select((d, i) => $"{i + 1}. {(d.Kind == "inserted" ? "新增" : d.Kind == "deleted" ? "刪除" : "修改")}\n原版頁 {ComparisonPages(d.Before)} → 新版頁 {ComparisonPages(d.After)}" + (d.Coarse ? "\n範圍較大，請逐頁查看" : "")).ToArray();
                         // SelectedIndex is -1 when there is no selection, which clears the list
                         // selection.
                         list.SelectedIndex = state.SelectedIndex ?? -1;
-                        UpdateSelectedComparison();
+                        ShowSelection();
                     }
                 }
             }
@@ -108,7 +108,7 @@ public sealed partial class MainWindow : Window
                 // run must not reset a newer run's "running" UI.
                 if (!closing && generation == request)
                 {
-                    running = false; start.Content = "開始比較"; progress.Visibility = Visibility.Collapsed; UpdateActions(); SetResultsStale(false);
+                    running = false; start.Content = "開始比較"; progress.Visibility = Visibility.Collapsed; UpdateSaveState(); SetResultsStale(false);
                 }
             }
         }
@@ -117,7 +117,7 @@ public sealed partial class MainWindow : Window
         {
             try
             {
-                string? selected = await picker.Choose(ComparisonSource.Extensions.Select(ext => "." + ext).ToArray());
+                string? selected = await Choose(ComparisonSource.Extensions.Select(ext => "." + ext).ToArray());
                 if (closing || selected == null) return;
                 SetResultsStale(true);
                 // Invalidates any in-flight comparison, so its continuations ignore their results,
@@ -129,7 +129,7 @@ public sealed partial class MainWindow : Window
                 running = false;
                 CancelDeletionCountdown();
                 state = null; visual = null; preparedBefore = null; preparedAfter = null;
-                list.ItemsSource = null; UpdateSelectedComparison();
+                list.ItemsSource = null; ShowSelection();
                 if (before) { beforeSource = selected; leftName.Text = "原版本：" + Path.GetFileName(selected); }
                 else { afterSource = selected; rightName.Text = "新版本：" + Path.GetFileName(selected); }
                 progress.Visibility = Visibility.Collapsed;

@@ -16,6 +16,8 @@ namespace JalriZa.App;
 
 public sealed partial class MainWindow : Window
 {
+    private sealed partial class ComparisonWindowContext
+    {
     private async Task OpenHistoryAsync()
     {
         if (closing)
@@ -243,7 +245,7 @@ public sealed partial class MainWindow : Window
                 changingList = true;
                 if (visual is not null)
                 {
-                    RefreshVisualList();
+                    RefreshList();
                 }
                 else
                 {
@@ -253,10 +255,10 @@ public sealed partial class MainWindow : Window
                         $"{i + 1}. {(d.Kind == "inserted" ? "新增" : d.Kind == "deleted" ? "刪除" : "修改")}\n原版頁 {string.Join("、", d.Before.Select(u => u.Page + 1).Distinct())} → 新版頁 {string.Join("、", d.After.Select(u => u.Page + 1).Distinct())}").ToArray();
                     // A null saved selection becomes -1, which leaves the list with no selection.
                     list.SelectedIndex = state.SelectedIndex ?? -1;
-                    RefreshState();
+                    ShowSelection();
                 }
                 changingList = false;
-                RefreshState();
+                ShowSelection();
                 // Start is enabled because resumed sources are already prepared and need no fresh
                 // pick.
                 start.IsEnabled = true;
@@ -305,5 +307,5 @@ public sealed partial class MainWindow : Window
             null, null, null, null, null, [source], null, null, null, true,
             null, null, null, null, null, null, null, null, null, null,
             null, null, false), token);
-
+    }
 }

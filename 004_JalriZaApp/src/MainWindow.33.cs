@@ -260,7 +260,7 @@ public sealed partial class MainWindow : Window
                 status.Text = "發現可能形式的雛形單位，將在儲存時確認…";
                 await worker.Request<object?>(new("entity-queue", document.Source, 0));
                 ApplyCard();
-                Status(pagePdf is not null ? $"已遮蔽 {pagePdf.MaskedPages.Count} 頁，尚未儲存。" : $"已加入遮蔽項目 {document.MaskedCount} 處，尚未儲存。");
+                Status(pagePdf is not null ? $"已遮蔽 {pagePdf.MaskedPages.Count} 頁，尚未儲存。" : $"已加入遮蔽項目 {document.Pages.Sum(p => p.Masks.Count)} 處，尚未儲存。");
             });
             details.Children.Add(InlineGroup("「雛形單位」是指所有結果都相同的完整單位名稱，不包含文件中前後文。若應是不同單位，請改用逐一遮蔽。", company));
         };

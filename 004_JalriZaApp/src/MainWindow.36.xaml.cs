@@ -223,7 +223,7 @@ public sealed partial class MainWindow : Window
         public Guid? batchProject;
         public CaseProject? searchProject;
         public CaseProject? referenceProject;
-        public Guid? selectedId;
+        public string? selectedId;
         public string? openSource;
         public ListView projectList = null!;
         public ListView documents = null!;

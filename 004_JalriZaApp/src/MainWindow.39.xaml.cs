@@ -46,7 +46,7 @@ namespace JalriZa.App
             try
             {
                 records = await worker.Request<WorkspaceExportRecord[]>(new("workspace-origins", currentPath, 0, null));
-                // The fingerprint is computed here but never read later in this method.
+                // The fingerprint picks this file's output within the selected record.
                 hash = await LocalStore.Fingerprint(currentPath);
             }
             finally { busy = false; Refresh(); }
@@ -70,11 +70,11 @@ namespace JalriZa.App
                 // cleared.
                 selected = list.SelectedIndex is int index && index >= 0 && index < records.Length ? records[index] : null;
                 dialog.IsPrimaryButtonEnabled = dialog.IsSecondaryButtonEnabled = selected is not null;
-                var rows = selected is null ? new Dictionary<int, int>() : ReadPageOriginIndex(selected.MapRef);
+                var output = selected?.Outputs.FirstOrDefault(o => o.Hash == hash); var rows = output is null ? new Dictionary<int, int>() : output.Pages.Select((p, i) => (p, i)).Where(x => x.p.SourcePage >= 0).ToDictionary(x => x.i, x => x.p.SourcePage);
                 // Rows are zero-based and shown one-based; index entry 3 → 0 reads as split page 4
                 // from original page 1. Pages absent from the index still get a row.
-                mapping.ItemsSource = Enumerable.Range(0, selected?.ExportedPageCount ?? 0).Select(i => rows.TryGetValue(i, out var source) ? $"拆分第 {i + 1} 頁 ← 原文件第 {source + 1} 頁" : $"拆分第 {i + 1} 頁 ← 已知位置").ToArray();
-                mapping.SelectedIndex = selected?.ExportedPageCount > 0 ? 0 : -1;
+                mapping.ItemsSource = Enumerable.Range(0, output?.Pages.Length ?? 0).Select(i => rows.TryGetValue(i, out var source) ? $"拆分第 {i + 1} 頁 ← 原文件第 {source + 1} 頁" : $"拆分第 {i + 1} 頁 ← 已知位置").ToArray();
+                mapping.SelectedIndex = output?.Pages.Length > 0 ? 0 : -1;
             };
             // A single record is preselected so the buttons and mapping are ready at once.
             if (records.Length == 1) list.SelectedIndex = 0;

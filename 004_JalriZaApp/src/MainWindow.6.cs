@@ -483,7 +483,7 @@ public sealed partial class MainWindow : Window
                 // The form token is built from the current source fingerprint and output epoch, so
                 // recovery views cannot mix with other versions.
                 string sourceFingerprint = await LocalStore.Fingerprint(job.Source, token);
-                string documentToken = PdfFormPage.Token(sourceFingerprint, job.OutputEpoch);
+                string documentToken = PdfFormPage.Token(sourceFingerprint, job.Revision);
                 await ShowProgress(4, "正在準備目前表單可見區域…");
                 var formRender = await worker.Request<RenderedPageResult>(new(
                     "render-set", job.Source, 0,
@@ -512,7 +512,7 @@ public sealed partial class MainWindow : Window
                                     worker.AbandonCancelableRequestAfterPartialCompletion(cancellation, new InformationWork(cancellation),
                                         new BatchPartialWriteRequest(job.Source, JsonSerializer.Serialize(new {
                                             Schema = 1, Protocol = PdfFormPartialWrite.Protocol, Source = job.Source, SourceFingerprint = binding.SourceFingerprint,
-                                            BaseFile = binding.BaseFile, OutputEpoch = job.OutputEpoch, ValuesSave = savedValues,
+                                            BaseFile = binding.BaseFile, OutputEpoch = job.Revision, ValuesSave = savedValues,
                                             Reason = "已保存文字表單實際輸出；本機管理旗標需要重試", CompletedAt = DateTimeOffset.UtcNow
                                         })), partialBudget, owningWork: PdfToolboxPage.Work);
                             }));
@@ -582,10 +582,10 @@ public sealed partial class MainWindow : Window
             }
             if (pick.ToolIndex == 4)
             {
-                var kind = info?.Kind; var sourceWork = job; var sourceVersion = job.OutputEpoch; string fingerprint;
+                var kind = info?.Kind; var sourceWork = job; var sourceVersion = job.Revision; string fingerprint;
                 // Epoch 0 uses the info already loaded. Later epochs ask the worker about the
                 // current output. Any failure is reported as a missing target.
-                try { var current = job.OutputEpoch == 0 ? info : (await worker.Request<JobResult>(new WorkerRequest("info", job.OutputPath ?? job.Source, 0), token)).Info; if (current is null) throw new InvalidOperationException("目前檢查對象已不存在。"); fingerprint = await LocalStore.Fingerprint(current.FilePath, token); }
+                try { var current = job.Revision == 0 ? info : (await worker.Request<JobResult>(new WorkerRequest("info", job.LastOutput ?? job.Source, 0), token)).Info; if (current is null) throw new InvalidOperationException("目前檢查對象已不存在。"); fingerprint = await LocalStore.Fingerprint(current.FilePath, token); }
                 catch { await ShowInfo("企鵝助手區", "目前檢查對象已不存在。"); return; }
                 var changes = await worker.Request<OoxmlChangeSummaryResult>(new WorkerRequest("ooxml-change-summary", job.Source, 0, Job: job), token);
                 token.ThrowIfCancellationRequested();
@@ -612,9 +612,9 @@ public sealed partial class MainWindow : Window
                 string? sessionRecovery = null; PdfToolbox? assistant = null;
                 OfficeOoxmlSourceSnapshot? officeOriginalSnapshot = kind is "word" or "powerpoint" && restored.Path is not null
                     ? await OfficeOoxmlIntegrity.Capture(restored.Path, token) : null;
-                PdfToolboxPage.SessionBinding = new PdfToolboxPage.WorkSessionBinding(sourceWork.Source, sourceWork.Fingerprint, job.FilePath, sourceVersion, outputFingerprint);
+                PdfToolboxPage.SessionBinding = new PdfToolboxPage.WorkSessionBinding(sourceWork.Source, sourceWork.Fingerprint, job.Source, sourceVersion, outputFingerprint);
                 PdfToolboxPage.WorkspaceSession? pdfOriginalSession = kind == "pdf"
-                    ? new(job.FilePath, await worker.Request<JobResult>(new("pdf-output-capability", job.FilePath, 0, Job: job), token), true) : null;
+                    ? new(job.Source, await worker.Request<JobResult>(new("pdf-output-capability", job.Source, 0, Job: job), token), true) : null;
                 // Ownership moves to `retiredOriginalSession`. The catch disposes it, and the
                 // success path sets it to null without disposing.
                 var retiredOriginalSession = pdfOriginalSession; pdfOriginalSession = null;
@@ -627,13 +627,13 @@ public sealed partial class MainWindow : Window
                 var session = new PdfToolboxPage.WorkspaceSession(job.Source, sourceVersion, sourceWork.Fingerprint,
                     review.SessionInfo, await store.LoadPrepared(review.Job, review.Job.Source), review.Job,
                     kind == "pdf", null, fingerprint, 0, completedProgress, changes.Changes, PdfRecord(restored.Record), work,
-                    completedBaseline: true, persistedOutput: job.Path is not null && PathsEqual(job.FilePath, job.Path))
+                    completedBaseline: true, persistedOutput: job.LastOutput is not null && PathsEqual(job.Source, job.LastOutput))
                 {
                     ReviewOnly = true, ReviewReason = OfficeOoxmlIntegrity.ReviewReason,
                     OfficeSource = restored.Path, OfficeSnapshot = officeOriginalSnapshot, OfficePages = officePages,
                     ShowOnlyVisibleChanges = changes.Changes, OriginalSource = retiredOriginalSession?.Source,
                     OriginalOverlayImage = retiredOriginalSession?.OverlayImage, OriginalBottomPadding = retiredOriginalSession?.BottomPadding,
-                    OriginalCommentSnapshot = kind == "pdf" ? (await worker.Request<JobResult>(new("pdf-review-display", job.FilePath, 0, Job: job,
+                    OriginalCommentSnapshot = kind == "pdf" ? (await worker.Request<JobResult>(new("pdf-review-display", job.Source, 0, Job: job,
                         Restore: new RestoreReviewSession(true, true)), token)).Info.CommentSnapshot : null
                 };
                 XWord? clipboard = null;
@@ -644,7 +644,7 @@ public sealed partial class MainWindow : Window
                         case "word": clipboard = new XWord(); RunOfficeClipboard(work, app => ShowWord(session, clipboard, app, work)); break;
                         case "powerpoint": clipboard = new XWord(); RunOfficeClipboard(work, app => ShowPowerPoint(session, app, work)); break;
                     }
-                    twoSided = null; state = "detected"; design = new Design(session.Info.PageCount);
+                    twoSided = null; state = "detected"; design = new Design(session.Info.Pages);
                     if (Plan.RecoveryHasPageOrder(session.RecoveryRecord) && Plan.RecoveryDesign(session.RecoveryRecord) is { } restoredDesign)
                         design = restoredDesign; else await store.SaveDesign(session.Job, session.Source, design);
                     current = 0; faces = null; if (work is not null) work.Surface = this.preview; ApplyPageThumbnailPreview(null);
@@ -665,13 +665,13 @@ public sealed partial class MainWindow : Window
                         new InformationWork(work.Cancellation), new RevisionRestoreRequest(
                             new RevisionRestoreInput(session.Source, JalriZa.Core.Json.Encode<JalriZa.Core.PdfOutputPairSnapshot>(session.OutputClaim), session.SuccessorSource),
                             job.Source, JalriZa.Core.Json.Encode(session.RecoveryRecord), session.PartialJob, work.SessionId,
-                            new PriorPdfOutputIdentity(DurableRestoreRecovery.CreateOrLoad(DurableRestoreIntent.ForPdf(session.RecoveryRecord, job.FilePath, backupPath)).Id, editedCurrent)), work);
+                            new PriorPdfOutputIdentity(DurableRestoreRecovery.CreateOrLoad(DurableRestoreIntent.ForPdf(session.RecoveryRecord, job.Source, backupPath)).Id, editedCurrent)), work);
                     throw new InvalidOperationException("PDF 階段核對已完成並輸出最後狀態；較新頁面預覽或剪貼板交換失敗，沿用原頁並收合此分支。頁數、來源、書籤與取消狀態都沒有被改寫。" + LocalErrors.Explain(error), error);
                 }
                 finally { if (!PdfToolboxPage.ScopeEnded && sessionRecovery is not null) PdfToolboxPage.Bind(work.Surface, work.ClosedByScope, sessionRecovery); else if (!PdfToolboxPage.ScopeEnded && clipboard is not null) ShowOfficeClipboard(work, clipboard, pick.ToolIndex == 0 ? "①" : "②", CloseOfficeClipboard(work)); }
             }
             var page = new PdfToolboxPage(job, info, pick, recovery: recovery, initialRecovery: recoveryToken,
-                restore: async () => worker.Request<JobResult>(new WorkerRequest("pdf-output-session", job.FilePath, 0, Job: job), token),
+                restore: async () => worker.Request<JobResult>(new WorkerRequest("pdf-output-session", job.Source, 0, Job: job), token),
                 fillForm: async () => { _ = await worker.Request<PdfFormState>(new WorkerRequest("pdf-form-load", job.Source, 0, Job: job), token); return string.Empty; });
             var assistantOutcome = await ReplaceAssistant(null, AssistantKind(pick.ToolIndex), page, false); assistant = assistantOutcome.Assistant;
             if (pick.ToolIndex == 0 && assistantOutcome.CleanupOnly) return;

@@ -115,15 +115,15 @@ public sealed partial class MainWindow : Window
         string message = "無可用的表單或頁尾紀錄。";
         // Origins are listed only when the job has a context and its output can be reused.
         // Otherwise the default message stands.
-        if (job?.Context is { } context && WorkspaceIdentity.ReusableOutput(job.Output, context) is { } output)
+        if (job?.Context is { } context && WorkspaceIdentity.ReusableOutput(job.LastOutput, context) is { } output)
             try
             {
                 var origins = (await ResolveWorkspaceOrigin(output, context.Id, context.SourceFingerprint)).ToList();
-                bool coverRecorded = origins.Any(record => record.Role == WorkspaceOriginRoles.CoverContinuity);
+                bool coverRecorded = origins.Any(record => record.Source == WorkspaceOriginRoles.CoverContinuity);
                 // Asks again for output page 0 alone. A recovered cover entry is added only when
                 // both effect fingerprints match. Any failure here is swallowed, so the origins
                 // already found still show.
-                if (BlankCoverContinuity.CanRecover(context, info?.PageCount ?? 0, record => record.Role == WorkspaceOriginRoles.CoverContinuity))
+                if (BlankCoverContinuity.CanRecover(context, info?.Pages ?? 0, record => record.Source == WorkspaceOriginRoles.CoverContinuity))
                     try
                     {
                         var resolution = await ResolveWorkspaceOrigin(output, context.Id, context.SourceFingerprint, 0);

@@ -134,8 +134,8 @@ public sealed partial class MainWindow
                     Job? job = history.TryGetValue(hash, out var saved) ? saved : null;
                     // The review queue item is computed only for documents that have a handoff
                     // status, since it needs the handoff's featured area count.
-                    var queueItem = handoff == null ? null : await store.ReviewQueueItem((await DetectKind(path, cancellation.Token)).Extension, settings, handoff.FeaturedAreaCount, cancellation.Token);
-                    var row = Row((hash, path, job), handoff) + (handoff == null ? "" : "\n" + handoff.Handoff) + (queueItem == null ? "" : AIE.Corrections.LocalCopilot.ReviewQueuePrioritization.Line(queueItem));
+                    var queueItem = handoff == null ? null : await store.ReviewQueueItem((await DetectKind(path, cancellation.Token)).Extension, settings, handoff.Summary.PendingIssues, cancellation.Token);
+                    var row = Row((hash, path, job), handoff) + (handoff == null ? "" : "\n" + State(job!, handoff)) + (queueItem == null ? "" : AIE.Corrections.LocalCopilot.ReviewQueuePrioritization.Line(queueItem));
                     // A status row is written only if this run is still the latest generation and
                     // the same case is still selected. Without this check, a slow earlier run
                     // could overwrite rows of a newer list or of another case.
