@@ -16,4 +16,13 @@ public record ReviewGroup(string Key, string Kind, string Canonical, List<Review
 {
     /// Distinct non-empty variant texts in this group.
     public string[] Values => Occurrences.Select(o => o.Mask.Text).Where(t => t.Length > 0).Distinct().ToArray();
+
+    /// The case person the group is bound to, or null while it is bound to none.
+    public string? OwnerEntityId => Occurrences.Select(o => o.Mask.Identity).FirstOrDefault(id => id is not null);
+
+    /// A manual mask has no kind of identity yet; every detected kind counts as assigned.
+    public IdentityCategory Category => Kind == "manual" ? IdentityCategory.Unknown : IdentityCategory.Assigned;
+
+    /// For a bound group: the canonical name first, then every written form.
+    public string[]? EntityForms => OwnerEntityId is null ? null : [Canonical, .. Values];
 }

@@ -47,6 +47,11 @@ public record Settings
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)] public CasePdfScope CasePdfScope { get; init; }
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public bool? ExportAllAsSeries { get; init; }
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public bool? MergeAtCompletion { get; init; }
+    /// <summary>Identity review choices: a card write the person approved, names kept out of
+    /// templates, and the kind stored for each assignment key; unset values are not written.</summary>
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)] public bool IdentityApproved { get; init; }
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public string[]? EntityClassifications { get; init; }
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public IdentityClassification[]? IdentityClassifications { get; init; }
     /// <summary>
     /// Parameter defaults are the application defaults. Call Validate separately, because
     /// constructing an instance never validates it.
@@ -153,3 +158,6 @@ public record Settings
         OcrLanguage = this.OcrLanguage;
     }
 }
+
+/// <summary>The identity key stored for one assignment key of the grouped review.</summary>
+public sealed record IdentityClassification(string AssignmentKey, string Key);

@@ -82,4 +82,6 @@ public record WorkerRequest(
     CaseReferenceCommand? CaseReference = null,
     PdfContentCommand? Content = null,
     TextCoordinateContext? TextCoordinates = null,
-    bool RebuildOfficePreview = false);
+    bool RebuildOfficePreview = false,
+    string? OldEntity = null,
+    string[]? EntityApprovals = null);

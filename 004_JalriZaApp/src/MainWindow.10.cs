@@ -176,7 +176,7 @@ public sealed partial class MainWindow : Window
 		/// Mode 1 appends a manual mask for the box; any other mode switches off the masks inside
 		/// it. Either way the page goes back to unreviewed.
 		/// </summary>
-		internal PageState Edit(PageState p) { var preset = p with { }; preset.Masks = owner.mode.SelectedIndex != 1 ? p.Masks.Select(Disable).ToList() : [.. p.Masks, Mask.Manual(box)]; preset.Reviewed = false; return preset; }
+		internal PageState Edit(PageState p) { var preset = p with { Masks = owner.mode.SelectedIndex != 1 ? p.Masks.Select(Disable).ToList() : [.. p.Masks, Mask.Manual(box)], Reviewed = false }; return preset; }
 		/// <summary>
 		/// Only masks whose bounds lie wholly inside the box are switched off, and they are tagged
 		/// as manual.

@@ -39,10 +39,10 @@ public sealed partial class MainWindow : Window
                 throw new IOException("表格來源已變更，請重新選取。");
             if (units.Length == 1) UnitSelected(0);
             else if (units.Length == 0)
-                source.Text = "此選取沒有可引用的文字。請選取含文字的儲存格，或開啟原件查看。";
+                message.Text = "此選取沒有可引用的文字。請選取含文字的儲存格，或開啟原件查看。";
             else
             {
-                source.Text = "此選取有多段原文，請先選擇一段，再反白要引用的文字。";
+                message.Text = "此選取有多段原文，請先選擇一段，再反白要引用的文字。";
                 // Labels are 1-based, and the text is cut to 60 characters with an ellipsis.
                 candidates.ItemsSource = units.Select((u, i) => $"第 {i + 1} 段 · " + (u.Text.Length > 60 ? u.Text[..60] + "…" : u.Text)).ToArray();
                 // Nothing is preselected, so the user must choose a passage before quoting.

@@ -171,7 +171,7 @@ public sealed partial class MainWindow : Window
             foreach (var panel in grid.Children.OfType<Border>().Select(b => b.Child).OfType<StackPanel>())
                 foreach (var child in panel.Children)
                 {
-                    if (child is CheckBox or Button) ((Control)child).IsEnabled = !working;
+                    if (child is CheckBox or Microsoft.UI.Xaml.Controls.Button) ((Control)child).IsEnabled = !working;
                     if (child is Grid handle) handle.CanDrag = !working;
                 }
             if (referenceButton is not null)

@@ -75,11 +75,11 @@ public sealed partial class MainWindow : Window
         var pasted = await Modal(token => Resume(new("arrangement-resume", document.Source, TransferBundle: bundle, Arrangement: prior.Plan, ArrangementRevision: prior.Revision), async saved =>
         {
             var pastedIds = await worker.Request<int[]>(new("arrangement-paste", document.Source, ArrangementBefore: before, TransferBundle: bundle, Arrangement: saved.Plan, ArrangementRevision: saved.Revision), token);
-            state = await worker.Request<PageArrangementState>(new("pages", document.Source, Hangul: hangul), token);
-            // Positions come from the freshly reloaded state, not the one captured before the
-            // paste. Transfer ids that match no copied page are dropped, so the selection may hold
-            // fewer pages than were pasted.
-            selected = pastedIds.Select(page => state.Plan.Pages.ToList().FindIndex(item => item.Copied?.TransferPageId == page)).Where(page => page >= 0).ToHashSet();
+            state = await worker.Request<PageArrangementState>(new("pages", document.Source), token);
+            // The pasted pages are checked against the freshly reloaded state, not the one captured
+            // before the paste. Ids that match no copied page are dropped, so the selection may
+            // hold fewer pages than were pasted.
+            selected = pastedIds.Where(page => state.Plan.Pages.Any(item => item.SourcePage == page && item.Copied is not null)).ToHashSet();
         }));
         if (!closed)
         {
@@ -146,7 +146,7 @@ public sealed partial class MainWindow : Window
         var folder = Path.Combine(Path.GetDirectoryName(document.Source)!, Path.GetFileNameWithoutExtension(document.Source) + "_拆分_" + Guid.NewGuid().ToString("N")[..8]);
         var saved = await Modal(async token =>
         {
-            await worker.Request<ExportSet>(split ? new WorkerRequest("arrangement-export-split", document.Source, ArrangementRevision: prior.Revision, Pages: ids, Output: folder, SearchableOutput: searchable) : new("arrangement-export", document.Source, ArrangementRevision: prior.Revision, Pages: ids, Output: folder), token, p =>
+            await worker.Request<ExportSet>(split ? new WorkerRequest(searchable ? "workspace-searchable-split" : "arrangement-export-split", document.Source, Settings: searchable ? store.LoadSettings() : null, Job: searchable ? document : null, ArrangementRevision: prior.Revision, Arrangement: searchable ? prior.Plan : null, Pages: ids, Output: folder) : new("arrangement-export", document.Source, ArrangementRevision: prior.Revision, Pages: ids, Output: folder), token, p =>
             {
                 if (!closed)
                 {

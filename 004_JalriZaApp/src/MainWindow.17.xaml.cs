@@ -92,7 +92,7 @@ public sealed partial class MainWindow : Window
         return PdfReviewInteraction.Edit(item,
             selected.Length == 1
                 ? kinds[kind.SelectedIndex] : null,
-            SelectedColor(), opacity.Value / 100, width.Value,
+            SelectedColor(), opacity.Value / 100, markupWidth.Value,
             PdfReviewInteraction.OptionalText(contents.Text),
             PdfReviewInteraction.OptionalText(author.Text),
             stampKeys[Math.Max(0, stamp.SelectedIndex)],

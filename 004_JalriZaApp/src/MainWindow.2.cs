@@ -137,134 +137,8 @@ public sealed partial class MainWindow : Window
     private async Task ExportCopy(BatesNumbering? numbering, PdfPageMarkings? markings = null, PdfCompression? compression = null, string? previewProof = null, bool asOfficePdf = false)
     {
         if (busy || this.job is null) return;
-        var job = this.job;
-        using var cancellation = new CancellationTokenSource();
-        processing = cancellation;
-        busy = true;
-        Refresh();
-        var elapsed = Stopwatch.StartNew();
-        try
-        {
-            status.Text = "檢查確認紀錄…";
-            progress.IsIndeterminate = true;
-            // Stored findings for each page are merged into the job before exporting, so decisions
-            // and automatic findings from the review data take part in the output. Pages with no
-            // stored findings leave the job unchanged.
-            foreach (var page in AnalysisSelection.Pages(job, AnalysisScope.All))
-            {
-                var (findings, _) = await Task.Run(() => new ReviewSidecar(store.ReviewDataDirectory).LoadFor(page, job.Fingerprint));
-                if (findings.Count == 0) continue;
-                var decisions = Review.Merge(job.Decisions, findings);
-                // Each automatic finding is created against the merged decisions plus all
-                // findings. This lets it account for entries that already cover it.
-                var automatic = findings.Select(f => f.CreateAutomaticUndecided([.. decisions, .. findings]))!;
-                job.SetFindings(decisions.Concat(automatic));
-            }
-            // A searchable output is built only when the sandbox is disabled and between 1 and 500
-            // pages are included. Zero pages, or 501 and more, give a non-searchable workspace.
-            var searchable = settings.Value.Sandbox == SandboxPolicy.Disabled
-                && job.Pages.Count(p => OutputPageSelection.Includes(p, job, store)) is > 0 and <= 500;
-            // A job with a detached verification writes into a branch workspace tied to its
-            // session directory. This path requires PreferredSessionDirectory to be set.
-            JobWorkspace workspace = job.DetachedVerification is null
-                ? store.CreateOutputWorkspace(job.CurrentVersion, searchable)
-                : store.CreateBranchOutputWorkspace(job.CurrentVersion, job.PreferredSessionDirectory!);
-            status.Text = $"準備 {OutputPageSelection.UpToDateCount(job, store):N0} 頁；{OutputPageSelection.RedactCount(job, store):N0} 頁需要重繪…";
-            progress.IsIndeterminate = true;
-            var output = await Task.Run(() => OutputExporter.Export(job, workspace,
-                update => DispatcherQueue.TryEnqueue(() =>
-                {
-                    status.Text = update.Total > 1 ? $"準備 {update.Completed} / {update.Total}…" : "寫入 PDF…";
-                    progress.IsIndeterminate = update.Total <= 1;
-                    // The denominator is Total - 1, so the last step shows 100%. This is guarded
-                    // by Total > 1, which avoids dividing by zero; with 5 steps, Completed = 4
-                    // gives 100 * 4 / 4 = 100.
-                    if (update.Total > 1) progress.Value = 100.0 * update.Completed / (update.Total - 1);
-                }), cancellation.Token, numbering, markings, PdfArchitecture, compression, previewProof), cancellation.Token);
-            // Cancellation or a finished run clears processing; a null here means this export was
-            // stopped, so it throws when cancellation was requested and otherwise returns before
-            // publishing.
-            if (processing is null) { cancellation.Token.ThrowIfCancellationRequested(); return; }
-            status.Text = asOfficePdf ? "儲存校稿 PDF…" : "驗證並發布輸出檔…";
-            PublishedOutput published;
-            string deliveredPath;
-            if (asOfficePdf)
-            {
-                // An office-PDF export is not saved through a dialog. The output stays where it
-                // was written, and its hash is taken directly for the audit trail.
-                deliveredPath = output.Path;
-                published = new PublishedOutput(output.Path, Security.StreamSha256(output.Path));
-            }
-            else
-            {
-                var save = new FileSavePicker();
-                InitializeWithWindow.Initialize(save, handle);
-                // A single target keeps the source file's extension as the only save choice;
-                // several targets are always offered as one PDF. For example, "report.docx" gives
-                // the choice "DOCX" with ".docx".
-                if (output.Targets.Length <= 1) save.FileTypeChoices.Add(Path.GetExtension(job.Source)[1..].ToUpperInvariant(), [Path.GetExtension(job.Source)]);
-                else save.FileTypeChoices.Add("遮蔽紙本", [".pdf"]);
-                save.SuggestedStartLocation = PickerLocationId.DocumentsLibrary;
-                save.SuggestedFileName = Path.GetFileNameWithoutExtension(job.Source);
-                var destination = (await save.PickSaveFileAsync())?.Path;
-                // Cancelling the save dialog ends the export here. Nothing is published or
-                // audited, but the finally block still resets the busy state.
-                if (destination is null) return;
-                deliveredPath = destination;
-                // Any existing file at the chosen path and its manifest are deleted before
-                // publishing, so an earlier output's manifest cannot sit beside the new file.
-                TryDelete(destination);
-                TryDelete(ArchiveService.ManifestPath(destination));
-                published = store.Publish(output.Path, destination, output.Expected);
-            }
-            status.Text = "記錄匯出稽核…";
-            // The audit writes run in a fixed order: created, then the evidence report, then
-            // completed. The completed entry carries the hash of the published file.
-            await Task.Run(() =>
-            {
-                store.AppendAudit(AuditEvent.Create("export.created",
-                    machine: UserProfile.Configured.AllowAuditStorage,
-                    sessionDirectory: job.PreferredSessionDirectory,
-                    documentFingerprint: job.Fingerprint,
-                    job: job, checkpoint: workspace.Checkpoint,
-                    files: [AuditFile.From("source", job.Source), AuditFile.From("published", deliveredPath)],
-                    emitAt: job.EmitAt));
-                // The evidence file name joins the source fingerprint, the source file's SHA-256
-                // and the published file's SHA-256. Each distinct source and output pair therefore
-                // gets its own report.
-                Security.WriteLocalEvidence("export-report", $"{job.Fingerprint}-{Security.StreamSha256(job.Source)}-{published.Sha256}.json",
-                    new
-                    {
-                        script = job.Fingerprint,
-                        rules = job.Configuration,
-                        source = job.Fingerprint,
-                        sourceAlgorithm = job.LegacyFingerprint,
-                        sourceSha256 = Security.StreamSha256(job.Source),
-                        redactions = OutputPageSelection.RedactCount(job, store),
-                        model = PdfImageRedactor.DetectionModelSha256,
-                        parser = store.ParserVersion,
-                        getContent = job.ExtractionVersion,
-                        revision = job.CurrentVersion.Id,
-                        createdAt = job.CreatedAt,
-                        emitAt = job.EmitAt
-                    });
-                store.AppendAudit(AuditEvent.Create("export.completed",
-                    machine: UserProfile.Configured.AllowAuditStorage,
-                    sessionDirectory: job.PreferredSessionDirectory,
-                    documentFingerprint: job.Fingerprint,
-                    job: job, files: [AuditFile.From("published", deliveredPath, published.Sha256)], emitAt: job.EmitAt));
-            });
-            // With exactly one target its name is shown. Otherwise the first target whose path
-            // matches Update.SamePath is shown, falling back to the first target.
-            status.Text = $"驗證完成 · {elapsed.Elapsed.TotalSeconds:F1} 秒{(asOfficePdf ? $" · 共 {output.TotalPages:N0} 頁 PDF" : " · ") + Path.GetFileName((output.Targets.Length == 1 ? output.Targets[0] : (output.Targets.FirstOrDefault(Update.SamePath) ?? output.Targets[0])).Path)}";
-            await ShowHealth();
-        }
-        finally
-        {
-            processing = null;
-            busy = false;
-            Refresh();
-        }
+        // The copy is written, proved and recorded by Export, which takes the same choices.
+        await Export(asOfficePdf, numbering, markings, compression, previewProof);
     }
 
     private Task ShowOfficeSetup()
@@ -302,7 +176,7 @@ public sealed partial class MainWindow : Window
         Refresh();
         try
         {
-            await Task.Run(() => store.RelocateOfficePdf(job, parent.Path));
+            await RelocateOfficeWorkingCopy(job, parent.Path);
             status.Text = "辦公室文件備份已改存離機位置";
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidOperationException)
@@ -321,7 +195,7 @@ public sealed partial class MainWindow : Window
         Refresh();
         try
         {
-            await Task.Run(() => store.ImportOfficePdf(job, choice.Path));
+            await worker.Request<OfficeReviewImportResult>(new WorkerRequest("office-import-relocate", job.Source, Output: choice.Path));
             status.Text = "已設定辦公室文件備份 PDF";
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidOperationException or FormatException)

@@ -282,9 +282,9 @@ public sealed partial class MainWindow : Window
                     if (folder == null) return;
                     // remaining caps this scan at the 2000-page list limit; with 1995 photos
                     // already listed, at most 5 pages are requested.
-                    await owner.ScanPages(scanner, scanSource, folder, remaining, currentScan.Token,
+                    await owner.ScanIntoFolder(scanner, scanSource, folder, remaining,
                         saved => photos.Add(saved),
-                        message => dialog.Title = message);
+                        message => dialog.Title = message, currentScan.Token);
                     note.Text = $"已加入 {photos.Count - before} 頁掃描原文。";
                 }
                 catch (OperationCanceledException)

@@ -347,7 +347,7 @@ public sealed partial class MainWindow:Window
             await owner.Guard(openQueue??(openQueue=OpenQueue));
         }
 
-        internal Task OpenQueue() { return owner.OpenWorkQueue(true); }
+        internal Task OpenQueue() { return owner.AddFilesToProjectAsync(null, true); }
 
         /// <summary>
         /// Delegates are cached on first use, so later menu clicks reuse one instance per command.

@@ -43,9 +43,8 @@ public sealed partial class MainWindow : Window
             sourceSpan.CopyTo(target.Slice(pos, sourceSpan.Length));
             pos += sourceSpan.Length;
             target[pos] = mask;
-            m.Masks = combined;
             // Adding a mask clears Reviewed, so the page has to be reviewed again.
-            n.Reviewed = false;
+            n = m with { Masks = combined, Reviewed = false };
             return n;
         }
     }

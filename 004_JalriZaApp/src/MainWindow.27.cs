@@ -212,7 +212,7 @@ public sealed partial class MainWindow : Window
             { view.Active = options[current.SelectedIndex - 1].Bounds; page = options[current.SelectedIndex - 1].Page; _ = view.Draw(page); } };
         name.TextChanged += (_, _) => { view.Label = name.Text.Trim(); view.SetBoxes(name.Text.Trim(), options.Select((item,i)=>new PdfDesignBox(Draw(item.Bounds),i==moving)).ToArray()); };
         string? output = null;
-        dialog.PrimaryButtonClick += async (_, args) => {
+        dialog.PrimaryButtonClick += async (sender, args) => {
             // Clears both combos and the highlight before validating. The saved selection is taken
             // from the option-name box, not from the combos.
             current.SelectedIndex = 0; preset.SelectedIndex = 0; active = null; view.Active = null;
@@ -223,42 +223,30 @@ public sealed partial class MainWindow : Window
             // A non-empty selection must match exactly one option label; zero or duplicate matches
             // are rejected.
             if (!string.IsNullOrEmpty(selectedName) && options.Count(item => item.Label == selectedName) != 1) { args.Cancel = true; Error("選取值必須對應一個選項。"); return; }
-            if (!string.IsNullOrEmpty(selectedName))
-            {
-                PdfProtectionOptions audit = new PdfProtectionOptions(PasswordLevel.None,
-                    PdfProtectionUse.FillForms, "full name date", "true", true, true);
-                if (!Ready(audit, "表單填寫", out string reason)) { args.Cancel = true; MutationQueue.Ready("表單填寫", reason); return; }
-            }
             string suggested = OriginalName(job?.Source ?? source!, store.LoadSettings().OutputDirectory, ".rl-radio.pdf");
             // This is set before the first await so that the dialog stays open while the save file
             // picker runs. Closing is left to the user.
             args.Cancel = true;
             output = await Choose(suggested);
             if (output == null) return;
-            PdfDesignOption[] payload = options.Select(item => new PdfDesignOption(item.Page, item.Field,
-                item.Label, Stored(item.Bounds), item.Hidden)).ToArray();
-            // The replacement group is only built when editing an existing group. It carries the
-            // original options, and a selected index only when exactly one option of this field
-            // has the chosen label.
-            PdfNewRadioGroup? group = original != null ? new PdfNewRadioGroup(source!, 0, Array.Empty<PdfNewRadioOption>(),
-                field, original.Options.Select((item,index) => new PdfNewRadioOption(item.Page, item.Field, item.Label,
-                Stored(item.Bounds), item.Hidden)).ToArray(), options.Count(value => value.Field == field && value.Label == selectedName) == 1
+            PdfRadioPlacement[] payload = options.Select(item => item with { Bounds = Stored(item.Bounds) }).ToArray();
+            // An edited group names its original, so the worker replaces it; a new group has none.
+            // It carries a selected index only when exactly one option of this field has the
+            // chosen label.
+            PdfNewRadioGroup group = new PdfNewRadioGroup(field, payload,
+                options.Count(value => value.Field == field && value.Label == selectedName) == 1
                 ? options.FindIndex(value => value.Field == field && value.Label == selectedName) : null,
-                string.IsNullOrEmpty(selectedName) ? null : selectedName) : null;
+                null, original?.Original);
             // The write is not awaited. Its continuation may run off the UI thread, which is why
             // the success notice is queued onto the dispatcher.
             _ = worker.Request<PdfDesignInfo>(new WorkerRequest("pdf-design-write", source!,
-                job?.Revision ?? 0, new Settings { Maximum = 1.0, Minimum = 0.5 },
-                output, job?.Recovery, RadioOptions: payload, RadioReplace: group != null, RadioSource: group?.Field,
-                RadioGroup: group, SelectedValue: string.IsNullOrEmpty(selectedName) ? null : selectedName)).ContinueWith(completed => {
+                Output: output, FormDesign: new PdfDesignChanges(state.Fingerprint, [], group))).ContinueWith(completed => {
                 if (completed.IsFaulted)
                 {
                     Error(61, completed.Exception?.GetBaseException().Message ?? "原生錯誤");
                     return;
                 }
                 DispatcherQueue.TryEnqueue(() => MutationQueue.Succeed("表單原文別名", output));
-                // Recovery data is cleared only after a write that did not fault.
-                RecoveryJob.Clear(job?.Recovery);
             });
         };
         dialog.Opened += (_, args) =>
@@ -282,6 +270,8 @@ public sealed partial class MainWindow : Window
             // before the cap.
             view.Height = Math.Max(80, Math.Min((view.Width * view.ActualHeight / view.ActualWidth), Math.Max(220, shell.ActualHeight - fixedHeight)));
         }
+        // An edited group's own name does not count as taken.
+        bool State(string reserved) => reserved != original?.Original;
         // A message, or a code and message from the worker, goes to the note. The worker's failure
         // arrives off the UI thread, so the note is written on the dispatcher.
         void Error(params object[] parts) { var message = string.Join("：", parts); DispatcherQueue.TryEnqueue(() => note.Text = message); }

@@ -228,7 +228,7 @@ public sealed partial class MainWindow : Window
             {
                 return;
             }
-            searchHits = session.found;
+            searchHits = [.. session.found];
             selectedSearchHit = hit;
             await Show(hit.Page);
         }

@@ -110,7 +110,7 @@ public sealed partial class MainWindow : Window
         if (source == null) return;
         var form = await worker.Request<PdfFormInfo>(new WorkerRequest("pdf-form-read", source, 0, null, null, null, 1600));
         var fields = form.Fields.Where(f => f.Editable).ToArray();
-        // Edits are keyed by page and field index, so a later edit to the same field replaces the
+        // Edits are keyed by page and annotation, so a later edit to the same field replaces the
         // earlier one. Only the last value of each field is written.
         var changes = new Dictionary<(int, int), PdfFormEdit>();
         var selector = new ComboBox { Header = "欄位", HorizontalAlignment = HorizontalAlignment.Stretch };
@@ -131,27 +131,6 @@ public sealed partial class MainWindow : Window
         };
         var sheet = new Grid { Height = 260 };
         sheet.Children.Add(preview); sheet.Children.Add(highlight);
-        int? displayed = null;
-        sheet.SizeChanged += (_, _) => { if (displayed is int index && preview.Source != null) Place(fields[index].Rect, fields[index].PageWidth, fields[index].PageHeight); };
-        // Clicks belong on the page itself; regions live in the engine's top-left PDF coordinates.
-        sheet.Tapped += (_, e) =>
-        {
-            if (displayed is not int index || preview.ActualWidth <= 0 || preview.ActualHeight <= 0) return;
-            var shown = fields[index];
-            // Uniform stretch fits the whole page inside the preview, so one scale serves both
-            // axes. Example: a 200x260 preview of a 612x792 page gives min(0.327, 0.328) = 0.327.
-            double scale = Math.Min(preview.ActualWidth / shown.PageWidth, preview.ActualHeight / shown.PageHeight);
-            var point = e.GetPosition(preview);
-            // Subtracts the letterbox gap left by the uniform fit before dividing by the scale.
-            // Without it, taps on a page narrower than the preview would land to the right of the
-            // intended field.
-            var onPage = new Point((point.X - (preview.ActualWidth - shown.PageWidth * scale) / 2) / scale,
-                (point.Y - (preview.ActualHeight - shown.PageHeight * scale) / 2) / scale);
-            // Only fields on the page being shown can match. The first containing rectangle wins,
-            // so overlapping fields resolve to the lower index.
-            for (int i = 0; i < fields.Length; i++)
-                if (fields[i].Page == shown.Page && fields[i].Rect.Contains(onPage)) { selector.SelectedIndex = i; return; }
-        };
         var note = Copy("另存後會開啟含個資的本機原文副本，供你辨識與遮蔽。", 12);
         var body = WindowLayout.Scroll(new StackPanel { Spacing = 10, Children =
         {
@@ -161,71 +140,24 @@ public sealed partial class MainWindow : Window
             XamlRoot = root.XamlRoot, PrimaryButtonText = "另存原文並開啟檢查", CloseButtonText = "取消",
             IsPrimaryButtonEnabled = false };
         using var lifetime = new CancellationTokenSource();
-        var syncing = false;
-        checkbox.Checked += (_, _) => { if (!syncing && selector.SelectedIndex >= 0 && fields[selector.SelectedIndex].Button is { Checkbox: true } box) { buttonEdits[(fields[selector.SelectedIndex].Page, fields[selector.SelectedIndex].Annotation)] = fields[selector.SelectedIndex]; changes[(fields[selector.SelectedIndex].Page, fields[selector.SelectedIndex].Annotation)] = new(box.OnState); dialog.IsPrimaryButtonEnabled = true; } };
-        // Unchecking is recorded as an empty value, not as removing the entry. This way the write
-        // still clears a box that was checked in the file.
-        checkbox.Unchecked += (_, _) => { if (!syncing && selector.SelectedIndex >= 0 && fields[selector.SelectedIndex].Button is { Checkbox: true }) { buttonEdits[(fields[selector.SelectedIndex].Page, fields[selector.SelectedIndex].Annotation)] = fields[selector.SelectedIndex]; changes[(fields[selector.SelectedIndex].Page, fields[selector.SelectedIndex].Annotation)] = new(""); dialog.IsPrimaryButtonEnabled = true; } };
-        radio.Click += (_, _) => { if (!syncing && selector.SelectedIndex >= 0 && fields[selector.SelectedIndex].Button is { Radio: true } option) { buttonEdits[(fields[selector.SelectedIndex].Page, fields[selector.SelectedIndex].Annotation)] = fields[selector.SelectedIndex]; changes[(fields[selector.SelectedIndex].Page, fields[selector.SelectedIndex].Annotation)] = new(option.Option); dialog.IsPrimaryButtonEnabled = true; } };
-        // Async replies can race with fast field changes; keep only the latest selection's image and rectangle.
-        int requestedPage = -1;
-        selector.SelectionChanged += async (_, _) =>
+        // The dialog's state and handlers live in its FormEditSession; the controls above are
+        // handed to it.
+        var session = new FormEditSession
         {
-            if (selector.SelectedIndex < 0) return;
-            int index = selector.SelectedIndex;
-            var field = fields[index];
-            requestedPage = field.Page;
-            // Setting the controls below raises their change events. The flag keeps those
-            // programmatic updates from being recorded as user edits or enabling Save.
-            syncing = true;
-            // A checkbox the user already toggled shows its pending value. Otherwise it shows the
-            // state read from the file.
-            if (field.Button is { Checkbox: true } validBox) { value.Text = ""; value.IsEnabled = false; value.Visibility = Visibility.Collapsed; checkbox.Visibility = Visibility.Visible; radio.Visibility = Visibility.Collapsed; checkbox.IsChecked = buttonEdits.ContainsKey((field.Page, field.Annotation)) ? changes[(field.Page, field.Annotation)].Value == validBox.OnState : validBox.Selected; }
-            else if (field.Button is { Radio: true } validRadio) { value.Text = ""; value.IsEnabled = false; value.Visibility = Visibility.Collapsed; checkbox.Visibility = Visibility.Collapsed; radio.Content = validRadio.Option; radio.Visibility = Visibility.Visible; }
-            else { value.Text = changes.TryGetValue((field.Page, field.Annotation), out var typed) ? typed.Value : field.Value; value.IsEnabled = true; value.Visibility = Visibility.Visible; checkbox.Visibility = Visibility.Collapsed; radio.Visibility = Visibility.Collapsed; }
-            syncing = false;
-            var render = worker.Request<RenderReply>(new WorkerRequest("render", source, 0, null, null, null, 1024, null, [field.Page]) { Zoom = 1.4 }, lifetime.Token);
-            // Hides the old rectangle while the new page renders, so it never sits over an image
-            // of another page. Clearing displayed stops resizes and taps from using the stale
-            // field.
-            highlight.Width = 0; highlight.Height = 0; displayed = null;
-            try
-            {
-                var result = await render;
-                // Discards a reply that finished after the user moved on. The index check covers a
-                // different field on the same page, and the page check covers a later request that
-                // replaced requestedPage.
-                if (selector.SelectedIndex != index || requestedPage != field.Page) return;
-                preview.Source = new BitmapImage(new Uri(Path.Combine(store!.Root, "previews", result.Key + "-v" + result.Revision.Version + "-z140-p" + (field.Page + 1) + ".png")));
-                displayed = index;
-                Place(field.Rect, field.PageWidth, field.PageHeight);
-            }
-            catch { highlight.Width = 0; highlight.Height = 0; displayed = null; preview.Source = null; }
+            window = this, source = source, form = form, fields = fields, changes = changes, buttonEdits = buttonEdits,
+            selector = selector, checkbox = checkbox, radio = radio, choices = choices, value = value, preview = preview,
+            highlight = highlight, sheet = sheet, note = note, body = body, dialog = dialog, lifetime = lifetime,
+            requestedPage = -1
         };
-        value.TextChanging += (_, _) =>
-        {
-            // Button fields take their values from the checkbox and radio handlers. Text typed
-            // while one is selected must not overwrite their recorded state.
-            if (syncing || selector.SelectedIndex < 0 || fields[selector.SelectedIndex].Button != null) return;
-            changes[(fields[selector.SelectedIndex].Page, fields[selector.SelectedIndex].Annotation)] = new(value.Text);
-            dialog.IsPrimaryButtonEnabled = true;
-        };
-        string? output = null;
-        dialog.PrimaryButtonClick += async (_, args) =>
-        {
-            // The deferral keeps the dialog open until the write returns. On failure, args.Cancel
-            // leaves it open and shows the message in place of the note.
-            var deferral = args.GetDeferral();
-            body.IsEnabled = false;
-            try
-            {
-                var saved = await worker.Request<ExportReply>(new WorkerRequest("pdf-form-write", source, 0, null, null, null, 1600)
-                    { FormChanges = new PdfFormChanges(changes) }, lifetime.Token);
-                output = saved.Path;
-            }
-            catch (Exception ex) { args.Cancel = true; note.Text = ex.Message; }
-            finally { body.IsEnabled = true; deferral.Complete(); }
-        };
+        // Clicks belong on the page itself; regions are fractions of the engine's top-left page.
+        sheet.SizeChanged += session.Resize;
+        sheet.Tapped += session.Select;
+        checkbox.Checked += session.CheckBoxChecked;
+        checkbox.Unchecked += session.CheckBoxUnchecked;
+        radio.Click += session.RadioChecked;
+        selector.SelectionChanged += session.SelectFormField;
+        value.TextChanging += session.EditTextField;
+        dialog.PrimaryButtonClick += session.SaveForm;
         // Selecting the first field triggers the first preview render. If the form has no editable
         // fields, this index is out of range.
         selector.SelectedIndex = 0;
@@ -233,16 +165,6 @@ public sealed partial class MainWindow : Window
         try { await dialog.ShowAsync(); } finally { lifetime.Cancel(); }
         // The saved copy opens only after a successful write. A cancelled or failed dialog leaves
         // output null.
-        if (output != null) await Open(output, null, null, true, null);
-
-        void Place(Rect rect, double width, double height)
-        {
-            if (preview.ActualWidth <= 0 || preview.ActualHeight <= 0) return;
-            double scale = Math.Min(preview.ActualWidth / width, preview.ActualHeight / height);
-            // Mirrors the tap mapping in reverse. The centering offset plus the scaled page
-            // coordinate gives the border's top-left, so the highlight and hit test stay aligned.
-            highlight.Margin = new Thickness((preview.ActualWidth - width * scale) / 2 + rect.X * scale, (preview.ActualHeight - height * scale) / 2 + rect.Y * scale, 0, 0);
-            highlight.Width = rect.Width * scale; highlight.Height = rect.Height * scale;
-        }
+        if (session.output != null) await Open(session.output, null, null, true, null);
     }
 }

@@ -138,17 +138,14 @@ public sealed partial class MainWindow : Window
         // Text documents go through their own review, and only paged documents reach the thumbnail
         // grid.
         if (info?.Kind == "text") { await ReviewSegments(); return; }
-        // The job is captured once, so later edits and double-tap opens act on the document the
-        // dialog was opened for.
+        // The job is captured once, so later edits act on the document the dialog was opened for.
         var document = job;
         var selected = new HashSet<int>();
         // This rounds down to the start of a ten-page block that matches the five-by-two tile
         // grid. For example, a current page of 23 gives 20.
         var first = current / 10 * 10;
         var suggestionsOnly = new CheckBox { Content = "只看提醒／已標記移除頁" };
-        long generation = 0;
         using var closed = new CancellationTokenSource();
-        CancellationTokenSource? batch = null, detail = null;
         var grid = new Grid { ColumnSpacing = 10 };
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new(390) });
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new(390) });
@@ -168,81 +165,27 @@ public sealed partial class MainWindow : Window
         Grid.SetColumn(panel, 1);
         grid.Children.Add(panel);
         var range = new TextBlock();
-        // Thumbnails already rendered, by page number; the filter reload clears them.
-        var thumbs = new Dictionary<int, Microsoft.UI.Xaml.Media.ImageSource>();
-        // Every page, or only those with open reminders or marked for removal.
-        int[] Listed() => document.Pages.Where(p => suggestionsOnly.IsChecked != true || p.Removed || Review.Pending(p)).Select(p => p.Number).ToArray();
-        // Renders the thumbnails of ten pages from start plus the prefetch beyond them; a newer
-        // batch cancels this one.
-        async Task Page(int start, bool reload = false)
+        // The tiles, the large view and the apply step run through the dialog's page grid.
+        var pages = new kl
         {
-            batch?.Cancel();
-            var cancel = CancellationTokenSource.CreateLinkedTokenSource(closed.Token);
-            batch = cancel;
-            var pages = Listed();
-            foreach (var number in pages.Skip(Math.Clamp(start, 0, Math.Max(0, pages.Length - 1))).Take(10 + PrefetchPages))
-            {
-                if (cancel.IsCancellationRequested) return;
-                if (!reload && thumbs.ContainsKey(number)) continue;
-                try { thumbs[number] = Bitmap(await worker.Request<Raster>(new("preview-image", document.Source, number, MaxEdge: 360, Job: document), cancel.Token)); }
-                catch (OperationCanceledException) { return; }
-                catch (Exception error) { label.Text = ProcessingErrors.Describe(error); }
-            }
-        }
-        // The large view shows one page at a readable size; double-tapping it opens the page.
-        async Task Detail(int number)
-        {
-            detail?.Cancel();
-            var cancel = CancellationTokenSource.CreateLinkedTokenSource(closed.Token);
-            detail = cancel;
-            current = number;
-            label.Text = $"第 {number + 1} 頁" + (document.Pages[number].Removed ? " · 已標記移除" : "");
-            try { large.Source = Bitmap(await worker.Request<Raster>(new("preview-image", document.Source, number, MaxEdge: 1600, Job: document), cancel.Token)); }
-            catch (OperationCanceledException) { }
-            catch (Exception error) { if (!cancel.IsCancellationRequested) label.Text = ProcessingErrors.Describe(error); }
-        }
-        // Lays out the block of ten pages that starts at first, five rows of two.
-        async Task Next()
-        {
-            var pages = Listed();
-            first = Math.Clamp(first, 0, Math.Max(0, (pages.Length - 1) / 10 * 10));
-            range.Text = pages.Length == 0 ? "沒有符合的頁面" : $"第 {first + 1}–{Math.Min(first + 10, pages.Length)}／{pages.Length} 頁";
-            var ticket = ++generation;
-            var shown = pages.Skip(first).Take(10).ToArray();
-            await Page(first);
-            if (ticket != generation || closed.IsCancellationRequested) return;
-            tiles.Children.Clear();
-            for (var index = 0; index < shown.Length; index++)
-            {
-                var number = shown[index];
-                var check = new CheckBox { Content = $"第 {number + 1} 頁" + (document.Pages[number].Removed ? " · 移除" : ""), IsChecked = selected.Contains(number) };
-                check.Click += (_, _) => { if (check.IsChecked == true) selected.Add(number); else selected.Remove(number); };
-                var image = new Image { Source = thumbs.GetValueOrDefault(number), Height = 150, Stretch = Microsoft.UI.Xaml.Media.Stretch.Uniform };
-                image.Tapped += async (_, _) => await Detail(number);
-                var tile = new StackPanel { Spacing = 4 };
-                tile.Children.Add(image); tile.Children.Add(check);
-                Grid.SetRow(tile, index / 2); Grid.SetColumn(tile, index % 2);
-                tiles.Children.Add(tile);
-            }
-        }
-        Task Switch(int start) { first = start; return Next(); }
-        Task Select() { selected.UnionWith(Listed().Skip(first).Take(10)); return Next(); }
-        Task Clear() { selected.Clear(); return Next(); }
+            dnq = this, document = document, selected = selected, first = first, suggestionsOnly = suggestionsOnly,
+            closed = closed, tiles = tiles, large = large, scale = scale, label = label, range = range
+        };
         var all = new StackPanel { Spacing = 8 };
         var controls = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         all.Children.Add(controls);
         controls.Children.Add(range);
-        controls.Children.Add(Button("前 10 頁", () => Switch(first - 10)));
-        controls.Children.Add(Button("後 10 頁", () => Switch(first + 10)));
-        controls.Children.Add(Button("勾選這 10 頁", Select));
-        controls.Children.Add(Button("清除勾選", Clear));
+        controls.Children.Add(Button("前 10 頁", pages.Previous));
+        controls.Children.Add(Button("後 10 頁", pages.Next));
+        controls.Children.Add(Button("勾選這 10 頁", pages.SelectVisible));
+        controls.Children.Add(Button("清除勾選", pages.ClearSelection));
         all.Children.Add(suggestionsOnly);
         all.Children.Add(grid);
-        // Switching the filter changes which pages are listed. It drops the selection, cancels the
-        // running thumbnail batch and clears the cache before reloading. The checkbox stays
+        // Switching the filter changes which pages are listed. It drops the selection and reloads
+        // from the first group, which cancels the running thumbnail batch. The checkbox stays
         // disabled until the reload finishes, so it cannot start a second reload at the same time.
-        suggestionsOnly.Click += async (_, _) => { suggestionsOnly.IsEnabled = false; selected.Clear(); batch?.Cancel(); thumbs.Clear(); await Page(first - PrefetchPages / 2, true); await Next(); suggestionsOnly.IsEnabled = true; };
-        large.DoubleTapped += (_, _) => Open(current);
+        suggestionsOnly.Click += async (_, _) => { suggestionsOnly.IsEnabled = false; selected.Clear(); pages.first = 0; await pages.Show(); suggestionsOnly.IsEnabled = true; };
+        large.DoubleTapped += pages.Zoom;
         var action = new ComboBox { Header = "一次套用到所有勾選頁面（可跨日復原）" };
         action.Items.Add("標記移除");
         action.Items.Add("取消移除");
@@ -251,6 +194,7 @@ public sealed partial class MainWindow : Window
         action.Items.Add("整頁遮蔽（保留頁碼）");
         action.SelectedIndex = 0;
         all.Children.Add(action);
+        pages.action = action;
         var dialog = new ContentDialog
         {
             XamlRoot = root.XamlRoot,
@@ -267,11 +211,11 @@ public sealed partial class MainWindow : Window
         };
         // Thumbnail loading starts only once the dialog is loaded, because the tiles need to be in
         // the visual tree.
-        dialog.Loaded += (_, _) => { _ = Page(first - PrefetchPages / 2); _ = Next(); };
+        dialog.Loaded += (_, _) => { _ = pages.Show(); };
         var result = await dialog.ShowAsync();
         // All pending loads are cancelled as soon as the dialog returns, so no late thumbnail or
         // detail image touches controls that are already closed.
-        closed.Cancel(); batch?.Cancel(); detail?.Cancel();
+        closed.Cancel(); pages.batch?.Cancel(); pages.detail?.Cancel();
         // Edits are applied only when the primary button was used and at least one page is ticked.
         // Pages are passed in ascending order.
         if (result == ContentDialogResult.Primary && selected.Count > 0)
@@ -284,26 +228,12 @@ public sealed partial class MainWindow : Window
                 workflow.EditPages(
                     document,
                     selected.Order(),
-                    draft => action.SelectedIndex switch
-                    {
-                        0 => draft with { Status = PageStatus.Remove },
-                        1 => draft with { Status = PageStatus.Pending },
-                        3 => draft with { HideDetected = true },
-                        4 => draft with { Overlay = true },
-                        _ => draft with
-                        {
-                            Status = PageStatus.Done,
-                            Inspected = true,
-                            Reviewed = ReviewedLevel(draft) == "user-reviewed"
-                                ? ReviewMode.User
-                                : ReviewMode.UserVerified
-                        }
-                    });
+                    pages.ApplyDecision);
             // The current page is shown again so the main view reflects the bulk change.
             await Show(current);
         }
         // The token sources are disposed only after the dialog has closed and the apply step is
         // done, since they were cancelled above.
-        batch?.Dispose(); detail?.Dispose();
+        pages.batch?.Dispose(); pages.detail?.Dispose();
     }
 }

@@ -134,10 +134,10 @@ public sealed partial class MainWindow : Window
             catch (Exception error) { Notify("未完成：", error); }
             finally { changing = false; }
         }
-        async Task OpenReference(CaseSearchHit reference)
+        async Task OpenReference(ReviewOccurrence occurrence)
         {
             dialog.Hide();
-            await Open(reference.Source, reference);
+            await Show(occurrence.Page);
         }
         // The approved card takes effect in the preview while the list stays open.
         async Task ImportAndPreview(string? key, bool approved, ContentDialog owner)
@@ -185,7 +185,7 @@ public sealed partial class MainWindow : Window
             details.Children.Add(values);
             var show = Button(group.Category == IdentityCategory.Unknown ? "選取類型後遮蔽項目" : "遮蔽第一個可標示項目", async () =>
             {
-                if (document != job || Review.CommandBusy(busy)) return;
+                if (document != job || busy) return;
                 if (group.Category == IdentityCategory.Unknown)
                 {
                     if (ReviewSelections.OfType<ComboBoxItem>().FirstOrDefault()?.Tag is not string selection)
@@ -194,7 +194,7 @@ public sealed partial class MainWindow : Window
                     dialog.Hide();
                     return;
                 }
-                await OpenReference(group.Occurrences[0].Reference);
+                await OpenReference(group.Occurrences[0]);
             });
             // The button is enabled only when at least one occurrence has a mask to act on.
             show.IsEnabled = group.Occurrences.Any(o => o.Mask is not null);
@@ -211,7 +211,7 @@ public sealed partial class MainWindow : Window
             details.Children.Add(InlineGroup("表格資料格只比對整格文字。長文字、重複文字或極短文字可能過於寬鬆，請先確認。", apply));
             var company = Button("遮蔽此雛形單位間的所有結果", async () =>
             {
-                if (document != job || Review.CommandBusy(busy)) return;
+                if (document != job || busy) return;
                 if (documentPath is null)
                 { Notify("請先另存文件後可套用雛形單位。", null); return; }
                 if (ActiveRevisionSession is not null)
@@ -235,7 +235,7 @@ public sealed partial class MainWindow : Window
                 { Notify("此單位名稱已被排除在雛形套用之外，請逐一確認。", null); return; }
                 // Any earlier classification for this assignment key is dropped before the new one
                 // is appended, so each key keeps a single entry.
-                settings = settings with { IdentityClassifications = settings.IdentityClassifications.Where(c => c.AssignmentKey != assignmentKey).Append(new(assignmentKey!, unsaved)).ToArray() };
+                settings = settings with { IdentityClassifications = (settings.IdentityClassifications ?? []).Where(c => c.AssignmentKey != assignmentKey).Append(new(assignmentKey!, unsaved)).ToArray() };
                 // Stop if the settings could not be saved, so the template request never runs with
                 // unsaved classifications.
                 if (!await SaveSettings()) return;
@@ -260,7 +260,7 @@ public sealed partial class MainWindow : Window
                 status.Text = "發現可能形式的雛形單位，將在儲存時確認…";
                 await worker.Request<object?>(new("entity-queue", document.Source, 0));
                 ApplyCard();
-                Status(pagePdf is not null ? $"已遮蔽 {pagePdf.MaskedPages.Count} 頁，尚未儲存。" : $"已加入遮蔽項目 {document.Pages.Sum(p => p.Masks.Count)} 處，尚未儲存。");
+                Status($"已加入遮蔽項目 {document.Pages.Sum(p => p.Masks.Count)} 處，尚未儲存。");
             });
             details.Children.Add(InlineGroup("「雛形單位」是指所有結果都相同的完整單位名稱，不包含文件中前後文。若應是不同單位，請改用逐一遮蔽。", company));
         };

@@ -34,10 +34,13 @@ public sealed partial class MainWindow : Window
         // `initialRender` holds off rendering from slider and section events until the dialog
         // opens and the body has a real width.
         var initialRender = true; var speechSelection = false;
-        using var speech = new ReadingSpeechController(new SystemReadingSpeech(DispatcherQueue));
+        var voice = new SystemReadingSpeech(DispatcherQueue);
+        using var speech = new ReadingSpeechController(voice);
         var note = Copy("顯示原文，可能含個資。只調整閱讀版面，不改變遮蔽、文件或匯出座標。", 12);
         var message = Copy("讀取本機文字…", 12);
         var sections = new ComboBox { PlaceholderText = "閱讀位置", HorizontalAlignment = HorizontalAlignment.Stretch };
+        // The reading dialog's own state reads the snapshot from the worker and fills the sections.
+        var reading = new hh { cvr = this, source = source, initial = initial, cancel = cancel, message = message, sections = sections, speech = voice };
         var size = new Slider { Minimum = 16, Maximum = 36, StepFrequency = 2, Value = 20, Width = 220 };
         var sizeLabel = Copy("字級 20", 12);
         var controls = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12 };
@@ -64,7 +67,7 @@ public sealed partial class MainWindow : Window
         var pages = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12 };
         pages.Children.Add(previous);
         pages.Children.Add(next);
-        var startSpeech = Button("開始朗讀", async () => await SpeechCommand(async () => await speech.StartAsync(speechSelection ? body.SelectedItem as ReflowBlock : null, default, readingSpeechOptions())));
+        var startSpeech = Button("開始朗讀", async () => await SpeechCommand(async () => await speech.Start(body.Items.OfType<ReflowBlock>().SkipWhile(block => speechSelection && block != body.SelectedItem).Select(block => new ReadingSpeechText(block.Source.Position, block.Text)), _ => Task.CompletedTask)));
         var pauseSpeech = Button("暫停", async () => await speech.PauseOrResume());
         var stopSpeech = Button("停止", async () => speech.Stop());
         var playback = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
@@ -113,61 +116,35 @@ public sealed partial class MainWindow : Window
             // Zero or negative width means the list is not laid out yet. Rendering then would
             // build a layout for no width.
             if (cancel.IsCancellationRequested || closed || width <= 0) return;
-            var item = snapshot;
-            // A snapshot is rebuilt only when the body width differs from the one it was laid out
-            // for. A font-size change or section pick at the same width just refreshes the status
-            // text.
-            if (item?.OriginalWidth != width)
-            {
-                // The list height is clamped to 160–440. For example, a root height of 700 gives
-                // 350.
-                body.Height = Math.Max(160, Math.Min(440, root.ActualHeight - 350));
-                // The target is taken from the list being replaced, before the rebuild, so the new
-                // layout can reselect the block matching the current page and element.
-                var target = body.Items.OfType<ReflowBlock>().FirstOrDefault(block => block.Target is not null && block.Target.PageOrdinal == current.PageOrdinal && block.Target.PageLocalOrdinal == current.PageLocalOrdinal)?.Target;
-                if (item is null) message.Text = "重新排版…";
-                // An empty owner string is passed as null. Cancelling the token when the dialog
-                // closes ends a pending build with OperationCanceledException, which returns
-                // silently.
-                try { item = await workspace.BuildReflowAsync(source, width, size.Value, owner.Length == 0 ? null : owner, cancel.Token); }
-                catch (OperationCanceledException) { return; }
-                finally { if (item is null && !cancel.IsCancellationRequested && !closed) message.Text = "重新排版失敗；原視圖維持不變。"; }
-                // A null result, cancellation or closing leaves the previous snapshot and list in
-                // place. The failure message is set in the finally block only when none of these
-                // happened.
-                if (item is null || cancel.IsCancellationRequested || closed) return;
-                snapshot = item;
-                var blocks = item.Blocks.ToArray();
-                var sectionItems = item.Sections.ToArray();
-                sections.ItemsSource = sectionItems;
-                sections.SelectedItem = item.Sections.FirstOrDefault(candidate => candidate.Target?.PageOrdinal == current.PageOrdinal && candidate.Target.PageLocalOrdinal == current.PageLocalOrdinal) ?? sectionItems.FirstOrDefault();
-                // With fewer than two sections, the section picker offers no choice, so it is
-                // hidden.
-                sections.Visibility = sectionItems.Length < 2 ? Microsoft.UI.Xaml.Visibility.Collapsed : Microsoft.UI.Xaml.Visibility.Visible;
-                body.ItemsSource = blocks;
-                previous.IsEnabled = item.PreviousPage is not null;
-                next.IsEnabled = item.NextPage is not null;
-                int index = -1;
-                // The old target is matched by page, page-local ordinal and owner
-                // (case-insensitive), plus overlapping source ranges. Start 10–20 overlaps 15–30
-                // because max 15 < min 20. The last overlapping block wins.
-                if (target is not null) index = Array.FindLastIndex(blocks, block => block.Target is not null && block.Target.PageOrdinal == target.PageOrdinal && block.Target.PageLocalOrdinal == target.PageLocalOrdinal && string.Equals(block.Target.OwnerId, target.OwnerId, StringComparison.OrdinalIgnoreCase) && Math.Max(block.Target.SourceStart, target.SourceStart) < Math.Min(block.Target.SourceEnd, target.SourceEnd));
-                else index = Array.FindIndex(blocks, block => block.Target is not null && block.Target.PageOrdinal == current.PageOrdinal && current.PageLocalOrdinal >= block.Target.PageLocalOrdinal && current.PageLocalOrdinal <= block.Target.PageLocalOrdinal);
-                if (index >= 0) body.SelectedIndex = index;
-            }
-            // An explicit snapshot message wins. Otherwise the page number comes from the source
-            // page when set, else from the first block that has a target.
-            message.Text = item.Message ?? (item.SourcePage is PageIndex source2 ? $"第{source2.PageNumber}/{item.SourcePageCount}頁 · 段落{item.Blocks.Count}" : $"第{item.Blocks.First(block => block.Target is not null).Target?.PageNumber}/{workspace.Document?.PageCount}頁 · 段落{item.Blocks.Count}");
+            var item = reading.snapshot;
+            if (item is null || sections.SelectedIndex < 0) return;
+            // The list height is clamped to 160–440. For example, a root height of 700 gives
+            // 350.
+            body.Height = Math.Max(160, Math.Min(440, root.ActualHeight - 350));
+            snapshot = item;
+            var section = item.Sections[sections.SelectedIndex];
+            var blocks = section.Blocks;
+            body.FontSize = size.Value;
+            body.ItemsSource = blocks;
+            previous.IsEnabled = sections.SelectedIndex > 0;
+            next.IsEnabled = sections.SelectedIndex + 1 < item.Sections.Length;
+            // An empty section can still be returned to its original page when it has a target.
+            dialog.IsPrimaryButtonEnabled = blocks.Length > 0 || section.Target is not null;
+            // The block read from the starting position is selected; otherwise the first block.
+            int index = Array.FindIndex(blocks, block => block.Source.Position == initial);
+            if (index >= 0) body.SelectedIndex = index;
+            else if (blocks.Length > 0) body.SelectedIndex = 0;
         }
         size.ValueChanged += async (_, _) => { sizeLabel.Text = "字級 " + (int)size.Value; if (!initialRender) await RenderAtAsync((int)body.ActualWidth); };
+        dialog.Opened += reading.cwj;
         dialog.Opened += async (_, _) =>
         {
             // This clears the flag before the first render, so later size and section changes
             // re-render. If nothing was matched, the first block is selected.
             initialRender = false; await RenderAtAsync((int)body.ActualWidth);
-            if (body.SelectedItem is null) body.SelectedIndex = 0;
             body.Height = Math.Max(160, Math.Min(440, root.ActualHeight - 350));
         };
+        dialog.Closed += reading.cwm;
         dialog.Closed += (_, _) =>
         {
             // Cancellation, unsubscribing from speech changes and detaching item sources stop late
@@ -178,7 +155,7 @@ public sealed partial class MainWindow : Window
         };
         body.SelectionChanged += (_, _) =>
         { speechSelection = body.SelectedItem is ReflowBlock selected && speech.Current is not null && selected.Text.Contains(speech.Current.Text, StringComparison.Ordinal); message.Text = body.SelectedItem is ReflowBlock item ? item.Location : message.Text; };
-        sections.SelectionChanged += async (_, _) => { if (!initialRender && snapshot is not null && sections.SelectedIndex >= 0 && !cancel.Token.IsCancellationRequested) await RenderAtAsync((int)body.ActualWidth); };
+        sections.SelectionChanged += async (_, _) => { if (!initialRender && reading.snapshot is not null && sections.SelectedIndex >= 0 && !cancel.Token.IsCancellationRequested) await RenderAtAsync((int)body.ActualWidth); };
         SpeechChanged();
         // Only the primary button navigates. Closing in any other way leaves the original view as
         // it was.

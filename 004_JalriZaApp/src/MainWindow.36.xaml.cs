@@ -194,8 +194,8 @@ public sealed partial class MainWindow : Window
             if (dialogState.selectedId != null) activeProject = dialogState.selectedId;
             // The search, reference, batch and open requests are only recorded while the dialog is
             // open and acted on after it closes, each in this fixed order when several are set.
-            if (dialogState.searchProject != null) await SearchCase(dialogState.searchProject);
-            if (dialogState.referenceProject != null) await ShowCaseReferences(dialogState.referenceProject);
+            if (dialogState.searchProject != null) await OpenCaseSearch(dialogState.searchProject.Id);
+            if (dialogState.referenceProject != null) await ShowCaseReferencesAsync(dialogState.referenceProject.Id);
             if (dialogState.batchProject is Guid batchId) await ShowBatchQueue(batchId, null);
             if (dialogState.openSource != null)
             {

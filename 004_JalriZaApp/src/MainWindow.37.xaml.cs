@@ -130,7 +130,7 @@ public sealed partial class MainWindow : Window
 
         job.PublicOrganizations = names;
         // Only pages not removed are rebuilt with the new list; removed pages keep their state.
-        workflow.EditPages(job, job.Pages.Where(p => !p.Removed).Select(p => p.Number), page => WithPublicOrganizations(page, names));
+        workflow.EditPages(job, job.Pages.Where(p => !p.Removed).Select(p => p.Number), page => Review.PublicOrganizations(page, names));
         Draw();
         await UpdateTextPreview();
     }

@@ -26,7 +26,9 @@ public sealed partial class MainWindow : Window
         // picks a file, and cancelling the picker leaves without opening a window.
         string? source = info?.Kind == "pdf" ? job?.Source : await Choose([".pdf"]); if (source is null) return;
         PdfAnnotationIndex index = await worker.Request<PdfAnnotationIndex>(new WorkerRequest("pdf-annotations", source));
-        PdfAnnotationHighlightStore highlightStore = new PdfAnnotationHighlightStore(store); IReadOnlyList<PdfOriginalHighlight> highlights = highlightStore.Load(index);
+        PdfAnnotationHighlightStore highlightStore = new PdfAnnotationHighlightStore(store); PdfAnnotationHighlights highlights = highlightStore.Load(index);
+        // Page sizes in PDF points, so an annotation rectangle can be placed on its page image.
+        PdfMarkupDocument layout = await worker.Request<PdfMarkupDocument>(new WorkerRequest("pdf-markup-layout", source, PreviewProof: index.Fingerprint));
         Window view = new() { Title = "原件註釋總覽 · JalriZa" };
         // Linked to each preview render and each refresh request, and cancelled on close; it is
         // disposed only in the finally block, after the awaited close at the end.
@@ -81,22 +83,20 @@ public sealed partial class MainWindow : Window
         // change, after a reload and after an export.
         void show()
         {
-            // The type list is rebuilt here so the combo index maps through kinds[SelectedIndex -
-            // 1] below.
-            kinds = [.. index.Clipped(onlyImportant.IsChecked == true && kind.SelectedIndex <= 0 ? highlights : Array.Empty<PdfOriginalHighlight>()).Select(x => x.Kind).Distinct().Order()];
-            list.ItemsSource = index.ListRows(string.Empty, grouping.IsChecked == true, hidden.IsChecked == true, kind.SelectedIndex > 0 ? kinds[kind.SelectedIndex - 1] : (string?)null, onlyImportant.IsChecked == true, highlights); detail.Text = "請選擇框中批註。"; parent.Visibility = Microsoft.UI.Xaml.Visibility.Collapsed;
+            // The rows follow every filter, the search text included, so a row picked below is one
+            // the list shows. Entry 0 of the type list is "all types".
+            PdfAnnotationListRow[] rows = PdfAnnotationList.Make(index, search.Text, kind.SelectedIndex > 0 ? kinds[kind.SelectedIndex - 1] ?? "" : "", hidden.IsChecked == true, grouping.IsChecked == true, highlights.IDs.ToHashSet(StringComparer.Ordinal), onlyImportant.IsChecked == true).Rows;
+            list.ItemsSource = rows; detail.Text = "請選擇框中批註。"; parent.Visibility = Microsoft.UI.Xaml.Visibility.Collapsed;
             markButton.IsEnabled = false;
-            exportButton.Tag = highlightStore.Changed(highlights) ? "重新匯出" : "匯出原文重點"; ToolTipService.SetToolTip(exportButton, exportButton.Tag as string);
+            exportButton.Tag = reportPath is not null ? "重新匯出" : "匯出原文重點"; ToolTipService.SetToolTip(exportButton, exportButton.Tag as string);
             if (!string.IsNullOrWhiteSpace(search.Text))
             {
-                List<PdfAnnotationItem> result = index.Search(search.Text, hidden.IsChecked == true);
+                List<PdfAnnotationItem> result = index.Items.Where(item => item.Matches(search.Text, "", hidden.IsChecked == true)).ToList();
                 count.Text = $"找到 {result.Count} 項。建議清除條件後再檢視關係。";
                 selected = result.FirstOrDefault();
-                // The row position comes from the unfiltered row list built with the search text,
-                // because the list and the search result are produced by different calls.
-                if (selected is not null) list.SelectedIndex = index.ListRows(search.Text, grouping.IsChecked == true, hidden.IsChecked == true, highlights: highlights).Select((row, i) => (row, i)).First(x => x.row.Item == selected).i;
+                if (selected is not null) list.SelectedItem = rows.FirstOrDefault(row => row.Item == selected);
             }
-            else count.Text = onlyImportant.IsChecked == true ? $"原件共 {index.Items.Count} 項；重點 {highlights.Count(x => string.IsNullOrWhiteSpace(x.Text))} 項。搜尋會同時檢查內容、作者、主旨、頁碼與關係。" : $"原件共 {index.Items.Count} 項；重點 {highlights.Count(x => string.IsNullOrWhiteSpace(x.Text))} 項。改用清單瀏覽（200 項一批）。";
+            else count.Text = onlyImportant.IsChecked == true ? $"原件共 {index.Items.Length} 項；重點 {highlights.IDs.Length} 項。搜尋會同時檢查內容、作者、主旨、頁碼與關係。" : $"原件共 {index.Items.Length} 項；重點 {highlights.IDs.Length} 項。改用清單瀏覽（200 項一批）。";
             exportButton.IsEnabled = true;
         }
         // Fills the detail pane and renders the page preview for the selected row. The method is
@@ -105,14 +105,12 @@ public sealed partial class MainWindow : Window
         {
             selected = (list.SelectedItem as PdfAnnotationListRow)?.Item;
             if (selected is null) { parent.Visibility = Microsoft.UI.Xaml.Visibility.Collapsed; return; }
-            // The last matching record wins, and only records with blank Text count as marks; the
-            // same rule is used by the mark button and the counts.
-            PdfOriginalHighlight? highlight = highlights.LastOrDefault(item => item.Key == selected.Key && string.IsNullOrWhiteSpace(item.Text)); bool draftOpen = worker.OpenJob is not null;
-            markButton.Content = highlight is null ? "列為重點" : "改用清單瀏覽（200 項一批）。"; markButton.IsEnabled = !draftOpen;
-            ToolTipService.SetToolTip(markButton, draftOpen ? "影像草稿開啟時不能改寫原件重點。" : highlight is null ? "保存這個原件項目；不替換原件，也不影響原有批註。" : "取消這個原件項目的列為重點。");
-            string jobText = string.IsNullOrWhiteSpace(highlight?.NewJob) || worker.OpenJob is null ? "取用原文：重新開啟原件內容。" : highlight.StoredNewTextSha256 is null ? "取用原文：重新開啟原件內容。" : highlight.NewJob == worker.OpenJob.Id || highlight.StoredNewTextSha256 != highlight.OriginalSha256 ? $"處理草稿：已套用重要文字 · 草稿 {highlight.NewJob[..8]}" : highlight.NewText is not null && $"sha256:{Sha256.ToHex(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(highlight.NewText)))}" == highlight.StoredNewTextSha256 ? $"這項只有「重新開啟原文」可回到原件；不能送回已關閉的處理草稿 {highlight.NewJob[..8]} 接續。若不想處理，將游標放在『重新開啟原件』上會看到說明。" : $"重點草稿不一致：草稿 {highlight.NewJob[..8]}，所選紀錄有 {highlight.StoredNewJob?[..8] ?? "未附草稿"} · 可改用草稿中的原件文字";
-            string style = highlight is null || PdfOriginalAnnotationApi.SingleText(highlight.StampName) != PdfOriginalAnnotationApi.ImportantStampName ? "翻查型" : worker.OpenJob is null ? "跨任務重點" : highlight.NewJob == worker.OpenJob.Id ? "當前重點" : "跨任務重點";
-            detail.Text = $"註釋 {selected.LocalKey}\n標籤 {highlight?.Label ?? "無"}\n未保存草稿 參考\n類別 {selected.Kind}\n頁 {selected.PageNumber}（PDF 第 {selected.PdfPageNumber ?? 0} 頁）\n作者 {selected.Author ?? "未記載"}\n主旨 {selected.Subject ?? "未記載"}\n修改 {selected.ModificationDate ?? "未記載"}\n內容 {(string.IsNullOrWhiteSpace(selected.Text) ? "空白" : selected.Text)}\n註釋 {PdfOriginalAnnotationApi.DescribeStamp(selected.StampName)}\n標示 {style}\n紀錄 記錄建立 {highlight?.CreatedUtc ?? "新紀錄"}\n操作 {(highlight is null ? "保存中或處理草稿初始化尚未開啟時不能列為重點" : highlight.NewJob is null ? "原件 " + Short(highlight.Page) : $"{jobText}\n{(highlight.Done is null ? "處理草稿尚未列為完成再製" : $"處理草稿已完成 {Display(highlight.Done)} · 草稿 {highlight.Done.Meta.Id[..8]}{(highlight.Done.Meta.Current ? "" : " · 舊版草稿")}")}")}\n指紋 原件 {Sha256.Parse(selected.OriginalSha256).ToHex()[..16]}{(highlight is null ? "" : $" · 送出 {highlight.RequestSha256[..16]}\n受理/保存 sha256:{highlight.SubmissionRequestSha256![..16]} / sha256:{highlight.StoredRequestSha256![..16]}")}{(highlight?.NewTextSha256 is null ? "" : $" · 文字 {Sha256.Parse(highlight.NewTextSha256).ToHex()[..16]}")}";
+            // An item counts as marked when the stored record selects its id; the same rule is
+            // used by the mark button and the counts.
+            bool highlight = highlights.IDs.Contains(selected.Id);
+            markButton.Content = highlight ? "取消列為重點" : "列為重點"; markButton.IsEnabled = true;
+            ToolTipService.SetToolTip(markButton, highlight ? "取消這個原件項目的列為重點。" : "保存這個原件項目；不替換原件，也不影響原有批註。");
+            detail.Text = $"註釋 {selected.Id}\n類別 {selected.Label}\n頁 {Short(selected.Page)}\n作者 {(selected.Author.Length == 0 ? "未記載" : selected.Author)}\n主旨 {(selected.Subject.Length == 0 ? "未記載" : selected.Subject)}\n修改 {(selected.Modified.Length == 0 ? "未記載" : selected.Modified)}\n內容 {(string.IsNullOrWhiteSpace(selected.Text) ? "空白" : selected.Text)}\n標示 {(highlight ? "重點" : "未列為重點")}{(selected.RelationshipLabel.Length == 0 ? "" : "\n關係 " + selected.RelationshipLabel)}";
             parent.Tag = selected.ReplyTo; parent.Visibility = selected.ReplyTo is null ? Microsoft.UI.Xaml.Visibility.Collapsed : Microsoft.UI.Xaml.Visibility.Visible;
             // Only equality with the latest value matters, so wrapping under unchecked still tells
             // a stale render from the current one.
@@ -125,9 +123,7 @@ public sealed partial class MainWindow : Window
             // when the window closes.
             rendering?.Cancel(); rendering = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
             CancellationToken token = rendering.Token;
-            string endpoint = selected.Item is null ? "pdf-original-annotation-preview" : "pdf-page-preview"; WorkerRequest previewRequest = selected.Item is null
-                ? new WorkerRequest(endpoint, source, Query: selected.LocalKey)
-                : new WorkerRequest(endpoint, source, selected.PageNumber);
+            WorkerRequest previewRequest = new WorkerRequest("pdf-original-annotation-preview", source, selected.Page, Query: selected.Id);
             byte[] image = await worker.Request<byte[]>(previewRequest, token);
             // After the await the user may have moved to another row; the result is dropped unless
             // the same item is still selected.
@@ -137,11 +133,9 @@ public sealed partial class MainWindow : Window
             // Decoding the bitmap is a second await, so staleness is checked again, this time
             // against the generation.
             if (token.IsCancellationRequested || current != generation) return; preview.Source = bitmap;
-            // The page size comes from the anchor rectangle when one exists. Otherwise the
-            // annotation rectangle's own size is used when it lies on the same page. Fixed
-            // fallbacks cover a missing rectangle (360 × 160) and a rectangle on another page (800
-            // × 1000).
-            PdfPageSize size = selected.Item is PdfAnnotationItem anchor ? new PdfPageSize(anchor.Rect.Width, anchor.Rect.Height) : selected.Rect is null ? new PdfPageSize(360, 160) : selected.Rect.SamePageAs(selected.CoordinateSpace) ? selected.Rect.Size : new PdfPageSize(800, 1000);
+            // The page size comes from the document layout; a fixed fallback (800 × 1000) covers
+            // a page the layout does not list.
+            PdfPageSize size = layout.Sizes.ElementAtOrDefault(selected.Page) is { } pageSize ? new PdfPageSize(pageSize.Width, pageSize.Height) : new PdfPageSize(800, 1000);
             double width = 620, height = width * size.Height / size.Width;
             // Height is clamped between 360 and the window height minus 360. For a 612 × 792 page,
             // 620 × 792 / 612 gives about 802; in a 700-high window, min(802, 340) is 340, which
@@ -150,32 +144,21 @@ public sealed partial class MainWindow : Window
             fit.Width = width; preview.Width = width; fit.Height = height; preview.Height = height; kind.Tag = size;
             void mapMarker()
             {
-                if (selected.Item is PdfAnnotationItem anchor)
-                {
-                    // X and Y are scaled separately because the image uses Stretch.Fill, so the
-                    // rendered width and height need not keep the page ratio.
-                    double scaleX = preview.ActualWidth / anchor.Rect.Width, scaleY = preview.ActualHeight / anchor.Rect.Height;
-                    // ContentRect, when present, narrows the box to the content; otherwise the
-                    // whole anchor rectangle is outlined.
-                    double left = (anchor.ContentRect?.X ?? anchor.Rect.X) * scaleX;
-                    double top = (anchor.ContentRect?.Y ?? anchor.Rect.Y) * scaleY;
-                    double markerWidth = (anchor.ContentRect?.Width ?? anchor.Rect.Width) * scaleX;
-                    double markerHeight = (anchor.ContentRect?.Height ?? anchor.Rect.Height) * scaleY;
-                    Canvas.SetLeft(marker, left); Canvas.SetTop(marker, top);
-                    // Six pixels are added, with a floor of 6, so a zero-size or tiny rectangle
-                    // still shows a visible box around the 3-pixel border.
-                    marker.Width = Math.Max(6, markerWidth + 6); marker.Height = Math.Max(6, markerHeight + 6);
-                    marker.Visibility = Microsoft.UI.Xaml.Visibility.Visible;
-                    return;
-                }
-                if (selected.Rect is null) { marker.Width = marker.Height = 0; return; }
-                // One scale from width is used for both axes here, so this path assumes the
-                // preview keeps the page ratio.
-                double scale = preview.ActualWidth / size.Width;
-                Canvas.SetLeft(marker, selected.Rect.X * scale); Canvas.SetTop(marker, selected.Rect.Y * scale);
-                marker.Width = Math.Max(6, selected.Rect.Width * scale); marker.Height = Math.Max(6, selected.Rect.Height * scale);
-                // A rectangle given in another page's coordinate space is hidden rather than drawn
-                // in the wrong place.
+                // A rectangle that is not four numbers has no place on the page.
+                if (selected.Rect.Length != 4) { marker.Width = marker.Height = 0; return; }
+                // X and Y are scaled separately because the image uses Stretch.Fill, so the
+                // rendered width and height need not keep the page ratio. The rectangle is in PDF
+                // points from the lower-left corner, so its top is measured down from the page top.
+                double scaleX = preview.ActualWidth / size.Width, scaleY = preview.ActualHeight / size.Height;
+                double left = selected.Rect[0] * scaleX;
+                double top = (size.Height - selected.Rect[3]) * scaleY;
+                double markerWidth = (selected.Rect[2] - selected.Rect[0]) * scaleX;
+                double markerHeight = (selected.Rect[3] - selected.Rect[1]) * scaleY;
+                Canvas.SetLeft(marker, left); Canvas.SetTop(marker, top);
+                // Six pixels are added, with a floor of 6, so a zero-size or tiny rectangle
+                // still shows a visible box around the 3-pixel border.
+                marker.Width = Math.Max(6, markerWidth + 6); marker.Height = Math.Max(6, markerHeight + 6);
+                marker.Visibility = Microsoft.UI.Xaml.Visibility.Visible;
                 marker.Visibility = selected.Rect.SamePageAs(selected.CoordinateSpace) ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
             }
             mapMarker();
@@ -187,9 +170,7 @@ public sealed partial class MainWindow : Window
                 // divide a near-zero size.
                 if (token.IsCancellationRequested || preview.ActualWidth <= 1) return;
                 preview.Height = preview.Width * size.Height / size.Width; fit.Width = preview.Width; fit.Height = preview.Height; mapMarker();
-                if (selected.Item is PdfAnnotationItem anchor)
-                    previewScroll.ChangeView(Math.Max(0, (Canvas.GetLeft(marker) + marker.Width / 2) - previewScroll.ViewportWidth / 2), Math.Max(0, (Canvas.GetTop(marker) + marker.Height / 2) - previewScroll.ViewportHeight / 2), null);
-                else if (selected.Rect is { } target && selected.Rect.SamePageAs(selected.CoordinateSpace))
+                if (selected.Rect.Length == 4)
                     previewScroll.ChangeView(Math.Max(0, (Canvas.GetLeft(marker) + marker.Width / 2) - previewScroll.ViewportWidth / 2), Math.Max(0, (Canvas.GetTop(marker) + marker.Height / 2) - previewScroll.ViewportHeight / 2), null);
                 else previewScroll.ScrollToVerticalOffset(0);
                 // The handler removes itself so it handles only this image's first ImageOpened.
@@ -202,11 +183,11 @@ public sealed partial class MainWindow : Window
         list.SelectionChanged += (_, _) => select();
         search.TextChanged += (_, _) => show(); kind.SelectionChanged += (_, _) => show(); hidden.Checked += (_, _) => show(); hidden.Unchecked += (_, _) => show(); grouping.Checked += (_, _) => show(); grouping.Unchecked += (_, _) => show(); onlyImportant.Checked += (_, _) => show(); onlyImportant.Unchecked += (_, _) => show();
         // An unmarked item is marked on the original. A marked item is either removed from the
-        // current draft, after confirmation, or unmarked on the original. After every await the
-        // closedWindow flag guards the UI updates.
-        markButton.Click += async delegate { PdfAnnotationItem? item = (list.SelectedItem as PdfAnnotationListRow)?.Item; if (item is null) return; PdfOriginalHighlight? active = highlights.LastOrDefault(found => found.Key == item.Key && string.IsNullOrWhiteSpace(found.Text)); byte[] requestImage = await worker.Request<byte[]>(new WorkerRequest("pdf-png", source, item.PageNumber, null, (string?)null, job, PdfOriginalAnnotationApi.DefaultMarkPixels)); if (worker.OpenJob is not null && info is not null) Preview(info, true); try { if (active is null) { await worker.Request<MutationResult>(new WorkerRequest("pdf-original-annotation-mark", source, item.PageNumber, Query: item.LocalKey)); if (!closedWindow) highlights = highlightStore.Load(index); if (!closedWindow) Notice(view, "已將這個原件批註列為重點。"); } else if (job is null || active.JobDigests.Contains(Sha256.Parse(job.Fingerprint).ToHex()) && active.NewJob == job.Id) { bool hasDraft = !string.IsNullOrWhiteSpace(job?.Draft) && Path.GetFileName(job.Draft.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)).StartsWith("v", StringComparison.OrdinalIgnoreCase) && Path.GetFileName(job.Draft.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)) is { Length: > 1 } revisionName && revisionName[1..].All(char.IsAsciiDigit); bool hasVisualDraft = hasDraft && active.NewTextSha256 is null; bool confirmed = closedWindow || hasVisualDraft || await ConfirmAsync("取消重點", new TextBlock { Text = "將取消目前處理草稿中的原件重點。批註本身不會被更動。", TextWrapping = TextWrapping.Wrap }, "取消重點"); if (!confirmed) return; if (!closedWindow) await worker.Request<JobResult>(new WorkerRequest(hasVisualDraft ? "visual-revision-mark" : "revision-original-annotation-mark", source, job!.CurrentPage, Job: job, Viewport: this.preview.ActualWidth > 1 ? new PageViewport(this.preview.ActualWidth, this.preview.ActualHeight) : null, Query: item.LocalKey)); if (!closedWindow) highlights = highlightStore.Load(index); if (!closedWindow) Notice(view, hasDraft ? "已將原件重點從目前草稿取消。" : hasVisualDraft ? "已將原件重點從目前影像草稿取消。" : "已將原件重點取消列為草稿，並保留批註。"); }
-                else { if (!closedWindow) await worker.Request<MutationResult>(new WorkerRequest(active.NewTextSha256 is null ? "pdf-original-annotation-unmark" : "pdf-original-annotation-text-unmark", source, items: new[] { active.LocalKey }, limit: 1, pages: new[] { active.Page }, jobDigests: Array.Empty<string>(), viewport: null, columnMode: false, enforceCharacterLimit: true, deleteStructures: true, variantRequestPngBase64: Convert.ToBase64String(requestImage), variantDraft: null, editedText: null, replyTo: item.LocalKey)); if (!closedWindow) highlights = highlightStore.Load(index); if (!closedWindow) Notice(view, "已取消這個原件項目的列為重點。"); }
-                using CancellationTokenSource refreshLifetime = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token); await store.RunSerializedAsync(() => highlightStore.RefreshJobMarks(index, [active?.NewJob], refreshLifetime.Token), refreshLifetime.Token); if (!closedWindow && worker.OpenJob is not null && info is not null && (job is null || active?.NewJob == job.Id)) Preview(info, true); }
+        // draft of the open document, after confirmation, or unmarked on the original. After
+        // every await the closedWindow flag guards the UI updates.
+        markButton.Click += async delegate { PdfAnnotationItem? item = (list.SelectedItem as PdfAnnotationListRow)?.Item; if (item is null) return; bool active = highlights.IDs.Contains(item.Id); try { if (!active) { highlights = await worker.Request<PdfAnnotationHighlights>(new WorkerRequest("pdf-original-annotation-mark", source, item.Page, Query: item.Id)); if (!closedWindow) Notice(view, "已將這個原件批註列為重點。"); } else if (job is not null && job.Source == source) { bool confirmed = closedWindow || await ConfirmAsync("取消重點", new TextBlock { Text = "將取消目前處理草稿中的原件重點。批註本身不會被更動。", TextWrapping = TextWrapping.Wrap }, "取消重點"); if (!confirmed) return; if (!closedWindow) { JobResult result = await worker.Request<JobResult>(new WorkerRequest("revision-original-annotation-mark", source, job.CurrentPage, Job: job, Query: item.Id)); info = result.Info; } if (!closedWindow) highlights = highlightStore.Load(index); if (!closedWindow) Notice(view, "已將原件重點從目前草稿取消。"); }
+                else { if (!closedWindow) highlights = await worker.Request<PdfAnnotationHighlights>(new WorkerRequest("pdf-original-annotation-unmark", source, item.Page, Query: item.Id)); if (!closedWindow) Notice(view, "已取消這個原件項目的列為重點。"); }
+                if (!closedWindow && job?.Source == source && info is not null) Preview(info, true); }
             catch (Exception error) { if (!closedWindow) Notice(view, new TextBlock { Text = error.Message, TextWrapping = TextWrapping.Wrap }, "這項文字無法處理"); }
         };
         // Reloads the stored marks without asking the worker, then refreshes the list.
@@ -220,9 +201,9 @@ public sealed partial class MainWindow : Window
             try { try { PdfOriginalFiles files = await worker.Request<PdfOriginalFiles>(new WorkerRequest("pdf-original-annotations-html", source), CancellationToken.None); if (!closedWindow) { reportPath = files.Report.Path; reportButton.Visibility = Microsoft.UI.Xaml.Visibility.Visible; show(); Notice(view, files.Report.Count == 0 ? "這個檔案目前沒有符合條件的註釋" : $"已匯出 {files.Report.Count} 筆 · 本機未留底備份", "匯出完成"); } } finally { exporting = false; if (!closedWindow) exportButton.IsEnabled = true; } }
             catch (Exception error) { if (!closedWindow) Notice(view, new TextBlock { Text = error.Message, TextWrapping = TextWrapping.Wrap }, "無法匯出原文重點"); }
         };
-        // Jumps only when the replied-to annotation lies on the indexed page and is found in the
-        // current items; otherwise the click does nothing.
-        parent.Click += delegate { if (parent.Tag is not PdfAnnotationAnchor reply || reply.PageIndex != index.Page || index.Items.FirstOrDefault(item => item.LocalKey == reply.LocalKey) is not { } replyItem) return; selected = replyItem; list.SelectedIndex = index.ListRows(search.Text, grouping.IsChecked == true, hidden.IsChecked == true, highlights: highlights).Select((row, position) => (row, position)).First(x => x.row.Item == replyItem).position; };
+        // Jumps only when the replied-to annotation is in the index and shown in the list;
+        // otherwise the click does nothing.
+        parent.Click += delegate { if (parent.Tag is not string replyTo || index.Items.FirstOrDefault(item => item.Id == replyTo) is not { } replyItem || (list.ItemsSource as PdfAnnotationListRow[] ?? []).FirstOrDefault(row => row.Item == replyItem) is not { } replyRow) return; selected = replyItem; list.SelectedItem = replyRow; };
         // Setting closedWindow here lets pending handlers skip UI work, and completing the task
         // releases the await at the end of this method.
         TaskCompletionSource closed = new(); view.Closed += delegate { lifetime.Cancel(); closedWindow = true; rendering?.Cancel(); closed.TrySetResult(); };
@@ -230,30 +211,27 @@ public sealed partial class MainWindow : Window
         {
             try
             {
-                // Snapshot of the marks taken before editing. It is compared with the snapshot
-                // after the save to decide whether jobs must be invalidated.
-                HashSet<string> before = new(highlights.Select(highlight => HighlightSnapshot(highlight, info, job)));
-                OriginalAnnotationPage page = await OriginalAnnotationEditor.Show(view, worker, info!);
-                // An unsaved edit changes nothing here.
-                if (!page.Saved) return; page.Window.Show(); page.Window.BringToFront();
+                // The marks are taken before editing and compared with those after, to decide
+                // whether jobs must be invalidated.
+                HashSet<string> before = new(highlights.IDs);
+                // The original annotations are edited in their own window, as a draft beside the
+                // unchanged file.
+                await ShowPdfSourceAnnotations(source, selected?.Id);
                 using CancellationTokenSource refreshLifetime = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
                 PdfAnnotationIndex fresh = await worker.Request<PdfAnnotationIndex>(new WorkerRequest("pdf-annotations", source), refreshLifetime.Token);
                 PdfAnnotationHighlightStore freshStore = new PdfAnnotationHighlightStore(store);
                 // The index, its store and the marks are replaced together, so later loads and
-                // filters read the newly saved file.
+                // filters read the file as it is now.
                 index = fresh; highlightStore = freshStore; highlights = freshStore.Load(fresh);
                 if (!closedWindow) show();
-                // The symmetric difference holds snapshots that exist only before or only after
-                // the edit; any entry means marks were added, removed or changed.
-                HashSet<string> changed = new(before); changed.SymmetricExceptWith(highlights.Select(highlight => HighlightSnapshot(highlight, info, job)));
-                // A change requeues the source and invalidates dependent worker jobs; otherwise
-                // the worker only re-detects them.
-                if (changed.Count > 0) Queue.Requeue(source);
-                await worker.Request<MutationResult>(new WorkerRequest(changed.Count > 0 ? "pdf-post-worker-jobs-invalidate" : "pdf-post-worker-jobs-detect", source), refreshLifetime.Token);
-                if (job is not null) { if (!closedWindow) job = await worker.Request<Job>(new WorkerRequest("job", job.Source, Job: job)); if (!closedWindow && job.Draft == page.Source || changed.Count > 0) { info = null; preview.Source = null; if (job.Draft is not null) { await worker.Request<string>(new WorkerRequest("job-draft", job.Source, Job: null, draft: job.Draft), refreshLifetime.Token); job = await worker.Request<Job>(new WorkerRequest("job", job.Source, Job: job)); job = await worker.Request<Job>(new WorkerRequest("reset-redactions", job.Source)); if (!closedWindow) job = await worker.Request<Job>(new WorkerRequest("job", job.Source, Job: job)); if (!closedWindow) Preview(info, true); } if (!closedWindow && worker.OpenJob is not null && worker.OpenSource == job.Source && job.HasProcessed && job.Draft != page.Source) Preview(info, true); } }
-                // With no job open, the saved file is inspected again and previewed directly.
-                if (!closedWindow && job is null) { info = await worker.Request<DocumentInfo>(new WorkerRequest("inspect", page.Source), refreshLifetime.Token); highlights = highlightStore.Load(index); Preview(info, true); show(); }
-                if (!closedWindow) { page.Window.Close(); Notice(view, "已更新註釋與批註。設定已保留。"); }
+                // The symmetric difference holds marks that exist only before or only after the
+                // edit; any entry means marks were added or removed.
+                HashSet<string> changed = new(before); changed.SymmetricExceptWith(highlights.IDs);
+                // A change invalidates dependent worker jobs; otherwise the worker only re-detects
+                // them. Either way it answers the marks as they stand.
+                highlights = await worker.Request<PdfAnnotationHighlights>(new WorkerRequest(changed.Count > 0 ? "pdf-post-worker-jobs-invalidate" : "pdf-post-worker-jobs-detect", source), refreshLifetime.Token);
+                if (!closedWindow && job?.Source == source && info is not null) Preview(info, true);
+                if (!closedWindow) Notice(view, "已更新註釋與批註。設定已保留。");
             }
             catch (Exception error) { if (!closedWindow) Notice(view, new TextBlock { Text = error.Message, TextWrapping = TextWrapping.Wrap }, "無法編輯原有批註"); }
         };

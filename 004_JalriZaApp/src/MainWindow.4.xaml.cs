@@ -71,7 +71,7 @@ public sealed partial class MainWindow : Window
             {
                 var cell = byPosition.GetValueOrDefault((rows[r], columns[c]));
                 var value = cell == null ? "" : textByUnit[cell.Unit].Text;
-                var button = new Button { Content = new TextBlock { Text = value, TextTrimming = TextTrimming.CharacterEllipsis, FontSize = 13 }, HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Left, Background = Ink(cell?.Unit == current ? 202 : 255, cell?.Unit == current ? 231 : 255, cell?.Unit == current ? 218 : 255), CornerRadius = new CornerRadius(0), BorderThickness = new Thickness(0), IsEnabled = cell != null };
+                var button = new Button { Content = new TextBlock { Text = value, TextTrimming = TextTrimming.CharacterEllipsis, FontSize = 13 }, HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Left, Background = Ink((byte)(cell?.Unit == current ? 202 : 255), (byte)(cell?.Unit == current ? 231 : 255), (byte)(cell?.Unit == current ? 218 : 255)), CornerRadius = new CornerRadius(0), BorderThickness = new Thickness(0), IsEnabled = cell != null };
                 if (cell != null)
                 {
                     ToolTipService.SetToolTip(button, cell.Address + " · " + value);

@@ -38,6 +38,7 @@ public sealed partial class MainWindow
         internal string beh(PageTransferMask mask) => mask.Replacement ?? mask.OriginalText ?? KindLabel(mask.Kind);
         internal string bei(CopiedIdentityPerson person) => string.IsNullOrEmpty(person.Role) ? person.Display : $"{person.Display} · {person.Role}";
         internal string bej(string role) => role.Length == 0 ? "未指定" : role;
+        internal ReferenceRow bby(CaseReference reference) => new(reference);
     }
 
     // The people section of one pasted page.

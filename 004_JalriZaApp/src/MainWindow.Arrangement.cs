@@ -38,7 +38,7 @@ public sealed partial class MainWindow
     async Task Pages()
     {
         if (document is null || closed) return;
-        var next = await worker.Request<PageArrangementState>(new("pages", document.Source, Hangul: hangul), lifetime.Token);
+        var next = await worker.Request<PageArrangementState>(new("pages", document.Source), lifetime.Token);
         if (closed) return;
         state = next;
         selected.IntersectWith(next.Plan.Pages.Select(p => p.SourcePage));

@@ -4,6 +4,6 @@ public sealed partial class MainWindow
 {
     private sealed partial class CaseSearchHandler
     {
-        MainWindow bkm => owner;
+        internal MainWindow bkm => owner;
     }
 }

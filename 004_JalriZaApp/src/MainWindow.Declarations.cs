@@ -125,7 +125,7 @@ public sealed partial class MainWindow
     CheckBox detailSolid = null!, searchableOutput = null!, editable = null!;
     ArrangementCopiedCanvas detailHost = null!;
     TextBox name = null!, contents = null!, author = null!, stampText = null!, original = null!, edited = null!, acceptedText = null!;
-    Slider opacity = null!;
+    Slider opacity = null!, markupWidth = null!;
     ListView list = null!;
     Button start = null!, reveal = null!;
     List<Window> historyWindows = [];
@@ -135,7 +135,8 @@ public sealed partial class MainWindow
     string[] kinds = [], stampKeys = [];
     PdfMarkupReader reader = null!;
     PdfMarkupDraftStore drafts = null!;
-    DocumentOutline? draft;
+    // The markup draft of MW.17.xaml and MW.Design; the outline dialog keeps its own DocumentOutline draft.
+    PdfMarkupDraft? draft;
     PdfSourcePreview? sourcePreview;
     byte[]? png;
     ImageSource? picture;
@@ -148,8 +149,6 @@ public sealed partial class MainWindow
     CaseReferenceUnit[] units = [];
     CaseReferenceTableSelection? table;
     WorkspacePageTarget? target;
-    PdfNewRadioGroup[]? radioGroupEdits;
-    List<PdfFieldUpdate>? pendingFormChanges;
 
     // The PDF content editor.
     PdfContentStatus? contentState;
@@ -208,7 +207,6 @@ public sealed partial class MainWindow
     const int Len = 256;
 
     const string AppDisplayName = "JalriZa";
-    const int PrefetchPages = 10;
     MainWindow? StartWindow { get; set; }
     XamlRoot RootElement => root.XamlRoot;
     nint handle => WinRT.Interop.WindowNative.GetWindowHandle(this);
@@ -216,7 +214,6 @@ public sealed partial class MainWindow
     readonly Grid ContentArea = new();
     Func<Func<Task>, Task>? ResidentPresentationClosing { get; set; }
     bool UsesStructured { get; set; } = true;
-    internal static bool NativePreview { get; set; }
     bool IsOffice => info?.Kind == "text" && System.IO.Path.GetExtension(job?.Source)?.ToLowerInvariant() is ".docx" or ".pptx";
     bool IsOfficeDocument => IsOffice || IsSpreadsheet;
     bool ShowOfficeLayout => IsOffice && OfficeEngine.Executable is not null;

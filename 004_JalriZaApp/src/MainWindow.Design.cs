@@ -41,15 +41,10 @@ public sealed partial class MainWindow
         return name;
     }
 
-    // Design boxes are top-down page fractions; the PDF stores them bottom-up.
-    static Box Stored(Box box) => box with { Y = 1 - box.Y - box.Height };
-    static Box Draw(Box stored) => stored with { Y = 1 - stored.Y - stored.Height };
-
-    static bool Ready(PdfProtectionOptions options, string purpose, out string reason)
-    {
-        try { options.Validate(); reason = ""; return true; }
-        catch (Exception error) { reason = $"{purpose}：{ProcessingErrors.Describe(error)}"; return false; }
-    }
+    // The worker reads and writes design boxes as the same top-left page fractions the page view
+    // draws, so a box is stored and drawn as it is.
+    static Box Stored(Box box) => box;
+    static Box Draw(Box stored) => stored;
 
     static string OriginalName(string source, string? folder, string suffix) =>
         Path.Combine(folder ?? Path.GetDirectoryName(source)!, Path.GetFileNameWithoutExtension(source) + suffix);

@@ -215,7 +215,7 @@ public sealed partial class MainWindow
             {
                 // A null result from the editor keeps the earlier selection, so the reopened list
                 // still highlights the same reference.
-                selectedId = await EditCaseReference(project, edit, snapshot.Revision, null, null, null) ?? selectedId;
+                selectedId = await EditReferenceMetadata(project, null!, null!, null!, snapshot.Revision, edit) ?? selectedId;
                 // Loops back to rebuild the dialog, which reloads references so the edit shows up.
                 continue;
             }

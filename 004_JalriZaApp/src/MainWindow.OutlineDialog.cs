@@ -10,10 +10,10 @@ public sealed partial class MainWindow
     // proposals from the local model.
     private sealed partial class OutlineDialog
     {
-        Task Save() => saveOutline(false);
-        Task SaveAndGo() => saveOutline(true);
+        internal Task Save() => saveOutline(false);
+        internal Task SaveAndGo() => saveOutline(true);
 
-        void OnModeChanged(object sender, SelectionChangedEventArgs e)
+        internal void OnModeChanged(object sender, SelectionChangedEventArgs e)
         {
             var candidatesShown = choice.SelectedIndex == 1;
             editPanel.Visibility = candidatesShown ? Visibility.Collapsed : Visibility.Visible;
@@ -21,7 +21,7 @@ public sealed partial class MainWindow
         }
 
         // A pending edit of the previous entry is kept before the selection moves.
-        void OnSelectionChanged(object sender, SelectionChangedEventArgs e)
+        internal void OnSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (updating || list.SelectedItem is not OutlineRow row) return;
             try { CommitEdit(); error.Text = ""; }
@@ -30,7 +30,7 @@ public sealed partial class MainWindow
             ShowSelected();
         }
 
-        void OnClosed(ContentDialog sender, ContentDialogClosedEventArgs args)
+        internal void OnClosed(ContentDialog sender, ContentDialogClosedEventArgs args)
         {
             closed = true;
             inference?.Cancel();
@@ -38,7 +38,7 @@ public sealed partial class MainWindow
         }
 
         // Starts of sections found in the text are offered, never added by themselves.
-        async Task FindCandidates()
+        internal async Task FindCandidates()
         {
             if (working) return;
             SetWorking(true); error.Text = ""; note.Text = "尋找卷證起點…";
@@ -56,11 +56,11 @@ public sealed partial class MainWindow
             finally { if (!closed) SetWorking(false); }
         }
 
-        Task SelectAllCandidates() { candidateList.SelectAll(); return Task.CompletedTask; }
+        internal Task SelectAllCandidates() { candidateList.SelectAll(); return Task.CompletedTask; }
 
-        Task ClearCandidates() { candidateList.SelectedItems.Clear(); return Task.CompletedTask; }
+        internal Task ClearCandidates() { candidateList.SelectedItems.Clear(); return Task.CompletedTask; }
 
-        Task AddCheckedCandidates() => Edit(() =>
+        internal Task AddCheckedCandidates() => Edit(() =>
         {
             var chosen = candidateList.SelectedItems.OfType<CandidateRow>().Select(row => row.Candidate.Item.Id).ToHashSet();
             if (chosen.Count == 0) throw new InvalidOperationException("請先勾選候選起點。");
@@ -69,7 +69,7 @@ public sealed partial class MainWindow
 
         // The local model proposes levels; the proposal is shown beside the outline until it is
         // kept or applied.
-        async Task InferLevels()
+        internal async Task InferLevels()
         {
             if (working) return;
             using var operation = CancellationTokenSource.CreateLinkedTokenSource(token);
@@ -101,7 +101,7 @@ public sealed partial class MainWindow
         }
 
         // The copy carries the outline but no masking, and leaves out pages marked for removal.
-        async Task SaveCopyWithOutline()
+        internal async Task SaveCopyWithOutline()
         {
             if (working) return;
             try

@@ -22,6 +22,8 @@ public sealed partial class MainWindow
         processing = new();
         var cancel = processing.Token;
         var timer = System.Diagnostics.Stopwatch.StartNew();
+        // The running time is shown while the run lasts; the final time replaces it at the end.
+        void ElapsedTimer_Tick(object? sender, object e) => elapsed.Text = $"已耗時 {timer.Elapsed.TotalSeconds:F0} 秒";
         try
         {
             // The work lease is held for the whole run and passed to the worker; RequireCurrent

@@ -314,7 +314,7 @@ public sealed partial class MainWindow
 
         internal Task cyd()
         {
-            return cxu.cws.MergeGroup(group);
+            return cxu.cws.MergeGroupIntoAnother(group);
         }
 
         internal void cye(Expander a, ExpanderCollapsedEventArgs b)

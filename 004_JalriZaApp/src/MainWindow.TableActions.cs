@@ -38,7 +38,7 @@ public sealed partial class MainWindow : Window
             persistence.MaxLines = 2;
             retrySave.Visibility = reloadSaved.Visibility = saveError is null ? Visibility.Collapsed : Visibility.Visible; retrySave.IsEnabled = reloadSaved.IsEnabled = !work && saveTask is null;
         }
-        private void RecordChange()
+        internal void RecordChange()
         {
             // Changes made while state is being applied programmatically, or during an operation
             // or close, are not user edits and must not be recorded or saved.
@@ -132,7 +132,7 @@ public sealed partial class MainWindow : Window
             finally { applying = false; }
             UpdateControls();
         }
-        private async Task ApplySessionAsync(ResumedTableSession value)
+        internal async Task ApplySessionAsync(ResumedTableSession value)
         {
             // Bumping both generations first makes output or preview work started for the previous
             // session ignore its results.

@@ -9,6 +9,14 @@ public sealed partial class MainWindow : Window
 {
     async System.Threading.Tasks.Task ShowRevisionAsync()
     {
+        if (job is null) return;
+        // The dialog works on the open document at the current page; its controls and state are
+        // the window's revision fields, set afresh for each opening.
+        source = job.Source; position = current; closed = running = false; firstLoad = true; batch = null; snapshot = null; proposal = null;
+        original = new TextBox { Header = "原文", IsReadOnly = true, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap };
+        edited = new TextBox { Header = "建議文字", IsReadOnly = true, AcceptsReturn = true };
+        acceptedText = new TextBox { IsReadOnly = true, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap };
+        message = new TextBlock { TextWrapping = TextWrapping.Wrap }; replacement = new TextBlock { TextWrapping = TextWrapping.Wrap }; reason = new TextBlock { TextWrapping = TextWrapping.Wrap }; changes = new TextBlock { TextWrapping = TextWrapping.Wrap };
         var dialog = new ContentDialog
         {
             Title = "本機改稿建議",
@@ -19,9 +27,11 @@ public sealed partial class MainWindow : Window
         var mode = Picker(dialog, "改稿模式", "校稿", "潤飾", "翻譯");
         var language = Dialogs.Field(dialog, "翻譯目標語言", "繁體中文");
         language.Visibility = Visibility.Collapsed;
+        scope = Picker(dialog, "處理範圍", "選取文字", "整份文件");
         // The handlers below reach these controls through UpdateActionButtons before they are built.
         Button confirmButton = null!, removeButton = null!, undoButton = null!, redoButton = null!, exportButton = null!;
         ListView accepted = null!;
+        var suggestions = new ListView { Height = 170 };
         // Changing mode or target language discards the current batch, because its suggestions
         // were made for different settings.
         mode.SelectionChanged += (_, _) => { language.Visibility = mode.SelectedIndex == 2 ? Visibility.Visible : Visibility.Collapsed; InvalidateBatch(); };
@@ -78,8 +88,8 @@ public sealed partial class MainWindow : Window
             }
             await RunAsync("準備本機改稿…", ct => {
                 progress.Value = 0; progress.Visibility = Visibility.Visible;
-                // Progress is integer arithmetic. For example, 3 of 8 done shows 37.
-                return worker.Request<RevisionResult>(new() { Kind = "document-revise", SourcePath = source, Position = position, Settings = configured, StructuredOutput = UsesStructured, RevisionMode = selectedMode, TargetLanguage = target, RevisionSourceFingerprint = expectedHash, RevisionOffset = offset, RevisionLength = length, RevisionExpectedText = expectedText, RevisionAttempt = attempt }, ct, value => progress.Value = 100 * value.Completed / value.Total, cancellationTimeout: TimeSpan.FromMinutes(5));
+                // The passage is read back by the worker and checked before the proposal is made.
+                return new RevisionProposalRequest { panel = new RevisionPanel { window = this, source = source!, position = position, progress = progress, message = message, running = true, generation = attempt }, attempt = attempt, expectedHash = expectedHash, expectedText = expectedText, offset = offset, length = length, selectedMode = selectedMode, target = target }.RequestProposalAsync(ct);
             }, value => { proposal = value; replacement.Text = value.Proposal.Replacement; reason.Text = value.Proposal.Reason; var item = value.Proposal; changes.Text = item.Changed ? $"變動範圍：{item.Original[item.Before.Offset..(item.Before.Offset + item.Before.Length)]} → {item.Replacement[item.After.Offset..(item.After.Offset + item.After.Length)]}" : "模型未提出修改。"; message.Text = "請比較原意、金額與日期，再決定是否採用。"; });
         }
         async System.Threading.Tasks.Task<RevisionBatchOutput> GenerateWholeFileAsync(string expectedHash, string selectedMode, string target, Core.Settings? configured, System.Threading.CancellationToken ct)
@@ -98,9 +108,8 @@ public sealed partial class MainWindow : Window
             if (result.Identity != receipt.Identity || result.Total != receipt.Total || result.Completed != receipt.Completed || result.Changed.Length != receipt.Changed || result.Completed != result.Total) throw new InvalidDataException("全文改稿紀錄與回應不符，請重新接續。");
             return result;
         }
-        var mainPanel = new StackPanel { Spacing = 10 };
+        var mainPanel = new StackPanel { Spacing = 10, Children = { message, replacement, reason, changes } };
         var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
-        var suggestions = new ListView { Height = 170 };
         void ResetAction()
         {
             if (running) return;
@@ -272,6 +281,87 @@ public sealed partial class MainWindow : Window
         }
         Select(Windows.System.VirtualKey.Left, false);
         Select(Windows.System.VirtualKey.Right, true);
+        ComboBox Picker(ContentDialog owner, string header, params string[] items)
+        {
+            if (owner.Title is not StackPanel head)
+                owner.Title = head = new StackPanel { Spacing = 8, Children = { new TextBlock { Text = owner.Title?.ToString() ?? "" } } };
+            var picker = new ComboBox { Header = header, ItemsSource = items, SelectedIndex = 0 };
+            head.Children.Add(picker);
+            return picker;
+        }
+        // The second scope entry works on the whole file through saved batches.
+        bool UsesWholeFile() => scope.SelectedIndex == 1;
+        // One request at a time: Stop or closing cancels it, and after a failure the saved batches
+        // are read back when a recovery read is given.
+        async System.Threading.Tasks.Task RunAsync<T>(string label, Func<System.Threading.CancellationToken, System.Threading.Tasks.Task<T>> action, Action<T> apply, Func<System.Threading.CancellationToken, System.Threading.Tasks.Task<RevisionBatchOutput>>? recover = null)
+        {
+            if (running || closed) return;
+            using var cancellation = new System.Threading.CancellationTokenSource();
+            pending = cancellation; running = true; message.Text = label; UpdateActionButtons();
+            var failed = false;
+            try
+            {
+                var value = await action(cancellation.Token);
+                cancellation.Token.ThrowIfCancellationRequested();
+                if (!closed) apply(value);
+            }
+            catch (OperationCanceledException) { failed = true; if (!closed) message.Text = "已停止操作；已完成批次保留，可接續處理。"; }
+            catch (Exception error) { failed = true; if (!closed) message.Text = UiOperation.ErrorMessage(error); }
+            if (failed && !closed && recover is not null)
+            {
+                using var recovery = new System.Threading.CancellationTokenSource();
+                pending = recovery; var failure = message.Text;
+                try { var value = await recover(recovery.Token); if (!closed) { batch = value; ShowBatch(true); message.Text = failure; } }
+                catch (Exception error) { if (!closed) message.Text = failure + "\n讀回已保存建議未完成：" + UiOperation.ErrorMessage(error); }
+            }
+            running = false; pending = null;
+            if (!closed) { progress.Visibility = Visibility.Collapsed; UpdateActionButtons(); }
+        }
+        System.Threading.Tasks.Task<RevisionBatchOutput> LoadWholeFileAsync(string hash, string selectedMode, string target, Core.Settings? configured, System.Threading.CancellationToken ct, string? modelIdentity) =>
+            worker.Request<RevisionBatchOutput>(new("document-revision-batches", source!, 0, configured, WritingBatch: new(hash, selectedMode, target, modelIdentity)), ct, null, TimeSpan.FromMinutes(5));
+        // A batch result counts as adopted when the draft holds the same key and replacement.
+        bool Adopted(RevisionResult item) => snapshot?.Draft.Accepted.Any(x => RevisionDraftKey.From(x) == RevisionDraftKey.From(item) && x.Proposal.Replacement == item.Proposal.Replacement) == true;
+        RevisionResult[] BatchAliases() => batch?.Changed.Where(x => !Adopted(x)).ToArray() ?? [];
+        void ShowBatch(bool selectFirst)
+        {
+            updatingSuggestions = true;
+            try
+            {
+                suggestions.Visibility = UsesWholeFile() ? Visibility.Visible : Visibility.Collapsed;
+                suggestions.ItemsSource = batch?.Changed.Select((v, i) => (Adopted(v) ? "✓" : "○") + $" 修改 {i + 1} · " + v.Proposal.Original.Replace("\n", " ").Replace("\r", " ")).ToArray() ?? [];
+                if (selectFirst && BatchAliases().FirstOrDefault() is { } first)
+                {
+                    ShowProposal(first);
+                    suggestions.SelectedIndex = Array.FindIndex(batch!.Changed, x => x.Source == first.Source);
+                }
+            }
+            finally { updatingSuggestions = false; }
+        }
+        void ShowProposal(RevisionResult value)
+        {
+            // In whole-file mode the passage of the suggestion replaces the original shown.
+            if (UsesWholeFile()) { position = value.Source.Position; original.Text = value.Proposal.Original; }
+            proposal = value;
+            replacement.Text = value.Proposal.Replacement;
+            reason.Text = value.Proposal.Reason;
+            var item = value.Proposal;
+            changes.Text = item.Changed ? $"變動範圍：{item.Original[item.Before.Offset..(item.Before.Offset + item.Before.Length)]} → {item.Replacement[item.After.Offset..(item.After.Offset + item.After.Length)]}" : "模型未提出修改。";
+            message.Text = Adopted(value) ? "這項建議已採用；可從已採用清單移除或使用復原。" : "請比較原意、金額與日期，再決定是否採用。";
+        }
+        void ApplyDraft(RevisionDraftReply value, bool load)
+        {
+            snapshot = value;
+            proposal = null;
+            replacement.Text = reason.Text = changes.Text = "";
+            if (load) { original.Text = value.Original; firstLoad = false; }
+            accepted.ItemsSource = value.Draft.Accepted.Select((v, i) => $"修改 {i + 1} · {v.Proposal.Replacement}").ToArray();
+            acceptedText.Visibility = Visibility.Collapsed;
+            if (value.Output is { } file) { Reveal(file); message.Text = "已另存整份改稿原文副本，尚未套用個資遮蔽。"; }
+            else message.Text = load ? "已載入原文與保存的草稿。" : "已保存草稿及復原紀錄；原文件未變更。";
+            // Showing the batch may select a suggestion and rewrite the message, so it is put back.
+            if (UsesWholeFile()) { var text = message.Text; ShowBatch(true); message.Text = text; }
+            UpdateActionButtons();
+        }
         // Closing cancels any pending request and marks the dialog closed, so late results can be
         // ignored.
         dialog.Closed += (_, _) => { closed = true; pending?.Cancel(); };

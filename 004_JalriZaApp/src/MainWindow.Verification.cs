@@ -116,4 +116,19 @@ public sealed partial class MainWindow
       document = null;
     ClearWorkDocument();
   }
+
+  /// <summary>
+  /// With nothing running, apply is allowed.
+  /// </summary>
+  bool OutlineApplyAvailable() => Running() is not { } active || active.CanApply;
+
+  bool CommitOutlineIfPossible()
+  {
+    // Commits only when the draft still matches the source file and the running work allows apply;
+    // it returns whether it committed.
+    if (!draft.FingerprintEquals(document.Source) || !OutlineApplyAvailable())
+      return false;
+    document.Bookmarks = draft;
+    return true;
+  }
 }

@@ -245,9 +245,9 @@ public sealed partial class MainWindow
         // After the dialog closes, at most one follow-up runs: open a source, batch, search,
         // reference, then the receipt view.
         if (openSource != null) await Open(openSource);
-        else if (batchProject != null) await LaunchJobs(x, s, dialog, b => Batch(batchProject.Value, b, dialog), console => Batch(batchProject.Value, p => console(p), dialog));
-        else if (searchProject != null) Search(searchProject, dialog);
-        else if (referenceProject != null) Reference(referenceProject, dialog);
+        else if (batchProject != null) await ShowBatchQueue(batchProject.Value, null);
+        else if (searchProject != null) await OpenCaseSearch(searchProject);
+        else if (referenceProject != null) await ShowCaseReferencesAsync(referenceProject);
         else if (leave) ShowReceipt();
     }
 }

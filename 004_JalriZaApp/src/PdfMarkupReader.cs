@@ -21,6 +21,18 @@ internal sealed class PdfMarkupReader:Grid,IDisposable
  PdfMarkupDocument document;readonly Func<int,int,CancellationToken,Task<PdfMarkupPage>> read;readonly Func<Raster,ImageSource> bitmap;readonly CancellationTokenSource lifetime=new();readonly SemaphoreSlim workers=new(8,8);readonly Dictionary<int,PageSlot> slots=new();readonly Canvas canvas=new();readonly ScrollViewer scroll;readonly DispatcherQueueTimer timer;PdfMarkupReadingLayout layout;PdfMarkupRange? selection;PdfMarkupItem[] highlighted=Array.Empty<PdfMarkupItem>();Point pointer;bool dragging,disposed,enabled,finishing;int selectionEpoch,current;
  public event Action? SelectionChanged;public event Action<int>? CurrentChanged;public event Action<PdfMarkupPage>? PageLoaded;public event Action<string>? Message;
  PdfReviewGesture? reviewGesture;TransformGesture? transformGesture;PdfMarkupItem? transformPreview;bool transformMoved;uint? reviewPointer;PdfMarkupItem[] reviewItems=[];
+ /// <summary>
+ /// Pages are read through read at a given edge and shown through bitmap; the token, like Dispose,
+ /// stops the reads still pending. The layout starts at a nominal width until the first resize.
+ /// </summary>
+ public PdfMarkupReader(PdfMarkupDocument document,Func<int,int,CancellationToken,Task<PdfMarkupPage>> read,Func<Raster,ImageSource> bitmap,CancellationToken token)
+ {
+  this.document=document;this.read=read;this.bitmap=bitmap;layout=new(document.Sizes,800);canvas.Width=layout.Width;canvas.Height=layout.Height;canvas.Background=new SolidColorBrush(Colors.Transparent);
+  scroll=new ScrollViewer{Content=canvas,ZoomMode=ZoomMode.Enabled,MinZoomFactor=.5f,MaxZoomFactor=4,HorizontalScrollBarVisibility=ScrollBarVisibility.Auto,VerticalScrollBarVisibility=ScrollBarVisibility.Auto,IsTabStop=true};Children.Add(scroll);
+  timer=DispatcherQueue.CreateTimer();timer.Interval=TimeSpan.FromMilliseconds(50);timer.Tick+=Repeat;
+  SizeChanged+=Resized;scroll.ViewChanged+=View;scroll.KeyDown+=KeyDown;canvas.PointerPressed+=Pressed;canvas.PointerMoved+=Moved;canvas.PointerReleased+=Released;canvas.PointerCaptureLost+=Lost;canvas.PointerCanceled+=Cancelled;
+  token.Register(()=>{if(!disposed)lifetime.Cancel();});
+ }
  public PdfMarkupRange? Selection=>selection;public bool Selecting=>dragging||finishing;
  public bool VisibleSelectionEstimated=>selection is not null&&slots.Any(pair=>{var(first,last)=selection.Ordered;return pair.Key>=first.Page&&pair.Key<=last.Page&&pair.Value.Page?.Glyphs.Any(g=>g.Estimated)==true;});
  public int CurrentPage=>current;public PdfMarkupPage? CachedPage(int page)=>slots.GetValueOrDefault(page)?.Page;
