@@ -135,6 +135,14 @@ public sealed record Job
         return true;
     }
 
+    /// <summary>Adds a check's outcome to the history; the first file it wrote is kept as the event's output.</summary>
+    public Task Record(string title, string outcome, string summary, string[] files, string source, CancellationToken token)
+    {
+        token.ThrowIfCancellationRequested();
+        (Events ??= []).Add(new(DateTimeOffset.UtcNow, $"{title}（{Path.GetFileName(source)}）：{outcome}。{summary}", files.FirstOrDefault()));
+        return Task.CompletedTask;
+    }
+
     public void ValidateExport(bool requireReview = true, LocalStore? store = null)
     {
         if (Pages.Count == 0 || (Pages.All(p => p.Removed) && OutputPageSelection.Resolve(this, store).Length == 0))

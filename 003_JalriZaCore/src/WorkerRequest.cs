@@ -84,4 +84,7 @@ public record WorkerRequest(
     TextCoordinateContext? TextCoordinates = null,
     bool RebuildOfficePreview = false,
     string? OldEntity = null,
-    string[]? EntityApprovals = null);
+    string[]? EntityApprovals = null,
+    string[]? TextOperations = null,
+    bool StrictPrivacyMarkers = false,
+    string? ProjectionId = null);

@@ -38,7 +38,7 @@ public sealed partial class MainWindow : Window
     /// <summary>
     /// Without a configured office engine, the setup dialog is shown instead of exporting.
     /// </summary>
-    Task OpenOfficeSetupOrCopy() => OfficeEngine.Executable is null ? ShowOfficeSetup() : ExportCopy(autoPublish: true);
+    Task OpenOfficeSetupOrCopy() => OfficeEngine.Executable is null ? ShowOfficeSetup() : ExportCopy(null, asOfficePdf: true);
     async void OnExport(object sender, RoutedEventArgs e) => await Guard(Export);
     async void OnSettings(object sender, RoutedEventArgs e) => await Guard(Settings);
     async void OnUndo(object sender, RoutedEventArgs e) => await Change(() => workflow.Undo(job!));

@@ -159,7 +159,6 @@ public sealed partial class MainWindow : Window
                 // still shows a visible box around the 3-pixel border.
                 marker.Width = Math.Max(6, markerWidth + 6); marker.Height = Math.Max(6, markerHeight + 6);
                 marker.Visibility = Microsoft.UI.Xaml.Visibility.Visible;
-                marker.Visibility = selected.Rect.SamePageAs(selected.CoordinateSpace) ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
             }
             mapMarker();
             // Runs once the image has laid out: it corrects the size from the real width,

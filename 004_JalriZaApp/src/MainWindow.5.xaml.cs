@@ -215,9 +215,9 @@ public sealed partial class MainWindow : Window
         var classic = new ComboBox { Header = "一般遮蔽 PDF", SelectedIndex = casePdfScope == "逐份、或全案一次" ? 0 : 1, ItemsSource = new[] { "逐份｜全案一次", "只逐份匯出" } };
         var restored = new ComboBox { Header = "相同比對格式", SelectedIndex = exportScope == "歸檔、或當前模式" ? 0 : 1, ItemsSource = new[] { "歸檔｜當前模式", "當前模式" } };
         var mixed = new ComboBox { Header = "混合比對格式", SelectedIndex = mixedMerge == "同步產生原文與遮蔽後 PDF" ? 0 : 1, ItemsSource = new[] { "同步產生原文與遮蔽後 PDF", "尚未產生原文或遮蔽後 PDF" } };
-        // After saving, the open document is re-created in Auto mode and reopened at the current
-        // viewport so the new settings take effect on it.
-        async Task<bool> Apply() { await store.SaveSettings(settings with { AutomaticExportMode = choice.SelectedIndex == 0, AutomaticGenericRedactionExport = fast.SelectedIndex == 0, AutomaticOriginalCopies = originals.SelectedIndex == 2, GenerateEncodedCopy = encoded.SelectedIndex == 0, CasePdfScope = classic.SelectedIndex == 0 ? CasePdfScope.Every : CasePdfScope.AskEach, ExportAllAsSeries = restored.SelectedIndex == 0, MergeAtCompletion = mixed.SelectedIndex == 0 }); if (job is not null) await workflow.Create(job.Source, Mode.Auto); await Open(currentViewport: ScreenshotViewport()); return true; }
+        // After saving, the open document is opened again so the new settings take effect on
+        // it.
+        async Task<bool> Apply() { store.SaveSettings(settings with { AutomaticExportMode = choice.SelectedIndex == 0, AutomaticGenericRedactionExport = fast.SelectedIndex == 0, AutomaticOriginalCopies = originals.SelectedIndex == 2, GenerateEncodedCopy = encoded.SelectedIndex == 0, CasePdfScope = classic.SelectedIndex == 0 ? CasePdfScope.Every : CasePdfScope.AskEach, ExportAllAsSeries = restored.SelectedIndex == 0, MergeAtCompletion = mixed.SelectedIndex == 0 }); if (job is not null) await Open(job.Source); return true; }
         var grid = new Grid { Width = 420, Height = 300 };
         foreach (var element in new[] { choice, fast, originals, encoded, classic, restored, mixed } as UIElement[]) grid.Children.Add(element);
         _ = await DialogSafety.ShowAsync(Content.XamlRoot, DefaultSize, "設定", "PDF 比對格式", grid, Apply, previewFirst: false, step: 170);
@@ -253,25 +253,8 @@ public sealed partial class MainWindow : Window
     }
     private async Task AssignIdentity(Mask mask, string? groupKey = null) {
         if (job is null) throw new InvalidOperationException("請先開啟文件。");
-        // Candidates are other documents whose analysis found the same original text; an empty
-        // mask value matches only documents listing an empty candidate.
-        var candidates = store.AllDocumentJobs().Where(j => j.Fingerprint != job.Fingerprint && j.Analysis?.IdentityCandidates.Contains(mask.Value ?? "") == true).ToList();
-        var choice = new ComboBox { MaxWidth = 620, ItemsSource = candidates.Select(j => $"{j.ProjectLabel} · {j.CaseLabel}").ToArray(), SelectedIndex = candidates.Count == 0 ? -1 : 0 };
-        var scope = new RadioButton { Content = $"此次工作期間內前後連到找到「{mask.Value}」的每份文件", IsChecked = true };
-        var project = new RadioButton { Content = $"整個「{job.ProjectLabel}」案件中的每份文件", Visibility = job.ProjectLabel is null ? Visibility.Collapsed : Visibility.Visible };
-        var custom = new RadioButton { Content = "只手動連接下列文件，拒絕時可跳過或建立新身分" };
-        var panel = new StackPanel { Spacing = 8, Width = Math.Min(650, Content.ActualSize.X - 80) };
-        if (candidates.Count == 0) panel.Children.Add(new TextBlock { Text = "目前沒有可自動連接的相同原文。可繼續遮蔽此片段，之後在「轉換清單」修改。", TextWrapping = TextWrapping.WrapWholeWords });
-        else { panel.Children.Add(choice); panel.Children.Add(scope); panel.Children.Add(project); panel.Children.Add(custom); }
-        await DialogSafety.ShowAsync(Content.XamlRoot, DefaultSize, "設定遮蔽處理原則", "同一字面只詢問一次", panel, async () => {
-            // Without a selected candidate in the custom choice, the target is null.
-            var target = scope.IsChecked == true ? job.WorkSessionLabel : project.IsChecked == true ? job.ProjectLabel : candidates.ElementAtOrDefault(choice.SelectedIndex)?.WorkSessionLabel;
-            if (custom.IsChecked == true && candidates.ElementAtOrDefault(choice.SelectedIndex) is { } one && !await Ask("明確確認盲處理", $"將把此案件目前的遮蔽處理與「{one.ProjectLabel} · {one.CaseLabel}」連接。")) return false;
-            else if (candidates.ElementAtOrDefault(choice.SelectedIndex) is { } selected && !await Ask("再次確認串連文件", $"將把這份文件的遮蔽處理與「{selected.ProjectLabel} · {selected.CaseLabel}」連接，未勾選的範圍不會受影響。")) return false;
-			await MainWindowQueueUi.RunSaveThenApply(() => workflow.ConfirmIdentity(mask, target, groupKey),
-				() => { LoadView(current); _ = Analyze(); });
-            return true;
-        }, previewFirst: false, step: 170);
+        // The mask, or its whole group, is bound to one of the case's people through Bind.
+        await Bind(mask, groupKey);
     }
     private Task Bundle() {
         if (job?.ProjectId is null) throw new InvalidOperationException("請先加入案件。");

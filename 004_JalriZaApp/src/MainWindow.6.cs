@@ -167,257 +167,9 @@ public sealed partial class MainWindow : Window
     private async Task<PdfTablePick[]?> PickPdfTables(Window owner, WorkerClient tableWorker, LocalStore tableStore,
         string source, string fingerprint, PdfTablePick[] seed, CancellationToken token)
     {
-        var window = new Window { Title = "選擇 PDF 表格 · JalriZa" };
-        var scroll = new ScrollViewer { HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, Padding = new Thickness(8) };
-        var viewer = new PdfToolboxSelectionViewer(scroll, tableWorker.Request<PdfTableCandidateResult>);
-        var force = new CheckBox { Content = "存疑候選也保存為完整表格（仍需人工檢查，用途選定後會刷新）" };
-        var message = LocalErrors.Copy("選擇一般文字表格並確認它屬於同一用途。無框線文書若無法可靠判斷，會說明列出的保守範圍；後續資料操作不會自動信任結果。"
-            + (AiRequestScope.HasRemoteAssistants ? "" : " 核心流程不需要任何 AI。"), true);
-        var save = new Button { Content = "保存候選狀態", IsEnabled = false };
-        var cancel = new Button { Content = "取消" };
-        foreach (var button in new[] { save, cancel }) WindowLayout.Wrap(button, (string)button.Content!);
-        // `result` holds the picks handed back to the caller. It is completed at most once, by
-        // `Accept` or after the window closes.
-        var result = new TaskCompletionSource<PdfTablePick[]?>();
-        // Starts from the caller's existing picks, so closing without changes returns them
-        // unchanged.
-        var accepted = new List<PdfTablePick>(seed);
-        // The viewer always shows the canonical form of `accepted`, so duplicate ranges appear
-        // once.
-        void Render() => viewer.Selections = CanonicalTablePick.Canonical(accepted);
-        var panel = new StackPanel { Spacing = 10 };
-        panel.Children.Add(message);
-        panel.Children.Add(force);
-        var actions = new Grid { ColumnSpacing = 8 };
-        foreach (var button in new[] { save, cancel })
-            actions.Children.Add(button);
-        InformationWindow.SetColumns(actions, 1, 1);
-        var root = new Grid { Padding = new Thickness(20), RowSpacing = 12 };
-        root.RowDefinitions.Add(new RowDefinition());
-        root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
-        root.RowDefinitions.Add(new RowDefinition());
-        foreach (var child in new FrameworkElement[] { panel, scroll, actions }) root.Children.Add(child);
-        Grid.SetRow(panel, 0); Grid.SetRow(scroll, 1); Grid.SetRow(actions, 2);
-        window.Content = root;
-        WindowLayout.Size(window, owner, 900, 640);
-        var done = new TaskCompletionSource<bool>();
-        // The viewer is disposed on close, and `done` lets the method go on to build the return
-        // value.
-        window.Closed += (_, _) => { viewer.Dispose(); done.TrySetResult(false); };
-        cancel.Click += (_, _) => window.Close();
-        InformationWork? pending = null;
-        save.Click += async (_, _) => {
-            // `pending` blocks a second save while an inspection or analysis runs. A save also
-            // needs a selected table in the viewer.
-            if (pending is not null || viewer.SelectedValue is not PdfTablePick value)
-                return;
-            var visible = await viewer.ReadVisibleRegionAsync();
-            // Tracks the child process of the visible-region read, so cancelling the token stops
-            // that process too.
-            pending = new InformationWork(token);
-            pending.TrackChildProcess(visible.Operation);
-            message.Text = "重新檢查選取範圍…";
-            // Both buttons stay disabled until each branch below re-enables them. Every early
-            // return must set `pending` back to null and re-enable them.
-            save.IsEnabled = cancel.IsEnabled = false;
-            PdfTableInspection inspection;
-            try
-            {
-                inspection = await visible.Task.ConfigureAwait(true);
-            }
-            catch (OperationCanceledException)
-            {
-                pending = null;
-                save.IsEnabled = cancel.IsEnabled = true;
-                message.Text = LocalErrors.Copy("已取消檢查；表格尚未確認。");
-                return;
-            }
-            catch (Exception error)
-            {
-                pending = null;
-                save.IsEnabled = cancel.IsEnabled = true;
-                // Any failure other than cancellation is treated as a range that no longer fits
-                // the table bounds loaded with this window.
-                message.Text = LocalErrors.Copy("目前範圍不符合本視窗載入時的可編輯表格邊界；請重新選取，未確認任何內容。" + LocalErrors.Explain(error));
-                return;
-            }
-            PdfTableCell FromCandidate(PdfTableInspectionCell cell) => new(inspection.Page, cell.Row, cell.Column,
-                cell.RowSpan, cell.ColumnSpan, LocalErrors.ForAi(cell.Text));
-            PdfTablePick selected = new(inspection.Page, inspection.Left, inspection.Top, inspection.Right,
-                inspection.Bottom, inspection.Candidate.Rows.Select(row => row.Select(FromCandidate).ToArray()).ToArray(),
-                inspection.Candidate.HeaderRows, force.IsChecked == true, inspection.RowBoundaries, value.Purpose);
-            var previous = CanonicalTablePick.Find(accepted, selected);
-            // A new range needs no confirmation. An existing range with the same page and bounds
-            // needs the dialog's primary button.
-            var replaceConfirmed = previous is null;
-            if (previous is not null)
-            {
-                var replace = new ContentDialog { Title = "覆蓋已確認表格方案？", PrimaryButtonText = "使用這個範圍",
-                    CloseButtonText = "保留原方案", DefaultButton = ContentDialogButton.Close, Content = CopyRich(
-                        "目前已有一個相同第 " + (previous.Value.Page + 1).ToString() + " 頁與範圍的已確認表格方案。覆蓋後，同範圍舊方案不會再隨草稿同步；同頁其他表格方案仍會保留。請重新核對。", true) };
-                // A ContentDialog needs the window's XamlRoot to show in this secondary window.
-                replace.XamlRoot = window.Content.XamlRoot;
-                if (await replace.ShowAsync() == ContentDialogResult.Primary)
-                    replaceConfirmed = true;
-            }
-            if (!replaceConfirmed)
-            {
-                pending = null;
-                save.IsEnabled = cancel.IsEnabled = true;
-                message.Text = LocalErrors.Copy("已保留原需求方案；任何表格均未被改成已確認。");
-                return;
-            }
-            // With no remote assistants, the table is modelled and reordered on this machine only.
-            if (!AiRequestScope.HasRemoteAssistants)
-            {
-                message.Text = LocalErrors.Copy("正在本機脫敏重排表格…");
-                TableInspection model;
-                try
-                {
-                    model = CaseTableTransform.Model(new TableObservation(inspection.Candidate.Rows.Select(
-                        row => row.Select(cell => cell.Text).ToArray()).DefaultIfEmpty(Array.Empty<string>()).ToArray(),
-                        inspection.Candidate.HeaderRows, true));
-                }
-                catch (Exception error)
-                {
-                    pending = null;
-                    save.IsEnabled = cancel.IsEnabled = true;
-                    message.Text = LocalErrors.Copy("本機表格分析暫時無法完成；未確認任何內容。" + LocalErrors.Explain(error));
-                    return;
-                }
-                // From here, closing the window completes the result with the current `accepted`
-                // list.
-                window.Closed += Accept;
-                try
-                {
-                    await (await LocalTableAdvisor.OpenService(tableWorker, tableStore, source, fingerprint,
-                        inspection.Candidate.Rows.Select(row => row.Select(cell => cell.Text).ToArray()).ToArray(),
-                        inspection.Candidate.HeaderRows, model, "正在脫敏重排僅限本次使用的表格本機摘要…", pending.Token,
-                        service => viewer.Capture = service.SelectionAsync));
-                    // On success the local advisor takes over selection capture through
-                    // `viewer.Capture`, and the button state is left as it is.
-                    return;
-                }
-                catch (OperationCanceledException)
-                {
-                    pending = null;
-                    save.IsEnabled = cancel.IsEnabled = true;
-                    message.Text = LocalErrors.Copy("已取消表格分析；該表格尚未確認。");
-                    return;
-                }
-                catch (Exception error)
-                {
-                    pending = null;
-                    save.IsEnabled = cancel.IsEnabled = true;
-                    // The handler is removed and added again. It stays subscribed exactly once
-                    // after this failure.
-                    window.Closed -= Accept;
-                    message.Text = LocalErrors.Copy("本機表格分析暫時無法完成；未確認任何內容。" + LocalErrors.Explain(error));
-                    window.Closed += Accept;
-                    return;
-                }
-            }
-            AiToolbox toolbox;
-            try
-            {
-                toolbox = await AiAssistant.Open(AiAssistantKind.TranslateImprove);
-            }
-            catch (InvalidOperationException)
-            {
-                pending = null;
-                window.Closed -= Accept;
-                // Each fallback path still adds the detected table, so the user keeps the draft
-                // without the assistant's version.
-                accepted.Add(selected);
-                Render();
-                save.IsEnabled = true;
-                cancel.IsEnabled = true;
-                message.Text = LocalErrors.Copy("表格草稿已保留；尚未建立企鵝助手區。保存前按重新核對。");
-                window.Closed += Accept;
-                return;
-            }
-            using var toolboxScope = new AiToolboxActivity(toolbox);
-            var assistant = toolbox.Translation;
-            window.Closed += Accept;
-            message.Text = LocalErrors.Copy("正在請企鵝助手區預覽表格可保留的語意；送出層會連同表格可選內容再次審查。");
-            try
-            {
-                var reprocess = await assistant.ReprocessTable(inspection.Candidate.Rows.Select(
-                    row => row.Select(cell => cell.Text).ToArray()).ToArray(), inspection.Candidate.HeaderRows,
-                    selected.ForceNonNative, pending.Token);
-                // The assistant's privacy verdict is copied onto the pick before it can be stored.
-                selected = selected with { PrivacyGuarded = reprocess.PrivacyGuarded };
-                await assistant.Dispose();
-                pending = null;
-                window.Closed -= Accept;
-                // A guarded table is never added to `accepted`. The code falls through to the
-                // closing message and keeps save disabled.
-                if (reprocess.PrivacyGuarded)
-                    message.Text = LocalErrors.Copy("內容可能需要去識別化；已加入「需要隱私處理」區帶，結構仍可人工檢查。");
-                else
-                {
-                    accepted.Add(selected);
-                    Render();
-                    save.IsEnabled = true;
-                    cancel.IsEnabled = true;
-                    message.Text = LocalErrors.Copy("已加入 " + accepted.Count + " 個檢查後方案；重複第二個範圍會壓縮為一個方案。重排只存在選定用途，建議切換按鈕可重新取得其他建議。保存前請向下捲動確認結構。");
-                    window.Closed += Accept;
-                    return;
-                }
-            }
-            catch (OperationCanceledException)
-            {
-                pending = null;
-                window.Closed -= Accept;
-                accepted.Add(selected);
-                Render();
-                save.IsEnabled = true;
-                cancel.IsEnabled = true;
-                message.Text = LocalErrors.Copy("已取消重新建議；偵測表格已加入。保存前按重新核對，或另選範圍。");
-                window.Closed += Accept;
-                return;
-            }
-            catch (Exception error)
-            {
-                pending = null;
-                window.Closed -= Accept;
-                accepted.Add(selected);
-                Render();
-                save.IsEnabled = true;
-                cancel.IsEnabled = true;
-                message.Text = LocalErrors.Copy("企鵝助手區暫時無法保護性改寫；已保留「偵測表格」建議。保存前請再核對，或另選範圍。" + LocalErrors.Explain(error));
-                window.Closed += Accept;
-                return;
-            }
-            message.Text = LocalErrors.Copy("企鵝助手區保留項目是建議；偵測表格仍是基準選擇。" + (selected.PrivacyGuarded ? "表格已隱藏，不能被保存。" : "沒有需要隱私處理的項目；請再切換一次或按重新核對。"));
-            // Save is enabled only when the table was not privacy-guarded.
-            save.IsEnabled = !selected.PrivacyGuarded;
-            cancel.IsEnabled = true;
-        };
-        // Selection changes re-enable save only when no check is in progress.
-        viewer.ValueChanged += (_, _) => save.IsEnabled = pending is null && viewer.SelectedValue is not null;
-        // The continuation runs on the thread pool. The UI work is queued back to the window's
-        // dispatcher.
-        _ = tableWorker.Request<PdfTableCandidateResult>(new WorkerRequest("pdf-toolbox-candidates", source, 0), viewer.CancellationToken).ContinueWith(response => window.DispatcherQueue.TryEnqueue(() => {
-            // The viewer is disposed on close, and its token is cancelled then. A late candidate
-            // list is dropped.
-            if (viewer.CancellationToken.IsCancellationRequested) return;
-            // `response.Result` throws here if the request failed. The catch turns that into the
-            // message.
-            try { viewer.SetCandidates(response.Result.Candidates); Render(); message.Text = LocalErrors.Copy("選擇一般表格；保存程式會在應用前重新核對其文字。" + (AiRequestScope.HasRemoteAssistants ? "可用企鵝助手區比較另外的結構建議。" : "")); }
-            catch (Exception error) { message.Text = LocalErrors.Copy("表格候選讀取失敗。" + LocalErrors.Explain(error)); }
-        }), TaskScheduler.Default);
-        window.Activate();
-        await done.Task;
-        // If `Accept` already completed the result with picks, return them as they are.
-        if (result.Task.IsCompletedSuccessfully && result.Task.Result is not null)
-            return result.Task.Result;
-        // Closing with no picks returns null, not an empty array.
-        result.TrySetResult(accepted.Count == 0 ? null : accepted.ToArray());
-        window.Closed -= Accept;
-        return await result.Task;
-        // Removes itself so a later close cannot complete the result again.
-        void Accept(object? sender, WindowEventArgs args) { result.TrySetResult(accepted.ToArray()); window.Closed -= Accept; }
+        // The tables are picked in the table selection window, which reads the worker's candidates page
+        // by page and hands back the confirmed picks, or null when it is closed.
+        return await OwnedTablePick(token, tableWorker, source, seed, tableStore, fingerprint, owner);
     }
 
     private async Task PdfToolbox(int initial = 0)
@@ -463,83 +215,9 @@ public sealed partial class MainWindow : Window
             if (pick is null) return;
             if (pick.ToolIndex == 3)
             {
-                IReadOnlyList<FormFieldSetting> fields;
-                if (info?.HasForm != true)
-                {
-                    await ShowInfo("PDF 表單", "此 PDF 沒有可編輯的表單欄位。文字表單作業僅處理 AcroForm 欄位；XFA 相容表單會保持唯讀。", job);
-                    return;
-                }
-                await ShowProgress(3, "正在載入 PDF 表單數值…");
-                var loadedFields = await worker.Request<PdfFormState>(new(
-                    "pdf-form-load", job.Source, 0, Job: job), token);
-                // `HasForm` comes from the file info, and the worker can still report no editable
-                // fields. Both cases show the same notice.
-                if (!loadedFields.Editable)
-                {
-                    await ShowInfo("PDF 表單", "此 PDF 沒有可編輯的表單欄位。文字表單作業僅處理 AcroForm 欄位；XFA 相容表單會保持唯讀。", job);
-                    return;
-                }
-                fields = loadedFields.Fields;
-                // The form token is built from the current source fingerprint and output epoch, so
-                // recovery views cannot mix with other versions.
-                string sourceFingerprint = await LocalStore.Fingerprint(job.Source, token);
-                string documentToken = PdfFormPage.Token(sourceFingerprint, job.Revision);
-                await ShowProgress(4, "正在準備目前表單可見區域…");
-                var formRender = await worker.Request<RenderedPageResult>(new(
-                    "render-set", job.Source, 0,
-                    Pages: Enumerable.Range(0, Math.Min(info.Pages, 6)).ToArray(), MaxEdge: 720), token);
-                token.ThrowIfCancellationRequested();
-                await ReclaimMemory();
-                PdfFormPage.SetRecoveryViews(formRender.Pages.Select(page => page.File).ToArray(), documentToken);
-                var formWindow = new PdfFormWindow(job, info.Pages, fields, worker.Request<RedactionRegion[]>,
-                    async data => await (await AiAssistant.Open(AiAssistantKind.PdfForm)).CompleteForm(data, CancellationToken.None), recovery,
-                    worker.Request<PdfFormPageLayouts>, storeFormValues: async changes => await (await AiAssistant.Open(AiAssistantKind.PdfForm)).CompleteForm(changes, CancellationToken.None),
-                    formWork: (engine, request, cancellation, online, progress, partialBudget) => {
-                        // An offline store request must pass the published-text check before it is
-                        // sent. It uses the operations when present and the search text otherwise.
-                        if (request.Protocol == "pdf-form-values-store" && !online)
-                        {
-                            AiRequestScope.EnsureCanSendPublishedText(request.TextOperations is null ? request.SearchText ?? "" : string.Join('\n', request.TextOperations));
-                            cancellation.ThrowIfCancellationRequested();
-                        }
-                        return engine.Request<object>(new WorkerRequest(request.Protocol, job.Source, 0, Job: job,
-                            SearchText: request.SearchText, SearchTexts: request.SearchTexts, ProjectionId: request.SearchTexts is null ? null : "agent-visible-form-values:" + request.Job.Fingerprint),
-                            cancellation, null, online ? null : new WorkerProgressSettings("PDF 文字表單", progress, true, savedValues => {
-                                // A partial write is recorded only when a workspace binding exists
-                                // to name the base file and source fingerprint.
-                                var binding = PdfToolboxPage.Binding;
-                                if (binding is not null)
-                                    worker.AbandonCancelableRequestAfterPartialCompletion(cancellation, new InformationWork(cancellation),
-                                        new BatchPartialWriteRequest(job.Source, JsonSerializer.Serialize(new {
-                                            Schema = 1, Protocol = PdfFormPartialWrite.Protocol, Source = job.Source, SourceFingerprint = binding.SourceFingerprint,
-                                            BaseFile = binding.BaseFile, OutputEpoch = job.Revision, ValuesSave = savedValues,
-                                            Reason = "已保存文字表單實際輸出；本機管理旗標需要重試", CompletedAt = DateTimeOffset.UtcNow
-                                        })), partialBudget, owningWork: PdfToolboxPage.Work);
-                            }));
-                    });
-                // The form window is hidden while modal, and its result is awaited before it is
-                // restored.
-                token.ThrowIfCancellationRequested(); await formWindow.HideForModalAsync();
-                var formChange = await formWindow.Result;
-                await formWindow.RestoreAfterModalAsync();
-                if (formChange is null) return;
-                bool localForm = await LocalHelpers.ConfirmAsync(StartWindow ?? this, "本機表單填寫原則",
-                    LocalErrors.Copy("填答正文與操作記錄只在本機保存或在本機 OCR 記憶體中比對；不會連線或傳送表單內容。"),
-                    "確認已知悉", "返回工作區");
-                // Nothing is written unless the user confirms the local-only form policy.
-                if (!localForm) return;
-                await PrepareOutputAsync(new(token), "正在寫入文字表單與欄位外觀…");
-                // The edit session comes from the verified output pair. The save goes to its path
-                // and expected epoch.
-                JobSession session = new(info.FilePath, job, await outputPair.EditSession(worker.Request<JobResult>));
-                var formResult = await worker.Request<JobResult>(new(
-                    "pdf-form-save", job.Source, 0, Job: job, TextOperations: formChange.Operations,
-                    PageLayoutPreview: formChange.Layouts, DestinationPath: session.FilePath, ExpectedOutputEpoch: session.OutputEpoch, LocalOnly: true), token);
-                token.ThrowIfCancellationRequested(); RemoveWorkspacePage();
-                // The session is applied before the job is stored and the save request is sent, so
-                // the stored path points at the new output.
-                await session.Apply(formResult.Info, formResult.Job); await store.Save(job, session.FilePath); await worker.Request<JobResult>(new("save", session.FilePath, 0, Job: job), token);
-                ShowResult("已輸出文字表單 PDF", "已將文字欄位與勾選項加入新 PDF；PDF 9–12 唯讀、日期／簽章保持停用。");
+                // Form filling runs through the form tool: it reads the fields, takes the values and
+                // writes the filled copy.
+                await FormFields();
                 return;
             }
             if (pick.ToolIndex == 1 && info?.Kind != "pdf")
@@ -548,25 +226,14 @@ public sealed partial class MainWindow : Window
             { await ShowInfo("結構核對", "PDF 結構核對只適用 PDF。Word / PowerPoint 已準備完整文件時，請使用上方「Word 剪接」或「PowerPoint 剪接」。"); return; }
             if (pick.ToolIndex == 5)
             {
+                status.Text = "正在核對相同的文字座標、字形選擇器與表格列清單…";
                 var identity = await ComparisonPipeline.Run(job.Source, job.Source, async (engine, inputs, cancellation) =>
                 {
-                    async Task<TableObservation?> TableModel(int page, NativePdfTableSelection selection)
-                    {
-                        if (!AiRequestScope.HasRemoteAssistants) return null;
-                        var reprocess = await (await AiAssistant.Open(AiAssistantKind.TranslateImprove)).ReprocessTable(selection.Inspection.Candidate.Rows.Select(
-                            row => row.Select(cell => cell.Text).ToArray()).ToArray(),
-                            selection.Inspection.Candidate.HeaderRows, selection.Page.ForceNonNative, cancellation);
-                        return new TableObservation(selection.Inspection.Candidate.Rows.Select(row => row.Select(cell => cell.Text).ToArray()).ToArray(),
-                            selection.Inspection.Candidate.HeaderRows,
-                            new ComparisonSide(page, reprocess.PrivacyGuarded, reprocess.PrivacyGuarded,
-                                reprocess.Reprocessed.Header, reprocess.Reprocessed.Rows));
-                    }
-                    var certificates = CaseTableTransform.DeclaredCells(TableModel(inputs[0].Page, inputs[0].Table!), TableModel(inputs[1].Page, inputs[1].Table!));
                     return await engine.Request<PdfIdentityCertificate>(new WorkerRequest("compare-identity-context", job.Source, 0,
-                        ComparisonSources: inputs, TableCertificates: certificates), cancellation, "正在核對相同的文字座標、字形選擇器與表格列清單…");
+                        ComparisonInputs: inputs), cancellation);
                 }, (page, region, file, left, right) => worker.Request<TextCoordinateContext>(new WorkerRequest(
                     left ? "compare-text-context-left" : "compare-text-context-right", job.Source, page,
-                    MaxEdge: 1300, Region: region, TextCoordinatePreviewPath: file), operation.Token), operation.Token);
+                    MaxEdge: 1300), operation.Token), operation.Token);
                 // The record title depends on whether the source segments were identical. The
                 // detail depends on equality and on whether the check was local only.
                 await job.Record(identity.SourceSegmentsIdentical ? "PDF 結構核對與位置證明" : "PDF 結構差異檢查", identity.Equal ? (identity.LocalOnly ? "兩份來源已在本機核對同一段文字座標" : "兩邊均為修復後 PDF") : "比較結果已以保守結果保存",
@@ -606,70 +273,10 @@ public sealed partial class MainWindow : Window
                     await ShowInfo("核對已改變", "PDF 審查視圖與目前待核對成果未能同時建立，因此缺少可核對成果不會開啟；請重新按「開始核對」。");
                     return;
                 }
-                var restored = review.Package;
-                token.ThrowIfCancellationRequested();
-                external = [editedCurrent, completedCurrent, review.DocumentPath, review.Object];await ReclaimMemory();
-                string? sessionRecovery = null; PdfToolbox? assistant = null;
-                OfficeOoxmlSourceSnapshot? officeOriginalSnapshot = kind is "word" or "powerpoint" && restored.Path is not null
-                    ? await OfficeOoxmlIntegrity.Capture(restored.Path, token) : null;
-                PdfToolboxPage.SessionBinding = new PdfToolboxPage.WorkSessionBinding(sourceWork.Source, sourceWork.Fingerprint, job.Source, sourceVersion, outputFingerprint);
-                PdfToolboxPage.WorkspaceSession? pdfOriginalSession = kind == "pdf"
-                    ? new(job.Source, await worker.Request<JobResult>(new("pdf-output-capability", job.Source, 0, Job: job), token), true) : null;
-                // Ownership moves to `retiredOriginalSession`. The catch disposes it, and the
-                // success path sets it to null without disposing.
-                var retiredOriginalSession = pdfOriginalSession; pdfOriginalSession = null;
-                var work = WorkScope();
-                var officePages = restored.Pages.Select(entry => new OfficePagePackage(entry.Index + 1, entry.ViewerPath, entry.Package?.Path)).ToArray();
-                // Every Office page needs its own OOXML package. Otherwise the method throws
-                // before a session exists.
-                if (officePages.Any(package => package.Package is null))
-                    throw new InvalidDataException("Office 頁序缺少可驗證的完整 OOXML 封包，已保留原頁。");
-                var session = new PdfToolboxPage.WorkspaceSession(job.Source, sourceVersion, sourceWork.Fingerprint,
-                    review.SessionInfo, await store.LoadPrepared(review.Job, review.Job.Source), review.Job,
-                    kind == "pdf", null, fingerprint, 0, completedProgress, changes.Changes, PdfRecord(restored.Record), work,
-                    completedBaseline: true, persistedOutput: job.LastOutput is not null && PathsEqual(job.Source, job.LastOutput))
-                {
-                    ReviewOnly = true, ReviewReason = OfficeOoxmlIntegrity.ReviewReason,
-                    OfficeSource = restored.Path, OfficeSnapshot = officeOriginalSnapshot, OfficePages = officePages,
-                    ShowOnlyVisibleChanges = changes.Changes, OriginalSource = retiredOriginalSession?.Source,
-                    OriginalOverlayImage = retiredOriginalSession?.OverlayImage, OriginalBottomPadding = retiredOriginalSession?.BottomPadding,
-                    OriginalCommentSnapshot = kind == "pdf" ? (await worker.Request<JobResult>(new("pdf-review-display", job.Source, 0, Job: job,
-                        Restore: new RestoreReviewSession(true, true)), token)).Info.CommentSnapshot : null
-                };
-                XWord? clipboard = null;
-                try
-                {
-                    switch (kind) {
-                        case "pdf": assistant = await AiAssistant.Open(AiAssistantKind.ReflowLayout); ShowPdf(session, assistant, work); break;
-                        case "word": clipboard = new XWord(); RunOfficeClipboard(work, app => ShowWord(session, clipboard, app, work)); break;
-                        case "powerpoint": clipboard = new XWord(); RunOfficeClipboard(work, app => ShowPowerPoint(session, app, work)); break;
-                    }
-                    twoSided = null; state = "detected"; design = new Design(session.Info.Pages);
-                    if (Plan.RecoveryHasPageOrder(session.RecoveryRecord) && Plan.RecoveryDesign(session.RecoveryRecord) is { } restoredDesign)
-                        design = restoredDesign; else await store.SaveDesign(session.Job, session.Source, design);
-                    current = 0; faces = null; if (work is not null) work.Surface = this.preview; ApplyPageThumbnailPreview(null);
-                    if (work is not null) work.Completed = true;
-                    retiredOriginalSession = null;
-                    return;
-                }
-                catch (Exception error)
-                {
-                    // Clipboard cleanup errors are ignored so the restore request below still
-                    // runs.
-                    if (clipboard is not null) try { await CleanupOfficeClipboard(work, session, clipboard, false, true); } catch { }
-                    retiredOriginalSession?.Dispose(); assistant?.Dispose();
-                    sessionRecovery = session.RecoveryToken;
-                    // A restore request is left with the worker before the wrapped error is
-                    // thrown.
-                    worker.AbandonCancelableRequestAfterPartialCompletion(work.Cancellation,
-                        new InformationWork(work.Cancellation), new RevisionRestoreRequest(
-                            new RevisionRestoreInput(session.Source, JalriZa.Core.Json.Encode<JalriZa.Core.PdfOutputPairSnapshot>(session.OutputClaim), session.SuccessorSource),
-                            job.Source, JalriZa.Core.Json.Encode(session.RecoveryRecord), session.PartialJob, work.SessionId,
-                            new PriorPdfOutputIdentity(DurableRestoreRecovery.CreateOrLoad(DurableRestoreIntent.ForPdf(session.RecoveryRecord, job.Source, backupPath)).Id, editedCurrent)), work);
-                    throw new InvalidOperationException("PDF 階段核對已完成並輸出最後狀態；較新頁面預覽或剪貼板交換失敗，沿用原頁並收合此分支。頁數、來源、書籤與取消狀態都沒有被改寫。" + LocalErrors.Explain(error), error);
-                }
-                finally { if (!PdfToolboxPage.ScopeEnded && sessionRecovery is not null) PdfToolboxPage.Bind(work.Surface, work.ClosedByScope, sessionRecovery); else if (!PdfToolboxPage.ScopeEnded && clipboard is not null) ShowOfficeClipboard(work, clipboard, pick.ToolIndex == 0 ? "①" : "②", CloseOfficeClipboard(work)); }
             }
+            // The workspace scope and its assistant, replaced as tools open and close.
+            var work = WorkScope();
+            PdfToolbox? assistant = null;
             var page = new PdfToolboxPage(job, info, pick, recovery: recovery, initialRecovery: recoveryToken,
                 restore: async () => worker.Request<JobResult>(new WorkerRequest("pdf-output-session", job.Source, 0, Job: job), token),
                 fillForm: async () => { _ = await worker.Request<PdfFormState>(new WorkerRequest("pdf-form-load", job.Source, 0, Job: job), token); return string.Empty; });
@@ -718,7 +325,7 @@ public sealed partial class MainWindow : Window
             StartupDiagnostics.Stage("PDF 工作區：返回按鈕已由安全的分派佇列重新驗證");
             ToolboxCatalog.SupportCodeContext = new ToolboxSupportContext(page.Work.Id, page.Work.NavigationToken, null);
             ToolboxCatalog.SupportCodeWork = (work, request) => worker.Request<string>(new(request.Protocol, job.Source, 0, Job: job, TextOperations: request.TextOperations,
-                StrictPrivacyMarkers: request.StrictPrivacyMarkers, ProjectionId: request.ProjectionId), cancellation.Token);
+                StrictPrivacyMarkers: request.StrictPrivacyMarkers, ProjectionId: request.ProjectionId), token);
             page.BackToStart = (onlyUnmodified, previewed) =>
             {
                 // Returning to the start page happens only for an unmodified session with no
@@ -870,7 +477,7 @@ public sealed partial class MainWindow : Window
                 detail: j.RestoreRecovery is not null && statuses.First(s => s.Fingerprint == j.Fingerprint).Recoverable ? "上次離開時的暫存分支" : Path.GetFileName(j.Source),
                 state: State(j, statuses.First(s => s.Fingerprint == j.Fingerprint)))).OrderBy(j => j.detail.StartsWith("上次離開", StringComparison.Ordinal) ? 0 : 1).ToArray();
             var dash = new HomeDashboardWindow(entries.Select(e => (e.gesture, e.detail, e.state)).ToArray());
-            dash.Choice.SelectionChanged += async (_, _) => { if (dash.Choice.SelectedValue is string value && json is null) await ResumeAsync(value); };
+            dash.Choice.SelectionChanged += async (_, _) => { if (dash.Choice.SelectedValue is string value && !string.IsNullOrEmpty(value)) await ResumeAsync(value); };
             ShowStartPage(false);
         }
         catch (Exception error) when (error is OperationCanceledException or WorkflowNavigationException or WorkerUnavailableException

@@ -220,7 +220,7 @@ public sealed partial class MainWindow : Window
             int count = before ? state.Result.BeforePages : state.Result.AfterPages;
             // A missing fingerprint becomes an empty string so the cache key can still be formed.
             await ShowPage(source, page, hash ?? "", count, state.Regions(before), state.ChangedPages(before),
-                state.Selected?.Id,
+                state.SelectedIndex?.ToString(),
                 before ? "此頁沒有圖像差異。" : "此頁沒有圖像差異，或新版已無此頁。",
                 render, lifetime);
             if (!closed && version == presentation && page is not null && raster is not null && state.Regions(before).Length > 0)

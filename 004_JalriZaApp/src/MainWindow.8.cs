@@ -110,36 +110,9 @@ public sealed partial class MainWindow : Window
         return grid;
     }
 
-    async Task ShowWorkspaceOrigins()
-    {
-        string message = "無可用的表單或頁尾紀錄。";
-        // Origins are listed only when the job has a context and its output can be reused.
-        // Otherwise the default message stands.
-        if (job?.Context is { } context && WorkspaceIdentity.ReusableOutput(job.LastOutput, context) is { } output)
-            try
-            {
-                var origins = (await ResolveWorkspaceOrigin(output, context.Id, context.SourceFingerprint)).ToList();
-                bool coverRecorded = origins.Any(record => record.Source == WorkspaceOriginRoles.CoverContinuity);
-                // Asks again for output page 0 alone. A recovered cover entry is added only when
-                // both effect fingerprints match. Any failure here is swallowed, so the origins
-                // already found still show.
-                if (BlankCoverContinuity.CanRecover(context, info?.Pages ?? 0, record => record.Source == WorkspaceOriginRoles.CoverContinuity))
-                    try
-                    {
-                        var resolution = await ResolveWorkspaceOrigin(output, context.Id, context.SourceFingerprint, 0);
-                        if (BlankCoverContinuity.SameEffect(resolution.OriginalEffectFingerprint, resolution.OutputEffectFingerprint))
-                            origins.Add(BlankCoverContinuity.Recover());
-                    }
-                    catch { }
-                // When the cover role was recorded, the empty message leaves out the cover
-                // wording. Page numbers are shown 1-based.
-                message = origins.Count == 0 ? (coverRecorded ? "無可用的表單或頁尾紀錄。" : "無可用的表單、片尾或頁尾紀錄。") :
-                    string.Join("\n", origins.Select(record => $"{record.Subject}第 {record.OutputPage + 1} 頁" +
-                        $"（原第 {record.OriginalPage + 1} 頁）－{DesignArtifactManifest.RecordLabel(record)}"));
-            }
-            catch (Exception error) { message = ExportSecurity.SafeFailure(error); }
-        await Dialog("紀錄來源", message);
-    }
+    // The way back from a split or saved-selection PDF to its source work runs through
+    // RestoreOriginalAsync, which lists the local split records and resolves the chosen origin.
+    Task ShowWorkspaceOrigins() => RestoreOriginalAsync();
 
     async Task<WorkspaceOrigin> ResolveWorkspaceOrigin(string output, string id, string source, int? outputPage = null)
     {

@@ -67,4 +67,7 @@ public sealed partial class MainWindow
 
     // Leaving the case window without a follow-up reports which case now applies.
     void ShowReceipt() => status.Text = activeProject is null ? "已改為單檔模式；案件紀錄仍保留。" : "已切換案件。";
+
+    // In a reading view a unit belongs to the section on screen; otherwise only the current page counts.
+    bool InCurrentReading(int page) => CurrentReader is { } reader ? reader.Units.Contains(page) : page == current;
 }

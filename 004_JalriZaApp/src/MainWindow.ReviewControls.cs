@@ -220,7 +220,7 @@ public sealed partial class MainWindow
                             // The next issue is picked before saving and redrawing so the
                             // refreshed panel opens on it.
                             SelectNextReviewIssue(issue);
-                            store.Save(document); Refresh(); await Draw();
+                            store.Save(document); Refresh(); Draw();
                         }));
                     }
                     issueList.Children.Add(Button("手動補框", AddManual));
@@ -259,8 +259,8 @@ public sealed partial class MainWindow
                 {
                     // Loading more adds at most SheetColumns, for example 25 occurrences with 10
                     // shown gives "再載入 10" and then 20 shown.
-                    body.Children.Add(Button($"再載入 {Math.Min(group.Occurrences.Count - visible, SheetColumns)} 個標記", () => { visible = Math.Min(group.Occurrences.Count, visible + SheetColumns); Fill(); }));
-                    if (visible < group.Occurrences.Count) body.Children.Add(Button("載入全部標記", () => { visible = group.Occurrences.Count; Fill(); }));
+                    body.Children.Add(Button($"再載入 {Math.Min(group.Occurrences.Count - visible, SheetColumns)} 個標記", () => { visible = Math.Min(group.Occurrences.Count, visible + SheetColumns); Fill(); return Task.CompletedTask; }));
+                    if (visible < group.Occurrences.Count) body.Children.Add(Button("載入全部標記", () => { visible = group.Occurrences.Count; Fill(); return Task.CompletedTask; }));
                 }
             }
             var expander = new Expander { Header = header, Content = body,

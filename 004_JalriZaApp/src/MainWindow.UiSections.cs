@@ -7,12 +7,12 @@ namespace JalriZa.App;
 
 public sealed partial class MainWindow : Window
 {
-    async System.Threading.Tasks.Task ShowRevisionAsync()
+    async System.Threading.Tasks.Task ShowRevisionAsync(int? at = null, int offset = 0, int? length = null, CaseSearchHit? hit = null)
     {
         if (job is null) return;
-        // The dialog works on the open document at the current page; its controls and state are
-        // the window's revision fields, set afresh for each opening.
-        source = job.Source; position = current; closed = running = false; firstLoad = true; batch = null; snapshot = null; proposal = null;
+        // The dialog works on the open document at the given position, else the current page; its
+        // controls and state are the window's revision fields, set afresh for each opening.
+        source = job.Source; position = at ?? current; initialHit = hit; closed = running = false; firstLoad = true; batch = null; snapshot = null; proposal = null;
         original = new TextBox { Header = "原文", IsReadOnly = true, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap };
         edited = new TextBox { Header = "建議文字", IsReadOnly = true, AcceptsReturn = true };
         acceptedText = new TextBox { IsReadOnly = true, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap };
@@ -353,7 +353,14 @@ public sealed partial class MainWindow : Window
             snapshot = value;
             proposal = null;
             replacement.Text = reason.Text = changes.Text = "";
-            if (load) { original.Text = value.Original; firstLoad = false; }
+            if (load)
+            {
+                original.Text = value.Original;
+                // The selection the dialog was opened with is applied on the first load only, when
+                // it fits inside the loaded text.
+                if (firstLoad && length is > 0 && offset >= 0 && offset <= original.Text.Length - length.Value) original.Select(offset, length.Value);
+                firstLoad = false;
+            }
             accepted.ItemsSource = value.Draft.Accepted.Select((v, i) => $"修改 {i + 1} · {v.Proposal.Replacement}").ToArray();
             acceptedText.Visibility = Visibility.Collapsed;
             if (value.Output is { } file) { Reveal(file); message.Text = "已另存整份改稿原文副本，尚未套用個資遮蔽。"; }

@@ -178,7 +178,7 @@ public sealed partial class MainWindow
                 {
                     // A file that fails to open is marked Blocked in its report entry with a
                     // public message, and the loop moves on to the next file.
-                    reportEntries[source.EntryIndexes[i]] = reportEntries[source.EntryIndexes[i]] with { Result = FolderImportResult.Blocked, Detail = Redaction.PublicMessage(exception) };
+                    reportEntries[source.EntryIndexes[i]] = reportEntries[source.EntryIndexes[i]] with { Status = FolderImportResult.Blocked, Detail = Redaction.PublicMessage(exception) };
                 }
                 // After every file, a copy of the current entries is saved as a checkpoint, so a
                 // stop keeps the results so far.

@@ -60,4 +60,142 @@ public sealed partial class MainWindow
         foreach (var output in result.Outputs)
             createdWorkActions.Children.Add(Button("開啟 " + Path.GetFileName(output.Path), () => Open(output.Path)));
     }
+
+    // The revision dialog opened at a text position, with a selection there or a search hit.
+    Task ShowDocumentRevision(int? at, int offset = 0, int? length = null, CaseSearchHit? hit = null) => ShowRevisionAsync(at, offset, length, hit);
+
+    // The page arrangement dialog of the open PDF, shown once. It answers the page chosen as the
+    // place for a new reference, or null when the dialog was just closed.
+    async Task<WorkspacePageTarget?> ArrangePagesOnce(WorkspacePageTarget? initialTarget)
+    {
+        if (busy || job is null) return null;
+        if (!Path.GetExtension(job.Source).Equals(".pdf", StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("請先開啟 PDF。");
+        var editor = new cn
+        {
+            owner = this, document = job, initialTarget = initialTarget!, lifetime = new(), width = Math.Max(640, Math.Min(1100, root.ActualWidth - 120)),
+            mutating = [], choose = [], detailControls = [], detailAvailability = [], selected = [], mergeSources = [],
+            position = new TextBox { Header = "目標位置（空白＝最後）", Width = 180 },
+            editingMode = new ComboBox { ItemsSource = new[] { "檢視", "加框遮蔽", "移除框內遮蔽" }, SelectedIndex = 0 },
+            detailSolid = new CheckBox { Content = "顯示原文與遮蔽範圍" }, detailHost = new ArrangementCopiedCanvas(),
+            grid = new Grid { ColumnSpacing = 8, RowSpacing = 8 }, count = Copy("", 12), statusLine = Copy("", 12), error = Copy("", 12),
+            zoom = new Slider { Header = "放大", Minimum = 1, Maximum = 4, StepFrequency = .25, Value = 1, Width = 180 },
+            detailPanel = new StackPanel { Spacing = 8, Visibility = Visibility.Collapsed }, detailLabel = Copy("", 12), masksPanel = new StackPanel { Spacing = 8 },
+            mergeList = new ListView { Height = 120 }, mergeProgress = Copy("", 12), mergeQueue = new Expander { Header = "待加入文件", HorizontalAlignment = HorizontalAlignment.Stretch, Visibility = Visibility.Collapsed },
+        };
+        for (var i = 0; i < 5; i++) editor.grid.ColumnDefinitions.Add(new ColumnDefinition());
+        for (var i = 0; i < 2; i++) editor.grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        Task Group(int delta)
+        {
+            // Groups hold ten pages; the tile view clamps the first page to the last group.
+            editor.first = Math.Max(0, editor.first + delta * 10);
+            return editor.RefreshSelectedPreview();
+        }
+        Task Edit(Func<PdfPageArrangement, PdfPageArrangement> edit) => editor.Save(edit);
+        var tools = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
+        var selection = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
+        editor.choose.Add(editor.addButton(selection, "上一組", () => Group(-1)));
+        editor.choose.Add(editor.addButton(selection, "下一組", () => Group(1)));
+        editor.choose.Add(editor.addButton(selection, "選取本組", editor.SelectVisible));
+        editor.choose.Add(editor.addButton(selection, "清除選取", editor.ClearSelection));
+        editor.addButton(tools, "左轉", editor.RotateLeft, true);
+        editor.addButton(tools, "右轉", editor.RotateRight, true);
+        editor.addButton(tools, "移到位置", editor.MoveSelected, true);
+        editor.addButton(tools, "插入空白頁", () => Edit(p => PageArrangementEditing.InsertBlank(p, editor.InsertionPoint(true))), true);
+        editor.addButton(tools, "刪除插入頁", () => Edit(p => PageArrangementEditing.RemoveInserted(p, editor.selected)), true);
+        editor.addButton(tools, "標記移除", () => editor.SetCopiedRemoved(true), true);
+        editor.addButton(tools, "取消移除", () => editor.SetCopiedRemoved(false), true);
+        editor.addButton(tools, "復原", editor.Undo, true);
+        editor.addButton(tools, "重做", editor.Redo, true);
+        editor.referenceButton = editor.addButton(tools, "在此頁建立引用", editor.UseSelectedAsReference);
+        editor.cancelButton = editor.addButton(tools, "取消作業", editor.CancelOperation);
+        // The enlarged page: zoom, edit mode and the raw view follow the controls; a drawn box adds
+        // or removes masks of a pasted page.
+        editor.zoom.ValueChanged += (_, _) => { editor.detailHost.CancelGesture(); editor.detailHost.Resize((editor.width - 20) * editor.zoom.Value, 340 * editor.zoom.Value); };
+        editor.editingMode.SelectionChanged += (_, _) =>
+        {
+            editor.detailHost.CancelGesture();
+            editor.detailHost.Mode = editor.editingMode.SelectedIndex;
+            if (editor.editingMode.SelectedIndex > 0 && editor.detailSolid.IsChecked == true) editor.detailSolid.IsChecked = false;
+        };
+        async Task Raw(bool raw)
+        {
+            if (editor.rawPreview == raw || editor.working || editor.closed) return;
+            editor.detailHost.CancelGesture(); editor.rawPreview = raw;
+            if (editor.previewing is int page) await editor.PreviewPage(page);
+        }
+        editor.detailSolid.Checked += async (_, _) => await Raw(true);
+        editor.detailSolid.Unchecked += async (_, _) => await Raw(false);
+        editor.detailHost.Edit = (bounds, remove) => editor.previewing is int page
+            ? Edit(p => remove ? CopiedPageEditing.RemoveEnclosed(p, page, bounds) : CopiedPageEditing.AddMask(p, page, bounds))
+            : Task.CompletedTask;
+        var detailTools = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
+        editor.choose.Add(editor.addButton(detailTools, "返回頁面清單", editor.RefreshSelectedPreview));
+        foreach (var item in new UIElement[] { editor.zoom, editor.editingMode, editor.detailSolid }) detailTools.Children.Add(item);
+        foreach (var item in new UIElement[] { editor.detailLabel, detailTools, new ScrollViewer { Content = editor.detailHost, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, MaxHeight = 420 }, editor.masksPanel })
+            editor.detailPanel.Children.Add(item);
+        // PDFs waiting to be appended, in order; they are added as one step that can be undone.
+        var merge = new StackPanel { Spacing = 8 };
+        var mergeTools = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
+        editor.choose.Add(editor.addButton(mergeTools, "加入 PDF…", async () =>
+        {
+            var picker = new Windows.Storage.Pickers.FileOpenPicker();
+            WinRT.Interop.InitializeWithWindow.Initialize(picker, WinRT.Interop.WindowNative.GetWindowHandle(this));
+            picker.FileTypeFilter.Add(".pdf");
+            var files = await picker.PickMultipleFilesAsync();
+            if (editor.closed) return;
+            editor.mergeSources.AddRange(files.Select(f => f.Path));
+            editor.RefreshMergeList();
+        }));
+        editor.addButton(mergeTools, "上移", editor.MoveMergeSourceUp);
+        editor.addButton(mergeTools, "下移", editor.MoveMergeSourceDown);
+        editor.addButton(mergeTools, "移除", editor.RemoveMergeSource);
+        editor.addButton(mergeTools, "加入這些文件", editor.CompleteMerge, true);
+        editor.mergeCancelButton = editor.addButton(mergeTools, "取消加入", editor.CancelMerge);
+        foreach (var item in new UIElement[] { editor.mergeList, mergeTools, editor.mergeProgress }) merge.Children.Add(item);
+        editor.mergeQueue.Content = merge;
+        var body = new StackPanel { Spacing = 10 };
+        foreach (var item in new UIElement[] { editor.statusLine, editor.error, selection, tools, editor.position, editor.count, editor.grid, editor.detailPanel, editor.mergeQueue })
+            body.Children.Add(item);
+        editor.dialog = new ContentDialog { XamlRoot = root.XamlRoot, Title = "頁面整理", CloseButtonText = "關閉", Content = new ScrollViewer { Content = body, MaxHeight = Math.Max(240, root.ActualHeight - 160) } };
+        editor.dialog.Opened += async (_, _) =>
+        {
+            // The saved arrangement is read first; an initial target opens on its page.
+            var load = new cy { bwi = editor };
+            if (!await editor.run(load.bwj)) editor.state = null!;
+            editor.refreshControls();
+            if (load.previous is int page && editor.state?.Plan.Pages.Any(p => p.SourcePage == page) == true) await editor.PreviewPage(page);
+            else await editor.RefreshSelectedPreview();
+        };
+        editor.dialog.Closed += (_, _) => { editor.closed = true; editor.detailHost.CancelGesture(); editor.lifetime.Cancel(); };
+        try { await editor.dialog.ShowAsync(); }
+        finally { editor.lifetime.Dispose(); }
+        return editor.nextReference;
+    }
+
+    // An occurrence of a review group is shown on its page with its mask selected.
+    async Task Jump(ReviewOccurrence occurrence)
+    {
+        if (current != occurrence.Page) await Show(occurrence.Page);
+        selectedMask = occurrence.Mask.Id;
+        RefreshMasks();
+    }
+}
+
+/// <summary>The review-queue entry of a case document: how many issues still wait for a person.</summary>
+internal sealed record ReviewQueueEntry(string Kind, int PendingIssues)
+{
+    public override string ToString() => $"{Kind} · {PendingIssues} 處待確認";
+}
+
+internal static class ReviewQueueEntries
+{
+    // Only documents with pending issues enter the queue; scanned files (images, or PDFs read by
+    // OCR) are named as such, since their text needs checking against the page.
+    public static Task<ReviewQueueEntry?> ReviewQueueItem(this LocalStore store, string extension, Settings settings, int pendingIssues, CancellationToken token)
+    {
+        token.ThrowIfCancellationRequested();
+        if (pendingIssues <= 0) return Task.FromResult<ReviewQueueEntry?>(null);
+        var scanned = extension.ToLowerInvariant() is ".jpg" or ".jpeg" or ".png" or ".tif" or ".tiff" or ".bmp" || extension.Equals(".pdf", StringComparison.OrdinalIgnoreCase) && settings.UseOcr;
+        return Task.FromResult<ReviewQueueEntry?>(new(scanned ? "掃描或辨識文件" : "文字文件", pendingIssues));
+    }
 }

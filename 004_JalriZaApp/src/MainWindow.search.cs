@@ -11,19 +11,19 @@ namespace JalriZa.App;
 
 public sealed partial class MainWindow : Window
 {
-    private async Task<CaseSearchHit?> ResolveCaseReferenceAsync()
+    private async Task<CaseSearchHit?> ResolveCaseReferenceAsync(ReferenceDialog references)
     {
-        var reference = referencePickerControl.ParsedReference();
-        // No parsable reference means there is nothing to resolve; null is returned without a
+        var reference = references.SelectedReference();
+        // No selected reference means there is nothing to resolve; null is returned without a
         // request.
         if (reference is null) return null;
         // The lookup goes by referenceId against the current snapshot revision and can be
         // cancelled through searchCts.
         return await ReferenceRequest<CaseSearchHit>(
-            project,
+            references.filterState.project,
             new CaseReferenceCommand(
                 Action: "resolve",
-                Revision: snapshot?.Revision,
+                Revision: references.snapshot?.Revision,
                 Reference: null,
                 Id: reference.Id,
                 Side: searchJumpSide,
