@@ -28,13 +28,16 @@ namespace JalriZa.App;
 
 public sealed partial class MainWindow : Window
 {
-    async Task AccumulateAsync()
+    // The page arrangement dialog's own steps, on the dialog's state.
+    sealed partial class cn
+    {
+    internal async Task AccumulateAsync()
     {
         // The non-short-circuit | still skips the picker whenever either condition holds; both
         // operands are plain field reads.
         if (state == null | working) return;
         FileOpenPicker picker = new();
-        InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(this));
+        InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(owner));
         picker.FileTypeFilter.Add(".pdf");
         var files = await picker.PickMultipleFilesAsync();
         // The picker can outlive the window; after a close, nothing is touched.
@@ -42,40 +45,40 @@ public sealed partial class MainWindow : Window
         // The limit counts the queue plus the new picks, so with 95 queued, picking 6 files is
         // refused and nothing from that pick is added.
         if (mergeSources.Count + files.Count > 100) { error.Text = "一次最多加入100份 PDF。"; return; }
-        mergeSources.AddRange(files.Select(f => f.Path)); RefreshAccumulate(); mergeQueue.IsExpanded = true;
+        mergeSources.AddRange(files.Select(f => f.Path)); RefreshMergeList(); mergeQueue.IsExpanded = true;
     }
 
-    async Task CopyArrangementPages()
+    internal async Task CopyArrangementPages()
     {
         if (state == null || selected.Count == 0) return;
         var prior = state; var ids = selected.ToArray();
-        var copySucceeded = await Modal(async token =>
+        var copySucceeded = await run(async token =>
         {
-            var copied = await worker.Request<PageTransferBundle>(new("arrangement-copy", document.Source, ArrangementRevision: prior.Revision, Pages: ids), token);
+            var copied = await owner.worker.Request<PageTransferBundle>(new("arrangement-copy", document.Source, ArrangementRevision: prior.Revision, Pages: ids), token);
             // The bundle is validated before it replaces the clipboard, so a bundle that fails
             // validation leaves the earlier clipboard in place. If the window closed meanwhile,
             // the result is discarded.
             copied.Validate(); if (!closed) arrangementClipboard = copied;
         });
-        if (closed) return; Idle();
-        if (copySucceeded) { await Pages(); statusLine.Text = $"已複製 {ids.Length} 頁，可切換文件後貼上。"; }
-        else await RestoreBusyDocument();
+        if (closed) return; refreshControls();
+        if (copySucceeded) { await RefreshSelectedPreview(); statusLine.Text = $"已複製 {ids.Length} 頁，可切換文件後貼上。"; }
+        else await ReloadAfterFailure();
     }
 
-    async Task PasteArrangementPages()
+    internal async Task PasteArrangementPages()
     {
         if (state == null || arrangementClipboard == null) return; int? before;
         // The insertion point is worked out before the modal starts; if it throws, the message is
         // shown and no worker call is made.
-        try { before = CurrentInsertionBefore(true); } catch (Exception exception) { error.Text = UiOperation.ErrorMessage(exception); return; }
+        try { before = InsertionPoint(true); } catch (Exception exception) { error.Text = UiOperation.ErrorMessage(exception); return; }
         var prior = state; var bundle = arrangementClipboard;
         // The paste runs inside Resume, and the paste request uses the arrangement and revision of
         // the state Resume hands back rather than prior, so it applies to whatever Resume
         // produced.
-        var pasted = await Modal(token => Resume(new("arrangement-resume", document.Source, TransferBundle: bundle, Arrangement: prior.Plan, ArrangementRevision: prior.Revision), async saved =>
+        var pasted = await run(token => Resume(new("arrangement-resume", document.Source, TransferBundle: bundle, Arrangement: prior.Plan, ArrangementRevision: prior.Revision), async saved =>
         {
-            var pastedIds = await worker.Request<int[]>(new("arrangement-paste", document.Source, ArrangementBefore: before, TransferBundle: bundle, Arrangement: saved.Plan, ArrangementRevision: saved.Revision), token);
-            state = await worker.Request<PageArrangementState>(new("pages", document.Source), token);
+            var pastedIds = await owner.worker.Request<int[]>(new("arrangement-paste", document.Source, ArrangementBefore: before, TransferBundle: bundle, Arrangement: saved.Plan, ArrangementRevision: saved.Revision), token);
+            state = await owner.worker.Request<PageArrangementState>(new("pages", document.Source), token);
             // The pasted pages are checked against the freshly reloaded state, not the one captured
             // before the paste. Ids that match no copied page are dropped, so the selection may
             // hold fewer pages than were pasted.
@@ -83,35 +86,35 @@ public sealed partial class MainWindow : Window
         }));
         if (!closed)
         {
-            Idle(); if (pasted) await Pages(); else await RestoreBusyDocument();
+            refreshControls(); if (pasted) await RefreshSelectedPreview(); else await ReloadAfterFailure();
         }
     }
 
-    Task RotateClockwise() => RotatePages(true);
-    Task RotateCounterclockwise() => RotatePages(false);
+    Task RotateClockwise() => RotateRight();
+    Task RotateCounterclockwise() => RotateLeft();
 
     /// <summary>
     /// Steps back one block of ten and never goes below page 0.
     /// </summary>
-    async Task PrevTiles() { first = Math.Max(0, first - 10); await Pages(); }
+    internal async Task PrevTiles() { first = Math.Max(0, first - 10); await RefreshSelectedPreview(); }
     /// <summary>
     /// Clamps to the start of the last block of ten. For example, 23 pages give (22 / 10) * 10 =
     /// 20, so first never goes past 20.
     /// </summary>
-    async Task NextTiles() { if (state != null) first = Math.Min((state.Plan.Pages.Length - 1) / 10 * 10, first + 10); await Pages(); }
-    Task MovePages() => ApplyArrangement(p => JalriZa.Core.PageArrangementEditing.Move(p, selected, null));
-    void Zoom(object _, RangeBaseValueChangedEventArgs _1)
+    internal async Task NextTiles() { if (state != null) first = Math.Min((state.Plan.Pages.Length - 1) / 10 * 10, first + 10); await RefreshSelectedPreview(); }
+    Task MovePages() => Save(p => JalriZa.Core.PageArrangementEditing.Move(p, selected, null));
+    internal void Zoom(object _, RangeBaseValueChangedEventArgs _1)
     { detailHost.CancelGesture(); detailHost.Resize((width - 20) * zoom.Value, 340 * zoom.Value); }
 
-    async Task ActiveCopiedRegion(Box bounds, bool remove)
+    internal async Task ActiveCopiedRegion(Box bounds, bool remove)
     {
         // Masks can only be added or removed on a previewed page that has a copied entry in the
         // plan. Any other page, or a busy or closed window, is ignored.
         if (working || closed || previewing is not { } page || state?.Plan.Pages.Any(item => item.SourcePage == page && item.Copied != null) != true) return;
-        await ApplyArrangement(p => remove ? JalriZa.Core.CopiedPageEditing.RemoveEnclosed(p, page, bounds) : JalriZa.Core.CopiedPageEditing.AddMask(p, page, bounds));
+        await Save(p => remove ? JalriZa.Core.CopiedPageEditing.RemoveEnclosed(p, page, bounds) : JalriZa.Core.CopiedPageEditing.AddMask(p, page, bounds));
     }
 
-    void PageSelectionChanged(object sender, SelectionChangedEventArgs e)
+    internal void PageSelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         detailHost.CancelGesture();
         detailHost.Mode = editingMode.SelectedIndex;
@@ -119,23 +122,23 @@ public sealed partial class MainWindow : Window
         if (editingMode.SelectedIndex > 0 && detailSolid.IsChecked == true) detailSolid.IsChecked = false;
     }
 
-    async void rawPreviewChecked(object _, RoutedEventArgs _1)
+    internal async void rawPreviewChecked(object _, RoutedEventArgs _1)
     {
         // The flag check keeps a repeated Checked event from rendering a second time. Any gesture
         // in progress is cancelled because the page is about to be redrawn.
         if (rawPreview || working || closed) return;
         detailHost.CancelGesture(); rawPreview = true;
-        if (previewing is { } page) await RenderPage(page);
+        if (previewing is { } page) await PreviewPage(page);
     }
 
-    async void rawPreviewUnchecked(object _, RoutedEventArgs _1)
+    internal async void rawPreviewUnchecked(object _, RoutedEventArgs _1)
     {
         if (!rawPreview || working || closed) return;
         detailHost.CancelGesture(); rawPreview = false;
-        if (previewing is { } page) await RenderPage(page);
+        if (previewing is { } page) await PreviewPage(page);
     }
-    Task AddBlank() => ApplyArrangement(p => JalriZa.Core.PageArrangementEditing.InsertBlank(p, CurrentInsertionBefore(false), null));
-    Task DeleteInserted() => ApplyArrangement(p => JalriZa.Core.PageArrangementEditing.RemoveInserted(p, selected));
+    internal Task AddBlank() => Save(p => JalriZa.Core.PageArrangementEditing.InsertBlank(p, InsertionPoint(false), null));
+    internal Task DeleteInserted() => Save(p => JalriZa.Core.PageArrangementEditing.RemoveInserted(p, selected));
     async Task ExportPages(bool split, bool searchable = false)
     {
         if (state == null || working) return;
@@ -144,9 +147,9 @@ public sealed partial class MainWindow : Window
         // A random 8-character suffix gives every export its own folder next to the source file,
         // so running the export again does not write into an earlier output.
         var folder = Path.Combine(Path.GetDirectoryName(document.Source)!, Path.GetFileNameWithoutExtension(document.Source) + "_拆分_" + Guid.NewGuid().ToString("N")[..8]);
-        var saved = await Modal(async token =>
+        var saved = await run(async token =>
         {
-            await worker.Request<ExportSet>(split ? new WorkerRequest(searchable ? "workspace-searchable-split" : "arrangement-export-split", document.Source, Settings: searchable ? store.LoadSettings() : null, Job: searchable ? document : null, ArrangementRevision: prior.Revision, Arrangement: searchable ? prior.Plan : null, Pages: ids, Output: folder) : new("arrangement-export", document.Source, ArrangementRevision: prior.Revision, Pages: ids, Output: folder), token, p =>
+            await owner.worker.Request<ExportSet>(split ? new WorkerRequest(searchable ? "workspace-searchable-split" : "arrangement-export-split", document.Source, Settings: searchable ? owner.store.LoadSettings() : null, Job: searchable ? document : null, ArrangementRevision: prior.Revision, Arrangement: searchable ? prior.Plan : null, Pages: ids, Output: folder) : new("arrangement-export", document.Source, ArrangementRevision: prior.Revision, Pages: ids, Output: folder), token, p =>
             {
                 if (!closed)
                 {
@@ -161,19 +164,19 @@ public sealed partial class MainWindow : Window
         if (!closed)
         {
             searchableProgress.Visibility = Visibility.Collapsed;
-            if (!saved) await RestoreBusyDocument();
+            if (!saved) await ReloadAfterFailure();
         }
     }
 
-    Task ExportSelectedPages() => ExportPages(false, searchableOutput.IsChecked == true);
-    Task SplitPages() => ExportPages(true, searchableOutput.IsChecked == true);
-    async Task CreateArrangedWork()
+    internal Task ExportSelectedPages() => ExportPages(false, searchableOutput.IsChecked == true);
+    internal Task SplitPages() => ExportPages(true, searchableOutput.IsChecked == true);
+    internal async Task CreateArrangedWork()
     {
         if (state == null) return;
         var prior = state;
-        var succeeded = await Modal(async token =>
+        var succeeded = await run(async token =>
         {
-            var result = await worker.Request<AssembledDocumentResult>(new("arrangement-create-work", document.Source, ArrangementRevision: prior.Revision, Arrangement: prior.Plan), token, p =>
+            var result = await owner.worker.Request<AssembledDocumentResult>(new("arrangement-create-work", document.Source, ArrangementRevision: prior.Revision, Arrangement: prior.Plan), token, p =>
             {
                 if (!closed) statusLine.Text = $"{p.Stage} · {p.Completed}/{p.Total}";
             }, timeout: TimeSpan.FromMinutes(2));
@@ -192,7 +195,7 @@ public sealed partial class MainWindow : Window
             return;
         }
 
-        await RestoreBusyDocument();
+        await ReloadAfterFailure();
     }
     async Task CreateArrangementResumables(bool split)
     {
@@ -202,49 +205,50 @@ public sealed partial class MainWindow : Window
         // Action buttons from an earlier run are cleared before new documents are created.
         createdWorkActions.Children.Clear();
         var folder = Path.Combine(Path.GetDirectoryName(document.Source)!, Path.GetFileNameWithoutExtension(document.Source) + "_接續工作_" + Guid.NewGuid().ToString("N")[..8]);
-        var created = await Modal(token => CreateArrangementResumableDocuments(prior, ids, folder, split, token));
+        var created = await run(token => CreateArrangementResumableDocuments(prior, ids, folder, split, token));
         if (!closed && !created)
         {
-            await RestoreBusyDocument();
+            await ReloadAfterFailure();
         }
     }
 
-    Task CreateArrangementResumable() => CreateArrangementResumables(false);
-    Task CreateArrangementResumableSplit() => CreateArrangementResumables(true);
+    internal Task CreateArrangementResumable() => CreateArrangementResumables(false);
+    internal Task CreateArrangementResumableSplit() => CreateArrangementResumables(true);
 
-    async Task RevealArrangedDocument()
+    internal async Task RevealArrangedDocument()
     {
         if (state == null) return;
         var prior = state;
-        var succeeded = await Modal(async token =>
+        var succeeded = await run(async token =>
         {
-            var result = await worker.Request<ArrangementExport>(new("arrangement-export", document.Source, Arrangement: prior.Plan, ArrangementRevision: prior.Revision), token);
+            var result = await owner.worker.Request<ArrangementExport>(new("arrangement-export", document.Source, Arrangement: prior.Plan, ArrangementRevision: prior.Revision), token);
             if (!closed)
             {
                 statusLine.Text = result.Message + (result.Archive?.Warning is { } warning ? "\n" + warning : "");
                 Reveal(result.Path);
             }
         });
-        if (!closed && !succeeded) await RestoreBusyDocument();
+        if (!closed && !succeeded) await ReloadAfterFailure();
     }
 
-    async void Undo(object _, KeyRoutedEventArgs e)
+    internal async void Undo(object _, KeyRoutedEventArgs e)
     {
         // Ctrl+Z and Ctrl+Y inside a text box are left alone so they keep their normal text
         // editing behaviour.
-        if (FocusManager.GetFocusedElement(root.XamlRoot) is TextBox) return;
+        if (FocusManager.GetFocusedElement(owner.root.XamlRoot) is TextBox) return;
         var menu = (InputKeyboardSource.GetKeyStateForCurrentThread(VirtualKey.Control) & CoreVirtualKeyStates.Down) != 0;
         if (menu && e.Key is VirtualKey.Z or VirtualKey.Y)
         {
             e.Handled = true;
-            await Transform(e.Key == VirtualKey.Z ? "undo" : "redo", null);
+            await ApplyArrangement(e.Key == VirtualKey.Z ? "undo" : "redo");
         }
     }
     /// <summary>
     /// Cancelling while the dialog is still closing stops the worker request that is running.
     /// </summary>
-    void CloseArrangement(ContentDialog _, ContentDialogClosingEventArgs _1) => operation?.Cancel();
-    void ClosedArrangement(ContentDialog _, ContentDialogClosedEventArgs _1)
+    internal void CloseArrangement(ContentDialog _, ContentDialogClosingEventArgs _1) => operation?.Cancel();
+    internal void ClosedArrangement(ContentDialog _, ContentDialogClosedEventArgs _1)
     { closed = true; detailHost.CancelGesture(); lifetime.Cancel(); rendering?.Cancel(); operation?.Cancel(); }
     async void ArrangementClosed(object _, RoutedEventArgs _1) => await Retire();
+    }
 }

@@ -251,6 +251,7 @@ namespace JalriZa.App
 				editor.candidatePanel.Children.Add(Copy("依標題規則提出建議，不會自動當成已確認的書籤。加入後可調整層級。", 12));
 				editor.candidatePanel.Children.Add(editor.candidateList);
 				editor.AddButton(editor.editPanel, "另存原文＋目錄", editor.SaveCopyWithOutline);
+				editor.AddButton(editor.editPanel, "儲存供沙箱讀取", editor.SaveExchangeDraft);
 				editor.AddButton(editor.footer, "儲存目錄", editor.Save);
 				editor.AddButton(editor.footer, "儲存並前往", editor.SaveAndGo);
 				editor.choice.SelectionChanged += editor.OnModeChanged;

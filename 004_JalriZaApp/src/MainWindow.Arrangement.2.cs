@@ -15,6 +15,31 @@ public sealed partial class MainWindow
 
         Task LoadState(int? previous, CancellationToken token) => new cy { previous = previous, bwi = this }.bwj(token);
 
+        // The stored arrangement is read back and checked to be the revision held; the step then
+        // continues from it.
+        async Task Resume(WorkerRequest request, Func<PageArrangementState, Task> next) => await next(await owner.worker.Request<PageArrangementState>(request, operation.Token));
+
+        // The chosen pages become new resumable work; a split also makes work of the remaining
+        // pages. Each new work can be opened from the buttons left in the dialog.
+        async Task CreateArrangementResumableDocuments(PageArrangementState prior, int[] pages, string folder, bool split, CancellationToken token)
+        {
+            var result = await owner.worker.Request<AssembledDocumentGroupResult>(new(split ? "workspace-split-work" : "workspace-extract-work", document.Source, Output: folder, Pages: pages, Arrangement: prior.Plan, ArrangementRevision: prior.Revision), token, p =>
+            {
+                if (!closed) statusLine.Text = $"{p.Stage} · {p.Completed}/{p.Total}";
+            });
+            if (closed) return;
+            statusLine.Text = $"已建立 {result.Outputs.Length} 份可接續工作：{result.Folder}";
+            foreach (var output in result.Outputs)
+                createdWorkActions.Children.Add(MainWindow.Button("開啟 " + Path.GetFileName(output.Path), () => owner.Open(output.Path)));
+        }
+
+        // Leaving the dialog stops its work; late results see closed and leave the controls alone.
+        Task Retire()
+        {
+            ClosedArrangement(dialog, null!);
+            return Task.CompletedTask;
+        }
+
         // The analysis of a pasted page answers with the arrangement as saved after it.
         async Task<CopiedAnalysisCompletion> AnalyzeCopied(PageArrangementState prior, int page, CancellationToken token)
         {

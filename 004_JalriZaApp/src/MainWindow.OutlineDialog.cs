@@ -119,5 +119,24 @@ public sealed partial class MainWindow
             catch (Exception failure) { if (!closed) error.Text = UiOperation.ErrorMessage(failure); }
             finally { if (!closed) SetWorking(false); }
         }
+
+        // The draft is saved as a portable file beside the document for a sandboxed reader; nothing
+        // is applied to the document.
+        internal async Task SaveExchangeDraft()
+        {
+            if (working) return;
+            try
+            {
+                CommitEdit();
+                var value = draft with { Items = items };
+                value.Validate();
+                SetWorking(true); error.Text = "";
+                var created = await owner.worker.Request<OutlineReply>(new WorkerRequest("outline-exchange-export", document.Source, Outline: value), token);
+                if (!closed) { Reveal(created.Path); note.Text = "已儲存可攜目錄草稿，未套用遮蔽。"; }
+            }
+            catch (OperationCanceledException) { }
+            catch (Exception failure) { if (!closed) error.Text = UiOperation.ErrorMessage(failure); }
+            finally { if (!closed) SetWorking(false); }
+        }
     }
 }

@@ -23,44 +23,6 @@ public sealed partial class MainWindow
 
     readonly ReadingPreferences preferences = new();
 
-    // Undo or redo of the page arrangement, saved as one revision like any other edit.
-    async Task Transform(string action, PdfPageArrangement? plan)
-    {
-        if (state is null || document is null || working) return;
-        var prior = state;
-        var saved = await Modal(async token =>
-        {
-            var next = await worker.Request<PageArrangementState>(new("arrangement-" + action, document.Source, Arrangement: plan, ArrangementRevision: prior.Revision), token);
-            if (!closed) { state = next; selected.IntersectWith(next.Plan.Pages.Select(p => p.SourcePage)); }
-        });
-        if (closed) return;
-        Idle();
-        if (saved) { if (previewing is int page) await RenderPage(page); }
-        else await RestoreBusyDocument();
-    }
-
-    // The stored arrangement is read back and checked to be the revision held; the step then
-    // continues from it.
-    async Task Resume(WorkerRequest request, Func<PageArrangementState, Task> next)
-    {
-        var saved = await worker.Request<PageArrangementState>(request, operation!.Token);
-        await next(saved);
-    }
-
-    // The chosen pages become new resumable work; a split also makes work of the remaining pages.
-    // Each new work can be opened from the buttons left in the dialog.
-    async Task CreateArrangementResumableDocuments(PageArrangementState prior, int[] pages, string folder, bool split, CancellationToken token)
-    {
-        var result = await worker.Request<AssembledDocumentGroupResult>(new(split ? "workspace-split-work" : "workspace-extract-work", document!.Source, Output: folder, Pages: pages, Arrangement: prior.Plan, ArrangementRevision: prior.Revision), token, p =>
-        {
-            if (!closed) statusLine.Text = $"{p.Stage} · {p.Completed}/{p.Total}";
-        });
-        if (closed) return;
-        statusLine.Text = $"已建立 {result.Outputs.Length} 份可接續工作：{result.Folder}";
-        foreach (var output in result.Outputs)
-            createdWorkActions.Children.Add(Button("開啟 " + Path.GetFileName(output.Path), () => Open(output.Path)));
-    }
-
     // The revision dialog opened at a text position, with a selection there or a search hit.
     Task ShowDocumentRevision(int? at, int offset = 0, int? length = null, CaseSearchHit? hit = null) => ShowRevisionAsync(at, offset, length, hit);
 
@@ -80,54 +42,46 @@ public sealed partial class MainWindow
             grid = new Grid { ColumnSpacing = 8, RowSpacing = 8 }, count = Copy("", 12), statusLine = Copy("", 12), error = Copy("", 12),
             zoom = new Slider { Header = "放大", Minimum = 1, Maximum = 4, StepFrequency = .25, Value = 1, Width = 180 },
             detailPanel = new StackPanel { Spacing = 8, Visibility = Visibility.Collapsed }, detailLabel = Copy("", 12), masksPanel = new StackPanel { Spacing = 8 },
+            searchableOutput = new CheckBox { Content = "可搜尋 PDF" }, searchableProgress = new ProgressBar { Visibility = Visibility.Collapsed }, createdWorkActions = new StackPanel { Spacing = 8 },
             mergeList = new ListView { Height = 120 }, mergeProgress = Copy("", 12), mergeQueue = new Expander { Header = "待加入文件", HorizontalAlignment = HorizontalAlignment.Stretch, Visibility = Visibility.Collapsed },
         };
         for (var i = 0; i < 5; i++) editor.grid.ColumnDefinitions.Add(new ColumnDefinition());
         for (var i = 0; i < 2; i++) editor.grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-        Task Group(int delta)
-        {
-            // Groups hold ten pages; the tile view clamps the first page to the last group.
-            editor.first = Math.Max(0, editor.first + delta * 10);
-            return editor.RefreshSelectedPreview();
-        }
-        Task Edit(Func<PdfPageArrangement, PdfPageArrangement> edit) => editor.Save(edit);
         var tools = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         var selection = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-        editor.choose.Add(editor.addButton(selection, "上一組", () => Group(-1)));
-        editor.choose.Add(editor.addButton(selection, "下一組", () => Group(1)));
+        editor.choose.Add(editor.addButton(selection, "上一組", editor.PrevTiles));
+        editor.choose.Add(editor.addButton(selection, "下一組", editor.NextTiles));
         editor.choose.Add(editor.addButton(selection, "選取本組", editor.SelectVisible));
         editor.choose.Add(editor.addButton(selection, "清除選取", editor.ClearSelection));
         editor.addButton(tools, "左轉", editor.RotateLeft, true);
         editor.addButton(tools, "右轉", editor.RotateRight, true);
         editor.addButton(tools, "移到位置", editor.MoveSelected, true);
-        editor.addButton(tools, "插入空白頁", () => Edit(p => PageArrangementEditing.InsertBlank(p, editor.InsertionPoint(true))), true);
-        editor.addButton(tools, "刪除插入頁", () => Edit(p => PageArrangementEditing.RemoveInserted(p, editor.selected)), true);
+        editor.addButton(tools, "插入空白頁", editor.AddBlank, true);
+        editor.addButton(tools, "刪除插入頁", editor.DeleteInserted, true);
         editor.addButton(tools, "標記移除", () => editor.SetCopiedRemoved(true), true);
         editor.addButton(tools, "取消移除", () => editor.SetCopiedRemoved(false), true);
         editor.addButton(tools, "復原", editor.Undo, true);
         editor.addButton(tools, "重做", editor.Redo, true);
         editor.referenceButton = editor.addButton(tools, "在此頁建立引用", editor.UseSelectedAsReference);
         editor.cancelButton = editor.addButton(tools, "取消作業", editor.CancelOperation);
+        // Copied pages stay on the window's clipboard, so they can be pasted into another PDF.
+        editor.copyButton = editor.addButton(tools, "複製頁面", editor.CopyArrangementPages);
+        editor.pasteButton = editor.addButton(tools, "貼上頁面", editor.PasteArrangementPages);
+        var exports = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
+        editor.addButton(exports, "另存選取頁", editor.ExportSelectedPages, true);
+        editor.addButton(exports, "逐頁拆分", editor.SplitPages, true);
+        exports.Children.Add(editor.searchableOutput);
+        editor.addButton(exports, "建立整理後工作", editor.CreateArrangedWork, true);
+        editor.addButton(exports, "選取頁建立接續工作", editor.CreateArrangementResumable, true);
+        editor.addButton(exports, "拆分為接續工作", editor.CreateArrangementResumableSplit, true);
+        editor.addButton(exports, "另存整理後原文", editor.RevealArrangedDocument, true);
         // The enlarged page: zoom, edit mode and the raw view follow the controls; a drawn box adds
         // or removes masks of a pasted page.
-        editor.zoom.ValueChanged += (_, _) => { editor.detailHost.CancelGesture(); editor.detailHost.Resize((editor.width - 20) * editor.zoom.Value, 340 * editor.zoom.Value); };
-        editor.editingMode.SelectionChanged += (_, _) =>
-        {
-            editor.detailHost.CancelGesture();
-            editor.detailHost.Mode = editor.editingMode.SelectedIndex;
-            if (editor.editingMode.SelectedIndex > 0 && editor.detailSolid.IsChecked == true) editor.detailSolid.IsChecked = false;
-        };
-        async Task Raw(bool raw)
-        {
-            if (editor.rawPreview == raw || editor.working || editor.closed) return;
-            editor.detailHost.CancelGesture(); editor.rawPreview = raw;
-            if (editor.previewing is int page) await editor.PreviewPage(page);
-        }
-        editor.detailSolid.Checked += async (_, _) => await Raw(true);
-        editor.detailSolid.Unchecked += async (_, _) => await Raw(false);
-        editor.detailHost.Edit = (bounds, remove) => editor.previewing is int page
-            ? Edit(p => remove ? CopiedPageEditing.RemoveEnclosed(p, page, bounds) : CopiedPageEditing.AddMask(p, page, bounds))
-            : Task.CompletedTask;
+        editor.zoom.ValueChanged += editor.Zoom;
+        editor.editingMode.SelectionChanged += editor.PageSelectionChanged;
+        editor.detailSolid.Checked += editor.rawPreviewChecked;
+        editor.detailSolid.Unchecked += editor.rawPreviewUnchecked;
+        editor.detailHost.Edit = editor.ActiveCopiedRegion;
         var detailTools = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         editor.choose.Add(editor.addButton(detailTools, "返回頁面清單", editor.RefreshSelectedPreview));
         foreach (var item in new UIElement[] { editor.zoom, editor.editingMode, editor.detailSolid }) detailTools.Children.Add(item);
@@ -136,16 +90,7 @@ public sealed partial class MainWindow
         // PDFs waiting to be appended, in order; they are added as one step that can be undone.
         var merge = new StackPanel { Spacing = 8 };
         var mergeTools = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-        editor.choose.Add(editor.addButton(mergeTools, "加入 PDF…", async () =>
-        {
-            var picker = new Windows.Storage.Pickers.FileOpenPicker();
-            WinRT.Interop.InitializeWithWindow.Initialize(picker, WinRT.Interop.WindowNative.GetWindowHandle(this));
-            picker.FileTypeFilter.Add(".pdf");
-            var files = await picker.PickMultipleFilesAsync();
-            if (editor.closed) return;
-            editor.mergeSources.AddRange(files.Select(f => f.Path));
-            editor.RefreshMergeList();
-        }));
+        editor.choose.Add(editor.addButton(mergeTools, "加入 PDF…", editor.AccumulateAsync));
         editor.addButton(mergeTools, "上移", editor.MoveMergeSourceUp);
         editor.addButton(mergeTools, "下移", editor.MoveMergeSourceDown);
         editor.addButton(mergeTools, "移除", editor.RemoveMergeSource);
@@ -154,7 +99,7 @@ public sealed partial class MainWindow
         foreach (var item in new UIElement[] { editor.mergeList, mergeTools, editor.mergeProgress }) merge.Children.Add(item);
         editor.mergeQueue.Content = merge;
         var body = new StackPanel { Spacing = 10 };
-        foreach (var item in new UIElement[] { editor.statusLine, editor.error, selection, tools, editor.position, editor.count, editor.grid, editor.detailPanel, editor.mergeQueue })
+        foreach (var item in new UIElement[] { editor.statusLine, editor.error, selection, tools, exports, editor.searchableProgress, editor.createdWorkActions, editor.position, editor.count, editor.grid, editor.detailPanel, editor.mergeQueue })
             body.Children.Add(item);
         editor.dialog = new ContentDialog { XamlRoot = root.XamlRoot, Title = "頁面整理", CloseButtonText = "關閉", Content = new ScrollViewer { Content = body, MaxHeight = Math.Max(240, root.ActualHeight - 160) } };
         editor.dialog.Opened += async (_, _) =>
@@ -166,9 +111,13 @@ public sealed partial class MainWindow
             if (load.previous is int page && editor.state?.Plan.Pages.Any(p => p.SourcePage == page) == true) await editor.PreviewPage(page);
             else await editor.RefreshSelectedPreview();
         };
-        editor.dialog.Closed += (_, _) => { editor.closed = true; editor.detailHost.CancelGesture(); editor.lifetime.Cancel(); };
+        editor.dialog.Closing += editor.CloseArrangement;
+        editor.dialog.Closed += editor.ClosedArrangement;
+        editor.dialog.KeyDown += editor.Undo;
         try { await editor.dialog.ShowAsync(); }
         finally { editor.lifetime.Dispose(); }
+        // A work made from the arrangement closes the dialog and is opened in its place.
+        if (editor.createdWork is { } created) await Open(created.Path);
         return editor.nextReference;
     }
 
