@@ -109,7 +109,7 @@ public sealed class AgentHandoff {
                 // exists and the stored export signature matches the current state.
                 var exported = !summary.RequiresHumanReview && job.LastOutput is not null && File.Exists(job.LastOutput)
                     && ExportProof.Matches(job, job.ExportSignature, store);
-                rows.Add(new(fingerprint, summary, exported));
+                rows.Add(new(fingerprint, summary, exported, job.RestoreRecovery is { } branch && File.Exists(branch)));
             } catch (OperationCanceledException) { throw; } catch { rows.Add(new(fingerprint, null, false)); }
         }
         return rows.ToArray();

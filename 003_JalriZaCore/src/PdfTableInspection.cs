@@ -8,6 +8,3 @@ public sealed record PdfTableCellGrid(PdfTableInspectionCell[][] Rows, int Heade
 
 /// <summary>A table found on a page: its bounds in page units, its cells and the y of each row boundary.</summary>
 public sealed record PdfTableInspection(int Page, double Left, double Top, double Right, double Bottom, PdfTableCellGrid Candidate, double[] RowBoundaries);
-
-/// <summary>A confirmed cell of a picked table, bound to its page.</summary>
-public sealed record PdfTableCell(int Page, int Row, int Column, int RowSpan, int ColumnSpan, string Text);

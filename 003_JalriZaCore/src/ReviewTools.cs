@@ -1,11 +1,5 @@
 namespace JalriZa.Core;
 
-/// <summary>A failure the person can act on; its message is shown as it is.</summary>
-public sealed class ExpectedException(string message, Exception? inner = null) : Exception(message, inner);
-
-/// <summary>An output file bound to the output epoch and the source it was made from.</summary>
-public sealed record PdfOutputPairSnapshot(string FilePath, int OutputEpoch, string SourceFingerprint);
-
 public static class ReviewTools
 {
     /// <summary>

@@ -82,9 +82,4 @@ public record WorkerRequest(
     CaseReferenceCommand? CaseReference = null,
     PdfContentCommand? Content = null,
     TextCoordinateContext? TextCoordinates = null,
-    bool RebuildOfficePreview = false,
-    string? OldEntity = null,
-    string[]? EntityApprovals = null,
-    string[]? TextOperations = null,
-    bool StrictPrivacyMarkers = false,
-    string? ProjectionId = null);
+    bool RebuildOfficePreview = false);

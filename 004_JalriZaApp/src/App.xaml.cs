@@ -63,9 +63,6 @@ internal static class StartupDiagnostics
 
     public static void Write(string message) => Stage(message);
 
-    public static void Note(string stage, Exception error, string? details = null) =>
-        Stage(details is null ? $"{stage}\n{error}" : $"{stage}（{details}）\n{error}");
-
     // The window shows the failure itself. A window with no content left cannot host the
     // dialog, and a dialog that fails to show is reported by the native message box instead.
     public static async Task HandleAsync(Exception error, Microsoft.UI.Xaml.Window owner, Func<Exception, Task> show)

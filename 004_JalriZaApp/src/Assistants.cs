@@ -12,9 +12,6 @@ internal static class AiRequestScope
     public const string Unavailable = "此版本沒有可用的 AI 助手服務，內容未傳送。";
 
     public static bool HasRemoteAssistants => false;
-
-    /// <summary>Refuses to send published text, since no assistant can receive it.</summary>
-    public static void EnsureCanSendPublishedText(string text) => throw new InvalidOperationException(Unavailable);
 }
 
 internal enum AiAssistantKind { TranslateImprove, PdfForm, ReflowLayout }
@@ -36,19 +33,8 @@ internal class PdfToolbox : IDisposable
 /// <summary>The assistants one toolbox offers. Every request answers unavailable.</summary>
 internal sealed class AiToolbox : PdfToolbox
 {
-    public LocalAssistant Translation { get; } = new();
     public LocalAssistant Reflow { get; } = new();
-
-    public Task<string> CompleteForm(string data, CancellationToken token) => Translation.Refuse<string>();
-
-    public Task<TableReprocess> ReprocessTable(string[][] rows, int headerRows, bool forceNonNative, CancellationToken token) =>
-        Translation.ReprocessTable(rows, headerRows, forceNonNative, token);
 }
-
-/// <summary>A table as an assistant would restructure it, and whether it asked for privacy handling.</summary>
-internal sealed record TableReprocess(bool PrivacyGuarded, ReprocessedTable Reprocessed);
-
-internal sealed record ReprocessedTable(string[] Header, string[][] Rows);
 
 /// <summary>An assistant's explanation of a structure check.</summary>
 internal sealed record IdentityAdvice(string Explanation);
@@ -59,17 +45,7 @@ internal sealed class LocalAssistant
 
     internal Task<T> Refuse<T>() => Task.FromException<T>(new InvalidOperationException(AiRequestScope.Unavailable));
 
-    public Task<TableReprocess> ReprocessTable(string[][] rows, int headerRows, bool forceNonNative, CancellationToken token) => Refuse<TableReprocess>();
-
     public Task<IdentityAdvice?> DescribeIdentity(PdfIdentityCertificate identity, bool online, CancellationToken token) => Refuse<IdentityAdvice?>();
-
-    public Task Dispose() => Task.CompletedTask;
-}
-
-/// <summary>Marks a toolbox as in use for the span of one request.</summary>
-internal sealed class AiToolboxActivity(AiToolbox toolbox) : IDisposable
-{
-    public void Dispose() => toolbox.Dispose();
 }
 
 internal sealed record ToolboxEntry(AiToolKind Kind, string Title);
@@ -77,7 +53,7 @@ internal sealed record ToolboxEntry(AiToolKind Kind, string Title);
 /// <summary>The support code shown for the open workspace and the worker call that checks one.</summary>
 internal sealed record ToolboxSupportContext(string WorkId, string NavigationToken, string? Code);
 
-internal sealed record ToolboxSupportRequest(string Protocol, string[]? TextOperations, bool StrictPrivacyMarkers, string? ProjectionId);
+internal sealed record ToolboxSupportRequest(string Protocol);
 
 internal static class ToolboxCatalog
 {

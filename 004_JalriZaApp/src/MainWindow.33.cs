@@ -249,9 +249,7 @@ public sealed partial class MainWindow : Window
                     null, null, 1200, null, null, null,
                     null,
                     null, null,
-                    null,
-                    OldEntity: form,
-                    EntityApprovals: approvals));
+                    null));
                 // After the template request, the document and window are checked again before
                 // state is reset and the document path is cleared.
                 if (document != job || windowClosed) return;

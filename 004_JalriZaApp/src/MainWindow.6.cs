@@ -324,8 +324,7 @@ public sealed partial class MainWindow : Window
             await Dispatch(RefreshNavigationBrushes);
             StartupDiagnostics.Stage("PDF 工作區：返回按鈕已由安全的分派佇列重新驗證");
             ToolboxCatalog.SupportCodeContext = new ToolboxSupportContext(page.Work.Id, page.Work.NavigationToken, null);
-            ToolboxCatalog.SupportCodeWork = (work, request) => worker.Request<string>(new(request.Protocol, job.Source, 0, Job: job, TextOperations: request.TextOperations,
-                StrictPrivacyMarkers: request.StrictPrivacyMarkers, ProjectionId: request.ProjectionId), token);
+            ToolboxCatalog.SupportCodeWork = (work, request) => worker.Request<string>(new(request.Protocol, job.Source, 0, Job: job), token);
             page.BackToStart = (onlyUnmodified, previewed) =>
             {
                 // Returning to the start page happens only for an unmodified session with no

@@ -100,38 +100,22 @@ public sealed partial class MainWindow
     bool changingOfficeFocus, officeSettingsWriting;
 
     // Dialog and tool state shared by the parts that run while a dialog is open.
-    bool closed, closing, running, working, saving, quitting, rawPreview, visualMode, changingList, compressing, updatingSuggestions, firstLoad, hangul;
-    int first, generation, nudge;
-    int? previewing, restoringModeIndex;
-    double width;
-    string? source, hash, output, owner, documentPath, imagePath, contentSelectedText, contentFontPath, contentImagePath, contentImageId, recoveryFolder, fingerprint, lastQueueProject, beforeSource, afterSource, fontName, pdfSignatureSource, pdfSignatureOutput, pdfDesignSource, pdfDesignOutput, project, searchJumpSide, sessionToken, backupPath;
+    bool closed, closing, running, saving, quitting, compressing, updatingSuggestions, firstLoad;
+    int generation, nudge;
+    string? source, hash, output, documentPath, imagePath, contentSelectedText, contentFontPath, contentImagePath, contentImageId, recoveryFolder, fingerprint, lastQueueProject, pdfSignatureSource, pdfSignatureOutput, pdfDesignSource, pdfDesignOutput, project, searchJumpSide;
     int? failedPage;
-    bool? twoSided;
     Job? document;
-    PageArrangementState? state;
-    HashSet<int> selected = [];
-    List<string> mergeSources = [];
     PageTransferBundle? arrangementClipboard;
-    AssembledDocumentResult? createdWork;
     CancellationTokenSource lifetime = new(), contentLifetime = new(), pdfSignatureLifetime = new(), pdfDesignLifetime = new(), searchCts = new();
-    CancellationTokenSource? comparison, pending, pendingArt, contentRendering, contentOperation, pdfSignatureArtToken, pdfSignaturePageToken;
+    CancellationTokenSource? pending, pendingArt, contentRendering, contentOperation, pdfSignatureArtToken, pdfSignaturePageToken;
     CancellationToken token;
-    TextBlock message = null!, error = null!, statusLine = null!, count = null!, note = null!, leftName = null!, rightName = null!, destination = null!, replacement = null!, reason = null!, changes = null!;
-    ContentDialog dialog = null!, panel = null!;
-    Expander mergeQueue = null!;
-    ProgressBar searchableProgress = null!;
-    StackPanel createdWorkActions = null!;
-    ComboBox editingMode = null!, kind = null!, stamp = null!, modes = null!, scope = null!, candidates = null!;
-    CheckBox detailSolid = null!, searchableOutput = null!, editable = null!;
-    ArrangementCopiedCanvas detailHost = null!;
+    TextBlock message = null!, count = null!, note = null!, destination = null!, replacement = null!, reason = null!, changes = null!;
+    ContentDialog panel = null!;
+    ComboBox kind = null!, stamp = null!, modes = null!, scope = null!, candidates = null!;
     TextBox name = null!, contents = null!, author = null!, stampText = null!, original = null!, edited = null!, acceptedText = null!;
     Slider opacity = null!, markupWidth = null!;
     ListView list = null!;
-    Button start = null!, reveal = null!;
-    List<Window> historyWindows = [];
-    ComparisonSource? preparedBefore, preparedAfter;
-    ComparisonSessionWriter? sessionWriter;
-    VisualComparisonNavigation? visual;
+    Button reveal = null!;
     string[] kinds = [], stampKeys = [];
     PdfMarkupReader reader = null!;
     PdfMarkupDraftStore drafts = null!;
@@ -213,7 +197,6 @@ public sealed partial class MainWindow
     // Column 0 holds the PDF toolbox stage, hidden until a toolbox opens; column 1 the document.
     readonly Grid ContentArea = new();
     Func<Func<Task>, Task>? ResidentPresentationClosing { get; set; }
-    bool UsesStructured { get; set; } = true;
     bool IsOffice => info?.Kind == "text" && System.IO.Path.GetExtension(job?.Source)?.ToLowerInvariant() is ".docx" or ".pptx";
     bool IsOfficeDocument => IsOffice || IsSpreadsheet;
     bool ShowOfficeLayout => IsOffice && OfficeEngine.Executable is not null;

@@ -23,13 +23,6 @@ public sealed partial class MainWindow
         return image;
     }
 
-    // The worker sends the rendered design page as base64 PNG.
-    static async Task Replace(PdfDesignPage view, string pngB64)
-    {
-        view.Image = await PngImage(Convert.FromBase64String(pngB64));
-        view.Draw();
-    }
-
     // PDF field and option names: a letter or digit first, then letters, digits, '_' or '-'.
     static bool Identifier(string name) => name.Length is > 0 and <= 96 && Regex.IsMatch(name, "^[A-Za-z0-9][A-Za-z0-9_-]*$");
 

@@ -21,8 +21,6 @@ public sealed partial class MainWindow
         await new ContentDialog { XamlRoot = root.XamlRoot, Title = title, Content = Copy(message, 14), CloseButtonText = "關閉" }.ShowAsync();
     }
 
-    Task Dialog(string title, string message) => ShowDialogAsync(title, message);
-
     Task ShowInfo(string title, string message, Job? document = null) =>
         ShowDialogAsync(title, document is null ? message : $"{Path.GetFileName(document.Source)}\n{message}");
 
@@ -94,13 +92,6 @@ public sealed partial class MainWindow
     Task RunBusyAsync(Func<CancellationToken, Task> work, string message) =>
         RunBusyAsync(async token => { await work(token); return true; }, message);
 
-    async Task PrepareOutputAsync(InformationWork work, string message)
-    {
-        status.Text = message;
-        work.Token.ThrowIfCancellationRequested();
-        await ReclaimMemory();
-    }
-
     // Releases what rendering left behind before a large step starts.
     static Task ReclaimMemory() => Task.Run(() => { GC.Collect(); GC.WaitForPendingFinalizers(); GC.Collect(); });
 
@@ -123,9 +114,6 @@ public sealed partial class MainWindow
         foreach (var type in types) picker.FileTypeChoices.Add(type.TrimStart('.').ToUpperInvariant(), new List<string> { type });
         return (await picker.PickSaveFileAsync())?.Path;
     }
-
-    // A missing file counts as deleted; a locked one is left for the later write to report.
-    static void TryDelete(string path) { try { File.Delete(path); } catch (IOException) { } catch (UnauthorizedAccessException) { } }
 
     // Menu commands run through the same guard as the toolbar.
     Task Run(Func<Task> action) => Guard(action);
@@ -279,21 +267,10 @@ public sealed partial class MainWindow
         if (refresh) _ = Guard(() => Show(current));
     }
 
-    // Reminders left open when a copy is exported are named after the export.
-    async Task ShowHealth()
-    {
-        if (job is null) return;
-        var pending = job.Pages.Count(Review.Pending);
-        if (pending > 0) await ShowDialogAsync("輸出後仍需檢查", $"另有 {pending} 頁的提醒尚未確認；已匯出的副本不含這些確認。");
-    }
-
     static PageState EnableDetectedMasks(PageState page) =>
         page with { Masks = [.. page.Masks.Select(m => m with { Enabled = true, Origin = "manual" })], Reviewed = false };
 
     void UnitSelected(int index) { candidates.SelectedIndex = index; message.Text = ""; }
-
-    // A page the user confirmed counts as reviewed by the user; others still await review.
-    static string ReviewedLevel(PageState page) => page.Reviewed ? "user-reviewed" : "pending";
 
     // The supplemental-text dialog lists the document's text units: by default only hidden and
     // supplemental ones, or every unit when asked; the search text filters both.

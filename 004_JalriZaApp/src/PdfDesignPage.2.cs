@@ -8,8 +8,7 @@ using JalriZa.Core;
 
 namespace JalriZa.App;
 
-// The page can also be drawn from a PDF path, show a radio group's boxes, and carry the state of
-// the form designer's preview channel.
+// The page can also be drawn from a PDF path and show a radio group's boxes.
 internal sealed partial class PdfDesignPage
 {
     // Pages of a PDF are rendered by the main window's worker; the window sets this once.
@@ -40,28 +39,10 @@ internal sealed partial class PdfDesignPage
     // A signed or otherwise locked signature place cannot be changed.
     public bool Protected { get; set; }
 
-    // State of the form designer's preview: the field being edited, the native preview document
-    // and the edits not yet written to it.
-    public string? ActiveField { get; set; }
-    public string? DocumentChannel { get; set; }
-    public string? DocumentChannelToken { get; set; }
-    public int DocumentChannelRevision { get; set; }
-    public string? Spare { get; set; }
-    public bool TransferEnabled { get; set; }
-    public bool PendingGuideReplacement { get; set; }
-    public IReadOnlyList<PdfFieldUpdate>? PendingFields { get; set; }
-
     public void SetBoxes(string label, PdfDesignBox[] items)
     {
         Label = label;
         boxes = items;
-        Draw();
-    }
-
-    // The active dropdown takes the options the preview reported for it.
-    public void Bind(PdfDesignOption[] options)
-    {
-        Fields = Fields.Select(f => f.Name == ActiveField ? f with { Options = options } : f).ToList();
         Draw();
     }
 

@@ -120,27 +120,6 @@ internal sealed class PdfDropdownEditor : StackPanel
         Populate(0);
     }
 
-    // A field read from the worker rather than the design overlay: its options, current value and
-    // whether free text is allowed; the default starts unset.
-    public void Load(string name, PdfDesignOption[] choices, string current, bool allowCustom)
-    {
-        rows = choices;
-        value = current;
-        reset = "";
-        options.Header = $"{name} 的選項";
-        updating = true;
-        custom.IsChecked = allowCustom;
-        updating = false;
-        Populate(0);
-    }
-
-    public void Clear()
-    {
-        rows = [];
-        value = reset = "";
-        Populate(-1);
-    }
-
     private void Publish() => Changed?.Invoke(rows, value, reset, custom.IsChecked == true);
 
     private void Move(int direction)

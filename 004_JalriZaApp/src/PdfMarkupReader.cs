@@ -18,7 +18,7 @@ namespace JalriZa.App;
 internal sealed class PdfMarkupReader:Grid,IDisposable
 {
  sealed class PageSlot(Grid view,Image image,Canvas overlay,TextBlock label,CancellationTokenSource cancel){public Grid View=view;public Image Image=image;public Canvas Overlay=overlay;public TextBlock Label=label;public CancellationTokenSource Cancel=cancel;public PdfMarkupPage? Page;public bool Finished;}
- PdfMarkupDocument document;readonly Func<int,int,CancellationToken,Task<PdfMarkupPage>> read;readonly Func<Raster,ImageSource> bitmap;readonly CancellationTokenSource lifetime=new();readonly SemaphoreSlim workers=new(8,8);readonly Dictionary<int,PageSlot> slots=new();readonly Canvas canvas=new();readonly ScrollViewer scroll;readonly DispatcherQueueTimer timer;PdfMarkupReadingLayout layout;PdfMarkupRange? selection;PdfMarkupItem[] highlighted=Array.Empty<PdfMarkupItem>();Point pointer;bool dragging,disposed,enabled,finishing;int selectionEpoch,current;
+ readonly PdfMarkupDocument document;readonly Func<int,int,CancellationToken,Task<PdfMarkupPage>> read;readonly Func<Raster,ImageSource> bitmap;readonly CancellationTokenSource lifetime=new();readonly SemaphoreSlim workers=new(8,8);readonly Dictionary<int,PageSlot> slots=new();readonly Canvas canvas=new();readonly ScrollViewer scroll;readonly DispatcherQueueTimer timer;PdfMarkupReadingLayout layout;PdfMarkupRange? selection;PdfMarkupItem[] highlighted=Array.Empty<PdfMarkupItem>();Point pointer;bool dragging,disposed,enabled,finishing;int selectionEpoch,current;
  public event Action? SelectionChanged;public event Action<int>? CurrentChanged;public event Action<PdfMarkupPage>? PageLoaded;public event Action<string>? Message;
  PdfReviewGesture? reviewGesture;TransformGesture? transformGesture;PdfMarkupItem? transformPreview;bool transformMoved;uint? reviewPointer;PdfMarkupItem[] reviewItems=[];
  /// <summary>
@@ -40,19 +40,6 @@ internal sealed class PdfMarkupReader:Grid,IDisposable
  public void ClearSelection(){CancelReviewGesture();selectionEpoch++;dragging=finishing=false;timer.Stop();selection=null;canvas.ReleasePointerCaptures();Paint();SelectionChanged?.Invoke();}
  public void Highlight(PdfMarkupItem[] items){highlighted=items;Paint();}
  public void Invalidate(){ClearSelection();foreach(var p in slots.Keys.ToArray())Evict(p);UpdateVisible();}
- public int Current=>current;public double ZoomFactor=>scroll.ZoomFactor;
- /// <summary>
- /// A rebuilt document replaces the pages shown; the reader lays it out again and opens the given
- /// page at the current zoom.
- /// </summary>
- public void Reload(PdfMarkupDocument next,int page){if(disposed)return;ClearSelection();foreach(var p in slots.Keys.ToArray())Evict(p);document=next;layout=new(document.Sizes,Math.Max(64,ActualWidth-20));canvas.Width=layout.Width;canvas.Height=layout.Height;current=Math.Clamp(current,0,document.Sizes.Length-1);Jump(page,false);}
- /// <summary>
- /// Fits the current page to the width at zoom 1; the result says whether the view accepted the
- /// change.
- /// </summary>
- public Task<bool> FitWidth()=>Task.FromResult(!disposed&&scroll.ChangeView(0,Math.Max(0,layout.Frames[current].Y-12),1,true));
- public void FocusMarkup(IEnumerable<string> keys,bool editable){var wanted=keys.ToHashSet();Highlight(reviewItems.Where(i=>wanted.Contains(i.Id)).ToArray());SetEditingEnabled(editable);}
- public void ClearMarkupEditing(){CancelReviewGesture();transformGesture=null;transformPreview=null;transformMoved=false;Paint();}
  /// <summary>
  /// The offset leaves 12 units above the page top and is scaled by the zoom that will apply after
  /// the change.

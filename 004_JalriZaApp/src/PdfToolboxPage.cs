@@ -5,45 +5,22 @@ using Microsoft.UI.Xaml.Controls;
 
 namespace JalriZa.App;
 
-/// <summary>
-/// The scope of one PDF workspace session: ids for support and navigation, the surface it shows
-/// on, and a token that ends when the scope closes.
-/// </summary>
+/// <summary>The scope of one PDF workspace session: ids for support and navigation, and a token that ends when the scope closes.</summary>
 public sealed class PdfToolboxWork
 {
     private readonly CancellationTokenSource scope = new();
     public string Id { get; } = Guid.NewGuid().ToString("N");
     public string NavigationToken { get; } = Guid.NewGuid().ToString("N");
-    public string SessionId { get; } = Guid.NewGuid().ToString("N");
-    public UIElement? Surface { get; set; }
-    public bool Completed { get; set; }
-    public CancellationToken Cancellation => scope.Token;
     public CancellationToken ClosedByScope => scope.Token;
     public void Close() => scope.Cancel();
 }
 
-/// <summary>Closes the open workspace session and tells whether a scope is still the active one.</summary>
+/// <summary>Tells whether a scope is still the active one; GateClosing announces the open workspace session closing.</summary>
 internal static class WorkSessionGate
 {
     public static event Action<object?>? GateClosing;
 
-    public static void Close(object? reason) => GateClosing?.Invoke(reason);
-
     public static bool IsScopeActive(PdfToolboxWork? work) => work is not null && !work.ClosedByScope.IsCancellationRequested;
-}
-
-/// <summary>Work that reads information for a window; cancelling its token also stops the processes it tracks.</summary>
-public sealed class InformationWork(CancellationToken token)
-{
-    public CancellationToken Token { get; } = token;
-
-    public void TrackChildProcess(CancellationTokenSource operation) => Token.Register(operation.Cancel);
-}
-
-/// <summary>The Office clipboard exchange of one Word or PowerPoint session: the items copied so far.</summary>
-internal sealed class XWord
-{
-    public List<string> Items { get; } = [];
 }
 
 internal enum ToolboxPageMode { Browsing, RestoringOutput }
@@ -62,49 +39,7 @@ internal sealed class PdfToolboxPage : Grid
     /// <summary>The source, its output and the output epoch the session was opened against.</summary>
     public sealed record WorkSessionBinding(string Source, string Fingerprint, string BaseFile, int OutputEpoch, string SourceFingerprint);
 
-    /// <summary>
-    /// A document state opened in the workspace: either an output's capability check alone, or a
-    /// rebuilt review with its job, recovery record and Office pages. It owns the overlay image.
-    /// </summary>
-    public sealed class WorkspaceSession : IDisposable
-    {
-        public WorkspaceSession(string source, JobResult capability, bool review) { Source = source; Info = capability.Info; Job = capability.Job; ReviewOnly = review; }
-
-        public WorkspaceSession(string source, int sourceVersion, string sourceFingerprint, DocumentInfo info, object? prepared, Job job,
-            bool pdf, string? successorSource, string outputFingerprint, int partialPages, WorkerProgress? completed, bool changes,
-            object? recoveryRecord, PdfToolboxWork? work, bool completedBaseline = false, bool persistedOutput = false)
-        {
-            Source = source; Info = info; Job = job; SuccessorSource = successorSource; RecoveryRecord = recoveryRecord;
-            OutputClaim = new(job.LastOutput ?? job.Source, sourceVersion, outputFingerprint);
-            PartialJob = completedBaseline || persistedOutput ? null : job;
-            RecoveryToken = RecoveryToken(sourceFingerprint + ":" + sourceVersion);
-        }
-
-        public string Source { get; init; }
-        public DocumentInfo Info { get; }
-        public Job Job { get; }
-        public object? RecoveryRecord { get; }
-        public string? RecoveryToken { get; }
-        public PdfOutputPairSnapshot? OutputClaim { get; }
-        public string? SuccessorSource { get; }
-        public Job? PartialJob { get; }
-        public bool ReviewOnly { get; init; }
-        public string? ReviewReason { get; init; }
-        public string? OfficeSource { get; init; }
-        public OfficeOoxmlSourceSnapshot? OfficeSnapshot { get; init; }
-        public OfficePagePackage[]? OfficePages { get; init; }
-        public bool ShowOnlyVisibleChanges { get; init; }
-        public string? OriginalSource { get; init; }
-        public string? OverlayImage { get; init; }
-        public string? OriginalOverlayImage { get; init; }
-        public double? BottomPadding { get; init; }
-        public double? OriginalBottomPadding { get; init; }
-        public object? OriginalCommentSnapshot { get; init; }
-        public void Dispose() { if (OverlayImage is { } image && File.Exists(image)) File.Delete(image); }
-    }
-
     public static WorkSessionBinding? SessionBinding { get; set; }
-    public static WorkSessionBinding? Binding => SessionBinding;
     public static bool ScopeEnded { get; private set; }
     public static FrameworkElement? Surface { get; set; }
     public static PdfToolboxPage? Page { get; set; }
@@ -123,13 +58,6 @@ internal sealed class PdfToolboxPage : Grid
         token.ThrowIfCancellationRequested();
         if (recovery is null || (files ?? recoveryViews.GetValueOrDefault(recovery)) is not { } views) return [];
         return [.. views.Select(file => File.Exists(file) ? recovery + ":" + Path.GetFileName(file) : null)];
-    }
-
-    /// <summary>Keeps a session's recovery token with its surface until the scope closes.</summary>
-    public static void Bind(UIElement? surface, CancellationToken closedByScope, string recovery)
-    {
-        if (surface is FrameworkElement element) element.Tag = recovery;
-        closedByScope.Register(() => ScopeEnded = true);
     }
 
     public static void BindToolboxClosing(PdfToolboxWork? work, Action close) => work?.ClosedByScope.Register(close);

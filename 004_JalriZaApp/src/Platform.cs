@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using Windows.Devices.Scanners;
 using Windows.Storage.Pickers;
 using WinRT.Interop;
@@ -97,50 +96,11 @@ internal static class Transfer
     }
 }
 
-/// <summary>Hashes and local evidence files for exports.</summary>
-internal static class Security
-{
-    public static string StreamSha256(string path)
-    {
-        using var stream = File.OpenRead(path);
-        return Convert.ToHexStringLower(SHA256.HashData(stream));
-    }
-
-    /// <summary>Writes one JSON evidence file under the local data folder, e.g. Evidence/export-report/NAME.</summary>
-    public static void WriteLocalEvidence(string kind, string name, object value)
-    {
-        if (name != Path.GetFileName(name)) throw new ArgumentException("證據檔名無效。", nameof(name));
-        var folder = Path.Combine(new LocalStore().Root, "Evidence", kind);
-        Directory.CreateDirectory(folder);
-        LocalStore.Write(Path.Combine(folder, name), value);
-    }
-}
-
-/// <summary>A SHA-256 digest written as "sha256:hex" or plain hex.</summary>
-internal readonly record struct Sha256(byte[] Bytes)
-{
-    public static Sha256 Parse(string text)
-    {
-        var hex = text.StartsWith("sha256:", StringComparison.Ordinal) ? text[7..] : text;
-        var bytes = Convert.FromHexString(hex);
-        return bytes.Length == 32 ? new(bytes) : throw new FormatException("SHA-256 長度不符。");
-    }
-
-    public string ToHex() => ToHex(Bytes);
-    public static string ToHex(byte[] bytes) => Convert.ToHexStringLower(bytes);
-}
-
 /// <summary>Files the restore search opens: recovery packages and the zip files that carry them.</summary>
 internal static class ArchiveKinds
 {
     public static bool AcceptsFile(string name) =>
         Path.GetExtension(name).ToLowerInvariant() is ".lrrestore" or ".zip";
-}
-
-internal static class ArchiveService
-{
-    /// <summary>The manifest written beside an exported file.</summary>
-    public static string ManifestPath(string output) => output + ".manifest.json";
 }
 
 /// <summary>Limits of the restore folder search.</summary>
@@ -156,17 +116,6 @@ internal static class RestoreSearchBudget
     /// <summary>Folders the walk may skip: no access, gone meanwhile, or unreadable.</summary>
     public static bool IsExpectedAccessError(Exception error) =>
         error is UnauthorizedAccessException or DirectoryNotFoundException or System.Security.SecurityException or IOException;
-}
-
-/// <summary>Scratch files of the form and comparison previews, in a folder of their own.</summary>
-internal static class DiffRender
-{
-    public static string ScratchDir()
-    {
-        var folder = Path.Combine(Path.GetTempPath(), "JalriZa", "diff-render");
-        Directory.CreateDirectory(folder);
-        return folder;
-    }
 }
 
 /// <summary>Reading speed of the read-aloud voice.</summary>
