@@ -11,7 +11,7 @@ public static class OdtSavedFields
 	private static readonly HashSet<string> Fields = new("date time page-number page-continuation author-name author-initials chapter file-name template-name sheet-name variable-set variable-get variable-input user-field-get user-field-input sequence expression text-input initial-creator creation-date creation-time description user-defined print-time print-date printed-by title subject keywords editing-cycles editing-duration modification-time modification-date creator database-display database-row-number database-name page-variable-get reference-ref bookmark-ref note-ref sequence-ref dde-connection table-formula page-count word-count character-count paragraph-count table-count image-count object-count sender-firstname sender-lastname sender-initials sender-title sender-position sender-email sender-phone-private sender-fax sender-company sender-phone-work sender-street sender-city sender-postal-code sender-country sender-state-or-province bibliography-mark".Split(' '));
 	private static readonly HashSet<string> Declarations = new() { "variable-decls", "user-field-decls", "sequence-decls", "dde-connection-decls" };
 	private static readonly HashSet<string> Unsupported = new() { "meta-field", "script", "execute-macro" };
-	private static bool IsUnit(XElement node) => node.Name.Namespace == Text && node.Name.LocalName is "p" or "h" or "note-citation" or "ruby-text";
+	internal static bool IsUnit(XElement node) => node.Name.Namespace == Text && node.Name.LocalName is "p" or "h" or "note-citation" or "ruby-text";
 	public static byte[] Prepare(byte[] bytes)
 	{
 		// Parts are decoded once up front, so every later step edits the same dictionary and the

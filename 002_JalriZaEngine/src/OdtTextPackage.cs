@@ -33,7 +33,7 @@ public sealed class OdtTextPackage
     private static InvalidDataException Invalid() => new("ODT 表格結構不完整，未猜測儲存格位置。");
 
     /// <summary>Paragraphs, headings, note citations and ruby text are the units of ODT text.</summary>
-    internal static bool IsUnit(XElement node) => node.Name.Namespace == Text && node.Name.LocalName is "p" or "h" or "note-citation" or "ruby-text";
+    internal static bool IsUnit(XElement node) => OdtSavedFields.IsUnit(node);
 
     /// <summary>A field whose shown value is fixed: marked text:fixed, or holding a string value of its own.</summary>
     public static bool IsConstantField(XElement node) =>

@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Text;
 using JalriZa.Core;
 using PdfSharp.Pdf;
-using PdfSharp.Pdf.Advanced;
 using PdfSharp.Pdf.IO;
 
 namespace JalriZa.Engine;
@@ -92,8 +91,7 @@ internal static class PdfFlatten
             {
                 token.ThrowIfCancellationRequested();
                 if (annots!.Elements.GetDictionary(index) is not { } annotation ||
-                    (annotation.Elements["/IRT"] is PdfReference reference ? reference.Value : annotation.Elements["/IRT"])
-                        is not PdfDictionary target || ReferenceEquals(target, annotation))
+                    Pdfium.Resolve(annotation.Elements["/IRT"]) is not PdfDictionary target || ReferenceEquals(target, annotation))
                     continue;
                 result.Add(annotation);
                 result.Add(target);

@@ -117,7 +117,7 @@ public sealed partial class TextDocument
                 int column = 0;
                 foreach (var cell in row.Elements(s + "c"))
                 {
-                    string reference = (string?)cell.Attribute("r") ?? Letters(column + 1) + rowNumber;
+                    string reference = (string?)cell.Attribute("r") ?? SpreadsheetCell.ColumnName(column + 1) + rowNumber;
                     int letters = Regex.Match(reference, "^[A-Z]+").Value.Aggregate(0, (n, c) => n * 26 + c - 'A' + 1);
                     column = letters > 0 ? letters : column + 1;
                     var type = (string?)cell.Attribute("t") ?? "n";
@@ -194,13 +194,6 @@ public sealed partial class TextDocument
     /// </summary>
     static string Escape(string value) =>
         Regex.Replace(value, "_(?=x[0-9A-Fa-f]{4}_)|[\\x00-\\x08\\x0B\\x0C\\x0E-\\x1F]", m => $"_x{(int)m.Value[0]:X4}_", RegexOptions.CultureInvariant);
-
-    static string Letters(int column)
-    {
-        var letters = "";
-        for (; column > 0; column = (column - 1) / 26) letters = (char)('A' + (column - 1) % 26) + letters;
-        return letters;
-    }
 
     /// <summary>
     /// Slide paragraphs in slide order, keyed like the preview paragraphs, with image descriptions

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using JalriZa.Core;
 using PdfSharp.Pdf;
-using PdfSharp.Pdf.Advanced;
 using PdfSharp.Pdf.IO;
 
 namespace JalriZa.Engine;
@@ -106,7 +105,7 @@ public static class WorkerOperations
                 string text = values.GetString("/Contents"), warning = null!;
                 if (text.Length == 0 && values["/RC"] is { } formatted)
                     if (PdfAnnotationRichText.Read(formatted, ref rich) is { } read) text = read; else warning = PdfAnnotationRichText.Failure;
-                var target = values["/IRT"] is PdfReference reference ? reference.Value as PdfDictionary : values["/IRT"] as PdfDictionary;
+                var target = Pdfium.Resolve(values["/IRT"]) as PdfDictionary;
                 var replyTo = target is null ? null : ids.GetValueOrDefault(target);
                 var rect = values.GetRectangle("/Rect");
                 items.Add(new(entry.Id, entry.Page, kind, text, values.GetString("/T"), values.GetString("/Subj"), values.GetString("/M"),

@@ -31,8 +31,7 @@ public sealed record License(
 {
     public static Task<License> Verify(byte[] payload, byte[] signature) => Task.Run(() =>
     {
-        var keys = Json.Decode<Dictionary<string, string>>(File.ReadAllText(
-            Path.Combine(AppContext.BaseDirectory, "Models", "license-public-keys.json")));
+        var keys = Licensing.PublicKeys();
         var signed = keys.Values.Any(key =>
         {
             var verifier = new Ed25519Signer();

@@ -35,6 +35,10 @@ public sealed class Licensing(LocalStore store)
     private readonly LocalStore shared = store.SharedResources;
     public const string Expired = "半年全功能測試期已結束，請向青禾協會取得新版軟體與註冊碼。目前可繼續限制性使用；既有文件、歷程及還原功能均保留。";
 
+    /// <summary>The shipped public keys by key ID (Models/license-public-keys.json).</summary>
+    internal static Dictionary<string, string> PublicKeys() => Json.Decode<Dictionary<string, string>>(File.ReadAllText(
+        Path.Combine(AppContext.BaseDirectory, "Models", "license-public-keys.json")))!;
+
     public static LicenseGrant Verify(string code, IReadOnlyDictionary<string, string>? keys = null)
     {
         try
@@ -47,8 +51,7 @@ public sealed class Licensing(LocalStore store)
             if (parts.Length != 3 || parts[0] != "RL1") throw new Exception();
             var payload = B64(parts[1]);
             var grant = Json.Decode<LicenseGrant>(Encoding.UTF8.GetString(payload))!;
-            keys ??= Json.Decode<Dictionary<string, string>>(File.ReadAllText(
-                Path.Combine(AppContext.BaseDirectory, "Models", "license-public-keys.json")))!;
+            keys ??= PublicKeys();
             // The lifetime bound 31708800 seconds is 367 days, so a grant spans at most about a
             // year plus a day.
             if (grant.Version != 1 || grant.Product != "JalriZa"

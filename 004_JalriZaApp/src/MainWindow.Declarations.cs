@@ -215,21 +215,20 @@ public sealed partial class MainWindow
         BuildOfficeRevisionPicker();
         BuildOfficeFocus();
 
-        Button Tool(string label, RoutedEventHandler click) { var button = new Button { Content = label, FontSize = 13, Padding = new(12, 7, 12, 7), CornerRadius = new(6) }; button.Click += click; return button; }
-        open = Tool("開啟文件…", OnPick);
-        settingsButton = Tool("設定與說明", OnSettings);
-        analyze = Tool("開始轉換", OnExportWorkspace);
-        rerun = Tool("重新辨識…", OnChooseAnalysis);
-        export = Tool("匯出乾淨副本", OnExport);
+        open = Button("開啟文件…", OnPick);
+        settingsButton = Button("設定與說明", OnSettings);
+        analyze = Button("開始轉換", OnExportWorkspace);
+        rerun = Button("重新辨識…", OnChooseAnalysis);
+        export = Button("匯出乾淨副本", OnExport);
         Primary(export);
-        officePdf = Tool("另存永久遮蔽 PDF", OnExportOfficeCopy);
-        cancel = Tool("取消處理", OnCancel);
+        officePdf = Button("另存永久遮蔽 PDF", OnExportOfficeCopy);
+        cancel = Button("取消處理", OnCancel);
         confirm = Button("確認本頁", ConfirmCurrent);
-        remove = Tool("標記移除此頁", OnToggle);
-        undo = Tool("復原", OnUndo);
-        redo = Tool("重做", OnRedo);
+        remove = Button("標記移除此頁", OnToggle);
+        undo = Button("復原", OnUndo);
+        redo = Button("重做", OnRedo);
         jumpButton = Button("跳頁", Jump);
-        galleryButton = Tool("一次檢查 10 頁", OnGallery);
+        galleryButton = Button("一次檢查 10 頁", OnGallery);
         pdfReading = Button("閱讀版", () => Guard(() => ExportTranscript(TranscriptFormat.Html)));
         pdfSlides = Button("投影片", () => Guard(() => ExportTranscript(TranscriptFormat.SlidePages)));
         pdfWord = Button("Word", () => Guard(() => ExportTranscript(TranscriptFormat.Word)));
@@ -264,8 +263,8 @@ public sealed partial class MainWindow
         header.Children.Add(HorizontalScroller(actions));
 
         documentNavigation = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
-        documentNavigation.Children.Add(Tool("上一頁", Previous));
-        documentNavigation.Children.Add(Tool("下一頁", Next));
+        documentNavigation.Children.Add(Button("上一頁", Previous));
+        documentNavigation.Children.Add(Button("下一頁", Next));
         documentNavigation.Children.Add(goTo);
         documentNavigation.Children.Add(jumpButton);
         goTo.KeyDown += Keyboard;
@@ -276,7 +275,7 @@ public sealed partial class MainWindow
         navigation.Children.Add(spreadsheetSummary);
         documentZoomTools = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
         documentZoomTools.Children.Add(zoom);
-        documentZoomTools.Children.Add(Tool("原始大小", ResetZoom));
+        documentZoomTools.Children.Add(Button("原始大小", ResetZoom));
         zoomTools = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         zoomTools.Children.Add(documentZoomTools);
         zoomTools.Children.Add(mode);
@@ -346,7 +345,7 @@ public sealed partial class MainWindow
         normalReviewPanel.Children.Add(confirmRow);
         normalReviewPanel.Children.Add(reviewSummary);
         normalReviewPanel.Children.Add(reviewActions);
-        normalReviewPanel.Children.Add(Tool("搜尋並批次遮蔽…", OnKeywords));
+        normalReviewPanel.Children.Add(Button("搜尋並批次遮蔽…", OnKeywords));
         normalReviewPanel.Children.Add(search);
         normalReviewPanel.Children.Add(filter);
         normalReviewPanel.Children.Add(currentPageOnly);
@@ -365,9 +364,9 @@ public sealed partial class MainWindow
         welcome.VerticalAlignment = VerticalAlignment.Center;
         welcome.Spacing = 12;
         welcome.Children.Add(Copy("拖入 PDF、圖片或 Office 文件，或按下方按鈕開啟。", 16));
-        welcome.Children.Add(Tool("開啟文件…", OnPickPage));
-        welcome.Children.Add(Tool("工作佇列…", OnOpenWorkQueue));
-        welcome.Children.Add(Tool("案件工作區…", OnOpenWorkspace));
+        welcome.Children.Add(Button("開啟文件…", OnPickPage));
+        welcome.Children.Add(Button("工作佇列…", OnOpenWorkQueue));
+        welcome.Children.Add(Button("案件工作區…", OnOpenWorkspace));
 
         root.RowDefinitions.Add(new() { Height = GridLength.Auto });
         root.RowDefinitions.Add(new() { Height = GridLength.Auto });

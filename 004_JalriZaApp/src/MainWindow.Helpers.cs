@@ -15,6 +15,11 @@ public sealed partial class MainWindow
         return button;
     }
 
+    // A plain button for the code-built tool windows, and a row of controls side by side.
+    static Button Tool(string label, Microsoft.UI.Xaml.RoutedEventHandler click) { var button = new Button { Content = label }; button.Click += click; return button; }
+
+    static StackPanel Row(params Microsoft.UI.Xaml.UIElement[] items) { var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 }; foreach (var item in items) row.Children.Add(item); return row; }
+
     void LoadView(int page) => _ = Guard(() => Show(page));
 
     // A spreadsheet cell shows its unit, and the unit list follows the choice.

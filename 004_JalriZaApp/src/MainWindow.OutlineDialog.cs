@@ -10,6 +10,15 @@ public sealed partial class MainWindow
     // proposals from the local model.
     private sealed partial class OutlineDialog
     {
+        // The pending edit is kept and the outline as it now stands is checked.
+        DocumentOutline CommittedDraft()
+        {
+            CommitEdit();
+            var value = draft with { Items = items };
+            value.Validate();
+            return value;
+        }
+
         internal Task Save() => saveOutline(false);
         internal Task SaveAndGo() => saveOutline(true);
 
@@ -75,9 +84,7 @@ public sealed partial class MainWindow
             using var operation = CancellationTokenSource.CreateLinkedTokenSource(token);
             try
             {
-                CommitEdit();
-                var value = draft with { Items = items };
-                value.Validate();
+                var value = CommittedDraft();
                 if (items.Length < 2) throw new InvalidDataException("請先加入至少兩筆書籤。");
                 inference = operation;
                 SetWorking(true);
@@ -106,9 +113,7 @@ public sealed partial class MainWindow
             if (working) return;
             try
             {
-                CommitEdit();
-                var value = draft with { Items = items };
-                value.Validate();
+                var value = CommittedDraft();
                 SetWorking(true); error.Text = "";
                 if (await LocalStore.Fingerprint(document.Source, token) != draft.Fingerprint) throw new InvalidDataException("來源已變更。");
                 var archive = await owner.worker.Request<ExportReply>(new WorkerRequest("outline-export", document.Source, 0, null, owner.NewPath(document.Source, "_原文含目錄", ".pdf"),
@@ -127,9 +132,7 @@ public sealed partial class MainWindow
             if (working) return;
             try
             {
-                CommitEdit();
-                var value = draft with { Items = items };
-                value.Validate();
+                var value = CommittedDraft();
                 SetWorking(true); error.Text = "";
                 var created = await owner.worker.Request<OutlineReply>(new WorkerRequest("outline-exchange-export", document.Source, Outline: value), token);
                 if (!closed) { Reveal(created.Path); note.Text = "已儲存可攜目錄草稿，未套用遮蔽。"; }

@@ -15,7 +15,6 @@ public sealed partial class MainWindow
         var source = info?.Kind == "pdf" ? job?.Source : await Choose([".pdf"]);
         if (source is null) return;
         var editor = new ek { cch = this, source = source, window = new Window { Title = "編輯 PDF 文字與圖片 · JalriZa" } };
-        Button Tool(string label, RoutedEventHandler click) { var button = new Button { Content = label }; button.Click += click; return button; }
         editor.tool = new ComboBox { Header = "工具", HorizontalAlignment = HorizontalAlignment.Stretch, ItemsSource = new[] { "修改文字", "加入文字", "加入圖片", "移動圖片", "替換圖片" }, SelectedIndex = 0 };
         editor.text = new TextBox { Header = "文字內容", AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 80 };
         editor.size = new NumberBox { Header = "字級", Minimum = 4, Maximum = 96, Value = 12, SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Compact };
@@ -33,7 +32,6 @@ public sealed partial class MainWindow
         editor.text.TextChanged += editor.ccv;
         editor.jump.KeyDown += editor.cdi;
         editor.page = new PdfContentCanvas { Selected = editor.ccr };
-        StackPanel Row(params UIElement[] items) { var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 }; foreach (var item in items) row.Children.Add(item); return row; }
         var side = new StackPanel { Spacing = 8, Width = 320 };
         foreach (var element in new UIElement[] { editor.tool, editor.hint, editor.selected, editor.text, Row(editor.fontButton, editor.fontLabel), editor.size, Row(editor.pictureButton, editor.pictureLabel), Row(editor.apply, clearSelection), Row(editor.undo, editor.redo, editor.reload), Row(editor.export, editor.cancel), Row(editor.openCopy, editor.reveal), editor.message })
             side.Children.Add(element);

@@ -39,8 +39,6 @@ public sealed partial class MainWindow
         // control runs the review's own handlers.
         internal void Build()
         {
-            Button Tool(string label, RoutedEventHandler click) { var button = new Button { Content = label }; button.Click += click; return button; }
-            StackPanel Row(params UIElement[] items) { var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 }; foreach (var item in items) row.Children.Add(item); return row; }
             entries = []; order = []; included = []; sources = []; retrySources = []; pdfPlans = []; retryPlans = []; sourceHits = []; finished = new();
             choose = Tool("選擇文件…", async (_, _) => await RunAsync(async token =>
             {

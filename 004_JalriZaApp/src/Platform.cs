@@ -67,11 +67,7 @@ internal static class DocumentTools
     public static async Task<T> ReadJsonAsync<T>(string path) =>
         Json.Decode<T>(await File.ReadAllTextAsync(path));
 
-    public static Task WriteJsonAsync<T>(string path, T value) => Task.Run(() =>
-    {
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        LocalStore.Write(path, value);
-    });
+    public static Task WriteJsonAsync<T>(string path, T value) => Task.Run(() => Transfer.ReplaceFile(path, value, isDirectory: true));
 }
 
 /// <summary>Installed resource files read as text; a missing file reads as null.</summary>

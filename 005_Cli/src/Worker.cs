@@ -61,7 +61,7 @@ internal static class Worker
         void Report(int done, int total) => Progress(r, "", done, total);
         return r.Operation switch
         {
-            "info" => Documents.Info(r.Source, r.TextCoordinates) with { FilePath = r.Source },
+            "info" or "inspect" => Documents.Info(r.Source, r.TextCoordinates) with { FilePath = r.Source },
             "text" or "text-units" => Documents.LoadText(r.Source, r.TextCoordinates).Units,
             "render" => r.Viewport is { } viewport ? Pdfium.RenderViewport(r.Source, r.Page, viewport) : Documents.Render(r.Source, r.Page, r.MaxEdge),
             "analyze" => await WorkerOperations.Analyze(r, token),
@@ -120,7 +120,6 @@ internal static class Worker
                 => await Tables().ExportReviewed(Id(), Revision(), r.Operation.EndsWith("reversible", StringComparison.Ordinal),
                     r.PreviewProof ?? throw new InvalidDataException("請先預覽匯出結果。"), Output(), token),
             // Operations the desktop App sends.
-            "inspect" => Documents.Info(r.Source, r.TextCoordinates) with { FilePath = r.Source },
             "job" => await AppWorkerOperations.StoredJob(store, r, token),
             "reset-redactions" => await AppWorkerOperations.ResetRedactions(store, r, token),
             "job-draft" => await OutputPreview.Draft(await AppWorkerOperations.StoredJob(store, r, token), Output(), token),
