@@ -195,7 +195,8 @@ public static class AppWorkerOperations
 
     /// <summary>
     /// Draws the signature image on its page of a copy in the store's SignedOriginals folder and
-    /// answers the copy's path. Bounds are PDF points from the page's lower-left corner.
+    /// answers the copy's path. Bounds are fractions of the page from its top-left corner, as the
+    /// App places them; XGraphics has its origin at the top-left too.
     /// </summary>
     public static async Task<string> SaveSignature(LocalStore store, string source, SignaturePlacement placement, CancellationToken token)
     {
@@ -208,8 +209,8 @@ public static class AppWorkerOperations
             var page = document.Pages[placement.Page];
             using var image = XImage.FromStream(new MemoryStream(placement.Png));
             using (var graphics = XGraphics.FromPdfPage(page, XGraphicsPdfPageOptions.Append))
-                graphics.DrawImage(image, placement.Bounds.X, page.Height.Point - placement.Bounds.Y - placement.Bounds.Height,
-                    placement.Bounds.Width, placement.Bounds.Height);
+                graphics.DrawImage(image, placement.Bounds.X * page.Width.Point, placement.Bounds.Y * page.Height.Point,
+                    placement.Bounds.Width * page.Width.Point, placement.Bounds.Height * page.Height.Point);
             document.Save(output);
         }
         if (await LocalStore.Fingerprint(source, token) != placement.Fingerprint) { File.Delete(output); throw new IOException("簽名期間文件已變更，未保存。"); }

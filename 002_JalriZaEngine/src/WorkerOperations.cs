@@ -26,10 +26,7 @@ public static class WorkerOperations
         {
             var text = (Documents.LoadText(request.Source, request.TextCoordinates).Units.SingleOrDefault(u => u.Id == request.Page)
                 ?? throw new InvalidDataException("找不到此段文字。")).Text;
-            // A unit is one line at offset 0 with one evenly spaced box per character, so masks
-            // keep exact text offsets.
-            lines = [new($"u{request.Page}", text, new Box(0, 0, 1, 1), [.. Enumerable.Range(0, text.Length)
-                .Select(i => new Glyph(i, 1, new Box((double)i / text.Length, 0, 1d / text.Length, 1)))])];
+            lines = [TextLine.Unit($"u{request.Page}", text)];
         }
         else
         {

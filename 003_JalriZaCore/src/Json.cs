@@ -40,4 +40,12 @@ public record Glyph(int Start, int Length, Box Bounds);
 public record TextLine(
     string Id, string Text, Box Bounds, List<Glyph> Glyphs,
     bool Estimated = false, int Offset = 0, string FieldLabel = null,
-    [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] double? Confidence = null);
+    [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] double? Confidence = null)
+{
+    /// <summary>
+    /// A text unit as one line at offset 0 with one evenly spaced box per character, so masks keep
+    /// exact text offsets.
+    /// </summary>
+    public static TextLine Unit(string id, string text) => new(id, text, new Box(0, 0, 1, 1), [.. Enumerable.Range(0, text.Length)
+        .Select(i => new Glyph(i, 1, new Box((double)i / text.Length, 0, 1d / text.Length, 1)))]);
+}

@@ -1,11 +1,9 @@
-using System.Text.RegularExpressions;
-
 namespace JalriZa.App.Assistants;
 
 // STAND-IN for the remote AI assistants ("企鵝助手區"). No assistant service, account or key ships
 // with this build, so none is ever reachable: HasRemoteAssistants is false, Open refuses with an
 // "unavailable" error that callers already catch, and nothing is ever sent anywhere. The core
-// workflow needs no AI; the local checks below (personal-data patterns) run on this machine.
+// workflow needs no AI; the local check below (Core's detection rules) runs on this machine.
 
 internal static class AiRequestScope
 {
@@ -66,19 +64,11 @@ internal static class ToolboxCatalog
     public static Func<PdfToolboxWork?, ToolboxSupportRequest, Task<string>>? SupportCodeWork { get; set; }
 }
 
-/// <summary>Personal-data patterns found in text before it could leave a window.</summary>
+/// <summary>Personal data that the detection rules find in text, with the kinds of the saved settings.</summary>
 internal static class WorkspaceAiSafety
 {
-    private static readonly (string Kind, Regex Pattern)[] Patterns =
-    [
-        ("email", new(@"[A-Za-z0-9._%+\-]+@[A-Za-z0-9.\-]+\.[A-Za-z]{2,}", RegexOptions.CultureInvariant)),
-        ("phone", new(@"(?<!\d)(?:09\d{2}[\s-]?\d{3}[\s-]?\d{3}|0[2-8][\s-]?\d{3,4}[\s-]?\d{4})(?!\d)", RegexOptions.CultureInvariant)),
-        ("nationalID", new(@"(?i)(?<![A-Z0-9])[A-Z][12ABCD89][0-9]{8}(?![A-Z0-9])", RegexOptions.CultureInvariant)),
-        ("account", new(@"(?<!\d)(?:\d{4}[ -]){3}\d{4}(?!\d)", RegexOptions.CultureInvariant)),
-    ];
-
     public static string[] InspectText(string? text) =>
-        string.IsNullOrEmpty(text) ? [] : [.. Patterns.SelectMany(rule => rule.Pattern.Matches(text).Select(_ => rule.Kind))];
+        string.IsNullOrEmpty(text) ? [] : [.. Detection.RulesOnly([TextLine.Unit("text", text)], new LocalStore().LoadSettings()).Select(mask => mask.Kind)];
 }
 
 internal static class OtherWindowPrivacy

@@ -277,9 +277,7 @@ public sealed partial class MainWindow : Window
         dragRectangle = null;
         // Drags smaller than 3 screen pixels on either side are treated as clicks and add nothing.
         if (box == null || box.Width * canvas.Width < 3 || box.Height * canvas.Height < 3) return;
-        await Change(() => job!.Pages[current].Masks.Add(new(Guid.NewGuid().ToString(), box,
-            Kind: ((ContentControl)mode.SelectedItem).Content as string == "手動遮蔽" ? "manual" : "review",
-            Text: ((ContentControl)mode.SelectedItem).Content as string == "手動遮蔽" ? "手動矩形" : "已確認敏感資訊", Origin: "manual")));
+        await Change(new ManualMaskEdit { owner = this, box = box }.Apply);
     }
 
     private Task Change(System.Action action)

@@ -74,66 +74,20 @@ public sealed partial class MainWindow : Window
             CloseButtonText = "完成",
             MaxWidth = Math.Max(320, Math.Min(1000, root.ActualWidth - 32))
         };
-        string? assignmentKey = null;
-        bool changing = false, filtering = false;
-        IdentityListRow[] visible = [];
-        var selectAll = Button("全選結果", () => SelectVisible(list));
-        var redact = new Button { Content = "遮蔽選取項目" };
-        var keep = new Button { Content = "保留選取項目" };
-        var selectedCount = Copy("", 12);
+        // The dialog's rows, filters and the panel of one selected row live in kp.
+        var panel = new kp { list = list, query = query, attention = attention, category = category, details = details, info = info, rows = rows, visible = [], don = this, document = document, dialog = dialog };
+        var selectAll = panel.selectAll = Button("全選結果", panel.SelectAll);
+        var redact = panel.redact = new Button { Content = "遮蔽選取項目" };
+        var keep = panel.keep = new Button { Content = "保留選取項目" };
+        var selectedCount = panel.selectedCount = Copy("", 12);
         var settings = document.AnalysisSettings ?? store.LoadSettings();
         var displaySettings = settings;
         // The type picked in the detail panel, read when the item is applied.
         IEnumerable<object?> ReviewSelections = details.Children.OfType<ComboBox>().Select(picker => picker.SelectedItem);
-        // Rows are filtered by the search text, the category and, when ticked, the waiting
-        // people; the selection of rows that stay visible is kept.
-        void Filter()
-        {
-            var kept = list.SelectedItems.OfType<IdentityListRow>().Select(r => r.Key).ToHashSet();
-            var term = query.Text.Trim();
-            var waiting = rows.Count(r => r.IdentityReviewReason is not null);
-            attention.Content = $"只看待確認人物（{waiting}）";
-            visible = rows.Where(r => (attention.IsChecked != true || r.IdentityReviewReason is not null) && MatchesReviewKind(category, r.Kind) && r.Matches(term, KindLabel(r.Kind))).ToArray();
-            filtering = true;
-            try
-            {
-                list.SelectedItems.Clear();
-                list.ItemsSource = visible;
-                foreach (var row in visible.Where(r => kept.Contains(r.Key))) list.SelectedItems.Add(row);
-            }
-            finally { filtering = false; }
-            selectedCount.Text = $"已選 {list.SelectedItems.Count}／{visible.Length} 項";
-        }
-        void Select() => Filter();
-        Task SelectVisible(ListView target) { target.SelectAll(); return Task.CompletedTask; }
         void Notify(string text, Exception? error) => info.Text = error is null ? text : text + " " + ProcessingErrors.Describe(error);
         void Status(string text) { status.Text = text; info.Text = text; }
         void Reset() { details.Children.Clear(); list.SelectedItems.Clear(); }
-        // After an edit the rows are read again, so the list shows the saved mask states.
-        async Task UpdateReview()
-        {
-            rows = await worker.Request<IdentityListRow[]>(new("identity-list", document.Source, 0, null, null, document, 1600));
-            if (document == job && !windowClosed) Filter();
-        }
-        void ApplyCard() { Refresh(); _ = Guard(UpdateReview); }
-        // The selected rows are masked or kept in every place they occur.
-        async void ApplySelectedReview(ListView target, StackPanel panel, ContentDialog owner, bool enabled)
-        {
-            var keys = IdentityListRow.SelectedKeys(visible, target.SelectedItems.OfType<IdentityListRow>());
-            if (keys.Count == 0 || changing || document != job) return;
-            changing = true;
-            try
-            {
-                workflow.EditPages(document, document.Pages.Where(p => !p.Removed && p.Masks.Any(m => keys.Contains(Review.Key(m)))).Select(p => p.Number),
-                    p => p with { Masks = p.Masks.Select(m => !keys.Contains(Review.Key(m)) ? m : m with { Enabled = enabled, Origin = "manual" }).ToList(), Reviewed = false });
-                await UpdateReview();
-                panel.Children.Clear();
-                Refresh();
-                info.Text = enabled ? "已遮蔽選取項目；仍需核對文件預覽。" : "已保留選取項目；仍需核對文件預覽。";
-            }
-            catch (Exception error) { Notify("未完成：", error); }
-            finally { changing = false; }
-        }
+        void ApplyCard() { Refresh(); _ = Guard(panel.dov); }
         async Task OpenReference(ReviewOccurrence occurrence)
         {
             dialog.Hide();
@@ -143,7 +97,7 @@ public sealed partial class MainWindow : Window
         async Task ImportAndPreview(string? key, bool approved, ContentDialog owner)
         {
             if (key is null || !approved) return;
-            await UpdateReview();
+            await panel.dov();
             await UpdateTextPreview();
         }
         UIElement InlineGroup(string note, Button action) { var group = new StackPanel { Spacing = 4 }; group.Children.Add(Copy(note, 12)); group.Children.Add(action); return group; }
@@ -155,21 +109,23 @@ public sealed partial class MainWindow : Window
             try { store.SaveSettings(settings); displaySettings = settings; return Task.FromResult(true); }
             catch (Exception error) { Notify("設定未保存：", error); return Task.FromResult(false); }
         }
-        redact.Click += (_, _) => ApplySelectedReview(list, details, dialog, true);
-        keep.Click += (_, _) => ApplySelectedReview(list, details, dialog, false);
+        redact.Click += panel.dox;
+        keep.Click += panel.doz;
         actionRow.Children.Add(selectAll);
         actionRow.Children.Add(selectedCount);
         actionRow.Children.Add(redact);
         actionRow.Children.Add(keep);
-        attention.Checked += (_, _) => { if (!changing) Select(); };
-        attention.Unchecked += (_, _) => { if (!changing) Select(); };
-        query.TextChanged += (_, _) => Filter();
-        category.SelectionChanged += (_, _) => Filter();
-        list.SelectionChanged += (_, _) =>
+        attention.Checked += panel.dpb;
+        attention.Unchecked += panel.dpc;
+        query.TextChanged += panel.dpd;
+        category.SelectionChanged += panel.dpe;
+        list.SelectionChanged += (sender, e) =>
         {
+            // A selected row of the list shows its own panel (role, places, case person).
+            if (list.SelectedItem is not JalriZa.Core.ReviewGroup) { panel.dpf(sender, e); return; }
             // Selection events raised while filtering are ignored. The detail panel is rebuilt
             // only when exactly one review group is selected.
-            if (filtering || list.SelectedItems.Count != 1 || list.SelectedItem is not JalriZa.Core.ReviewGroup group) return;
+            if (panel.filtering || list.SelectedItems.Count != 1 || list.SelectedItem is not JalriZa.Core.ReviewGroup group) return;
             details.Children.Clear();
             var chip = Copy(group.OwnerEntityId is null ? group.Canonical : $"角色：{group.Canonical}", 13);
             details.Children.Add(chip);
@@ -190,7 +146,7 @@ public sealed partial class MainWindow : Window
                 {
                     if (ReviewSelections.OfType<ComboBoxItem>().FirstOrDefault()?.Tag is not string selection)
                     { Notify("請在「類型」選取一種遮蔽項目後再套用。", null); return; }
-                    await AssignIdentity(group.Occurrences[0].Mask, $"{selection}#{assignmentKey}");
+                    await AssignIdentity(group.Occurrences[0].Mask, $"{selection}#{panel.assignmentKey}");
                     dialog.Hide();
                     return;
                 }
@@ -202,11 +158,11 @@ public sealed partial class MainWindow : Window
             var apply = Button("遮蔽此項目", async () =>
             {
                 if (document != job) return;
-                await worker.Request<object?>(new("card-write", assignmentKey, 0, settings with { IdentityApproved = true }));
+                await worker.Request<object?>(new("card-write", panel.assignmentKey, 0, settings with { IdentityApproved = true }));
                 // Check again after the write, because the document or window may have changed
                 // during the await.
                 if (document != job || windowClosed) return;
-                await ImportAndPreview(assignmentKey, true, dialog);
+                await ImportAndPreview(panel.assignmentKey, true, dialog);
             });
             details.Children.Add(InlineGroup("表格資料格只比對整格文字。長文字、重複文字或極短文字可能過於寬鬆，請先確認。", apply));
             var company = Button("遮蔽此雛形單位間的所有結果", async () =>
@@ -235,7 +191,7 @@ public sealed partial class MainWindow : Window
                 { Notify("此單位名稱已被排除在雛形套用之外，請逐一確認。", null); return; }
                 // Any earlier classification for this assignment key is dropped before the new one
                 // is appended, so each key keeps a single entry.
-                settings = settings with { IdentityClassifications = (settings.IdentityClassifications ?? []).Where(c => c.AssignmentKey != assignmentKey).Append(new(assignmentKey!, unsaved)).ToArray() };
+                settings = settings with { IdentityClassifications = (settings.IdentityClassifications ?? []).Where(c => c.AssignmentKey != panel.assignmentKey).Append(new(panel.assignmentKey!, unsaved)).ToArray() };
                 // Stop if the settings could not be saved, so the template request never runs with
                 // unsaved classifications.
                 if (!await SaveSettings()) return;
@@ -262,7 +218,7 @@ public sealed partial class MainWindow : Window
             });
             details.Children.Add(InlineGroup("「雛形單位」是指所有結果都相同的完整單位名稱，不包含文件中前後文。若應是不同單位，請改用逐一遮蔽。", company));
         };
-        Filter();
+        panel.ApplyFilter();
         // The dialog is shown again after each assignment, so several identities can be assigned
         // in one visit. The loop ends when the dialog closes without a chosen key, or when the
         // document, busy state or window changes.
@@ -270,18 +226,18 @@ public sealed partial class MainWindow : Window
         {
             // Clear the key before each showing so a key left from the previous pass is not
             // assigned again.
-            assignmentKey = null;
+            panel.assignmentKey = null;
             await dialog.ShowAsync();
             // A null key means the dialog was closed without choosing an identity to assign.
-            if (assignmentKey is null || document != job || busy || windowClosed) break;
+            if (panel.assignmentKey is null || document != job || busy || windowClosed) break;
             // Single throws unless exactly one group has this key, so keys are expected to be
             // unique among the document's groups.
-            var group = Review.Groups(document).Single(g => g.Key == assignmentKey);
+            var group = Review.Groups(document).Single(panel.doq ??= panel.dph);
             await AssignIdentity(group.Occurrences[0].Mask!, group.Key);
             if (document != job || windowClosed) break;
             Refresh();
             await UpdateTextPreview();
-            await UpdateReview();
+            await panel.dov();
         }
     }
     async Task ShowInterruptedWork()

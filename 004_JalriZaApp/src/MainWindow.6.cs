@@ -532,11 +532,11 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Retry covers the failed current page, and analysis starts from page 0.
+    /// Retry covers the failed current page, and analysis covers the pages not yet done.
     /// </summary>
     private Task Retry() => job is null || busy ? Task.CompletedTask : Analyze(AnalysisSelection.Pages(job, AnalysisScope.Failed, current), true);
     private Task Analyze() => job is null || busy ? Task.CompletedTask
-        : Analyze(AnalysisSelection.Pages(job, AnalysisScope.Current, 0));
+        : Analyze(AnalysisSelection.Pages(job, AnalysisScope.Resume));
 
     private async Task ChooseAnalysis()
     {

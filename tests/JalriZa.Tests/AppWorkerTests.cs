@@ -112,11 +112,17 @@ public class AppWorkerTests
         var pdf = files.Pdf("a.pdf", "Agreement");
         var document = await worker.Request<SignatureDocument>(new WorkerRequest("pdf-signature-read", pdf));
         var png = await worker.Request<byte[]>(new("signature-art", pdf, MaxEdge: 1600, Artwork: new SignatureInput("typed", "Alice")));
-        var signed = await worker.Request<string>(new("pdf-signature-save", pdf, Signature: new(document.Fingerprint, 0, new Box(300, 100, 200, 60), png)));
+        // The App places the box as page fractions from the top-left.
+        var box = new Box(0.6, 0.85, 0.25, 0.06);
+        var signed = await worker.Request<string>(new("pdf-signature-save", pdf, Signature: new(document.Fingerprint, 0, box, png)));
         Assert.StartsWith(Path.Combine(store.Root, "SignedOriginals"), signed);
+        int Ink(Raster page, bool inside) => Enumerable.Range(0, page.Width * page.Height).Count(i =>
+            page.Bgra[i * 4] < 128 && (i % page.Width >= box.X * page.Width && i % page.Width < (box.X + box.Width) * page.Width &&
+            i / page.Width >= box.Y * page.Height && i / page.Width < (box.Y + box.Height) * page.Height) == inside);
         var before = await worker.Request<Raster>(new("render", pdf, 0, MaxEdge: 400));
         var after = await worker.Request<Raster>(new("render", signed, 0, MaxEdge: 400));
-        Assert.True(after.Bgra.Count(b => b < 128) > before.Bgra.Count(b => b < 128), "the signature adds ink to the page");
+        Assert.True(Ink(after, true) > 0 && Ink(before, true) == 0, "the signature is drawn inside its box");
+        Assert.Equal(Ink(before, false), Ink(after, false));
     }
 
     [Fact]

@@ -69,6 +69,24 @@ public class CoreTests
     }
 
     [Fact]
+    public void AnalyseButtonCoversThePagesNotYetDone()
+    {
+        // After a first run: page 1 done, page 2 failed, page 3 never reached, page 4 removed.
+        var job = new Job { Pages = [new(0, [], Analyzed: true), new(1, [], Analyzed: true, NeedsRetry: true), new(2, []), new(3, [], Removed: true)] };
+        Assert.Equal([1, 2], AnalysisSelection.Pages(job, AnalysisScope.Resume));
+    }
+
+    [Fact]
+    public void StampTextIsCheckedWithTheSavedDetectionKinds()
+    {
+        using var files = new TestFiles();
+        var store = new LocalStore(files.Root);
+        Assert.Equal(["name"], Detection.RulesOnly([TextLine.Unit("stamp", "核閱 姓名：陳大文")], store.LoadSettings()).Select(m => m.Kind));
+        store.SaveSettings(store.LoadSettings() with { Kinds = ["email"] });
+        Assert.Empty(Detection.RulesOnly([TextLine.Unit("stamp", "核閱 姓名：陳大文")], store.LoadSettings()));
+    }
+
+    [Fact]
     public async Task TableSearchResumesRetriesFailedPagesAndForgetsThemAfterRestart()
     {
         using var files = new TestFiles();
