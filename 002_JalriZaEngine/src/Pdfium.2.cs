@@ -115,7 +115,7 @@ public static partial class Pdfium
             // selection size minus one: 10 texts with 3 selected leaves 8.
             if (after.Pages != beforeInventory.Pages || after.OtherObjects != beforeInventory.OtherObjects || after.Text.Length != beforeInventory.Text.Length - targets.Length + 1) throw new InvalidDataException("修改後的PDF結構無法核對，未交付副本。");
             var removed = targets.Skip(1).Select(p => p.Object).ToHashSet();
-            foreach (var original in beforeInventory.Text.Where(p => !targets.Contains(p)))
+            foreach (var original in beforeInventory.Text.Where(p => !removed.Contains(p.Object)))
             {
                 // Later objects shift down by the number of removed objects before them. With {5,
                 // 6} removed, object 9 becomes 7. The first target keeps its index and must now

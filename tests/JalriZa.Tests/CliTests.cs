@@ -190,6 +190,33 @@ public class CliTests
     }
 
     [Fact]
+    public async Task PdfContentRefusesAReplacementTheEmbeddedFontCannotShow()
+    {
+        using var files = new TestFiles();
+        var cli = new CliRunner(files);
+        // LibreOffice embeds a subset holding only the characters the document uses.
+        var pdf = await OfficeRenderer.Render(OfficeTests.Docx("陳大文", "王志明"), ".docx", files.Path("office"), default);
+        var hash = Hash(pdf);
+        string[] Revision(int revision) => ["--fingerprint", hash, "--current", hash, "--revision", revision.ToString()];
+        var inspected = await cli.Ok(["pdf-content", pdf, "--action", "inspect", "--page", "1", .. Revision(0)]);
+        var name = inspected.GetProperty("textObjects")[0].GetInt32();
+        Task<CliResult> Edit(string replacement)
+        {
+            File.WriteAllText(files.Path("edit.json"), Json.Encode(new PdfContentChange("replace-text", 0, replacement, TextObjects: [name])));
+            return cli.Run(["pdf-content", pdf, "--action", "edit", "--input", files.Path("edit.json"), "--include-private", .. Revision(0)]);
+        }
+        var refused = await Edit("（已更正）");
+        Assert.Equal(1, refused.Code);
+        Assert.Contains("原字型可能缺少替換文字", refused.Error);
+        // Nothing was delivered: revision 0 is still the current one, and a name the subset holds is accepted.
+        var edited = await Edit("王志明");
+        Assert.True(edited.Code == 0, edited.Error);
+        var current = edited.Json.GetProperty("status").GetProperty("currentFingerprint").GetString()!;
+        await cli.Ok(["pdf-content", pdf, "--action", "export", "--output", files.Path("out.pdf"), "--fingerprint", hash, "--current", current, "--revision", "1"]);
+        Assert.Equal("王志明王志明", Text(files.Path("out.pdf"), 0));
+    }
+
+    [Fact]
     public async Task TablesAreSavedAsASessionExportedAndArchived()
     {
         using var files = new TestFiles();
