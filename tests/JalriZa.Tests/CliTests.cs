@@ -197,13 +197,13 @@ public class CliTests
         // LibreOffice embeds a subset holding only the characters the document uses.
         var pdf = await OfficeRenderer.Render(OfficeTests.Docx("陳大文", "王志明"), ".docx", files.Path("office"), default);
         var hash = Hash(pdf);
-        string[] Revision(int revision) => ["--fingerprint", hash, "--current", hash, "--revision", revision.ToString()];
-        var inspected = await cli.Ok(["pdf-content", pdf, "--action", "inspect", "--page", "1", .. Revision(0)]);
+        string[] unchanged = ["--fingerprint", hash, "--current", hash, "--revision", "0"];
+        var inspected = await cli.Ok(["pdf-content", pdf, "--action", "inspect", "--page", "1", .. unchanged]);
         var name = inspected.GetProperty("textObjects")[0].GetInt32();
         Task<CliResult> Edit(string replacement)
         {
             File.WriteAllText(files.Path("edit.json"), Json.Encode(new PdfContentChange("replace-text", 0, replacement, TextObjects: [name])));
-            return cli.Run(["pdf-content", pdf, "--action", "edit", "--input", files.Path("edit.json"), "--include-private", .. Revision(0)]);
+            return cli.Run(["pdf-content", pdf, "--action", "edit", "--input", files.Path("edit.json"), "--include-private", .. unchanged]);
         }
         var refused = await Edit("（已更正）");
         Assert.Equal(1, refused.Code);
