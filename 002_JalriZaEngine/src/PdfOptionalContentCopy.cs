@@ -57,7 +57,7 @@ internal sealed class PdfOptionalContentCopy : IDisposable {
     private int? Map(PdfItem item) { if (Value(item) is not PdfDictionary dictionary || dictionary.Elements[this.marker] is null) return null; if (dictionary.Elements.GetName("/Type") != "/OCG") throw Invalid(); int value = dictionary.Elements.GetInteger(this.marker); if (value < 1 || value > this.groups) throw Invalid(); return value; }
     private void Bind(PdfItem item, int depth) { this.token.ThrowIfCancellationRequested(); if (depth > 128 || this.visited.Count > 1000000) throw Invalid();
         // Keys are snapshotted with ToArray because entries are replaced during the loop.
-        if (Value(item) is not PdfObject value || !this.visited.Add(value)) return; if (value is PdfDictionary dictionary) { foreach (string key in dictionary.Elements.Keys.ToArray()) { var entry = this.Bound(dictionary.Elements[key]); dictionary.Elements[key] = entry; this.Bind(entry, depth + 1); } return; }
+        if (item is PdfReference || Value(item) is not PdfObject value || !this.visited.Add(value)) return; if (value is PdfDictionary dictionary) { foreach (string key in dictionary.Elements.Keys.ToArray()) { var entry = this.Bound(dictionary.Elements[key]); dictionary.Elements[key] = entry; this.Bind(entry, depth + 1); } return; }
         if (value is PdfArray array) for (int index = 0; index < array.Elements.Count; index++) { array.Elements[index] = this.Bound(array.Elements[index]); this.Bind(array.Elements[index], depth + 1); }
     }
     private PdfItem Bound(PdfItem entry) { return this.Map(entry) is { } id ? this.canonical[id].Reference : entry; }
