@@ -86,7 +86,7 @@ public static partial class Pdfium
             if (fontResource is not null) {
                 var normalResource = !fontResource.Elements.ContainsKey("/BBox") && !fontResource.Elements.ContainsKey("/V") & !fontResource.Elements.ContainsKey("/Decode");
                 foreach (var pair in fontResource.Elements)
-                    if (Resolve(pair.Value) is global::PdfSharp.Pdf.PdfDictionary font && AddUnique(seenFonts, font) && fontResource.Elements.ContainsKey(pair.Key) && normalResource && font.Stream is null && font.Elements["/Type"] is global::PdfSharp.Pdf.PdfName f && f.Value == "/Font" && font.Elements["/Subtype"] is global::PdfSharp.Pdf.PdfName t && t.Value == "/Type3" && font.Elements["/BaseFont"] is global::PdfSharp.Pdf.PdfString b && !string.IsNullOrEmpty(b.Value) && b.Value.IndexOf('-') < 0 && font.Elements["/CharProcs"] is global::PdfSharp.Pdf.PdfDictionary glyphs && !glyphs.Elements.ContainsKey("/N") && glyphs.Elements.Values.Select(Resolve).All(x => x is global::PdfSharp.Pdf.PdfDictionary g && g.Stream is not null)) {
+                    if (Resolve(pair.Value) is global::PdfSharp.Pdf.PdfDictionary font && AddUnique(seenFonts, font) && fontResource.Elements.ContainsKey(pair.Key) && normalResource && font.Stream is null && font.Elements["/Type"] is global::PdfSharp.Pdf.PdfName f && f.Value == "/Font" && font.Elements["/Subtype"] is global::PdfSharp.Pdf.PdfName t && t.Value == "/Type3" && font.Elements["/BaseFont"] is global::PdfSharp.Pdf.PdfName b && !string.IsNullOrEmpty(b.Value) && b.Value.IndexOf('-') < 0 && font.Elements["/CharProcs"] is global::PdfSharp.Pdf.PdfDictionary glyphs && !glyphs.Elements.ContainsKey("/N") && glyphs.Elements.Values.Select(Resolve).All(x => x is global::PdfSharp.Pdf.PdfDictionary g && g.Stream is not null)) {
                         fonts.Add((font, b.Value, pair.Key, font.Elements["/Encoding"] is null && font.Elements["/Widths"] is null && font.Elements["/LastChar"] is null && font.Elements["/DescendantFonts"] is null));
                     }
             }
@@ -114,7 +114,7 @@ public static partial class Pdfium
         // Each new name is built from the resource key plus a running number. The loop retries
         // until the name is absent from every key already used, so two renamed fonts never share a
         // name.
-        foreach (var item in shared) { token.ThrowIfCancellationRequested(); string replacement; do replacement = item.Key + "-JalriZaPrivate" + (++number).ToString(CultureInfo.InvariantCulture); while (!used.Add(replacement)); item.Dictionary.Elements.SetName("/BaseFont", "/" + replacement); }
+        foreach (var item in shared) { token.ThrowIfCancellationRequested(); string replacement; do replacement = item.Key + "-JalriZaPrivate" + (++number).ToString(CultureInfo.InvariantCulture); while (!used.Add(replacement)); item.Dictionary.Elements.SetName("/BaseFont", replacement); }
         using var output = new OfficePreviewOutput(); document.Save(output, false); token.ThrowIfCancellationRequested(); return output.ToArray();
     }
 
