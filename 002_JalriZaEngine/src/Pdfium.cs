@@ -239,9 +239,9 @@ public static partial class Pdfium
             var before = ContentInventory(doc.Handle, revision.Fingerprint, index, token);
             var beforeImages = ContentImages(doc.Handle, revision.Fingerprint, index, token);
             var removed = plan.Objects.ToHashSet();
-            // These are the text objects expected to survive, in their original order, for the
-            // comparison after saving.
-            var oldVisible = before.Text.Where(t => !removed.Contains(t.Object)).Select(t => (t.Object, t.Text)).ToArray();
+            // These are the text objects expected to survive, in their original order and at their
+            // indices after removal, for the comparison after saving.
+            var oldVisible = before.Text.Where(t => !removed.Contains(t.Object)).Select(t => (t.Object - plan.Objects.Count(o => o < t.Object), t.Text)).ToArray();
             byte[] edited;
             page = Page(doc.Handle, index);
             try
