@@ -83,8 +83,11 @@ internal static class PowerPointFieldPreparation
             var seen = new HashSet<uint>();
             foreach (XElement master2 in masters.Elements())
                 if (master2.Name != P + "sldMasterId" || !uint.TryParse((string?)master2.Attribute("id"), out uint id) || !seen.Add(id)) throw PowerPointFieldSnapshot.Invalid();
-            // New master ids are taken from 2147483648 upward and skip ids already listed;
-            // reaching uint.MaxValue without a free id aborts.
+            foreach (string sourceMaster in OfficeTablePackage.OrderedParts(original, (OfficeTablePackage.Xml(original, "ppt/presentation.xml").Root!.Element(P + "sldMasterIdLst") ?? throw PowerPointFieldSnapshot.Invalid()).Elements(P + "sldMasterId").ToArray(), "ppt/presentation.xml", "ppt/_rels/presentation.xml.rels", "slideMaster"))
+                foreach (XElement layoutId in Doc(sourceMaster).Root!.Element(P + "sldLayoutIdLst")?.Elements(P + "sldLayoutId") ?? Enumerable.Empty<XElement>())
+                    if (uint.TryParse((string?)layoutId.Attribute("id"), out uint usedId)) seen.Add(usedId);
+            // New master ids are taken from 2147483648 upward and skip master and layout ids
+            // already in use; reaching uint.MaxValue without a free id aborts.
             uint unusedId = 2147483648u;
             while (seen.Contains(unusedId))
                 if (unusedId == uint.MaxValue) throw PowerPointFieldSnapshot.Invalid();
