@@ -252,7 +252,7 @@ internal sealed partial class PowerPointTextFlow
                 }
                 pageRows.AddRange(range); used += rowHeights.Sum(); first = false;
                 if (flows.Any(f => !f.Done)) NewTable();
-            } while (flows.Any(f => !f.Done));
+            } while (first || flows.Any(f => !f.Done));
             } finally { foreach (var flow in flows) flow.Dispose(); }
         }
         NewTable();

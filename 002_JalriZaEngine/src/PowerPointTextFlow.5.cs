@@ -129,7 +129,7 @@ internal sealed partial class PowerPointTextFlow
           firstChunk = false;
           // A split row ends this page, and its remaining text continues on the next page.
           if (flows.Any(f => !f.Done)) Flush();
-        } while (flows.Any(f => !f.Done));
+        } while (firstChunk || flows.Any(f => !f.Done));
       }
       finally { foreach (var flow in flows) flow.Dispose(); }
       rowIndex++;
