@@ -182,6 +182,7 @@ sealed partial class PowerPointTextFlow
                 copyTree.Elements().Where(n => n.Name != P + "nvGrpSpPr" && n.Name != P + "grpSpPr").Remove();
                 copyTree.Add(clone);
                 copy.Element(P + "transition")?.Remove();
+                copy.Element(P + "timing")?.Remove();
                 documents[next] = new(copy);
                 var originalRelations = documents.GetValueOrDefault(RelPath(part))?.Root;
                 // Only layout and theme override relationships are carried over to the copy.
