@@ -43,6 +43,7 @@ internal static class WordTextControls
             // plain text, and any control attributes such as the break type are dropped.
             element.Name = Namespace + "t";
             element.RemoveAttributes();
+            element.SetAttributeValue(XNamespace.Xml + "space", "preserve");
             element.Value = value;
             return [element];
         }
