@@ -41,7 +41,7 @@ public sealed class OfficeEngineSetup
                 return null;
             return Executable(Path.Combine(Root, "Installations", item.Directory), item.Executable);
         }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or System.Text.Json.JsonException or ArgumentException) { return null; }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or System.Text.Json.JsonException or ArgumentException or InvalidDataException) { return null; }
     }
 
     /// <summary>
