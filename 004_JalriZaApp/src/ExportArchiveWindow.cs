@@ -75,7 +75,7 @@ public sealed class ExportArchiveWindow : Window
             // Records without Inputs have a single source, so index 0 is preselected and the
             // chooser hidden; multi-input records start with no choice so the user must pick one
             // explicitly.
-            sourceChoice.SelectedIndex = entry?.Record.Inputs is null ? 0 : -1;
+            sourceChoice.SelectedIndex = entry is not null && entry.Record.Inputs is null ? 0 : -1;
             sourceChoice.Visibility = entry?.Record.Inputs is null ? Visibility.Collapsed : Visibility.Visible;
         };
         Add("重新整理", () => Refresh());
