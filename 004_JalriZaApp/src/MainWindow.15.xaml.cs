@@ -133,12 +133,12 @@ public sealed partial class MainWindow : Window
             var index = view.Selected;
             var f = fields[index];
             // Dropdowns keep their value and preset, which are set only through Options.
-            // Checkboxes store OnName when ticked; unticking leaves the previous value unchanged.
+            // Checkboxes store OnName when ticked; unticking replaces the on value with "Off".
             fields[index] = f with
             {
                 Name = name.Text,
-                Value = f.Options is not null ? f.Value : f.OnName is null ? value.Text : currentCheck.IsChecked == true ? f.OnName! : f.Value!,
-                Preset = f.Options is not null ? f.Preset : f.OnName is null ? preset.Text : defaultCheck.IsChecked == true ? f.OnName! : f.Preset!,
+                Value = f.Options is not null ? f.Value : f.OnName is null ? value.Text : currentCheck.IsChecked == true ? f.OnName! : f.Value == f.OnName ? "Off" : f.Value!,
+                Preset = f.Options is not null ? f.Preset : f.OnName is null ? preset.Text : defaultCheck.IsChecked == true ? f.OnName! : f.Preset == f.OnName ? "Off" : f.Preset!,
                 Hidden = hidden.IsChecked == true
             };
             ((ComboBoxItem)selector.Items[index]).Content = DesignFieldLabel(fields[index]);
