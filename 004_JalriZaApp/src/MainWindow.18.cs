@@ -234,7 +234,7 @@ public sealed partial class MainWindow : Window
                 staged.Validate();
             }
             catch (OperationCanceledException) { }
-            catch (Exception ex) { if (!closed) { note.Text = ProcessingErrors.Describe(ex); } }
+            catch (Exception ex) { staged = null; if (!closed) { note.Text = ProcessingErrors.Describe(ex); } }
             finally { busy = false; if (!closed) UpdateCommands(); }
             // The commit runs after busy is cleared, and only when staging succeeded and the
             // window is still open.
