@@ -223,7 +223,7 @@ public sealed partial class MainWindow : Window
         reflowBody.ItemsSource=reflowSnapshot.Sections[index].Blocks;
         // Only the first render jumps to initialReflowPosition, falling back to the first block if
         // it is not found. Every later section change starts at the top.
-        reflowBody.SelectedIndex=initialReflowRender?Math.Max(0,Array.FindIndex(reflowSnapshot.Sections[index].Blocks,b=>b.Source.Position==initialReflowPosition)):0;
+        reflowBody.SelectedIndex=reflowSnapshot.Sections[index].Blocks.Length==0?-1:initialReflowRender?Math.Max(0,Array.FindIndex(reflowSnapshot.Sections[index].Blocks,b=>b.Source.Position==initialReflowPosition)):0;
         initialReflowRender=false;
         if(reflowBody.SelectedItem is not null)reflowBody.ScrollIntoView(reflowBody.SelectedItem);
         // An empty section can still be returned to its original page when the section has its own
