@@ -92,7 +92,7 @@ namespace JalriZa.App
 						saved = true;
 						dialog.Hide();
 					}
-					catch (CaseReferenceConflictException c) { errors.Text = c.Message + "整個編輯視窗已關閉，請重開最新資料後再編輯。"; dialog.IsPrimaryButtonEnabled = dialog.IsSecondaryButtonEnabled = false; windowClosed = true; }
+					catch (CaseReferenceConflictException c) { errors.Text = c.Message + "整個編輯視窗已關閉，請重開最新資料後再編輯。"; dialog.IsPrimaryButtonEnabled = dialog.IsSecondaryButtonEnabled = false; windowClosed = true; saving = false; }
 					catch (Exception ex) { errors.Text = UiOperation.ErrorMessage(ex); saving = false; UpdateReferenceDialogBusy(); }
 				};
 				// Closing is blocked while a write is in flight, so Cancel or Esc cannot leave the
