@@ -38,10 +38,10 @@ public sealed partial class MainWindow : Window
             var separate=new CheckBox{Content="這是同名的另一位，建立獨立代號"};
             var box=new StackPanel{Spacing=10};box.Children.Add(new TextBlock{Text=mask.Text});box.Children.Add(list);box.Children.Add(separate);
             var dialog=new ContentDialog{XamlRoot=root.XamlRoot,Title="指定對應",Content=box,PrimaryButtonText="套用",CloseButtonText="取消",IsPrimaryButtonEnabled=false};
-            list.SelectionChanged+=(_,_)=>dialog.IsPrimaryButtonEnabled=true;separate.Checked+=(_,_)=>list.SelectedIndex=-1;
-            // Unchecking "separate" leaves nothing selected, so with no candidates there is
-            // nothing to apply.
-            separate.Unchecked+=(_,_)=>{if(!candidates.Any())dialog.IsPrimaryButtonEnabled=false;};
+            list.SelectionChanged+=(_,_)=>dialog.IsPrimaryButtonEnabled=true;separate.Checked+=(_,_)=>{list.SelectedIndex=-1;dialog.IsPrimaryButtonEnabled=true;};
+            // Unchecking "separate" leaves nothing selected, so apply stays off until a
+            // candidate is chosen.
+            separate.Unchecked+=(_,_)=>dialog.IsPrimaryButtonEnabled=list.SelectedIndex>=0;
             // Re-check after the dialog closes, because it awaits the user: if another document
             // was opened or work started meanwhile, the choice is dropped quietly.
             if(await dialog.ShowAsync()!=ContentDialogResult.Primary||document!=job||busy)return;
