@@ -94,6 +94,7 @@ public sealed partial class MainWindow : Window
         var footerAlign = Pick("頁尾位置", new[] { "靠左", "置中", "靠右" }, 1);
         var size = Box("頁緣字級", "12"); var watermark = Box("浮水印", ""); var placement = Pick("浮水印位置", new[] { "斜向中央", "中央", "上方", "下方" }, 0);
         var markSize = Box("浮水印字級", "36"); var opacity = Box("不透明度（%）", "25"); var font = Pick("字型", new[] { "黑體", "宋體", "等寬" }, 0);
+        foreach (var field in new UIElement[] { header, headerAlign, footer, footerAlign, size, font, watermark, placement, markSize, opacity }) body.Children.Add(field);
         var error = new TextBlock { TextWrapping = TextWrapping.Wrap };
         body.Children.Insert(0, error);
         // The scroll area never shrinks below 120 so the fields remain reachable in a short
