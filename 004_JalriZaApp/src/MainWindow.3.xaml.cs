@@ -61,8 +61,8 @@ public sealed partial class MainWindow : Window
                     // (3,2) starts at 2*400+3*4 = 812.
                     var offset = y * bitmap.PixelWidth * 4 + x * 4;
                     data[x, y] = rngx.Next(20);
-                    data[x, y] += rng.Next(Len) % (y * rngx.Next(20));
-                    data[x, y] += rngx.Next(Len) % (x * rngx.Next(20));
+                    data[x, y] += rng.Next(Len) % (y * rngx.Next(20) + 1);
+                    data[x, y] += rngx.Next(Len) % (x * rngx.Next(20) + 1);
                     data[x, y] -= 20;
                     data[x, y] %= 20;
                     pixels[offset] = 0x00;
