@@ -65,11 +65,11 @@ public sealed partial class MainWindow : Window
         }
         ComboBox mode = new ComboBox
         {
-            HorizontalAlignment = HorizontalAlignment.Stretch,
-            SelectedIndex = job.UsesReversible ? 0 : 1
+            HorizontalAlignment = HorizontalAlignment.Stretch
         };
         mode.Items.Add("可還原編碼（供 AI 整理）");
         mode.Items.Add("永久遮蔽（不可還原）");
+        mode.SelectedIndex = job.UsesReversible ? 0 : 1;
         StackPanel panel = new StackPanel { Spacing = 12 };
         panel.Children.Add(mode);
         panel.Children.Add(Button("複製給 AI 的代號規則", () =>

@@ -204,17 +204,17 @@ public sealed partial class MainWindow : Window
             ? "自動遮蔽"
             : "人工確認後遮蔽";
         bool originalCopies = settings.AutomaticOriginalCopies;
-        var choice = new ComboBox { Header = "完成遮蔽後", SelectedIndex = automaticExport ? 0 : 1, ItemsSource = new[] { "自動匯出遮蔽副本並開啟檢視", "先人工確認所有遮蔽後匯出" } };
-		var fast = new ComboBox { Header = "一般遮蔽 PDF", SelectedIndex = fastExport == "人工確認後遮蔽" ? 1 : 0, ItemsSource = new[] { "自動遮蔽", "人工確認後遮蔽" } };
-        var originals = new ComboBox { Header = "一般遮蔽 PDF", SelectedIndex = originalCopies ? 2 : 0, ItemsSource = new[] { "自動匯出", "另存新檔", "不匯出" } };
+        var choice = new ComboBox { Header = "完成遮蔽後", ItemsSource = new[] { "自動匯出遮蔽副本並開啟檢視", "先人工確認所有遮蔽後匯出" }, SelectedIndex = automaticExport ? 0 : 1 };
+		var fast = new ComboBox { Header = "一般遮蔽 PDF", ItemsSource = new[] { "自動遮蔽", "人工確認後遮蔽" }, SelectedIndex = fastExport == "人工確認後遮蔽" ? 1 : 0 };
+        var originals = new ComboBox { Header = "一般遮蔽 PDF", ItemsSource = new[] { "自動匯出", "另存新檔", "不匯出" }, SelectedIndex = originalCopies ? 2 : 0 };
         bool generateEncoded = settings.GenerateEncodedCopy;
-        var encoded = new ComboBox { Header = "編碼副本", SelectedIndex = generateEncoded ? 0 : 1, ItemsSource = new[] { "匯出編碼副本", "只匯出永久遮蔽 PDF" } };
+        var encoded = new ComboBox { Header = "編碼副本", ItemsSource = new[] { "匯出編碼副本", "只匯出永久遮蔽 PDF" }, SelectedIndex = generateEncoded ? 0 : 1 };
         string casePdfScope = settings.CasePdfScope == CasePdfScope.Every ? "逐份、或全案一次" : "只逐份匯出";
         string exportScope = settings.ExportAllAsSeries == true ? "歸檔、或當前模式" : "只用當前模式匯出";
         string mixedMerge = settings.MergeAtCompletion == false ? "尚未產生原文或遮蔽後 PDF" : "同步產生原文與遮蔽後 PDF";
-        var classic = new ComboBox { Header = "一般遮蔽 PDF", SelectedIndex = casePdfScope == "逐份、或全案一次" ? 0 : 1, ItemsSource = new[] { "逐份｜全案一次", "只逐份匯出" } };
-        var restored = new ComboBox { Header = "相同比對格式", SelectedIndex = exportScope == "歸檔、或當前模式" ? 0 : 1, ItemsSource = new[] { "歸檔｜當前模式", "當前模式" } };
-        var mixed = new ComboBox { Header = "混合比對格式", SelectedIndex = mixedMerge == "同步產生原文與遮蔽後 PDF" ? 0 : 1, ItemsSource = new[] { "同步產生原文與遮蔽後 PDF", "尚未產生原文或遮蔽後 PDF" } };
+        var classic = new ComboBox { Header = "一般遮蔽 PDF", ItemsSource = new[] { "逐份｜全案一次", "只逐份匯出" }, SelectedIndex = casePdfScope == "逐份、或全案一次" ? 0 : 1 };
+        var restored = new ComboBox { Header = "相同比對格式", ItemsSource = new[] { "歸檔｜當前模式", "當前模式" }, SelectedIndex = exportScope == "歸檔、或當前模式" ? 0 : 1 };
+        var mixed = new ComboBox { Header = "混合比對格式", ItemsSource = new[] { "同步產生原文與遮蔽後 PDF", "尚未產生原文或遮蔽後 PDF" }, SelectedIndex = mixedMerge == "同步產生原文與遮蔽後 PDF" ? 0 : 1 };
         // After saving, the open document is opened again so the new settings take effect on
         // it.
         async Task<bool> Apply() { store.SaveSettings(settings with { AutomaticExportMode = choice.SelectedIndex == 0, AutomaticGenericRedactionExport = fast.SelectedIndex == 0, AutomaticOriginalCopies = originals.SelectedIndex == 2, GenerateEncodedCopy = encoded.SelectedIndex == 0, CasePdfScope = classic.SelectedIndex == 0 ? CasePdfScope.Every : CasePdfScope.AskEach, ExportAllAsSeries = restored.SelectedIndex == 0, MergeAtCompletion = mixed.SelectedIndex == 0 }); if (job is not null) await Open(job.Source); return true; }
