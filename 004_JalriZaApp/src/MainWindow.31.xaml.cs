@@ -159,8 +159,8 @@ public sealed partial class MainWindow : Window
         value.TextChanging += session.EditTextField;
         dialog.PrimaryButtonClick += session.SaveForm;
         // Selecting the first field triggers the first preview render. If the form has no editable
-        // fields, this index is out of range.
-        selector.SelectedIndex = 0;
+        // fields, nothing is selected and no preview is rendered.
+        if (fields.Length > 0) selector.SelectedIndex = 0;
         // Cancels any render or write still in flight once the dialog closes, however it closed.
         try { await dialog.ShowAsync(); } finally { lifetime.Cancel(); }
         // The saved copy opens only after a successful write. A cancelled or failed dialog leaves
