@@ -26,7 +26,7 @@ public sealed partial class MainWindow : Window
         var annotations = new CheckBox { Content = "固定可見的批註與簽名圖樣", IsChecked = true };
         var note = Copy(string.Empty, 12);
         var cancel = new Button { Content = "取消處理", Visibility = Visibility.Collapsed };
-        using var cancellation = new CancellationTokenSource();
+        var cancellation = new CancellationTokenSource();
         cancel.Click += (_, _) => cancellation.Cancel();
         var panel = new StackPanel { Spacing = 12 };
         panel.Children.Add(Copy(source));
@@ -73,6 +73,11 @@ public sealed partial class MainWindow : Window
                 note.Visibility = Visibility.Visible;
                 eventArguments.Cancel = true;
                 return;
+            }
+            if (cancellation.IsCancellationRequested)
+            {
+                cancellation.Dispose();
+                cancellation = new CancellationTokenSource();
             }
             running = true;
             cancel.Visibility = Visibility.Visible;
@@ -122,6 +127,7 @@ public sealed partial class MainWindow : Window
             }
         };
         await dialog.ShowAsync();
+        cancellation.Dispose();
         // The output is set only when a save finished without an exception. Closing the dialog or
         // a failed run leaves it null, and then nothing is reported or revealed.
         if (output is not null)
