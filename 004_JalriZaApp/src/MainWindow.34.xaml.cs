@@ -42,7 +42,7 @@ public sealed partial class MainWindow:Window{
         // The body is never shorter than 140, for example a window height of 300 gives 140 and 800
         // gives 560.
         body.MaxHeight=Math.Max(140,root.ActualHeight-240);
-        var dialog=new ContentDialog{XamlRoot=root.XamlRoot,Title="PDF 工具",Content=body,CloseButtonText="取消"};
+        var dialog=new ContentDialog{XamlRoot=root.XamlRoot,Title="PDF 工具",Content=body,PrimaryButtonText="執行",DefaultButton=ContentDialogButton.Primary,CloseButtonText="取消"};
         string? captureFolder=null;CancellationTokenSource? scanning=null;var capturing=false;
         async Task<string?> Files(string[] types,string label){var picker=new Windows.Storage.Pickers.FileOpenPicker{CommitButtonText="選擇 "+label};WinRT.Interop.InitializeWithWindow.Initialize(picker,handle);foreach(var type in types)picker.FileTypeFilter.Add(type);return(await picker.PickSingleFileAsync())?.Path;}
         static string Full(string path)=>Path.GetFullPath(path);
