@@ -122,7 +122,7 @@ public sealed partial class MainWindow : Window
 
         // Blank lines are dropped and names trimmed before duplicates are removed, so " A " and
         // "A" count once.
-        var names = box.Text.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Distinct().ToArray();
+        var names = box.Text.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Distinct().ToArray();
         // Limits are checked before anything is stored, so an oversized list leaves the document
         // unchanged.
         if (names.Length > 1000 || names.Any(n => n.Length > 200))
