@@ -175,9 +175,7 @@ public sealed partial class MainWindow
         {
             var issueList = new StackPanel { Spacing = 6 };
             var list = new ListView { MaxHeight = 150, SelectionMode = ListViewSelectionMode.Single,
-                ItemsSource = issues.Select(x => x.Page == 0
-                    ? $"第 1 頁 · 第 0.00% 至 0.00%"
-                    : $"第 {x.Page + 1} 頁 · " + x.Issue.Text).ToArray() };
+                ItemsSource = issues.Select(x => $"第 {x.Page + 1} 頁 · " + x.Issue.Text).ToArray() };
             list.SelectionChanged += (_, _) => {
                 var next = list.SelectedIndex;
                 // A selection outside the array gives a default tuple with a null Issue, which is
@@ -287,10 +285,10 @@ public sealed partial class MainWindow
         if (info?.Kind == "text" && job.UsesReversible)
             return identityFingerprint == job.Fingerprint && identityRevision == job.Revision
                 ? identityTokens.GetValueOrDefault(group.Key, "待更新預覽") : "待更新預覽";
-        if (job.ProjectId is not null)
+        if (job.ProjectId is not null
+            && (projectCache ?? new Projects(store).List().FirstOrDefault(p => p.Id == job.ProjectId)) is { } project)
         {
-            // Without a cached project, Single requires exactly one project with this ID.
-            var project = projectCache ?? new Projects(store).List().Single(p => p.Id == job.ProjectId);
+            // Without a cached project, the project with this ID is looked up; a missing project falls through to the default label.
             // An occurrence's identity ID, when present, selects the entry;
             // otherwise match by kind and alias.
             var sample = group.Occurrences[0].Mask;
