@@ -271,7 +271,7 @@ public sealed partial class MainWindow : Window
                 // A manually picked file has no Id; it is looked up again through recovery-list,
                 // and stays null if that listing has no entry for the path.
                 chosen = (await worker.Request<List<RecoveryCandidate>>(
-                    new WorkerRequest("recovery-list", input))).FirstOrDefault(c => c.Record.Archive == manual);
+                    new WorkerRequest("recovery-list", input) { Sources = [manual] })).FirstOrDefault(c => c.Record.Archive == manual);
             }
             if (chosen == null)
                 throw new InvalidOperationException("請先在清單選擇完整符合的還原來源。");
