@@ -67,6 +67,8 @@ public sealed partial class MainWindow
     {
       // Commits the outline before the diff window loads so that the compared state includes it.
       CommitOutlineIfPossible();
+      differences = opened;
+      comparison = session;
       await opened.InitializeAsync();
       Comparison(session, opened);
       then?.Invoke();
