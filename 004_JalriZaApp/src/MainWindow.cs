@@ -170,7 +170,7 @@ public sealed partial class MainWindow : Window
 		flyout.Opened += async (_, _) => {
 			// Each open bumps the generation, so results from an earlier search or a pending
 			// source walk are discarded.
-			var local = ++generation; available.Clear(); current = null; device.Items.Clear(); sources.Items.Clear(); run.IsEnabled = false; hint.Text = "正在掃描已安裝的裝置…";
+			device.Items.Clear(); var local = ++generation; available.Clear(); current = null; sources.Items.Clear(); run.IsEnabled = false; hint.Text = "正在掃描已安裝的裝置…";
 			try {
 				var failures = new List<string>();
 				var sameDevice = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
