@@ -217,6 +217,22 @@ public class CliTests
     }
 
     [Fact]
+    public async Task PdfContentInsertsAnImageAndDropsHiddenTextBeforeVisibleText()
+    {
+        using var files = new TestFiles();
+        var cli = new CliRunner(files);
+        // The invisible line sits between two visible ones, so removing it moves the last one's index.
+        var pdf = files.PdfWith("p.pdf", "BT 3 Tr /F1 24 Tf 72 650 Td (hidden) Tj ET BT 0 Tr /F1 24 Tf 72 600 Td (shown) Tj ET", "Title");
+        File.WriteAllBytes(files.Path("picture.png"), Imaging.Encode(Pdfium.Render(pdf, 0, 400), ".png"));
+        File.WriteAllText(files.Path("edit.json"), Json.Encode(new PdfContentChange("insert-image", 0, Bounds: new Box(0.5, 0.5, 0.2, 0.2), ImagePath: "picture.png")));
+        var hash = Hash(pdf);
+        var edited = await cli.Ok(["pdf-content", pdf, "--action", "edit", "--input", files.Path("edit.json"), "--include-private", "--fingerprint", hash, "--current", hash, "--revision", "0"]);
+        var current = edited.GetProperty("status").GetProperty("currentFingerprint").GetString()!;
+        await cli.Ok(["pdf-content", pdf, "--action", "export", "--output", files.Path("out.pdf"), "--fingerprint", hash, "--current", current, "--revision", "1"]);
+        Assert.Equal("Titleshown", Text(files.Path("out.pdf"), 0));
+    }
+
+    [Fact]
     public async Task TablesAreSavedAsASessionExportedAndArchived()
     {
         using var files = new TestFiles();
