@@ -183,7 +183,7 @@ public sealed partial class MainWindow
     TextBox pdfDesignLabel = null!, pdfDesignRename = null!;
     TextBlock pdfDesignNote = null!;
 
-    // Controls of the variant radio-group and signature pages (MainWindow.3.xaml.cs).
+    // Controls of the variant radio-group and signature pages (MainWindow.PdfProtectSignAndRadioGroup.cs).
     Image DesignCanvasImage = null!, SignaturePad = null!;
     TextBlock DesignStatusText = null!;
     TextBox SignatureNameBox = null!;
