@@ -62,12 +62,12 @@ internal class Program
                 var operation = envelope.RootElement.GetProperty("operation").GetString();
                 if (operation is "office-document-plan" or "office-document-isolated-page" or "office-document-compose")
                 {
-                    var root2 = envelope.RootElement;
-                    var office = root2.GetProperty("operation").GetString() switch
+                    var requestRoot = envelope.RootElement;
+                    var office = requestRoot.GetProperty("operation").GetString() switch
                     {
-                        "office-document-plan" => (object)PowerPointDocumentPreview.Plan(root2.GetProperty("source").GetBytesFromBase64()),
-                        "office-document-isolated-page" => PlanIsolatedPage(root2),
-                        _ => ComposeDocument(root2)
+                        "office-document-plan" => (object)PowerPointDocumentPreview.Plan(requestRoot.GetProperty("source").GetBytesFromBase64()),
+                        "office-document-isolated-page" => PlanIsolatedPage(requestRoot),
+                        _ => ComposeDocument(requestRoot)
                     };
                     Console.Write(Json.Encode(office));
                     return 0;
@@ -75,19 +75,19 @@ internal class Program
                 var operationOnly = envelope.RootElement.GetProperty("operation").GetString();
                 if (operationOnly is "office-hybrid-slide-plan" or "office-hybrid-slide-layer" or "office-hybrid-slide-resolve" or "office-hybrid-slide-complete")
                 {
-                    var root2 = envelope.RootElement;
-                    var hybridOperation = root2.GetProperty("operation").GetString();
-                    var source = root2.GetProperty("source").GetBytesFromBase64();
-                    var slideIndex = root2.GetProperty("slideIndex").GetInt32();
+                    var requestRoot = envelope.RootElement;
+                    var hybridOperation = requestRoot.GetProperty("operation").GetString();
+                    var source = requestRoot.GetProperty("source").GetBytesFromBase64();
+                    var slideIndex = requestRoot.GetProperty("slideIndex").GetInt32();
                     // The slide plan is prepared before the operation is dispatched, so an invalid
                     // source or slide index fails for all four hybrid operations.
                     var plan = PowerPointHybridSlidePlan.Prepare(source, slideIndex);
                     object result = hybridOperation switch
                     {
                         "office-hybrid-slide-plan" => PowerPointHybridSlidePreview.Describe(plan),
-                        "office-hybrid-slide-layer" => PowerPointHybridSlidePreview.PrepareLayer(plan, root2.GetProperty("index").GetInt32()),
-                        "office-hybrid-slide-resolve" => PowerPointHybridSlidePreview.ResolveLayer(plan, root2.GetProperty("index").GetInt32(), root2.GetProperty("originalPDF").GetBytesFromBase64(), OptionalBytes(root2, "paragraphPDF"), OptionalBytes(root2, "cellPDF")),
-                        _ => await PowerPointHybridSlidePreview.Complete(plan, JsonSerializer.Deserialize<OfficeHybridResolvedLayer[]>(root2.GetProperty("layers"), Json.Options) ?? throw PowerPointTableGeometry.Invalid())
+                        "office-hybrid-slide-layer" => PowerPointHybridSlidePreview.PrepareLayer(plan, requestRoot.GetProperty("index").GetInt32()),
+                        "office-hybrid-slide-resolve" => PowerPointHybridSlidePreview.ResolveLayer(plan, requestRoot.GetProperty("index").GetInt32(), requestRoot.GetProperty("originalPDF").GetBytesFromBase64(), OptionalBytes(requestRoot, "paragraphPDF"), OptionalBytes(requestRoot, "cellPDF")),
+                        _ => await PowerPointHybridSlidePreview.Complete(plan, JsonSerializer.Deserialize<OfficeHybridResolvedLayer[]>(requestRoot.GetProperty("layers"), Json.Options) ?? throw PowerPointTableGeometry.Invalid())
                     };
                     Console.Write(Json.Encode(result));
                     return 0;
@@ -95,99 +95,99 @@ internal class Program
                 var boundOperation = envelope.RootElement.GetProperty("operation").GetString();
                 if (boundOperation is "office-measured-table-preview" or "office-bound-table-preview")
                 {
-                    var root2 = envelope.RootElement;
+                    var requestRoot = envelope.RootElement;
                     // The same composer serves both operations; the final flag is true only for
                     // the bound variant.
-                    var result = OfficeMeasuredTablePreview.Compose(root2.GetProperty("source").GetBytesFromBase64(), root2.GetProperty("slideIndex").GetInt32(), root2.GetProperty("objectID").GetUInt32(), root2.GetProperty("originalPDF").GetBytesFromBase64(), root2.GetProperty("cellPDF").GetBytesFromBase64(), root2.GetProperty("paragraphPDF").GetBytesFromBase64(), CancellationToken.None, root2.GetProperty("operation").GetString() == "office-bound-table-preview");
+                    var result = OfficeMeasuredTablePreview.Compose(requestRoot.GetProperty("source").GetBytesFromBase64(), requestRoot.GetProperty("slideIndex").GetInt32(), requestRoot.GetProperty("objectID").GetUInt32(), requestRoot.GetProperty("originalPDF").GetBytesFromBase64(), requestRoot.GetProperty("cellPDF").GetBytesFromBase64(), requestRoot.GetProperty("paragraphPDF").GetBytesFromBase64(), CancellationToken.None, requestRoot.GetProperty("operation").GetString() == "office-bound-table-preview");
                     Console.Write(Json.Encode(result));
                     return 0;
                 }
                 if (envelope.RootElement.GetProperty("operation").GetString() == "office-table-baseline")
                 {
-                    var root2 = envelope.RootElement;
-                    var data2 = root2.GetProperty("data").GetBytesFromBase64();
-                    var slideIndex = root2.GetProperty("slideIndex").GetInt32();
-                    var objectID = root2.GetProperty("objectID").GetUInt32();
-                    var result = PowerPointTableBaseline.Prepare(data2, slideIndex, objectID);
+                    var requestRoot = envelope.RootElement;
+                    var payload = requestRoot.GetProperty("data").GetBytesFromBase64();
+                    var slideIndex = requestRoot.GetProperty("slideIndex").GetInt32();
+                    var objectID = requestRoot.GetProperty("objectID").GetUInt32();
+                    var result = PowerPointTableBaseline.Prepare(payload, slideIndex, objectID);
                     Console.Write(Json.Encode(result));
                     return 0;
                 }
                 if (envelope.RootElement.GetProperty("operation").GetString() == "office-cell-proof")
                 {
-                    var root2 = envelope.RootElement;
-                    var layer = JsonSerializer.Deserialize<PowerPointIsolatedPreview>(root2.GetProperty("layer"), Json.Options) ?? throw PowerPointTableGeometry.Invalid();
+                    var requestRoot = envelope.RootElement;
+                    var layer = JsonSerializer.Deserialize<PowerPointIsolatedPreview>(requestRoot.GetProperty("layer"), Json.Options) ?? throw PowerPointTableGeometry.Invalid();
                     Console.Write(Json.Encode(PowerPointCellProof.Prepare(layer)));
                     return 0;
                 }
                 if (envelope.RootElement.GetProperty("operation").GetString() == "office-cell-bind")
                 {
-                    var root2 = envelope.RootElement;
-                    var layer = JsonSerializer.Deserialize<PowerPointIsolatedPreview>(root2.GetProperty("layer"), Json.Options) ?? throw PowerPointTableGeometry.Invalid();
-                    var proof = JsonSerializer.Deserialize<PowerPointCellProofData>(root2.GetProperty("proof"), Json.Options) ?? throw PowerPointTableGeometry.Invalid();
-                    var result = OfficeCellBinding.Bind(layer, proof, root2.GetProperty("originalPDF").GetBytesFromBase64(), root2.GetProperty("markedPDF").GetBytesFromBase64());
+                    var requestRoot = envelope.RootElement;
+                    var layer = JsonSerializer.Deserialize<PowerPointIsolatedPreview>(requestRoot.GetProperty("layer"), Json.Options) ?? throw PowerPointTableGeometry.Invalid();
+                    var proof = JsonSerializer.Deserialize<PowerPointCellProofData>(requestRoot.GetProperty("proof"), Json.Options) ?? throw PowerPointTableGeometry.Invalid();
+                    var result = OfficeCellBinding.Bind(layer, proof, requestRoot.GetProperty("originalPDF").GetBytesFromBase64(), requestRoot.GetProperty("markedPDF").GetBytesFromBase64());
                     Console.Write(Json.Encode(result));
                     return 0;
                 }
                 if (envelope.RootElement.GetProperty("operation").GetString() == "office-table-geometry")
                 {
-                    var root2 = envelope.RootElement;
-                    var layer = JsonSerializer.Deserialize<PowerPointIsolatedPreview>(root2.GetProperty("layer"), Json.Options) ?? throw new InvalidDataException("缺少簡報圖層。");
+                    var requestRoot = envelope.RootElement;
+                    var layer = JsonSerializer.Deserialize<PowerPointIsolatedPreview>(requestRoot.GetProperty("layer"), Json.Options) ?? throw new InvalidDataException("缺少簡報圖層。");
                     Console.Write(Json.Encode(PowerPointTableGeometry.Read(layer)));
                     return 0;
                 }
                 if (envelope.RootElement.GetProperty("operation").GetString() == "office-paragraph-proof")
                 {
-                    var root2 = envelope.RootElement;
-                    var layer = JsonSerializer.Deserialize<PowerPointIsolatedPreview>(root2.GetProperty("layer"), Json.Options) ?? throw PowerPointParagraphProof.Invalid();
+                    var requestRoot = envelope.RootElement;
+                    var layer = JsonSerializer.Deserialize<PowerPointIsolatedPreview>(requestRoot.GetProperty("layer"), Json.Options) ?? throw PowerPointParagraphProof.Invalid();
                     Console.Write(Json.Encode(PowerPointParagraphProof.Prepare(layer)));
                     return 0;
                 }
                 if (envelope.RootElement.GetProperty("operation").GetString() == "office-paragraph-bind")
                 {
-                    var root2 = envelope.RootElement;
-                    var proof = JsonSerializer.Deserialize<PowerPointParagraphProofData>(root2.GetProperty("proof"), Json.Options) ?? throw PowerPointParagraphProof.Invalid();
-                    var fingerprint = root2.GetProperty("layerFingerprint").GetString() ?? "";
-                    var result = OfficeParagraphBinding.Bind(proof, fingerprint, root2.GetProperty("originalPDF").GetBytesFromBase64(), root2.GetProperty("markedPDF").GetBytesFromBase64());
+                    var requestRoot = envelope.RootElement;
+                    var proof = JsonSerializer.Deserialize<PowerPointParagraphProofData>(requestRoot.GetProperty("proof"), Json.Options) ?? throw PowerPointParagraphProof.Invalid();
+                    var fingerprint = requestRoot.GetProperty("layerFingerprint").GetString() ?? "";
+                    var result = OfficeParagraphBinding.Bind(proof, fingerprint, requestRoot.GetProperty("originalPDF").GetBytesFromBase64(), requestRoot.GetProperty("markedPDF").GetBytesFromBase64());
                     Console.Write(Json.Encode(result));
                     return 0;
                 }
                 if (envelope.RootElement.GetProperty("operation").GetString() == "office-page-visibility")
                 {
-                    var root2 = envelope.RootElement;
+                    var requestRoot = envelope.RootElement;
                     // When the request carries its own data it is treated as a single page at
                     // index 0. Otherwise the PDF comes from the leased work directory, and the
                     // caller must name the page count and the page.
-                    var status = root2.TryGetProperty("data", out var encoded);
-                    var data2 = status ? encoded.GetBytesFromBase64() : scratchLease.ReadOfficePreview();
-                    var fingerprint = root2.GetProperty("fingerprint").GetString() ?? "";
-                    var pages = status ? 1 : root2.GetProperty("pages").GetInt32();
-                    var page = status ? 0 : root2.GetProperty("page").GetInt32();
-                    Console.Write(Json.Encode(Pdfium.ReadOfficePageVisibility(data2, fingerprint, pages, page)));
+                    var status = requestRoot.TryGetProperty("data", out var encoded);
+                    var payload = status ? encoded.GetBytesFromBase64() : scratchLease.ReadOfficePreview();
+                    var fingerprint = requestRoot.GetProperty("fingerprint").GetString() ?? "";
+                    var pages = status ? 1 : requestRoot.GetProperty("pages").GetInt32();
+                    var page = status ? 0 : requestRoot.GetProperty("page").GetInt32();
+                    Console.Write(Json.Encode(Pdfium.ReadOfficePageVisibility(payload, fingerprint, pages, page)));
                     return 0;
                 }
                 if (envelope.RootElement.GetProperty("operation").GetString() == "office-preview-visibility")
                 {
-                    var root2 = envelope.RootElement;
-                    var data2 = root2.GetProperty("data").GetBytesFromBase64();
-                    var fingerprint = root2.GetProperty("fingerprint").GetString() ?? "";
-                    Console.Write(Json.Encode(Pdfium.ReadOfficePreviewVisibility(data2, fingerprint)));
+                    var requestRoot = envelope.RootElement;
+                    var payload = requestRoot.GetProperty("data").GetBytesFromBase64();
+                    var fingerprint = requestRoot.GetProperty("fingerprint").GetString() ?? "";
+                    Console.Write(Json.Encode(Pdfium.ReadOfficePreviewVisibility(payload, fingerprint)));
                     return 0;
                 }
                 if (envelope.RootElement.GetProperty("operation").GetString() == "office-preview-text-blocks")
                 {
-                    var root2 = envelope.RootElement;
-                    var data2 = root2.GetProperty("data").GetBytesFromBase64();
-                    var fingerprint = root2.GetProperty("fingerprint").GetString() ?? "";
+                    var requestRoot = envelope.RootElement;
+                    var payload = requestRoot.GetProperty("data").GetBytesFromBase64();
+                    var fingerprint = requestRoot.GetProperty("fingerprint").GetString() ?? "";
                     // A missing includePaint means false; a value that is present must be a JSON
                     // boolean.
-                    var includePaint = root2.TryGetProperty("includePaint", out var paint) && paint.GetBoolean();
-                    Console.Write(Json.Encode(Pdfium.ReadOfficePreviewTextBlocks(data2, fingerprint, CancellationToken.None, includePaint)));
+                    var includePaint = requestRoot.TryGetProperty("includePaint", out var paint) && paint.GetBoolean();
+                    Console.Write(Json.Encode(Pdfium.ReadOfficePreviewTextBlocks(payload, fingerprint, CancellationToken.None, includePaint)));
                     return 0;
                 }
                 if (envelope.RootElement.GetProperty("operation").GetString() == "office-preview-compose")
                 {
-                    var root2 = envelope.RootElement;
-                    var composition = JsonSerializer.Deserialize<OfficePreviewComposition>(root2.GetProperty("composition"), Json.Options) ?? throw new InvalidDataException("缺少Office預覽圖層。");
+                    var requestRoot = envelope.RootElement;
+                    var composition = JsonSerializer.Deserialize<OfficePreviewComposition>(requestRoot.GetProperty("composition"), Json.Options) ?? throw new InvalidDataException("缺少Office預覽圖層。");
                     Console.Write(Json.Encode(Pdfium.ComposeOfficePreview(composition)));
                     return 0;
                 }

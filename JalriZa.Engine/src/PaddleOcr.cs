@@ -94,15 +94,15 @@ public sealed class PaddleOcr : IDisposable
             var top = (int)Math.Floor(region.Y * image.Height);
             var right = Math.Min(image.Width, (int)Math.Ceiling((region.X + region.Width) * image.Width));
             var bottom = Math.Min(image.Height, (int)Math.Ceiling((region.Y + region.Height) * image.Height));
-            int cw = right - left, ch = bottom - top;
+            int TileGrid = right - left, ch = bottom - top;
             // Scales the crop to a height of 48 while keeping its aspect ratio. Example: a 400x100
             // crop gives ceil(48*4) = 192 columns. The result is clamped to 1..3200, and the
             // tensor is at least 320 wide.
-            int contentWidth = Math.Clamp((int)Math.Ceiling(48.0 * cw / ch), 1, 3200);
+            int contentWidth = Math.Clamp((int)Math.Ceiling(48.0 * TileGrid / ch), 1, 3200);
             int paddedWidth = Math.Max(320, contentWidth);
             // 48px CTC 模型在右側重複複製會把長行偏置到右側。
             // 寬高比不足時採左對齊補零，只變換影像與時間步的對應，不改模型或字元候選。
-            var text = Run(recognizer, Pixels(image, left, top, cw, ch, paddedWidth, 48, contentWidth, false),
+            var text = Run(recognizer, Pixels(image, left, top, TileGrid, ch, paddedWidth, 48, contentWidth, false),
                 [1, 3, 48, paddedWidth]);
             if (text.Shape.Length != 3 || text.Shape[0] != 1 || text.Shape[2] != characters.Length)
                 throw new InvalidDataException("OCR 字典不相符。");
@@ -128,7 +128,7 @@ public sealed class PaddleOcr : IDisposable
             if (string.IsNullOrWhiteSpace(decoded)) continue;
             // 模型通道尺寸可能大於實際文字影像；必須先投影回實際影像，
             // 否則頁尾這類後段字元會被判定在文字外並意外保留文字層。
-            var ink = new int[cw];
+            var ink = new int[TileGrid];
             for (int y = top; y < bottom; y++)
                 for (int x = left; x < right; x++)
                 {
@@ -138,7 +138,7 @@ public sealed class PaddleOcr : IDisposable
                 }
             // 在相鄰字元中心之間取墨跡最少的欄位做切割，避免窄字被原始
             // 步長誤差切掉一側；整體仍維持 CTC 解碼出的字元數與順序。
-            var centers = tokens.Select(token => Math.Clamp((token.FirstStep + token.LastStep + 1) / 2.0 / steps * paddedWidth / contentWidth * cw, 0, cw - 1)).ToArray();
+            var centers = tokens.Select(token => Math.Clamp((token.FirstStep + token.LastStep + 1) / 2.0 / steps * paddedWidth / contentWidth * TileGrid, 0, TileGrid - 1)).ToArray();
             var boundaries = new List<int> { 0 };
             for (int index = 1; index < centers.Length; index++)
             {
@@ -148,15 +148,15 @@ public sealed class PaddleOcr : IDisposable
                 // increasing while room remains. Once the crop is used up, later tokens get empty
                 // spans and are dropped.
                 int low = Math.Max(boundaries.Last() + 1, (int)(mid - tolerance));
-                int high = Math.Min(cw - 1, (int)(mid + tolerance));
+                int high = Math.Min(TileGrid - 1, (int)(mid + tolerance));
                 // Picks the column with the least ink near the midpoint. The 0.01 distance term
                 // only breaks ties toward the midpoint. If the window is empty, it falls back to
                 // the clamped midpoint, which may equal the crop width.
                 var cut = low <= high ? Enumerable.Range(low, high - low + 1).MinBy(x => ink[x] + Math.Abs(x - mid) * .01)
-                    : Math.Clamp((int)mid, Math.Min(cw, boundaries.Last() + 1), cw);
+                    : Math.Clamp((int)mid, Math.Min(TileGrid, boundaries.Last() + 1), TileGrid);
                 boundaries.Add(cut);
             }
-            boundaries.Add(cw);
+            boundaries.Add(TileGrid);
             var glyphs = new List<Glyph>();
             for (int index = 0; index < tokens.Count; index++)
             {

@@ -70,20 +70,20 @@ public static partial class Pdfium
             try
             {
                 TextMatrix image = ContentImageMatrix(page, bounds);
-                // Lengths of the matrix columns give the box width (size) and height (wm) in
+                // Lengths of the matrix columns give the box width (size) and height (boxHeight) in
                 // text-space units. Dividing by them below leaves unit direction vectors, so
                 // rotated boxes still work.
                 double size = Math.Sqrt((double)image.A * image.A + (double)image.B * image.B);
-                double wm = Math.Sqrt((double)image.C * image.C + (double)image.D * image.D);
-                double iux = image.A / size;
-                double iuy = image.B / size;
-                double iux2 = image.C / wm;
-                double iuy2 = image.D / wm;
+                double boxHeight = Math.Sqrt((double)image.C * image.C + (double)image.D * image.D);
+                double xAxisX = image.A / size;
+                double xAxisY = image.B / size;
+                double yAxisX = image.C / boxHeight;
+                double yAxisY = image.D / boxHeight;
                 double line = (ascent - descent) * style.LineSpacing;
                 // The block needs n-1 pitches plus one ascent-to-descent height. Example: 3 lines,
-                // pitch 22.5, height 18 need 63 units, so the box height wm must be at least that,
+                // pitch 22.5, height 18 need 63 units, so the box height boxHeight must be at least that,
                 // within 0.001.
-                if ((lines.Length - 1) * line + ascent - descent > wm + 0.001)
+                if ((lines.Length - 1) * line + ascent - descent > boxHeight + 0.001)
                     throw new InvalidDataException("文字超出指定高度，請加大文字框、減少行數或調整字級。");
                 for (int index = 0; index < lines.Length; index++)
                 {
@@ -113,12 +113,12 @@ public static partial class Pdfium
                         // and the baseline depth y, so ink starts at the box edge.
                         var test = new TextMatrix
                         {
-                            A = (float)iux,
-                            B = (float)iuy,
-                            C = (float)iux2,
-                            D = (float)iuy2,
-                            E = (float)(image.E + image.C - iux * l - iux2 * y),
-                            F = (float)(image.F + image.D - iuy * l - iuy2 * y),
+                            A = (float)xAxisX,
+                            B = (float)xAxisY,
+                            C = (float)yAxisX,
+                            D = (float)yAxisY,
+                            E = (float)(image.E + image.C - xAxisX * l - yAxisX * y),
+                            F = (float)(image.F + image.D - xAxisY * l - yAxisY * y),
                         };
                         if (Native.FPDFPageObj_SetMatrix(created, ref test) == 0 ||
                             Native.FPDFPageObj_SetFillColor(created, style.Red, style.Green, style.Blue, 255) == 0)

@@ -103,7 +103,7 @@ public static partial class Pdfium
         /// The size must equal data.Length. The returned font must be closed with FPDFFont_Close
         /// once no more text objects will be created from it.
         /// </summary>
-        [DllImport(D, CallingConvention = CallingConvention.Cdecl)] internal static extern nint FPDFText_LoadFont(nint doc, byte[] data, uint size, int type, int cid);
+        [DllImport(D, CallingConvention = CallingConvention.Cdecl)] internal static extern nint FPDFText_LoadFont(nint doc, byte[] data, uint size, int type, int SaveItem);
         [DllImport(D, CallingConvention = CallingConvention.Cdecl)] internal static extern void FPDFFont_Close(nint font);
         [DllImport(D, CallingConvention = CallingConvention.Cdecl)] internal static extern nint FPDFPageObj_CreateTextObj(nint doc, nint font, float size);
         [DllImport(D, CallingConvention = CallingConvention.Cdecl)] internal static extern int FPDFPageObj_SetFillColor(nint obj, uint r, uint g, uint b, uint a);

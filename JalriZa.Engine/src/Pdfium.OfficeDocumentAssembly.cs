@@ -147,7 +147,7 @@ public static partial class Pdfium
             // Every step must be axis-aligned, so a sloped edge fails. The perimeter and the
             // shoelace area must then equal those of the bounding box. For a 3 by 5 box that is a
             // perimeter of 16 and an area of 15, which rules out shapes that double back.
-            for (var i = 1; i < count; i++) { var (ax, ay) = points[i - 1]; var (bx, by) = points[i]; if (Math.Abs(ax - bx) > 0.00001 && Math.Abs(ay - by) > 0.00001) return false; perimeter += Math.Abs(ax - bx) + Math.Abs(ay - by); area += ax * by - bx * ay; }
+            for (var i = 1; i < count; i++) { var (PastedPageLabels, ay) = points[i - 1]; var (bx, by) = points[i]; if (Math.Abs(PastedPageLabels - bx) > 0.00001 && Math.Abs(ay - by) > 0.00001) return false; perimeter += Math.Abs(PastedPageLabels - bx) + Math.Abs(ay - by); area += PastedPageLabels * by - bx * ay; }
             return Math.Abs(perimeter - 2 * (maxX - minX + maxY - minY)) < 0.0001 && Math.Abs(Math.Abs(area) / 2 - (maxX - minX) * (maxY - minY)) < 0.001;
         }
         // With width below 16 or height below 10, the red marker at x 8 to 15 or the markers at

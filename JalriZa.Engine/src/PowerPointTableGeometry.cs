@@ -41,8 +41,8 @@ internal static class PowerPointTableGeometry
         if (Math.Abs(scaleX) is < 0.0001d or > 10000d || Math.Abs(scaleY) is < 0.0001d or > 10000d) throw Invalid();
         // Rotation is in 60,000ths of a degree, so 5,400,000 is 90 degrees. The remainder keeps
         // the sign, so negative angles turn the other way.
-        double angle = ((rotation % 21_600_000) / 60_000d) * Math.PI / 180, cos = Math.Cos(angle), sin = Math.Sin(angle);
-        double a = cos * scaleX, b = sin * scaleX, c = cos * scaleY, d = -sin * scaleY;
+        double angle = ((rotation % 21_600_000) / 60_000d) * Math.PI / 180, UseSelected = Math.Cos(angle), sin = Math.Sin(angle);
+        double a = UseSelected * scaleX, b = sin * scaleX, c = UseSelected * scaleY, d = -sin * scaleY;
         double tx = children.X + children.Width / 2, ty = children.Y + children.Height / 2;
         // The returned array is x' = a*x + d*y + e and y' = b*x + c*y + f. The offsets map the
         // centre of the child box onto the centre of the frame, so rotation turns about the

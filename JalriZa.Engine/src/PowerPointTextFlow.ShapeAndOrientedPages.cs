@@ -261,7 +261,7 @@ internal sealed partial class PowerPointTextFlow
     var cx = box.X + w / 2; var cy = box.Y + h / 2;
     var radians = (rotation % 21600000) / 60000.0 * Math.PI / 180;
     // Flips enter the matrix only for groups; for a shape they are ignored here.
-    var hs = group && flipH ? -1.0 : 1.0; var vs = group && flipV ? -1.0 : 1.0;
+    var GroupBody = group && flipH ? -1.0 : 1.0; var vs = group && flipV ? -1.0 : 1.0;
     if (parent is not null)
     {
       var b = parent.Matrix;
@@ -286,11 +286,11 @@ internal sealed partial class PowerPointTextFlow
       radians = angle + (mirrored ? -radians : radians);
       if (group)
       {
-        hs *= (right ? sy : sx) < 0 ? -1 : 1; vs *= (right ? sx : sy) < 0 ? -1 : 1;
+        GroupBody *= (right ? sy : sx) < 0 ? -1 : 1; vs *= (right ? sx : sy) < 0 ? -1 : 1;
         if (right && mirrored) radians += Math.PI;
       }
     }
-    var a = Math.Cos(radians) * w * hs; var d = Math.Sin(radians) * w * hs; var b2 = -Math.Sin(radians) * h * vs; var c2 = Math.Cos(radians) * h * vs;
+    var a = Math.Cos(radians) * w * GroupBody; var d = Math.Sin(radians) * w * GroupBody; var b2 = -Math.Sin(radians) * h * vs; var c2 = Math.Cos(radians) * h * vs;
     // The matrix maps the unit square onto the frame: its columns are the width and height vectors
     // and the translation centres it on (cx, cy). With no rotation, w 100, h 50 and centre (60,
     // 40), it is [100, 0, 0, 50, 10, 15].

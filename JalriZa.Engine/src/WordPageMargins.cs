@@ -58,9 +58,9 @@ internal sealed class WordPageMargins
             if (s > 0 && type is not ("nextPage" or "oddPage" or "evenPage" or "continuous")) ok = false;
             foreach (var reference in properties.Elements().Where(e => e.Name.LocalName is "headerReference" or "footerReference"))
             {
-                var id = Attribute(reference, "id"); var type2 = Attribute(reference, "type");
+                var id = Attribute(reference, "id"); var referenceType = Attribute(reference, "type");
                 var relationship = rels.FirstOrDefault(e => Attribute(e, "Id") == id);
-                if (id == null || type2 is not ("default" or "first" or "even")
+                if (id == null || referenceType is not ("default" or "first" or "even")
                     || Attribute(relationship, "Target") is not { } target || Attribute(relationship, "TargetMode") == "External")
                 { ok = false; continue; }
                 // Resolving against a dummy absolute base turns relative targets such as
@@ -68,7 +68,7 @@ internal sealed class WordPageMargins
                 // word/headerN.xml or word/footerN.xml is rejected below.
                 var part = new Uri(new Uri("https://local.invalid/word/document.xml"), target).AbsolutePath.TrimStart('/');
                 if (!IsMargin(part) || !documents.ContainsKey(part)) ok = false;
-                else refs[reference.Name.LocalName + ":" + type2] = part;
+                else refs[reference.Name.LocalName + ":" + referenceType] = part;
             }
             // SourceSupported records validity before the continuous-section check, so
             // NeedsObservation can still apply when only continuity made a section unsupported.

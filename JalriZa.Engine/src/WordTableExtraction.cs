@@ -137,34 +137,34 @@ public static class WordTableExtraction {
 				string? vertical = Merge(cellProps, "vMerge"), horizontal = Merge(cellProps, "hMerge");
 				int[] nested = all.Select((t, i) => (t, i)).Where(x => ReferenceEquals(Ancestor(x.t, "tc"), cell)).Select(x => x.i).ToArray();
 				if (nested.Length != 0) flags.Add("nested-tables-linked");
-				var cp = new ExtractedTableCell(r, column, 1, span, Text(cell), [new(r, cellIndex)], nested);
+				var DetailPreview = new ExtractedTableCell(r, column, 1, span, Text(cell), [new(r, cellIndex)], nested);
 				if (horizontal == "continue") {
 					// A legacy hMerge continuation must follow a restart in the same row that has
 					// the same vMerge state, otherwise the cell position is ambiguous and the
 					// table is rejected.
 					if (rowStarts.Count == 0 || !rowStarts[^1].Horizontal || rowStarts[^1].Vertical != vertical) throw Invalid();
-					rowStarts[^1] = rowStarts[^1] with { Cell = Append(cp, rowStarts[^1].Cell with { ColumnSpan = rowStarts[^1].Cell.ColumnSpan + span }) };
+					rowStarts[^1] = rowStarts[^1] with { Cell = Append(DetailPreview, rowStarts[^1].Cell with { ColumnSpan = rowStarts[^1].Cell.ColumnSpan + span }) };
 					flags.Add("legacy-horizontal-merge");
-				} else rowStarts.Add(new(cp, vertical, horizontal == "restart"));
+				} else rowStarts.Add(new(DetailPreview, vertical, horizontal == "restart"));
 				column += span;
 			}
 			int width = Number(props, "gridAfter", 0, zero: true); if (column > 16_384 - width) throw Invalid();
 			declared = Math.Max(declared, column + width);
 			Dictionary<int, int> next = [];
 			foreach (Pending p in rowStarts) {
-				ExtractedTableCell cp = p.Cell;
+				ExtractedTableCell DetailPreview = p.Cell;
 				if (p.Vertical == "continue") {
 					// A vMerge continuation has to line up with an open cell in the row directly
 					// above that starts at the same column and has the same width. For example, a
 					// cell at row 2, column 1 with span 2 extends only a cell at column 1 with
 					// span 2 whose rows end at 2.
-					if (!open.TryGetValue(cp.Column, out int b) || result[b].ColumnSpan != cp.ColumnSpan || result[b].Row + result[b].RowSpan != r) throw Invalid();
-					result[b] = Append(cp, result[b] with { RowSpan = result[b].RowSpan + 1 });
-					next[cp.Column] = b;
-					if (cp.Text.Length != 0) flags.Add("merged-continuation-text");
+					if (!open.TryGetValue(DetailPreview.Column, out int b) || result[b].ColumnSpan != DetailPreview.ColumnSpan || result[b].Row + result[b].RowSpan != r) throw Invalid();
+					result[b] = Append(DetailPreview, result[b] with { RowSpan = result[b].RowSpan + 1 });
+					next[DetailPreview.Column] = b;
+					if (DetailPreview.Text.Length != 0) flags.Add("merged-continuation-text");
 				} else {
-					if (p.Vertical == "restart") next[cp.Column] = result.Count;
-					result.Add(cp);
+					if (p.Vertical == "restart") next[DetailPreview.Column] = result.Count;
+					result.Add(DetailPreview);
 				}
 			}
 			// Only cells restarted or continued in this row stay open, so a gap row closes a
