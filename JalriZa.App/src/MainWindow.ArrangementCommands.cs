@@ -29,7 +29,7 @@ namespace JalriZa.App;
 public sealed partial class MainWindow : Window
 {
     // The page arrangement dialog's own steps, on the dialog's state.
-    sealed partial class cn
+    sealed partial class ArrangementDialog
     {
     internal async Task AccumulateAsync()
     {

@@ -32,7 +32,7 @@ public sealed partial class MainWindow
     {
         if (busy || job is null) return null;
         if (!Path.GetExtension(job.Source).Equals(".pdf", StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("請先開啟 PDF。");
-        var editor = new cn
+        var editor = new ArrangementDialog
         {
             owner = this, document = job, initialTarget = initialTarget!, lifetime = new(), width = Math.Max(640, Math.Min(1100, root.ActualWidth - 120)),
             mutating = [], choose = [], detailControls = [], detailAvailability = [], selected = [], mergeSources = [],
@@ -106,7 +106,7 @@ public sealed partial class MainWindow
         {
             // The saved arrangement is read first; an initial target opens on its page.
             var load = new cy { bwi = editor };
-            if (!await editor.run(load.bwj)) editor.state = null!;
+            if (!await editor.run(load.LoadAsync)) editor.state = null!;
             editor.refreshControls();
             if (load.previous is int page && editor.state?.Plan.Pages.Any(p => p.SourcePage == page) == true) await editor.PreviewPage(page);
             else await editor.RefreshSelectedPreview();

@@ -95,7 +95,7 @@ public sealed partial class MainWindow : Window
         internal DocumentOutline save() => owner.outlineStore.Save(value);
     }
 
-    sealed partial class cn
+    sealed partial class ArrangementDialog
     {
         public List<Control> mutating = null!;
         public bool working;

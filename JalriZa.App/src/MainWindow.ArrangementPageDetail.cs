@@ -29,7 +29,7 @@ namespace JalriZa.App;
 
 public sealed partial class MainWindow
 {
-    private sealed partial class cn
+    private sealed partial class ArrangementDialog
     {
         private async Task Analyze(int page)
         {

@@ -8,12 +8,12 @@ public sealed partial class MainWindow
 {
     // The page arrangement window; the page clipboard is the main window's, so pages copied here
     // can be pasted into another document.
-    sealed partial class cn
+    sealed partial class ArrangementDialog
     {
-        public DragEventHandler? brc;
+        public DragEventHandler? tileDragOver;
         PageTransferBundle? arrangementClipboard { get => owner.arrangementClipboard; set => owner.arrangementClipboard = value; }
 
-        Task LoadState(int? previous, CancellationToken token) => new cy { previous = previous, bwi = this }.bwj(token);
+        Task LoadState(int? previous, CancellationToken token) => new cy { previous = previous, bwi = this }.LoadAsync(token);
 
         // The stored arrangement is read back and checked to be the revision held; the step then
         // continues from it.
@@ -57,68 +57,68 @@ public sealed partial class MainWindow
     }
 
     // Display text of the pasted page's masks, people and roles.
-    sealed class ax
+    sealed class PastedPageLabels
     {
-        public static readonly ax ata = new();
-        internal string beh(PageTransferMask mask) => mask.Replacement ?? mask.OriginalText ?? KindLabel(mask.Kind);
-        internal string bei(CopiedIdentityPerson person) => string.IsNullOrEmpty(person.Role) ? person.Display : $"{person.Display} · {person.Role}";
-        internal string bej(string role) => role.Length == 0 ? "未指定" : role;
-        internal ReferenceRow bby(CaseReference reference) => new(reference);
+        public static readonly PastedPageLabels Instance = new();
+        internal string MaskLabel(PageTransferMask mask) => mask.Replacement ?? mask.OriginalText ?? KindLabel(mask.Kind);
+        internal string PersonLabel(CopiedIdentityPerson person) => string.IsNullOrEmpty(person.Role) ? person.Display : $"{person.Display} · {person.Role}";
+        internal string RoleLabel(string role) => role.Length == 0 ? "未指定" : role;
+        internal ReferenceRow ToReferenceRow(CaseReference reference) => new(reference);
     }
 
     // The people section of one pasted page.
-    sealed class du
+    sealed class IdentitySection
     {
-        public cn byc = null!;
+        public ArrangementDialog editor = null!;
         public CopiedIdentityOptions options = null!;
         public PdfPageArrangementItem item = null!;
         public int revision;
-        internal bool byf() => options.People.Length > 0;
+        internal bool HasPeople() => options.People.Length > 0;
         // A second person of the same name is created in the case, so a case is needed.
-        internal bool byg() => options.ProjectId is not null;
+        internal bool InCase() => options.ProjectId is not null;
     }
 
     // One group of the same name on the pasted page.
-    sealed class dv
+    sealed class IdentityGroupEntry
     {
-        public du byh = null!;
+        public IdentitySection section = null!;
         public CopiedIdentityOptionGroup group = null!;
-        internal bool byi(PageTransferMask mask) => group.MaskIDs.Contains(mask.Id);
-        internal bool byj(CopiedIdentityPerson person) => person.Id == (group.Decision?.PersonId ?? group.RecommendedPersonId);
-        internal bool byk(PageTransferMask mask) => group.MaskIDs.Contains(mask.Id);
+        internal bool IsShownMask(PageTransferMask mask) => group.MaskIDs.Contains(mask.Id);
+        internal bool IsChosenPerson(CopiedIdentityPerson person) => person.Id == (group.Decision?.PersonId ?? group.RecommendedPersonId);
+        internal bool IsGroupMask(PageTransferMask mask) => group.MaskIDs.Contains(mask.Id);
     }
 
     // The controls of one group; every action is one identity change of this pasted page.
-    sealed class dw
+    sealed class IdentityGroupControls
     {
-        public dv byl = null!;
+        public IdentityGroupEntry byl = null!;
         public ComboBox people = null!, role = null!;
         Task Change(string action, string? person = null, string? chosenRole = null) =>
-            byl.byh.byc.applyIdentity(byl.byh.item.SourcePage, byl.byh.revision, byl.byh.options, new CopiedIdentityChange(action, byl.group.GroupKey, person, chosenRole));
+            byl.section.editor.applyIdentity(byl.section.item.SourcePage, byl.section.revision, byl.section.options, new CopiedIdentityChange(action, byl.group.GroupKey, person, chosenRole));
         string SelectedRole() => IdentityRole.Choices[Math.Max(0, role.SelectedIndex)];
-        internal Task byn() => people.SelectedIndex < 0 ? Task.CompletedTask : Change("bind", byl.byh.options.People[people.SelectedIndex].Id, SelectedRole());
-        internal bool byo() => people.SelectedIndex >= 0;
-        internal Task byp() => Change("detach");
-        internal Task byq() => Change("create", chosenRole: SelectedRole());
-        internal Task byr() => Change("role", chosenRole: SelectedRole());
+        internal Task BindPerson() => people.SelectedIndex < 0 ? Task.CompletedTask : Change("bind", byl.section.options.People[people.SelectedIndex].Id, SelectedRole());
+        internal bool HasPersonSelected() => people.SelectedIndex >= 0;
+        internal Task Detach() => Change("detach");
+        internal Task CreatePerson() => Change("create", chosenRole: SelectedRole());
+        internal Task ApplyRole() => Change("role", chosenRole: SelectedRole());
     }
 
     // The page shown enlarged and the snapshot it is drawn from.
-    sealed class cp
+    sealed class DetailPreview
     {
-        public cn bus = null!;
+        public ArrangementDialog editor = null!;
         public int page;
         public PageArrangementState snapshot = null!;
         public PdfPageArrangementItem? item;
         public double magnification;
-        internal bool buz(PdfPageArrangementItem entry) => entry.SourcePage == page;
-        internal Task bva(CancellationToken token, long seq) => bus.LoadDetail(page, magnification, item!, snapshot, token, seq);
+        internal bool IsPreviewedItem(PdfPageArrangementItem entry) => entry.SourcePage == page;
+        internal Task Render(CancellationToken token, long seq) => editor.LoadDetail(page, magnification, item!, snapshot, token, seq);
     }
 
     // One mask check box of the enlarged page.
-    private sealed partial class cu
+    private sealed partial class DetailMaskCheck
     {
-        public cp bvr = null!;
+        public DetailPreview preview = null!;
         public CheckBox box = null!;
         public PageTransferMask mask = null!;
     }

@@ -13,56 +13,56 @@ namespace JalriZa.App;
 
 public sealed partial class MainWindow : Window
 {
-	private sealed partial class cu
+	private sealed partial class DetailMaskCheck
 	{
-		internal async void bvs(object a, RoutedEventArgs b)
+		internal async void MaskCheckClick(object a, RoutedEventArgs b)
 		{
 			// Masks are edited only when idle, with a state loaded, and while this page is the one
 			// enlarged.
-			if (!(bvr.bus.closed | bvr.bus.working) && !(bvr.bus.state == null) && bvr.bus.previewing == bvr.page)
+			if (!(preview.editor.closed | preview.editor.working) && !(preview.editor.state == null) && preview.editor.previewing == preview.page)
 			{
 				var enabled = box.IsChecked == true;
-				await bvr.bus.Save((p) => { var f = p.Pages.Single((x) => x.SourcePage == bvr.page).Copied; return PageArrangementEditing.ReplaceCopied(p, bvr.page, f with { Masks = f.Masks.Select((m) => m.Id == mask.Id ? m with { Enabled = enabled } : m).ToArray() }); });
+				await preview.editor.Save((p) => { var f = p.Pages.Single((x) => x.SourcePage == preview.page).Copied; return PageArrangementEditing.ReplaceCopied(p, preview.page, f with { Masks = f.Masks.Select((m) => m.Id == mask.Id ? m with { Enabled = enabled } : m).ToArray() }); });
 			}
 		}
 	}
 
-	private sealed class cw
+	private sealed class TileGrid
 	{
 		public PageArrangementState snapshot;
-		public cn bvx;
-		public cw()
+		public ArrangementDialog editor;
+		public TileGrid()
 		{
 		}
 
-		internal async Task bvy(CancellationToken token, long seq)
+		internal async Task DrawTiles(CancellationToken token, long seq)
 		{
-			bvx.previewing = null;
-			bvx.detailPanel.Visibility = Visibility.Collapsed;
-			bvx.grid.Visibility = Visibility.Visible;
-			bvx.detailHost.Clear();
-			bvx.grid.Children.Clear();
+			editor.previewing = null;
+			editor.detailPanel.Visibility = Visibility.Collapsed;
+			editor.grid.Visibility = Visibility.Visible;
+			editor.detailHost.Clear();
+			editor.grid.Children.Clear();
 			if (snapshot == null)
 			{
 				return;
 			}
 			// Clamps to the start of the last full group of ten; e.g. 23 pages give (22/10)*10 =
 			// 20, so an out-of-range first snaps to 20, and an empty plan gives 0.
-			bvx.first = Math.Clamp(bvx.first, 0, Math.Max(0, (snapshot.Plan.Pages.Length - 1) / 10 * 10));
+			editor.first = Math.Clamp(editor.first, 0, Math.Max(0, (snapshot.Plan.Pages.Length - 1) / 10 * 10));
 			var entries = new List<(PdfPageArrangementItem Page, Image Img)>();
-			foreach (var entry in snapshot.Plan.Pages.Skip(bvx.first).Take(10).Select((p, i) => (p, i)))
+			foreach (var entry in snapshot.Plan.Pages.Skip(editor.first).Take(10).Select((p, i) => (p, i)))
 			{
 				cx g = new cx();
-				g.bvz = this;
+				g.tileGrid = this;
 				var p = entry.p;
 				g.page = p.SourcePage;
 				var stack = new StackPanel { Spacing = 5 };
 				cx v = g;
 				var w = new CheckBox();
-				w.Content = $"位置 {bvx.first + entry.i + 1}";
-				w.IsChecked = bvx.selected.Contains(g.page);
+				w.Content = $"位置 {editor.first + entry.i + 1}";
+				w.IsChecked = editor.selected.Contains(g.page);
 				v.checkbox = w;
-				g.checkbox.Click += g.bwb;
+				g.checkbox.Click += g.CheckboxClick;
 				stack.Children.Add(g.checkbox);
 				var img = new Image { Stretch = Microsoft.UI.Xaml.Media.Stretch.Fill, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, RenderTransformOrigin = new Point(.5, .5) };
 				var placeholder = new Grid();
@@ -76,38 +76,38 @@ public sealed partial class MainWindow : Window
 				stack.Children.Add(Copy(ArrangementLabel(p), 12));
 				// An explicit Removed flag on the copied page takes precedence; only when there is
 				// no copy does the document's own page state decide.
-				bool m = p.Copied?.Removed ?? bvx.document.Pages.Any(g.bwd);
+				bool m = p.Copied?.Removed ?? editor.document.Pages.Any(g.IsRemovedPage);
 				stack.Children.Add(Copy(m ? "已標記移除" : p.ClockwiseDegrees == 0 ? "原始方向" : $"順時針 +{p.ClockwiseDegrees}°", 12));
-				bvx.addButton(stack, "放大", g.bwe, false);
-				g.border = new Border { Child = stack, Padding = new Thickness(6), BorderThickness = new Thickness(bvx.selected.Contains(g.page) ? 2 : 1), BorderBrush = bvx.selected.Contains(g.page) ? Ink(0, 120, 105) : Ink(210, 220, 216), Background = Ink(248, 250, 249), CornerRadius = new CornerRadius(5), AllowDrop = true };
-				g.checkbox.Click += g.bwf;
+				editor.addButton(stack, "放大", g.Enlarge, false);
+				g.border = new Border { Child = stack, Padding = new Thickness(6), BorderThickness = new Thickness(editor.selected.Contains(g.page) ? 2 : 1), BorderBrush = editor.selected.Contains(g.page) ? Ink(0, 120, 105) : Ink(210, 220, 216), Background = Ink(248, 250, 249), CornerRadius = new CornerRadius(5), AllowDrop = true };
+				g.checkbox.Click += g.UpdateBorder;
 				// One shared handler is created on first use and attached to every border, so
 				// drops are accepted only for data carrying the JalriZaPages marker and never
 				// while an edit is running.
-				g.border.DragOver += bvx.brc ??= (_, e) => { if (!bvx.working && e.DataView.Properties.ContainsKey("JalriZaPages")) { e.AcceptedOperation = Windows.ApplicationModel.DataTransfer.DataPackageOperation.Move; e.Handled = true; } };
-				g.border.Drop += g.bwg;
+				g.border.DragOver += editor.tileDragOver ??= (_, e) => { if (!editor.working && e.DataView.Properties.ContainsKey("JalriZaPages")) { e.AcceptedOperation = Windows.ApplicationModel.DataTransfer.DataPackageOperation.Move; e.Handled = true; } };
+				g.border.Drop += g.DropPages;
 				Grid.SetColumn(g.border, entry.i % 5);
 				Grid.SetRow(g.border, entry.i / 5);
-				bvx.grid.Children.Add(g.border);
+				editor.grid.Children.Add(g.border);
 				entries.Add((p, img));
 			}
 			// Group count rounds up; e.g. 23 pages show as three groups.
-			bvx.statusLine.Text = $"第 {bvx.first / 10 + 1}／{(snapshot.Plan.Pages.Length + 9) / 10} 組 · 變更自動儲存，可跨日復原。";
+			editor.statusLine.Text = $"第 {editor.first / 10 + 1}／{(snapshot.Plan.Pages.Length + 9) / 10} 組 · 變更自動儲存，可跨日復原。";
 			foreach (var entry in entries)
 			{
 				// Previews load one at a time, after the whole grid is built, and carry the
 				// snapshot revision so a preview cannot be rendered against a different
 				// arrangement.
-				var raster = await bvx.owner.worker.Request<Raster>(new WorkerRequest("arrangement-preview", bvx.document.Source, entry.Page.SourcePage, MaxEdge: 400, ArrangementRevision: snapshot.Revision), token);
+				var raster = await editor.owner.worker.Request<Raster>(new WorkerRequest("arrangement-preview", editor.document.Source, entry.Page.SourcePage, MaxEdge: 400, ArrangementRevision: snapshot.Revision), token);
 				// A newer redraw bumps generation; once it does, or the window closes, this loop
 				// must stop touching the images it no longer owns.
-				if (bvx.closed || seq != bvx.generation)
+				if (editor.closed || seq != editor.generation)
 				{
 					return;
 				}
 				// Five columns share the width less 40 for margins and 16 for each cell's padding
 				// and border; e.g. width 840 gives 144.
-				MainWindow.FitRotated(entry.Img, raster, entry.Page.ClockwiseDegrees, (bvx.width - 40) / 5 - 16, 125);
+				MainWindow.FitRotated(entry.Img, raster, entry.Page.ClockwiseDegrees, (editor.width - 40) / 5 - 16, 125);
 			}
 		}
 	}
@@ -117,64 +117,64 @@ public sealed partial class MainWindow : Window
 		public CheckBox checkbox;
 		public int page;
 		public Border border;
-		public cw bvz;
-		public Func<PdfPageArrangement, PdfPageArrangement> bwa;
+		public TileGrid tileGrid;
+		public Func<PdfPageArrangement, PdfPageArrangement> moveHere;
 		public cx()
 		{
 		}
 
-		internal void bwb(object a, RoutedEventArgs b)
+		internal void CheckboxClick(object a, RoutedEventArgs b)
 		{
-			if (bvz.bvx.working)
+			if (tileGrid.editor.working)
 			{
 				return;
 			}
 			if (checkbox.IsChecked == true)
 			{
-				bvz.bvx.selected.Add(page);
+				tileGrid.editor.selected.Add(page);
 			}
 			else
 			{
-				bvz.bvx.selected.Remove(page);
+				tileGrid.editor.selected.Remove(page);
 			}
-			bvz.bvx.refreshControls();
+			tileGrid.editor.refreshControls();
 		}
 
 		internal void bwc(UIElement a, DragStartingEventArgs e)
 		{
-			if (bvz.bvx.working || bvz.bvx.state == null)
+			if (tileGrid.editor.working || tileGrid.editor.state == null)
 			{
 				return;
 			}
 			// Dragging an unselected page moves only that page, leaving the current selection
 			// alone.
-			HashSet<int> b = bvz.bvx.selected.Contains(page) ? bvz.bvx.selected : new HashSet<int> { page };
-			e.Data.SetText(PageArrangementEditing.Payload(bvz.bvx.state, b));
+			HashSet<int> b = tileGrid.editor.selected.Contains(page) ? tileGrid.editor.selected : new HashSet<int> { page };
+			e.Data.SetText(PageArrangementEditing.Payload(tileGrid.editor.state, b));
 			e.Data.Properties["JalriZaPages"] = true;
 			e.Data.RequestedOperation = Windows.ApplicationModel.DataTransfer.DataPackageOperation.Move;
 		}
 
-		internal bool bwd(PageState p)
+		internal bool IsRemovedPage(PageState p)
 		{
 			return p.Number == page && p.Removed;
 		}
 
-		internal Task bwe()
+		internal Task Enlarge()
 		{
-			return bvz.bvx.PreviewPage(page);
+			return tileGrid.editor.PreviewPage(page);
 		}
 
-		internal void bwf(object a, RoutedEventArgs b)
+		internal void UpdateBorder(object a, RoutedEventArgs b)
 		{
-			border.BorderThickness = new Thickness(bvz.bvx.selected.Contains(page) ? 2 : 1);
-			border.BorderBrush = bvz.bvx.selected.Contains(page) ? Ink(0, 120, 105) : Ink(210, 220, 216);
+			border.BorderThickness = new Thickness(tileGrid.editor.selected.Contains(page) ? 2 : 1);
+			border.BorderBrush = tileGrid.editor.selected.Contains(page) ? Ink(0, 120, 105) : Ink(210, 220, 216);
 		}
 
-		internal async void bwg(object a, DragEventArgs e)
+		internal async void DropPages(object a, DragEventArgs e)
 		{
 			try
 			{
-				if (bvz.bvx.working || bvz.bvx.state == null || !e.DataView.Properties.ContainsKey("JalriZaPages"))
+				if (tileGrid.editor.working || tileGrid.editor.state == null || !e.DataView.Properties.ContainsKey("JalriZaPages"))
 				{
 					return;
 				}
@@ -182,20 +182,20 @@ public sealed partial class MainWindow : Window
 				var selector = await e.DataView.GetTextAsync();
 				// The text fetch yields, so the window may have closed or an edit started
 				// meanwhile; state is checked again before it is used.
-				if (bvz.bvx.closed | bvz.bvx.working || bvz.bvx.state == null)
+				if (tileGrid.editor.closed | tileGrid.editor.working || tileGrid.editor.state == null)
 				{
 					return;
 				}
-				bvz.bvx.selected = PageArrangementEditing.Selection(selector, bvz.bvx.state);
+				tileGrid.editor.selected = PageArrangementEditing.Selection(selector, tileGrid.editor.state);
 				// The move delegate is cached on first drop, but it reads selected at call time,
 				// so it always uses the selection just parsed.
-				await bvz.bvx.Save(bwa ??= (p) => PageArrangementEditing.Move(p, bvz.bvx.selected, page));
+				await tileGrid.editor.Save(moveHere ??= (p) => PageArrangementEditing.Move(p, tileGrid.editor.selected, page));
 			}
 			catch (Exception x)
 			{
-				if (!bvz.bvx.closed)
+				if (!tileGrid.editor.closed)
 				{
-					bvz.bvx.error.Text = UiOperation.ErrorMessage(x);
+					tileGrid.editor.error.Text = UiOperation.ErrorMessage(x);
 				}
 			}
 		}
@@ -205,12 +205,12 @@ public sealed partial class MainWindow : Window
 	{
 		public int? previous;
 		public int p;
-		public cn bwi;
+		public ArrangementDialog bwi;
 		public cy()
 		{
 		}
 
-		internal async Task bwj(CancellationToken token)
+		internal async Task LoadAsync(CancellationToken token)
 		{
 			var s = await bwi.owner.worker.Request<PageArrangementState>(new WorkerRequest("arrangement-show", bwi.document.Source, 0, MaxEdge: 1600), token);
 			if (bwi.closed)
@@ -238,7 +238,7 @@ public sealed partial class MainWindow : Window
 			}
 		}
 
-		internal bool bwk(PdfPageArrangementItem i)
+		internal bool IsSourcePage(PdfPageArrangementItem i)
 		{
 			return i.SourcePage == p;
 		}
@@ -248,36 +248,36 @@ public sealed partial class MainWindow : Window
 	{
 		public string[] incoming;
 		public PageArrangementState prior;
-		public cn bws;
+		public ArrangementDialog editor;
 		public Func<PdfPageArrangementItem, bool> bwt;
 		public dd()
 		{
 		}
 
-		internal async Task bwu(CancellationToken token)
+		internal async Task AppendAsync(CancellationToken token)
 		{
-			var s = await bws.owner.worker.Request<PageArrangementState>(new WorkerRequest("workspace-append", bws.document.Source, 0, MaxEdge: 1600, Sources: incoming, Arrangement: prior.Plan, ArrangementRevision: prior.Revision), token, (p) => { if (!bws.closed) { bws.mergeProgress.Text = bws.statusLine.Text = $"正在準備加入頁面… {p.Completed * 100L / Math.Max(1L, p.Total)}%"; } });
-			if (bws.closed)
+			var s = await editor.owner.worker.Request<PageArrangementState>(new WorkerRequest("workspace-append", editor.document.Source, 0, MaxEdge: 1600, Sources: incoming, Arrangement: prior.Plan, ArrangementRevision: prior.Revision), token, (p) => { if (!editor.closed) { editor.mergeProgress.Text = editor.statusLine.Text = $"正在準備加入頁面… {p.Completed * 100L / Math.Max(1L, p.Total)}%"; } });
+			if (editor.closed)
 			{
 				return;
 			}
-			bws.state = s;
+			editor.state = s;
 			// After appending, exactly the newly added source pages are selected.
-			bws.selected = bws.state.Plan.Pages.Where((p) => !prior.Plan.Pages.Any((old) => old.SourcePage == p.SourcePage)).Select((p) => p.SourcePage).ToHashSet();
+			editor.selected = editor.state.Plan.Pages.Where((p) => !prior.Plan.Pages.Any((old) => old.SourcePage == p.SourcePage)).Select((p) => p.SourcePage).ToHashSet();
 			// Jumps to the group where the appended pages begin; e.g. 25 prior pages start the
 			// view at 20.
-			bws.first = prior.Plan.Pages.Length / 10 * 10;
+			editor.first = prior.Plan.Pages.Length / 10 * 10;
 		}
 	}
 
-	private sealed partial class dg
+	private sealed partial class ArrangementPaste
 	{
 		public PageArrangementState prior;
 		public PageTransferBundle bundle;
 		public int? before;
-		public cn bwz;
+		public ArrangementDialog editor;
 		public Func<PdfPageArrangementItem, bool> bxa;
-		public dg()
+		public ArrangementPaste()
 		{
 		}
 	}

@@ -37,7 +37,7 @@ public sealed partial class MainWindow : Window
                 InitializationRecoveryStatus recoveryStatus = await Task.Run(() => repair && selected != null
                     ? DocumentInitialization.Retry(this.dqf.store, selected.Snapshot, selected.CanRestoreBackup)
                     : DocumentInitialization.Inspect(this.dqf.store));
-                this.dqg(recoveryStatus);
+                this.ShowStatus(recoveryStatus);
                 if (repair && recoveryStatus.State == "none")
                     this.detail.Text = "已恢復完成，可重新開啟文件接續處理。損壞原檔（如有）保存在本機 InitializationRecovery 資料夾。";
             }
@@ -245,7 +245,7 @@ public sealed partial class MainWindow : Window
         {
             this.filterState.filter = this.query.Text;
             CaseReference[] array = this.snapshot?.References() ?? Array.Empty<CaseReference>();
-            MainWindow.ReferenceRow[] model = array.Where<CaseReference>(this.filterState.Matches).Select<CaseReference, MainWindow.ReferenceRow>(MainWindow.ax.ata.bby).ToArray<MainWindow.ReferenceRow>();
+            MainWindow.ReferenceRow[] model = array.Where<CaseReference>(this.filterState.Matches).Select<CaseReference, MainWindow.ReferenceRow>(MainWindow.PastedPageLabels.Instance.ToReferenceRow).ToArray<MainWindow.ReferenceRow>();
             // Replacing ItemsSource and SelectedItem raises SelectionChanged. The rebuilding flag
             // makes OnSelectionChanged ignore those events, and ShowSelection is called once
             // afterward instead.
@@ -330,7 +330,7 @@ public sealed partial class MainWindow : Window
             MainWindow.ReferencePick pick = new MainWindow.ReferencePick();
             pick.owner = this;
             pick.side = side;
-            await this.RunAsync(new Func<Task>(pick.dsh));
+            await this.RunAsync(new Func<Task>(pick.ResolveAsync));
             // A pick that set next to "jump" with a hit closes the dialog so the caller can
             // navigate there.
             if (this.next == "jump" && this.jump != null)

@@ -7,7 +7,7 @@ namespace JalriZa.App;
 public sealed partial class MainWindow
 {
     // The reading-order dialog: the document, the page it opened on and the speech it may run.
-    sealed partial class hh
+    sealed partial class ReadingOrderDialog
     {
         public MainWindow cvr = null!;
         public string source = "";
@@ -18,8 +18,8 @@ public sealed partial class MainWindow
         public TextBlock message = null!;
         public ComboBox sections = null!;
         public SystemReadingSpeech speech = null!;
-        public Predicate<ReflowSection>? cvt;
-        public Func<ReflowBlock, bool>? cvs;
+        public Predicate<ReflowSection>? initialSectionMatch;
+        public Func<ReflowBlock, bool>? initialBlockMatch;
     }
 
     // One proposal request of the revision panel: the passage as read, the mode and the language.
@@ -49,10 +49,10 @@ public sealed partial class MainWindow
     sealed partial class ht
     {
         // An automatic mask leaves its group; in a case the person is chosen again.
-        internal async Task cza()
+        internal async Task SplitFromGroup()
         {
-            var owner = cym.cyf.cxu.cws;
-            var document = cym.cyf.cxu.document;
+            var owner = groupBody.card.sheet.cws;
+            var document = groupBody.card.sheet.document;
             if (document.ProjectId is null) { Review.Split(owner.workflow, document, page, mask.Id); owner.Draw(); return; }
             await owner.Show(page);
             await owner.AssignIdentity(mask, null);
@@ -62,7 +62,7 @@ public sealed partial class MainWindow
     // The chosen end of the selected reference is checked against the original, then opened.
     private sealed partial class ReferencePick
     {
-        internal async Task dsh()
+        internal async Task ResolveAsync()
         {
             if (owner.SelectedReference() is not { } reference) return;
             var hit = await owner.filterState.window.ReferenceRequest<CaseSearchHit>(owner.filterState.project, new("resolve", owner.snapshot?.Revision, Id: reference.Id, Side: side), owner.token);
@@ -77,16 +77,16 @@ public sealed partial class MainWindow
     }
 
     // One load of the revision dialog: the draft, and in whole-file scope the saved suggestions.
-    sealed class jz
+    sealed class RevisionLoad
     {
-        public jx dml = null!;
+        public RevisionDialog dml = null!;
         public bool whole;
         public string selectedMode = "", target = "";
         public Settings configured = null!;
 
         // The hit the dialog opened with is checked on the first load only; a failed read of the
         // saved suggestions leaves the draft loaded and says so.
-        internal async Task<(RevisionDraftReply, RevisionBatchOutput, string)> dmm(CancellationToken token)
+        internal async Task<(RevisionDraftReply, RevisionBatchOutput, string)> LoadAsync(CancellationToken token)
         {
             var value = await dml.dko.worker.Request<RevisionDraftReply>(new WorkerRequest("document-revision-draft", dml.source, dml.position,
                 WritingDraft: new RevisionDraftCommand("show", dml.firstLoad ? dml.initialHit?.Fingerprint : null)), token, null, TimeSpan.FromMinutes(5));
@@ -95,7 +95,7 @@ public sealed partial class MainWindow
             string warning = null!;
             if (whole)
             {
-                try { saved = await dml.dlc(value.Draft.Fingerprint, selectedMode, target, configured, token); }
+                try { saved = await dml.RequestBatchesAsync(value.Draft.Fingerprint, selectedMode, target, configured, token); }
                 catch (OperationCanceledException) { throw; }
                 catch (Exception error) { warning = "已載入草稿；讀取已保存建議未完成：" + UiOperation.ErrorMessage(error) + "。可按開始全文處理準備模型或接續。"; }
             }

@@ -172,7 +172,7 @@ public sealed partial class MainWindow : Window
         grid.Children.Add(panel);
         var range = new TextBlock();
         // The tiles, the large view and the apply step run through the dialog's page grid.
-        var pages = new kl
+        var pages = new MultiPageGrid
         {
             dnq = this, document = document, selected = selected, first = first, suggestionsOnly = suggestionsOnly,
             closed = closed, tiles = tiles, large = large, scale = scale, label = label, range = range

@@ -43,20 +43,20 @@ public sealed partial class MainWindow
             {
                 var list = new ListView { SelectionMode = ListViewSelectionMode.Multiple, MaxHeight = 200, ItemsSource = options.Labels.Select((label, index) => new FormOption(index, label)).ToArray() };
                 foreach (var item in list.Items.Cast<FormOption>().Where(option => selected.Contains(option.Index))) list.SelectedItems.Add(item);
-                list.SelectionChanged += new er { list = list, ces = new eq { update = value => changed(value), options = options, field = field } }.cet;
+                list.SelectionChanged += new FormChoiceList { list = list, ces = new FormChoiceState { update = value => changed(value), options = options, field = field } }.ListSelectionChanged;
                 host.Children.Add(list);
                 return;
             }
             var text = edit?.Value ?? field.Value;
             var picker = new ComboBox { HorizontalAlignment = HorizontalAlignment.Stretch, ItemsSource = options.Custom ? [.. options.Labels, "其他（自行輸入）"] : options.Labels };
             var input = new TextBox { Header = "自行輸入", Text = text };
-            var state = new eq { update = value => changed(value), options = options, field = field, input = input, picker = picker, customIndex = options.Labels.Length };
+            var state = new FormChoiceState { update = value => changed(value), options = options, field = field, input = input, picker = picker, customIndex = options.Labels.Length };
             picker.SelectedIndex = selected.Length > 0 ? selected[0] : options.Custom && text.Length > 0 ? options.Labels.Length : -1;
             input.Visibility = options.Custom && picker.SelectedIndex == options.Labels.Length ? Visibility.Visible : Visibility.Collapsed;
-            picker.SelectionChanged += state.cep;
-            input.TextChanging += state.ceq;
+            picker.SelectionChanged += state.PickerChanged;
+            input.TextChanging += state.InputChanging;
             var clear = new Button { Content = "清除選取" };
-            clear.Click += state.cer;
+            clear.Click += state.ClearClick;
             foreach (var control in new Control[] { picker, input, clear }) host.Children.Add(control);
         }
     }

@@ -97,17 +97,17 @@ public sealed partial class MainWindow
             restore = new Button { Content = "重試恢復", IsEnabled = false }, inspect = new Button { Content = "重新檢查" }, reveal = new Button { Content = "顯示本機紀錄資料夾" }
         };
         recovery.error.Foreground = Ink(170, 30, 30);
-        recovery.restore.Click += recovery.dqi;
-        recovery.inspect.Click += recovery.dqj;
-        recovery.reveal.Click += recovery.dqk;
+        recovery.restore.Click += recovery.RestoreClick;
+        recovery.inspect.Click += recovery.InspectClick;
+        recovery.reveal.Click += recovery.RevealClick;
         var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         foreach (var button in new[] { recovery.restore, recovery.inspect, recovery.reveal }) actions.Children.Add(button);
         var panel = new StackPanel { Spacing = 12 };
         foreach (var element in new UIElement[] { Copy("檢查建立新文件時中斷的工作。恢復沿用已保存的處理紀錄；損壞的原檔保存在本機 InitializationRecovery 資料夾。", 12), recovery.detail, recovery.files, actions, recovery.error })
             panel.Children.Add(element);
-        panel.Loaded += recovery.dqm;
+        panel.Loaded += recovery.PanelLoaded;
         var dialog = new ContentDialog { XamlRoot = root.XamlRoot, Title = "檢查中斷工作", Content = WindowLayout.Scroll(panel), CloseButtonText = "關閉" };
-        dialog.Closing += recovery.dql;
+        dialog.Closing += recovery.DialogClosing;
         await dialog.ShowAsync();
     }
 }

@@ -6,9 +6,9 @@ namespace JalriZa.App;
 
 public sealed partial class MainWindow : Window
 {
-    private sealed partial class kp
+    private sealed partial class IdentityListPanel
     {
-        internal async Task dov()
+        internal async Task ReloadRows()
         {
             rows = await don.worker.Request<IdentityListRow[]>(new WorkerRequest("identity-list", document.Source, 0, null, null, document, 1600,
                 null, null, null, null, null, null, null, null, null, false,
@@ -20,7 +20,7 @@ public sealed partial class MainWindow : Window
             ApplyFilter();
         }
 
-        internal async Task dow(bool enabled)
+        internal async Task SetSelectedMasksEnabled(bool enabled)
         {
             // Keys come from the selected rows; with none selected nothing is edited.
             var keys = IdentityListRow.SelectedKeys(visible, list.SelectedItems.Cast<IdentityListRow>());
@@ -30,7 +30,7 @@ public sealed partial class MainWindow : Window
                 p => p with { Masks = p.Masks.Select(m => !keys.Contains(Review.Key(m)) ? m : m with { Enabled = enabled, Origin = "manual" }).ToList(), Reviewed = false });
             // Reload rows after editing so the list shows the new mask states before the window
             // refreshes.
-            await dov();
+            await ReloadRows();
             don.Refresh();
             await don.UpdateTextPreview();
             info.Text = "已更新選取項目；仍需核對文件預覽。";
@@ -39,26 +39,26 @@ public sealed partial class MainWindow : Window
         /// <summary>
         /// The action is created once and cached, so every click passes dot the same delegate.
         /// </summary>
-        internal async void dox(object sender, RoutedEventArgs e) => await Undoable(doo ??= () => dow(true));
+        internal async void RedactSelectedClick(object sender, RoutedEventArgs e) => await Undoable(redactAction ??= () => SetSelectedMasksEnabled(true));
 
-        internal async void doz(object sender, RoutedEventArgs e) => await Undoable(dop ??= () => dow(false));
+        internal async void KeepSelectedClick(object sender, RoutedEventArgs e) => await Undoable(keepAction ??= () => SetSelectedMasksEnabled(false));
 
-        internal void dpb(object sender, RoutedEventArgs e) => ApplyFilter();
+        internal void AttentionChecked(object sender, RoutedEventArgs e) => ApplyFilter();
 
-        internal void dpc(object sender, RoutedEventArgs e) => ApplyFilter();
+        internal void AttentionUnchecked(object sender, RoutedEventArgs e) => ApplyFilter();
 
-        internal void dpd(object sender, TextChangedEventArgs e) => ApplyFilter();
+        internal void QueryChanged(object sender, TextChangedEventArgs e) => ApplyFilter();
 
-        internal void dpe(object sender, SelectionChangedEventArgs e) => ApplyFilter();
+        internal void CategoryChanged(object sender, SelectionChangedEventArgs e) => ApplyFilter();
 
-        internal void dpf(object sender, SelectionChangedEventArgs e)
+        internal void ListSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             // Skip while the list is being filtered, since rebuilding the rows raises selection
             // changes.
-            if (!filtering) dpg();
+            if (!filtering) ShowDetails();
         }
 
-        internal void dpg()
+        internal void ShowDetails()
         {
             details.Children.Clear();
             ShowCount();
@@ -98,10 +98,10 @@ public sealed partial class MainWindow : Window
                     }
                     catch
                     {
-                        await dov();
+                        await ReloadRows();
                         throw;
                     }
-                    await dov();
+                    await ReloadRows();
                     info.Text = "角色已保存，不會因此改變代號或替你確認文件。";
                 });
                 details.Children.Add(role);
@@ -146,7 +146,7 @@ public sealed partial class MainWindow : Window
             ShowCount();
         }
 
-        internal bool dph(ReviewGroup g) => g.Key == assignmentKey;
+        internal bool IsAssignedGroup(ReviewGroup g) => g.Key == assignmentKey;
     }
 
     private sealed partial class RecoveryPanel
@@ -161,7 +161,7 @@ public sealed partial class MainWindow : Window
         public Button reveal;
         public TextBlock error;
 
-        internal void dqg(InitializationRecoveryStatus value)
+        internal void ShowStatus(InitializationRecoveryStatus value)
         {
             current = value;
             detail.Text = value.Message;
@@ -169,18 +169,18 @@ public sealed partial class MainWindow : Window
             restore.Content = value.CanRestoreBackup ? "保留損壞紀錄，從本機副本恢復" : "重試恢復";
         }
 
-        internal async void dqi(object sender, RoutedEventArgs e) => await RecoverAsync(true);
+        internal async void RestoreClick(object sender, RoutedEventArgs e) => await RecoverAsync(true);
 
-        internal async void dqj(object sender, RoutedEventArgs e) => await RecoverAsync(false);
+        internal async void InspectClick(object sender, RoutedEventArgs e) => await RecoverAsync(false);
 
-        internal void dqk(object sender, RoutedEventArgs e) => Reveal(dqf.store.Root);
+        internal void RevealClick(object sender, RoutedEventArgs e) => Reveal(dqf.store.Root);
 
-        internal void dql(ContentDialog sender, ContentDialogClosingEventArgs args)
+        internal void DialogClosing(ContentDialog sender, ContentDialogClosingEventArgs args)
         {
             // Keep the dialog open while a recovery step is running.
             if (working) args.Cancel = true;
         }
 
-        internal async void dqm(object sender, RoutedEventArgs e) => await RecoverAsync(false);
+        internal async void PanelLoaded(object sender, RoutedEventArgs e) => await RecoverAsync(false);
     }
 }

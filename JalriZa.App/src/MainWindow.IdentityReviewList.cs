@@ -74,8 +74,8 @@ public sealed partial class MainWindow : Window
             CloseButtonText = "完成",
             MaxWidth = Math.Max(320, Math.Min(1000, root.ActualWidth - 32))
         };
-        // The dialog's rows, filters and the panel of one selected row live in kp.
-        var panel = new kp { list = list, query = query, attention = attention, category = category, details = details, info = info, rows = rows, visible = [], don = this, document = document, dialog = dialog };
+        // The dialog's rows, filters and the panel of one selected row live in IdentityListPanel.
+        var panel = new IdentityListPanel { list = list, query = query, attention = attention, category = category, details = details, info = info, rows = rows, visible = [], don = this, document = document, dialog = dialog };
         var selectAll = panel.selectAll = Button("全選結果", panel.SelectAll);
         var redact = panel.redact = new Button { Content = "遮蔽選取項目" };
         var keep = panel.keep = new Button { Content = "保留選取項目" };
@@ -87,7 +87,7 @@ public sealed partial class MainWindow : Window
         void Notify(string text, Exception? error) => info.Text = error is null ? text : text + " " + ProcessingErrors.Describe(error);
         void Status(string text) { status.Text = text; info.Text = text; }
         void Reset() { details.Children.Clear(); list.SelectedItems.Clear(); }
-        void ApplyCard() { Refresh(); _ = Guard(panel.dov); }
+        void ApplyCard() { Refresh(); _ = Guard(panel.ReloadRows); }
         async Task OpenReference(ReviewOccurrence occurrence)
         {
             dialog.Hide();
@@ -97,7 +97,7 @@ public sealed partial class MainWindow : Window
         async Task ImportAndPreview(string? key, bool approved, ContentDialog owner)
         {
             if (key is null || !approved) return;
-            await panel.dov();
+            await panel.ReloadRows();
             await UpdateTextPreview();
         }
         UIElement InlineGroup(string note, Button action) { var group = new StackPanel { Spacing = 4 }; group.Children.Add(Copy(note, 12)); group.Children.Add(action); return group; }
@@ -109,20 +109,20 @@ public sealed partial class MainWindow : Window
             try { store.SaveSettings(settings); displaySettings = settings; return Task.FromResult(true); }
             catch (Exception error) { Notify("設定未保存：", error); return Task.FromResult(false); }
         }
-        redact.Click += panel.dox;
-        keep.Click += panel.doz;
+        redact.Click += panel.RedactSelectedClick;
+        keep.Click += panel.KeepSelectedClick;
         actionRow.Children.Add(selectAll);
         actionRow.Children.Add(selectedCount);
         actionRow.Children.Add(redact);
         actionRow.Children.Add(keep);
-        attention.Checked += panel.dpb;
-        attention.Unchecked += panel.dpc;
-        query.TextChanged += panel.dpd;
-        category.SelectionChanged += panel.dpe;
+        attention.Checked += panel.AttentionChecked;
+        attention.Unchecked += panel.AttentionUnchecked;
+        query.TextChanged += panel.QueryChanged;
+        category.SelectionChanged += panel.CategoryChanged;
         list.SelectionChanged += (sender, e) =>
         {
             // A selected row of the list shows its own panel (role, places, case person).
-            if (list.SelectedItem is not JalriZa.Core.ReviewGroup) { panel.dpf(sender, e); return; }
+            if (list.SelectedItem is not JalriZa.Core.ReviewGroup) { panel.ListSelectionChanged(sender, e); return; }
             // Selection events raised while filtering are ignored. The detail panel is rebuilt
             // only when exactly one review group is selected.
             if (panel.filtering || list.SelectedItems.Count != 1 || list.SelectedItem is not JalriZa.Core.ReviewGroup group) return;
@@ -232,12 +232,12 @@ public sealed partial class MainWindow : Window
             if (panel.assignmentKey is null || document != job || busy || windowClosed) break;
             // Single throws unless exactly one group has this key, so keys are expected to be
             // unique among the document's groups.
-            var group = Review.Groups(document).Single(panel.doq ??= panel.dph);
+            var group = Review.Groups(document).Single(panel.assignmentMatch ??= panel.IsAssignedGroup);
             await AssignIdentity(group.Occurrences[0].Mask!, group.Key);
             if (document != job || windowClosed) break;
             Refresh();
             await UpdateTextPreview();
-            await panel.dov();
+            await panel.ReloadRows();
         }
     }
     async Task ShowInterruptedWork()

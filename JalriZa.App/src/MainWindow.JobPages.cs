@@ -12,20 +12,20 @@ namespace JalriZa.App;
 
 public sealed partial class MainWindow : Window
 {
-    private sealed partial class cn
+    private sealed partial class ArrangementDialog
     {
         internal void AddIdentityOptions(StackPanel host, PdfPageArrangementItem item, int revision, CopiedIdentityOptions options)
-        { du identity=new du(); identity.byc=this; identity.options=options; identity.item=item; identity.revision=revision;
+        { IdentitySection identity=new IdentitySection(); identity.editor=this; identity.options=options; identity.item=item; identity.revision=revision;
           // No groups means nothing masked needs a person link, so no section and no refresh are
           // added.
           if (identity.options.Groups.Length==0) return;
           host.Children.Add(Copy(identity.options.ProjectName==null ? "人物對應 · 尚未加入案件，可先指定角色或只遮黑。" : "人物對應 · "+identity.options.ProjectName, 12));
           foreach (CopiedIdentityOptionGroup optionGroup in identity.options.Groups)
-          { dv grouping=new dv(); grouping.byh=identity; grouping.group=optionGroup;
-            dw controls=new dw(); controls.byl=grouping;
+          { IdentityGroupEntry grouping=new IdentityGroupEntry(); grouping.section=identity; grouping.group=optionGroup;
+            IdentityGroupControls controls=new IdentityGroupControls(); controls.byl=grouping;
             StackPanel body=new StackPanel{Spacing=6};
             body.Children.Add(Copy("來源："+string.Join("／", grouping.group.Values), 12));
-            string shown=string.Join("／", identity.item.Copied!.Masks.Where(grouping.byi).Select(ax.ata.beh).Distinct());
+            string shown=string.Join("／", identity.item.Copied!.Masks.Where(grouping.IsShownMask).Select(PastedPageLabels.Instance.MaskLabel).Distinct());
             body.Children.Add(Copy("遮蔽時顯示："+shown, 12));
             body.Children.Add(Copy(grouping.group.Decision?.State switch
             { "project" => "已指定案件人物；本次貼入頁的角色獨立保存。",
@@ -34,21 +34,21 @@ public sealed partial class MainWindow : Window
               _ => "來源同案人物與輸出相符，已選取推薦項目；套用後才會指定。" }, 12));
             // SelectedIndex is -1 when no person matches, leaving the box empty instead of
             // guessing a person.
-            controls.people=new ComboBox{Header="案件人物", IsTextSearchEnabled=true, HorizontalAlignment=HorizontalAlignment.Stretch, ItemsSource=identity.options.People.Select(ax.ata.bei).ToArray(), SelectedIndex=Array.FindIndex(identity.options.People, grouping.byj)};
-            TrackDetail(controls.people, identity.byf);
+            controls.people=new ComboBox{Header="案件人物", IsTextSearchEnabled=true, HorizontalAlignment=HorizontalAlignment.Stretch, ItemsSource=identity.options.People.Select(PastedPageLabels.Instance.PersonLabel).ToArray(), SelectedIndex=Array.FindIndex(identity.options.People, grouping.IsChosenPerson)};
+            TrackDetail(controls.people, identity.HasPeople);
             body.Children.Add(controls.people);
             // Role comes from a saved decision first, then from the first matching mask, then
             // empty.
-            string role=grouping.group.Decision?.Role ?? identity.item.Copied!.Masks.First(grouping.byk).Role ?? "";
+            string role=grouping.group.Decision?.Role ?? identity.item.Copied!.Masks.First(grouping.IsGroupMask).Role ?? "";
             // An unknown or empty role falls back to the first choice, since IndexOf returns -1.
-            controls.role=new ComboBox{Header="此貼入頁的角色", ItemsSource=IdentityRole.Choices.Select(ax.ata.bej).ToArray(), SelectedIndex=Math.Max(0, Array.IndexOf(IdentityRole.Choices, role)), HorizontalAlignment=HorizontalAlignment.Stretch};
+            controls.role=new ComboBox{Header="此貼入頁的角色", ItemsSource=IdentityRole.Choices.Select(PastedPageLabels.Instance.RoleLabel).ToArray(), SelectedIndex=Math.Max(0, Array.IndexOf(IdentityRole.Choices, role)), HorizontalAlignment=HorizontalAlignment.Stretch};
             TrackDetail(controls.role);
             body.Children.Add(controls.role);
             StackPanel primary=new StackPanel{Orientation=Orientation.Horizontal, Spacing=6}, secondary=new StackPanel{Orientation=Orientation.Horizontal, Spacing=6};
-            TrackDetail(addButton(primary, "指定選取人物", controls.byn, false), controls.byo);
-            TrackDetail(addButton(primary, "只遮黑，不連結人物", controls.byp, false));
-            TrackDetail(addButton(secondary, "新增同名另一人", controls.byq, false), identity.byg);
-            TrackDetail(addButton(secondary, "套用局部角色", controls.byr, false));
+            TrackDetail(addButton(primary, "指定選取人物", controls.BindPerson, false), controls.HasPersonSelected);
+            TrackDetail(addButton(primary, "只遮黑，不連結人物", controls.Detach, false));
+            TrackDetail(addButton(secondary, "新增同名另一人", controls.CreatePerson, false), identity.InCase);
+            TrackDetail(addButton(secondary, "套用局部角色", controls.ApplyRole, false));
             controls.people.SelectionChanged+=IdentitySelectionChanged;
             body.Children.Add(new ScrollViewer{Content=primary, HorizontalScrollBarVisibility=ScrollBarVisibility.Auto});
             body.Children.Add(new ScrollViewer{Content=secondary, HorizontalScrollBarVisibility=ScrollBarVisibility.Auto});
@@ -68,20 +68,20 @@ public sealed partial class MainWindow : Window
         internal void IdentitySelectionChanged(object sender, SelectionChangedEventArgs e) { refreshControls(); }
 
         internal async Task PreviewPage(int page)
-        { cp preview=new cp(); preview.bus=this; preview.page=page;
+        { DetailPreview preview=new DetailPreview(); preview.editor=this; preview.page=page;
           if (working || closed || state is null) return;
-          preview.snapshot=state; preview.item=preview.snapshot.Plan.Pages.SingleOrDefault(preview.buz);
+          preview.snapshot=state; preview.item=preview.snapshot.Plan.Pages.SingleOrDefault(preview.IsPreviewedItem);
           if (preview.item is null) return;
           // Zoom carries over only when re-previewing the same page; a new page starts at 1 and
           // clears the highlighted issue.
           preview.magnification=previewing==page ? zoom.Value : 1; if (previewing!=page) detailHost.HighlightedIssue=null;
-          await render(preview.bva); }
+          await render(preview.Render); }
 
         internal async Task RefreshSelectedPreview()
-        { cw refresh=new cw(); refresh.bvx=this;
+        { TileGrid refresh=new TileGrid(); refresh.editor=this;
           if (closed || working) return;
           refresh.snapshot=state;
-          await render(refresh.bvy); }
+          await render(refresh.DrawTiles); }
 
         internal async Task ReloadAfterFailure()
         { string message=error.Text; await Refresh();
@@ -178,11 +178,11 @@ public sealed partial class MainWindow : Window
           RefreshMergeList(); return Task.CompletedTask; }
 
         internal async Task CompleteMerge()
-        { dd merge=new dd(); merge.bws=this;
+        { dd merge=new dd(); merge.editor=this;
           if (state is null || working || mergeSources.Count==0) return;
           merge.prior=state; merge.incoming=mergeSources.ToArray();
           mergeProgress.Text="正在準備加入文件…";
-          bool merged=await run(merge.bwu);
+          bool merged=await run(merge.AppendAsync);
           if (!closed)
           { refreshControls();
             // selected.Count is reported as the added page count, assuming the merge step selects

@@ -30,7 +30,7 @@ public sealed partial class MainWindow
             }
             catch (OperationCanceledException) { }
             catch (Exception error) { if (!closed) status!.Text = ProcessingErrors.Describe(error); }
-            finally { saving = false; if (!closed) chm(); }
+            finally { saving = false; if (!closed) RefreshList(); }
         }
 
         // Edits of the original annotations change the draft outside this window, so it is read
@@ -44,7 +44,7 @@ public sealed partial class MainWindow
                 cgw.draft = await Task.Run(cgw.ReloadDraft, cgw.token);
                 if (closed) return;
                 reader!.Invalidate();
-                chm(true);
+                RefreshList(true);
             }
             catch (OperationCanceledException) { }
             catch (Exception error) { if (!closed) status!.Text = ProcessingErrors.Describe(error); }

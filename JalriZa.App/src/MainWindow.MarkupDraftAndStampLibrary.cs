@@ -64,9 +64,9 @@ namespace JalriZa.App {
                 }
             }
 
-            internal async Task cmi(string action, PdfMarkupItem[] upserts, string[] removing, PdfSourceAnnotationEdit[] edits, string[] reverting, string focus) {
-                MainWindow.fz change = new MainWindow.fz();
-                change.cnr = this;
+            internal async Task ApplyChangeAsync(string action, PdfMarkupItem[] upserts, string[] removing, PdfSourceAnnotationEdit[] edits, string[] reverting, string focus) {
+                MainWindow.MarkupDraftChange change = new MainWindow.MarkupDraftChange();
+                change.controller = this;
                 change.action = action;
                 change.upserts = upserts;
                 change.removing = removing;
@@ -83,7 +83,7 @@ namespace JalriZa.App {
                 PdfSourcePreview prepared = null;
                 try {
                     // The next draft is computed in memory first; nothing is persisted until the
-                    // fingerprint check in fz.cns passes.
+                    // fingerprint check in MarkupDraftChange.SaveAsync passes.
                     PdfMarkupDraft next = change.action == "undo" ? cmb.draft.Stepping(false) : change.action == "redo" ? cmb.draft.Stepping(true) : cmb.draft.Changing(change.upserts ?? Array.Empty<PdfMarkupItem>(), change.removing ?? Array.Empty<string>(), change.edits, change.reverting);
                     PdfAnnotationIndex index = next.ReviewIndex(cmb.original);
                     // The source preview is rebuilt only when source edits differ, so undo or redo
@@ -97,7 +97,7 @@ namespace JalriZa.App {
                     change.revision = cmb.draft.Revision;
                     // Saving runs off the UI thread; if it throws, cmb.draft, cmb.index and the
                     // preview stay as they were.
-                    PdfMarkupDraft saved = await Task.Run<PdfMarkupDraft>(change.cns, cmb.token);
+                    PdfMarkupDraft saved = await Task.Run<PdfMarkupDraft>(change.SaveAsync, cmb.token);
                     if (closed) {
                         return;
                     }
@@ -141,34 +141,34 @@ namespace JalriZa.App {
             }
         }
 
-        private sealed class fu {
+        private sealed class MarkupReaderShortcut {
             public string action;
-            public MainWindow.MarkupReaderController cnk;
+            public MainWindow.MarkupReaderController controller;
 
-            public fu() {
+            public MarkupReaderShortcut() {
             }
 
-            internal async void cnl(KeyboardAccelerator accelerator, KeyboardAcceleratorInvokedEventArgs args) {
+            internal async void Invoked(KeyboardAccelerator accelerator, KeyboardAcceleratorInvokedEventArgs args) {
                 // An editable text box keeps its own undo and redo; the shortcut is left unhandled
                 // so the text box receives it.
-                TextBox focused = FocusManager.GetFocusedElement(this.cnk.panel.XamlRoot) as TextBox;
+                TextBox focused = FocusManager.GetFocusedElement(this.controller.panel.XamlRoot) as TextBox;
                 if (focused != null && !focused.IsReadOnly) {
                     return;
                 }
                 args.Handled = true;
                 // The key is marked handled even while busy, so the press is swallowed rather than
                 // passed on.
-                if (this.cnk.busy) {
+                if (this.controller.busy) {
                     return;
                 }
-                bool available = this.action == "undo" ? this.cnk.cmb.draft.CanUndo : this.cnk.cmb.draft.CanRedo;
+                bool available = this.action == "undo" ? this.controller.cmb.draft.CanUndo : this.controller.cmb.draft.CanRedo;
                 if (available) {
-                    await this.cnk.cmi(this.action, null, null, null, null, null);
+                    await this.controller.ApplyChangeAsync(this.action, null, null, null, null, null);
                 }
             }
         }
 
-        private sealed class fz {
+        private sealed class MarkupDraftChange {
             public string action;
 
             public JalriZa.Core.PdfMarkupItem[] upserts;
@@ -181,9 +181,9 @@ namespace JalriZa.App {
 
             public int revision;
 
-            public MainWindow.MarkupReaderController cnr;
+            public MainWindow.MarkupReaderController controller;
 
-            public fz() {
+            public MarkupDraftChange() {
             }
 
             /// <summary>
@@ -191,15 +191,15 @@ namespace JalriZa.App {
             /// was opened, the save is refused with an IOException and the draft store is not
             /// touched.
             /// </summary>
-            internal async System.Threading.Tasks.Task<JalriZa.Core.PdfMarkupDraft> cns() {
-                string actualHash = await JalriZa.Core.LocalStore.Fingerprint(cnr.cmb.source, cnr.cmb.token);
-                if (actualHash != cnr.cmb.hash) {
+            internal async System.Threading.Tasks.Task<JalriZa.Core.PdfMarkupDraft> SaveAsync() {
+                string actualHash = await JalriZa.Core.LocalStore.Fingerprint(controller.cmb.source, controller.cmb.token);
+                if (actualHash != controller.cmb.hash) {
                     throw new System.IO.IOException("原件已變更，未更新草稿。");
                 }
                 // Cancellation is checked after the hash, which may be slow, and before the write,
                 // so a closing window does not persist.
-                cnr.cmb.token.ThrowIfCancellationRequested();
-                return cnr.cmb.drafts.Change(cnr.cmb.hash, cnr.cmb.original.Pages, revision, action, upserts, removing, edits, reverting);
+                controller.cmb.token.ThrowIfCancellationRequested();
+                return controller.cmb.drafts.Change(controller.cmb.hash, controller.cmb.original.Pages, revision, action, upserts, removing, edits, reverting);
             }
         }
 
@@ -239,36 +239,36 @@ namespace JalriZa.App {
             public gd() {
             }
 
-            internal PdfStampPreset cob() {
+            internal PdfStampPreset SelectedPreset() {
                 return (list.SelectedItem as MainWindow.StampLibraryRow)?.Preset;
             }
 
-            internal void coc() {
+            internal void UpdateButtons() {
                 add.IsEnabled = ready;
                 // Buttons that act on a row need both a loaded library and a selection; add needs
                 // only a loaded library.
-                replace.IsEnabled = rename.IsEnabled = remove.IsEnabled = use.IsEnabled = ready && cob() != null;
+                replace.IsEnabled = rename.IsEnabled = remove.IsEnabled = use.IsEnabled = ready && SelectedPreset() != null;
             }
 
             /// <summary>
             /// Rebuilding the rows resets any half-confirmed delete, so an old confirmation never
             /// carries over to another list.
             /// </summary>
-            internal void cod(string id = null) {
+            internal void ShowRows(string id = null) {
                 pendingDelete = null;
                 WindowLayout.Wrap(remove, "刪除收藏");
                 MainWindow.StampLibraryRow[] rows = library.Items.Select(p => new MainWindow.StampLibraryRow(p, $"{p.Name}\n{p.StampText ?? PdfReviewInteraction.StampTitle(p.Stamp)} · {p.Size[0]:0.##} × {p.Size[1]:0.##} 點")).ToArray();
                 list.ItemsSource = rows;
                 // With a null or unknown id nothing is selected.
                 list.SelectedItem = rows.FirstOrDefault(r => r.Preset.Id == id);
-                coc();
+                UpdateButtons();
             }
 
             /// <summary>
             /// Every library action goes through this so failures, including revision conflicts
             /// from the store, appear as a message instead of escaping the handler.
             /// </summary>
-            internal void coe(Action action) {
+            internal void TryRun(Action action) {
                 try {
                     action();
                 } catch (Exception ex) {
@@ -276,71 +276,71 @@ namespace JalriZa.App {
                 }
             }
 
-            internal void cof() {
+            internal void Reload() {
                 // ready stays false if Load throws, which keeps every button disabled until a
                 // successful reload.
                 ready = false;
-                coe(() => {
+                TryRun(() => {
                     library = saved.Load();
                     ready = true;
                     message.Text = library.Items.Length == 0 ? "尚無收藏。可將目前印章樣式加入收藏。" : "已重新讀取。";
-                    cod(null);
+                    ShowRows(null);
                 });
-                coc();
+                UpdateButtons();
             }
 
-            internal void coh(bool replacing) {
-                MainWindow.gf save = new MainWindow.gf();
-                save.cov = this;
+            internal void SavePreset(bool replacing) {
+                MainWindow.StampPresetSave save = new MainWindow.StampPresetSave();
+                save.dialog = this;
                 save.replacing = replacing;
-                coe(save.cow);
+                TryRun(save.cow);
             }
 
-            internal void coi(object sender, SelectionChangedEventArgs args) {
-                name.Text = cob()?.Name ?? "";
+            internal void ListSelectionChanged(object sender, SelectionChangedEventArgs args) {
+                name.Text = SelectedPreset()?.Name ?? "";
                 pendingDelete = null;
                 WindowLayout.Wrap(remove, "刪除收藏");
-                coc();
+                UpdateButtons();
             }
 
-            internal void coj(object sender, RoutedEventArgs args) {
-                cof();
+            internal void ReloadClick(object sender, RoutedEventArgs args) {
+                Reload();
             }
 
-            internal void cok(object sender, RoutedEventArgs args) {
+            internal void CloseClick(object sender, RoutedEventArgs args) {
                 window.Close();
             }
 
             internal void col(object sender, RoutedEventArgs args) {
-                coh(false);
+                SavePreset(false);
             }
 
             internal void com(object sender, RoutedEventArgs args) {
-                coh(true);
+                SavePreset(true);
             }
 
-            internal void con(object sender, RoutedEventArgs args) {
-                coe(coo);
+            internal void RenameClick(object sender, RoutedEventArgs args) {
+                TryRun(RenameSelected);
             }
 
-            internal void coo() {
-                PdfStampPreset selected = cob();
+            internal void RenameSelected() {
+                PdfStampPreset selected = SelectedPreset();
                 if (selected == null) {
                     return;
                 }
                 library = saved.Change(library.Revision, new PdfStampPreset[] {
                     selected with { Name = name.Text }
                 }, null);
-                cod(selected.Id);
+                ShowRows(selected.Id);
                 message.Text = "收藏已改名。";
             }
 
-            internal void cop(object sender, RoutedEventArgs args) {
-                coe(coq);
+            internal void RemoveClick(object sender, RoutedEventArgs args) {
+                TryRun(RemoveSelected);
             }
 
-            internal void coq() {
-                PdfStampPreset selected = cob();
+            internal void RemoveSelected() {
+                PdfStampPreset selected = SelectedPreset();
                 if (selected == null) {
                     return;
                 }
@@ -355,16 +355,16 @@ namespace JalriZa.App {
                 library = saved.Change(library.Revision, null, new string[] {
                     selected.Id
                 });
-                cod(null);
+                ShowRows(null);
                 message.Text = "收藏已刪除，文件中的印章仍保留。";
             }
 
-            internal void cor(object sender, RoutedEventArgs args) {
-                coe(cos);
+            internal void UseClick(object sender, RoutedEventArgs args) {
+                TryRun(UseSelected);
             }
 
-            internal void cos() {
-                PdfStampPreset selected = cob();
+            internal void UseSelected() {
+                PdfStampPreset selected = SelectedPreset();
                 if (selected == null) {
                     return;
                 }
@@ -379,31 +379,31 @@ namespace JalriZa.App {
                 window.Close();
             }
 
-            internal void cot(object sender, WindowEventArgs args) {
+            internal void WindowClosed(object sender, WindowEventArgs args) {
                 // TrySetResult tolerates the window raising Closed more than once.
                 done.TrySetResult();
             }
         }
 
-        private sealed class gf {
+        private sealed class StampPresetSave {
             public bool replacing;
 
-            public MainWindow.gd cov;
+            public MainWindow.gd dialog;
 
-            public gf() {
+            public StampPresetSave() {
             }
 
             internal void cow() {
                 // When replacing, the capture is given the selected preset's id so Change
                 // overwrites it; null makes a new entry. With no selection, replacing also passes
                 // null.
-                string targetID = this.replacing ? this.cov.cob()?.Id : null;
-                PdfStampPreset preset = this.cov.capture(this.cov.name.Text, targetID);
-                this.cov.library = this.cov.saved.Change(this.cov.library.Revision, new PdfStampPreset[] {
+                string targetID = this.replacing ? this.dialog.SelectedPreset()?.Id : null;
+                PdfStampPreset preset = this.dialog.capture(this.dialog.name.Text, targetID);
+                this.dialog.library = this.dialog.saved.Change(this.dialog.library.Revision, new PdfStampPreset[] {
                     preset
                 }, null);
-                this.cov.cod(preset.Id);
-                this.cov.message.Text = "收藏已保存，文件中的印章不會改變。";
+                this.dialog.ShowRows(preset.Id);
+                this.dialog.message.Text = "收藏已保存，文件中的印章不會改變。";
             }
         }
 
@@ -539,7 +539,7 @@ namespace JalriZa.App {
             public TablePicker() {
             }
 
-            internal bool coz() {
+            internal bool TrySaveDraft() {
                 // With no pages there is nothing to persist, and the call reports success.
                 bool flag = this.pageCount == 0;
                 bool result;
@@ -574,8 +574,8 @@ namespace JalriZa.App {
                 return result;
             }
 
-            internal void cpa(object sender, RoutedEventArgs args) {
-                this.coz();
+            internal void RetrySaveClick(object sender, RoutedEventArgs args) {
+                this.TrySaveDraft();
             }
 
             internal PdfTablePick[] UsablePicks() {

@@ -12,7 +12,7 @@ public sealed partial class MainWindow
 
         // Edits name their source edits first, then draft items, removals and reverts.
         Task Commit(string action, PdfSourceAnnotationEdit[]? edits = null, PdfMarkupItem[]? upserts = null, string[]? removing = null, string[]? reverting = null, string? focus = null) =>
-            cmi(action, upserts!, removing!, edits!, reverting!, focus!);
+            ApplyChangeAsync(action, upserts!, removing!, edits!, reverting!, focus!);
 
         // Free text shows its text on the page itself, so its box is not a comment to edit here.
         static bool IsWritableComment(PdfAnnotationItem? item) => item is not null && item.Kind != "FreeText";

@@ -283,7 +283,7 @@ public sealed partial class MainWindow : Window
         void Out(object s, RoutedEventArgs e) => reader.Zoom(1 / 1.25);
         void In(object s, RoutedEventArgs e) => reader.Zoom(1.25);
         void Fit(object s, RoutedEventArgs e) => reader.Fit();
-        void Drew(PdfMarkupPage page) { if (!closed) Render(); }
+        void PageDrawn(PdfMarkupPage page) { if (!closed) Render(); }
         void PageChanged(int number) { this.number = number; UpdateCommands(); }
         /// <summary>
         /// While a request is running, status messages are suppressed so they do not overwrite its

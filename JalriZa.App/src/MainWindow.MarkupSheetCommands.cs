@@ -143,7 +143,7 @@ public sealed partial class MainWindow : Window
                             contents.Text = ""; author.Text = "";
                         }
                         finally { refreshing = false; }
-                        chk(); chl(); reader.SetMode("stamp"); selectionLabel.Text = AnnotationSummary();
+                        ClearReaderSelection(); HighlightSelected(); reader.SetMode("stamp"); selectionLabel.Text = AnnotationSummary();
                         Controls(); status.Text = $"已選用「{preset.Name}」，點擊頁面放置；既有批註不變。";
                     });
             }

@@ -68,17 +68,17 @@ public sealed partial class MainWindow : Window
             pageLabel.Text = $"{number + 1} / {cgw.document.Pages}";
             countLabel.Text = $"已保存 {cgw.draft.Items.Length} 筆批註，可多選編輯";
         }
-        internal void chk()
+        internal void ClearReaderSelection()
         {
             reader.ClearSelection();
         }
 
-        internal void chl()
+        internal void HighlightSelected()
         {
             reader.Highlight(list.SelectedItems.Cast<MarkupRow>().Select(r => r.Item).ToArray());
         }
 
-        internal void chm(bool loadInspector = false)
+        internal void RefreshList(bool loadInspector = false)
         {
             // Selection is remembered by Id, not by row object, because the rows are rebuilt below
             // and the old instances disappear.
@@ -127,7 +127,7 @@ public sealed partial class MainWindow : Window
             reader.SetItems(cgw.draft.Items);
             if (loadInspector) { LoadSelected(); }
             Controls();
-            chl();
+            HighlightSelected();
         }
 
         internal Task LoadMarkup(int requested, bool resetZoom = true)
@@ -143,22 +143,22 @@ public sealed partial class MainWindow : Window
             return Task.CompletedTask;
         }
 
-        internal void chq(int page)
+        internal void SetPage(int page)
         {
             number = page; Controls();
         }
 
-        internal void chr(PdfMarkupPage a)
+        internal void PageLoaded(PdfMarkupPage a)
         {
             // A page load rebuilds the rows only when nothing is selected, so a user's selection
             // is never reset by background loading.
             if (!closed && list.SelectedItems.Count == 0)
             {
-                chm();
+                RefreshList();
             }
         }
 
-        internal void chs(string message)
+        internal void ShowStatus(string message)
         {
             // Messages are dropped while saving so progress text is not overwritten.
             if (!closed && !saving)
@@ -167,7 +167,7 @@ public sealed partial class MainWindow : Window
             }
         }
 
-        internal void cht()
+        internal void ReaderSelectionChanged()
         {
             if (closed) { return; }
             var selection = reader.Selection;
@@ -192,7 +192,7 @@ public sealed partial class MainWindow : Window
             Controls();
         }
 
-        internal PdfStampPreset chv(
+        internal PdfStampPreset MakeStampPreset(
             string name, string? id)
         {
             // Math.Max guards against SelectedIndex being -1 when no stamp is chosen, which would
@@ -206,7 +206,7 @@ public sealed partial class MainWindow : Window
             return preset;
         }
 
-        internal void chw(PdfStampPreset preset)
+        internal void UseStampPreset(PdfStampPreset preset)
         {
             if (saving || closed)
             {
@@ -246,8 +246,8 @@ public sealed partial class MainWindow : Window
             finally { refreshing = false; }
             // Applying a preset selects no existing annotation, so it only changes the settings
             // for new placements.
-            chk();
-            chl();
+            ClearReaderSelection();
+            HighlightSelected();
             reader.SetMode("stamp");
             selectionLabel.Text = AnnotationSummary();
             Controls();
@@ -259,7 +259,7 @@ public sealed partial class MainWindow : Window
             Controls();
         }
 
-        internal void chy(object a, SelectionChangedEventArgs b)
+        internal void ToolSelectionChanged(object a, SelectionChangedEventArgs b)
         {
             if (refreshing || saving || closed)
             {
@@ -281,12 +281,12 @@ public sealed partial class MainWindow : Window
             Controls();
         }
 
-        internal async void chz(object a, SelectionChangedEventArgs b)
+        internal async void ListSelectionChanged(object a, SelectionChangedEventArgs b)
         {
             if (refreshing || saving || closed) { return; }
             try
             {
-                chk();
+                ClearReaderSelection();
                 // Choosing annotations in the list forces the select tool, so the inspector and
                 // reader agree.
                 if (list.SelectedItems.Count > 0)
@@ -295,7 +295,7 @@ public sealed partial class MainWindow : Window
                     reader.SetMode("select");
                 }
                 LoadSelected();
-                chl();
+                HighlightSelected();
                 Controls();
                 var reference = SelectedItem();
                 // The view moves to the selected item's page without resetting zoom.
@@ -308,7 +308,7 @@ public sealed partial class MainWindow : Window
             { if (!closed) { status.Text = ProcessingErrors.Describe(error); } }
         }
 
-        internal void cia(string id, bool focusContents = false)
+        internal void SelectItem(string id, bool focusContents = false)
         {
             if (saving || closed) { return; }
             refreshing = true;
@@ -325,18 +325,18 @@ public sealed partial class MainWindow : Window
             finally { refreshing = false; }
             reader.SetMode("select");
             LoadSelected();
-            chl();
+            HighlightSelected();
             Controls();
             selectionLabel.Text = AnnotationSummary();
             if (focusContents && SelectedItem() is not null) { contents.Focus(FocusState.Programmatic); }
         }
 
-        internal void cib(string id)
+        internal void SelectItemById(string id)
         {
-            cia(id);
+            SelectItem(id);
         }
 
-        internal PdfReviewGesture cic(int page, double[] points, double[] bounds)
+        internal PdfReviewGesture MakeGesture(int page, double[] points, double[] bounds)
         {
             return new(Mode(), page, points[0], points[1], bounds, Selected(),
                 opacity.Value / 100, width.Value,
@@ -345,13 +345,13 @@ public sealed partial class MainWindow : Window
                 stampKeys[Math.Max(0, stamp.SelectedIndex)], stampText.Text, stampSize);
         }
 
-        internal async void cid(PdfMarkupItem item)
+        internal async void SaveItem(PdfMarkupItem item)
         {
             try { if (!saving && !closed) { await ApplyDraft("edit", new[] { item }, Array.Empty<string>()); } }
             catch (Exception error) { if (!closed) { status.Text = ProcessingErrors.Describe(error); } }
         }
 
-        internal async void cie(PdfMarkupItem item)
+        internal async void PlaceItem(PdfMarkupItem item)
         {
             try
             {
@@ -361,13 +361,13 @@ public sealed partial class MainWindow : Window
                 // exists in the draft.
                 if (!closed && cgw.draft.Items.Any(i => i.Id == item.Id) && item.Kind == "note")
                 {
-                    cia(item.Id, true);
+                    SelectItem(item.Id, true);
                 }
             }
             catch (Exception error) { if (!closed) { status.Text = ProcessingErrors.Describe(error); } }
         }
 
-        internal async void cif(object a, RoutedEventArgs b)
+        internal async void AddSelectionClick(object a, RoutedEventArgs b)
         {
             var selection = reader.Selection;
             if (selection is null || saving) { return; }

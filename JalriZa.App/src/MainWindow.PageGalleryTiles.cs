@@ -64,7 +64,7 @@ public sealed partial class MainWindow : Window {
         /// </summary>
         public void Closed(ContentDialog a, ContentDialogClosedEventArgs b) => cancellation.Cancel();
     }
-    private sealed class kl
+    private sealed class MultiPageGrid
     {
         public CheckBox suggestionsOnly = default!;
         public Image large = default!;
@@ -228,7 +228,7 @@ public sealed partial class MainWindow : Window {
             };
         }
     }
-    private sealed class ko
+    private sealed class PageActionPicker
     {
         public ComboBox action = default!;
         public string[] items = default!;
@@ -243,7 +243,7 @@ public sealed partial class MainWindow : Window {
         }
     }
 
-    private sealed partial class kp
+    private sealed partial class IdentityListPanel
     {
         public ListView list = default!;
         public TextBlock selectedCount = default!;
@@ -261,8 +261,8 @@ public sealed partial class MainWindow : Window {
         public Job document = default!;
         public string assignmentKey = default!;
         public ContentDialog dialog = default!;
-        public Func<Task> doo = default!, dop = default!;
-        public Func<ReviewGroup, bool> doq = default!;
+        public Func<Task> redactAction = default!, keepAction = default!;
+        public Func<ReviewGroup, bool> assignmentMatch = default!;
         public Task SelectAll()
         {
             list.SelectAll();
@@ -317,7 +317,7 @@ public sealed partial class MainWindow : Window {
                 foreach (var row in visible.Where(r => selected.Contains(r.Key))) ((IList<object>)list.SelectedItems).Add(row);
             }
             finally { filtering = false; }
-            dpg();
+            ShowDetails();
         }
     }
 }

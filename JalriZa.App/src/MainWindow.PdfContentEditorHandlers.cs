@@ -21,18 +21,18 @@ namespace JalriZa.App;
 /// <summary>預覽與編輯畫面；所有檔案作業都交給隔離的處理程序。</summary>
 public sealed partial class MainWindow : Window
 {
-    sealed partial class ek
+    sealed partial class PdfContentEditorWindow
     {
         /// <summary>
         /// Applies a page selection for the current tool. A point click picks text or an image
         /// under the cursor; a drag rectangle only sets bounds, and only when it is valid.
         /// </summary>
-        internal void ccr(Box region, bool point)
+        internal void SelectRegion(Box region, bool point)
         {
-            if (!ccj()) return;
+            if (!CanEdit()) return;
             // Text selection also clears any image and bounds, so that only one kind of target is
             // held at a time.
-            if (cck() == "replace-text")
+            if (ToolAction() == "replace-text")
             {
                 texts = PdfContentSelection.Text(inventory.Text.Locations, region, point);
                 image = null;
@@ -40,11 +40,11 @@ public sealed partial class MainWindow : Window
                 // The edit box starts with the concatenated text of the selected objects.
                 // selectedText keeps that starting value so later code can tell whether the user
                 // has typed anything.
-                text.Text = string.Concat(texts.Select(ccs));
+                text.Text = string.Concat(texts.Select(ObjectText));
                 selectedText = text.Text;
                 selected.Text = texts.Length == 0 ? "此處沒有可修改的文字" : "已選取文字；修改後按套用。";
             }
-            else if (cck() is "move-image" or "replace-image")
+            else if (ToolAction() is "move-image" or "replace-image")
             {
                 // A click picks the image; a later drag in move mode supplies its new bounds. A
                 // drag with no image picked is ignored.
@@ -58,7 +58,7 @@ public sealed partial class MainWindow : Window
                         // Single throws when the selected object id is missing from the inventory
                         // list, so Image must only return ids taken from that list.
                         var target = inventory.Images.Images.Single(t => t.Object == id);
-                        var issue = cck() == "move-image" ? target.MoveIssue : target.ReplaceIssue;
+                        var issue = ToolAction() == "move-image" ? target.MoveIssue : target.ReplaceIssue;
                         // An image that cannot be moved or replaced is dropped from the selection,
                         // and the reason is shown instead.
                         if (issue is not null)
@@ -68,7 +68,7 @@ public sealed partial class MainWindow : Window
                         }
                     }
                 }
-                else if (cck() == "move-image" && image is not null && region.Valid)
+                else if (ToolAction() == "move-image" && image is not null && region.Valid)
                     bounds = region;
             }
             else if (!point && region.Valid)
@@ -76,24 +76,24 @@ public sealed partial class MainWindow : Window
             // The page overlay is redrawn from the final texts, image and bounds, even when
             // nothing was found.
             page.Selection(texts, image, bounds);
-            ccm();
+            UpdateControls();
         }
 
-        internal string ccs(int id) => inventory.Text.Text.Single(t => t.Object == id).Text;
+        internal string ObjectText(int id) => inventory.Text.Text.Single(t => t.Object == id).Text;
 
-        internal void cct(object sender, SelectionChangedEventArgs args) => ccn();
+        internal void ToolChanged(object sender, SelectionChangedEventArgs args) => ClearSelection();
 
-        internal void ccu(object sender, RoutedEventArgs args) => ccn();
+        internal void ClearSelectionClick(object sender, RoutedEventArgs args) => ClearSelection();
 
-        internal void ccv(object sender, TextChangedEventArgs args) => ccm();
+        internal void TextEdited(object sender, TextChangedEventArgs args) => UpdateControls();
 
-        internal async Task ccw(bool font)
+        internal async Task ChooseFileAsync(bool font)
         {
-            if (!ccj()) return;
-            // choosing blocks closing the window while the picker is open; cdr returns false while
+            if (!CanEdit()) return;
+            // choosing blocks closing the window while the picker is open; CanQuitAsync returns false while
             // it is set.
             choosing = true;
-            ccm();
+            UpdateControls();
             try
             {
                 var picker = new FileOpenPicker();
@@ -126,21 +126,21 @@ public sealed partial class MainWindow : Window
                 // Reset in finally so a failed or cancelled pick never leaves the close path
                 // blocked.
                 choosing = false;
-                if (!closed) ccm();
+                if (!closed) UpdateControls();
             }
         }
 
-        internal void ccx(object sender, RoutedEventArgs args) => cco(ccw(true));
+        internal void ChooseFontClick(object sender, RoutedEventArgs args) => Track(ChooseFileAsync(true));
 
-        internal void ccy(object sender, RoutedEventArgs args) => cco(ccw(false));
+        internal void ChoosePictureClick(object sender, RoutedEventArgs args) => Track(ChooseFileAsync(false));
 
-        internal void ccz(object sender, RoutedEventArgs args)
+        internal void ApplyClick(object sender, RoutedEventArgs args)
         {
             // Keyboard accelerators can reach this even when the button is disabled, so the button
             // state acts as the gate.
             if (!apply.IsEnabled)
                 return;
-            var action = cck();
+            var action = ToolAction();
             // Each field is only filled for the actions that use it and is null for the others.
             // For example, a "move-image" change carries bounds and image but no text or font.
             var change = new PdfContentChange(action, number, action is "replace-text" or "insert-text" ? text.Text : null,
@@ -150,57 +150,57 @@ public sealed partial class MainWindow : Window
                 action == "insert-text" ? new PdfContentFontStyle((float)size.Value, 0, 0, 0, 1.25f) : null,
                 action == "replace-text" ? texts : null,
                 action is "move-image" or "replace-image" ? image : null);
-            cco(ccq("edit", change));
+            Track(RunCommand("edit", change));
         }
 
-        internal void cda(object sender, RoutedEventArgs args) => cco(ccq("undo", null));
+        internal void UndoClick(object sender, RoutedEventArgs args) => Track(RunCommand("undo", null));
 
-        internal void cdb(object sender, RoutedEventArgs args) => cco(ccq("redo", null));
+        internal void RedoClick(object sender, RoutedEventArgs args) => Track(RunCommand("redo", null));
 
-        internal void cdc(object sender, RoutedEventArgs args) => cco(ccq("export", null));
+        internal void ExportClick(object sender, RoutedEventArgs args) => Track(RunCommand("export", null));
 
-        internal void cdd(object sender, RoutedEventArgs args) => cco(ccp(number - 1, false));
+        internal void PreviousPageClick(object sender, RoutedEventArgs args) => Track(LoadPage(number - 1, false));
 
-        internal void cde(object sender, RoutedEventArgs args) => cco(ccp(number + 1, false));
+        internal void NextPageClick(object sender, RoutedEventArgs args) => Track(LoadPage(number + 1, false));
 
-        internal void cdf(object sender, RoutedEventArgs args) => cco(ccp(number, true));
+        internal void ReloadClick(object sender, RoutedEventArgs args) => Track(LoadPage(number, true));
 
-        internal void cdg()
+        internal void GoToEnteredPage()
         {
             // The box takes a 1-based page number and the value is converted to a 0-based index.
             // In a 10-page document, typing 10 gives index 9, and typing 0 or 11 is rejected.
             if (state is not null && int.TryParse(jump.Text, out var entered) && entered >= 1 && entered <= state.PageCount)
-                cco(ccp(entered - 1, false));
+                Track(LoadPage(entered - 1, false));
             else
                 message.Text = "請輸入文件範圍內的頁碼。";
         }
 
-        internal void cdh(object sender, RoutedEventArgs args) => cdg();
+        internal void GoClick(object sender, RoutedEventArgs args) => GoToEnteredPage();
 
-        internal void cdi(object sender, KeyRoutedEventArgs e)
+        internal void JumpKeyDown(object sender, KeyRoutedEventArgs e)
         {
             if (e.Key == VirtualKey.Enter)
             {
-                cdg();
+                GoToEnteredPage();
                 e.Handled = true;
             }
         }
 
-        internal void cdj(object sender, RoutedEventArgs args) => page.Zoom(0.8);
+        internal void ZoomOutClick(object sender, RoutedEventArgs args) => page.Zoom(0.8);
 
-        internal void cdk(object sender, RoutedEventArgs args) => page.Zoom(1.25);
+        internal void ZoomInClick(object sender, RoutedEventArgs args) => page.Zoom(1.25);
 
-        internal void cdl(object sender, RoutedEventArgs args) => page.Fit();
+        internal void FitClick(object sender, RoutedEventArgs args) => page.Fit();
 
-        internal void cdm(object sender, RoutedEventArgs args)
+        internal void StopClick(object sender, RoutedEventArgs args)
         {
             rendering?.Cancel();
             operation?.Cancel();
         }
 
-        internal void cdn(object sender, RoutedEventArgs args)
+        internal void OpenCopyClick(object sender, RoutedEventArgs args)
         {
-            if (!ccj() || exportedCopy is null)
+            if (!CanEdit() || exportedCopy is null)
                 return;
             // Opening the copy closes this window, so an applied-but-unsaved rectangle or edited
             // text would be lost. For that reason it is refused.
@@ -213,13 +213,13 @@ public sealed partial class MainWindow : Window
             window.Close();
         }
 
-        internal void cdo(object sender, RoutedEventArgs args)
+        internal void RevealClick(object sender, RoutedEventArgs args)
         {
             try { MainWindow.Reveal(output); }
             catch (Exception exception) { message.Text = ProcessingErrors.Describe(exception); }
         }
 
-        internal void cdp(object sender, KeyRoutedEventArgs e)
+        internal void PanelKeyDown(object sender, KeyRoutedEventArgs e)
         {
             // Arrow keys inside a text box or on the tool selector keep their normal meaning and
             // do not turn pages.
@@ -227,28 +227,28 @@ public sealed partial class MainWindow : Window
                 return;
             if (e.Key == VirtualKey.Left && previous.IsEnabled)
             {
-                cco(ccp(number - 1, false));
+                Track(LoadPage(number - 1, false));
                 e.Handled = true;
             }
             else if (e.Key == VirtualKey.Right && next.IsEnabled)
             {
-                cco(ccp(number + 1, false));
+                Track(LoadPage(number + 1, false));
                 e.Handled = true;
             }
         }
 
-        internal void cdq()
+        internal void BeginQuit()
         {
             quitting = true;
             rendering?.Cancel();
-            ccm();
+            UpdateControls();
         }
 
         /// <summary>
         /// Waits for all pending tasks before allowing the close. It refuses while a file picker is
         /// open, and reports false if an operation is still marked as working.
         /// </summary>
-        internal async Task<bool> cdr()
+        internal async Task<bool> CanQuitAsync()
         {
             if (choosing)
                 return false;
@@ -258,17 +258,17 @@ public sealed partial class MainWindow : Window
             return !working;
         }
 
-        internal void cds(bool approved)
+        internal void EndQuit(bool approved)
         {
             quitting = false;
             if (approved) window.Close();
-            else if (!closed) ccm();
+            else if (!closed) UpdateControls();
         }
 
-        internal void cdt(object sender, WindowEventArgs args)
+        internal void WindowClosed(object sender, WindowEventArgs args)
         {
             // Once closed, this window must no longer receive tool shutdown requests.
-            cch.pendingToolShutdown.Unregister(quit);
+            owner.pendingToolShutdown.Unregister(quit);
             closed = true;
             // Bumping the generation lets async continuations that finish after closing see that
             // they are stale. The cancel and the empty page release work and images, and done
@@ -276,7 +276,7 @@ public sealed partial class MainWindow : Window
             ++generation; lifetime.Cancel(); page.Show(null, null, null); done.TrySetResult();
         }
 
-        internal void cdu(object sender, WindowActivatedEventArgs e)
+        internal void WindowActivated(object sender, WindowActivatedEventArgs e)
         {
             // A pending drag on the page is abandoned when the window loses focus, because the
             // pointer release may never arrive.
@@ -286,13 +286,13 @@ public sealed partial class MainWindow : Window
     }
     sealed class em { public int id { get; set; }
 
-        internal bool cdw(PdfContentImageTarget t)
+        internal bool Matches(PdfContentImageTarget t)
         {
             return t.Object == id;
         }
     }
     sealed class en { public string action { get; set; }
-        public ek cdx { get; set; }
+        public PdfContentEditorWindow cdx { get; set; }
 
         internal void cdy(KeyboardAccelerator sender, KeyboardAcceleratorInvokedEventArgs e)
         {
@@ -301,10 +301,10 @@ public sealed partial class MainWindow : Window
             e.Handled = true;
             // Handled is set even when nothing runs, so the window-level undo and redo never fall
             // through to other handlers.
-            if (cdx.ccj() && (action == "undo" ? cdx.state.CanUndo : cdx.state.CanRedo)) cdx.cco(cdx.ccq(action, null));
+            if (cdx.CanEdit() && (action == "undo" ? cdx.state.CanUndo : cdx.state.CanRedo)) cdx.Track(cdx.RunCommand(action, null));
         }
     }
-    sealed class eo
+    sealed class FlattenDialog
     {
         public CancellationTokenSource cancellation { get; set; }
         public ContentDialog dialog { get; set; }
@@ -316,14 +316,14 @@ public sealed partial class MainWindow : Window
         public MainWindow cdz { get; set; }
         public string source { get; set; }
         public PdfFlattenResult output { get; set; }
-        public Action<WorkerProgress> cea { get; set; }
+        public Action<WorkerProgress> progress { get; set; }
 
-        internal void ceb(object sender, RoutedEventArgs args)
+        internal void CancelClick(object sender, RoutedEventArgs args)
         {
             cancellation.Cancel();
         }
 
-        internal void cec()
+        internal void UpdatePrimaryButton()
         {
             // Flattening needs at least one of the two targets checked.
             dialog.IsPrimaryButtonEnabled = forms.IsChecked == true || annotations.IsChecked == true;
@@ -331,37 +331,37 @@ public sealed partial class MainWindow : Window
 
         internal void ced(object sender, RoutedEventArgs args)
         {
-            cec();
+            UpdatePrimaryButton();
         }
 
         internal void cee(object sender, RoutedEventArgs args)
         {
-            cec();
+            UpdatePrimaryButton();
         }
 
         internal void cef(object sender, RoutedEventArgs args)
         {
-            cec();
+            UpdatePrimaryButton();
         }
 
         internal void ceg(object sender, RoutedEventArgs args)
         {
-            cec();
+            UpdatePrimaryButton();
         }
 
-        internal void ceh(ContentDialog sender, ContentDialogClosingEventArgs e)
+        internal void DialogClosing(ContentDialog sender, ContentDialogClosingEventArgs e)
         {
             // The dialog cannot be closed while flattening runs, since results would still be
             // arriving. The cancel button is the only way out.
             if (running) e.Cancel = true;
         }
 
-        internal void cei(ContentDialog sender, ContentDialogButtonClickEventArgs args)
+        internal void CancelIfRunning(ContentDialog sender, ContentDialogButtonClickEventArgs args)
         {
             if (running) cancellation.Cancel();
         }
 
-        internal async void cej(ContentDialog sender, ContentDialogButtonClickEventArgs e)
+        internal async void FlattenClick(ContentDialog sender, ContentDialogButtonClickEventArgs e)
         {
             // The deferral keeps the dialog open until the worker finishes. Setting e.Cancel on
             // failure keeps it open so the error stays visible.
@@ -375,18 +375,18 @@ public sealed partial class MainWindow : Window
                 // Waits at most two minutes. The progress callback is created once and reused on
                 // later runs.
                 output = await cdz.worker.Request<PdfFlattenResult>(new WorkerRequest("pdf-flatten", source, Flatten: new PdfFlattenOptions(forms.IsChecked == true, annotations.IsChecked == true)),
-                         cancellation.Token, cea ??= cek, null, TimeSpan.FromMinutes(2)).ConfigureAwait(true);
+                         cancellation.Token, progress ??= ReportProgress, null, TimeSpan.FromMinutes(2)).ConfigureAwait(true);
             }
             catch (OperationCanceledException) { note.Text = "已取消，原檔未變更。"; }
             catch (Exception exception) { e.Cancel = true; note.Text = ProcessingErrors.Describe(exception); }
             finally
             {
-                running = false; forms.IsEnabled = annotations.IsEnabled = true; cec(); cancel.Visibility = Visibility.Collapsed;
+                running = false; forms.IsEnabled = annotations.IsEnabled = true; UpdatePrimaryButton(); cancel.Visibility = Visibility.Collapsed;
                 deferral.Complete();
             }
         }
 
-        internal void cek(WorkerProgress p)
+        internal void ReportProgress(WorkerProgress p)
         {
             // Progress comes from a worker thread, so it is marshalled to the UI at low priority.
             // It is ignored once the run has ended.
@@ -396,17 +396,17 @@ public sealed partial class MainWindow : Window
             });
         }
     }
-    sealed class ep
+    sealed class FlattenProgress
     {
         public WorkerProgress p { get; set; }
-        public eo cel { get; set; }
+        public FlattenDialog cel { get; set; }
 
-        internal void cem()
+        internal void ShowProgress()
         {
             if (cel.running) cel.note.Text = p.Total > 0 ? $"{p.Stage}：{p.Completed} / {p.Total} 頁" : p.Stage;
         }
     }
-    sealed class eq
+    sealed class FormChoiceState
     {
         public Action<PdfFormEdit> update { get; set; }
         public PdfFormOptions options { get; set; }
@@ -415,51 +415,51 @@ public sealed partial class MainWindow : Window
         public ComboBox picker { get; set; }
         public int customIndex { get; set; }
 
-        internal void cen(int[] selected)
+        internal void SendSelection(int[] selected)
         {
             // Sends null when the selection matches the stored one, so an unchanged field produces
             // no edit.
             update(options.Selected.SequenceEqual(selected) ? null : new PdfFormEdit(field.Page, field.Annotation, "", null, selected));
         }
 
-        internal void ceo()
+        internal void SendText()
         {
             // The text is treated as unchanged only when it matches the stored value and no list
             // options are selected.
             update(options.Selected.Length == 0 && field.Value == input.Text ? null : new PdfFormEdit(field.Page, field.Annotation, input.Text, null, null));
         }
 
-        internal void cep(object sender, SelectionChangedEventArgs args)
+        internal void PickerChanged(object sender, SelectionChangedEventArgs args)
         {
             // The custom entry sits at customIndex. Choosing it shows the free-text box and sends
             // its text instead of an option index.
             var custom = options.Custom && picker.SelectedIndex == customIndex;
             input.Visibility = custom ? Visibility.Visible : Visibility.Collapsed;
-            if (custom) ceo();
-            else if (picker.SelectedIndex >= 0) cen([picker.SelectedIndex]);
+            if (custom) SendText();
+            else if (picker.SelectedIndex >= 0) SendSelection([picker.SelectedIndex]);
         }
 
-        internal void ceq(TextBox sender, TextBoxTextChangingEventArgs args)
+        internal void InputChanging(TextBox sender, TextBoxTextChangingEventArgs args)
         {
-            if (options.Custom && picker.SelectedIndex == customIndex) ceo();
+            if (options.Custom && picker.SelectedIndex == customIndex) SendText();
         }
 
-        internal void cer(object sender, RoutedEventArgs args)
+        internal void ClearClick(object sender, RoutedEventArgs args)
         {
-            // Clearing sets the index to -1 and sends an empty selection. cep ignores the -1 so it
+            // Clearing sets the index to -1 and sends an empty selection. PickerChanged ignores the -1 so it
             // does not overwrite this.
             picker.SelectedIndex = -1;
-            cen([]);
+            SendSelection([]);
         }
     }
-    sealed class er { public ListView list { get; set; }
-        public eq ces { get; set; }
+    sealed class FormChoiceList { public ListView list { get; set; }
+        public FormChoiceState ces { get; set; }
 
-        internal void cet(object sender, SelectionChangedEventArgs args)
+        internal void ListSelectionChanged(object sender, SelectionChangedEventArgs args)
         {
-            // Indices are sorted so the same set of choices compares equal in cen whatever order
+            // Indices are sorted so the same set of choices compares equal in SendSelection whatever order
             // the user clicked them.
-            ces.cen([.. list.SelectedItems.Cast<FormOption>().Select(r => r.Index).Order()]);
+            ces.SendSelection([.. list.SelectedItems.Cast<FormOption>().Select(r => r.Index).Order()]);
         }
     }
     sealed partial class Designer

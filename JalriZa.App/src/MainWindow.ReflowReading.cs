@@ -40,7 +40,7 @@ public sealed partial class MainWindow : Window
         var message = Copy("讀取本機文字…", 12);
         var sections = new ComboBox { PlaceholderText = "閱讀位置", HorizontalAlignment = HorizontalAlignment.Stretch };
         // The reading dialog's own state reads the snapshot from the worker and fills the sections.
-        var reading = new hh { cvr = this, source = source, initial = initial, cancel = cancel, message = message, sections = sections, speech = voice };
+        var reading = new ReadingOrderDialog { cvr = this, source = source, initial = initial, cancel = cancel, message = message, sections = sections, speech = voice };
         var size = new Slider { Minimum = 16, Maximum = 36, StepFrequency = 2, Value = 20, Width = 220 };
         var sizeLabel = Copy("字級 20", 12);
         var controls = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12 };
@@ -136,7 +136,7 @@ public sealed partial class MainWindow : Window
             else if (blocks.Length > 0) body.SelectedIndex = 0;
         }
         size.ValueChanged += async (_, _) => { sizeLabel.Text = "字級 " + (int)size.Value; if (!initialRender) await RenderAtAsync((int)body.ActualWidth); };
-        dialog.Opened += reading.cwj;
+        dialog.Opened += reading.DialogOpened;
         dialog.Opened += async (_, _) =>
         {
             // This clears the flag before the first render, so later size and section changes
@@ -144,7 +144,7 @@ public sealed partial class MainWindow : Window
             initialRender = false; await RenderAtAsync((int)body.ActualWidth);
             body.Height = Math.Max(160, Math.Min(440, root.ActualHeight - 350));
         };
-        dialog.Closed += reading.cwm;
+        dialog.Closed += reading.DialogClosed;
         dialog.Closed += (_, _) =>
         {
             // Cancellation, unsubscribing from speech changes and detaching item sources stop late

@@ -9,9 +9,9 @@ namespace JalriZa.App;
 
 public sealed partial class MainWindow
 {
-    sealed partial class hh
+    sealed partial class ReadingOrderDialog
     {
-        internal async void cwj(ContentDialog a, ContentDialogOpenedEventArgs b)
+        internal async void DialogOpened(ContentDialog a, ContentDialogOpenedEventArgs b)
         {
             try
             {
@@ -44,7 +44,7 @@ public sealed partial class MainWindow
                 sections.ItemsSource = snapshot.Sections
                     .Select(s => s.Title)
                     .ToArray();
-                var index = Array.FindIndex(snapshot.Sections, cvt ?? (cvt = cwk));
+                var index = Array.FindIndex(snapshot.Sections, initialSectionMatch ?? (initialSectionMatch = IsInitialSection));
                 // FindIndex gives -1 when no section matches the starting page, so Math.Max falls
                 // back to the first section; with no sections nothing is selected.
                 sections.SelectedIndex = snapshot.Sections.Length == 0
@@ -67,18 +67,18 @@ public sealed partial class MainWindow
         /// A section matches the starting page if its target page is that page or any of its blocks
         /// comes from that position.
         /// </summary>
-        internal bool cwk(ReflowSection s)
+        internal bool IsInitialSection(ReflowSection s)
         {
             return s.Target?.SourcePage == initial
-                   || s.Blocks.Any(cvs ?? (cvs = cwl));
+                   || s.Blocks.Any(initialBlockMatch ?? (initialBlockMatch = IsInitialBlock));
         }
 
-        internal bool cwl(ReflowBlock b)
+        internal bool IsInitialBlock(ReflowBlock b)
         {
             return b.Source.Position == initial;
         }
 
-        internal void cwm(ContentDialog a, ContentDialogClosedEventArgs b)
+        internal void DialogClosed(ContentDialog a, ContentDialogClosedEventArgs b)
         {
             // Set before cancelling so that the opened handler, resuming after its await, sees the
             // flag and leaves the controls untouched.
@@ -90,32 +90,32 @@ public sealed partial class MainWindow
         }
     }
 
-    sealed class hk
+    sealed class PublicOrganizationEdit
     {
         public string[] names;
 
-        internal PageState cwr(PageState p)
+        internal PageState KeepPublicOrganizations(PageState p)
         {
             return Review.PublicOrganizations(p, names);
         }
     }
 
-    sealed class hl
+    sealed class ReviewSheetState
     {
         public Job document;
         public MainWindow cws;
         public (int Page, ReviewIssue Issue)[] issues;
-        public Func<ReviewOccurrence, bool> cwt;
-        public Func<string, bool> cwu;
-        public Func<ReviewOccurrence, bool> cwv;
-        public Func<ReviewOccurrence, bool> cww;
+        public Func<ReviewOccurrence, bool> occurrenceInReading;
+        public Func<string, bool> matchesSearch;
+        public Func<ReviewOccurrence, bool> occurrenceShown;
+        public Func<ReviewOccurrence, bool> isSelectedOccurrence;
 
-        internal bool cwx(CaseProject p)
+        internal bool IsDocumentProject(CaseProject p)
         {
             return p.Id == document.ProjectId;
         }
 
-        internal bool cwy(PageState p)
+        internal bool IsReaderPage(PageState p)
         {
             // Outside reader mode every page qualifies; in reader mode only pages in the reader
             // set do.
@@ -123,21 +123,21 @@ public sealed partial class MainWindow
                    || cws.ReaderIDs.Contains(p.Number);
         }
 
-        internal string cwz((int Page, ReviewIssue Issue) x)
+        internal string IssueLabel((int Page, ReviewIssue Issue) x)
         {
             // Page numbers are stored zero-based and shown one-based; a removed page overrides the
             // issue's own resolution in the label.
             return $"第 {x.Page + 1} {cws.UnitNoun} · {(document.Pages[x.Page].Removed ? "已移除" : x.Issue.Resolution == "pending" ? "待確認" : "已處理")} · {x.Issue.Text}";
         }
 
-        internal bool cxa((int Page, ReviewIssue Issue) x)
+        internal bool IsSelectedIssue((int Page, ReviewIssue Issue) x)
         {
             // An issue is selected only when both its id and its page match, so the same id on
             // another page is not highlighted.
             return x.Issue.Id == cws.selectedIssueId && x.Page == cws.current;
         }
 
-        internal Task cxb()
+        internal Task StartManualMask()
         {
             cws.mode.SelectedIndex = 1;
             return Task.CompletedTask;
@@ -146,7 +146,7 @@ public sealed partial class MainWindow
         /// <summary>
         /// Only pending issues on pages that are still present count as open.
         /// </summary>
-        internal bool cxc((int Page, ReviewIssue Issue) x)
+        internal bool IsOpenIssue((int Page, ReviewIssue Issue) x)
         {
             return !document.Pages[x.Page].Removed
                    && x.Issue.Resolution == "pending";
@@ -156,10 +156,10 @@ public sealed partial class MainWindow
         /// A group is hidden when the current-page filter is on and none of its occurrences lie in
         /// the current reading, or its kind fails the kind filter.
         /// </summary>
-        internal bool cxd(ReviewGroup g)
+        internal bool IsGroupVisible(ReviewGroup g)
         {
             if (cws.currentPageOnly.IsChecked == true
-                && !g.Occurrences.Any(cwt ?? (cwt = cxe)))
+                && !g.Occurrences.Any(occurrenceInReading ?? (occurrenceInReading = IsInCurrentReading)))
             {
                 return false;
             }
@@ -174,38 +174,38 @@ public sealed partial class MainWindow
             return string.IsNullOrWhiteSpace(cws.search.Text)
                    || g.Values.Append(g.Canonical)
                        .Append(cws.DisplayGroup(g))
-                       .Any(cwu ?? (cwu = cxf));
+                       .Any(matchesSearch ?? (matchesSearch = MatchesSearch));
         }
 
-        internal bool cxe(ReviewOccurrence o)
+        internal bool IsInCurrentReading(ReviewOccurrence o)
         {
             return cws.InCurrentReading(o.Page);
         }
 
-        internal bool cxf(string s)
+        internal bool MatchesSearch(string s)
         {
             return s.Contains(cws.search.Text, StringComparison.OrdinalIgnoreCase);
         }
 
-        internal bool cxg(ReviewOccurrence o)
+        internal bool IsOccurrenceShown(ReviewOccurrence o)
         {
             return cws.currentPageOnly.IsChecked != true
                    || cws.InCurrentReading(o.Page);
         }
 
-        internal bool cxh(ReviewOccurrence o)
+        internal bool IsSelectedMask(ReviewOccurrence o)
         {
             return o.Mask.Id == cws.selectedMask;
         }
     }
 
-    sealed class hn
+    sealed class IssueListSelection
     {
         public ListView list;
         public (int Page, ReviewIssue Issue) selected;
-        public hl cxj;
+        public ReviewSheetState sheet;
 
-        internal async void cxk(object a, SelectionChangedEventArgs b)
+        internal async void IssueSelectionChanged(object a, SelectionChangedEventArgs b)
         {
             // A negative index means the selection was cleared, so there is no issue to open.
             if (list.SelectedIndex < 0)
@@ -213,164 +213,164 @@ public sealed partial class MainWindow
                 return;
             }
 
-            var scope = new ho
+            var scope = new IssueOpen
             {
-                cxl = this,
-                item = cxj.issues[list.SelectedIndex]
+                selection = this,
+                item = sheet.issues[list.SelectedIndex]
             };
-            await cxj.cws.Guard(scope.cxm);
+            await sheet.cws.Guard(scope.OpenIssue);
         }
     }
 
-    sealed class ho
+    sealed class IssueOpen
     {
         public (int Page, ReviewIssue Issue) item;
-        public hn cxl;
+        public IssueListSelection selection;
 
-        internal async Task cxm()
+        internal async Task OpenIssue()
         {
             // The page is switched only when needed, before the selection is stored, so drawing
             // uses the selected issue's page.
-            if (cxl.cxj.cws.current != item.Page)
+            if (selection.sheet.cws.current != item.Page)
             {
-                await cxl.cxj.cws.Show(item.Page);
+                await selection.sheet.cws.Show(item.Page);
             }
 
-            cxl.cxj.cws.selectedIssueId = item.Issue.Id;
-            cxl.cxj.cws.Draw();
-            cxl.cxj.cws.RefreshMasks();
+            selection.sheet.cws.selectedIssueId = item.Issue.Id;
+            selection.sheet.cws.Draw();
+            selection.sheet.cws.RefreshMasks();
         }
     }
 
-    sealed class hp
+    sealed class IssueRow
     {
         public ReviewIssue issue;
-        public hn cxn;
+        public IssueListSelection selection;
     }
 
-    sealed class hq
+    sealed class IssueResolution
     {
         public string resolution;
-        public hp cxo;
-        public Func<PageState, PageState> cxp;
-        public Action cxq;
+        public IssueRow cxo;
+        public Func<PageState, PageState> resolveIssue;
+        public Action editPage;
 
-        internal Task cxr()
+        internal Task ApplyResolution()
         {
-            return cxo.cxn.cxj.cws.Change(cxq ?? (cxq = cxs));
+            return cxo.selection.sheet.cws.Change(editPage ?? (editPage = EditPage));
         }
 
-        internal void cxs()
+        internal void EditPage()
         {
-            cxo.cxn.cxj.cws.workflow.Edit(cxo.cxn.cxj.document, cxo.cxn.selected.Page, cxp ?? (cxp = cxt));
+            cxo.selection.sheet.cws.workflow.Edit(cxo.selection.sheet.document, cxo.selection.selected.Page, resolveIssue ?? (resolveIssue = ResolveIssue));
         }
 
-        internal PageState cxt(PageState p)
+        internal PageState ResolveIssue(PageState p)
         {
             return Review.Resolve(p, cxo.issue.Id, resolution);
         }
     }
 
-    sealed class hr
+    sealed class GroupCard
     {
         public ReviewGroup group;
-        public hl cxu;
-        public Action cxv;
-        public Action cxw;
+        public ReviewSheetState sheet;
+        public Action enableGroup;
+        public Action disableGroup;
         public Func<Task> cxx;
 
-        internal Task cxy()
+        internal Task RedactAll()
         {
-            return cxu.cws.Change(cxv ?? (cxv = cxz));
+            return sheet.cws.Change(enableGroup ?? (enableGroup = EnableGroup));
         }
 
-        internal void cxz()
+        internal void EnableGroup()
         {
             Review.ToggleGroup(
-                cxu.cws.workflow,
-                cxu.document,
+                sheet.cws.workflow,
+                sheet.document,
                 group.Key,
                 true);
         }
 
-        internal Task cya()
+        internal Task KeepAll()
         {
-            return cxu.cws.Change(cxw ?? (cxw = cyb));
+            return sheet.cws.Change(disableGroup ?? (disableGroup = DisableGroup));
         }
 
-        internal void cyb()
+        internal void DisableGroup()
         {
             Review.ToggleGroup(
-                cxu.cws.workflow,
-                cxu.document,
+                sheet.cws.workflow,
+                sheet.document,
                 group.Key,
                 false);
         }
 
-        internal Task cyc()
+        internal Task Merge()
         {
-            return cxu.cws.Guard(cyd);
+            return sheet.cws.Guard(MergeIntoAnother);
         }
 
-        internal Task cyd()
+        internal Task MergeIntoAnother()
         {
-            return cxu.cws.MergeGroupIntoAnother(group);
+            return sheet.cws.MergeGroupIntoAnother(group);
         }
 
-        internal void cye(Expander a, ExpanderCollapsedEventArgs b)
+        internal void GroupCollapsed(Expander a, ExpanderCollapsedEventArgs b)
         {
-            cxu.cws.expandedGroups.Remove(group.Key);
+            sheet.cws.expandedGroups.Remove(group.Key);
         }
     }
 
-    sealed class hs
+    sealed class GroupBody
     {
         public CheckBox toggle;
         public StackPanel body;
         public int visible;
-        public hr cyf;
-        public Action cyg;
+        public GroupCard card;
+        public Action applyToggle;
 
-        internal async void cyh(object a, RoutedEventArgs b)
+        internal async void ToggleClick(object a, RoutedEventArgs b)
         {
-            await cyf.cxu.cws.Change(cyg ?? (cyg = cyi));
+            await card.sheet.cws.Change(applyToggle ?? (applyToggle = ApplyToggle));
         }
 
-        internal void cyi()
+        internal void ApplyToggle()
         {
             Review.ToggleGroup(
-                cyf.cxu.cws.workflow,
-                cyf.cxu.document,
-                cyf.group.Key,
+                card.sheet.cws.workflow,
+                card.sheet.document,
+                card.group.Key,
                 toggle.IsChecked == true);
         }
 
-        internal void cyj()
+        internal void BuildBody()
         {
             // Rebuilt from scratch on each expand or show-more, so the rows always reflect the
             // current mask states.
             body.Children.Clear();
             body.Children.Add(Button(
                 "本文件全部遮蔽此項",
-                cyf.cxy));
+                card.RedactAll));
             body.Children.Add(Button(
                 "本文件全部保留此項",
-                cyf.cya));
+                card.KeepAll));
             // Person-merge actions exist only for name groups; the label depends on whether the
             // document belongs to a case project.
-            if (cyf.group.Kind == "name")
+            if (card.group.Kind == "name")
             {
                 body.Children.Add(Button(
-                    cyf.cxu.document.ProjectId == null
+                    card.sheet.document.ProjectId == null
                         ? "合併為同一人…"
                         : "指定案件人物…",
-                    cyf.cyc));
+                    card.Merge));
             }
 
             // When the current-page filter is on, only occurrences in the current reading count
             // toward the list and the remaining total.
-            var occurrences = cyf.group.Occurrences
-                .Where(cyf.cxu.cwv ?? (cyf.cxu.cwv = cyf.cxu.cxg))
+            var occurrences = card.group.Occurrences
+                .Where(card.sheet.occurrenceShown ?? (card.sheet.occurrenceShown = card.sheet.IsOccurrenceShown))
                 .ToArray();
             // At most the visible count of occurrences is rendered; the button below raises it by
             // SheetColumns and rebuilds the body.
@@ -378,22 +378,22 @@ public sealed partial class MainWindow
             {
                 var scope = new ht
                 {
-                    cym = this,
+                    groupBody = this,
                     page = occurrence.Page,
                     mask = occurrence.Mask
                 };
                 var row = new StackPanel { Spacing = 4 };
                 scope.check = new CheckBox
                 {
-                    Content = $"第 {scope.page + 1} {cyf.cxu.cws.UnitNoun} · {(cyf.cxu.document.Pages[scope.page].Removed ? "已移除" : scope.mask.Enabled ? "遮蔽" : "保留原文")}",
+                    Content = $"第 {scope.page + 1} {card.sheet.cws.UnitNoun} · {(card.sheet.document.Pages[scope.page].Removed ? "已移除" : scope.mask.Enabled ? "遮蔽" : "保留原文")}",
                     IsChecked = scope.mask.Enabled,
-                    IsEnabled = !cyf.cxu.cws.busy && !cyf.cxu.document.Pages[scope.page].Removed
+                    IsEnabled = !card.sheet.cws.busy && !card.sheet.document.Pages[scope.page].Removed
                 };
-                scope.check.Click += scope.cys;
+                scope.check.Click += scope.CheckClick;
                 row.Children.Add(scope.check);
                 // Shows the first page line that contains the mask text, falling back to the mask
                 // text itself when no line contains it or the page has no lines.
-                var source = cyf.cxu.document.Pages[scope.page].Lines?.FirstOrDefault(scope.cyw)?.Text ?? scope.mask.Text;
+                var source = card.sheet.document.Pages[scope.page].Lines?.FirstOrDefault(scope.ContainsMaskText)?.Text ?? scope.mask.Text;
                 // Long source lines are cut to 160 characters plus an ellipsis; for example, a
                 // 200-character line shows its first 160.
                 row.Children.Add(Copy(source.Length > 160 ? source[..160] + "…" : source, 12));
@@ -401,17 +401,17 @@ public sealed partial class MainWindow
                 // current state into candidates needing review and kept public-organization names.
                 row.Children.Add(Copy(scope.mask.Origin == "manual" ? "人工決定" : scope.mask.Origin == "inherited" ? "沿用來源決定" : scope.mask.Enabled ? "自動候選，需核對" : "公開機構保留名單", 12));
                 var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 5 };
-                actions.Children.Add(Button("定位", scope.cyx));
+                actions.Children.Add(Button("定位", scope.Locate));
                 if (scope.mask.Kind == "name")
                 {
-                    actions.Children.Add(Button("另列人物", scope.cyz));
+                    actions.Children.Add(Button("另列人物", scope.SplitOut));
                 }
                 row.Children.Add(actions);
                 body.Children.Add(new Border
                 {
                     Child = row,
                     Padding = new(6),
-                    Background = cyf.cxu.cws.selectedMask == scope.mask.Id ? Ink(220, 239, 231) : Ink(247, 249, 248),
+                    Background = card.sheet.cws.selectedMask == scope.mask.Id ? Ink(220, 239, 231) : Ink(247, 249, 248),
                     CornerRadius = new(4)
                 });
             }
@@ -425,16 +425,16 @@ public sealed partial class MainWindow
                     () =>
                     {
                         visible += SheetColumns;
-                        cyj();
+                        BuildBody();
                         return Task.CompletedTask;
                     }));
             }
         }
 
-        internal Task cyk()
+        internal Task ShowMore()
         {
             visible += SheetColumns;
-            cyj();
+            BuildBody();
             return Task.CompletedTask;
         }
 
@@ -442,10 +442,10 @@ public sealed partial class MainWindow
         /// The group key is recorded as expanded before the body is built, so the expansion state
         /// is kept for later refreshes.
         /// </summary>
-        internal void cyl(Expander a, ExpanderExpandingEventArgs b)
+        internal void GroupExpanding(Expander a, ExpanderExpandingEventArgs b)
         {
-            cyf.cxu.cws.expandedGroups.Add(cyf.group.Key);
-            cyj();
+            card.sheet.cws.expandedGroups.Add(card.group.Key);
+            BuildBody();
         }
     }
 
@@ -454,34 +454,34 @@ public sealed partial class MainWindow
         public int page;
         public Mask mask;
         public CheckBox check;
-        public hs cym;
-        public Func<Mask, Mask> cyn;
-        public Func<PageState, PageState> cyo;
-        public Action cyp;
-        public Func<Task> cyq;
-        public Func<Task> cyr;
+        public GroupBody groupBody;
+        public Func<Mask, Mask> applyCheck;
+        public Func<PageState, PageState> updateMasks;
+        public Action editPage;
+        public Func<Task> locateMask;
+        public Func<Task> splitOut;
 
-        internal async void cys(object a, RoutedEventArgs b)
+        internal async void CheckClick(object a, RoutedEventArgs b)
         {
-            await cym.cyf.cxu.cws.Change(cyp ?? (cyp = cyt));
+            await groupBody.card.sheet.cws.Change(editPage ?? (editPage = EditPage));
         }
 
-        internal void cyt()
+        internal void EditPage()
         {
-            cym.cyf.cxu.cws.workflow.Edit(
-                cym.cyf.cxu.document,
+            groupBody.card.sheet.cws.workflow.Edit(
+                groupBody.card.sheet.document,
                 page,
-                cyo ?? (cyo = cyu));
+                updateMasks ?? (updateMasks = UpdateMasks));
         }
 
         /// <summary>
         /// Any manual change clears the page's reviewed flag, so the page needs review again.
         /// </summary>
-        internal PageState cyu(PageState p)
+        internal PageState UpdateMasks(PageState p)
         {
             return p with
             {
-                Masks = p.Masks.Select(cyn ?? (cyn = cyv)).ToList(),
+                Masks = p.Masks.Select(applyCheck ?? (applyCheck = ApplyCheck)).ToList(),
                 Reviewed = false
             };
         }
@@ -490,7 +490,7 @@ public sealed partial class MainWindow
         /// Only the clicked mask changes; it takes the checkbox state and is marked as a manual
         /// decision so later labels show it that way.
         /// </summary>
-        internal Mask cyv(Mask m)
+        internal Mask ApplyCheck(Mask m)
         {
             if (!(m.Id == mask.Id))
             {
@@ -504,33 +504,33 @@ public sealed partial class MainWindow
             };
         }
 
-        internal bool cyw(TextLine l)
+        internal bool ContainsMaskText(TextLine l)
         {
             // An empty mask text would be contained in every line, so it is rejected here to avoid
             // picking an unrelated first line.
             return mask.Text.Length > 0 && l.Text.Contains(mask.Text);
         }
 
-        internal Task cyx()
+        internal Task Locate()
         {
-            return cym.cyf.cxu.cws.Guard(cyq ?? (cyq = cyy));
+            return groupBody.card.sheet.cws.Guard(locateMask ?? (locateMask = LocateMask));
         }
 
-        internal async Task cyy()
+        internal async Task LocateMask()
         {
             // The page is shown first so the mask refresh applies to the page holding the selected
             // mask.
-            if (cym.cyf.cxu.cws.current != page)
+            if (groupBody.card.sheet.cws.current != page)
             {
-                await cym.cyf.cxu.cws.Show(page);
+                await groupBody.card.sheet.cws.Show(page);
             }
-            cym.cyf.cxu.cws.selectedMask = mask.Id;
-            cym.cyf.cxu.cws.RefreshMasks();
+            groupBody.card.sheet.cws.selectedMask = mask.Id;
+            groupBody.card.sheet.cws.RefreshMasks();
         }
 
-        internal Task cyz()
+        internal Task SplitOut()
         {
-            return cym.cyf.cxu.cws.Guard(cyr ?? (cyr = cza));
+            return groupBody.card.sheet.cws.Guard(splitOut ?? (splitOut = SplitFromGroup));
         }
     }
 }

@@ -18,11 +18,11 @@ namespace JalriZa.App;
 
 public sealed partial class MainWindow : Window
 {
-    sealed class ju
+    sealed class MaskAppend
     {
         public Mask mask;
 
-        internal PageState dkk(PageState p)
+        internal PageState AppendMask(PageState p)
         {
             // `p with { }` gives a new PageState, so the caller's page is never modified. Only the
             // copy gets the new mask list and the cleared Reviewed flag.
@@ -49,11 +49,11 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    sealed partial class jx
+    sealed partial class RevisionDialog
     {
         public CancellationTokenSource pending;
 
-        internal Task dkq()
+        internal Task StopPending()
         {
             pending?.Cancel();
             return Task.CompletedTask;
@@ -61,7 +61,7 @@ public sealed partial class MainWindow : Window
 
         public string output;
 
-        internal Task dkr()
+        internal Task RevealOutput()
         {
             Reveal(output);
             return Task.CompletedTask;
@@ -70,7 +70,7 @@ public sealed partial class MainWindow : Window
         public StackPanel outputs;
         public Grid body;
 
-        internal void dks(object a, SizeChangedEventArgs b)
+        internal void BodySizeChanged(object a, SizeChangedEventArgs b)
         {
             outputs.Orientation = body.ActualWidth < 500 ? Orientation.Vertical : Orientation.Horizontal;
         }
@@ -80,17 +80,17 @@ public sealed partial class MainWindow : Window
         public TextBox language;
         public Dictionary<RevisionDraftKey, RevisionResult> acceptedByKey;
 
-        internal bool dkt() { return scope.SelectedIndex == 1; }
+        internal bool IsWholeDocument() { return scope.SelectedIndex == 1; }
         /// <summary>
         /// The order of these names must match the order of the mode combo box items.
         /// </summary>
-        internal string dku() { return new[] { "proofread", "polish", "translate" }[mode.SelectedIndex]; }
+        internal string SelectedMode() { return new[] { "proofread", "polish", "translate" }[mode.SelectedIndex]; }
         /// <summary>
         /// Only translation sends a target language. Every other mode sends an empty string.
         /// </summary>
-        internal string dkv() { return dku() == "translate" ? language.Text.Trim() : ""; }
+        internal string TargetLanguage() { return SelectedMode() == "translate" ? language.Text.Trim() : ""; }
 
-        internal bool dkw(RevisionResult item)
+        internal bool IsAdopted(RevisionResult item)
         {
             if (!acceptedByKey.TryGetValue(RevisionDraftKey.From(item), out var accepted)) return false;
             // A key match alone is not enough. A new suggestion at the same key with a different
@@ -101,12 +101,12 @@ public sealed partial class MainWindow : Window
 
         public RevisionBatchOutput batch;
 
-        internal RevisionResult[] dkx()
+        internal RevisionResult[] UnadoptedChanges()
         {
-            return batch?.Changed.Where(x => !dkw(x)).ToArray() ?? [];
+            return batch?.Changed.Where(x => !IsAdopted(x)).ToArray() ?? [];
         }
 
-        internal bool dky(RevisionResult x) { return !dkw(x); }
+        internal bool IsUnadopted(RevisionResult x) { return !IsAdopted(x); }
 
         public int position;
         public TextBox original;
@@ -116,11 +116,11 @@ public sealed partial class MainWindow : Window
         public TextBlock changes;
         public TextBlock message;
 
-        internal void dkz(RevisionResult value)
+        internal void ShowSuggestion(RevisionResult value)
         {
             // The original text box is overwritten only in whole-document mode. In selection mode
             // it keeps the user's own text.
-            if (dkt())
+            if (IsWholeDocument())
             {
                 position = value.Source.Position;
                 original.Text = value.Proposal.Original;
@@ -132,7 +132,7 @@ public sealed partial class MainWindow : Window
             changes.Text = p.Changed
                 ? "變動範圍：" + p.Original.Substring(p.Before.Offset, p.Before.Length) + " → " + p.Replacement.Substring(p.After.Offset, p.After.Length)
                 : "模型未提出修改。";
-            message.Text = dkw(value)
+            message.Text = IsAdopted(value)
                 ? "這項建議已採用；可從已採用清單移除或使用復原。"
                 : "請比較原意、金額與日期，再決定是否採用。";
         }
@@ -144,33 +144,33 @@ public sealed partial class MainWindow : Window
         public ListView suggestions;
         public Button adoptAll;
 
-        internal void dla(bool selectFirst = false)
+        internal void RefreshSuggestions(bool selectFirst = false)
         {
             // The flag stays true while the list is rebuilt programmatically. The finally block
             // resets it even if the rebuild throws.
             updatingSuggestions = true;
             try
             {
-                batchPanel.Visibility = dkt() ? Visibility.Visible : Visibility.Collapsed;
+                batchPanel.Visibility = IsWholeDocument() ? Visibility.Visible : Visibility.Collapsed;
                 bulkConfirmation.Visibility = Visibility.Collapsed;
                 batchSummary.Text = batch == null
                     ? "按開始處理，或重新載入相同設定的已保存建議。"
-                    : $"已保存 {batch.Completed}／{batch.Total} 批 · {batch.Changed.Length} 處修改 · 尚未採用 {dkx().Length} 處";
+                    : $"已保存 {batch.Completed}／{batch.Total} 批 · {batch.Changed.Length} 處修改 · 尚未採用 {UnadoptedChanges().Length} 處";
                 suggestions.ItemsSource = batch?.Changed.Select((v, i) =>
                 {
                     // The preview is cut by text elements rather than chars, so a surrogate pair
                     // or combining sequence is never split. Originals shorter than 45 elements are
                     // kept whole.
                     var text = new StringInfo(v.Proposal.Original);
-                    return (dkw(v) ? "✓" : "○") + " 修改 " + (i + 1) + " · "
+                    return (IsAdopted(v) ? "✓" : "○") + " 修改 " + (i + 1) + " · "
                         + text.SubstringByTextElements(0, Math.Min(45, text.LengthInTextElements))
                             .Replace("\n", " ").Replace("\r", " ");
                 }).ToArray() ?? [];
                 suggestions.Visibility = batch?.Changed.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
-                adoptAll.Content = $"採用其餘全部 {dkx().Length} 處…";
-                if (selectFirst && dkx().FirstOrDefault() is { } first)
+                adoptAll.Content = $"採用其餘全部 {UnadoptedChanges().Length} 處…";
+                if (selectFirst && UnadoptedChanges().FirstOrDefault() is { } first)
                 {
-                    dkz(first);
+                    ShowSuggestion(first);
                     // The index is looked up in batch.Changed by Source because the list shows
                     // every change. The position within the unadopted subset would point at the
                     // wrong row.
@@ -180,18 +180,18 @@ public sealed partial class MainWindow : Window
             finally { updatingSuggestions = false; }
         }
 
-        internal string dlb(RevisionResult v, int i)
+        internal string SuggestionLabel(RevisionResult v, int i)
         {
             var text = new StringInfo(v.Proposal.Original);
             var summary = text.SubstringByTextElements(0, Math.Min(45, text.LengthInTextElements))
                 .Replace("\n", " ").Replace("\r", " ");
-            return (dkw(v) ? "✓" : "○") + " 修改 " + (i + 1) + " · " + summary;
+            return (IsAdopted(v) ? "✓" : "○") + " 修改 " + (i + 1) + " · " + summary;
         }
 
         public MainWindow dko;
         public string source;
 
-        internal Task<RevisionBatchOutput> dlc(string hash, string selectedMode, string target, Settings configured, CancellationToken ct, string modelIdentity = null)
+        internal Task<RevisionBatchOutput> RequestBatchesAsync(string hash, string selectedMode, string target, Settings configured, CancellationToken ct, string modelIdentity = null)
         {
             return dko.worker.Request<RevisionBatchOutput>(new WorkerRequest(
                 "document-revision-batches", source, 0, configured, null, null, 1600,
@@ -215,7 +215,7 @@ public sealed partial class MainWindow : Window
         public ListView accepted;
         public Button export;
 
-        internal void dld()
+        internal void UpdateControls()
         {
             submit.IsEnabled = !running && snapshot != null;
             stop.IsEnabled = running;
@@ -225,16 +225,16 @@ public sealed partial class MainWindow : Window
             original.IsEnabled = !running;
             scope.IsEnabled = !running;
             suggestions.IsEnabled = !running;
-            adoptAll.IsEnabled = !running && dkx().Length != 0;
+            adoptAll.IsEnabled = !running && UnadoptedChanges().Length != 0;
             // Confirming the bulk adoption follows the same rule as opening it: not running and at
             // least one unadopted change.
             confirmAll.IsEnabled = adoptAll.IsEnabled;
             cancelAll.IsEnabled = !running;
             // Once any batch has completed, submitting resumes from the saved batches instead of
             // starting over.
-            submit.Content = dkt() ? batch?.Completed > 0 ? "繼續／讀取已完成" : "開始全文處理" : "產生建議";
-            reject.Content = dkt() ? "先看下一項" : "不採用";
-            accept.IsEnabled = !running && proposal?.Proposal.Changed == true && !dkw(proposal);
+            submit.Content = IsWholeDocument() ? batch?.Completed > 0 ? "繼續／讀取已完成" : "開始全文處理" : "產生建議";
+            reject.Content = IsWholeDocument() ? "先看下一項" : "不採用";
+            accept.IsEnabled = !running && proposal?.Proposal.Changed == true && !IsAdopted(proposal);
             reject.IsEnabled = !running && proposal != null;
             undo.IsEnabled = !running && snapshot?.Draft.CanUndo == true;
             redo.IsEnabled = !running && snapshot?.Draft.CanRedo == true;
@@ -242,7 +242,7 @@ public sealed partial class MainWindow : Window
             export.IsEnabled = !running && snapshot?.Draft.Accepted.Length > 0;
         }
 
-        internal void dle(RevisionDraftReply value, bool load = false)
+        internal void ShowDraft(RevisionDraftReply value, bool load = false)
         {
             snapshot = value;
             // ToDictionary throws if two adopted results produce the same key.
@@ -276,12 +276,12 @@ public sealed partial class MainWindow : Window
                 message.Text = "已另存整份改稿原文副本，尚未套用個資遮蔽。";
             }
             else message.Text = load ? "已載入原文與保存的草稿。" : "已保存草稿及復原紀錄；原文件未變更。";
-            if (dkt())
+            if (IsWholeDocument())
             {
-                // dla(true) can select a suggestion through dkz, which rewrites the message. The
+                // RefreshSuggestions(true) can select a suggestion through ShowSuggestion, which rewrites the message. The
                 // saved text is restored afterwards so the save or load message stays visible.
                 var text = message.Text;
-                dla(true);
+                RefreshSuggestions(true);
                 message.Text = text;
             }
         }
@@ -300,7 +300,7 @@ public sealed partial class MainWindow : Window
         public ProgressBar progress;
         public ContentDialog dialog;
 
-        internal async Task dlf<T>(string label, Func<CancellationToken, Task<T>> action, Action<T> apply,
+        internal async Task RunAsync<T>(string label, Func<CancellationToken, Task<T>> action, Action<T> apply,
             Func<CancellationToken, Task<RevisionBatchOutput>> recover = null)
         {
             // A call made while another operation runs, or after close, is dropped rather than
@@ -315,7 +315,7 @@ public sealed partial class MainWindow : Window
             // value again.
             var scope = ++generation;
             message.Text = label;
-            dld();
+            UpdateControls();
             var failed = false;
             try
             {
@@ -344,7 +344,7 @@ public sealed partial class MainWindow : Window
                 {
                     using var recovery = new CancellationTokenSource();
                     pending = recovery;
-                    // The failure message is captured because dla(true) may overwrite it. The
+                    // The failure message is captured because RefreshSuggestions(true) may overwrite it. The
                     // failure is then shown again after the saved batches are reloaded.
                     var failure = message.Text;
                     try
@@ -353,7 +353,7 @@ public sealed partial class MainWindow : Window
                         if (!closed)
                         {
                             batch = value;
-                            dla(true);
+                            RefreshSuggestions(true);
                             message.Text = failure;
                         }
                     }
@@ -366,52 +366,52 @@ public sealed partial class MainWindow : Window
                 // until recovery ends.
                 running = false;
                 pending = null;
-                if (!closed) { progress.Visibility = Visibility.Collapsed; dld(); }
+                if (!closed) { progress.Visibility = Visibility.Collapsed; UpdateControls(); }
             }
         }
 
-        internal Task dlg()
+        internal Task LoadAsync()
         {
-            var state = new jz();
+            var state = new RevisionLoad();
             state.dml = this;
-            state.whole = dkt(); state.selectedMode = dku(); state.target = dkv();
+            state.whole = IsWholeDocument(); state.selectedMode = SelectedMode(); state.target = TargetLanguage();
             // Settings are read before the operation starts. A failure here shows a message
             // without ever entering the running state.
             try { state.configured = dko.store.LoadSettings(); }
             catch (Exception e) { message.Text = UiOperation.ErrorMessage(e); return Task.CompletedTask; }
-            return dlf<(RevisionDraftReply, RevisionBatchOutput, string)>("讀取原文、草稿與已保存建議…", state.dmm, dlh);
+            return RunAsync<(RevisionDraftReply, RevisionBatchOutput, string)>("讀取原文、草稿與已保存建議…", state.LoadAsync, ShowLoaded);
         }
 
-        internal void dlh((RevisionDraftReply, RevisionBatchOutput, string) value)
+        internal void ShowLoaded((RevisionDraftReply, RevisionBatchOutput, string) value)
         {
             batch = value.Item2;
-            dle(value.Item1, true);
-            // A non-null third item replaces the load message set by dle.
+            ShowDraft(value.Item1, true);
+            // A non-null third item replaces the load message set by ShowDraft.
             if (value.Item3 != null) message.Text = value.Item3;
         }
 
-        internal async Task dli()
+        internal async Task ReloadBatchesAsync()
         {
             if (running || closed) return;
-            var selectedMode = dku();
+            var selectedMode = SelectedMode();
             string target;
             Settings configured;
             try
             {
-                target = dkv();
+                target = TargetLanguage();
                 configured = dko.store.LoadSettings();
             }
             catch (Exception e) { message.Text = UiOperation.ErrorMessage(e); return; }
             // The current draft's content hash is used, and it is null when nothing has been
             // loaded yet.
-            await dlf("讀取最新的已保存全文建議…", token => dlc(snapshot?.Draft.Fingerprint, selectedMode, target, configured, token),
-                value => dlj(value));
+            await RunAsync("讀取最新的已保存全文建議…", token => RequestBatchesAsync(snapshot?.Draft.Fingerprint, selectedMode, target, configured, token),
+                value => ShowBatches(value));
         }
 
-        internal void dlj(RevisionBatchOutput value)
+        internal void ShowBatches(RevisionBatchOutput value)
         {
             batch = value;
-            dla(true);
+            RefreshSuggestions(true);
             // An empty Changed array means the model proposed no edits. Nothing is ever adopted
             // automatically.
             message.Text = value.Changed.Length == 0
@@ -419,7 +419,7 @@ public sealed partial class MainWindow : Window
                 : "全文建議已保存；尚未自動採用。";
         }
 
-        internal void dlk(RevisionResult value)
+        internal void ShowProposal(RevisionResult value)
         {
             proposal = value;
             replacement.Text = value.Proposal.Replacement;

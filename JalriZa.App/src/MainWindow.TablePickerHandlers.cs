@@ -93,7 +93,7 @@ public sealed partial class MainWindow : Window
             // A box 0.003 wide or high or smaller, e.g. from a click without a drag, is dropped
             // instead of kept as a region.
             if(pending is{} finished && (finished[2]<=.003 || finished[3]<=.003))pending=null;
-            DrawOverlay(); UpdateLedger(); UpdateControls(); coz(); e.Handled=true;
+            DrawOverlay(); UpdateLedger(); UpdateControls(); TrySaveDraft(); e.Handled=true;
         }
         /// <summary>
         /// Lost capture only ends the drag; the partial box stays pending.
@@ -110,11 +110,11 @@ public sealed partial class MainWindow : Window
         }
         internal void GoClicked(object sender, RoutedEventArgs e)=>GoToPage();
         internal void PageInputKeyDown(object sender, KeyRoutedEventArgs e){if(e.Key==VirtualKey.Enter){e.Handled=true;GoToPage();}}
-        internal void ZoomChanged(object sender, RangeBaseValueChangedEventArgs e){FitCanvas(); coz();}
+        internal void ZoomChanged(object sender, RangeBaseValueChangedEventArgs e){FitCanvas(); TrySaveDraft();}
         internal void PreviewSizeChanged(object sender, SizeChangedEventArgs e)=>FitCanvas();
         internal void ResetZoomClicked(object sender, RoutedEventArgs e)=>zoom.Value=100;
-        internal void WholePageClicked(object sender, RoutedEventArgs e){pending=new double[]{0,0,1,1};DrawOverlay();UpdateLedger();UpdateControls();coz();}
-        internal void ClearClicked(object sender, RoutedEventArgs e){pending=null;DrawOverlay();UpdateLedger();UpdateControls();coz();}
+        internal void WholePageClicked(object sender, RoutedEventArgs e){pending=new double[]{0,0,1,1};DrawOverlay();UpdateLedger();UpdateControls();TrySaveDraft();}
+        internal void ClearClicked(object sender, RoutedEventArgs e){pending=null;DrawOverlay();UpdateLedger();UpdateControls();TrySaveDraft();}
         internal void AddClicked(object sender, RoutedEventArgs e){
             try{
                 if(!CurrentPolicy().Retains(page))throw new IOException("此頁已標記移除，請先回主畫面取消移除。");
@@ -122,7 +122,7 @@ public sealed partial class MainWindow : Window
                 // other means that is too thin.
                 if(pending==null || pending[2]<=.003 || pending[3]<=.003)throw new InvalidDataException("請拖曳框出完整表格範圍。");
                 picks=PdfTablePick.Adding(pending,page,picks);
-                pending=null; message.Text=""; UpdateLedger(); DrawOverlay(); coz();
+                pending=null; message.Text=""; UpdateLedger(); DrawOverlay(); TrySaveDraft();
             } catch(Exception error){message.Text=ProcessingErrors.Describe(error);}
             UpdateControls();
         }
@@ -133,7 +133,7 @@ public sealed partial class MainWindow : Window
                 // Save does nothing while a page is loading, a search is running, or a drawn box
                 // on a retained page has not been added; it also needs at least one retained pick
                 // and a working save that succeeds.
-                if(loading || finding || scanning || pending!=null && policy.Retains(page) || kept.Length==0 || !coz())return;
+                if(loading || finding || scanning || pending!=null && policy.Retains(page) || kept.Length==0 || !TrySaveDraft())return;
                 done.TrySetResult(kept);
                 panel.Close();
             } catch(Exception error){message.Text=ProcessingErrors.Describe(error);}
@@ -142,7 +142,7 @@ public sealed partial class MainWindow : Window
         /// <summary>
         /// Closing is blocked when saving working state fails, unless the user chose to discard.
         /// </summary>
-        internal void WindowClosing(AppWindow sender, AppWindowClosingEventArgs e){if(!discardUnsaved && !coz())e.Cancel=true;}
+        internal void WindowClosing(AppWindow sender, AppWindowClosingEventArgs e){if(!discardUnsaved && !TrySaveDraft())e.Cancel=true;}
         /// <summary>
         /// The generation bump and new scanID invalidate every callback still running, and done
         /// completes with null so a caller awaiting the result sees no selection.
@@ -174,7 +174,7 @@ public sealed partial class MainWindow : Window
                 if(!owner.CurrentPolicy().Retains(suggested.Page))throw new IOException("此頁已標記移除。");
                 owner.picks=suggested.Adding(owner.picks);
                 owner.message.Text="";
-                owner.UpdateLedger(); owner.DrawOverlay(); owner.UpdateControls(); owner.coz();
+                owner.UpdateLedger(); owner.DrawOverlay(); owner.UpdateControls(); owner.TrySaveDraft();
             } catch(Exception error){owner.message.Text=ProcessingErrors.Describe(error);}
         }
     }
@@ -193,7 +193,7 @@ public sealed partial class MainWindow : Window
         internal void PreviewClicked(object sender, RoutedEventArgs e){
             var owner=outer.owner;
             owner.pending=candidate.Region;
-            owner.DrawOverlay(); owner.UpdateLedger(); owner.UpdateControls(); owner.coz();
+            owner.DrawOverlay(); owner.UpdateLedger(); owner.UpdateControls(); owner.TrySaveDraft();
         }
     }
 
@@ -212,7 +212,7 @@ public sealed partial class MainWindow : Window
             // Removal is by position, and each PickActions keeps its own index, so the list is
             // rebuilt right after to renumber them.
             owner.picks=owner.picks.Where((_,n)=>n!=index).ToArray();
-            owner.UpdateLedger(); owner.DrawOverlay(); owner.UpdateControls(); owner.coz();
+            owner.UpdateLedger(); owner.DrawOverlay(); owner.UpdateControls(); owner.TrySaveDraft();
         }
     }
 

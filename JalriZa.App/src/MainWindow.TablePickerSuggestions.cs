@@ -11,7 +11,7 @@ public sealed partial class MainWindow
         {
             DrawOverlay();
             UpdateControls();
-            coz();
+            TrySaveDraft();
         }
 
         internal void OpenSearchEntry(PdfTableSearchEntry entry) => LoadPage(entry.Page);

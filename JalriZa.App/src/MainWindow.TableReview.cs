@@ -8,7 +8,7 @@ public sealed partial class MainWindow
     sealed partial class TableReview
     {
         // Cached actions, so every click passes RunAsync the same delegate.
-        Func<CancellationToken, Task>? dav, daw, dax;
+        Func<CancellationToken, Task>? saveAsAction, runAction, closeAction;
 
         // Reading the sources again keeps the current picks, or retries the failed attempt.
         Task Run(CancellationToken token) =>

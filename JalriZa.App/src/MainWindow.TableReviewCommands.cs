@@ -13,10 +13,10 @@ namespace JalriZa.App
     public sealed partial class MainWindow {
         private sealed partial class TableReview {
             internal async void SaveAsClick(object a, Microsoft.UI.Xaml.RoutedEventArgs b) {
-                // The export delegate is built once and cached in dav, so every later click passes
+                // The export delegate is built once and cached in saveAsAction, so every later click passes
                 // the same instance to Busy. It reads the file name, mode and draft only when it
                 // runs, so each call uses the current values.
-                var f = dav ?? (dav = async (System.Threading.CancellationToken token) => {
+                var f = saveAsAction ?? (saveAsAction = async (System.Threading.CancellationToken token) => {
                     var name = this.fileName.Text.Trim();
                     // Four checks reject the name: it is empty, it has any folder part, it has
                     // invalid characters, or it lacks the .xlsx ending (any case). For example,
@@ -57,9 +57,9 @@ namespace JalriZa.App
                 await this.RunAsync(f, false);
             }
             internal void CancelClick(object a, Microsoft.UI.Xaml.RoutedEventArgs b) { operation?.Cancel(); historyWindow?.Close(); }
-            internal async void RunClick(object a, Microsoft.UI.Xaml.RoutedEventArgs b) { await RunAsync(daw ?? (daw = this.Run), false); }
+            internal async void RunClick(object a, Microsoft.UI.Xaml.RoutedEventArgs b) { await RunAsync(runAction ?? (runAction = this.Run), false); }
             internal void DismissErrorClick(object a, Microsoft.UI.Xaml.RoutedEventArgs b) { this.saveError = null; this.UpdateStatus(); this.UpdateControls(); }
-            internal async void CloseClick(object a, Microsoft.UI.Xaml.RoutedEventArgs b) { await RunAsync(dax ?? (dax = this.ConfirmClose), true); }
+            internal async void CloseClick(object a, Microsoft.UI.Xaml.RoutedEventArgs b) { await RunAsync(closeAction ?? (closeAction = this.ConfirmClose), true); }
             internal async void LocateSourceClick(object a, Microsoft.UI.Xaml.RoutedEventArgs b) {
                 // The target is captured inside the busy work but opened only after Busy has
                 // returned. That keeps OpenSource out of the busy wrapper.

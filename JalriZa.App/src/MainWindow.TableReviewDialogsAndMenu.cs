@@ -396,7 +396,7 @@ public sealed partial class MainWindow:Window
         }
     }
 
-    sealed partial class ja
+    sealed partial class SettingsControls
     {
         public TextBlock description;
 
@@ -434,7 +434,7 @@ public sealed partial class MainWindow:Window
 
         public NumberBox timeout;
 
-        public ja() {}
+        public SettingsControls() {}
 
         internal void OnTierChanged(object a,SelectionChangedEventArgs b)
         {

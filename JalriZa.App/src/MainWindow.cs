@@ -98,8 +98,8 @@ public sealed partial class MainWindow : Window
 			// not the section's first unit. Otherwise the restored offsets stand.
 			if (readerUnit != current && current != ids[0]) {
 				var anchor = new BringIntoViewOptions { VerticalAlignmentRatio = .5, AnimationDesired = false };
-				if (originalParagraphs.TryGetValue(current, out var oe)) oe.StartBringIntoView(anchor);
-				if (outputParagraphs.TryGetValue(current, out var ne)) ne.StartBringIntoView(anchor);
+				if (originalParagraphs.TryGetValue(current, out var originalParagraph)) originalParagraph.StartBringIntoView(anchor);
+				if (outputParagraphs.TryGetValue(current, out var outputParagraph)) outputParagraph.StartBringIntoView(anchor);
 			}
 			// Confirmation is allowed only when every unit in the section had something to
 			// preview. A partial preview stays shown but cannot be confirmed.

@@ -26,10 +26,10 @@ sealed class TableGridPreview
     bool drawing;
     bool restorePending;
     public Action<int?>? Selected;
-    double Cw => 160 * zoom;
-    double Rh => 48 * zoom;
-    double Hw => 56 * zoom;
-    double Hh => 30 * zoom;
+    double CellWidth => 160 * zoom;
+    double RowHeight => 48 * zoom;
+    double RowHeaderWidth => 56 * zoom;
+    double ColumnHeaderHeight => 30 * zoom;
     static SolidColorBrush Brush(byte r, byte g, byte b) =>
         new(Color.FromArgb(255, r, g, b));
 
@@ -55,9 +55,9 @@ sealed class TableGridPreview
             var point = e.GetCurrentPoint(canvas).Position;
             // Clicks on the row or column headers select nothing. Points past the last cell are
             // rejected by the bounds check in Select.
-            if (point.X < Hw || point.Y < Hh) return;
+            if (point.X < RowHeaderWidth || point.Y < ColumnHeaderHeight) return;
             View.Focus(FocusState.Programmatic);
-            Select((int)((point.Y - Hh) / Rh), (int)((point.X - Hw) / Cw));
+            Select((int)((point.Y - ColumnHeaderHeight) / RowHeight), (int)((point.X - RowHeaderWidth) / CellWidth));
             e.Handled = true;
         };
         View.KeyDown += (_, e) =>
@@ -108,8 +108,8 @@ sealed class TableGridPreview
             return;
         restorePending = false;
         View.ChangeView(
-            Math.Max(0, Hw + column * Cw),
-            Math.Max(0, Hh + row * Rh),
+            Math.Max(0, RowHeaderWidth + column * CellWidth),
+            Math.Max(0, ColumnHeaderHeight + row * RowHeight),
             null,
             true);
     }
@@ -129,8 +129,8 @@ sealed class TableGridPreview
 
     void Resize()
     {
-        canvas.Width = layout is null ? 1 : Hw + layout.Table.Columns * Cw;
-        canvas.Height = layout is null ? 1 : Hh + layout.Table.Rows * Rh;
+        canvas.Width = layout is null ? 1 : RowHeaderWidth + layout.Table.Columns * CellWidth;
+        canvas.Height = layout is null ? 1 : ColumnHeaderHeight + layout.Table.Rows * RowHeight;
     }
 
     void Select(int r, int c)
@@ -143,16 +143,16 @@ sealed class TableGridPreview
         selected = layout.Cell(r, c);
         Selected?.Invoke(selected);
         Draw();
-        var x = Hw + c * Cw;
-        var y = Hh + r * Rh;
+        var x = RowHeaderWidth + c * CellWidth;
+        var y = ColumnHeaderHeight + r * RowHeight;
         // The view scrolls only as far as needed to bring the whole cell into view. If the cell is
         // already visible, the offsets stay the same.
         var nextX = View.HorizontalOffset;
         var nextY = View.VerticalOffset;
         if (x < nextX) nextX = x;
-        else if (x + Cw > nextX + View.ViewportWidth) nextX = Math.Max(0, x + Cw - View.ViewportWidth);
+        else if (x + CellWidth > nextX + View.ViewportWidth) nextX = Math.Max(0, x + CellWidth - View.ViewportWidth);
         if (y < nextY) nextY = y;
-        else if (y + Rh > nextY + View.ViewportHeight) nextY = Math.Max(0, y + Rh - View.ViewportHeight);
+        else if (y + RowHeight > nextY + View.ViewportHeight) nextY = Math.Max(0, y + RowHeight - View.ViewportHeight);
         View.ChangeView(nextX, nextY, null, true);
     }
 
@@ -195,35 +195,35 @@ sealed class TableGridPreview
         canvas.Children.Clear();
         if (layout is null || View.ViewportWidth <= 0 || View.ViewportHeight <= 0) return;
         // Only rows and columns inside the viewport are built. For example, with VerticalOffset
-        // 100, Hh 30 and Rh 48, firstRow is floor(70 / 48) = 1. lastRow is exclusive and is
+        // 100, ColumnHeaderHeight 30 and RowHeight 48, firstRow is floor(70 / 48) = 1. lastRow is exclusive and is
         // clamped to the table's row count.
-        var firstRow = Math.Max(0, (int)Math.Floor((View.VerticalOffset - Hh) / Rh));
+        var firstRow = Math.Max(0, (int)Math.Floor((View.VerticalOffset - ColumnHeaderHeight) / RowHeight));
         var lastRow = Math.Min(layout.Table.Rows,
-            Math.Max(0, (int)Math.Ceiling((View.VerticalOffset + View.ViewportHeight - Hh) / Rh)));
-        var firstColumn = Math.Max(0, (int)Math.Floor((View.HorizontalOffset - Hw) / Cw));
+            Math.Max(0, (int)Math.Ceiling((View.VerticalOffset + View.ViewportHeight - ColumnHeaderHeight) / RowHeight)));
+        var firstColumn = Math.Max(0, (int)Math.Floor((View.HorizontalOffset - RowHeaderWidth) / CellWidth));
         var lastColumn = Math.Min(layout.Table.Columns,
-            Math.Max(0, (int)Math.Ceiling((View.HorizontalOffset + View.ViewportWidth - Hw) / Cw)));
+            Math.Max(0, (int)Math.Ceiling((View.HorizontalOffset + View.ViewportWidth - RowHeaderWidth) / CellWidth)));
         if (firstRow > lastRow || firstColumn > lastColumn) return;
         // Empty slots are drawn first, so spanning cells added afterwards sit above them. Row and
         // column headers are added last, so they are always on top.
         for (var r = firstRow; r < lastRow; r++)
             for (var c = firstColumn; c < lastColumn; c++)
                 if (layout.Cell(r, c) is null)
-                    Box(Hw + c * Cw, Hh + r * Rh, Cw, Rh, "", highlight: false);
+                    Box(RowHeaderWidth + c * CellWidth, ColumnHeaderHeight + r * RowHeight, CellWidth, RowHeight, "", highlight: false);
         foreach (var index in layout.Visible(firstRow, lastRow, firstColumn, lastColumn))
         {
             var cell = layout.Table.Cells[index];
-            Box(Hw + cell.Column * Cw, Hh + cell.Row * Rh,
-                cell.ColumnSpan * Cw, cell.RowSpan * Rh, cell.Text, false, selected == index);
+            Box(RowHeaderWidth + cell.Column * CellWidth, ColumnHeaderHeight + cell.Row * RowHeight,
+                cell.ColumnSpan * CellWidth, cell.RowSpan * RowHeight, cell.Text, false, selected == index);
         }
         for (var r = firstRow; r < lastRow; r++)
-            Box(0, Hh + r * Rh, Hw, Rh, (r + 1).ToString(), header: true);
+            Box(0, ColumnHeaderHeight + r * RowHeight, RowHeaderWidth, RowHeight, (r + 1).ToString(), header: true);
         for (var c = firstColumn; c < lastColumn; c++)
         {
             // The address of row 0 ends in the row part, so dropping its last character leaves
             // only the column letters.
             var letter = TablePreviewLayout.Address(0, c);
-            Box(Hw + c * Cw, 0, Cw, Hh, letter[..^1], header: true);
+            Box(RowHeaderWidth + c * CellWidth, 0, CellWidth, ColumnHeaderHeight, letter[..^1], header: true);
         }
         }
         finally { drawing = false; }
