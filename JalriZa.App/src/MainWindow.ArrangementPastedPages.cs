@@ -13,7 +13,7 @@ public sealed partial class MainWindow
         public DragEventHandler? tileDragOver;
         PageTransferBundle? arrangementClipboard { get => owner.arrangementClipboard; set => owner.arrangementClipboard = value; }
 
-        Task LoadState(int? previous, CancellationToken token) => new cy { previous = previous, bwi = this }.LoadAsync(token);
+        Task LoadState(int? previous, CancellationToken token) => new cy { previous = previous, arrangementDialog = this }.LoadAsync(token);
 
         // The stored arrangement is read back and checked to be the revision held; the step then
         // continues from it.
@@ -91,12 +91,12 @@ public sealed partial class MainWindow
     // The controls of one group; every action is one identity change of this pasted page.
     sealed class IdentityGroupControls
     {
-        public IdentityGroupEntry byl = null!;
+        public IdentityGroupEntry groupEntry = null!;
         public ComboBox people = null!, role = null!;
         Task Change(string action, string? person = null, string? chosenRole = null) =>
-            byl.section.editor.applyIdentity(byl.section.item.SourcePage, byl.section.revision, byl.section.options, new CopiedIdentityChange(action, byl.group.GroupKey, person, chosenRole));
+            groupEntry.section.editor.applyIdentity(groupEntry.section.item.SourcePage, groupEntry.section.revision, groupEntry.section.options, new CopiedIdentityChange(action, groupEntry.group.GroupKey, person, chosenRole));
         string SelectedRole() => IdentityRole.Choices[Math.Max(0, role.SelectedIndex)];
-        internal Task BindPerson() => people.SelectedIndex < 0 ? Task.CompletedTask : Change("bind", byl.section.options.People[people.SelectedIndex].Id, SelectedRole());
+        internal Task BindPerson() => people.SelectedIndex < 0 ? Task.CompletedTask : Change("bind", groupEntry.section.options.People[people.SelectedIndex].Id, SelectedRole());
         internal bool HasPersonSelected() => people.SelectedIndex >= 0;
         internal Task Detach() => Change("detach");
         internal Task CreatePerson() => Change("create", chosenRole: SelectedRole());

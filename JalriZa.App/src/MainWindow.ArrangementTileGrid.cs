@@ -71,7 +71,7 @@ public sealed partial class MainWindow : Window
 				placeholder.CanDrag = true;
 				Grid l = placeholder;
 				l.Children.Add(img);
-				l.DragStarting += g.bwc;
+				l.DragStarting += g.TileDragStarting;
 				stack.Children.Add(l);
 				stack.Children.Add(Copy(ArrangementLabel(p), 12));
 				// An explicit Removed flag on the copied page takes precedence; only when there is
@@ -140,7 +140,7 @@ public sealed partial class MainWindow : Window
 			tileGrid.editor.refreshControls();
 		}
 
-		internal void bwc(UIElement a, DragStartingEventArgs e)
+		internal void TileDragStarting(UIElement a, DragStartingEventArgs e)
 		{
 			if (tileGrid.editor.working || tileGrid.editor.state == null)
 			{
@@ -205,36 +205,36 @@ public sealed partial class MainWindow : Window
 	{
 		public int? previous;
 		public int p;
-		public ArrangementDialog bwi;
+		public ArrangementDialog arrangementDialog;
 		public cy()
 		{
 		}
 
 		internal async Task LoadAsync(CancellationToken token)
 		{
-			var s = await bwi.owner.worker.Request<PageArrangementState>(new WorkerRequest("arrangement-show", bwi.document.Source, 0, MaxEdge: 1600), token);
-			if (bwi.closed)
+			var s = await arrangementDialog.owner.worker.Request<PageArrangementState>(new WorkerRequest("arrangement-show", arrangementDialog.document.Source, 0, MaxEdge: 1600), token);
+			if (arrangementDialog.closed)
 			{
 				return;
 			}
 			// A plan built for a different fingerprint belongs to a changed source file and is
 			// refused rather than shown.
-			if (s.Plan.Fingerprint != bwi.document.Fingerprint)
+			if (s.Plan.Fingerprint != arrangementDialog.document.Fingerprint)
 			{
 				throw new IOException("來源已變更，請重新開啟文件。");
 			}
-			bwi.state = s;
+			arrangementDialog.state = s;
 			// Drops selected pages that are no longer present in the plan.
-			bwi.selected.IntersectWith(bwi.state.Plan.Pages.Select((p) => p.SourcePage));
-			if (bwi.initialTarget != null)
+			arrangementDialog.selected.IntersectWith(arrangementDialog.state.Plan.Pages.Select((p) => p.SourcePage));
+			if (arrangementDialog.initialTarget != null)
 			{
-				var position = bwi.initialTarget.Position(bwi.state);
-				bwi.selected = [bwi.initialTarget.SourcePage];
+				var position = arrangementDialog.initialTarget.Position(arrangementDialog.state);
+				arrangementDialog.selected = [arrangementDialog.initialTarget.SourcePage];
 				// Opens on the group of ten that holds the target position; e.g. position 37
 				// starts at 30.
-				bwi.first = position / 10 * 10;
-				previous = bwi.initialTarget.SourcePage;
-				bwi.initialTarget = null;
+				arrangementDialog.first = position / 10 * 10;
+				previous = arrangementDialog.initialTarget.SourcePage;
+				arrangementDialog.initialTarget = null;
 			}
 		}
 
@@ -244,13 +244,13 @@ public sealed partial class MainWindow : Window
 		}
 	}
 
-	private sealed class dd
+	private sealed class ArrangementMerge
 	{
 		public string[] incoming;
 		public PageArrangementState prior;
 		public ArrangementDialog editor;
 		public Func<PdfPageArrangementItem, bool> bwt;
-		public dd()
+		public ArrangementMerge()
 		{
 		}
 

@@ -25,18 +25,18 @@ public sealed partial class MainWindow : Window
             if (this.working)
                 return;
             this.working = true;
-            this.dqf.busy = true;
+            this.mainWindow.busy = true;
             ((Control) this.restore).IsEnabled = ((Control) this.inspect).IsEnabled = ((Control) this.reveal).IsEnabled = false;
             this.error.Text = "";
-            this.dqf.Refresh();
+            this.mainWindow.Refresh();
             try
             {
                 InitializationRecoveryStatus selected = this.current;
                 // Retry runs only when repair is requested and a status is already loaded;
                 // otherwise the store is just inspected again. Both run off the UI thread.
                 InitializationRecoveryStatus recoveryStatus = await Task.Run(() => repair && selected != null
-                    ? DocumentInitialization.Retry(this.dqf.store, selected.Snapshot, selected.CanRestoreBackup)
-                    : DocumentInitialization.Inspect(this.dqf.store));
+                    ? DocumentInitialization.Retry(this.mainWindow.store, selected.Snapshot, selected.CanRestoreBackup)
+                    : DocumentInitialization.Inspect(this.mainWindow.store));
                 this.ShowStatus(recoveryStatus);
                 if (repair && recoveryStatus.State == "none")
                     this.detail.Text = "已恢復完成，可重新開啟文件接續處理。損壞原檔（如有）保存在本機 InitializationRecovery 資料夾。";
@@ -52,10 +52,10 @@ public sealed partial class MainWindow : Window
             finally
             {
                 this.working = false;
-                this.dqf.busy = false;
+                this.mainWindow.busy = false;
                 ((Control) this.restore).IsEnabled = this.current != null && (this.current.CanRetry || this.current.CanRestoreBackup);
                 ((Control) this.inspect).IsEnabled = ((Control) this.reveal).IsEnabled = true;
-                this.dqf.Refresh();
+                this.mainWindow.Refresh();
             }
         }
     }
@@ -387,14 +387,14 @@ public sealed partial class MainWindow : Window
 
         internal void AddShortcut(VirtualKey key, string action)
         {
-            MainWindow.le shortcut = new MainWindow.le();
-            shortcut.dsi = this;
+            MainWindow.ReferenceShortcut shortcut = new MainWindow.ReferenceShortcut();
+            shortcut.referenceDialog = this;
             shortcut.action = action;
             KeyboardAccelerator keyboardAccelerator = new KeyboardAccelerator();
             keyboardAccelerator.Key = key;
             // Each shortcut is Ctrl plus the given key and is scoped to this dialog.
             keyboardAccelerator.Modifiers = VirtualKeyModifiers.Control;
-            keyboardAccelerator.Invoked += shortcut.dsj;
+            keyboardAccelerator.Invoked += shortcut.ShortcutInvoked;
             this.dialog.KeyboardAccelerators.Add(keyboardAccelerator);
         }
 

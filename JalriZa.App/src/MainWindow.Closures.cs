@@ -9,7 +9,7 @@ public sealed partial class MainWindow
     // The reading-order dialog: the document, the page it opened on and the speech it may run.
     sealed partial class ReadingOrderDialog
     {
-        public MainWindow cvr = null!;
+        public MainWindow mainWindow = null!;
         public string source = "";
         public int initial;
         public bool closed;
@@ -79,7 +79,7 @@ public sealed partial class MainWindow
     // One load of the revision dialog: the draft, and in whole-file scope the saved suggestions.
     sealed class RevisionLoad
     {
-        public RevisionDialog dml = null!;
+        public RevisionDialog revisionDialog = null!;
         public bool whole;
         public string selectedMode = "", target = "";
         public Settings configured = null!;
@@ -88,14 +88,14 @@ public sealed partial class MainWindow
         // saved suggestions leaves the draft loaded and says so.
         internal async Task<(RevisionDraftReply, RevisionBatchOutput, string)> LoadAsync(CancellationToken token)
         {
-            var value = await dml.dko.worker.Request<RevisionDraftReply>(new WorkerRequest("document-revision-draft", dml.source, dml.position,
-                WritingDraft: new RevisionDraftCommand("show", dml.firstLoad ? dml.initialHit?.Fingerprint : null)), token, null, TimeSpan.FromMinutes(5));
-            if (dml.firstLoad && dml.initialHit is not null) OfficeRevisionSelection.ValidateHit(dml.initialHit, value.Draft.Fingerprint, value.Position, value.Original);
+            var value = await revisionDialog.mainWindow.worker.Request<RevisionDraftReply>(new WorkerRequest("document-revision-draft", revisionDialog.source, revisionDialog.position,
+                WritingDraft: new RevisionDraftCommand("show", revisionDialog.firstLoad ? revisionDialog.initialHit?.Fingerprint : null)), token, null, TimeSpan.FromMinutes(5));
+            if (revisionDialog.firstLoad && revisionDialog.initialHit is not null) OfficeRevisionSelection.ValidateHit(revisionDialog.initialHit, value.Draft.Fingerprint, value.Position, value.Original);
             RevisionBatchOutput saved = null!;
             string warning = null!;
             if (whole)
             {
-                try { saved = await dml.RequestBatchesAsync(value.Draft.Fingerprint, selectedMode, target, configured, token); }
+                try { saved = await revisionDialog.RequestBatchesAsync(value.Draft.Fingerprint, selectedMode, target, configured, token); }
                 catch (OperationCanceledException) { throw; }
                 catch (Exception error) { warning = "已載入草稿；讀取已保存建議未完成：" + UiOperation.ErrorMessage(error) + "。可按開始全文處理準備模型或接續。"; }
             }
@@ -104,16 +104,16 @@ public sealed partial class MainWindow
     }
 
     // Ctrl+Z and Ctrl+Y of the reference list; a focused text box keeps its own undo.
-    sealed class le
+    sealed class ReferenceShortcut
     {
-        public ReferenceDialog dsi = null!;
+        public ReferenceDialog referenceDialog = null!;
         public string action = "";
 
-        internal async void dsj(Microsoft.UI.Xaml.Input.KeyboardAccelerator sender, Microsoft.UI.Xaml.Input.KeyboardAcceleratorInvokedEventArgs args)
+        internal async void ShortcutInvoked(Microsoft.UI.Xaml.Input.KeyboardAccelerator sender, Microsoft.UI.Xaml.Input.KeyboardAcceleratorInvokedEventArgs args)
         {
-            if (Microsoft.UI.Xaml.Input.FocusManager.GetFocusedElement(dsi.dialog.XamlRoot) is TextBox) return;
+            if (Microsoft.UI.Xaml.Input.FocusManager.GetFocusedElement(referenceDialog.dialog.XamlRoot) is TextBox) return;
             args.Handled = true;
-            await dsi.ApplyAsync(action);
+            await referenceDialog.ApplyAsync(action);
         }
     }
 }

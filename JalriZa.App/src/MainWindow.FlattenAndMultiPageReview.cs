@@ -174,7 +174,7 @@ public sealed partial class MainWindow : Window
         // The tiles, the large view and the apply step run through the dialog's page grid.
         var pages = new MultiPageGrid
         {
-            dnq = this, document = document, selected = selected, first = first, suggestionsOnly = suggestionsOnly,
+            mainWindow = this, document = document, selected = selected, first = first, suggestionsOnly = suggestionsOnly,
             closed = closed, tiles = tiles, large = large, scale = scale, label = label, range = range
         };
         var all = new StackPanel { Spacing = 8 };

@@ -61,7 +61,7 @@ public sealed partial class MainWindow : Window
                 }).Where(f => !f.SameSettings(originals[f.Original!])).ToArray();
                 // With no effective edits the plain page render is used; otherwise the design
                 // preview is checked against the document fingerprint.
-                var raster = await ceu.worker.Request<Raster>(edits.Length == 0
+                var raster = await mainWindow.worker.Request<Raster>(edits.Length == 0
                     ? new("render", source, target)
                     : new("pdf-design-preview", source, target, FormDesign: new PdfDesignChanges(state.Fingerprint, edits)),
                     render.Token);
@@ -242,7 +242,7 @@ public sealed partial class MainWindow : Window
             body.IsEnabled = false;
             try
             {
-                output = await ceu.worker.Request<string>(new("pdf-design-save", source, 0, null, null, null, 1600,
+                output = await mainWindow.worker.Request<string>(new("pdf-design-save", source, 0, null, null, null, 1600,
                     FormDesign: new PdfDesignChanges(state.Fingerprint, Changes())), lifetime.Token);
             }
             catch (Exception e)

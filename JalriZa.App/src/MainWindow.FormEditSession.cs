@@ -43,7 +43,7 @@ public sealed partial class MainWindow
             {
                 var list = new ListView { SelectionMode = ListViewSelectionMode.Multiple, MaxHeight = 200, ItemsSource = options.Labels.Select((label, index) => new FormOption(index, label)).ToArray() };
                 foreach (var item in list.Items.Cast<FormOption>().Where(option => selected.Contains(option.Index))) list.SelectedItems.Add(item);
-                list.SelectionChanged += new FormChoiceList { list = list, ces = new FormChoiceState { update = value => changed(value), options = options, field = field } }.ListSelectionChanged;
+                list.SelectionChanged += new FormChoiceList { list = list, choiceState = new FormChoiceState { update = value => changed(value), options = options, field = field } }.ListSelectionChanged;
                 host.Children.Add(list);
                 return;
             }

@@ -93,7 +93,7 @@ public sealed partial class MainWindow
         if (busy) return;
         var recovery = new RecoveryPanel
         {
-            dqf = this, detail = Copy("正在檢查…", 12), files = Copy("", 12), error = Copy("", 12),
+            mainWindow = this, detail = Copy("正在檢查…", 12), files = Copy("", 12), error = Copy("", 12),
             restore = new Button { Content = "重試恢復", IsEnabled = false }, inspect = new Button { Content = "重新檢查" }, reveal = new Button { Content = "顯示本機紀錄資料夾" }
         };
         recovery.error.Foreground = Ink(170, 30, 30);

@@ -10,7 +10,7 @@ public sealed partial class MainWindow : Window
     {
         internal async Task ReloadRows()
         {
-            rows = await don.worker.Request<IdentityListRow[]>(new WorkerRequest("identity-list", document.Source, 0, null, null, document, 1600,
+            rows = await mainWindow.worker.Request<IdentityListRow[]>(new WorkerRequest("identity-list", document.Source, 0, null, null, document, 1600,
                 null, null, null, null, null, null, null, null, null, false,
                 null, null, null, null, null, null, null, null, null, false,
                 null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, false,
@@ -25,14 +25,14 @@ public sealed partial class MainWindow : Window
             // Keys come from the selected rows; with none selected nothing is edited.
             var keys = IdentityListRow.SelectedKeys(visible, list.SelectedItems.Cast<IdentityListRow>());
             if (keys.Count == 0) return;
-            don.workflow.EditPages(document,
+            mainWindow.workflow.EditPages(document,
                 document.Pages.Where(p => !p.Removed && p.Masks.Any(m => keys.Contains(Review.Key(m)))).Select(p => p.Number),
                 p => p with { Masks = p.Masks.Select(m => !keys.Contains(Review.Key(m)) ? m : m with { Enabled = enabled, Origin = "manual" }).ToList(), Reviewed = false });
             // Reload rows after editing so the list shows the new mask states before the window
             // refreshes.
             await ReloadRows();
-            don.Refresh();
-            await don.UpdateTextPreview();
+            mainWindow.Refresh();
+            await mainWindow.UpdateTextPreview();
             info.Text = "已更新選取項目；仍需核對文件預覽。";
         }
 
@@ -94,7 +94,7 @@ public sealed partial class MainWindow : Window
                     var choice = IdentityRole.Choices[role.SelectedIndex];
                     try
                     {
-                        new Projects(don.store).SetListedRole(document, row, choice);
+                        new Projects(mainWindow.store).SetListedRole(document, row, choice);
                     }
                     catch
                     {
@@ -112,32 +112,32 @@ public sealed partial class MainWindow : Window
             {
                 // Do nothing if no place is selected or the dialog's document is no longer the one
                 // open in the window.
-                if (places.SelectedIndex < 0 || document != don.job) return;
+                if (places.SelectedIndex < 0 || document != mainWindow.job) return;
                 var location = row.Locations[places.SelectedIndex];
                 CaseSearchHit? hit = null;
-                if (don.info?.Kind == "text")
+                if (mainWindow.info?.Kind == "text")
                 {
-                    await don.LoadTextUnits();
+                    await mainWindow.LoadTextUnits();
                     // Loading text units awaits, so the window may have closed or switched
                     // documents meanwhile; stop rather than locate text in the wrong document.
-                    if (don.windowClosed || document != don.job) return;
-                    var unit = don.textUnits.FirstOrDefault(u => u.Number == location.Page) ?? throw new InvalidDataException("找不到這筆資料的原文。");
+                    if (mainWindow.windowClosed || document != mainWindow.job) return;
+                    var unit = mainWindow.textUnits.FirstOrDefault(u => u.Number == location.Page) ?? throw new InvalidDataException("找不到這筆資料的原文。");
                     hit = location.LocateText(document, unit.Text);
                 }
                 dialog.Hide();
-                await don.Guard(async () =>
+                await mainWindow.Guard(async () =>
                 {
-                    await don.Show(location.Page);
+                    await mainWindow.Show(location.Page);
                     // Show awaits too, so check again that the same document and page are still
                     // current before selecting anything on it.
-                    if (document != don.job || don.current != location.Page)
+                    if (document != mainWindow.job || mainWindow.current != location.Page)
                         return;
                     // Without a text hit, fall back to selecting the mask on the drawn page.
-                    if (hit == null) { don.selectedMask = location.MaskId; don.Draw(); return; }
-                    if (don.ShowOfficeLayout) { await don.LocateOfficeSearch(hit); return; }
+                    if (hit == null) { mainWindow.selectedMask = location.MaskId; mainWindow.Draw(); return; }
+                    if (mainWindow.ShowOfficeLayout) { await mainWindow.LocateOfficeSearch(hit); return; }
                     // Prefer the original paragraph box for the current page when one exists;
                     // otherwise use the shared text preview.
-                    var editor = don.originalParagraphs.GetValueOrDefault(don.current) as TextBox ?? don.textPreview;
+                    var editor = mainWindow.originalParagraphs.GetValueOrDefault(mainWindow.current) as TextBox ?? mainWindow.textPreview;
                     editor.Focus(FocusState.Programmatic);
                     editor.Select(hit.Offset, hit.Length);
                     editor.StartBringIntoView();
@@ -156,7 +156,7 @@ public sealed partial class MainWindow : Window
         public TextBlock files;
         public Button restore;
         public bool working;
-        public MainWindow dqf;
+        public MainWindow mainWindow;
         public Button inspect;
         public Button reveal;
         public TextBlock error;
@@ -173,7 +173,7 @@ public sealed partial class MainWindow : Window
 
         internal async void InspectClick(object sender, RoutedEventArgs e) => await RecoverAsync(false);
 
-        internal void RevealClick(object sender, RoutedEventArgs e) => Reveal(dqf.store.Root);
+        internal void RevealClick(object sender, RoutedEventArgs e) => Reveal(mainWindow.store.Root);
 
         internal void DialogClosing(ContentDialog sender, ContentDialogClosingEventArgs args)
         {

@@ -75,7 +75,7 @@ public sealed partial class MainWindow : Window
             MaxWidth = Math.Max(320, Math.Min(1000, root.ActualWidth - 32))
         };
         // The dialog's rows, filters and the panel of one selected row live in IdentityListPanel.
-        var panel = new IdentityListPanel { list = list, query = query, attention = attention, category = category, details = details, info = info, rows = rows, visible = [], don = this, document = document, dialog = dialog };
+        var panel = new IdentityListPanel { list = list, query = query, attention = attention, category = category, details = details, info = info, rows = rows, visible = [], mainWindow = this, document = document, dialog = dialog };
         var selectAll = panel.selectAll = Button("全選結果", panel.SelectAll);
         var redact = panel.redact = new Button { Content = "遮蔽選取項目" };
         var keep = panel.keep = new Button { Content = "保留選取項目" };

@@ -22,7 +22,7 @@ public sealed partial class MainWindow : Window
           host.Children.Add(Copy(identity.options.ProjectName==null ? "人物對應 · 尚未加入案件，可先指定角色或只遮黑。" : "人物對應 · "+identity.options.ProjectName, 12));
           foreach (CopiedIdentityOptionGroup optionGroup in identity.options.Groups)
           { IdentityGroupEntry grouping=new IdentityGroupEntry(); grouping.section=identity; grouping.group=optionGroup;
-            IdentityGroupControls controls=new IdentityGroupControls(); controls.byl=grouping;
+            IdentityGroupControls controls=new IdentityGroupControls(); controls.groupEntry=grouping;
             StackPanel body=new StackPanel{Spacing=6};
             body.Children.Add(Copy("來源："+string.Join("／", grouping.group.Values), 12));
             string shown=string.Join("／", identity.item.Copied!.Masks.Where(grouping.IsShownMask).Select(PastedPageLabels.Instance.MaskLabel).Distinct());
@@ -178,7 +178,7 @@ public sealed partial class MainWindow : Window
           RefreshMergeList(); return Task.CompletedTask; }
 
         internal async Task CompleteMerge()
-        { dd merge=new dd(); merge.editor=this;
+        { ArrangementMerge merge=new ArrangementMerge(); merge.editor=this;
           if (state is null || working || mergeSources.Count==0) return;
           merge.prior=state; merge.incoming=mergeSources.ToArray();
           mergeProgress.Text="正在準備加入文件…";

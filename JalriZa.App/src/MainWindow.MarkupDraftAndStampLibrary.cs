@@ -203,7 +203,7 @@ namespace JalriZa.App {
             }
         }
 
-        private sealed class gd {
+        private sealed class StampLibraryDialog {
             public ListView list;
 
             public Button add;
@@ -236,7 +236,7 @@ namespace JalriZa.App {
 
             public TaskCompletionSource done;
 
-            public gd() {
+            public StampLibraryDialog() {
             }
 
             internal PdfStampPreset SelectedPreset() {
@@ -388,7 +388,7 @@ namespace JalriZa.App {
         private sealed class StampPresetSave {
             public bool replacing;
 
-            public MainWindow.gd dialog;
+            public MainWindow.StampLibraryDialog dialog;
 
             public StampPresetSave() {
             }

@@ -78,7 +78,7 @@ public sealed partial class MainWindow : Window {
         public HashSet<int> selected = default!;
         public ComboBox action = default!;
         public Job document = default!;
-        public MainWindow dnq = default!;
+        public MainWindow mainWindow = default!;
         /// <summary>
         /// With suggestionsOnly checked, only pages already removed or still pending review are
         /// listed, in document order.
@@ -100,7 +100,7 @@ public sealed partial class MainWindow : Window {
             label.Text = $"第 {index + 1} 頁 · {document.Pages[index].Issue ?? "請檢查遮蔽範圍"}";
             try
             {
-                var raster = await dnq.worker.Request<Raster>(
+                var raster = await mainWindow.worker.Request<Raster>(
                     new WorkerRequest("render", document.Source, index, MaxEdge: 1400), token);
                 // A cancelled token that still gets a reply leaves the preview blank rather than
                 // showing a superseded page.
@@ -156,7 +156,7 @@ public sealed partial class MainWindow : Window {
             {
                 foreach (var (index, image) in shown)
                 {
-                    var raster = await dnq.worker.Request<Raster>(
+                    var raster = await mainWindow.worker.Request<Raster>(
                         new WorkerRequest("render", document.Source, index, MaxEdge: 220), token);
                     // Each Show call bumps generation, so a newer pass that has already cleared
                     // and rebuilt the tiles makes this older one stop before writing a thumbnail
@@ -257,7 +257,7 @@ public sealed partial class MainWindow : Window {
         public TextBlock info = default!;
         public IdentityListRow[] rows = default!;
         public bool filtering;
-        public MainWindow don = default!;
+        public MainWindow mainWindow = default!;
         public Job document = default!;
         public string assignmentKey = default!;
         public ContentDialog dialog = default!;

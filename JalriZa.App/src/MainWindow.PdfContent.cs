@@ -49,7 +49,7 @@ public sealed partial class MainWindow
         foreach (var action in new[] { "undo", "redo" })
         {
             var accelerator = new KeyboardAccelerator { Key = action == "undo" ? VirtualKey.Z : VirtualKey.Y, Modifiers = VirtualKeyModifiers.Control };
-            accelerator.Invoked += new en { action = action, cdx = editor }.cdy;
+            accelerator.Invoked += new ContentEditorShortcut { action = action, editorWindow = editor }.ShortcutInvoked;
             editor.panel.KeyboardAccelerators.Add(accelerator);
         }
         editor.window.Content = editor.panel;

@@ -284,24 +284,24 @@ public sealed partial class MainWindow : Window
             page.Cancel();
         }
     }
-    sealed class em { public int id { get; set; }
+    sealed class ImageTargetMatch { public int id { get; set; }
 
         internal bool Matches(PdfContentImageTarget t)
         {
             return t.Object == id;
         }
     }
-    sealed class en { public string action { get; set; }
-        public PdfContentEditorWindow cdx { get; set; }
+    sealed class ContentEditorShortcut { public string action { get; set; }
+        public PdfContentEditorWindow editorWindow { get; set; }
 
-        internal void cdy(KeyboardAccelerator sender, KeyboardAcceleratorInvokedEventArgs e)
+        internal void ShortcutInvoked(KeyboardAccelerator sender, KeyboardAcceleratorInvokedEventArgs e)
         {
             // 復原與重做是常見文字編輯手勢；文字輸入中仍讓 TextBox 維持原生還原行為。
-            if (FocusManager.GetFocusedElement(cdx.panel.XamlRoot) is TextBox) return;
+            if (FocusManager.GetFocusedElement(editorWindow.panel.XamlRoot) is TextBox) return;
             e.Handled = true;
             // Handled is set even when nothing runs, so the window-level undo and redo never fall
             // through to other handlers.
-            if (cdx.CanEdit() && (action == "undo" ? cdx.state.CanUndo : cdx.state.CanRedo)) cdx.Track(cdx.RunCommand(action, null));
+            if (editorWindow.CanEdit() && (action == "undo" ? editorWindow.state.CanUndo : editorWindow.state.CanRedo)) editorWindow.Track(editorWindow.RunCommand(action, null));
         }
     }
     sealed class FlattenDialog
@@ -313,7 +313,7 @@ public sealed partial class MainWindow : Window
         public bool running { get; set; }
         public Button cancel { get; set; }
         public TextBlock note { get; set; }
-        public MainWindow cdz { get; set; }
+        public MainWindow mainWindow { get; set; }
         public string source { get; set; }
         public PdfFlattenResult output { get; set; }
         public Action<WorkerProgress> progress { get; set; }
@@ -374,7 +374,7 @@ public sealed partial class MainWindow : Window
                 note.Text = "正在固定外觀並核對副本…";
                 // Waits at most two minutes. The progress callback is created once and reused on
                 // later runs.
-                output = await cdz.worker.Request<PdfFlattenResult>(new WorkerRequest("pdf-flatten", source, Flatten: new PdfFlattenOptions(forms.IsChecked == true, annotations.IsChecked == true)),
+                output = await mainWindow.worker.Request<PdfFlattenResult>(new WorkerRequest("pdf-flatten", source, Flatten: new PdfFlattenOptions(forms.IsChecked == true, annotations.IsChecked == true)),
                          cancellation.Token, progress ??= ReportProgress, null, TimeSpan.FromMinutes(2)).ConfigureAwait(true);
             }
             catch (OperationCanceledException) { note.Text = "已取消，原檔未變更。"; }
@@ -390,7 +390,7 @@ public sealed partial class MainWindow : Window
         {
             // Progress comes from a worker thread, so it is marshalled to the UI at low priority.
             // It is ignored once the run has ended.
-            cdz.DispatcherQueue.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.Low, () =>
+            mainWindow.DispatcherQueue.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.Low, () =>
             {
                 if (running) note.Text = p.Total > 0 ? $"{p.Stage}：{p.Completed} / {p.Total} 頁" : p.Stage;
             });
@@ -399,11 +399,11 @@ public sealed partial class MainWindow : Window
     sealed class FlattenProgress
     {
         public WorkerProgress p { get; set; }
-        public FlattenDialog cel { get; set; }
+        public FlattenDialog flattenDialog { get; set; }
 
         internal void ShowProgress()
         {
-            if (cel.running) cel.note.Text = p.Total > 0 ? $"{p.Stage}：{p.Completed} / {p.Total} 頁" : p.Stage;
+            if (flattenDialog.running) flattenDialog.note.Text = p.Total > 0 ? $"{p.Stage}：{p.Completed} / {p.Total} 頁" : p.Stage;
         }
     }
     sealed class FormChoiceState
@@ -453,13 +453,13 @@ public sealed partial class MainWindow : Window
         }
     }
     sealed class FormChoiceList { public ListView list { get; set; }
-        public FormChoiceState ces { get; set; }
+        public FormChoiceState choiceState { get; set; }
 
         internal void ListSelectionChanged(object sender, SelectionChangedEventArgs args)
         {
             // Indices are sorted so the same set of choices compares equal in SendSelection whatever order
             // the user clicked them.
-            ces.SendSelection([.. list.SelectedItems.Cast<FormOption>().Select(r => r.Index).Order()]);
+            choiceState.SendSelection([.. list.SelectedItems.Cast<FormOption>().Select(r => r.Index).Order()]);
         }
     }
     sealed partial class Designer
@@ -481,7 +481,7 @@ public sealed partial class MainWindow : Window
         public PdfDesignInfo state { get; set; }
         public TextBlock pageLabel { get; set; }
         public string source { get; set; }
-        public MainWindow ceu { get; set; }
+        public MainWindow mainWindow { get; set; }
         public bool syncing { get; set; }
         public ComboBox selector { get; set; }
         public StackPanel editor { get; set; }

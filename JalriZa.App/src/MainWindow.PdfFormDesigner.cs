@@ -77,7 +77,7 @@ public sealed partial class MainWindow : Window
         // The dialog's state and handlers live in its Designer; the controls above are handed to it.
         var designer = new Designer
         {
-            ceu = this, source = source, state = state, fields = fields, originals = originals, lifetime = lifetime,
+            mainWindow = this, source = source, state = state, fields = fields, originals = originals, lifetime = lifetime,
             view = view, selector = selector, editor = editor, name = name, value = value, preset = preset,
             dropdown = dropdown, currentCheck = currentCheck, defaultCheck = defaultCheck, hidden = hidden,
             remove = remove, add = add, previous = previous, next = next, note = note, pageLabel = pageLabel,

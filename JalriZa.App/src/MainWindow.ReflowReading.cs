@@ -40,7 +40,7 @@ public sealed partial class MainWindow : Window
         var message = Copy("讀取本機文字…", 12);
         var sections = new ComboBox { PlaceholderText = "閱讀位置", HorizontalAlignment = HorizontalAlignment.Stretch };
         // The reading dialog's own state reads the snapshot from the worker and fills the sections.
-        var reading = new ReadingOrderDialog { cvr = this, source = source, initial = initial, cancel = cancel, message = message, sections = sections, speech = voice };
+        var reading = new ReadingOrderDialog { mainWindow = this, source = source, initial = initial, cancel = cancel, message = message, sections = sections, speech = voice };
         var size = new Slider { Minimum = 16, Maximum = 36, StepFrequency = 2, Value = 20, Width = 220 };
         var sizeLabel = Copy("字級 20", 12);
         var controls = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12 };

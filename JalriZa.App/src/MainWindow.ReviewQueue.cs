@@ -15,7 +15,7 @@ public sealed partial class MainWindow
         {
             try
             {
-                snapshot = await cvr.worker.Request<ReflowSnapshot>(
+                snapshot = await mainWindow.worker.Request<ReflowSnapshot>(
                     new WorkerRequest(
                         "document-reflow", source, 0, null, null, null, 1600,
                         null, null, null, null, null, null, null, null, null,

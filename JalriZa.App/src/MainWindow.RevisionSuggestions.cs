@@ -188,12 +188,12 @@ public sealed partial class MainWindow : Window
             return (IsAdopted(v) ? "✓" : "○") + " 修改 " + (i + 1) + " · " + summary;
         }
 
-        public MainWindow dko;
+        public MainWindow mainWindow;
         public string source;
 
         internal Task<RevisionBatchOutput> RequestBatchesAsync(string hash, string selectedMode, string target, Settings configured, CancellationToken ct, string modelIdentity = null)
         {
-            return dko.worker.Request<RevisionBatchOutput>(new WorkerRequest(
+            return mainWindow.worker.Request<RevisionBatchOutput>(new WorkerRequest(
                 "document-revision-batches", source, 0, configured, null, null, 1600,
                 null, null, null, null, null, null, null, null, null, false,
                 WritingBatch: new RevisionBatchWork(hash, selectedMode, target, modelIdentity)), ct,
@@ -373,11 +373,11 @@ public sealed partial class MainWindow : Window
         internal Task LoadAsync()
         {
             var state = new RevisionLoad();
-            state.dml = this;
+            state.revisionDialog = this;
             state.whole = IsWholeDocument(); state.selectedMode = SelectedMode(); state.target = TargetLanguage();
             // Settings are read before the operation starts. A failure here shows a message
             // without ever entering the running state.
-            try { state.configured = dko.store.LoadSettings(); }
+            try { state.configured = mainWindow.store.LoadSettings(); }
             catch (Exception e) { message.Text = UiOperation.ErrorMessage(e); return Task.CompletedTask; }
             return RunAsync<(RevisionDraftReply, RevisionBatchOutput, string)>("讀取原文、草稿與已保存建議…", state.LoadAsync, ShowLoaded);
         }
@@ -399,7 +399,7 @@ public sealed partial class MainWindow : Window
             try
             {
                 target = TargetLanguage();
-                configured = dko.store.LoadSettings();
+                configured = mainWindow.store.LoadSettings();
             }
             catch (Exception e) { message.Text = UiOperation.ErrorMessage(e); return; }
             // The current draft's content hash is used, and it is null when nothing has been
