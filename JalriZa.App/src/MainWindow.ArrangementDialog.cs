@@ -105,7 +105,7 @@ public sealed partial class MainWindow
         editor.dialog.Opened += async (_, _) =>
         {
             // The saved arrangement is read first; an initial target opens on its page.
-            var load = new cy { arrangementDialog = editor };
+            var load = new ArrangementLoad { arrangementDialog = editor };
             if (!await editor.run(load.LoadAsync)) editor.state = null!;
             editor.refreshControls();
             if (load.previous is int page && editor.state?.Plan.Pages.Any(p => p.SourcePage == page) == true) await editor.PreviewPage(page);

@@ -13,7 +13,7 @@ public sealed partial class MainWindow
         public DragEventHandler? tileDragOver;
         PageTransferBundle? arrangementClipboard { get => owner.arrangementClipboard; set => owner.arrangementClipboard = value; }
 
-        Task LoadState(int? previous, CancellationToken token) => new cy { previous = previous, arrangementDialog = this }.LoadAsync(token);
+        Task LoadState(int? previous, CancellationToken token) => new ArrangementLoad { previous = previous, arrangementDialog = this }.LoadAsync(token);
 
         // The stored arrangement is read back and checked to be the revision held; the step then
         // continues from it.

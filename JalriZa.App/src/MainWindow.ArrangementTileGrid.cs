@@ -52,12 +52,12 @@ public sealed partial class MainWindow : Window
 			var entries = new List<(PdfPageArrangementItem Page, Image Img)>();
 			foreach (var entry in snapshot.Plan.Pages.Skip(editor.first).Take(10).Select((p, i) => (p, i)))
 			{
-				cx g = new cx();
+				PageTile g = new PageTile();
 				g.tileGrid = this;
 				var p = entry.p;
 				g.page = p.SourcePage;
 				var stack = new StackPanel { Spacing = 5 };
-				cx v = g;
+				PageTile v = g;
 				var w = new CheckBox();
 				w.Content = $"位置 {editor.first + entry.i + 1}";
 				w.IsChecked = editor.selected.Contains(g.page);
@@ -112,14 +112,14 @@ public sealed partial class MainWindow : Window
 		}
 	}
 
-	private sealed class cx
+	private sealed class PageTile
 	{
 		public CheckBox checkbox;
 		public int page;
 		public Border border;
 		public TileGrid tileGrid;
 		public Func<PdfPageArrangement, PdfPageArrangement> moveHere;
-		public cx()
+		public PageTile()
 		{
 		}
 
@@ -201,12 +201,12 @@ public sealed partial class MainWindow : Window
 		}
 	}
 
-	private sealed class cy
+	private sealed class ArrangementLoad
 	{
 		public int? previous;
 		public int p;
 		public ArrangementDialog arrangementDialog;
-		public cy()
+		public ArrangementLoad()
 		{
 		}
 

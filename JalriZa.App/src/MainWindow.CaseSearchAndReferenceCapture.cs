@@ -48,7 +48,7 @@ public sealed partial class MainWindow : Window
 				CaseSearchReply result;
 				if (!rebuild && mode.SelectedIndex == 1)
 				{
-					semantic = await bkm.worker.Request<CaseSemanticSearch.Result>(new WorkerRequest("semantic-search-case", projectId, 0, null, null, null, 1600, null, null, null, null, null, null, query.Text), token, new Action<WorkerProgress>(a.ReportProgress), TimeSpan.FromHours(6), TimeSpan.FromMinutes(5));
+					semantic = await owner.worker.Request<CaseSemanticSearch.Result>(new WorkerRequest("semantic-search-case", projectId, 0, null, null, null, 1600, null, null, null, null, null, null, query.Text), token, new Action<WorkerProgress>(a.ReportProgress), TimeSpan.FromHours(6), TimeSpan.FromMinutes(5));
 					result = semantic.SearchResult();
 					// The score keys mark which hits came from a semantic search;
 					// ListSelectionChanged labels those as candidates. Keyword runs leave the
@@ -56,7 +56,7 @@ public sealed partial class MainWindow : Window
 					scores = semantic.Matches.ToDictionary(m => m.Hit, m => m.Score);
 				}
 				else
-					result = await bkm.worker.Request<CaseSearchReply>(new WorkerRequest(rebuild ? "index-case" : "search-case", projectId, 0, null, null, null, 1600, null, null, null, null, null, null, rebuild ? null : query.Text, null, null, rebuild), token, new Action<WorkerProgress>(a.ReportProgress), TimeSpan.FromHours(1));
+					result = await owner.worker.Request<CaseSearchReply>(new WorkerRequest(rebuild ? "index-case" : "search-case", projectId, 0, null, null, null, 1600, null, null, null, null, null, null, rebuild ? null : query.Text, null, null, rebuild), token, new Action<WorkerProgress>(a.ReportProgress), TimeSpan.FromHours(1));
 				// Closing the dialog cancels the token. This stops results from a finished request
 				// being written into a closed dialog.
 				token.ThrowIfCancellationRequested();
@@ -151,7 +151,7 @@ public sealed partial class MainWindow : Window
 		/// The worker reports progress off the UI thread, so updates are queued onto the window's
 		/// dispatcher.
 		/// </summary>
-		internal void ReportProgress(WorkerProgress update) => search.bkm.DispatcherQueue.TryEnqueue(() =>
+		internal void ReportProgress(WorkerProgress update) => search.owner.DispatcherQueue.TryEnqueue(() =>
 		{
 			// Progress can arrive after the run ended, after the dialog closed, or from an older
 			// generation. Any of these is dropped here.

@@ -4,6 +4,5 @@ public sealed partial class MainWindow
 {
     private sealed partial class CaseSearchHandler
     {
-        internal MainWindow bkm => owner;
     }
 }

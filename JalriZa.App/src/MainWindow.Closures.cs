@@ -46,12 +46,12 @@ public sealed partial class MainWindow
         });
     }
 
-    sealed partial class ht
+    sealed partial class OccurrenceRow
     {
         // An automatic mask leaves its group; in a case the person is chosen again.
         internal async Task SplitFromGroup()
         {
-            var owner = groupBody.card.sheet.cws;
+            var owner = groupBody.card.sheet.mainWindow;
             var document = groupBody.card.sheet.document;
             if (document.ProjectId is null) { Review.Split(owner.workflow, document, page, mask.Id); owner.Draw(); return; }
             await owner.Show(page);

@@ -10,7 +10,6 @@ public sealed partial class MainWindow
     // button, and choice fields one check box per option.
     sealed partial class FormEditSession
     {
-        MainWindow cfx => window;
 
         // The pending edit of a button's group decides what the button shows; without one it
         // shows the state saved in the file.

@@ -83,7 +83,7 @@ public sealed partial class MainWindow : Window
             preview.Source = null;
             try
             {
-                Raster image = await cfx.worker!.Request<Raster>(new("render", source, field.Page, null, null, null, 800), lifetime.Token);
+                Raster image = await window.worker!.Request<Raster>(new("render", source, field.Page, null, null, null, 800), lifetime.Token);
                 // A later selection may have changed requestedPage during the await; a stale
                 // result is dropped so it cannot overwrite the newer page.
                 if (requestedPage != field.Page || lifetime.IsCancellationRequested) return;
@@ -118,7 +118,7 @@ public sealed partial class MainWindow : Window
             body.IsEnabled = false;
             try
             {
-                output = await cfx.worker!.Request<string>(new("pdf-form-save", source,
+                output = await window.worker!.Request<string>(new("pdf-form-save", source,
                     FormChanges: new PdfFormChanges(form.Fingerprint, [.. changes.Values])));
             }
             catch (Exception error)

@@ -7,7 +7,6 @@ public sealed partial class MainWindow
     // The PDF markup window: its draft lives in the editor's store, keyed by the source hash.
     sealed partial class MarkupCommandSheet
     {
-        MarkupEditorWindow cgw => editor!;
 
         string AnnotationSummary() => list!.SelectedItems.Count switch
         {
@@ -24,8 +23,8 @@ public sealed partial class MainWindow
             saving = true; Controls();
             try
             {
-                if (await LocalStore.Fingerprint(cgw.source, cgw.token) != cgw.hash) throw new IOException("原件已變更，未修改批註紀錄。");
-                cgw.draft = cgw.drafts!.Change(cgw.hash!, cgw.document!.Pages, cgw.draft!.Revision, action, upserts ?? [], removing ?? []);
+                if (await LocalStore.Fingerprint(editor!.source, editor!.token) != editor!.hash) throw new IOException("原件已變更，未修改批註紀錄。");
+                editor!.draft = editor!.drafts!.Change(editor!.hash!, editor!.document!.Pages, editor!.draft!.Revision, action, upserts ?? [], removing ?? []);
                 if (!closed) status!.Text = action switch { "undo" => "已復原上一步。", "redo" => "已重做。", _ => "批註草稿已保存；原件不變。" };
             }
             catch (OperationCanceledException) { }
@@ -40,8 +39,8 @@ public sealed partial class MainWindow
             if (closed) return;
             try
             {
-                if (await LocalStore.Fingerprint(cgw.source, cgw.token) != cgw.hash) throw new IOException("原件已變更，請關閉後重新開啟批註。");
-                cgw.draft = await Task.Run(cgw.ReloadDraft, cgw.token);
+                if (await LocalStore.Fingerprint(editor!.source, editor!.token) != editor!.hash) throw new IOException("原件已變更，請關閉後重新開啟批註。");
+                editor!.draft = await Task.Run(editor!.ReloadDraft, editor!.token);
                 if (closed) return;
                 reader!.Invalidate();
                 RefreshList(true);

@@ -26,9 +26,9 @@ namespace JalriZa.App {
                 try {
                     // Runs off the UI thread; the loaded draft is applied only if the window has
                     // not closed by the time both awaits finish.
-                    PdfMarkupDraft loaded = await Task.Run(() => cmb.drafts.Load(cmb.hash, cmb.original.Pages), cmb.token);
-                    PdfAnnotationIndex index = loaded.ReviewIndex(cmb.original);
-                    prepared = await PdfSourcePreview.Prepare(cmb.source, loaded, cmb.owner!.store, (request, cancel) => cmb.owner!.worker.Request<PdfMarkupResult>(request, cancel, null, null, null), cmb.token);
+                    PdfMarkupDraft loaded = await Task.Run(() => markup.drafts.Load(markup.hash, markup.original.Pages), markup.token);
+                    PdfAnnotationIndex index = loaded.ReviewIndex(markup.original);
+                    prepared = await PdfSourcePreview.Prepare(markup.source, loaded, markup.owner!.store, (request, cancel) => markup.owner!.worker.Request<PdfMarkupResult>(request, cancel, null, null, null), markup.token);
                     // A close during either await abandons the result; prepared is still disposed
                     // in finally because it was never installed.
                     if (closed) {
@@ -37,11 +37,11 @@ namespace JalriZa.App {
                     // Swap before disposing: the new preview is installed and prepared is nulled
                     // so the finally block does not dispose the preview now in use, and the old
                     // one is disposed only after it is no longer referenced.
-                    PdfSourcePreview previous = cmb.preview;
-                    cmb.preview = prepared;
+                    PdfSourcePreview previous = markup.preview;
+                    markup.preview = prepared;
                     prepared = null;
-                    cmb.draft = loaded;
-                    cmb.index = index;
+                    markup.draft = loaded;
+                    markup.index = index;
                     previous?.Dispose();
                     Filter(null, true);
                     reader.Invalidate();
@@ -84,33 +84,33 @@ namespace JalriZa.App {
                 try {
                     // The next draft is computed in memory first; nothing is persisted until the
                     // fingerprint check in MarkupDraftChange.SaveAsync passes.
-                    PdfMarkupDraft next = change.action == "undo" ? cmb.draft.Stepping(false) : change.action == "redo" ? cmb.draft.Stepping(true) : cmb.draft.Changing(change.upserts ?? Array.Empty<PdfMarkupItem>(), change.removing ?? Array.Empty<string>(), change.edits, change.reverting);
-                    PdfAnnotationIndex index = next.ReviewIndex(cmb.original);
+                    PdfMarkupDraft next = change.action == "undo" ? markup.draft.Stepping(false) : change.action == "redo" ? markup.draft.Stepping(true) : markup.draft.Changing(change.upserts ?? Array.Empty<PdfMarkupItem>(), change.removing ?? Array.Empty<string>(), change.edits, change.reverting);
+                    PdfAnnotationIndex index = next.ReviewIndex(markup.original);
                     // The source preview is rebuilt only when source edits differ, so undo or redo
                     // of markup-only changes skips the costly Prepare call.
-                    bool sourceChanged = !next.SourceEdits.AsSpan().SequenceEqual(cmb.draft.SourceEdits);
+                    bool sourceChanged = !next.SourceEdits.AsSpan().SequenceEqual(markup.draft.SourceEdits);
                     if (sourceChanged) {
-                        prepared = await PdfSourcePreview.Prepare(cmb.source, next, cmb.owner!.store, (request, cancel) => cmb.owner!.worker.Request<PdfMarkupResult>(request, cancel, null, null, null), cmb.token);
+                        prepared = await PdfSourcePreview.Prepare(markup.source, next, markup.owner!.store, (request, cancel) => markup.owner!.worker.Request<PdfMarkupResult>(request, cancel, null, null, null), markup.token);
                     }
                     // Revision is captured from the draft the change was computed against, so the
                     // store can reject the save if another writer moved past it.
-                    change.revision = cmb.draft.Revision;
-                    // Saving runs off the UI thread; if it throws, cmb.draft, cmb.index and the
+                    change.revision = markup.draft.Revision;
+                    // Saving runs off the UI thread; if it throws, markup.draft, markup.index and the
                     // preview stay as they were.
-                    PdfMarkupDraft saved = await Task.Run<PdfMarkupDraft>(change.SaveAsync, cmb.token);
+                    PdfMarkupDraft saved = await Task.Run<PdfMarkupDraft>(change.SaveAsync, markup.token);
                     if (closed) {
                         return;
                     }
                     // The preview is swapped only after the save succeeded, so a failed save never
                     // leaves a preview that does not match the stored draft.
                     if (sourceChanged) {
-                        PdfSourcePreview previous = cmb.preview;
-                        cmb.preview = prepared;
+                        PdfSourcePreview previous = markup.preview;
+                        markup.preview = prepared;
                         prepared = null;
                         previous?.Dispose();
                     }
-                    cmb.draft = saved;
-                    cmb.index = index;
+                    markup.draft = saved;
+                    markup.index = index;
                     // A focus id clears the search text and ticks the hidden toggle before
                     // filtering to that one item; the reply fields are then emptied.
                     if (focus != null) {
@@ -161,7 +161,7 @@ namespace JalriZa.App {
                 if (this.controller.busy) {
                     return;
                 }
-                bool available = this.action == "undo" ? this.controller.cmb.draft.CanUndo : this.controller.cmb.draft.CanRedo;
+                bool available = this.action == "undo" ? this.controller.markup.draft.CanUndo : this.controller.markup.draft.CanRedo;
                 if (available) {
                     await this.controller.ApplyChangeAsync(this.action, null, null, null, null, null);
                 }
@@ -192,14 +192,14 @@ namespace JalriZa.App {
             /// touched.
             /// </summary>
             internal async System.Threading.Tasks.Task<JalriZa.Core.PdfMarkupDraft> SaveAsync() {
-                string actualHash = await JalriZa.Core.LocalStore.Fingerprint(controller.cmb.source, controller.cmb.token);
-                if (actualHash != controller.cmb.hash) {
+                string actualHash = await JalriZa.Core.LocalStore.Fingerprint(controller.markup.source, controller.markup.token);
+                if (actualHash != controller.markup.hash) {
                     throw new System.IO.IOException("原件已變更，未更新草稿。");
                 }
                 // Cancellation is checked after the hash, which may be slow, and before the write,
                 // so a closing window does not persist.
-                controller.cmb.token.ThrowIfCancellationRequested();
-                return controller.cmb.drafts.Change(controller.cmb.hash, controller.cmb.original.Pages, revision, action, upserts, removing, edits, reverting);
+                controller.markup.token.ThrowIfCancellationRequested();
+                return controller.markup.drafts.Change(controller.markup.hash, controller.markup.original.Pages, revision, action, upserts, removing, edits, reverting);
             }
         }
 
@@ -293,7 +293,7 @@ namespace JalriZa.App {
                 MainWindow.StampPresetSave save = new MainWindow.StampPresetSave();
                 save.dialog = this;
                 save.replacing = replacing;
-                TryRun(save.cow);
+                TryRun(save.SavePreset);
             }
 
             internal void ListSelectionChanged(object sender, SelectionChangedEventArgs args) {
@@ -311,11 +311,11 @@ namespace JalriZa.App {
                 window.Close();
             }
 
-            internal void col(object sender, RoutedEventArgs args) {
+            internal void AddClick(object sender, RoutedEventArgs args) {
                 SavePreset(false);
             }
 
-            internal void com(object sender, RoutedEventArgs args) {
+            internal void ReplaceClick(object sender, RoutedEventArgs args) {
                 SavePreset(true);
             }
 
@@ -393,7 +393,7 @@ namespace JalriZa.App {
             public StampPresetSave() {
             }
 
-            internal void cow() {
+            internal void SavePreset() {
                 // When replacing, the capture is given the selected preset's id so Change
                 // overwrites it; null makes a new entry. With no selection, replacing also passes
                 // null.

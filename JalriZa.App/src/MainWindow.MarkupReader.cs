@@ -8,7 +8,6 @@ public sealed partial class MainWindow
     // controller.
     private sealed partial class MarkupReaderController
     {
-        internal MarkupPreviewController cmb => markup;
 
         // Edits name their source edits first, then draft items, removals and reverts.
         Task Commit(string action, PdfSourceAnnotationEdit[]? edits = null, PdfMarkupItem[]? upserts = null, string[]? removing = null, string[]? reverting = null, string? focus = null) =>

@@ -46,7 +46,7 @@ public sealed partial class MainWindow : Window
         void Detail()
         {
             PdfAnnotationItem item = SelectedItem();
-            PdfAnnotationItem parent = cmb.index.Items.FirstOrDefault(i => i.Id == item?.ReplyTo);
+            PdfAnnotationItem parent = markup.index.Items.FirstOrDefault(i => i.Id == item?.ReplyTo);
             // The summary is cut at 80 runes, not chars, so surrogate pairs are never split; the
             // length test counts UTF-16 units, so a short text of astral characters can still pass
             // uncut.
@@ -73,7 +73,7 @@ public sealed partial class MainWindow : Window
             filtering = true;
             try
             {
-                rows = PdfAnnotationList.Make(cmb.index, search.Text, "", hidden.IsChecked == true, true, null, false)
+                rows = PdfAnnotationList.Make(markup.index, search.Text, "", hidden.IsChecked == true, true, null, false)
                     .Rows.Where(r => r.Item != null).ToArray();
                 list.ItemsSource = rows;
                 // Only rows still visible under the new filter are reselected; chosen ids that are
@@ -121,7 +121,7 @@ public sealed partial class MainWindow : Window
         {
             PdfAnnotationItem item = SelectedItem();
             if (item == null) return;
-            PdfAnnotationConversation conversation = cmb.index.Conversations?.FirstOrDefault(v =>
+            PdfAnnotationConversation conversation = markup.index.Conversations?.FirstOrDefault(v =>
                 v.ItemIDs.Contains(item.Id));
             if (conversation == null) return;
             // Groups over 5,000 items are refused with a note instead of being selected.
@@ -142,7 +142,7 @@ public sealed partial class MainWindow : Window
             {
                 // A locally-authored reply is upserted wholesale; there is no
                 // on-disk original to patch.
-                PdfMarkupItem reply = cmb.draft.Items.Single(i => i.Id == added) with
+                PdfMarkupItem reply = markup.draft.Items.Single(i => i.Id == added) with
                 {
                     Contents = string.IsNullOrWhiteSpace(contents.Text) ? null : contents.Text,
                     Author = string.IsNullOrWhiteSpace(author.Text) ? null : author.Text
@@ -150,7 +150,7 @@ public sealed partial class MainWindow : Window
                 await Commit("edit", upserts: [reply]);
                 return;
             }
-            PdfAnnotationItem prior = cmb.original.Items.Single(i => i.Id == parent.Id);
+            PdfAnnotationItem prior = markup.original.Items.Single(i => i.Id == parent.Id);
             // When EditsText is false the text box is not authoritative, so the parent's current
             // text is compared against the source rather than whatever the box holds.
             string text = IsWritableComment(parent) ? contents.Text : parent.Text;
@@ -165,7 +165,7 @@ public sealed partial class MainWindow : Window
             {
                 // Fields changed away and back to the original: drop any
                 // field edit already recorded for this id.
-                if (cmb.draft.SourceEdits.Any(v => v.Id == parent.Id))
+                if (markup.draft.SourceEdits.Any(v => v.Id == parent.Id))
                     await Commit("edit", reverting: [parent.Id]);
                 else note.Text = "內容沒有變更。";
                 return;
@@ -186,7 +186,7 @@ public sealed partial class MainWindow : Window
             // Ids are split two ways: source annotations (NewID null) become deleting edits, and
             // draft replies are removed by their NewID, so one commit covers a mixed selection.
             await Commit("edit",
-                edits: cmb.index.Items
+                edits: markup.index.Items
                     .Where(i => ids.Contains(i.Id) && PdfMarkupReplies.NewID(i.Id) == null)
                     .Select(i => new PdfSourceAnnotationEdit(i.Id, i.Kind, true, null, null, null)).ToArray(),
                 removing: ids.Select(PdfMarkupReplies.NewID).OfType<string>().ToArray());
@@ -203,15 +203,15 @@ public sealed partial class MainWindow : Window
             PdfMarkupItem staged = null;
             try
             {
-                PdfMarkupPage page = reader.CachedPage(parent.Page) ?? await cmb.owner!.worker.Request<PdfMarkupPage>(
-                    new WorkerRequest("pdf-markup-page", cmb.source, parent.Page, null, null, null, 100,
+                PdfMarkupPage page = reader.CachedPage(parent.Page) ?? await markup.owner!.worker.Request<PdfMarkupPage>(
+                    new WorkerRequest("pdf-markup-page", markup.source, parent.Page, null, null, null, 100,
                         null, null, null, null, null, null, null, null, null, false,
                         null, null, null, null, null, null, null, null, null, false,
-                        null, null, null, null, null, null, null, null, cmb.hash,
+                        null, null, null, null, null, null, null, null, markup.hash,
                         null, null, null, null, null, null, null, null, null, null, false,
                         null, null, null, null, null, null, null, null, null, true,
                         null, null, null, null, null, null, null, null, null, null, null, null, false),
-                    cmb.token, null, null, null);
+                    markup.token, null, null, null);
                 double[] bounds = PdfReviewInteraction.Bounds(page.Transform);
                 // Narrower or shorter than 24 units, the clamp range above would invert, so such
                 // pages are rejected up front.
@@ -251,19 +251,19 @@ public sealed partial class MainWindow : Window
             UpdateCommands();
             // The draft is captured once so items and source edits in the request come from the
             // same snapshot.
-            PdfMarkupDraft saved = cmb.draft;
+            PdfMarkupDraft saved = markup.draft;
             try
             {
-                PdfMarkupRequest request = new(cmb.hash, saved.Items, null, saved.SourceEdits);
-                PdfMarkupResult result = await cmb.owner!.worker.Request<PdfMarkupResult>(
-                    new WorkerRequest("pdf-markup", cmb.source, 0, null, null, null, 1600,
+                PdfMarkupRequest request = new(markup.hash, saved.Items, null, saved.SourceEdits);
+                PdfMarkupResult result = await markup.owner!.worker.Request<PdfMarkupResult>(
+                    new WorkerRequest("pdf-markup", markup.source, 0, null, null, null, 1600,
                         null, null, null, null, null, null, null, null, null, false,
                         null, null, null, null, null, null, null, null, null, false,
                         null, null, null, null, null, null, null, null, null,
                         null, null, null, null, null, null, null, null, null, null, false,
                         null, null, null, request, null, null, null, null, null, true,
                         null, null, null, null, null, null, null, null, null, null, null, null, false),
-                    cmb.token, null, null, null);
+                    markup.token, null, null, null);
                 if (!closed) { note.Text = $"已另存批註副本（尚未去識別化）：{result.Path}"; Reveal(result.Path); }
             }
             catch (OperationCanceledException) { }
@@ -276,12 +276,12 @@ public sealed partial class MainWindow : Window
         void Go(object s, RoutedEventArgs e)
         {
             // The box takes 1-based page numbers; Jump takes them 0-based.
-            if (int.TryParse(jump.Text, out int page) && page >= 1 && page <= cmb.original.Pages)
+            if (int.TryParse(jump.Text, out int page) && page >= 1 && page <= markup.original.Pages)
                 reader.Jump(page - 1, false);
-            else note.Text = $"請輸入1至{cmb.original.Pages}的頁碼。";
+            else note.Text = $"請輸入1至{markup.original.Pages}的頁碼。";
         }
-        void Out(object s, RoutedEventArgs e) => reader.Zoom(1 / 1.25);
-        void In(object s, RoutedEventArgs e) => reader.Zoom(1.25);
+        void ZoomOutClick(object s, RoutedEventArgs e) => reader.Zoom(1 / 1.25);
+        void ZoomInClick(object s, RoutedEventArgs e) => reader.Zoom(1.25);
         void Fit(object s, RoutedEventArgs e) => reader.Fit();
         void PageDrawn(PdfMarkupPage page) { if (!closed) Render(); }
         void PageChanged(int number) { this.number = number; UpdateCommands(); }
@@ -297,7 +297,7 @@ public sealed partial class MainWindow : Window
             // the reader is disposed and the lifetime cancelled.
             closed = true;
             reader.Dispose();
-            cmb.lifetime.Cancel();
+            markup.lifetime.Cancel();
             done.TrySetResult();
         }
     }

@@ -33,7 +33,7 @@ public sealed partial class MainWindow : Window
                     // A cached page is used when present; otherwise the worker renders it, keyed
                     // by the source hash, so the bounds come from the same file version.
                     var page = reader.CachedPage(group.Key)
-                               ?? await cgw.owner!.worker.Request<PdfMarkupPage>(new WorkerRequest("pdf-markup-page", cgw.source, group.Key, MaxEdge: 100, PreviewProof: cgw.hash), cgw.token);
+                               ?? await editor!.owner!.worker.Request<PdfMarkupPage>(new WorkerRequest("pdf-markup-page", editor!.source, group.Key, MaxEdge: 100, PreviewProof: editor!.hash), editor!.token);
                     var bounds = PdfReviewInteraction.Bounds(page.Transform);
                     // The tolerance of 0.00001 keeps floating-point rounding at the exact page
                     // edge from rejecting a rectangle that touches the border.
@@ -72,8 +72,8 @@ public sealed partial class MainWindow : Window
         {
             // The page box is 1-based and LoadMarkup is 0-based; out-of-range or non-numeric input
             // only updates the status.
-            if (int.TryParse(jump.Text, out var target) && target >= 1 && target <= cgw.document.Pages) await LoadMarkup(target - 1, true);
-            else status.Text = $"請輸入 1 至 {cgw.document.Pages} 的頁碼。";
+            if (int.TryParse(jump.Text, out var target) && target >= 1 && target <= editor!.document.Pages) await LoadMarkup(target - 1, true);
+            else status.Text = $"請輸入 1 至 {editor!.document.Pages} 的頁碼。";
         }
         /// <summary>
         /// Zoom steps are multiplicative, so one zoom out undoes one zoom in exactly (1.25 × 0.8 =
@@ -90,7 +90,7 @@ public sealed partial class MainWindow : Window
             Controls();
             try
             {
-                await cgw.owner!.ShowPdfSourceAnnotations(cgw.source, null);
+                await editor!.owner!.ShowPdfSourceAnnotations(editor!.source, null);
             }
             catch (Exception error) { if (!closed) status.Text = ProcessingErrors.Describe(error); }
             finally
@@ -107,7 +107,7 @@ public sealed partial class MainWindow : Window
             if (saving || closed) return;
             try
             {
-                await cgw.owner!.ShowStampLibrary(window,
+                await editor!.owner!.ShowStampLibrary(window,
                     (name, id) => {
                         // Math.Max guards against SelectedIndex being -1 when no stamp is
                         // selected.
@@ -155,10 +155,10 @@ public sealed partial class MainWindow : Window
             saving = true; Controls();
             // The draft is captured before the await, so the save and its revision in the status
             // refer to one consistent version even if the draft changes meanwhile.
-            var snapshot = cgw.draft;
+            var snapshot = editor!.draft;
             try
             {
-                var result = await cgw.owner!.worker.Request<PdfMarkupResult>(new WorkerRequest("pdf-markup", cgw.source, Markup: new(cgw.hash, snapshot.Items, ExportPolicy(), snapshot.SourceEdits)), cgw.token);
+                var result = await editor!.owner!.worker.Request<PdfMarkupResult>(new WorkerRequest("pdf-markup", editor!.source, Markup: new(editor!.hash, snapshot.Items, ExportPolicy(), snapshot.SourceEdits)), editor!.token);
                 if (!closed)
                 {
                     output = result.Path;
@@ -211,7 +211,7 @@ public sealed partial class MainWindow : Window
             reader.Dispose();
             // Cancelling the lifetime token stops worker requests in flight; their
             // OperationCanceledException is swallowed by the handlers.
-            cgw.lifetime.Cancel();
+            editor!.lifetime.Cancel();
             done.TrySetResult();
         }
     }

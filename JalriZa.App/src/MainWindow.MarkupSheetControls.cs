@@ -21,12 +21,12 @@ public sealed partial class MainWindow : Window
             // Runs after every state change, so all enabling and visibility rules live here; while
             // saving, every edit control is disabled so nothing changes the draft mid-save.
             previous.IsEnabled = number > 0;
-            next.IsEnabled = number + 1 < cgw.document.Pages;
+            next.IsEnabled = number + 1 < editor!.document.Pages;
             go.IsEnabled = jump.IsEnabled = true;
             stampLibrary.IsEnabled = !saving;
             reload.IsEnabled = editOriginal.IsEnabled = !saving;
-            undo.IsEnabled = !saving && cgw.draft.CanUndo;
-            redo.IsEnabled = !saving && cgw.draft.CanRedo;
+            undo.IsEnabled = !saving && editor!.draft.CanUndo;
+            redo.IsEnabled = !saving && editor!.draft.CanRedo;
             // Adding waits until a drag has finished, because the selection is still changing
             // while Selecting is true.
             add.IsEnabled = !saving && Mode() == "text" && reader.Selection is not null && !reader.Selecting;
@@ -59,14 +59,14 @@ public sealed partial class MainWindow : Window
             apply.IsEnabled = remove.IsEnabled = !saving && list.SelectedItems.Count > 0;
             // Notes count toward export only when comments are included; other annotation kinds or
             // any source edit always make export possible.
-            export.IsEnabled = !saving && (cgw.draft.SourceEdits.Length > 0
-                                           || cgw.draft.Items.Any(i => includeComments.IsChecked == true
+            export.IsEnabled = !saving && (editor!.draft.SourceEdits.Length > 0
+                                           || editor!.draft.Items.Any(i => includeComments.IsChecked == true
                                                                        || i.Kind != "note"));
             includeComments.IsEnabled = includeAuthors.IsEnabled = !saving;
             list.IsEnabled = !saving;
             kind.IsEnabled = color.IsEnabled = opacity.IsEnabled = width.IsEnabled = !saving;
-            pageLabel.Text = $"{number + 1} / {cgw.document.Pages}";
-            countLabel.Text = $"已保存 {cgw.draft.Items.Length} 筆批註，可多選編輯";
+            pageLabel.Text = $"{number + 1} / {editor!.document.Pages}";
+            countLabel.Text = $"已保存 {editor!.draft.Items.Length} 筆批註，可多選編輯";
         }
         internal void ClearReaderSelection()
         {
@@ -88,7 +88,7 @@ public sealed partial class MainWindow : Window
             refreshing = true;
             try
             {
-                var rows = cgw.draft.Items.Select(item =>
+                var rows = editor!.draft.Items.Select(item =>
                 {
                     var title = item.StampText ?? item.Contents ?? (item.Stamp is null ? ""
                         : PdfReviewInteraction.StampTitle(item.Stamp));
@@ -124,7 +124,7 @@ public sealed partial class MainWindow : Window
             finally { refreshing = false; }
             // The reader gets the same items after the list is rebuilt, so both views show one
             // draft.
-            reader.SetItems(cgw.draft.Items);
+            reader.SetItems(editor!.draft.Items);
             if (loadInspector) { LoadSelected(); }
             Controls();
             HighlightSelected();
@@ -359,7 +359,7 @@ public sealed partial class MainWindow : Window
                 await ApplyDraft("edit", new[] { item }, Array.Empty<string>());
                 // The edit may remove the item, so focus moves to the note only if its Id still
                 // exists in the draft.
-                if (!closed && cgw.draft.Items.Any(i => i.Id == item.Id) && item.Kind == "note")
+                if (!closed && editor!.draft.Items.Any(i => i.Id == item.Id) && item.Kind == "note")
                 {
                     SelectItem(item.Id, true);
                 }
@@ -381,15 +381,15 @@ public sealed partial class MainWindow : Window
                 // Pages already cached by the reader are reused; other pages are requested from
                 // the worker with the same hash and cancellation token.
                 items = await selection.Items(
-                    cgw.hash, cgw.document.Pages,
+                    editor!.hash, editor!.document.Pages,
                     async (p, cancel) =>
-                        reader.CachedPage(p) ?? await cgw.owner!.worker.Request<PdfMarkupPage>(
-                            new WorkerRequest("pdf-markup-page", cgw.source, p, null, null, null, 100,
+                        reader.CachedPage(p) ?? await editor!.owner!.worker.Request<PdfMarkupPage>(
+                            new WorkerRequest("pdf-markup-page", editor!.source, p, null, null, null, 100,
                                 null, null, null, null, null, null, null, null, null, false,
                                 null, null, null, null, null, null, null, null, null, false,
-                                null, null, null, null, null, null, null, null, cgw.hash), cancel),
+                                null, null, null, null, null, null, null, null, editor!.hash), cancel),
                     kinds[kind.SelectedIndex], Selected(), opacity.Value / 100, width.Value,
-                    cgw.token,
+                    editor!.token,
                     new Progress<int>(done =>
                     {
                         // Progress can arrive after the window closes or the save ends, so it is

@@ -103,7 +103,7 @@ public sealed partial class MainWindow
     sealed class ReviewSheetState
     {
         public Job document;
-        public MainWindow cws;
+        public MainWindow mainWindow;
         public (int Page, ReviewIssue Issue)[] issues;
         public Func<ReviewOccurrence, bool> occurrenceInReading;
         public Func<string, bool> matchesSearch;
@@ -119,27 +119,27 @@ public sealed partial class MainWindow
         {
             // Outside reader mode every page qualifies; in reader mode only pages in the reader
             // set do.
-            return !cws.IsReader
-                   || cws.ReaderIDs.Contains(p.Number);
+            return !mainWindow.IsReader
+                   || mainWindow.ReaderIDs.Contains(p.Number);
         }
 
         internal string IssueLabel((int Page, ReviewIssue Issue) x)
         {
             // Page numbers are stored zero-based and shown one-based; a removed page overrides the
             // issue's own resolution in the label.
-            return $"第 {x.Page + 1} {cws.UnitNoun} · {(document.Pages[x.Page].Removed ? "已移除" : x.Issue.Resolution == "pending" ? "待確認" : "已處理")} · {x.Issue.Text}";
+            return $"第 {x.Page + 1} {mainWindow.UnitNoun} · {(document.Pages[x.Page].Removed ? "已移除" : x.Issue.Resolution == "pending" ? "待確認" : "已處理")} · {x.Issue.Text}";
         }
 
         internal bool IsSelectedIssue((int Page, ReviewIssue Issue) x)
         {
             // An issue is selected only when both its id and its page match, so the same id on
             // another page is not highlighted.
-            return x.Issue.Id == cws.selectedIssueId && x.Page == cws.current;
+            return x.Issue.Id == mainWindow.selectedIssueId && x.Page == mainWindow.current;
         }
 
         internal Task StartManualMask()
         {
-            cws.mode.SelectedIndex = 1;
+            mainWindow.mode.SelectedIndex = 1;
             return Task.CompletedTask;
         }
 
@@ -158,44 +158,44 @@ public sealed partial class MainWindow
         /// </summary>
         internal bool IsGroupVisible(ReviewGroup g)
         {
-            if (cws.currentPageOnly.IsChecked == true
+            if (mainWindow.currentPageOnly.IsChecked == true
                 && !g.Occurrences.Any(occurrenceInReading ?? (occurrenceInReading = IsInCurrentReading)))
             {
                 return false;
             }
 
-            if (!MatchesReviewKind(cws.filter, g.Kind))
+            if (!MatchesReviewKind(mainWindow.filter, g.Kind))
             {
                 return false;
             }
 
             // A blank search keeps every group; otherwise any raw value, the canonical value or
             // the displayed label may match, ignoring case.
-            return string.IsNullOrWhiteSpace(cws.search.Text)
+            return string.IsNullOrWhiteSpace(mainWindow.search.Text)
                    || g.Values.Append(g.Canonical)
-                       .Append(cws.DisplayGroup(g))
+                       .Append(mainWindow.DisplayGroup(g))
                        .Any(matchesSearch ?? (matchesSearch = MatchesSearch));
         }
 
         internal bool IsInCurrentReading(ReviewOccurrence o)
         {
-            return cws.InCurrentReading(o.Page);
+            return mainWindow.InCurrentReading(o.Page);
         }
 
         internal bool MatchesSearch(string s)
         {
-            return s.Contains(cws.search.Text, StringComparison.OrdinalIgnoreCase);
+            return s.Contains(mainWindow.search.Text, StringComparison.OrdinalIgnoreCase);
         }
 
         internal bool IsOccurrenceShown(ReviewOccurrence o)
         {
-            return cws.currentPageOnly.IsChecked != true
-                   || cws.InCurrentReading(o.Page);
+            return mainWindow.currentPageOnly.IsChecked != true
+                   || mainWindow.InCurrentReading(o.Page);
         }
 
         internal bool IsSelectedMask(ReviewOccurrence o)
         {
-            return o.Mask.Id == cws.selectedMask;
+            return o.Mask.Id == mainWindow.selectedMask;
         }
     }
 
@@ -218,7 +218,7 @@ public sealed partial class MainWindow
                 selection = this,
                 item = sheet.issues[list.SelectedIndex]
             };
-            await sheet.cws.Guard(scope.OpenIssue);
+            await sheet.mainWindow.Guard(scope.OpenIssue);
         }
     }
 
@@ -231,14 +231,14 @@ public sealed partial class MainWindow
         {
             // The page is switched only when needed, before the selection is stored, so drawing
             // uses the selected issue's page.
-            if (selection.sheet.cws.current != item.Page)
+            if (selection.sheet.mainWindow.current != item.Page)
             {
-                await selection.sheet.cws.Show(item.Page);
+                await selection.sheet.mainWindow.Show(item.Page);
             }
 
-            selection.sheet.cws.selectedIssueId = item.Issue.Id;
-            selection.sheet.cws.Draw();
-            selection.sheet.cws.RefreshMasks();
+            selection.sheet.mainWindow.selectedIssueId = item.Issue.Id;
+            selection.sheet.mainWindow.Draw();
+            selection.sheet.mainWindow.RefreshMasks();
         }
     }
 
@@ -257,12 +257,12 @@ public sealed partial class MainWindow
 
         internal Task ApplyResolution()
         {
-            return cxo.selection.sheet.cws.Change(editPage ?? (editPage = EditPage));
+            return cxo.selection.sheet.mainWindow.Change(editPage ?? (editPage = EditPage));
         }
 
         internal void EditPage()
         {
-            cxo.selection.sheet.cws.workflow.Edit(cxo.selection.sheet.document, cxo.selection.selected.Page, resolveIssue ?? (resolveIssue = ResolveIssue));
+            cxo.selection.sheet.mainWindow.workflow.Edit(cxo.selection.sheet.document, cxo.selection.selected.Page, resolveIssue ?? (resolveIssue = ResolveIssue));
         }
 
         internal PageState ResolveIssue(PageState p)
@@ -281,13 +281,13 @@ public sealed partial class MainWindow
 
         internal Task RedactAll()
         {
-            return sheet.cws.Change(enableGroup ?? (enableGroup = EnableGroup));
+            return sheet.mainWindow.Change(enableGroup ?? (enableGroup = EnableGroup));
         }
 
         internal void EnableGroup()
         {
             Review.ToggleGroup(
-                sheet.cws.workflow,
+                sheet.mainWindow.workflow,
                 sheet.document,
                 group.Key,
                 true);
@@ -295,13 +295,13 @@ public sealed partial class MainWindow
 
         internal Task KeepAll()
         {
-            return sheet.cws.Change(disableGroup ?? (disableGroup = DisableGroup));
+            return sheet.mainWindow.Change(disableGroup ?? (disableGroup = DisableGroup));
         }
 
         internal void DisableGroup()
         {
             Review.ToggleGroup(
-                sheet.cws.workflow,
+                sheet.mainWindow.workflow,
                 sheet.document,
                 group.Key,
                 false);
@@ -309,17 +309,17 @@ public sealed partial class MainWindow
 
         internal Task Merge()
         {
-            return sheet.cws.Guard(MergeIntoAnother);
+            return sheet.mainWindow.Guard(MergeIntoAnother);
         }
 
         internal Task MergeIntoAnother()
         {
-            return sheet.cws.MergeGroupIntoAnother(group);
+            return sheet.mainWindow.MergeGroupIntoAnother(group);
         }
 
         internal void GroupCollapsed(Expander a, ExpanderCollapsedEventArgs b)
         {
-            sheet.cws.expandedGroups.Remove(group.Key);
+            sheet.mainWindow.expandedGroups.Remove(group.Key);
         }
     }
 
@@ -333,13 +333,13 @@ public sealed partial class MainWindow
 
         internal async void ToggleClick(object a, RoutedEventArgs b)
         {
-            await card.sheet.cws.Change(applyToggle ?? (applyToggle = ApplyToggle));
+            await card.sheet.mainWindow.Change(applyToggle ?? (applyToggle = ApplyToggle));
         }
 
         internal void ApplyToggle()
         {
             Review.ToggleGroup(
-                card.sheet.cws.workflow,
+                card.sheet.mainWindow.workflow,
                 card.sheet.document,
                 card.group.Key,
                 toggle.IsChecked == true);
@@ -376,7 +376,7 @@ public sealed partial class MainWindow
             // SheetColumns and rebuilds the body.
             foreach (var occurrence in occurrences.Take(visible))
             {
-                var scope = new ht
+                var scope = new OccurrenceRow
                 {
                     groupBody = this,
                     page = occurrence.Page,
@@ -385,9 +385,9 @@ public sealed partial class MainWindow
                 var row = new StackPanel { Spacing = 4 };
                 scope.check = new CheckBox
                 {
-                    Content = $"第 {scope.page + 1} {card.sheet.cws.UnitNoun} · {(card.sheet.document.Pages[scope.page].Removed ? "已移除" : scope.mask.Enabled ? "遮蔽" : "保留原文")}",
+                    Content = $"第 {scope.page + 1} {card.sheet.mainWindow.UnitNoun} · {(card.sheet.document.Pages[scope.page].Removed ? "已移除" : scope.mask.Enabled ? "遮蔽" : "保留原文")}",
                     IsChecked = scope.mask.Enabled,
-                    IsEnabled = !card.sheet.cws.busy && !card.sheet.document.Pages[scope.page].Removed
+                    IsEnabled = !card.sheet.mainWindow.busy && !card.sheet.document.Pages[scope.page].Removed
                 };
                 scope.check.Click += scope.CheckClick;
                 row.Children.Add(scope.check);
@@ -411,7 +411,7 @@ public sealed partial class MainWindow
                 {
                     Child = row,
                     Padding = new(6),
-                    Background = card.sheet.cws.selectedMask == scope.mask.Id ? Ink(220, 239, 231) : Ink(247, 249, 248),
+                    Background = card.sheet.mainWindow.selectedMask == scope.mask.Id ? Ink(220, 239, 231) : Ink(247, 249, 248),
                     CornerRadius = new(4)
                 });
             }
@@ -444,12 +444,12 @@ public sealed partial class MainWindow
         /// </summary>
         internal void GroupExpanding(Expander a, ExpanderExpandingEventArgs b)
         {
-            card.sheet.cws.expandedGroups.Add(card.group.Key);
+            card.sheet.mainWindow.expandedGroups.Add(card.group.Key);
             BuildBody();
         }
     }
 
-    sealed partial class ht
+    sealed partial class OccurrenceRow
     {
         public int page;
         public Mask mask;
@@ -463,12 +463,12 @@ public sealed partial class MainWindow
 
         internal async void CheckClick(object a, RoutedEventArgs b)
         {
-            await groupBody.card.sheet.cws.Change(editPage ?? (editPage = EditPage));
+            await groupBody.card.sheet.mainWindow.Change(editPage ?? (editPage = EditPage));
         }
 
         internal void EditPage()
         {
-            groupBody.card.sheet.cws.workflow.Edit(
+            groupBody.card.sheet.mainWindow.workflow.Edit(
                 groupBody.card.sheet.document,
                 page,
                 updateMasks ?? (updateMasks = UpdateMasks));
@@ -513,24 +513,24 @@ public sealed partial class MainWindow
 
         internal Task Locate()
         {
-            return groupBody.card.sheet.cws.Guard(locateMask ?? (locateMask = LocateMask));
+            return groupBody.card.sheet.mainWindow.Guard(locateMask ?? (locateMask = LocateMask));
         }
 
         internal async Task LocateMask()
         {
             // The page is shown first so the mask refresh applies to the page holding the selected
             // mask.
-            if (groupBody.card.sheet.cws.current != page)
+            if (groupBody.card.sheet.mainWindow.current != page)
             {
-                await groupBody.card.sheet.cws.Show(page);
+                await groupBody.card.sheet.mainWindow.Show(page);
             }
-            groupBody.card.sheet.cws.selectedMask = mask.Id;
-            groupBody.card.sheet.cws.RefreshMasks();
+            groupBody.card.sheet.mainWindow.selectedMask = mask.Id;
+            groupBody.card.sheet.mainWindow.RefreshMasks();
         }
 
         internal Task SplitOut()
         {
-            return groupBody.card.sheet.cws.Guard(splitOut ?? (splitOut = SplitFromGroup));
+            return groupBody.card.sheet.mainWindow.Guard(splitOut ?? (splitOut = SplitFromGroup));
         }
     }
 }

@@ -110,7 +110,7 @@ public sealed partial class MainWindow
             save!.Click += Apply; reset!.Click += RestoreOriginalText; remove!.Click += DeleteSelected; reply!.Click += Reply;
             foreach (var box in new[] { contents!, author!, subject!, replyText! }) box.TextChanged += Edited;
             undo!.Click += Undo; redo!.Click += Redo; reload!.Click += (_, _) => ReloadDraft(); export!.Click += Save;
-            previous!.Click += Prev; next!.Click += Next; go.Click += Go; zoomOut.Click += Out; zoomIn.Click += In; fit.Click += Fit;
+            previous!.Click += Prev; next!.Click += Next; go.Click += Go; zoomOut.Click += ZoomOutClick; zoomIn.Click += ZoomInClick; fit.Click += Fit;
             reader!.PageLoaded += PageDrawn; reader.CurrentChanged += PageChanged; reader.Message += Status;
             window.Closed += Closed;
             Filter(selectedID is null ? [] : [selectedID], true);
