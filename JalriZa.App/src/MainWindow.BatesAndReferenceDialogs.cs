@@ -244,22 +244,21 @@ public sealed partial class MainWindow : Window
         internal void Rebuild()
         {
             this.filterState.filter = this.query.Text;
-            CaseReference[] array = this.snapshot?.References() ?? Array.Empty<CaseReference>();
-            MainWindow.ReferenceRow[] model = array.Where<CaseReference>(this.filterState.Matches).Select<CaseReference, MainWindow.ReferenceRow>(MainWindow.PastedPageLabels.Instance.ToReferenceRow).ToArray<MainWindow.ReferenceRow>();
+            CaseReference[] references = this.snapshot?.References() ?? Array.Empty<CaseReference>();
+            MainWindow.ReferenceRow[] rows = references.Where<CaseReference>(this.filterState.Matches).Select<CaseReference, MainWindow.ReferenceRow>(MainWindow.PastedPageLabels.Instance.ToReferenceRow).ToArray<MainWindow.ReferenceRow>();
             // Replacing ItemsSource and SelectedItem raises SelectionChanged. The rebuilding flag
             // makes OnSelectionChanged ignore those events, and ShowSelection is called once
             // afterward instead.
             this.rebuilding = true;
-            this.list.ItemsSource = (object) model;
+            this.list.ItemsSource = rows;
             // Keeps the previous selection by id when it survives the filter; otherwise the first
             // visible row is selected, or none if the list is empty.
-            this.list.SelectedItem = (object) (model.FirstOrDefault<MainWindow.ReferenceRow>(this.filterState.IsSelected) ?? model.FirstOrDefault<MainWindow.ReferenceRow>());
+            this.list.SelectedItem = rows.FirstOrDefault<MainWindow.ReferenceRow>(this.filterState.IsSelected) ?? rows.FirstOrDefault<MainWindow.ReferenceRow>();
             this.rebuilding = false;
 
             // The summary always shows the total count. It adds the visible count, a hint to add
             // references when there are none, or a no-match notice when the filter hides them all.
-            string str = $"{array.Length} 則引用" + (model.Length != 0 ? $" · 顯示 {model.Length} 則" : (array.Length == 0 ? " · 先新增引用，選擇起點與終點。" : " · 沒有符合的引用。"));
-            this.summary.Text = str;
+            this.summary.Text = $"{references.Length} 則引用" + (rows.Length != 0 ? $" · 顯示 {rows.Length} 則" : (references.Length == 0 ? " · 先新增引用，選擇起點與終點。" : " · 沒有符合的引用。"));
             this.ShowSelection();
         }
 

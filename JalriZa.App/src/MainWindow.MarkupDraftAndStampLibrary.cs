@@ -541,9 +541,8 @@ namespace JalriZa.App {
 
             internal bool TrySaveDraft() {
                 // With no pages there is nothing to persist, and the call reports success.
-                bool flag = this.pageCount == 0;
                 bool result;
-                if (flag) {
+                if (this.pageCount == 0) {
                     result = true;
                 } else {
                     // Revision is the last saved one, or 0 before the first save, and
@@ -556,8 +555,7 @@ namespace JalriZa.App {
                         this.draftStore.State.RequireCurrent(this.fingerprint, this.draftGeneration);
                         // Compares encoded JSON so an unchanged draft is not written again and its
                         // revision does not bump.
-                        bool flag2 = this.savedDraft == null || Json.Encode<PdfTablePickDraft>(value) != Json.Encode<PdfTablePickDraft>(this.savedDraft);
-                        if (flag2) {
+                        if (this.savedDraft == null || Json.Encode<PdfTablePickDraft>(value) != Json.Encode<PdfTablePickDraft>(this.savedDraft)) {
                             this.savedDraft = this.draftStore.Save(value, this.savedDraft?.Revision);
                         }
                         this.persistence.Text = "框選草稿已儲存，可關閉後續作。";
@@ -591,16 +589,14 @@ namespace JalriZa.App {
                 this.pagePolicy = pdfTablePagePolicy;
                 // Suggestions belong to the current page, so they are dropped once that page is
                 // removed by the policy.
-                bool flag = !pdfTablePagePolicy.Retains(this.page);
-                if (flag) {
+                if (!pdfTablePagePolicy.Retains(this.page)) {
                     this.suggestions = null;
                 }
                 this.UpdateLedger();
                 // Only a change from an already loaded policy counts; the first read never throws.
                 // On change, the UI is refreshed and the IOException stops the caller's action so
                 // the user can review the picks.
-                bool flag2 = oldPolicy != null && !oldPolicy.RemovedPages.AsSpan<int>().SequenceEqual(pdfTablePagePolicy.RemovedPages);
-                if (flag2) {
+                if (oldPolicy != null && !oldPolicy.RemovedPages.AsSpan<int>().SequenceEqual(pdfTablePagePolicy.RemovedPages)) {
                     this.DrawOverlay();
                     this.UpdateControls();
                     throw new IOException("移除頁決定已更新；原框選保留，請確認可使用的表格後再操作。");

@@ -157,11 +157,11 @@ internal class Program
                     // When the request carries its own data it is treated as a single page at
                     // index 0. Otherwise the PDF comes from the leased work directory, and the
                     // caller must name the page count and the page.
-                    var status = requestRoot.TryGetProperty("data", out var encoded);
-                    var payload = status ? encoded.GetBytesFromBase64() : scratchLease.ReadOfficePreview();
+                    var hasData = requestRoot.TryGetProperty("data", out var encoded);
+                    var payload = hasData ? encoded.GetBytesFromBase64() : scratchLease.ReadOfficePreview();
                     var fingerprint = requestRoot.GetProperty("fingerprint").GetString() ?? "";
-                    var pages = status ? 1 : requestRoot.GetProperty("pages").GetInt32();
-                    var page = status ? 0 : requestRoot.GetProperty("page").GetInt32();
+                    var pages = hasData ? 1 : requestRoot.GetProperty("pages").GetInt32();
+                    var page = hasData ? 0 : requestRoot.GetProperty("page").GetInt32();
                     Console.Write(Json.Encode(Pdfium.ReadOfficePageVisibility(payload, fingerprint, pages, page)));
                     return 0;
                 }

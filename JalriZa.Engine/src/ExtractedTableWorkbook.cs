@@ -105,7 +105,7 @@ public static class ExtractedTableWorkbook
                 table.DateSystem?.ToString() ?? ""
             });
 
-            var text2 = new StringBuilder();
+            var sheetData = new StringBuilder();
             var merges = new List<string>();
             int? row = null;
             // Rows must appear in ascending order, and cells in ascending column order inside a
@@ -115,8 +115,8 @@ public static class ExtractedTableWorkbook
                 token.ThrowIfCancellationRequested();
                 if (row != cell.Row)
                 {
-                    if (row.HasValue) text2.Append("</row>");
-                    text2.Append($"<row r=\"{cell.Row + 1}\">");
+                    if (row.HasValue) sheetData.Append("</row>");
+                    sheetData.Append($"<row r=\"{cell.Row + 1}\">");
                     row = cell.Row;
                 }
                 var address = Address(cell.Row, cell.Column);
@@ -168,9 +168,9 @@ public static class ExtractedTableWorkbook
                 // Typed values are written only in the provenance export; the reviewed export
                 // always writes the displayed text, so no raw value leaks through a typed cell.
                 if (provenance && finalType != null)
-                    text2.Append($"<c r=\"{address}\" s=\"{FormatIndex(cell.NumberFormat, formats, formatIDs, custom)}\" t=\"{finalType}\"><v>{Xml(value)}</v></c>");
+                    sheetData.Append($"<c r=\"{address}\" s=\"{FormatIndex(cell.NumberFormat, formats, formatIDs, custom)}\" t=\"{finalType}\"><v>{Xml(value)}</v></c>");
                 else
-                    text2.Append(TextCell(address, cell.Text));
+                    sheetData.Append(TextCell(address, cell.Text));
                 if (cell.RowSpan > 1 || cell.ColumnSpan > 1)
                     merges.Add(address + ":" + Address(cell.Row + cell.RowSpan - 1, cell.Column + cell.ColumnSpan - 1));
                 foreach (var origin in cell.Origins)
@@ -182,12 +182,12 @@ public static class ExtractedTableWorkbook
                     });
                 // The limit is checked after every cell, so an oversized sheet stops early and is
                 // not built in full first.
-                if (text2.Length > 33554432) throw Invalid();
+                if (sheetData.Length > 33554432) throw Invalid();
             }
-            if (row.HasValue) text2.Append("</row>");
+            if (row.HasValue) sheetData.Append("</row>");
             // The dimension covers the declared table size, even where trailing rows or columns
             // hold no cells.
-            var body = $"<dimension ref=\"A1:{Address(table.Rows - 1, table.Columns - 1)}\"/><sheetViews><sheetView workbookViewId=\"0\"/></sheetViews><sheetFormatPr defaultRowHeight=\"20\" defaultColWidth=\"20\"/><sheetData>{text2}</sheetData>";
+            var body = $"<dimension ref=\"A1:{Address(table.Rows - 1, table.Columns - 1)}\"/><sheetViews><sheetView workbookViewId=\"0\"/></sheetViews><sheetFormatPr defaultRowHeight=\"20\" defaultColWidth=\"20\"/><sheetData>{sheetData}</sheetData>";
             if (merges.Count > 0)
                 body += $"<mergeCells count=\"{merges.Count}\">" + string.Concat(merges.Select(m => "<mergeCell ref=\"" + m + "\"/>")) + "</mergeCells>";
             AddSheet(sheetName, body);

@@ -70,18 +70,18 @@ public static partial class Pdfium
             try
             {
                 TextMatrix image = ContentImageMatrix(page, bounds);
-                // Lengths of the matrix columns give the box width (size) and height (boxHeight) in
+                // Lengths of the matrix columns give the box width (boxWidth) and height (boxHeight) in
                 // text-space units. Dividing by them below leaves unit direction vectors, so
                 // rotated boxes still work.
-                double size = Math.Sqrt((double)image.A * image.A + (double)image.B * image.B);
+                double boxWidth = Math.Sqrt((double)image.A * image.A + (double)image.B * image.B);
                 double boxHeight = Math.Sqrt((double)image.C * image.C + (double)image.D * image.D);
-                double xAxisX = image.A / size;
-                double xAxisY = image.B / size;
+                double xAxisX = image.A / boxWidth;
+                double xAxisY = image.B / boxWidth;
                 double yAxisX = image.C / boxHeight;
                 double yAxisY = image.D / boxHeight;
                 double line = (ascent - descent) * style.LineSpacing;
                 // The block needs n-1 pitches plus one ascent-to-descent height. Example: 3 lines,
-                // pitch 22.5, height 18 need 63 units, so the box height boxHeight must be at least that,
+                // pitch 22.5, height 18 need 63 units, so the box height must be at least that,
                 // within 0.001.
                 if ((lines.Length - 1) * line + ascent - descent > boxHeight + 0.001)
                     throw new InvalidDataException("文字超出指定高度，請加大文字框、減少行數或調整字級。");
@@ -102,7 +102,7 @@ public static partial class Pdfium
                             Native.FPDFPageObj_GetBounds(created, out float l, out float b, out float r, out float t) == 0 ||
                             new[] { l, b, r, t }.Any(v => !float.IsFinite(v)) || t <= b || r <= l)
                             throw new InvalidDataException("文字範圍無法核對。");
-                        if (r - l > size + 0.001)
+                        if (r - l > boxWidth + 0.001)
                             throw new InvalidDataException("文字超出指定寬度，請換行、加大文字框或調整字級。");
                         // Line k's baseline sits ascent plus k line pitches below the box's top
                         // edge (index 0 starts at the top). Example: ascent 14, descent -4,

@@ -181,24 +181,24 @@ internal sealed class WordPageMargins
         var values = new HashSet<int>();
         foreach (Match match in Regex.Matches(text, "[0-9]+|[IVXLCDM]+|[ivxlcdm]+", RegexOptions.CultureInvariant, TimeSpan.FromSeconds(1)))
         {
-            var text2 = match.Value;
-            if (text2.Length > 15) continue;
+            var numeral = match.Value;
+            if (numeral.Length > 15) continue;
             // The round-trip check drops leading zeros, so "007" is not read as 7.
-            if (int.TryParse(text2, NumberStyles.None, CultureInfo.InvariantCulture, out var numeric)
-                && numeric is >= 1 and <= 1000000 && numeric.ToString(CultureInfo.InvariantCulture) == text2)
+            if (int.TryParse(numeral, NumberStyles.None, CultureInfo.InvariantCulture, out var numeric)
+                && numeric is >= 1 and <= 1000000 && numeric.ToString(CultureInfo.InvariantCulture) == numeral)
             { values.Add(numeric); continue; }
             // Roman digits are summed right to left, subtracting any digit smaller than the one
             // after it: "XIV" gives 5, then 1 is subtracted to 4, then 10 is added to 14.
             // Reformatting and comparing rejects non-canonical forms such as "IIII" or "VX".
             numeric = 0;
             var previous = 0;
-            foreach (var c in text2.ToUpperInvariant().Reverse())
+            foreach (var c in numeral.ToUpperInvariant().Reverse())
             {
                 var value = c switch { 'I' => 1, 'V' => 5, 'X' => 10, 'L' => 50, 'C' => 100, 'D' => 500, 'M' => 1000, _ => 0 };
                 numeric += value < previous ? -value : value;
                 previous = value;
             }
-            if (Format(numeric, Style.UpperRoman) == text2 || Format(numeric, Style.LowerRoman) == text2)
+            if (Format(numeric, Style.UpperRoman) == numeral || Format(numeric, Style.LowerRoman) == numeral)
                 values.Add(numeric);
         }
         return values;
