@@ -81,7 +81,7 @@ public sealed partial class MainWindow : Window
         internal TextBox AddTextBox(string title, string value)
         {
             TextBox textBox = new TextBox();
-            textBox.Header = (object) title;
+            textBox.Header = title;
             textBox.Text = value;
             this.body.Children.Add((UIElement) textBox);
             return textBox;
@@ -90,8 +90,8 @@ public sealed partial class MainWindow : Window
         internal ComboBox AddComboBox(string title, string[] labels, int initial)
         {
             ComboBox comboBox = new ComboBox();
-            comboBox.Header = (object) title;
-            comboBox.ItemsSource = (object) labels;
+            comboBox.Header = title;
+            comboBox.ItemsSource = labels;
             comboBox.SelectedIndex = initial;
             this.body.Children.Add((UIElement) comboBox);
             return comboBox;
@@ -129,7 +129,7 @@ public sealed partial class MainWindow : Window
                 (int firstPage, int lastPage) = batesNumbering.Resolve(this.count);
                 // The last label is the offset from the first page, not a page number. For
                 // example, pages 3–7 give Label(0) and Label(4).
-                this.preview.Text = string.Format("第 {0}–{1} 頁 · 首號 {2} · 末號 {3}", (object) firstPage, (object) lastPage, (object) batesNumbering.Label(0), (object) batesNumbering.Label(lastPage - firstPage));
+                this.preview.Text = string.Format("第 {0}–{1} 頁 · 首號 {2} · 末號 {3}", firstPage, lastPage, batesNumbering.Label(0), batesNumbering.Label(lastPage - firstPage));
                 this.numbering = batesNumbering;
             }
             catch (InvalidDataException ex)
@@ -236,8 +236,8 @@ public sealed partial class MainWindow : Window
                 this.filterState.selectedId = caseReference.Id;
             this.title.Text = caseReference?.Label ?? "選取引用查看兩端內容";
             this.note.Text = caseReference?.Note ?? "";
-            this.from.Text = caseReference == null ? "" : string.Format("引用起點 · {0} · {1}\n{2}", (object) caseReference.From.SourceName, (object) caseReference.From.Location, (object) caseReference.From.Quote);
-            this.to.Text = caseReference == null ? "" : string.Format("引用終點 · {0} · {1}\n{2}", (object) caseReference.To.SourceName, (object) caseReference.To.Location, (object) caseReference.To.Quote);
+            this.from.Text = caseReference == null ? "" : string.Format("引用起點 · {0} · {1}\n{2}", caseReference.From.SourceName, caseReference.From.Location, caseReference.From.Quote);
+            this.to.Text = caseReference == null ? "" : string.Format("引用終點 · {0} · {1}\n{2}", caseReference.To.SourceName, caseReference.To.Location, caseReference.To.Quote);
             this.UpdateButtons();
         }
 

@@ -65,7 +65,7 @@ namespace JalriZa.App
                 // returned. That keeps OpenSource out of the busy wrapper.
                 CaseSearchHit target = null;
                 await RunAsync(new System.Func<System.Threading.CancellationToken, System.Threading.Tasks.Task>(async (System.Threading.CancellationToken token) => {
-                    if ((object)this.draft == null) { return; }
+                    if (this.draft is null) { return; }
                     var session = this.draft.Value;
                     this.statusText.Text = "正在核對原文位置…";
                     JalriZa.Core.CaseSearchHit[] hits = await this.tableWorker.Request<JalriZa.Core.CaseSearchHit[]>(new JalriZa.Core.WorkerRequest("table-session-source", "", 0, null/*[Settings]*/, null/*[string]*/, null/*[Job]*/, 1600, null/*[string[]]*/, null/*[int[]]*/, null/*[string]*/, null/*[string]*/, null/*[string[]]*/, null/*[PageViewport]*/, null/*[string]*/, null/*[DocumentOutline]*/, null/*[string]*/, false, null/*[int?]*/, null/*[int?]*/, null/*[string]*/, null/*[string]*/, null/*[string[]]*/, null/*[PdfPageArrangement]*/, null/*[int?]*/, null/*[PageTransferBundle]*/, null/*[int?]*/, false, null/*[CopiedIdentityChange]*/, null/*[string]*/, null/*[string]*/, null/*[int?]*/, null/*[CaseSearchHit]*/, null/*[BatesNumbering]*/, null/*[PdfPageMarkings]*/, null/*[PdfCompression]*/, null/*[string]*/, null/*[BatchPublication]*/, null/*[PdfFormChanges]*/, null/*[PdfDesignChanges]*/, null/*[SignatureInput]*/, null/*[SignaturePlacement]*/, null/*[PdfProtectionOptions]*/, null/*[RevisionRequest]*/, null/*[RevisionDraftCommand]*/, null/*[RevisionBatchWork]*/, null/*[OfficeRevisionPick]*/, false, null/*[RestoreApproval]*/, null/*[PdfFlattenOptions]*/, null/*[double[]]*/, null/*[PdfMarkupRequest]*/, null/*[VisualPairRequest]*/, null/*[ComparisonSource[]]*/, null/*[ComparisonSession]*/, null/*[string]*/, null/*[int?]*/, true, null/*[string]*/, null/*[int[]]*/, null/*[TableSession]*/, session.Id, session.Revision, null/*[NativePdfTableSelection]*/, null/*[System.Collections.Generic.Dictionary<System.String,JalriZa.Core.PdfTablePick[]>]*/, null/*[string]*/, null/*[WorkspacePageTarget]*/, null/*[CaseReferenceCommand]*/, null/*[PdfContentCommand]*/, null/*[TextCoordinateContext]*/, false), token, null/*[Action<JalriZa.Core.WorkerProgress>]*/, System.TimeSpan.FromMinutes(5), null/*[TimeSpan?]*/);
@@ -100,7 +100,7 @@ namespace JalriZa.App
             internal async void CreateReferenceClick(object a, Microsoft.UI.Xaml.RoutedEventArgs b) {
                 MainWindow.TableReferenceRequest request = null;
                 await RunAsync(new System.Func<System.Threading.CancellationToken, System.Threading.Tasks.Task>((System.Threading.CancellationToken token) => {
-                    if ((object)this.draft != null && this.selected.HasValue) {
+                    if (this.draft is not null && this.selected.HasValue) {
                         int index = this.selected.GetValueOrDefault();
                         if (this.batch != null) {
                             JalriZa.Core.TableSession session = this.draft.Value;
