@@ -43,7 +43,7 @@ public static class OfficeSourceLocation
             foreach (var line in lines)
             {
                 token.ThrowIfCancellationRequested();
-                if (seen.Length + line.Text.Length > 2_000_000) throw new InvalidDataException("文件文字量超過定位上限，請從原文清單核對。");
+                if (seen.Length + line.Text.Length > maxDocChars) throw new InvalidDataException("文件文字量超過定位上限，請從原文清單核對。");
                 var boxes = new Box?[line.Text.Length];
                 foreach (var glyph in line.Glyphs.Where(g => g.Bounds.Valid && g.Start >= 0 && g.Length > 0 && g.Start <= line.Text.Length - g.Length))
                     for (int i = glyph.Start; i < glyph.Start + glyph.Length; i++) boxes[i] = glyph.Bounds;

@@ -32,7 +32,7 @@ public sealed record PdfStampLibrary(
         // Revision stays below int.MaxValue so a later increment cannot overflow; at most 200
         // presets, each non-null with an ordinally unique Id.
         if (Version != 1 || Revision is < 0 or >= int.MaxValue ||
-            Items is null || Items.Length > 200 ||
+            Items is null || Items.Length > MaximumEntries ||
             Items.Any(i => i is null) ||
             Items.Select(i => i.Id).Distinct(StringComparer.Ordinal).Count() != Items.Length)
             throw PdfStampPreset.Invalid();

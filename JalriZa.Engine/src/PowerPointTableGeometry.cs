@@ -148,8 +148,8 @@ internal static class PowerPointTableGeometry
                 var cellCount = (long)grid.Length * rows.Length;
                 if (cellCount == 0 || cellCount > 20_000 || state.totalCells + cellCount > 20_000) throw Invalid();
                 state.totalCells += (int)cellCount;
-                var xs = grid.Select(c => Integer(c, "w", 1, MaximumCoordinate) / 12700.0).ToArray();
-                var ys = rows.Select(r => Integer(r, "h", 1, MaximumCoordinate) / 12700.0).ToArray();
+                var xs = grid.Select(c => Integer(c, "w", 1, MaximumCoordinate) / Emu).ToArray();
+                var ys = rows.Select(r => Integer(r, "h", 1, MaximumCoordinate) / Emu).ToArray();
                 if (xs.Sum() > int.MaxValue || ys.Sum() > int.MaxValue) throw Invalid();
                 var anchors = PowerPointTextFlow.TableAnchors(rows, grid.Length);
                 var cells = new List<OfficeTableCellGeometry>();
