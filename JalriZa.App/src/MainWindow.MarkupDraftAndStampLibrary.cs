@@ -293,7 +293,7 @@ namespace JalriZa.App {
                 MainWindow.StampPresetSave save = new MainWindow.StampPresetSave();
                 save.dialog = this;
                 save.replacing = replacing;
-                TryRun(save.SavePreset);
+                TryRun(save.Run);
             }
 
             internal void ListSelectionChanged(object sender, SelectionChangedEventArgs args) {
@@ -393,7 +393,7 @@ namespace JalriZa.App {
             public StampPresetSave() {
             }
 
-            internal void SavePreset() {
+            internal void Run() {
                 // When replacing, the capture is given the selected preset's id so Change
                 // overwrites it; null makes a new entry. With no selection, replacing also passes
                 // null.
