@@ -178,12 +178,28 @@ internal sealed class PdfVisualContent(CancellationToken token)
         token.ThrowIfCancellationRequested();
         // Stream count and raw and decoded sizes are capped, 16 MiB each and 64 MiB decoded per
         // scan, so that compressed bombs are refused before the content is parsed.
-        if (++streams > 4096 || stream.Stream is null || stream.Stream.Value.Length > 16 << 20)
+        if (++streams > 4096 || stream.Stream is null || stream.Stream.Value.Length > 16 << 20 ||
+            !InflatesWithin(stream, Math.Min(16 << 20, (64L << 20) - decodedBytes)))
             throw new InvalidDataException("PDF stream limit.");
         var bytes = stream.Stream.UnfilteredValue;
         decodedBytes += bytes.Length;
         if (bytes.Length > 16 << 20 || decodedBytes > 64L << 20) throw new InvalidDataException("PDF decoded stream limit.");
         return bytes;
+    }
+
+    // A FlateDecode stream is inflated first only as far as the limit, so one that expands to
+    // gigabytes is refused before PDFsharp decodes it whole. Data that is not zlib is left to
+    // PDFsharp.
+    internal static bool InflatesWithin(PdfDictionary stream, long limit)
+    {
+        var filter = Value(stream.Elements["/Filter"]);
+        if (filter is PdfArray filters) filter = filters.Elements.Count > 0 ? Value(filters.Elements[0]) : null;
+        if (filter is not PdfName { Value: "/FlateDecode" or "/Fl" }) return true;
+        using var inflate = new System.IO.Compression.ZLibStream(new MemoryStream(stream.Stream!.Value), System.IO.Compression.CompressionMode.Decompress);
+        var buffer = new byte[81920]; long total = 0;
+        try { for (int count; (count = inflate.Read(buffer)) > 0;) if ((total += count) > limit) return false; }
+        catch (InvalidDataException) { }
+        return true;
     }
 
     CSequence PageContent(PdfDictionary page)
