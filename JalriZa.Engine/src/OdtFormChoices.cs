@@ -9,7 +9,7 @@ using System.Xml.Linq;
 /// </summary>
 public static class OdtFormChoices
 {
-    private static readonly System.Xml.Linq.XNamespace Form = OdtFormText.Form, Office = "urn:oasis:names:tc:opendocument:xmlns:office:1.0";
+    private static readonly System.Xml.Linq.XNamespace Form = "urn:oasis:names:tc:opendocument:xmlns:form:1.0", Office = "urn:oasis:names:tc:opendocument:xmlns:office:1.0";
 
     public static readonly HashSet<string> Controls = new() { "fixed-text", "frame", "listbox", "checkbox", "radio", "button", "password", "date", "time", "formatted-text" };
     /// <summary>
