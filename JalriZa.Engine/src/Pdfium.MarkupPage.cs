@@ -261,7 +261,7 @@ public static partial class Pdfium
 
     /// <summary>Renders one page for the scanned-page table review UI.</summary>
     /// <exception cref="InvalidDataException"><paramref name="path"/> is missing, oversized, does not allow text extraction, has an unsupported page count, or <paramref name="index"/> is outside the page range.</exception>
-    public static (Raster Raster, int Rotation) ScannedTablePage(string path, int index, CancellationToken token = default)
+    public static (Raster Raster, int PageCount) ScannedTablePage(string path, int index, CancellationToken token = default)
     {
         token.ThrowIfCancellationRequested();
         var info = new FileInfo(path);
