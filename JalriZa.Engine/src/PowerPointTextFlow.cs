@@ -249,7 +249,7 @@ internal sealed partial class PowerPointTextFlow
         // A list style at paragraph-property scope is the most specific
         // numbering source; otherwise English text can inherit CJK indents.
         if(properties!=null&&NormalNumberMarker(properties)!=null)yield return properties;
-        var ph=Placeholder(shape);var layout=MatchShape(Related(part,"slideLayout"),shape);var master=MatchShape(Related(part,"slideMaster"),shape);
+        var ph=Placeholder(shape);var layoutPart=Related(part,"slideLayout");var layout=MatchShape(layoutPart,shape);var master=MatchShape(layoutPart==null?null:Related(layoutPart,"slideMaster"),shape);
         foreach(var n in new[]{paragraph,body}){if(LocalNumberMarker(n)!=null)yield break;var p=n.Element(A+"pPr");if(p!=null)yield return p;}
         yield return shape;if(ph!=null)yield return new XElement(P+"ph",ph.Attributes());
         // lvl is zero-based while the style names are one-based, clamped to 1–9. lvl="2" gives
