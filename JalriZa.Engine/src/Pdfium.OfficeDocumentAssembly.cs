@@ -87,11 +87,11 @@ public static partial class Pdfium
                 var normalResource = !fontResource.Elements.ContainsKey("/BBox") && !fontResource.Elements.ContainsKey("/V") & !fontResource.Elements.ContainsKey("/Decode");
                 foreach (var pair in fontResource.Elements)
                     if (Resolve(pair.Value) is global::PdfSharp.Pdf.PdfDictionary font && AddUnique(seenFonts, font) && fontResource.Elements.ContainsKey(pair.Key) && normalResource && font.Stream is null && font.Elements["/Type"] is global::PdfSharp.Pdf.PdfName f && f.Value == "/Font" && font.Elements["/Subtype"] is global::PdfSharp.Pdf.PdfName t && t.Value == "/Type3" && font.Elements["/BaseFont"] is global::PdfSharp.Pdf.PdfName b && !string.IsNullOrEmpty(b.Value) && b.Value.IndexOf('-') < 0 && font.Elements["/CharProcs"] is global::PdfSharp.Pdf.PdfDictionary glyphs && !glyphs.Elements.ContainsKey("/N") && glyphs.Elements.Values.Select(Resolve).All(x => x is global::PdfSharp.Pdf.PdfDictionary g && g.Stream is not null)) {
-                        fonts.Add((font, b.Value, pair.Key, font.Elements["/Encoding"] is null && font.Elements["/Widths"] is null && font.Elements["/LastChar"] is null && font.Elements["/DescendantFonts"] is null));
+                        fonts.Add((font, b.Value, pair.Key, font.Elements["/Encoding"] is not null || font.Elements["/Widths"] is not null || font.Elements["/LastChar"] is not null || font.Elements["/DescendantFonts"] is not null));
                     }
             }
             global::PdfSharp.Pdf.PdfDictionary? xobjects = Resolve(resources.Elements["/XObject"]) as global::PdfSharp.Pdf.PdfDictionary;
-            if (xobjects is not null) foreach (var item in xobjects.Elements.Values) if (Resolve(item) is global::PdfSharp.Pdf.PdfDictionary x && x.Elements["/Type"] is global::PdfSharp.Pdf.PdfName s && s.Value == "/Form" && Resolve(x.Elements["/Resources"]) is global::PdfSharp.Pdf.PdfDictionary children) Visit(children, depth + 1);
+            if (xobjects is not null) foreach (var item in xobjects.Elements.Values) if (Resolve(item) is global::PdfSharp.Pdf.PdfDictionary x && x.Elements["/Subtype"] is global::PdfSharp.Pdf.PdfName s && s.Value == "/Form" && Resolve(x.Elements["/Resources"]) is global::PdfSharp.Pdf.PdfDictionary children) Visit(children, depth + 1);
         }
         var pageSeen = new HashSet<global::PdfSharp.Pdf.PdfDictionary>(ReferenceEqualityComparer.Instance); global::PdfSharp.Pdf.PdfDictionary? pageDictionary = document.Pages[0];
         while (pageDictionary is not null)
@@ -147,7 +147,7 @@ public static partial class Pdfium
             // Every step must be axis-aligned, so a sloped edge fails. The perimeter and the
             // shoelace area must then equal those of the bounding box. For a 3 by 5 box that is a
             // perimeter of 16 and an area of 15, which rules out shapes that double back.
-            for (var i = 1; i < count; i++) { var (PastedPageLabels, ay) = points[i - 1]; var (bx, by) = points[i]; if (Math.Abs(PastedPageLabels - bx) > 0.00001 && Math.Abs(ay - by) > 0.00001) return false; perimeter += Math.Abs(PastedPageLabels - bx) + Math.Abs(ay - by); area += PastedPageLabels * by - bx * ay; }
+            for (var i = 1; i < count; i++) { var (ax, ay) = points[i - 1]; var (bx, by) = points[i]; if (Math.Abs(ax - bx) > 0.00001 && Math.Abs(ay - by) > 0.00001) return false; perimeter += Math.Abs(ax - bx) + Math.Abs(ay - by); area += ax * by - bx * ay; }
             return Math.Abs(perimeter - 2 * (maxX - minX + maxY - minY)) < 0.0001 && Math.Abs(Math.Abs(area) / 2 - (maxX - minX) * (maxY - minY)) < 0.001;
         }
         // With width below 16 or height below 10, the red marker at x 8 to 15 or the markers at

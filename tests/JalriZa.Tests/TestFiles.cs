@@ -36,6 +36,15 @@ public sealed class TestFiles : IDisposable
             kids.Add($"{objects.Count} 0 R");
         }
         objects[1] = $"<< /Type /Pages /Kids [{string.Join(' ', kids)}] /Count {pages.Length} >>";
+        return Objects(name, objects);
+    }
+
+    /// <summary>A content stream object with the given dictionary entries.</summary>
+    public static string Stream(string entries, string content) => $"<< {entries} /Length {content.Length} >>\nstream\n{content}\nendstream";
+
+    /// <summary>Writes a PDF of these objects, numbered from 1; the first is the catalog.</summary>
+    public string Objects(string name, List<string> objects)
+    {
         var pdf = new StringBuilder("%PDF-1.4\n");
         var offsets = new List<int>();
         for (int i = 0; i < objects.Count; i++) { offsets.Add(pdf.Length); pdf.Append($"{i + 1} 0 obj\n{objects[i]}\nendobj\n"); }
