@@ -45,10 +45,10 @@ sealed partial class PowerPointTextFlow
         {
             // Dividing by the rendered size turns the matrix columns into per-point factors, so
             // the corner (rendered.W, 0) maps to m[0] + m[4].
-            double PastedPageLabels = m[0] / rendered.W * x + m[2] / rendered.H * y + m[4];
+            double ax = m[0] / rendered.W * x + m[2] / rendered.H * y + m[4];
             double ay = m[1] / rendered.W * x + m[3] / rendered.H * y + m[5];
             // Each corner may stray at most 0.01 points outside the slide.
-            if (!double.IsFinite(PastedPageLabels + ay) || PastedPageLabels < -.01 || ay < -.01 || PastedPageLabels > slideWidth + .01 || ay > slideHeight + .01)
+            if (!double.IsFinite(ax + ay) || ax < -.01 || ay < -.01 || ax > slideWidth + .01 || ay > slideHeight + .01)
                 throw Unsupported("旋轉表格的原有範圍超出投影片，請先調整位置");
         }
         // The box is sized from the grid, not from the frame's extent.
