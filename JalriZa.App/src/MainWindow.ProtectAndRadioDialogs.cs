@@ -630,6 +630,28 @@ public sealed partial class MainWindow : Window
             Refresh();
             await Move(page);
         };
+        string? output = null;
+        dialog.PrimaryButtonClick += async (button, args) =>
+        {
+            // The deferral keeps the dialog open while the group is written; setting Cancel on
+            // failure keeps it open so the error text in the note can be read.
+            ContentDialogButtonClickDeferral deferral = args.GetDeferral();
+            try
+            {
+                output = await worker.Request<string>(new WorkerRequest("pdf-design-save", source, 0,
+                    FormDesign: new PdfDesignChanges(state.Fingerprint,
+                        Array.Empty<PdfDesignField>(), Group())));
+            }
+            catch (Exception exception)
+            {
+                args.Cancel = true;
+                note.Text = ProcessingErrors.Describe(exception);
+            }
+            finally
+            {
+                deferral.Complete();
+            }
+        };
         Refresh();
         _ = Move(0);
         // The dialog's lifetime token is cancelled only after the dialog closes, so a render still
@@ -637,5 +659,11 @@ public sealed partial class MainWindow : Window
         await dialog.ShowAsync();
         lifetime.Cancel();
         lifetime.Dispose();
+        // output is set only when the worker wrote the group, so a cancelled or failed dialog
+        // opens nothing.
+        if (output != null)
+        {
+            await Open(output, read: true);
+        }
     }
 }
