@@ -101,24 +101,24 @@ public sealed partial class MainWindow : Window
                 return;
             }
 
-            // This steps one whole BGRA pixel at a time, so every pixel is overwritten with opaque
-            // blue.
+            // This steps one whole premultiplied BGRA pixel at a time and turns each drawn pixel
+            // blue. Its alpha is kept, so the strokes keep their shape and the background stays
+            // clear.
             for (var index = 0; index < pixelData.Length; index += 4)
             {
-                pixelData[index] = 0xFF;      // B
+                pixelData[index] = pixelData[index + 3];  // B
                 pixelData[index + 1] = 0x00;  // G
                 pixelData[index + 2] = 0x00;  // R
-                pixelData[index + 3] = 0xFF;  // A
             }
 
             // File.Create replaces any existing file at this path.
             await using var stream = File.Create(filePath);
             var encoder = await BitmapEncoder.CreateAsync(BitmapEncoder.PngEncoderId, stream.AsRandomAccessStream());
-            // BitmapAlphaMode.Ignore stores the pixels without an alpha channel, so the written
-            // 0xFF alpha bytes have no effect.
+            // BitmapAlphaMode.Premultiplied stores the pixels with their alpha channel, so the
+            // signature keeps a transparent background.
             encoder.SetPixelData(
                 BitmapPixelFormat.Bgra8,
-                BitmapAlphaMode.Ignore,
+                BitmapAlphaMode.Premultiplied,
                 (uint)bitmap.PixelWidth,
                 (uint)bitmap.PixelHeight,
                 96,
