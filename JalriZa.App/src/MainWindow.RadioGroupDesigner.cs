@@ -120,11 +120,9 @@ public sealed partial class MainWindow : Window
         Box? active = null;
         previous.Click += (_, _) =>
         {
-            // The page is clamped to the document range. Page 0 passes an already completed null
-            // image instead of rendering, and other pages render with a 1-based page number.
-            Task<string?> renderTask = (page = Math.Clamp(page - 1, 0, state.Pages - 1)) == 0
-                ? Task.FromResult<string?>(null)
-                : Render(page + 1, 0, 0);
+            // The page is clamped to the document range and rendered by its 0-based index, the
+            // same index the options record.
+            Task<string?> renderTask = Render(page = Math.Clamp(page - 1, 0, state.Pages - 1), 0, 0);
             // Each redraw takes a new revision. A render that finishes after a later one was
             // started is dropped so it cannot overwrite the newer page.
             int drawing = ++revision;
@@ -139,9 +137,7 @@ public sealed partial class MainWindow : Window
         };
         next.Click += (_, _) =>
         {
-            Task<string?> renderTask = (page = Math.Clamp(page + 1, 0, state.Pages - 1)) == 0
-                ? Task.FromResult<string?>(null)
-                : Render(page + 1, 0, 0);
+            Task<string?> renderTask = Render(page = Math.Clamp(page + 1, 0, state.Pages - 1), 0, 0);
             int drawing = ++revision;
             _ = Rendered(view, renderTask, (_, image, _) => {
                 if (drawing != revision) return;
@@ -212,11 +208,12 @@ public sealed partial class MainWindow : Window
             { view.Active = options[current.SelectedIndex - 1].Bounds; page = options[current.SelectedIndex - 1].Page; _ = view.Draw(page); } };
         name.TextChanged += (_, _) => { view.Label = name.Text.Trim(); view.SetBoxes(name.Text.Trim(), options.Select((item,i)=>new PdfDesignBox(Draw(item.Bounds),i==moving)).ToArray()); };
         string? output = null;
+        Task<PdfDesignInfo>? write = null;
         dialog.PrimaryButtonClick += async (sender, args) => {
-            // Clears both combos and the highlight before validating. The saved selection is taken
-            // from the option-name box, not from the combos.
-            current.SelectedIndex = 0; preset.SelectedIndex = 0; active = null; view.Active = null;
-            string field = name.Text.Trim(), selectedName = label.Text.Trim();
+            // Clears the highlight before validating. The saved selection is the option chosen in
+            // the current combo, and the default the one chosen in the reset combo.
+            active = null; view.Active = null;
+            string field = name.Text.Trim(), selectedName = current.SelectedIndex > 0 ? options[current.SelectedIndex - 1].Label : "";
             if (!Identifier(field) || name.Text.Trim() != name.Text) { args.Cancel = true; Error("群組名稱需為 1 至 96 個英數、底線或連字號，且開頭為英數。"); return; }
             if (options.Count == 0) { args.Cancel = true; Error("至少需要一個單選項目。"); return; }
             if (!string.IsNullOrEmpty(selectedName) && !Identifier(selectedName)) { args.Cancel = true; Error("選取值需為 1 至 80 個英數、底線或連字號，且開頭為英數。"); return; }
@@ -232,15 +229,16 @@ public sealed partial class MainWindow : Window
             PdfRadioPlacement[] payload = options.Select(item => item with { Bounds = Stored(item.Bounds) }).ToArray();
             // An edited group names its original, so the worker replaces it; a new group has none.
             // It carries a selected index only when exactly one option of this field has the
-            // chosen label.
+            // chosen label, and a default index when one is chosen in the reset combo.
             PdfNewRadioGroup group = new PdfNewRadioGroup(field, payload,
                 options.Count(value => value.Field == field && value.Label == selectedName) == 1
                 ? options.FindIndex(value => value.Field == field && value.Label == selectedName) : null,
-                null, original?.Original);
-            // The write is not awaited. Its continuation may run off the UI thread, which is why
-            // the success notice is queued onto the dispatcher.
-            _ = worker.Request<PdfDesignInfo>(new WorkerRequest("pdf-design-write", source!,
-                Output: output, FormDesign: new PdfDesignChanges(state.Fingerprint, [], group))).ContinueWith(completed => {
+                preset.SelectedIndex > 0 ? preset.SelectedIndex - 1 : null, original?.Original);
+            // The write is not awaited here. Its continuation may run off the UI thread, which is
+            // why the success notice is queued onto the dispatcher; the task is kept so the file is
+            // opened only once it has been written.
+            _ = (write = worker.Request<PdfDesignInfo>(new WorkerRequest("pdf-design-write", source!,
+                Output: output, FormDesign: new PdfDesignChanges(state.Fingerprint, [], group)))).ContinueWith(completed => {
                 if (completed.IsFaulted)
                 {
                     Error(61, completed.Exception?.GetBaseException().Message ?? "原生錯誤");
@@ -290,9 +288,7 @@ public sealed partial class MainWindow : Window
         }
         void ShowPage()
         {
-            Task<string?> renderTask = page == 0
-                ? Task.FromResult<string?>(null)
-                : Render(page + 1, 0, 0);
+            Task<string?> renderTask = Render(page, 0, 0);
             int drawing = ++revision;
             _ = Rendered(view, renderTask, (_, image, _) => {
                 if (drawing != revision) return;
@@ -308,7 +304,8 @@ public sealed partial class MainWindow : Window
             await dialog.ShowAsync();
         }
         finally { lifetime.Cancel(); }
-        // The saved file is opened read-only only when an output path was chosen.
-        if (output != null) await Open(output, read: true);
+        // The saved file is opened read-only only when an output path was chosen and its write
+        // has finished without failing; a failure was already reported in the note.
+        if (output != null && write != null && await write.ContinueWith(written => written.IsCompletedSuccessfully)) await Open(output, read: true);
     }
 }
