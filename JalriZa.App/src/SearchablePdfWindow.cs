@@ -166,9 +166,9 @@ public sealed class SearchablePdfWindow : Window
         };
         try
         {
-            // The token only stops Task.Run from starting; once the worker call is running it is
-            // not passed in, so cancelling only takes effect if the worker ends on its own.
-            SearchablePdfCompletion result = await Task.Run(() => new SearchablePdfWorkflow(store, worker).Run(input, mode, progress: report), current.Token);
+            // The token is passed to the worker call as well, so cancelling stops the running
+            // conversion before the copy is saved.
+            SearchablePdfCompletion result = await Task.Run(() => new SearchablePdfWorkflow(store, worker).Run(input, mode, progress: report, token: current.Token), current.Token);
             // completed runs even when the window is already closed, so the owner still learns a
             // file was written.
             completed(result);
