@@ -218,7 +218,7 @@ public sealed partial class MainWindow : Window
         // After saving, the open document is opened again so the new settings take effect on
         // it.
         async Task<bool> Apply() { store.SaveSettings(settings with { AutomaticExportMode = choice.SelectedIndex == 0, AutomaticGenericRedactionExport = fast.SelectedIndex == 0, AutomaticOriginalCopies = originals.SelectedIndex == 2, GenerateEncodedCopy = encoded.SelectedIndex == 0, CasePdfScope = classic.SelectedIndex == 0 ? CasePdfScope.Every : CasePdfScope.AskEach, ExportAllAsSeries = restored.SelectedIndex == 0, MergeAtCompletion = mixed.SelectedIndex == 0 }); if (job is not null) await Open(job.Source); return true; }
-        var grid = new Grid { Width = 420, Height = 300 };
+        var grid = new StackPanel { Width = 420, Spacing = 8 };
         foreach (var element in new[] { choice, fast, originals, encoded, classic, restored, mixed } as UIElement[]) grid.Children.Add(element);
         _ = await DialogSafety.ShowAsync(Content.XamlRoot, DefaultSize, "設定", "PDF 比對格式", grid, Apply, previewFirst: false, step: 170);
     }
