@@ -29,7 +29,7 @@ public sealed partial class MainWindow : Window
         language.Visibility = Visibility.Collapsed;
         scope = Picker(dialog, "處理範圍", "選取文字", "整份文件");
         // The handlers below reach these controls through UpdateActionButtons before they are built.
-        Button confirmButton = null!, removeButton = null!, undoButton = null!, redoButton = null!, exportButton = null!;
+        Button confirmButton = null!, rejectButton = null!, removeButton = null!, undoButton = null!, redoButton = null!, exportButton = null!;
         ListView accepted = null!;
         var suggestions = new ListView { Height = 170 };
         // Changing mode or target language discards the current batch, because its suggestions
@@ -124,7 +124,7 @@ public sealed partial class MainWindow : Window
         var generateButton = Button("生成改稿", async (_, _) => await GenerateAsync());
         var refreshButton = Button("重新載入", async (_, _) => await LoadAsync());
         confirmButton = Button("採用目前項目", async (_, _) => await ActAsync("accept"));
-        var rejectButton = Button("這項不採用", (_, _) => {
+        rejectButton = Button("這項不採用", (_, _) => {
             // A single suggestion has nowhere to move to, so skipping leaves it as it is.
             if (UsesWholeFile() && batch?.Changed.Length == 1 && proposal is not null) { message.Text = "只有這一項建議；可採用或保留未採用狀態。"; return; }
             // Skipping in whole-file mode moves on to the next suggestion and wraps from last to
@@ -188,7 +188,7 @@ public sealed partial class MainWindow : Window
         mainPanel.Children.Add(acceptedActions);
         void UpdateActionButtons()
         {
-            confirmButton.IsEnabled = !running && proposal is not null;
+            confirmButton.IsEnabled = rejectButton.IsEnabled = !running && proposal is not null;
             var acceptedItem = snapshot?.Draft.Accepted.ElementAtOrDefault(accepted.SelectedIndex);
             removeButton.IsEnabled = !running && acceptedItem is not null;
             undoButton.IsEnabled = !running && snapshot?.Draft.CanUndo == true;
