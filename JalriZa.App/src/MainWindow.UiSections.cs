@@ -273,11 +273,10 @@ public sealed partial class MainWindow : Window
         void Select(Windows.System.VirtualKey key, bool forward)
         {
             var accelerator = new Microsoft.UI.Xaml.Input.KeyboardAccelerator { Key = key, Modifiers = Windows.System.VirtualKeyModifiers.Control };
-            // With a batch, navigation moves through batch items and wraps around. For example,
-            // Position 3 and Total 5 going forward gives (3+1+5)%5-1 = 3. Without a batch it moves
-            // through accepted items, and with nothing selected (-1) forward lands on 0. A count
-            // of zero does nothing.
-            accelerator.Invoked += (_, invokeArgs) => { invokeArgs.Handled = true; var count = batch?.Changed.Length ?? snapshot?.Draft.Accepted.Length ?? 0; if (count == 0) return; var index = forward ? ((batch?.Completed ?? accepted.SelectedIndex + 1) % count) : (((batch?.Completed ?? accepted.SelectedIndex + 1) - 1 + count) % count); if (batch is not null) suggestions.SelectedIndex = ((batch.Completed + (forward ? 1 : -1) + batch.Total) % batch.Total) - 1; else accepted.SelectedIndex = index; }; dialog.KeyboardAccelerators.Add(accelerator);
+            // With a batch, navigation moves through the batch's suggestions, else through accepted
+            // items, and wraps around: of 5 items, forward from 4 gives 0 and back from 0 gives 4.
+            // With nothing selected (-1) forward lands on 0. A count of zero does nothing.
+            accelerator.Invoked += (_, invokeArgs) => { invokeArgs.Handled = true; var count = batch?.Changed.Length ?? snapshot?.Draft.Accepted.Length ?? 0; if (count == 0) return; var index = ((batch is null ? accepted.SelectedIndex : suggestions.SelectedIndex) + (forward ? 1 : -1) + count) % count; if (batch is not null) suggestions.SelectedIndex = index; else accepted.SelectedIndex = index; }; dialog.KeyboardAccelerators.Add(accelerator);
         }
         Select(Windows.System.VirtualKey.Left, false);
         Select(Windows.System.VirtualKey.Right, true);
