@@ -47,7 +47,7 @@ public sealed partial class MainWindow
         var projectList = new ListView { Height = 135 }; projectList.SelectionChanged += (_, _) => { if (!updating && projectList.SelectedIndex >= 0) { selectedId = projects[projectList.SelectedIndex].Id; Project(); } };
         // Closing is refused while a folder import runs, so the dialog cannot close with the loop
         // still writing to the report and the case.
-        var dialog = new ContentDialog { Title = "案件文件與人物", PrimaryButtonText = "關閉", XamlRoot = RootElement, Content = new ScrollViewer { Height = 600, Content = x } }; var working = false; dialog.Closing += (_, e) => { if (working) e.Cancel = true; }; dialog.Closed += (_, _) => { statusClosed = true; statusLifetime.Cancel(); };
+        var dialog = new ContentDialog { Title = "案件文件與人物", PrimaryButtonText = "關閉", XamlRoot = RootElement, Content = new ScrollViewer { Height = 600, Content = x } }; var working = 0; dialog.Closing += (_, e) => { if (working > 0) e.Cancel = true; }; dialog.Closed += (_, _) => { statusClosed = true; statusLifetime.Cancel(); };
         TextBlock note = Copy("", 12);
         async Task Import(IEnumerable<string> sources)
         {
@@ -149,7 +149,7 @@ public sealed partial class MainWindow
         x.AllowDrop = true;
         // A drop is accepted only when no import is running and a case is selected; Import also
         // checks for a case.
-        x.DragOver += (_, e) => { if (!working && selectedId != null && e.DataView.Contains(StandardDataFormats.StorageItems)) e.AcceptedOperation = DataPackageOperation.Copy; };
+        x.DragOver += (_, e) => { if (working == 0 && selectedId != null && e.DataView.Contains(StandardDataFormats.StorageItems)) e.AcceptedOperation = DataPackageOperation.Copy; };
         x.Drop += async (_, e) =>
         {
             try { var items = await e.DataView.GetStorageItemsAsync(); await Import(items.Select(i => i.Path)); Project(); }
@@ -159,8 +159,11 @@ public sealed partial class MainWindow
         async Task ImportFolder(string folder)
         {
             // The manifest is recorded before any file is opened, so a report exists even when the
-            // import is stopped or fails partway.
-            working = true; var source = await JalriZa.Core.FolderImports.SourceFiles(folder, store); var manifest = JalriZa.Core.FolderImports.Prepare(folder, source.Paths.Length, 128, source.Skipped); await JalriZa.Core.FolderImports.Record(store, manifest);
+            // import is stopped or fails partway. working counts the folder imports still running.
+            working++;
+            try
+            {
+            var source = await JalriZa.Core.FolderImports.SourceFiles(folder, store); var manifest = JalriZa.Core.FolderImports.Prepare(folder, source.Paths.Length, 128, source.Skipped); await JalriZa.Core.FolderImports.Record(store, manifest);
             // Starting another folder import cancels the previous one's token, so only the latest
             // loop keeps going.
             var selected = 0; var cancellation = new CancellationTokenSource(); folderCancellation?.Cancel(); folderCancellation = cancellation;
@@ -178,19 +181,23 @@ public sealed partial class MainWindow
                 {
                     // A file that fails to open is marked Blocked in its report entry with a
                     // public message, and the loop moves on to the next file.
-                    reportEntries[source.EntryIndexes[i]] = reportEntries[source.EntryIndexes[i]] with { Status = FolderImportResult.Blocked, Detail = Redaction.PublicMessage(exception) };
+                    manifest.Entries[source.EntryIndexes[i]] = manifest.Entries[source.EntryIndexes[i]] with { Status = FolderImportResult.Blocked, Detail = Redaction.PublicMessage(exception) };
                 }
-                // After every file, a copy of the current entries is saved as a checkpoint, so a
-                // stop keeps the results so far.
-                var checkpoint = manifest with { Entries = [.. reportEntries] };
+                // After every file, a copy of this import's entries is saved as a checkpoint, so a
+                // stop keeps the results so far. A refresh may replace reportEntries meanwhile.
+                var checkpoint = manifest with { Entries = [.. manifest.Entries] };
                 // Checkpoints before the last file go through WaitForStorage. The final one is
                 // recorded directly, so its failure reaches the caller.
                 if (i + 1 < source.Paths.Length) await JalriZa.Core.FolderImports.WaitForStorage(() => JalriZa.Core.FolderImports.Record(store, checkpoint));
                 else await JalriZa.Core.FolderImports.Record(store, checkpoint);
             }
-            // The working flag is cleared here, on the UI thread, together with the report reset.
-            // The note reports a stopped run when cancellation was requested.
-            DispatcherQueue.TryEnqueue(() => { working = false; visibleEntries = reportEntries; reportList.ItemsSource = visibleEntries.Select(e => e.Label + " · " + e.RelativePath).ToArray(); reportDetail.Text = ""; cancelImport.Visibility = Visibility.Collapsed; Project(); note.Text = (cancellation.IsCancellationRequested ? "匯入已停止；" : "") + $"已加入文件 {selected} 份、保留原樣或略過 {source.Skipped} 項；下方報告可查詢，JalriZa 不會建立複本。"; });
+            // The report is reset here, on the UI thread. The note reports a stopped run when
+            // cancellation was requested.
+            DispatcherQueue.TryEnqueue(() => { visibleEntries = reportEntries; reportList.ItemsSource = visibleEntries.Select(e => e.Label + " · " + e.RelativePath).ToArray(); reportDetail.Text = ""; Project(); note.Text = (cancellation.IsCancellationRequested ? "匯入已停止；" : "") + $"已加入文件 {selected} 份、保留原樣或略過 {source.Skipped} 項；下方報告可查詢，JalriZa 不會建立複本。"; });
+            }
+            // Every import, finished, stopped or failed, gives up its count; the stop button hides
+            // once none is left, after the updates queued above.
+            finally { working--; DispatcherQueue.TryEnqueue(() => { if (working == 0) cancelImport.Visibility = Visibility.Collapsed; }); }
         }
         x.Children.Add(Button("選擇資料夾", async () => { var picker = new Windows.Storage.Pickers.FolderPicker { SuggestedStartLocation = Windows.Storage.Pickers.PickerLocationId.DocumentsLibrary }; InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(this)); picker.FileTypeFilter.Add("*"); var folder = await picker.PickSingleFolderAsync(); if (folder != null) await ImportFolder(folder.Path); }));
         x.Children.Add(cancelImport);
