@@ -182,11 +182,11 @@ public sealed partial class MainWindow : Window
         }
         dpi.SelectionChanged += (sender, args) => CompressionChanged(sender, args);
         quality.SelectionChanged += (sender, args) => CompressionChanged(sender, args);
-        page.TextChanged += (_, _) => { if (preview is null) Compress(false); };
+        page.TextChanged += (_, _) => Compress(false);
         viewer.SizeChanged += (_, _) => { if (image.Source != null) FitCompressionPreview(); };
         zoom.Checked += (_, _) => { if (image.Source != null) FitCompressionPreview(); };
         zoom.Unchecked += (_, _) => { if (image.Source != null) FitCompressionPreview(); };
-        dialog.Opened += async (_, _) => await Task.Yield();
+        dialog.Opened += (_, _) => Compress(true);
         // This runs however the dialog closes, so the flag is cleared and the cache trimmed on
         // cancel as well.
         dialog.Closed += (_, _) => { compressing = false; AssemblyCache.Trim(store); };
