@@ -47,7 +47,7 @@ public sealed partial class MainWindow : Window
             WindowLayout.Wrap(button, button.Content!.ToString()!);
         void State()
         {
-            var item = list.SelectedItem as PdfStampLibraryEntry;
+            var item = (list.SelectedItem as StampLibraryRow)?.Preset;
             // Every editing action needs a finished load and no save in flight. While a delete
             // waits for its second press, the other actions stay disabled.
             var idle = ready && !busy;
@@ -61,14 +61,14 @@ public sealed partial class MainWindow : Window
             add.IsEnabled = idle && !confirming && library.Entries.Count < PdfStampLibrary.MaximumEntries;
             replace.IsEnabled = idle && !confirming && item is not null;
             rename.IsEnabled = idle && !confirming && item is not null;
-            remove.IsEnabled = idle && !confirming && item is not null;
+            remove.IsEnabled = idle && item is not null;
             use.IsEnabled = idle && !confirming && item is not null;
         }
         void Fill()
         {
             // Remember the selected id before rebuilding. The new rows are new objects, so the
             // selection is found again by id.
-            var selected = (list.SelectedItem as PdfStampLibraryEntry)?.Id;
+            var selected = (list.SelectedItem as StampLibraryRow)?.Preset.Id;
             var rows = library.Entries.Select(entry => {
                 var pending = entry.Id == pendingDelete;
                 var secret = OtherWindowPrivacy.SensitiveCount(WorkspaceAiSafety.InspectText(entry.Preset.Content)) > 0;
@@ -77,10 +77,10 @@ public sealed partial class MainWindow : Window
                 // Opacity is stored as a fraction and shown in percent, so a stored 0.6 shows as 60%.
                 var opacity = Math.Round(entry.Preset.Opacity * 100);
                 var line = " · 線條 " + entry.Preset.Width.ToString("0.##");
-                return new { Id = entry.Id, Text = prefix + entry.Name + "\n" + placement + " · 不透明度 " + opacity + "%" + line + " · " + entry.Preset.Content };
+                return new StampLibraryRow(entry.Preset, prefix + entry.Name + "\n" + placement + " · 不透明度 " + opacity + "%" + line + " · " + entry.Preset.Content);
             }).ToList();
             list.ItemsSource = rows;
-            if (selected is not null) list.SelectedItem = rows.FirstOrDefault(row => row.Id == selected);
+            if (selected is not null) list.SelectedItem = rows.FirstOrDefault(row => row.Preset.Id == selected);
         }
         void Normalize() { while (pendingDelete is not null && library.Entries.All(entry => entry.Id != pendingDelete)) pendingDelete = null; }
         async Task LoadAsync(PdfStampLibrary? loaded = null)
@@ -120,7 +120,7 @@ public sealed partial class MainWindow : Window
         window.Content = root; WindowLayout.Size(window, parent, 640, 680);
         // Moving the selection to a different entry cancels a half-confirmed delete. Reselecting
         // the same entry keeps it pending.
-        list.SelectionChanged += (_, _) => { if (pendingDelete != (list.SelectedItem as PdfStampLibraryEntry)?.Id) pendingDelete = null; State(); };
+        list.SelectionChanged += (_, _) => { if (pendingDelete != (list.SelectedItem as StampLibraryRow)?.Preset.Id) pendingDelete = null; State(); };
         reload.Click += async (_, _) => {
             // `busy` blocks a second reload or a save from overlapping this one. A failed read
             // leaves `ready` false, so edits stay disabled.
@@ -136,21 +136,21 @@ public sealed partial class MainWindow : Window
             catch (Exception error) { message.Text = LocalErrors.Explain(error); message.IsTextSelectionEnabled = false; message.IsTextSelectionEnabled = true; }
         };
         replace.Click += (_, _) => {
-            if (busy || list.SelectedItem is not PdfStampLibraryEntry item) return;
+            if (busy || list.SelectedItem is not StampLibraryRow { Preset: var item }) return;
             // The capture gets the selected preset's id, so the change overwrites that entry.
             try { var preset = capture(item.Name, item.Id); Save(library.Changing([preset], []), "已以目前設定取代「" + item.Name + "」。保存範圍請重新檢查。"); }
             catch (Exception error) { message.Text = LocalErrors.Explain(error); }
         };
-        rename.Click += (_, _) => { if (busy || list.SelectedItem is not PdfStampLibraryEntry item) return; try { Save(library.Changing([item.Preset with { Name = name.Text.Trim() }], []), "已改名為「" + name.Text.Trim() + "」。"); } catch (Exception error) { message.Text = LocalErrors.Explain(error); } };
+        rename.Click += (_, _) => { if (busy || list.SelectedItem is not StampLibraryRow { Preset: var item }) return; try { Save(library.Changing([item with { Name = name.Text.Trim() }], []), "已改名為「" + name.Text.Trim() + "」。"); } catch (Exception error) { message.Text = LocalErrors.Explain(error); } };
         remove.Click += (_, _) => {
-            if (busy || list.SelectedItem is not PdfStampLibraryEntry item) return;
+            if (busy || list.SelectedItem is not StampLibraryRow { Preset: var item }) return;
             // Deleting takes two presses. The first press only marks the entry and shows the
             // warning. The second press on the same entry saves the removal.
             if (pendingDelete != item.Id) { pendingDelete = item.Id; message.Text = "正在詢問第二次確認：「" + item.Name + "」。再次按刪除收藏才會保存；按其他按鈕會取消。"; State(); return; }
             pendingDelete = null; Save(library.Changing([], [item.Id]), "已移除收藏；正式文件狀態不受影響。");
         };
         use.Click += (_, _) => {
-            var selected = (list.SelectedItem as PdfStampLibraryEntry)?.Preset;
+            var selected = (list.SelectedItem as StampLibraryRow)?.Preset;
             // Applying a preset writes nothing to the library, so it only waits for a running
             // save.
             if (!busy && selected is not null) { apply(selected); message.Text = "已套用到分頁固定工具列。請回該分頁插入／放置，並完成個資檢查。"; }
