@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using JalriZa.Core;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.Advanced;
@@ -195,7 +196,7 @@ internal sealed class PdfVisualContent(CancellationToken token)
         var filter = Value(stream.Elements["/Filter"]);
         if (filter is PdfArray filters) filter = filters.Elements.Count > 0 ? Value(filters.Elements[0]) : null;
         if (filter is not PdfName { Value: "/FlateDecode" or "/Fl" }) return true;
-        using var inflate = new System.IO.Compression.ZLibStream(new MemoryStream(stream.Stream!.Value), System.IO.Compression.CompressionMode.Decompress);
+        using var inflate = new ZLibStream(new MemoryStream(stream.Stream!.Value), CompressionMode.Decompress);
         var buffer = new byte[81920]; long total = 0;
         try { for (int count; (count = inflate.Read(buffer)) > 0;) if ((total += count) > limit) return false; }
         catch (InvalidDataException) { }

@@ -36,6 +36,7 @@ public class ContentTests
         Assert.Equal("Three", string.Concat(Pdfium.Text(files.Path("out.pdf"), 0).Select(l => l.Text)).Trim());
         Assert.ThrowsAny<InvalidDataException>(() => Pdfium.AssembleOfficeDocument([new(second, Recovery.Hash(second), 1)], [new(0, 0)], 600, 842));
     }
+
     [Fact]
     public void GeneratedMatteLayerWithTwoType3FontsOfOneNameIsComposed()
     {

@@ -52,6 +52,7 @@ public class EngineTests
         Assert.Equal([("Chapter", 0, 1), ("Section", 2, 2)], read.Outline.Entries.Select(e => (e.Title, e.Page, e.Level)));
         await Assert.ThrowsAsync<InvalidDataException>(() => PdfBookmarks.Export(pdf, outline with { PageCount = 4 }, files.Path("bad.pdf")));
     }
+
     [Fact]
     public void VisualScanReadsCompressedContentAndRefusesABombBeforeInflatingIt()
     {
@@ -60,24 +61,11 @@ public class EngineTests
         {
             using var packed = new MemoryStream();
             using (var zlib = new ZLibStream(packed, CompressionLevel.SmallestSize, true)) zlib.Write(content);
-            var pdf = new MemoryStream(); var offsets = new List<long>();
-            void Object(string text, byte[]? stream = null)
-            {
-                offsets.Add(pdf.Length);
-                pdf.Write(Encoding.ASCII.GetBytes($"{offsets.Count} 0 obj\n{text}\n"));
-                if (stream != null) { pdf.Write(stream); pdf.Write("\nendstream"u8); }
-                pdf.Write("\nendobj\n"u8);
-            }
-            pdf.Write("%PDF-1.4\n"u8);
-            Object("<< /Type /Catalog /Pages 2 0 R >>");
-            Object("<< /Type /Pages /Kids [3 0 R] /Count 1 >>");
-            Object("<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Resources << /Font << /F1 5 0 R >> >> /Contents 4 0 R >>");
-            Object($"<< /Length {packed.Length} /Filter /FlateDecode >>\nstream", packed.ToArray());
-            Object("<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>");
-            var xref = pdf.Length;
-            pdf.Write(Encoding.ASCII.GetBytes($"xref\n0 6\n0000000000 65535 f \n{string.Concat(offsets.Select(o => $"{o:D10} 00000 n \n"))}trailer\n<< /Size 6 /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n"));
-            File.WriteAllBytes(files.Path(name), pdf.ToArray());
-            return files.Path(name);
+            return files.Objects(name, [
+                "<< /Type /Catalog /Pages 2 0 R >>", "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+                "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Resources << /Font << /F1 5 0 R >> >> /Contents 4 0 R >>",
+                TestFiles.Stream("/Filter /FlateDecode", Encoding.Latin1.GetString(packed.ToArray())),
+                "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>"]);
         }
         Assert.False(PdfVisualContent.RequiresOCR(Compressed("text.pdf", "BT /F1 24 Tf 72 720 Td (Hello) Tj ET"u8.ToArray()), 0, default));
         // 20 MiB of content packed into a few kilobytes: refused (OCR) without being inflated whole.

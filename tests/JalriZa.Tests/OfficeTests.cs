@@ -44,6 +44,7 @@ public class OfficeTests
         Assert.Equal("a ******\r\nsecond line\n", written);
         Assert.Equal("text", document.Info.Kind);
     }
+
     [Fact]
     public void SlidePlaceholderTakesItsNumberingFromTheMasterThroughItsLayout()
     {

@@ -42,7 +42,7 @@ public sealed class TestFiles : IDisposable
     /// <summary>A content stream object with the given dictionary entries.</summary>
     public static string Stream(string entries, string content) => $"<< {entries} /Length {content.Length} >>\nstream\n{content}\nendstream";
 
-    /// <summary>Writes a PDF of these objects, numbered from 1; the first is the catalog.</summary>
+    /// <summary>Writes a PDF of these objects, numbered from 1; the first is the catalog. Each character is one byte.</summary>
     public string Objects(string name, List<string> objects)
     {
         var pdf = new StringBuilder("%PDF-1.4\n");
@@ -52,7 +52,7 @@ public sealed class TestFiles : IDisposable
         pdf.Append($"xref\n0 {objects.Count + 1}\n0000000000 65535 f \n");
         foreach (var offset in offsets) pdf.Append($"{offset:D10} 00000 n \n");
         pdf.Append($"trailer\n<< /Size {objects.Count + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
-        File.WriteAllBytes(Path(name), Encoding.ASCII.GetBytes(pdf.ToString()));
+        File.WriteAllBytes(Path(name), Encoding.Latin1.GetBytes(pdf.ToString()));
         return Path(name);
     }
 }
