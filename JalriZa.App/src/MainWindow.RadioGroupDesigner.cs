@@ -180,9 +180,11 @@ public sealed partial class MainWindow : Window
                 preset.Items[moved + 1] = RadioLabel(option); moving = -1; move.Content = "重新框選位置"; }
             view.SetBoxes(name.Text.Trim(), options.Select((item,i) => new PdfDesignBox(Draw(item.Bounds), i==moving)).ToArray());
         };
-        move.Click += (_, _) => { if (list.SelectedIndex >= 0) { moving = list.SelectedIndex; move.Content = "取消重框"; var item = options[moving];
-            // Move mode loads the option's values into the editors and points both combos at it.
-            // The next drawn box replaces it.
+        move.Click += (_, _) => { if (moving >= 0) { moving = -1; move.Content = "重新框選位置";
+                view.SetBoxes(name.Text.Trim(), options.Select((item,i) => new PdfDesignBox(Draw(item.Bounds), i==moving)).ToArray()); }
+            else if (list.SelectedIndex >= 0) { moving = list.SelectedIndex; move.Content = "取消重框"; var item = options[moving];
+            // A press in move mode cancels it. Otherwise move mode loads the option's values into
+            // the editors and points both combos at it, and the next drawn box replaces it.
             name.Text = item.Field; label.Text = item.Label; rename.Text = item.Label; hidden.IsChecked = item.Hidden; current.SelectedIndex = moving + 1; preset.SelectedIndex = moving + 1; } };
         hidden.Click += (_, _) => { if (list.SelectedIndex >= 0) { var item = options[list.SelectedIndex]; options[list.SelectedIndex] = item with { Hidden = hidden.IsChecked is true };
                 view.SetBoxes(name.Text.Trim(), options.Select((item,i) => new PdfDesignBox(Draw(item.Bounds), i==moving)).ToArray()); } };
